@@ -22,7 +22,7 @@ public sealed class RiskGuard
         if (p.Qty > MaxOrderQty) return $"qty {p.Qty} > max order qty {MaxOrderQty}";
         bool needsPrice = p.Type is OrdType.Limit or OrdType.StopLimit;
         if (needsPrice && !(p.Price > 0)) return "limit price required";
-        bool needsTrigger = p.Type is OrdType.StopMarket or OrdType.StopLimit;
+        bool needsTrigger = p.Type is OrdType.Stop or OrdType.StopLimit;
         if (needsTrigger && !(p.TriggerPrice > 0)) return "trigger price required";
 
         // Working orders on the same side count as already filled.

@@ -19,7 +19,7 @@ public interface IBridgeBackend
     /// </summary>
     SymbolInfo Subscribe(string query, int depthLevels, int historyMinutes, int barDays, int dailyBars, int levelHours, string? connection = null, int htfDays = 0);
     void Unsubscribe(string sym);
-    (double Rpnl, double GrossExposure, double Unrealized) Exposure(string account, string sym);
+    (double Pos, double BuyWork, double SellWork) Exposure(string account, string sym);
 
     /// <summary>
     /// Order commands report their outcome as a CommandResult instead of through events.

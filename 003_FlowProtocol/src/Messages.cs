@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Flow.Core;
 
 namespace Flow.Protocol;
 
@@ -9,7 +8,7 @@ public sealed record OrderUpdate(string OrderId, string Account, string Sym, int
     /// <summary>
     /// JsonIgnore keeps this derived flag off the wire.
     /// </summary>
-    [JsonIgnore] public bool IsLive => Status is OrdStatus.Submitting or OrdStatus.PendingSubmit or OrdStatus.Inactive;
+    [JsonIgnore] public bool IsLive => Status is OrdStatus.Working or OrdStatus.PartiallyFilled or OrdStatus.Inactive;
 }
 public sealed record PositionUpdate(string Account, string Sym, double Qty, double AvgPx, double OpenPnl, long Ts) : Msg;
 public sealed record Fill(string Account, string Sym, string OrderId, int Side, double Qty, double Px, long Ts) : Msg;

@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window
         // when nothing matches, so a missing marker makes every "i < num" test false and those
         // children move on to a later group.
         int num = list.FindIndex((Control e) => DockPanel.GetDock(e) == Dock.Bottom);
-        int num2 = list.FindIndex((Control e) => ToolTip.GetTip(e)?.Equals(StringTable.dgn) == true);
+        int num2 = list.FindIndex((Control e) => ToolTip.GetTip(e)?.Equals(StringTable.dgn()) == true);
         int num3 = list.IndexOf(runButton);
         ba.Children.Clear();
         for (int i = 0; i < list.Count; i++)

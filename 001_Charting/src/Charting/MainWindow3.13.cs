@@ -17,8 +17,8 @@ public sealed partial class MainWindow3 : Window
     private async Task<string?> RequestInputAsync(string title, string initial)
     {
         var input = new TextBox { Text = initial, MinWidth = 260 };
-        var ok = new Button { Content = StringTable.OK, IsDefault = true }; ok.Classes.Add("small");
-        var cancel = new Button { Content = StringTable.Cancel, IsCancel = true }; cancel.Classes.Add("small");
+        var ok = new Button { Content = StringTable.OK(), IsDefault = true }; ok.Classes.Add("small");
+        var cancel = new Button { Content = StringTable.Cancel(), IsCancel = true }; cancel.Classes.Add("small");
         var dlg = new Window
         {
             Title = title, Width = 320, SizeToContent = SizeToContent.Height, CanResize = false,
@@ -45,11 +45,11 @@ public sealed partial class MainWindow3 : Window
         var dlg = new Window
         {
             Width = 360, Height = 140, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            CanResize = false, Title = StringTable.ConfirmTitle, Background = Theme.Surface,
+            CanResize = false, Title = StringTable.ConfirmTitle(), Background = Theme.Surface,
         };
-        var yes = new Button { Content = side > 0 ? StringTable.BuyMarket : StringTable.SellMarket };
+        var yes = new Button { Content = side > 0 ? StringTable.BuyMarket() : StringTable.SellMarket() };
         yes.Classes.Add(side > 0 ? "btn-buy" : "btn-sell");
-        var no = new Button { Content = StringTable.Cancel };
+        var no = new Button { Content = StringTable.Cancel() };
         // Closing the window any way other than the buy or sell button counts as a refusal.
         bool confirmed = false;
         yes.Click += (_, _) => { confirmed = true; dlg.Close(); };
@@ -60,7 +60,7 @@ public sealed partial class MainWindow3 : Window
             Children =
             {
                 new TextBlock { Text =
-                    $"{(side > 0 ? StringTable.BuyMarket : StringTable.SellMarket)} {appState.OrderQuantity()} {appState.Symbol}{StringTable.MarketFillNote}" },
+                    $"{(side > 0 ? StringTable.BuyMarket() : StringTable.SellMarket())} {appState.OrderQuantity()} {appState.Symbol}{StringTable.MarketFillNote()}" },
                 new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
                     Children = { yes, no } },
             },
@@ -114,7 +114,7 @@ public sealed partial class MainWindow3 : Window
         internal string GetHotkey()
         {
             if (!Owner.Settings.Hotkeys.TryGetValue(HotkeyName, out var value))
-                return StringTable.Empty;
+                return StringTable.Empty();
             return value;
         }
 
@@ -148,7 +148,7 @@ public sealed partial class MainWindow3 : Window
         public FractalPresetDef Preset = null!;
 
         internal string ToText() =>
-            $"{Preset.Name}{StringTable.PresetFieldSeparator}{Preset.TfSec}{StringTable.PresetFieldSeparator}{Preset.Wave}{StringTable.PresetFieldSeparator}{Preset.Days}";
+            $"{Preset.Name}{StringTable.PresetFieldSeparator()}{Preset.TfSec}{StringTable.PresetFieldSeparator()}{Preset.Wave}{StringTable.PresetFieldSeparator()}{Preset.Days}";
 
         internal void ParseText(string text)
         {
@@ -184,8 +184,8 @@ public sealed partial class MainWindow3 : Window
             var drp = new ComboBox { ItemsSource = ChartNames, SelectedIndex = di, Width = 80 };
             var txtWave = new TextBox { Text = wave.ToString(), Width = 60 };
             var txtDays = new TextBox { Text = days.ToString(), Width = 60 };
-            var rem = new Button { Content = StringTable.RemoveSymbol }; rem.Classes.Add("small");
-            ToolTip.SetTip(rem, StringTable.RemoveThisPreset);
+            var rem = new Button { Content = StringTable.RemoveSymbol() }; rem.Classes.Add("small");
+            ToolTip.SetTip(rem, StringTable.RemoveThisPreset());
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             row.Children.Add(txtName); row.Children.Add(drp);
             row.Children.Add(txtWave); row.Children.Add(txtDays); row.Children.Add(rem);
@@ -201,17 +201,17 @@ public sealed partial class MainWindow3 : Window
         {
             // The numbering comes from the row count, so after removals the new name can repeat an
             // existing one. Save then rejects it as a duplicate.
-            AddRow($"{StringTable.DefaultPresetPrefix}{Rows.Count + 1}", 900, 10, 100);
+            AddRow($"{StringTable.DefaultPresetPrefix()}{Rows.Count + 1}", 900, 10, 100);
         }
 
         internal void OnDefaultClicked(object? sender, RoutedEventArgs e)
         {
-            var currentTf = Settings.ChartView == StringTable.Candle ? Settings.BarSeconds : Settings.CandleSeconds;
+            var currentTf = Settings.ChartView == StringTable.Candle() ? Settings.BarSeconds : Settings.CandleSeconds;
             var curWave = Settings.FractalWave > 0 ? Settings.FractalWave : 10;
             var curDays = Settings.FractalDays > 0 ? Settings.FractalDays : 100;
             // The label uses the duration's display name when the timeframe is in PresetDurations,
             // otherwise the raw seconds plus a suffix.
-            AddRow($"{StringTable.CurrentPresetPrefix}{PresetDurations.FirstOrDefault(d => d.Item2 == currentTf).Item1 ?? currentTf + StringTable.SecondsSuffix}{StringTable.WaveLabel}{curWave}",
+            AddRow($"{StringTable.CurrentPresetPrefix()}{PresetDurations.FirstOrDefault(d => d.Item2 == currentTf).Item1 ?? currentTf + StringTable.SecondsSuffix()}{StringTable.WaveLabel()}{curWave}",
                 currentTf, curWave, curDays);
         }
 
@@ -227,15 +227,15 @@ public sealed partial class MainWindow3 : Window
             // every row passes.
             foreach (var (TxtName, Drp, TxtWave, TxtDays, _) in Rows)
             {
-                string nm = (TxtName.Text ?? StringTable.Empty).Trim();
-                if (nm.Length == 0) { StatusText.Text = StringTable.PresetNameEmpty; return; }
+                string nm = (TxtName.Text ?? StringTable.Empty()).Trim();
+                if (nm.Length == 0) { StatusText.Text = StringTable.PresetNameEmpty(); return; }
                 // Names are compared case-insensitively, so "Fast" and "fast" clash.
                 if (result.Any(p => p.Name.Equals(nm, StringComparison.OrdinalIgnoreCase)))
-                { StatusText.Text = StringTable.DuplicateNameColon + nm; return; }
+                { StatusText.Text = StringTable.DuplicateNameColon() + nm; return; }
                 if (!int.TryParse(TxtWave.Text, out int wave) || wave < 1 || wave > 200)
-                { StatusText.Text = nm + StringTable.Within1To200Days; return; }
+                { StatusText.Text = nm + StringTable.Within1To200Days(); return; }
                 if (!int.TryParse(TxtDays.Text, out int days) || days < 1 || days > 400)
-                { StatusText.Text = nm + StringTable.Within1To400; return; }
+                { StatusText.Text = nm + StringTable.Within1To400(); return; }
                 // An unselected duration (-1) is saved as the first entry in PresetDurations.
                 result.Add(new FractalPresetDef { Name = nm, TfSec = PresetDurations[Math.Max(0, Drp.SelectedIndex)].Item2, Wave = wave, Days = days });
             }
