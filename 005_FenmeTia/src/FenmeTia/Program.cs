@@ -36,7 +36,7 @@ internal static class Program
         }
         // "/dir:\"C:\\X\"" yields C:\X, and an absent switch yields an empty string, which falls
         // back to DefaultDir.
-        string Arg(string v) => args.FirstOrDefault(e => e.StartsWith(v, StringComparison.OrdinalIgnoreCase))?[v.Length..].Trim('"') ?? "";
+        string Arg(string v) => args.FirstOrDefault(e => e.StartsWith(v, StringComparison.OrdinalIgnoreCase))?.Substring(v.Length).Trim('"') ?? "";
         bool Has(string w) => args.Any(e => e.Equals(w, StringComparison.OrdinalIgnoreCase));
         Application.Run(new SetupForm());
     }
@@ -124,7 +124,7 @@ internal static class Program
         {
             // Entries were already filtered to "app/" and a non-empty name, so this slice is
             // always a relative path under dir.
-            var target = Path.GetFullPath(Path.Combine(dir, N(e)["app/".Length..]));
+            var target = Path.GetFullPath(Path.Combine(dir, N(e).Substring("app/".Length)));
             // An entry whose path climbs out of dir with ".." resolves outside it and is skipped
             // rather than written.
             if (!target.StartsWith(Path.GetFullPath(dir), StringComparison.OrdinalIgnoreCase)) continue;
@@ -152,7 +152,7 @@ internal static class Program
 
         progress(90, "Creating shortcuts…");
         var exe = Path.Combine(dir, ExeName);
-        var src = Environment.ProcessPath!;
+        var src = Application.ExecutablePath;
         var uninstaller = Path.Combine(dir, "uninstall.exe");
 
         // When setup runs from the install folder itself, copying the running executable onto
@@ -210,7 +210,7 @@ internal static class Program
             dir = k?.GetValue("InstallLocation") as string;
         // Without a registry entry, the folder this executable runs from is taken as the install
         // folder.
-        dir ??= Path.GetDirectoryName(Environment.ProcessPath);
+        dir ??= Path.GetDirectoryName(Application.ExecutablePath);
 
         if (!quiet && MessageBox.Show(
                 "Remove SELVOLOR TERMINAL from this PC?\n\nYour settings, journal, drawings and paper accounts in %APPDATA%\\FlowTerminal are kept.",
@@ -230,7 +230,7 @@ internal static class Program
 
         // The uninstaller is running out of the folder it deletes, so the
         // removal happens after it exits.
-        if (dir is not null && Directory.Exists(dir) && dir.Contains(AppName, StringComparison.OrdinalIgnoreCase)
+        if (dir is not null && Directory.Exists(dir) && dir.IndexOf(AppName, StringComparison.OrdinalIgnoreCase) >= 0
             && dir.IndexOfAny(new[] { '"', '%' }) < 0)
         {
             // The timeout gives this process two seconds to exit and release its own executable

@@ -110,7 +110,7 @@ internal sealed class SetupForm : Form
             // back to the UI thread, and the clamp keeps ProgressBar.Value inside 0..100, which it
             // would otherwise reject with an exception.
             await System.Threading.Tasks.Task.Run(() => Program.Install(dir, desk, start, bridge,
-                (p, s) => BeginInvoke(new Action(() => { _bar.Value = Math.Clamp(p, 0, 100); _status.Text = s; })), true));
+                (p, s) => BeginInvoke(new Action(() => { _bar.Value = Math.Max(0, Math.Min(100, p)); _status.Text = s; })), true));
             _status.ForeColor = Color.FromArgb(167, 139, 250);
             _status.Text = bridge != null
                 ? "Installed. In ATAS X: restart it, then on a chart add the SELVOLOR Bridge indicator (and SELVOLOR Wave Clusters)."
