@@ -23,16 +23,16 @@ namespace Charting
 
         // ---- brushes --------------------------------------------------------
 
-        public static IBrush PanelBrush =>
+        public static IBrush PanelBrush() =>
             !Theme.IsLightMode() ? Theme.WithAlpha(Theme.ForegroundColor, 0.03) : Theme.PanelFill;
 
         public static IBrush ShadowBrush => Theme.WithAlpha(Colors.Black, 0.22);
 
-        public static IBrush AccentBrush => Theme.Highlight;
+        public static IBrush AccentBrush() => Theme.Highlight;
 
-        public static IBrush MutedBrush => Theme.TextMuted;
+        public static IBrush MutedBrush() => Theme.TextMuted;
 
-        public static IBrush SecondaryTextBrush => Theme.WithAlpha(Theme.ForegroundColor, 0.42);
+        public static IBrush SecondaryTextBrush() => Theme.WithAlpha(Theme.ForegroundColor, 0.42);
 
         // ---- formatted text -------------------------------------------------
 
@@ -47,6 +47,9 @@ namespace Charting
             d.DrawText(ft, new Point(x, y));
             return ft.Width;
         }
+
+        public static double DrawInlineText(DrawingContext d, double x, double y, string s,
+            IBrush? b = null, double size = 12, bool heavy = false) => DrawTextAndMeasure(d, s, x, y, size, b, heavy);
 
         public static void DrawTextRight(DrawingContext d, string s, double rightX, double y,
             double size = 12, IBrush? b = null, bool heavy = false)
@@ -127,7 +130,7 @@ namespace Charting
             d.DrawText(tw, new Point(rec.X + 12, rec.Y + (rec.Height - tw.Height) / 2));
             if (right != null)
             {
-                var f = CreateText(right, 10.5, rightBrush ?? SecondaryTextBrush);
+                var f = CreateText(right, 10.5, rightBrush ?? SecondaryTextBrush());
                 d.DrawText(f, new Point(rec.Right - f.Width - 10, rec.Y + (rec.Height - f.Height) / 2));
             }
             // The item is appended to hits on every call. This method never clears the list.
@@ -165,11 +168,11 @@ namespace Charting
         /// <summary>Bordered panel frame. Returns the INNER content rect.</summary>
         public static Rect DrawCard(DrawingContext dc, Rect bounds, string? title = null, string? sub = null)
         {
-            dc.DrawRectangle(PanelBrush, Theme.MakePen(Theme.Line, 1, null), bounds, 10, 10);
+            dc.DrawRectangle(PanelBrush(), Theme.MakePen(Theme.Line, 1, null), bounds, 10, 10);
             var inner = bounds.Deflate(new Thickness(16, 14));
             if (title == null) return inner;
             DrawTextAndMeasure(dc, title, inner.X, inner.Y, 13, Theme.TextBright, true);
-            if (sub != null) DrawTextFitted(dc, sub, inner.X, inner.Y + 19, inner.Width, 11, SecondaryTextBrush);
+            if (sub != null) DrawTextFitted(dc, sub, inner.X, inner.Y + 19, inner.Width, 11, SecondaryTextBrush());
             // Content starts 26 px below the title, or 42 px when a sub-line is present.
             double h = sub != null ? 42 : 26;
             return new Rect(inner.X, inner.Y + h, inner.Width, Math.Max(10, inner.Height - h));
@@ -190,12 +193,12 @@ namespace Charting
             for (int i = 0; i < k.Length; i++)
             {
                 var r = new Rect(bounds.X + i * (w + BaseFontSize), bounds.Y, w, h);
-                d.DrawRectangle(PanelBrush, Theme.MakePen(Theme.Line, 1, null), r, 10, 10);
+                d.DrawRectangle(PanelBrush(), Theme.MakePen(Theme.Line, 1, null), r, 10, 10);
                 DrawTextFitted(d, k[i].Title, r.X + 16, r.Y + 13, r.Width - 32, 11, Theme.TextSecondary);
                 DrawTextFitted(d, k[i].Value, r.X + 16, r.Y + 31, r.Width - 32, 22,
                     k[i].Tint ?? Theme.TextBright, true);
                 if (k[i].Subtitle != null)
-                    DrawTextFitted(d, k[i].Subtitle!, r.X + 16, r.Y + 62, r.Width - 32, 10.5, SecondaryTextBrush);
+                    DrawTextFitted(d, k[i].Subtitle!, r.X + 16, r.Y + 62, r.Width - 32, 10.5, SecondaryTextBrush());
             }
             // The returned Y adds 12 px below the 84 px tiles.
             return bounds.Y + h + 12;
@@ -379,15 +382,15 @@ namespace Charting
                 // only happens if fmt contains the decimal separator.
                 string f = Math.Abs(hi - lo) >= 1000 && fmt.Contains(StringTable.DecimalSeparator())
                     ? StringTable.WholeNumberFormat() : fmt;
-                DrawTextAndMeasure(d, FormatValue(v, f), plot.Right + 10, gy - 7, 10.5, SecondaryTextBrush);
+                DrawTextAndMeasure(d, FormatValue(v, f), plot.Right + 10, gy - 7, 10.5, SecondaryTextBrush());
             }
             if (includeZero && lo < 0 && hi > 0)
                 d.DrawLine(Theme.MakePen(Theme.WithAlpha(Theme.ForegroundColor, 0.25), 1, new DashStyle(new double[] { 3, 3 }, 0)),
                     new Point(plot.X, Y(0)), new Point(plot.Right, Y(0)));
             if (xLeft != null)
-                DrawTextAndMeasure(d, xLeft, plot.X, plot.Bottom + 8, 10.5, SecondaryTextBrush);
+                DrawTextAndMeasure(d, xLeft, plot.X, plot.Bottom + 8, 10.5, SecondaryTextBrush());
             if (xRight != null)
-                DrawTextRight(d, xRight, plot.Right, plot.Bottom + 8, 10.5, SecondaryTextBrush);
+                DrawTextRight(d, xRight, plot.Right, plot.Bottom + 8, 10.5, SecondaryTextBrush());
 
             // Drawn back to front so the first series ends up on top.
             foreach (var s in series.Reverse())

@@ -7,7 +7,7 @@ using K = App.Resources.StringTable;
 namespace Charting;
 
 /// <summary>Writes the price lines of a symbol as text.</summary>
-public static class ClipboardFormatter {
+public static partial class ClipboardFormatter {
     public static string Format(string symbol, IReadOnlyList<PriceLine> rows) {
         var current = CultureInfo.InvariantCulture;
         var builder = new StringBuilder();
@@ -34,6 +34,8 @@ public static class ClipboardFormatter {
         }
         return builder.ToString();
     }
+
+    public static string A(string symbol, IReadOnlyList<PriceLine> rows) => Format(symbol, rows);
 
     /// <summary>A named price level with its colour.</summary>
     public sealed record PriceLine(string Name, double Price, string Color);

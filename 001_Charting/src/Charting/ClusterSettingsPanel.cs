@@ -123,7 +123,7 @@ public sealed class ClusterSettingsPanel : DockPanel
         {
             Width = 1,
             Height = 18,
-            Background = Theme.Edge,
+            Background = global::Charting.Theme.Edge,
             Margin = new Thickness(6, 0),
             VerticalAlignment = VerticalAlignment.Center
         });
@@ -165,7 +165,7 @@ public sealed class ClusterSettingsPanel : DockPanel
         var header = new Border
         {
             Child = bar,
-            BorderBrush = Theme.Edge,
+            BorderBrush = global::Charting.Theme.Edge,
             BorderThickness = new Thickness(0, 0, 0, 1)
         };
         DockPanel.SetDock(header, Dock.Top);
@@ -228,8 +228,8 @@ public sealed class ClusterSettingsPanel : DockPanel
         {
             Width = 220,
             Child = new ScrollViewer { Content = legend },
-            Background = Theme.WithAlpha(Colors.Black, 0.18),
-            BorderBrush = Theme.Edge,
+            Background = global::Charting.Theme.WithAlpha(Colors.Black, 0.18),
+            BorderBrush = global::Charting.Theme.Edge,
             BorderThickness = new Thickness(0, 0, 1, 0)
         };
         DockPanel.SetDock(sideWrap, Dock.Left);

@@ -653,7 +653,7 @@ namespace Charting {
             bool triggered = GetLastPrice() > 0 && (direction > 0 ? entry > GetLastPrice() : entry < GetLastPrice());
             string text = StringTable.aae() + (direction > 0 ? StringTable.aAI() : StringTable.aAh()) + StringTable.Ct()
                 + (triggered ? StringTable.aAG() : StringTable.aAf()) + StringTable.Ct() + drawing.Qty + StringTable.jH()
-                + W.A(transform.GetInstrument(), entry);
+                + OverlayPainter.FormatPrice(transform.GetInstrument(), entry);
             FormattedText label = Theme.A(text, 10.5, Theme.cwp, true);
             // The label is anchored right of whichever point is further right on screen.
             double x = Math.Max(transform.GetTimeToX().Invoke(drawing.Pts[0].Ts), transform.GetTimeToX().Invoke(drawing.Pts[1].Ts));
@@ -697,7 +697,7 @@ namespace Charting {
             double pointValue = instrument.A().TickSize > 0 ? instrument.A().TickValue / instrument.A().TickSize : 1.0;
 
             string FormatPrice(double price) {
-                return W.A(instrument, price);
+                return OverlayPainter.FormatPrice(instrument, price);
             }
 
             switch (drawing.Tool) {

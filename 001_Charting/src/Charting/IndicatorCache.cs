@@ -186,7 +186,7 @@ public sealed partial class IndicatorCache : IDisposable
         // directives of their own.
         SyntaxTree[] trees =
         [
-            CSharpSyntaxTree.ParseText(StringTable.wW(), new CSharpParseOptions(LanguageVersion.Latest), StringTable.E()),
+            CSharpSyntaxTree.ParseText(_using, new CSharpParseOptions(LanguageVersion.Latest), StringTable.E()),
             CSharpSyntaxTree.ParseText(source, new CSharpParseOptions(LanguageVersion.Latest), Path.GetFileName(path)),
         ];
 

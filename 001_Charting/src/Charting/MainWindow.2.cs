@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window
     // `cursor` marks one data column.
     private static Control BuildGrid(List<string[]> rows, int[] widths, int cursor = -1)
     {
-        var col = Theme.cwt;
+        var col = Charting.Theme.cwt;
         var panel = new StackPanel();
         for (var r = 0; r < rows.Count; r++)
         {
@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
                 var s = rows[r][c];
                 // Row 0 is always treated as the header. Only the cursor column of data rows is
                 // coloured by the text's prefix.
-                var fg = r == 0 ? Theme.c : c == cursor ? (s.StartsWith(StringTable.FV()) ? Theme.G : Theme.f) : col;
+                var fg = r == 0 ? Charting.Theme.c : c == cursor ? (s.StartsWith(StringTable.FV()) ? Charting.Theme.G : Charting.Theme.f) : col;
                 line.Children.Add(new TextBlock
                 {
                     Text = s,
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
             Grid.SetColumn(k, colBase);
             grid.Children.Add(k);
             // A null brush falls back to the default text colour.
-            var v = new TextBlock { Text = cells[i].value, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 2, 24, 2), Foreground = cells[i].brush ?? Theme.cwt };
+            var v = new TextBlock { Text = cells[i].value, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 2, 24, 2), Foreground = cells[i].brush ?? Charting.Theme.cwt };
             Grid.SetRow(v, row);
             Grid.SetColumn(v, colBase + 1);
             grid.Children.Add(v);
@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
     // Header row (matches the column widths).
     private static Control BuildHeaderRow() => BuildRow(
         [StringTable.Mm(), StringTable.Ut(), StringTable.UU(), StringTable.Fe(), StringTable.Uu(), StringTable.Fe(), StringTable.UV(), StringTable.UN(), StringTable.Uv(), StringTable.UW(), StringTable.Uw()],
-        Theme.c, true);
+        Charting.Theme.c, true);
 
     private static Control BuildRow(string[] cells, IBrush brush, bool header)
     {
@@ -137,10 +137,10 @@ public sealed partial class MainWindow : Window
         {
             // In data rows, column 7 takes the caller's brush and column 0 is coloured by
             // comparing its text. Every other column uses the default colour.
-            var fg = header ? Theme.c
+            var fg = header ? Charting.Theme.c
                 : c == 7 ? brush
-                : c == 0 ? (cells[0] == StringTable.cp() ? Theme.d : Theme.E)
-                : Theme.cwt;
+                : c == 0 ? (cells[0] == StringTable.cp() ? Charting.Theme.d : Charting.Theme.E)
+                : Charting.Theme.cwt;
             line.Children.Add(new TextBlock
             {
                 Text = cells[c],
@@ -233,7 +233,7 @@ public sealed partial class MainWindow : Window
         {
             var box = new TextBox { Width = 180, Watermark = type == typeof(bool) ? StringTable.uk() : StringTable.uK() };
             fieldBoxes[key] = box;
-            fieldsPanel.Children.Add(CreateLabeledRow(label, box, null));
+            fieldsPanel.Children.Add(MainWindow3.CreateLabeledRow(label, box));
         }
 
         // This checks the fieldBoxes dictionary, not just the boxes added in this call.
@@ -330,10 +330,10 @@ public sealed partial class MainWindow : Window
     private static TextBlock CreateSectionTitle(string s)
     {
         var title = new TextBlock { Text = s };
-        // Theme.a() switches both the style class and the top margin, 12 instead of 8.
-        title.Classes.Add(Theme.a() ? StringTable.r() : StringTable.R());
+        // Charting.Theme.a() switches both the style class and the top margin, 12 instead of 8.
+        title.Classes.Add(Charting.Theme.a() ? StringTable.r() : StringTable.R());
         title.FontWeight = FontWeight.Bold;
-        title.Margin = new Thickness(0, Theme.a() ? 12 : 8, 0, 0);
+        title.Margin = new Thickness(0, Charting.Theme.a() ? 12 : 8, 0, 0);
         return title;
     }
 }

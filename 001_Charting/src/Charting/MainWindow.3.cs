@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Resources;
@@ -66,6 +67,16 @@ namespace Charting
             public MainWindow Window;
             public StrategyInfo Profile;
             public FilterState Session;
+            public string Target;
+
+            /// <summary>Saves the shown trades of the last run as CSV beside the scripts.</summary>
+            internal Task RunAsync(CancellationToken token, IProgress<string> progress)
+            {
+                var export = new ExportContext { Window = Window, Session = Session, Target = Target + ".csv" };
+                export.WriteTrades(Window.FilterTrades(Session));
+                progress.Report(export.Target);
+                return Task.CompletedTask;
+            }
         }
 
         /// <summary>
@@ -82,6 +93,18 @@ namespace Charting
             public MainWindow Window;
             public StrategyInfo Profile;
             public FilterState Session;
+            public string Target;
+
+            /// <summary>Writes the PDF report of the last run's shown trades.</summary>
+            internal async Task RunAsync(CancellationToken token, IProgress<string> progress)
+            {
+                var trades = Window.FilterTrades(Session).ToList();
+                var from = DateTimeOffset.FromUnixTimeMilliseconds(Session.startedTicks).UtcDateTime;
+                var to = trades.Count > 0 ? trades.Max(t => t.Time.AddSeconds(t.DurationSec)) : from;
+                var path = Target + ".pdf";
+                await Task.Run(() => ReportWriter.RenderReport(path, trades, Session.account, Profile.GetShortName(), from, to, Session.startingCapital, Window.inputBox.Text ?? StringTable.E()), token);
+                progress.Report(path);
+            }
         }
 
         private sealed class RefreshHolder

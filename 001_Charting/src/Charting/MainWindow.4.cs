@@ -85,6 +85,8 @@ namespace Charting
 
     public sealed class ChartControl : Avalonia.Controls.Control
     {
+        public static ChartControl A() => new ChartControl();
+
         (long, double)[] points = Array.Empty<(long, double)>();
         double threshold;
 
@@ -100,12 +102,12 @@ namespace Charting
         public override void Render(Avalonia.Media.DrawingContext context)
         {
             var bounds = new Avalonia.Rect(Bounds.Size);
-            context.FillRectangle(Theme.C(), bounds, 0);
+            context.FillRectangle(Charting.Theme.C(), bounds, 0);
             // ToX divides by points.Length - 1, so fewer than two points would divide by zero; a
             // centred placeholder label is drawn instead.
             if (points.Length < 2)
             {
-                var label = Theme.A(StringTable.wn(), 11, Theme.c);
+                var label = Charting.Theme.A(StringTable.wn(), 11, Charting.Theme.c);
                 context.DrawText(label, new Point(bounds.Width / 2 - label.Width / 2, bounds.Height / 2 - label.Height / 2));
                 return;
             }
@@ -124,11 +126,11 @@ namespace Charting
             double ToY(double value) => plotArea.Bottom - (value - minValue) / (maxValue - minValue) * plotArea.Height;
             double ToX(int index) => plotArea.X + plotArea.Width * index / (points.Length - 1);
             // gridline at the threshold
-            context.DrawLine(Theme.A(Theme.cwr, 1, new DashStyle(new[] { 3d, 3d }, 0)),
+            context.DrawLine(Charting.Theme.A(Charting.Theme.cwr, 1, new DashStyle(new[] { 3d, 3d }, 0)),
                 new Point(plotArea.X, ToY(threshold)), new Point(plotArea.Right, ToY(threshold)));
             foreach (double value in new[] { maxValue, threshold, minValue })
             {
-                var label = Theme.A(StringTable.HG() + value.ToString(StringTable.wO(), CultureInfo.InvariantCulture), 10, Theme.c);
+                var label = Charting.Theme.A(StringTable.HG() + value.ToString(StringTable.wO(), CultureInfo.InvariantCulture), 10, Charting.Theme.c);
                 // Labels are clamped to the control's height so the max and min labels are not cut
                 // off at the edges.
                 context.DrawText(label, new Point(plotArea.Right + 6, Math.Clamp(ToY(value) - label.Height / 2, 0, bounds.Height - label.Height)));
@@ -158,14 +160,14 @@ namespace Charting
                 ctx.EndFigure(false);
             }
             // The line colour depends only on whether the last value is at or above the threshold.
-            var brush = points[^1].Item2 >= threshold ? Theme.f : Theme.G;
-            context.DrawGeometry(null, Theme.A(brush, 1.6), line);
+            var brush = points[^1].Item2 >= threshold ? Charting.Theme.f : Charting.Theme.G;
+            context.DrawGeometry(null, Charting.Theme.A(brush, 1.6), line);
         }
     }
 
     public static class ReportTemplates
     {
-        static readonly (string, string)[] templates =
+        internal static readonly (string, string)[] templates =
         {
             (StringTable.wR(), StringTable.wr()), (StringTable.wS(), StringTable.ws()), (StringTable.wT(), StringTable.wt()), (StringTable.wU(), StringTable.wu())
         };
@@ -176,6 +178,8 @@ namespace Charting
             foreach (var (name, content) in templates)
                 File.WriteAllText(Path.Combine(aa, name + StringTable.wP()), content);
         }
+
+        public static void WriteTemplate(string aa, (string, string) ab) => File.WriteAllText(Path.Combine(aa, ab.Item1 + StringTable.wP()), ab.Item2);
 
         public static string BuildMessage(string aa, string ab) => StringTable.wp() + aa + StringTable.wQ() + ab.Replace(StringTable.cm(), StringTable.E()) + StringTable.wq();
     }
@@ -196,5 +200,14 @@ namespace Charting
         string name = StringTable.E(); string description = StringTable.E();
         readonly List<string> tags = new(); readonly List<(string, string, Type, object?)> parameters = new();
         internal AssemblyLoadContext? loadContext;
+
+        /// <summary>Kind of the script: 28 for a strategy (or a script that failed but declares one), 0 for an indicator.</summary>
+        public int B => IsStrategy() || StrategyType == null && MainWindow.FileContainsMarker(GetName()) ? 28 : 0;
+        /// <summary>Errors of the last compile or load.</summary>
+        public bool H() => tags.Count > 0;
+        public string I() => GetDescription();
+        public int J() => parameters.Count;
+        public string E() => StrategyType?.Name ?? StringTable.E();
+        public string F() => GetName();
     }
 }

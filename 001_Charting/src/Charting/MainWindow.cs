@@ -196,7 +196,7 @@ public sealed partial class MainWindow : Window
             Spacing = 6.0,
             Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
         };
-        if (Theme.a())
+        if (Charting.Theme.a())
         {
             stackPanel.Children.Add(new TextBlock
             {
@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
             content.Children.Add(new TextBlock
             {
                 FontSize = 11.0,
-                Foreground = Theme.A(125, 140, 155),
+                Foreground = Charting.Theme.A(125, 140, 155),
                 Text = e.H() ? string.Join(StringTable.ci(), e.GetTags()) : StringTable.th(e.I(), e.J(), e.E(), e.F())
             });
 
@@ -336,7 +336,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Any read error, such as a missing or locked file, counts as "no marker" and is not raised.
     /// </summary>
-    private static bool FileContainsMarker(string ba)
+    internal static bool FileContainsMarker(string ba)
     {
         try
         {
@@ -394,7 +394,7 @@ public sealed partial class MainWindow : Window
         {
             parameterPanel.Children.Add(new TextBlock
             {
-                Foreground = Theme.F,
+                Foreground = Charting.Theme.F,
                 Text = string.Join(StringTable.ci(), selection.Profile.GetTags()),
                 TextWrapping = TextWrapping.Wrap
             });
@@ -463,7 +463,7 @@ public sealed partial class MainWindow : Window
                 control = handler.InputBox;
             }
 
-            parameterPanel.Children.Add(CreateLabeledRow(label, control, null));
+            parameterPanel.Children.Add(MainWindow3.CreateLabeledRow(label, control));
         }
 
         RefreshFields();
@@ -511,7 +511,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        Instrument instrument = instrumentSource.B;
+        Instrument instrument = instrumentSource?.ActiveInstrument;
         if (flag)
         {
             if (instrument == null)
@@ -523,7 +523,7 @@ public sealed partial class MainWindow : Window
                 int num;
                 // The instrument's data is counted while holding the shared state lock, so the
                 // count is read consistently with other users of that lock.
-                lock (settingsStore.GetState().A)
+                lock (settingsStore.GetState().Sync)
                 {
                     num = instrument.d().A(instrument.D()).Count;
                 }
@@ -550,7 +550,7 @@ public sealed partial class MainWindow : Window
         List<string> list = (from e in Document.a(null)
             select e.i()).Distinct().ToList();
         symbolCombo.ItemsSource = list;
-        filter.Expected = instrumentSource.B?.A().Sym ?? StringTable.E();
+        filter.Expected = instrumentSource?.ActiveInstrument?.A().Sym ?? StringTable.E();
         // Selects the live instrument's symbol when it is in the list, otherwise the first symbol,
         // or nothing if the list is empty.
         symbolCombo.SelectedItem = (list.FirstOrDefault(filter.Matches) ?? list.FirstOrDefault());

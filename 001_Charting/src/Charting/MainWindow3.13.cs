@@ -22,7 +22,7 @@ public sealed partial class MainWindow3 : Window
         var dlg = new Window
         {
             Title = title, Width = 320, SizeToContent = SizeToContent.Height, CanResize = false,
-            Background = Theme.Canvas, WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Background = global::Charting.Theme.Canvas, WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Content = new StackPanel { Margin = new Thickness(14), Spacing = 10,
                 Children = { input, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6,
                     HorizontalAlignment = HorizontalAlignment.Right,
@@ -45,7 +45,7 @@ public sealed partial class MainWindow3 : Window
         var dlg = new Window
         {
             Width = 360, Height = 140, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            CanResize = false, Title = StringTable.ConfirmTitle(), Background = Theme.Surface,
+            CanResize = false, Title = StringTable.ConfirmTitle(), Background = global::Charting.Theme.Surface,
         };
         var yes = new Button { Content = side > 0 ? StringTable.BuyMarket() : StringTable.SellMarket() };
         yes.Classes.Add(side > 0 ? "btn-buy" : "btn-sell");

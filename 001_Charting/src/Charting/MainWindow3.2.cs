@@ -246,7 +246,7 @@ public sealed partial class MainWindow3 : Window
         menu.Items.Add(alertItem);
         StackPanel menuContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
         menuContent.Children.Add(new TextBlock { Text = StringTable.MenuButtonText(), VerticalAlignment = VerticalAlignment.Center });
-        menuContent.Children.Add(IconFactory.Create(StringTable.MenuIconGlyph(), 10, Theme.MutedBrush, 1.6));
+        menuContent.Children.Add(IconFactory.Create(StringTable.MenuIconGlyph(), 10, global::Charting.Theme.MutedBrush, 1.6));
         Button menuButton = new Button { Classes = { StringTable.HeaderButtonClass() }, Flyout = menu, Content = menuContent };
         ToolTip.SetTip(menuButton, StringTable.MenuButtonTip());
         actions.Children.Add(menuButton);
@@ -263,7 +263,7 @@ public sealed partial class MainWindow3 : Window
         header.Children.Add(toolbar);
         Control headerHost;
         // Card themes wrap the header in a card; others get only a bottom border line.
-        if (!Theme.UsesCards())
+        if (!global::Charting.Theme.UsesCards())
             headerHost = WrapWithBorder(header, new Thickness(0, 0, 0, 1));
         else
             headerHost = WrapCard(header, null);
@@ -291,7 +291,7 @@ public sealed partial class MainWindow3 : Window
         // mainGrid column 0 holds the chart area, column 1 the splitter and column 2 the scatter
         // view.
         mainGrid.Children.Add(BuildChartArea());
-        cvdSplitter = new GridSplitter { Background = Theme.SplitterBrush, ResizeDirection = GridResizeDirection.Columns };
+        cvdSplitter = new GridSplitter { Background = global::Charting.Theme.SplitterBrush, ResizeDirection = GridResizeDirection.Columns };
         Grid.SetColumn(cvdSplitter, 1);
         mainGrid.Children.Add(cvdSplitter);
         Border scatterHost = WrapWithBorder(progressView, new Thickness(0));

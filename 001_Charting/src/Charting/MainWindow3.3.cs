@@ -180,22 +180,22 @@ public sealed partial class MainWindow3 : Window
         bar.Chart = chart;
         var panel = new DockPanel();
         // The sidebar width depends on the theme, 44 in the modern theme and 46 otherwise.
-        bar.ButtonPanel = new StackPanel { Width = Theme.IsModern() ? 44 : 46, Spacing = 2, Margin = new Thickness(2, 6) };
+        bar.ButtonPanel = new StackPanel { Width = global::Charting.Theme.IsModern() ? 44 : 46, Spacing = 2, Margin = new Thickness(2, 6) };
         var tools = new (DrawTool Tool, string SvgName, string Tip)[]
         {
-            (DrawTool.Trend, Theme.IsModern() ? StringTable.fn() : StringTable.fN(), StringTable.fO()),
-            (DrawTool.Ray, Theme.IsModern() ? StringTable.fP() : StringTable.fo(), StringTable.fp()),
-            (DrawTool.Extended, Theme.IsModern() ? StringTable.fq() : StringTable.fQ(), StringTable.fR()),
-            (DrawTool.Arrow, Theme.IsModern() ? StringTable.fS() : StringTable.fr(), StringTable.fs()),
-            (DrawTool.HLine, Theme.IsModern() ? StringTable.ft() : StringTable.fT(), StringTable.fU()),
-            (DrawTool.HRay, Theme.IsModern() ? StringTable.fV() : StringTable.fu(), StringTable.fv()),
-            (DrawTool.VLine, Theme.IsModern() ? StringTable.fw() : StringTable.fW(), StringTable.fX()),
-            (DrawTool.Rect, Theme.IsModern() ? StringTable.fY() : StringTable.fx(), StringTable.fy()),
-            (DrawTool.Fib, Theme.IsModern() ? StringTable.fz() : StringTable.fZ(), StringTable.GA()),
-            (DrawTool.Long, Theme.IsModern() ? StringTable.Ga() : StringTable.cp(), StringTable.GB()),
-            (DrawTool.Short, Theme.IsModern() ? StringTable.GC() : StringTable.Gb(), StringTable.Gc()),
-            (DrawTool.Measure, Theme.IsModern() ? StringTable.Gd() : StringTable.GD(), StringTable.GE()),
-            (DrawTool.Text, Theme.IsModern() ? StringTable.GF() : StringTable.Ge(), StringTable.Gf()),
+            (DrawTool.Trend, global::Charting.Theme.IsModern() ? StringTable.fn() : StringTable.fN(), StringTable.fO()),
+            (DrawTool.Ray, global::Charting.Theme.IsModern() ? StringTable.fP() : StringTable.fo(), StringTable.fp()),
+            (DrawTool.Extended, global::Charting.Theme.IsModern() ? StringTable.fq() : StringTable.fQ(), StringTable.fR()),
+            (DrawTool.Arrow, global::Charting.Theme.IsModern() ? StringTable.fS() : StringTable.fr(), StringTable.fs()),
+            (DrawTool.HLine, global::Charting.Theme.IsModern() ? StringTable.ft() : StringTable.fT(), StringTable.fU()),
+            (DrawTool.HRay, global::Charting.Theme.IsModern() ? StringTable.fV() : StringTable.fu(), StringTable.fv()),
+            (DrawTool.VLine, global::Charting.Theme.IsModern() ? StringTable.fw() : StringTable.fW(), StringTable.fX()),
+            (DrawTool.Rect, global::Charting.Theme.IsModern() ? StringTable.fY() : StringTable.fx(), StringTable.fy()),
+            (DrawTool.Fib, global::Charting.Theme.IsModern() ? StringTable.fz() : StringTable.fZ(), StringTable.GA()),
+            (DrawTool.Long, global::Charting.Theme.IsModern() ? StringTable.Ga() : StringTable.cp(), StringTable.GB()),
+            (DrawTool.Short, global::Charting.Theme.IsModern() ? StringTable.GC() : StringTable.Gb(), StringTable.Gc()),
+            (DrawTool.Measure, global::Charting.Theme.IsModern() ? StringTable.Gd() : StringTable.GD(), StringTable.GE()),
+            (DrawTool.Text, global::Charting.Theme.IsModern() ? StringTable.GF() : StringTable.Ge(), StringTable.Gf()),
         };
         bar.DrawToolButtons = [];
         foreach (var (tool, icon, tip) in tools)
@@ -218,7 +218,7 @@ public sealed partial class MainWindow3 : Window
             (DrawTool.Triangle, StringTable.GM()), (DrawTool.Callout, StringTable.Gm()),
             (DrawTool.PriceRange, StringTable.GN()), (DrawTool.DateRange, StringTable.Gn()),
         };
-        bar.ToolsToggleButton = bar.CreateToolButton(Theme.IsModern() ? StringTable.Go() : StringTable.GO(), StringTable.GP());
+        bar.ToolsToggleButton = bar.CreateToolButton(global::Charting.Theme.IsModern() ? StringTable.Go() : StringTable.GO(), StringTable.GP());
         var menu = new MenuFlyout();
         foreach (var (tool, tip) in bar.DrawTools)
         {
@@ -235,17 +235,17 @@ public sealed partial class MainWindow3 : Window
         bar.ButtonPanel.Children.Add(new Border
         {
             Height = 1,
-            Background = Theme.DividerBrush,
+            Background = global::Charting.Theme.DividerBrush,
             Margin = new Thickness(0, 4)
         });
-        bar.LevelsButton = bar.CreateToolButton(Theme.IsModern() ? StringTable.GQ() : StringTable.Gp(), StringTable.Gq());
+        bar.LevelsButton = bar.CreateToolButton(global::Charting.Theme.IsModern() ? StringTable.GQ() : StringTable.Gp(), StringTable.Gq());
         bar.LevelsButton.Click += bar.OnLevelsToggled;
-        bar.SessionButton = bar.CreateToolButton(Theme.IsModern() ? StringTable.Gr() : StringTable.GR(), StringTable.GS());
+        bar.SessionButton = bar.CreateToolButton(global::Charting.Theme.IsModern() ? StringTable.Gr() : StringTable.GR(), StringTable.GS());
         bar.SessionButton.Click += bar.OnBandsToggled;
-        bar.VwapButton = bar.CreateToolButton(Theme.IsModern() ? StringTable.GT() : StringTable.Gs(), StringTable.Gt());
+        bar.VwapButton = bar.CreateToolButton(global::Charting.Theme.IsModern() ? StringTable.GT() : StringTable.Gs(), StringTable.Gt());
         bar.VwapButton.Click += bar.OnVwapToggled;
-        bar.CreateToolButton(Theme.IsModern() ? StringTable.Gu() : StringTable.GU(), StringTable.GV()).Click += bar.OnRebuildClicked;
-        bar.ConfirmButton = bar.CreateToolButton(Theme.IsModern() ? StringTable.eQ() : StringTable.Gv(), StringTable.GW());
+        bar.CreateToolButton(global::Charting.Theme.IsModern() ? StringTable.Gu() : StringTable.GU(), StringTable.GV()).Click += bar.OnRebuildClicked;
+        bar.ConfirmButton = bar.CreateToolButton(global::Charting.Theme.IsModern() ? StringTable.eQ() : StringTable.Gv(), StringTable.GW());
         // Starting at DateTime.MinValue means no earlier click of the clear button is on record.
         bar.LastClickTime = DateTime.MinValue;
         bar.ConfirmButton.Click += bar.OnClearClicked;
@@ -254,7 +254,7 @@ public sealed partial class MainWindow3 : Window
         bar.ButtonPanel.Children.Add(new Border
         {
             Height = 1,
-            Background = Theme.DividerBrush,
+            Background = global::Charting.Theme.DividerBrush,
             Margin = new Thickness(0, 4)
         });
         foreach (var color in DrawingToolController.DefaultColors)
@@ -264,11 +264,11 @@ public sealed partial class MainWindow3 : Window
             {
                 Background = new SolidColorBrush(Color.Parse(apply.PresetName), 1),
                 Height = 14,
-                Width = Theme.IsModern() ? 22 : double.NaN,
+                Width = global::Charting.Theme.IsModern() ? 22 : double.NaN,
                 Padding = new Thickness(0),
                 Margin = new Thickness(6, 2),
-                HorizontalAlignment = Theme.IsModern() ? HorizontalAlignment.Center : HorizontalAlignment.Stretch,
-                CornerRadius = new CornerRadius(Theme.IsModern() ? 7 : 0)
+                HorizontalAlignment = global::Charting.Theme.IsModern() ? HorizontalAlignment.Center : HorizontalAlignment.Stretch,
+                CornerRadius = new CornerRadius(global::Charting.Theme.IsModern() ? 7 : 0)
             };
             ToolTip.SetTip(swatch, StringTable.Gw());
             swatch.Click += apply.OnClick;
@@ -311,6 +311,6 @@ public sealed partial class MainWindow3 : Window
 
     private static Control CreateSeparator()
     {
-        return new Border { Width = 1, Height = 16, Background = Theme.DividerBrush, Margin = new Thickness(8, 0) };
+        return new Border { Width = 1, Height = 16, Background = global::Charting.Theme.DividerBrush, Margin = new Thickness(8, 0) };
     }
 }

@@ -197,7 +197,7 @@ public sealed partial class MainWindow3 : Window
     /// Lays out the summary, two trade tapes and the delta readout in a grid whose columns and rows
     /// come from the string table.
     /// </summary>
-    private Control BuildContent2()
+    private Control BuildBookGrid()
     {
         var grid = new Grid
         {

@@ -30,13 +30,13 @@ public sealed partial class MainWindow3 : Window
         {
             Orientation = Orientation.Horizontal,
             Spacing = 4,
-            Margin = Theme.IsRetro() ? new Thickness(16, 10) : new Thickness(12, 6),
+            Margin = global::Charting.Theme.IsRetro() ? new Thickness(16, 10) : new Thickness(12, 6),
         };
         chartToolbar.Children.Add(new TextBlock
         {
-            Text = Theme.IsRetro() ? StringTable.JournalTitleRetro() : StringTable.JournalTitle(),
+            Text = global::Charting.Theme.IsRetro() ? StringTable.JournalTitleRetro() : StringTable.JournalTitle(),
             FontWeight = FontWeight.Bold,
-            FontSize = Theme.IsRetro() ? 15 : 12,
+            FontSize = global::Charting.Theme.IsRetro() ? 15 : 12,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 12, 0),
         });
@@ -58,7 +58,7 @@ public sealed partial class MainWindow3 : Window
             handler.Name = name;
             var button = new Button
             {
-                Content = Theme.IsRetro() ? label : handler.Name,
+                Content = global::Charting.Theme.IsRetro() ? label : handler.Name,
                 Classes = { StringTable.ToolbarButtonClass() },
                 Tag = handler.Name,
             };
@@ -68,12 +68,12 @@ public sealed partial class MainWindow3 : Window
             handler.Panel.FilterButtons.Add(button);
             // In retro theme the buttons are collected here and added below as one group.
             // Otherwise each goes straight onto the toolbar.
-            if (!Theme.IsRetro())
+            if (!global::Charting.Theme.IsRetro())
             {
                 chartToolbar.Children.Add(button);
             }
         }
-        if (Theme.IsRetro())
+        if (global::Charting.Theme.IsRetro())
         {
             chartToolbar.Children.Add(CreateButtonGroup(journal.FilterButtons));
         }
@@ -81,7 +81,7 @@ public sealed partial class MainWindow3 : Window
         chartToolbar.Children.Add(new TextBlock
         {
             Classes = { StringTable.ToolbarLabelClass() },
-            Text = Theme.IsRetro() ? StringTable.JournalAccountLabelRetro() : StringTable.JournalAccountLabel(),
+            Text = global::Charting.Theme.IsRetro() ? StringTable.JournalAccountLabelRetro() : StringTable.JournalAccountLabel(),
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(16, 0, 4, 0),
         });
@@ -97,8 +97,8 @@ public sealed partial class MainWindow3 : Window
 
         var exportButton = new Button
         {
-            Content = Theme.IsRetro() ? StringTable.JournalExportRetro() : StringTable.JournalExport(),
-            Classes = { Theme.IsRetro() ? StringTable.PrimaryClass() : StringTable.ToolbarButtonClass() },
+            Content = global::Charting.Theme.IsRetro() ? StringTable.JournalExportRetro() : StringTable.JournalExport(),
+            Classes = { global::Charting.Theme.IsRetro() ? StringTable.PrimaryClass() : StringTable.ToolbarButtonClass() },
             Margin = new Thickness(16, 0, 0, 0),
         };
         ToolTip.SetTip(exportButton, StringTable.JournalExportTip());
@@ -107,7 +107,7 @@ public sealed partial class MainWindow3 : Window
 
         var openFolderButton = new Button
         {
-            Content = Theme.IsRetro() ? StringTable.JournalOpenFolderRetro() : StringTable.JournalOpenFolder(),
+            Content = global::Charting.Theme.IsRetro() ? StringTable.JournalOpenFolderRetro() : StringTable.JournalOpenFolder(),
             Classes = { StringTable.ToolbarButtonClass() },
             Margin = new Thickness(8, 0, 0, 0),
         };
@@ -127,7 +127,7 @@ public sealed partial class MainWindow3 : Window
 
     private Control BuildWorkspace()
     {
-        var grid = new Grid { RowDefinitions = new RowDefinitions(Theme.IsRetro() ? StringTable.WorkspaceRowsRetro() : StringTable.WorkspaceRows()) };
+        var grid = new Grid { RowDefinitions = new RowDefinitions(global::Charting.Theme.IsRetro() ? StringTable.WorkspaceRowsRetro() : StringTable.WorkspaceRows()) };
         grid.Children.Add(WrapCard(BuildToolbar(), null));
         var leftPanel = WrapCard(TrackVisual(new AccountCard(appState)), null);
         Grid.SetRow(leftPanel, 1);
@@ -145,14 +145,14 @@ public sealed partial class MainWindow3 : Window
         fields.Owner = this;
         fields.Panel = new WrapPanel
         {
-            Margin = Theme.IsRetro() ? new Thickness(16, 12) : new Thickness(12, 8),
+            Margin = global::Charting.Theme.IsRetro() ? new Thickness(16, 12) : new Thickness(12, 8),
             Orientation = Orientation.Horizontal,
         };
         fields.Panel.Children.Add(new TextBlock
         {
-            Text = Theme.IsRetro() ? StringTable.PaperToolbarTitleRetro() : StringTable.PaperToolbarTitle(),
+            Text = global::Charting.Theme.IsRetro() ? StringTable.PaperToolbarTitleRetro() : StringTable.PaperToolbarTitle(),
             FontWeight = FontWeight.Bold,
-            FontSize = Theme.IsRetro() ? 15 : 12,
+            FontSize = global::Charting.Theme.IsRetro() ? 15 : 12,
             VerticalAlignment = VerticalAlignment.Center,
         });
         // The last argument is the input width for each row.
@@ -173,20 +173,20 @@ public sealed partial class MainWindow3 : Window
 
         var startButton = new Button
         {
-            Content = Theme.IsRetro() ? StringTable.PaperStartRetro() : StringTable.PaperStart(),
+            Content = global::Charting.Theme.IsRetro() ? StringTable.PaperStartRetro() : StringTable.PaperStart(),
             Margin = new Thickness(16, 0, 0, 0),
-            Classes = { Theme.IsRetro() ? StringTable.PrimaryClass() : StringTable.ToolbarButtonClass() },
+            Classes = { global::Charting.Theme.IsRetro() ? StringTable.PrimaryClass() : StringTable.ToolbarButtonClass() },
         };
         startButton.Click += fields.StartPaperAccount;
         var resetButton = new Button
         {
-            Content = Theme.IsRetro() ? StringTable.PaperResetRetro() : StringTable.PaperReset(),
+            Content = global::Charting.Theme.IsRetro() ? StringTable.PaperResetRetro() : StringTable.PaperReset(),
             Margin = new Thickness(6, 0, 0, 0),
         };
         resetButton.Click += fields.ResetPaperAccount;
         var deleteButton = new Button
         {
-            Content = Theme.IsRetro() ? StringTable.PaperDeleteRetro() : StringTable.PaperDelete(),
+            Content = global::Charting.Theme.IsRetro() ? StringTable.PaperDeleteRetro() : StringTable.PaperDelete(),
             Margin = new Thickness(6, 0, 0, 0),
             Classes = { StringTable.AccentClass() },
         };
@@ -201,7 +201,7 @@ public sealed partial class MainWindow3 : Window
     {
         return new Border
         {
-            BorderBrush = Theme.PanelBorderBrush,
+            BorderBrush = global::Charting.Theme.PanelBorderBrush,
             BorderThickness = thickness,
             Child = child,
         };
@@ -211,7 +211,7 @@ public sealed partial class MainWindow3 : Window
     {
         // The non-retro theme gets a plain border line on the given sides. Retro wraps the control
         // in a card and ignores the thickness.
-        if (!Theme.IsRetro())
+        if (!global::Charting.Theme.IsRetro())
         {
             return WrapWithBorder(child, thickness);
         }

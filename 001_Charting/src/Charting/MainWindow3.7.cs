@@ -114,7 +114,7 @@ public sealed partial class MainWindow3 : Window
                     : $"{StringTable.RiskNoFitPrefix()}{bracket}{StringTable.RiskNoFitTicks()}{prefs.RiskUsd.ToString(StringTable.MoneyFormat())}";
                 // A size of 0 means the configured risk cannot fit even one lot at this stop, and
                 // it is shown in the warning colour.
-                riskUnitText.Foreground = size == 0 ? Theme.Coral : Theme.Text;
+                riskUnitText.Foreground = size == 0 ? global::Charting.Theme.Coral : global::Charting.Theme.Text;
                 // With risk sizing on, the order quantity is pushed to the computed size. The
                 // inequality check skips redundant updates when they already match.
                 if (prefs.RiskSizing && size > 0 && size != appState.GetQuantityLots())
@@ -143,8 +143,8 @@ public sealed partial class MainWindow3 : Window
         }
         prefs.ActiveDesk = Math.Clamp(prefs.ActiveDesk, 0, prefs.Desks.Count - 1);
 
-        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions(Theme.IsMac() ? StringTable.DeskBarColumns() : StringTable.CompactColumns()), Height = Theme.IsMac() ? 30 : 26 };
-        grid.Background = Theme.IsMac() ? Brushes.Transparent : Theme.Bg;
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions(global::Charting.Theme.IsMac() ? StringTable.DeskBarColumns() : StringTable.CompactColumns()), Height = global::Charting.Theme.IsMac() ? 30 : 26 };
+        grid.Background = global::Charting.Theme.IsMac() ? Brushes.Transparent : global::Charting.Theme.Bg;
         deskPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 1, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Stretch };
         grid.Children.Add(deskPanel);
         var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
@@ -159,14 +159,14 @@ public sealed partial class MainWindow3 : Window
         RebuildDeskButtons();
 
         // On macOS the bar is returned without the bottom border and uses the short flatten label.
-        if (Theme.IsMac())
+        if (global::Charting.Theme.IsMac())
         {
             right.Margin = new Thickness(6, 0, 0, 0);
             flat.Content = StringTable.FlattenShortLabel();
             return grid;
         }
 
-        var win = new Border { BorderBrush = Theme.Line, BorderThickness = new Thickness(0, 0, 0, 1) };
+        var win = new Border { BorderBrush = global::Charting.Theme.Line, BorderThickness = new Thickness(0, 0, 0, 1) };
         win.Child = grid;
         return win;
     }
@@ -389,7 +389,7 @@ public sealed partial class MainWindow3 : Window
         // An unrecognised view name shows an error and opens no window.
         if (content == null)
         {
-            ShowAlert(StringTable.OpenViewTitle(), view + StringTable.OpenViewError(), Theme.Coral);
+            ShowAlert(StringTable.OpenViewTitle(), view + StringTable.OpenViewError(), global::Charting.Theme.Coral);
             return;
         }
 
@@ -397,7 +397,7 @@ public sealed partial class MainWindow3 : Window
         // the book view registers its three controls.
         cleanup.ControlsToRemove = content is Panel mosaic ? mosaic.Children.ToList() : new List<Control> { content };
         foreach (var tileControl in cleanup.ControlsToRemove) navControls.Add(tileControl);
-        cleanup.ClosingWindow = new Window { Title = StringTable.AppTitlePrefix() + name, Width = 1100, Height = 720, Background = Theme.Bg, Content = content };
+        cleanup.ClosingWindow = new Window { Title = StringTable.AppTitlePrefix() + name, Width = 1100, Height = 720, Background = global::Charting.Theme.Bg, Content = content };
         try
         {
             // Failure to copy the icon is ignored. The window still opens.
@@ -489,7 +489,7 @@ public sealed partial class MainWindow3 : Window
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center,
             FontSize = 12.5,
-            Foreground = sub ? Theme.Text : Theme.Muted,
+            Foreground = sub ? global::Charting.Theme.Text : global::Charting.Theme.Muted,
             Margin = new Thickness(0, 0, 24, 0)
         });
         ctrl.VerticalAlignment = VerticalAlignment.Center;

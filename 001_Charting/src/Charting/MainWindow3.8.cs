@@ -685,14 +685,14 @@ public sealed partial class MainWindow3 : Window
   {
    // Hover coloring is skipped for the current page, so its stroke keeps its selected look.
    if (Owner.currentPage != PathName)
-    ShapePath.Stroke = Theme.cwt;
+    ShapePath.Stroke = global::Charting.Theme.cwt;
   }
 
   public void OnPointerLeave(
       object? _, PointerEventArgs __)
   {
    if (Owner.currentPage != PathName)
-    ShapePath.Stroke = Theme.c;
+    ShapePath.Stroke = global::Charting.Theme.c;
   }
  }
 

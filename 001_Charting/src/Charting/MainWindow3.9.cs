@@ -674,7 +674,7 @@ public sealed partial class MainWindow3 : Window
         {
             // The theme picks between two button styles. Only the non-themed one sets an explicit
             // size, padding and left alignment.
-            var button = Theme.A() ? new Button { Content = content, Classes = { StringTable.aD() }, HorizontalAlignment = HorizontalAlignment.Center } : new Button
+            var button = global::Charting.Theme.A() ? new Button { Content = content, Classes = { StringTable.aD() }, HorizontalAlignment = HorizontalAlignment.Center } : new Button
             {
                 Content = content,
                 Classes = { StringTable.X() },
@@ -730,7 +730,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void OnClearClicked(object sender, RoutedEventArgs e)
         {
-            string defaultText = Theme.A() ? StringTable.eQ() : StringTable.Gv();
+            string defaultText = global::Charting.Theme.A() ? StringTable.eQ() : StringTable.Gv();
             // The window compares against LastClickTime, which starts at its default and is reset
             // to DateTime.MinValue after a clear, so the first click after either never clears.
             // Example: a click at 10.0 s arms it and a click at 12.5 s clears, but a click at 13.1
@@ -747,7 +747,7 @@ public sealed partial class MainWindow3 : Window
             }
             // First click — arm confirmation for 3 s
             LastClickTime = DateTime.UtcNow;
-            ConfirmButton.Content = Theme.A() ? StringTable.aCS() : StringTable.aCr();
+            ConfirmButton.Content = global::Charting.Theme.A() ? StringTable.aCS() : StringTable.aCr();
             // This timer is not cancelled by a confirming click. A timer from an earlier arming
             // can still fire and restore the default text while a newer confirmation is armed, so
             // the label can disagree with the armed state.

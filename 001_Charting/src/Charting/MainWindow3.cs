@@ -181,11 +181,11 @@ public sealed partial class MainWindow3 : Window
     private Control BuildContentPanel()
     {
       var dockPanel = new DockPanel{ LastChildFill = true };
-      var ap = Theme.UsesSidebar() ? BuildHeader2() : BuildHeader();
+      var ap = global::Charting.Theme.UsesSidebar() ? BuildHeader2() : BuildHeader();
       DockPanel.SetDock(ap, Dock.Top);
       dockPanel.Children.Add(ap);
       // The sidebar is skipped in debug builds even when the theme asks for it.
-      if (Theme.UsesSidebar() && !Program.Debug)
+      if (global::Charting.Theme.UsesSidebar() && !Program.Debug)
       {
         var aq = BuildSidebar();
         DockPanel.SetDock(aq, Dock.Left);
@@ -210,7 +210,7 @@ public sealed partial class MainWindow3 : Window
       // depends on SelectPage.
       foreach (var aw in controlsByName.Values)
         panel.Children.Add(aw);
-      if (!Theme.UsesSidebar())
+      if (!global::Charting.Theme.UsesSidebar())
       {
         var ax = BuildToolbar2();
         DockPanel.SetDock(ax, Dock.Top);
@@ -235,7 +235,7 @@ public sealed partial class MainWindow3 : Window
       var bc = new Grid {
         ColumnDefinitions = new ColumnDefinitions(StringTable.eM()),
         Height = 44.0,
-        Background = Theme.HeaderBackground
+        Background = global::Charting.Theme.HeaderBackground
       };
       handler.Host = bc;
       // Pointer presses on the header background go to the handler, which lets the borderless
@@ -332,7 +332,7 @@ public sealed partial class MainWindow3 : Window
       statusDot = new Border {
         Width = 7.0,
         Height = 7.0,
-        Background = Theme.MutedBrush,
+        Background = global::Charting.Theme.MutedBrush,
         VerticalAlignment = VerticalAlignment.Center
       };
       var bv = new TextBlock();
@@ -373,7 +373,7 @@ public sealed partial class MainWindow3 : Window
       handler.Host.Children.Add(handler.ButtonPanel);
       // A one-pixel bottom border separates the title bar from the content below.
       return new Border {
-        BorderBrush = Theme.DividerBrush,
+        BorderBrush = global::Charting.Theme.DividerBrush,
         BorderThickness = new(0.0, 0.0, 0.0, 1.0),
         Child = handler.Host
       };

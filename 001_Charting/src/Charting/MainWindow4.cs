@@ -23,7 +23,7 @@ public sealed class MainWindow4 : Window
         Title = StringTable.Pe();
         Width = 1300;
         Height = 800;
-        Background = Theme.WindowBackground;
+        Background = Charting.Theme.WindowBackground;
 
         manager = tradeManager;
         session = new ReplaySession(tradeManager.GetState());
@@ -76,12 +76,12 @@ public sealed class MainWindow4 : Window
 
         if (recordings.Count == 0) statusText.Text = StringTable.PN();
 
-        var dock = new DockPanel { Margin = new Thickness(Theme.UsesCards() ? 8 : 0) };
-        var toolbarCard = Theme.Card(toolbar, 2, 0);
-        if (Theme.UsesCards()) toolbarCard.Margin = new Thickness(0, 0, 0, 8);
+        var dock = new DockPanel { Margin = new Thickness(Charting.Theme.UsesCards() ? 8 : 0) };
+        var toolbarCard = Charting.Theme.Card(toolbar, 2, 0);
+        if (Charting.Theme.UsesCards()) toolbarCard.Margin = new Thickness(0, 0, 0, 8);
         DockPanel.SetDock(toolbarCard, Dock.Top);
         dock.Children.Add(toolbarCard);
-        dock.Children.Add(Theme.Card(chart, 0, 0));
+        dock.Children.Add(Charting.Theme.Card(chart, 0, 0));
         Content = dock;
 
         // Refreshes the status and chart five times a second; nothing is shown until a session has

@@ -71,9 +71,9 @@ namespace Charting
             var rail = new Border
             {
                 Width = 250, Padding = new Thickness(18, 22),
-                Background = Theme.WithAlpha(Colors.Black, 0.25)
+                Background = global::Charting.Theme.WithAlpha(Colors.Black, 0.25)
             };
-            rail.BorderBrush = Theme.BorderStrong;
+            rail.BorderBrush = global::Charting.Theme.BorderStrong;
             rail.BorderThickness = new Thickness(0, 0, 1, 0);
 
             var nav = new Avalonia.Controls.StackPanel { Spacing = 18 };
@@ -107,7 +107,7 @@ namespace Charting
             var card = new Border
             {
                 CornerRadius = new CornerRadius(16), ClipToBounds = true,
-                BorderBrush = Theme.WithAlpha(Theme.BrandColor, 0.35), BorderThickness = new Thickness(1),
+                BorderBrush = global::Charting.Theme.WithAlpha(global::Charting.Theme.BrandColor, 0.35), BorderThickness = new Thickness(1),
                 Background = new LinearGradientBrush
                 {
                     StartPoint = new Avalonia.RelativePoint(0, 0, Avalonia.RelativeUnit.Relative),
@@ -166,15 +166,15 @@ namespace Charting
                 var dot = new Border
                 {
                     Width = 24, Height = 24, CornerRadius = new CornerRadius(12),
-                    Background = n == _current ? Theme.Brand : n < _current ? Theme.BrandSoft
-                        : Theme.WithAlpha(Theme.ForegroundColor, 0.06),
+                    Background = n == _current ? global::Charting.Theme.Brand : n < _current ? global::Charting.Theme.BrandSoft
+                        : global::Charting.Theme.WithAlpha(global::Charting.Theme.ForegroundColor, 0.06),
                     Child = new TextBlock
                     {
                         Text = n < _current ? StringTable.OD() : (n + 1).ToString(),
                         FontSize = 11, FontWeight = FontWeight.Bold,
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center,
-                        Foreground = n == _current ? Brushes.White : n < _current ? Theme.Foreground : Theme.Muted
+                        Foreground = n == _current ? Brushes.White : n < _current ? global::Charting.Theme.Foreground : global::Charting.Theme.Muted
                     }
                 };
                 var label = new StackPanel
@@ -183,8 +183,8 @@ namespace Charting
                     Children =
                     {
                         new TextBlock { Text = _steps[n].Title, FontWeight = n == _current ? FontWeight.SemiBold : FontWeight.Normal,
-                            Foreground = n == _current ? Theme.Foreground : Theme.Muted },
-                        new TextBlock { Text = _steps[n].Subtitle, FontSize = 10.5, Foreground = Theme.WithAlpha(Theme.ForegroundColor, 0.4),
+                            Foreground = n == _current ? global::Charting.Theme.Foreground : global::Charting.Theme.Muted },
+                        new TextBlock { Text = _steps[n].Subtitle, FontSize = 10.5, Foreground = global::Charting.Theme.WithAlpha(global::Charting.Theme.ForegroundColor, 0.4),
                             TextTrimming = TextTrimming.CharacterEllipsis }
                     }
                 };
@@ -237,7 +237,7 @@ namespace Charting
             {
                 new TextBlock { Text = heading, FontSize = 24, FontWeight = FontWeight.Bold },
                 new TextBlock { Text = body, TextWrapping = TextWrapping.Wrap,
-                    Foreground = Theme.Muted, FontSize = 13, LineHeight = 20 }
+                    Foreground = global::Charting.Theme.Muted, FontSize = 13, LineHeight = 20 }
             }
         };
 
@@ -249,7 +249,7 @@ namespace Charting
                 list.Children.Add(new DockPanel { Children =
                 {
                     new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11),
-                        Background = Theme.BrandSoft, Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Top,
+                        Background = global::Charting.Theme.BrandSoft, Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Top,
                         Child = new TextBlock { Text = (i + 1).ToString(), FontSize = 11, FontWeight = FontWeight.Bold,
                             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } },
                     new TextBlock { Text = items[i], TextWrapping = TextWrapping.Wrap, FontSize = 12.5, LineHeight = 19 }
@@ -264,7 +264,7 @@ namespace Charting
 
         private static Button LinkButton(string text, string url)
         {
-            var b = new Button { Content = text + StringTable.Od(), Classes = { StringTable.X() }, Foreground = Theme.Brand };
+            var b = new Button { Content = text + StringTable.Od(), Classes = { StringTable.X() }, Foreground = global::Charting.Theme.Brand };
             ToolTip.SetTip(b, url);
             // The URL is opened through the shell with UseShellExecute. A failure to launch is
             // swallowed, so the button just does nothing.
@@ -283,11 +283,11 @@ namespace Charting
             return new StackPanel { Spacing = 6, Children = { new TextBlock { Text = label, FontWeight = FontWeight.SemiBold }, tb } };
         }
 
-        private static TextBlock Note() => new() { TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = Theme.Muted };
+        private static TextBlock Note() => new() { TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = global::Charting.Theme.Muted };
 
-        private static void Ok(TextBlock t, string text) { t.Text = StringTable.Oe() + text; t.Foreground = Theme.Success; }
-        private static void Err(TextBlock t, string text) { t.Text = StringTable.OF() + text; t.Foreground = Theme.BearishBright; }
-        private static void Info(TextBlock t, string text) { t.Text = text; t.Foreground = Theme.Muted; }
+        private static void Ok(TextBlock t, string text) { t.Text = StringTable.Oe() + text; t.Foreground = global::Charting.Theme.Success; }
+        private static void Err(TextBlock t, string text) { t.Text = StringTable.OF() + text; t.Foreground = global::Charting.Theme.BearishBright; }
+        private static void Info(TextBlock t, string text) { t.Text = text; t.Foreground = global::Charting.Theme.Muted; }
 
         /// <summary>
         /// Save errors are swallowed here, so edits made in the wizard can quietly stay in memory
@@ -305,7 +305,7 @@ namespace Charting
         {
             var s = Step(StringTable.Of(), StringTable.OG());
             s.Children.Add(Bullets(StringTable.Og(), StringTable.OH(), StringTable.Oh(), StringTable.OI()));
-            s.Children.Add(new TextBlock { Text = StringTable.Oi(), Foreground = Theme.WithAlpha(Theme.ForegroundColor, 0.45), FontSize = 11.5 });
+            s.Children.Add(new TextBlock { Text = StringTable.Oi(), Foreground = global::Charting.Theme.WithAlpha(global::Charting.Theme.ForegroundColor, 0.45), FontSize = 11.5 });
             return s;
         }
 
@@ -585,7 +585,7 @@ namespace Charting
                 await cb.SetTextAsync(configJson);
                 copy.Content = StringTable.aoH();
             };
-            s.Children.Add(new TextBlock { Text = StringTable.od(), TextWrapping = TextWrapping.Wrap, Foreground = Theme.Muted });
+            s.Children.Add(new TextBlock { Text = StringTable.od(), TextWrapping = TextWrapping.Wrap, Foreground = global::Charting.Theme.Muted });
             s.Children.Add(box);
             s.Children.Add(copy);
             return s;
@@ -595,7 +595,7 @@ namespace Charting
         {
             var s = Step(StringTable.Cr(), StringTable.oE());
             s.Children.Add(Bullets(StringTable.oe(), StringTable.oF(), StringTable.of(), StringTable.oG()));
-            s.Children.Add(new TextBlock { Text = StringTable.Oi(), Foreground = Theme.WithAlpha(Theme.ForegroundColor, 0.45), FontSize = 11.5 });
+            s.Children.Add(new TextBlock { Text = StringTable.Oi(), Foreground = global::Charting.Theme.WithAlpha(global::Charting.Theme.ForegroundColor, 0.45), FontSize = 11.5 });
             return s;
         }
 

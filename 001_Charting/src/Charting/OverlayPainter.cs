@@ -86,7 +86,7 @@ public static class OverlayPainter
                 ls,
                 true,
                 10.5);
-            hits?.Add(new HitMarker(o.OrderId, py, o.Type, o.Side, px));
+            hits?.Add(new HitMarker(o.OrderId, px, o.Type, o.Side, o.Qty - o.Filled));
         }
     }
 

@@ -9,32 +9,6 @@ namespace Charting;
 
 static partial class Program
 {
-    /// <summary>
-    /// Absolute path from the value after the input option; stays null when the option is absent or
-    /// is the last argument.
-    /// </summary>
-    public static string? inputPath;
-    public static string? outputPath;
-    public static readonly bool Debug = false;
-
-    /// <summary>
-    /// True when an output path or a source path was given; TargetPath is not checked here.
-    /// </summary>
-    public static bool HasInputs => outputPath is not null || SourcePath is not null;
-
-    public static bool Verbose;
-    public static string? Profile, Mode;
-
-    public static string? SourcePath, TargetPath, Label;
-
-    public static string Platform = StringTable.dH();
-    public static int DelayMilliseconds = 0;
-    public static double Scale = 1.0;
-    /// <summary>
-    /// Default interval in milliseconds, so 5000 is five seconds.
-    /// </summary>
-    public static int DefaultInterval = 5000;
-
     [STAThread]
     public static void Main(string[] args)
     {
@@ -113,7 +87,7 @@ static partial class Program
         int reportIndex = Array.IndexOf(args, StringTable.@or());
         if (reportIndex >= 0 && reportIndex + 1 < args.Length)
         {
-            var store = new JournalStore(null);
+            var store = new JournalStore(inputPath);
             // Entries are sorted by time so entries[0] holds the earliest date, which becomes the
             // report's start date; the report runs up to today. With no entries nothing is written
             // but the program still exits.
@@ -135,13 +109,13 @@ static partial class Program
         if (templateFolder is not null)
         {
             Directory.CreateDirectory(templateFolder);
-            foreach (var item in Templates.templates)
+            foreach (var item in ReportTemplates.templates)
             {
-                Templates.WriteTemplate(templateFolder, item);
+                ReportTemplates.WriteTemplate(templateFolder, item);
             }
             DefaultFileWriter.WriteMissingFiles(templateFolder);
             File.WriteAllText(Path.Combine(templateFolder, StringTable.oT()), DefaultFileWriter.FormatTemplate(StringTable.ot(), StringTable.oU()));
-            Console.WriteLine(Templates.templates.Length + StringTable.ou() + templateFolder);
+            Console.WriteLine(ReportTemplates.templates.Length + StringTable.ou() + templateFolder);
             return;
         }
 

@@ -26,13 +26,15 @@ public static class StdioRelay
             ["isError"] = isError,
         };
 
-    public static void RunStdioLoop()
+    public static void RunStdioLoop() => RunStdioLoop(Console.OpenStandardInput(), Console.OpenStandardOutput());
+
+    public static void RunStdioLoop(Stream input, Stream output)
     {
         var utf8 = new System.Text.UTF8Encoding(false);
         // UTF8Encoding(false) writes no byte-order mark, which would otherwise corrupt the first
         // JSON line.
-        using var stdin = new StreamReader(Console.OpenStandardInput(), utf8);
-        using var stdout = new StreamWriter(Console.OpenStandardOutput(), utf8) { AutoFlush = true, NewLine = "\n" };
+        using var stdin = new StreamReader(input, utf8);
+        using var stdout = new StreamWriter(output, utf8) { AutoFlush = true, NewLine = "\n" };
 
         string? line;
         while ((line = stdin.ReadLine()) is not null)

@@ -92,7 +92,7 @@ public static partial class ToolHost
     public static JsonNode DispatchTool(TradeManager host, string n, JsonObject a)
     {
         if (n == StringTable.kx()) return GetTerminalState(host);
-        if (n == StringTable.ky()) return a(host, a);
+        if (n == StringTable.ky()) return ToolHost.a(host, a);
         if (n == StringTable.LB()) return GetBook(host, a);
         if (n == StringTable.Ld()) return b(host, a);
         if (n == StringTable.Lg()) return C(host, a);
@@ -216,7 +216,7 @@ public static partial class ToolHost
     /// </summary>
     private static JsonNode GetTerminalState(TradeManager host)
     {
-        lock (host.GetState().A)
+        lock (host.GetState().SyncRoot)
         {
             JsonArray cons = new();
             foreach (AccountUpdate a in host.GetState().B().Values)
@@ -258,7 +258,7 @@ public static partial class ToolHost
     private static JsonNode GetBook(TradeManager host, JsonObject b)
     {
         int n = ReadInt(b, StringTable.LC(), 10, 1, 40);
-        lock (host.GetState().A)
+        lock (host.GetState().SyncRoot)
         {
             var m = ResolveInstrument(host, b);
             // Instruments without a depth feed throw instead of returning an empty book.
@@ -288,7 +288,7 @@ public static partial class ToolHost
     private static JsonNode GetAccounts(TradeManager host, JsonObject b)
     {
         string? want = ReadString(b, StringTable.LW());
-        lock (host.GetState().A)
+        lock (host.GetState().SyncRoot)
         {
             IEnumerable<AccountUpdate> every;
             if (want?.Equals(StringTable.gm(), StringComparison.OrdinalIgnoreCase) == true)
@@ -405,7 +405,7 @@ public static partial class ToolHost
     internal static DateTime? ParseDateOrNull(string? text)
         => text == null || !DateTime.TryParseExact(text, StringTable.Cn(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ? null : parsed;
 
-    internal static JsonArray BuildFractalStates(List<d> states) => new(states.Select(e => (JsonNode)new JsonObject
+    internal static JsonArray BuildFractalStates(List<BreakdownRow> states) => new(states.Select(e => (JsonNode)new JsonObject
     {
         [StringTable.kM()] = e.a(), [StringTable.mI()] = e.B(), [StringTable.Ng()] = Round(e.e() * 100, 1), [StringTable.NG()] = Round(e.C(), 2), [StringTable.NI()] = Round(e.bmk(), 2),
         [StringTable.aDF()] = e.E() is double mm ? Round(mm, 2) : null,

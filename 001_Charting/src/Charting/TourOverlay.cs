@@ -46,7 +46,7 @@ namespace Charting
                 TextWrapping = TextWrapping.Wrap,
                 FontSize = 12.5,
                 LineHeight = 19,
-                Foreground = Theme.MutedText
+                Foreground = global::Charting.Theme.MutedText
             };
             backButton = new Button { Content = "Geri" };
             nextButton = new Button { Content = "Ileri", Classes = { "avalonia-rayon-ileri" } };
@@ -71,7 +71,7 @@ namespace Charting
                 Padding = new Thickness(20, 18),
                 CornerRadius = new CornerRadius(CardCornerRadius),
                 Background = new SolidColorBrush(Color.Parse("#E61C1320")),
-                BorderBrush = Theme.WithAlpha(Theme.Accent, 0.6),
+                BorderBrush = global::Charting.Theme.WithAlpha(global::Charting.Theme.Accent, 0.6),
                 BorderThickness = new Thickness(1),
                 BoxShadow = BoxShadows.Parse("0 24 64 0 rgba(0,0,0,0.42)"),
                 Child = new StackPanel

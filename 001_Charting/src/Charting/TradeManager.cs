@@ -100,7 +100,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     {
         if (accountId == StringTable.E()) return null;
         string accountName;
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             accountName = GetState().B().TryGetValue(accountId, out var account) ? account.Name : accountId;
         }
@@ -114,7 +114,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     {
         if (HasSimulator()) return;
         var plan = FindPlan(GetAccountId());
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             if (plan != null && GetState().B().TryGetValue(GetAccountId(), out var md))
             {
@@ -146,7 +146,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     {
         var plan = FindPlan(GetAccountId());
         if (plan == null) return null;
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             return GetState().B().TryGetValue(GetAccountId(), out var md)
                 ? GetPropRules().Evaluate(GetAccountId(), plan, md.Balance, md.OpenPnl)
@@ -216,6 +216,7 @@ public sealed partial class TradeManager : IAsyncDisposable
             _bridgeHost.Risk.MaxOrderQty = 10;
             _bridgeHost.Risk.MaxPositionQty = 10;
             _simulator.A(_bridgeHost);
+            GetTradeJournal().Attach(_simulator);
             _bridgeHost.Start();
             GetOrders().A(StringTable.an(), port, StringTable.adB());
         }
@@ -254,7 +255,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         double last = 0;
         if (instrument != null)
         {
-            lock (GetState().A)
+            lock (GetState().SyncRoot)
                 last = instrument.b();
         }
         // Uses a generated price when no positive last price is known; otherwise the last price is
@@ -283,7 +284,7 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     public Instrument? FindInstrument(string sym)
     {
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             var current = CurrentInstrument;
             // The selected instrument wins when it maps to the same options chain.
@@ -330,7 +331,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     public Instrument? ResolveInstrument(string sym)
     {
         if (string.IsNullOrEmpty(sym)) return null;
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             if (GetState().a().TryGetValue(sym, out var exact)) return exact;
             // With no exact match, the first symbol that starts with the text and is at most three
@@ -344,7 +345,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     /// Keeps the selected account valid, falling back to the last used one, then the first known one.
     public void EnsureAccount()
     {
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             // Accounts seen only in balance updates are added so they can still be selected.
             var accounts = (GetState().A()?.Accounts ?? Array.Empty<AccountRef>()).ToList();
@@ -369,7 +370,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         if (GetAccountId() == StringTable.E()) return false;
         var risk = EvaluateRisk();
         bool confirmed;
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             confirmed = GetPropRules().Accounts.TryGetValue(GetAccountId(), out var propState) && propState.Confirmed;
         }
@@ -384,7 +385,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         }
         // A daily loss limit of zero or less turns that check off.
         if (GetSettings().DailyLossLimit <= 0) return false;
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             return GetState().A(GetAccountId()) <= -GetSettings().DailyLossLimit;
         }
@@ -415,7 +416,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     {
         if (!GetSettings().BracketEnabled || CurrentSymbol == null) return (0, 0);
         double position;
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             position = GetState().a(GetAccountId(), CurrentSymbol);
         }
@@ -439,7 +440,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         if (!A(side, GetQuantityLots())) return;
         var instrument = CurrentInstrument;
         double bid, ask;
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             // Best bid comes from the book first, then the quote, then the last price.
             bid = instrument.a()?.Bids.FirstOrDefault().Px
@@ -466,7 +467,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         if (CurrentInstrument == null || !A(side, lots)) return false;
         var instrument = CurrentInstrument;
         double bid, ask;
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             bid = instrument.a()?.Bids.FirstOrDefault().Px
                   ?? instrument.B()?.Bid
@@ -485,7 +486,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     public void CancelEntries()
     {
         if (GetAccountId() != StringTable.E() && CurrentSymbol != null)
-            GetOrders().a(GetAccountId(), CurrentSymbol);
+            GetOrders().A(GetAccountId(), CurrentSymbol);
     }
 
     public void CancelSymbolOrders()
@@ -539,7 +540,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         double tickSize;
         int side;
         OrdType orderType;
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             GetState().c().TryGetValue((GetAccountId(), symbol), out position);
             if (position == null || position.Qty == 0)
@@ -592,7 +593,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     private void ReconcileProtectOrders()
     {
         var orphaned = new List<string>();
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             lock (_pendingProtects)
             {
@@ -648,7 +649,7 @@ public sealed partial class TradeManager : IAsyncDisposable
             return;
         }
         var moves = new List<(string OrderId, double Price, string Reason)>();
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
         {
             foreach (var position in GetState().c().Values.Where(p => p.Account == GetAccountId() && p.Qty != 0).ToList())
             {
@@ -770,7 +771,7 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     private Instrument? LookupInstrument(string symbol)
     {
-        lock (GetState().A)
+        lock (GetState().SyncRoot)
             return GetState().a().TryGetValue(symbol, out var instrument) ? instrument : null;
     }
 

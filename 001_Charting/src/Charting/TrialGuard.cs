@@ -25,6 +25,7 @@ namespace Charting {
                 return expiry.AddDays(1);
             }
         }
+        public static DateTime? GetExpiryDate() => ExpiryDate;
         static string StampPath => System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), StringTable.ai(), StringTable.CO());
         public static string CheckStatus() {
             DateTime? expiry=ExpiryDate;

@@ -58,14 +58,14 @@ public static class Theme {
     /// <summary>
     /// Every style except one draws rounded corners, including the default.
     /// </summary>
-    public static bool IsRounded => UiStyle != K.lL();
+    public static bool IsRounded() => UiStyle != K.lL();
 
     public static bool IsDefaultStyle => UiStyle == K.C();
 
     /// <summary>
     /// Default style gets 8, the other rounded style 4, the square style 0.
     /// </summary>
-    public static double ShellPadding => IsDefaultStyle ? 8 : IsRounded ? 4 : 0;
+    public static double ShellPadding => IsDefaultStyle ? 8 : IsRounded() ? 4 : 0;
     public static double ChartPadding => IsDefaultStyle ? 3 : 0;
     public static IBrush ShellEdge => IsDefaultStyle ? Panel : Display;
 
@@ -74,7 +74,7 @@ public static class Theme {
         // Any value other than the two accepted styles falls back to the default style, so UiStyle
         // always holds one of three known values.
         UiStyle = uiStyle == K.lL() || uiStyle == K.ak() ? uiStyle : K.C();
-        CurrentFontFamily = new FontFamily(IsRounded ? K.qX() : K.Cm());
+        CurrentFontFamily = new FontFamily(IsRounded() ? K.qX() : K.Cm());
         MonoTypeface = new Typeface(CurrentFontFamily, FontStyle.Normal, FontWeight.Normal, FontStretch.Normal);
         BoldTypeface = new Typeface(CurrentFontFamily, FontStyle.Normal, FontWeight.SemiBold, FontStretch.Normal);
         // Cached text was built with the old typefaces, so it must be dropped or labels keep the
@@ -236,6 +236,167 @@ public static class Theme {
         textCache[key] = cached;
         return cached;
     }
+
+    // ---- the names the views and windows use for the members above --------------------------
+
+    static Avalonia.Media.Color ColorOf(IBrush brush) => brush is ISolidColorBrush solid ? solid.Color : Avalonia.Media.Colors.Gray;
+
+    /// <summary>Light when the background would take black text (the same rule as ContrastBrush).</summary>
+    public static bool IsLight() => ContrastBrush(ColorOf(Display)) is ISolidColorBrush b && b.Color == Avalonia.Media.Colors.Black;
+    public static bool IsLightMode() => IsLight();
+    public static bool IsDark() => !IsLight();
+    public static bool IsSquare() => !IsRounded();
+    // Rounded corners, hover-only chart buttons and the short tool labels go with every rounded style.
+    public static bool IsModern() => IsRounded();
+    public static bool A() => IsModern();
+    // Cards, the sidebar and the larger headings come only with the default style.
+    public static bool UsesCards() => IsDefaultStyle;
+    public static bool CardsEnabled() => IsDefaultStyle;
+    public static bool UsesSidebar() => IsDefaultStyle;
+    public static bool IsRetro() => IsDefaultStyle;
+    public static bool a() => IsDefaultStyle;
+    public static bool IsMac() => OperatingSystem.IsMacOS();
+    public static double CardGap() => ShellPadding;
+    public static double b() => ShellPadding;
+    /// <summary>The shell's corners follow its padding: 8, 4 or 0 by style.</summary>
+    public static double ChromeRadius() => ShellPadding;
+    public static double B() => ChromeRadius();
+    public static void Apply(string uiStyle) => Configure(uiStyle);
+    public static void a(Flow.Terminal.ThemeColors theme) => Apply(theme);
+    public static Avalonia.Controls.Control Card(Avalonia.Controls.Control content, double padding = 12, double margin = 0) => WrapChrome(content, padding, margin);
+    public static Avalonia.Controls.Control A(Avalonia.Controls.Control content, double padding = 12, double margin = 0) => WrapChrome(content, padding, margin);
+
+    public static FontFamily FontFamily => CurrentFontFamily;
+    public static FontFamily cwl => CurrentFontFamily;
+    public static Typeface UiTypeface => MonoTypeface;
+    public static Typeface cwm => MonoTypeface;
+    public static Typeface cwn => BoldTypeface;
+
+    public static FormattedText CreateText(string text, double fontSize, IBrush? brush, bool bold = false) => FormatText(text, fontSize, brush, bold);
+    public static FormattedText MakeText(string text, double fontSize, IBrush? brush, bool bold = false) => FormatText(text, fontSize, brush, bold);
+    public static FormattedText Build(string text, double fontSize, IBrush? brush, bool bold = false) => FormatText(text, fontSize, brush, bold);
+    public static FormattedText Format(string text, double fontSize, IBrush? brush, bool bold = false) => FormatText(text, fontSize, brush, bold);
+    public static FormattedText A(string text, double fontSize, IBrush? brush, bool bold = false) => FormatText(text, fontSize, brush, bold);
+    public static Avalonia.Media.IPen MakePen(IBrush brush, double thickness = 1, IDashStyle? dash = null) => CreatePen(brush, thickness, dash);
+    public static Avalonia.Media.IPen Pen(IBrush brush, double thickness = 1, IDashStyle? dash = null) => CreatePen(brush, thickness, dash);
+    public static Avalonia.Media.IPen A(IBrush brush, double thickness = 1, IDashStyle? dash = null) => CreatePen(brush, thickness, dash);
+    public static IBrush WithAlpha(Avalonia.Media.Color color, double opacity) => Alpha(color, opacity);
+    public static IBrush WithAlpha(IBrush brush, double opacity) => Alpha(ColorOf(brush), opacity);
+    public static IBrush WithOpacity(Avalonia.Media.Color color, double opacity) => Alpha(color, opacity);
+    public static IBrush WithOpacity(IBrush brush, double opacity) => Alpha(ColorOf(brush), opacity);
+    public static IBrush Brush(Avalonia.Media.Color color, double opacity = 1) => Alpha(color, opacity);
+    public static IBrush CreateBrush(Avalonia.Media.Color color, double opacity = 1) => Alpha(color, opacity);
+    public static IBrush A(Avalonia.Media.Color color, double opacity) => Alpha(color, opacity);
+    public static IBrush A(byte r, byte g, byte b) => Alpha(Avalonia.Media.Color.FromRgb(r, g, b), 1);
+    public static IBrush Solid(Avalonia.Media.Color color) => Alpha(color, 1);
+    public static Avalonia.Media.Color Lerp(Avalonia.Media.Color a, Avalonia.Media.Color b, double t) => Blend(a, b, t);
+    public static IBrush TextOn(Avalonia.Media.Color color) => ContrastBrush(color);
+
+    public static Avalonia.Media.Color ForegroundColor => TextColor;
+    public static Avalonia.Media.Color cww => TextColor;
+    public static Avalonia.Media.Color BrandColor => AccentColor;
+    public static Avalonia.Media.Color PrimaryColor => AccentColor;
+    public static Avalonia.Media.Color SecondaryColor => ColorOf(Dim);
+    public static Avalonia.Media.Color NeutralColor => ColorOf(Dim);
+    public static Avalonia.Media.Color DefaultColor => TextColor;
+    public static Avalonia.Media.Color cwu => ColorOf(Profit);
+    public static Avalonia.Media.Color cwv => ColorOf(Loss);
+    public static Avalonia.Media.Color White => Avalonia.Media.Colors.White;
+
+    public static IBrush Bg => Display;
+    public static IBrush Canvas => Display;
+    public static IBrush WindowBackground => Display;
+    public static IBrush Mantle => Display;
+    public static IBrush cwq => Display;
+    public static IBrush Background() => Display;
+    public static IBrush BackgroundBrush() => Display;
+    public static IBrush CanvasBrush() => Display;
+    public static IBrush SunkenBrush() => Display;
+    public static IBrush PanelBackground => Panel;
+    public static IBrush PanelBg => Panel;
+    public static IBrush PanelFill => Panel;
+    public static IBrush Surface => Panel;
+    public static IBrush HeaderBackground => Panel;
+    public static IBrush cwp => Panel;
+    public static IBrush g => Panel;
+    public static IBrush C() => Panel;
+    public static IBrush ControlBackground => Row;
+    public static IBrush InputBackground => Row;
+    public static IBrush ChipBackground => Row;
+    public static IBrush PillBackground => Row;
+    public static IBrush BadgeFill() => Row;
+    public static IBrush Selection => Selected;
+    public static IBrush ActiveBg => Selected;
+    public static IBrush TabFill => Selected;
+    public static IBrush I => Selected;
+    public static IBrush BrandSoft => Focus;
+    public static IBrush Border => Line;
+    public static IBrush BorderStrong => Line;
+    public static IBrush Divider => Line;
+    public static IBrush DividerBrush => Line;
+    public static IBrush Edge => Line;
+    public static IBrush SplitterBrush => Line;
+    public static IBrush PanelBorderBrush => Line;
+    public static IBrush cwr => Line;
+    public static Avalonia.Media.IPen BorderPen => LinePen;
+    public static Avalonia.Media.IPen BadgeBorder => LinePen;
+    public static Avalonia.Media.IPen cwz => LinePen;
+    public static Avalonia.Media.IPen cxb => LinePen;
+    public static IBrush Text_ => Text;
+    public static IBrush TextBrush => Text;
+    public static IBrush TextBright => Text;
+    public static IBrush TextPrimary => Text;
+    public static IBrush TextStrong => Text;
+    public static IBrush Foreground => Text;
+    public static IBrush FgBrush => Text;
+    public static IBrush ButtonForeground => Text;
+    public static IBrush PrimaryBrush => Text;
+    public static IBrush cwt => Text;
+    public static IBrush Muted => Dim;
+    public static IBrush MutedBrush => Dim;
+    public static IBrush MutedText => Dim;
+    public static IBrush TextMuted => Dim;
+    public static IBrush TextSecondary => Dim;
+    public static IBrush NeutralBrush => Dim;
+    public static IBrush Secondary => Dim;
+    public static IBrush SecondaryBrush => Dim;
+    public static IBrush c => Dim;
+    public static IBrush Highlight => Accent;
+    public static IBrush AccentBrush => Accent;
+    public static IBrush Brand => Accent;
+    public static IBrush InfoBrush => Accent;
+    public static IBrush PriceChipText => Accent;
+    public static IBrush e => Accent;
+    public static IBrush OnAccent => ContrastBrush(AccentColor);
+    public static IBrush PriceBadgeText => ContrastBrush(AccentColor);
+    public static Avalonia.Media.IPen PriceBadgeOutline => CreatePen(Accent);
+    public static IBrush BuyBrush => Buy;
+    public static IBrush Teal => Buy;
+    public static IBrush CallTint => Buy;
+    public static IBrush d => Buy;
+    public static IBrush SellBrush => Sell;
+    public static IBrush Rose => Sell;
+    public static IBrush PutTint => Sell;
+    public static IBrush E => Sell;
+    public static Avalonia.Media.IPen AvgLong => BuyDashPen;
+    public static Avalonia.Media.IPen AvgShort => SellDashPen;
+    public static IBrush Gain => Profit;
+    public static IBrush Up => Profit;
+    public static IBrush Success => Profit;
+    public static IBrush AlertBull => Profit;
+    public static IBrush f => Profit;
+    public static IBrush Down => Loss;
+    public static IBrush Red => Loss;
+    public static IBrush Alert => Loss;
+    public static IBrush AlertBear => Loss;
+    public static IBrush BearishBright => Loss;
+    public static IBrush G => Loss;
+    public static IBrush Warning => Warn;
+    public static IBrush WarningBrush => Warn;
+    public static IBrush Caution => Warn;
+    public static IBrush Coral => Warn;
+    public static IBrush F => Warn;
+    public static IBrush WarningBackground => Alpha(ColorOf(Warn), .18);
 }
 
 /// <summary>Price tags, labels and number formatting for charts.</summary>
@@ -251,7 +412,7 @@ public static class CurrencyFormat {
         double yy = vertical ? tip.Y - h / 2 : tip.Y;
         // Rounding then adding 0.5 puts edges on pixel centres so one-pixel borders stay crisp.
         var rect = new Avalonia.Rect(Math.Round(x) + .5, Math.Round(yy) + .5, Math.Round(w), Math.Round(h));
-        if (Theme.IsRounded)
+        if (Theme.IsRounded())
             ctx.DrawRectangle(color, border is null ? null : Theme.CreatePen(border), rect, Theme.IsDefaultStyle ? 4 : 2, Theme.IsDefaultStyle ? 4 : 2);
         else
             ctx.DrawRectangle(color, border is null ? null : Theme.CreatePen(border), rect);
@@ -293,4 +454,17 @@ public static class CurrencyFormat {
     /// </summary>
     public static string Compact(double value) => value >= 10000 ? (value / 1000).ToString(K.RB()) : value.ToString(K.cM(), CultureInfo.InvariantCulture);
     public static string SignedPercent(double value) => (value >= 0 ? K.Ha() : K.HA()) + K.HG() + Math.Abs(value).ToString(K.QV(), CultureInfo.InvariantCulture);
+
+    // ---- the names the views use for the members above ----
+    public static Avalonia.Rect A(Avalonia.Media.DrawingContext ctx, string text, Avalonia.Point tip, Avalonia.Media.IBrush color, Avalonia.Media.IBrush textBrush, double fontSize = 10.5, bool left = false, bool vertical = true, Avalonia.Media.IBrush? border = null) => Pill(ctx, text, tip, color, textBrush, fontSize, left, vertical, border);
+    public static Avalonia.Rect Draw(Avalonia.Media.DrawingContext ctx, string label, string value, Avalonia.Point tip, Avalonia.Media.IBrush color, bool left, double fontSize = 10.5) => Pill(ctx, label, value, tip, color, left, fontSize);
+    public static void Text(Avalonia.Media.DrawingContext ctx, string t, double x, double y, Avalonia.Media.IBrush? brush = null, double size = 10) => Label(ctx, t, x, y, brush, size);
+    /// <summary>Signed money, e.g. +$12.50 / −$3.00 (the sign, the currency symbol, the amount).</summary>
+    public static string FormatPnl(double value) => SignedPercent(value);
+    public static string a(double value) => SignedPercent(value);
+    /// <summary>Unsigned amounts keep only a leading minus: −$3.00, $12.50.</summary>
+    public static string Money(double value) => (value < 0 ? K.HA() : K.E()) + K.HG() + Math.Abs(value).ToString(K.QV(), CultureInfo.InvariantCulture);
+    /// <summary>A plain amount in the money number format, without the currency symbol.</summary>
+    public static string Format(double value) => value.ToString(K.QV(), CultureInfo.InvariantCulture);
+    public static string Fmt(double value) => ChartRenderer.FormatValue(value, K.QV());
 }

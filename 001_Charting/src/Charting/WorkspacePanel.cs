@@ -49,9 +49,9 @@ public sealed partial class WorkspacePanel : DockPanel
     private static readonly FontFamily FallbackFont = new(StringTable.Cm());
     private static readonly JsonSerializerOptions ExportJsonOptions = new() { WriteIndented = true };
 
-    private static IBrush PanelBorderBrush => Theme.a() ? Theme.cwr : FallbackBorderBrush;
+    private static IBrush PanelBorderBrush => global::Charting.Theme.a() ? global::Charting.Theme.cwr : FallbackBorderBrush;
 
-    private static FontFamily ChromeFont => Theme.a() ? Theme.cwl : FallbackFont;
+    private static FontFamily ChromeFont => global::Charting.Theme.a() ? global::Charting.Theme.cwl : FallbackFont;
 
     public WorkspacePanel(TradeManager manager, Action<string> onUnderlyingChanged)
     {
@@ -107,7 +107,7 @@ public sealed partial class WorkspacePanel : DockPanel
             VerticalAlignment = VerticalAlignment.Center,
             Children =
             {
-                new TextBlock { Text = StringTable.rx(), FontSize = 10.5, Foreground = Theme.c, VerticalAlignment = VerticalAlignment.Center },
+                new TextBlock { Text = StringTable.rx(), FontSize = 10.5, Foreground = global::Charting.Theme.c, VerticalAlignment = VerticalAlignment.Center },
                 underlyingBox,
                 resetButton
             }
@@ -128,19 +128,19 @@ public sealed partial class WorkspacePanel : DockPanel
             Children = { tabStrip, addButton }
         });
         Border stripBorder =
-            !Theme.a() ?
+            !global::Charting.Theme.a() ?
                 new Border
                 {
                     Child = endPanel,
-                    Background = Theme.cwq,
-                    BorderBrush = Theme.cwr,
+                    Background = global::Charting.Theme.cwq,
+                    BorderBrush = global::Charting.Theme.cwr,
                     BorderThickness = new Thickness(0, 0, 0, 1)
                 } :
-                new Border { Child = endPanel, Classes = { StringTable.ac() }, Margin = new(Theme.b()) };
+                new Border { Child = endPanel, Classes = { StringTable.ac() }, Margin = new(global::Charting.Theme.b()) };
         DockPanel.SetDock(stripBorder, Dock.Top);
         Children.Add(stripBorder);
-        contentHost.Padding = new(Theme.a() ? 0 : 4);
-        contentHost.Background = !Theme.a() ? new SolidColorBrush(Color.Parse(StringTable.rY()))
+        contentHost.Padding = new(global::Charting.Theme.a() ? 0 : 4);
+        contentHost.Background = !global::Charting.Theme.a() ? new SolidColorBrush(Color.Parse(StringTable.rY()))
             : Brushes.Transparent;
         Children.Add(contentHost);
         Render();
@@ -246,7 +246,7 @@ public sealed partial class WorkspacePanel : DockPanel
             int index = i;
             string name = Settings.Workspaces[i].Name;
             string title;
-            if (!Theme.a())
+            if (!global::Charting.Theme.a())
             {
                 title = string.Concat(
                     (i + 1).ToString(CultureInfo.CurrentCulture), StringTable.Jv(),
@@ -443,7 +443,7 @@ public sealed partial class WorkspacePanel : DockPanel
                              ? StringTable.hp() + tab.Symbol
                              : StringTable.E();
             Border border = CreateChip(
-                (Theme.a()
+                (global::Charting.Theme.a()
                     ? LayoutCatalog.ResolveViewName(tab.View)
                     : StringTable.rZ() + LayoutCatalog.NormalizeView(tab.View)) + suffix,
                 tabIndex == node.Active, true, onClose: () =>
@@ -586,7 +586,7 @@ public sealed partial class WorkspacePanel : DockPanel
             Child = headStack,
             BorderBrush = PanelBorderBrush,
             BorderThickness = new Thickness(0, 0, 0, 1),
-            Padding = new Thickness(Theme.a() ? 6 : 4, Theme.a() ? 2 : 0)
+            Padding = new Thickness(global::Charting.Theme.a() ? 6 : 4, global::Charting.Theme.a() ? 2 : 0)
         };
         DockPanel body = new DockPanel();
         DockPanel.SetDock(headBorder, Dock.Top);
@@ -599,10 +599,10 @@ public sealed partial class WorkspacePanel : DockPanel
             Tag = node,
             Background = TerminalView.B(),
             BorderBrush = PanelBorderBrush,
-            BorderThickness = new Thickness(!Theme.a() ? 1 : 0),
-            CornerRadius = new(Theme.B()),
+            BorderThickness = new Thickness(!global::Charting.Theme.a() ? 1 : 0),
+            CornerRadius = new(global::Charting.Theme.B()),
             ClipToBounds = true,
-            Margin = new(Theme.b()),
+            Margin = new(global::Charting.Theme.b()),
         };
         return panelBorder;
     }
@@ -971,10 +971,10 @@ public sealed partial class WorkspacePanel : DockPanel
         TextBlock label = new()
         {
             Text = text,
-            FontSize = Theme.a() ? 11 : 10,
+            FontSize = global::Charting.Theme.a() ? 11 : 10,
             FontFamily = ChromeFont,
             VerticalAlignment = VerticalAlignment.Center,
-            Foreground = isActive ? Theme.cwt : Theme.c,
+            Foreground = isActive ? global::Charting.Theme.cwt : global::Charting.Theme.c,
             FontWeight = isActive ? FontWeight.SemiBold : FontWeight.Normal
         };
         StackPanel content = new()
@@ -989,7 +989,7 @@ public sealed partial class WorkspacePanel : DockPanel
             {
                 Text = StringTable.sA(),
                 FontSize = 11,
-                Foreground = Theme.c,
+                Foreground = global::Charting.Theme.c,
                 VerticalAlignment = VerticalAlignment.Center,
                 Cursor = new Cursor(StandardCursorType.Hand)
             };
@@ -1005,16 +1005,16 @@ public sealed partial class WorkspacePanel : DockPanel
         {
             Child = content,
             Padding = new Thickness(8, 3),
-            CornerRadius = new CornerRadius(Theme.A() ? 4 : 0),
-            Background = isActive ? (Theme.a() ? Theme.I : Theme.A(Theme.cww, 0.08)) : Brushes.Transparent,
-            BorderBrush = !isActive || Theme.a() ? Brushes.Transparent : Theme.e,
-            BorderThickness = new Thickness(0, 0, 0, !isActive || Theme.a() ? 0 : 1),
+            CornerRadius = new CornerRadius(global::Charting.Theme.A() ? 4 : 0),
+            Background = isActive ? (global::Charting.Theme.a() ? global::Charting.Theme.I : global::Charting.Theme.A(global::Charting.Theme.cww, 0.08)) : Brushes.Transparent,
+            BorderBrush = !isActive || global::Charting.Theme.a() ? Brushes.Transparent : global::Charting.Theme.e,
+            BorderThickness = new Thickness(0, 0, 0, !isActive || global::Charting.Theme.a() ? 0 : 1),
             Cursor = new Cursor(StandardCursorType.Hand),
             VerticalAlignment = VerticalAlignment.Center
         };
         chip.PointerEntered += (_, _) =>
         {
-            if (!isActive) chip.Background = Theme.A(Theme.cww, 0.05);
+            if (!isActive) chip.Background = global::Charting.Theme.A(global::Charting.Theme.cww, 0.05);
         };
         chip.PointerExited += (_, _) =>
         {

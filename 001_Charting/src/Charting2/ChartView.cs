@@ -52,10 +52,10 @@ public sealed class ChartView : SafeRenderControl
     // =================== 绘制 ===================
     private static void DrawTextChip(DrawingContext ctx, double left, double centerY, string text)
     {
-        FormattedText f = Theme.A(text, 9.5, Theme.cwt, true);
+        FormattedText f = Charting.Theme.A(text, 9.5, Charting.Theme.cwt, true);
         Rect          r = new Rect(Math.Round(left) + 0.5, Math.Round(centerY - f.Height / 2 - 2) + 0.5,
                                     f.Width + 8, f.Height + 4);
-        ctx.DrawRectangle(Theme.C(), Theme.cxb, r);
+        ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.cxb, r);
         ctx.DrawText(f, new Point(r.X + 4, r.Y + 2));
     }
 
@@ -68,21 +68,21 @@ public sealed class ChartView : SafeRenderControl
         // A value that maps outside the plot draws neither a line nor a label.
         if (py < r.Top || py > r.Bottom) return;
         ctx.DrawLine(lp, new Point(r.X, py), new Point(r.Right, py));
-        FormattedText f = Theme.A(label + StringTable.Ct() + val.ToString(StringTable.cl()), 10, Theme.cwt, true);
+        FormattedText f = Charting.Theme.A(label + StringTable.Ct() + val.ToString(StringTable.cl()), 10, Charting.Theme.cwt, true);
         double w = f.Width + 10, h = f.Height + 4;
         // The label's centre y is picked against the rectangles already in used, so labels at
         // nearby prices don't overlap.
         double y = W.A(used, r.Right + 3, py, w, h, false);
         Rect lb = new Rect(Math.Round(r.Right + 3) + 0.5, Math.Round(y - h / 2) + 0.5,
                            Math.Round(w), Math.Round(h));
-        ctx.DrawRectangle(Theme.C(), Theme.A(c, 1, null), lb);
+        ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.A(c, 1, null), lb);
         ctx.DrawText(f, new Point(lb.X + 5, lb.Y + 2));
     }
 
     /// <summary>箭头标注。</summary>
     private static void DrawFlag(DrawingContext ctx, string text, double cx, double cy)
     {
-        FormattedText f = Theme.A(text, 10.5, Theme.cwp, true);
+        FormattedText f = Charting.Theme.A(text, 10.5, Charting.Theme.cwp, true);
         double w = f.Width + 12, h = f.Height + 4;
         StreamGeometry geom = new StreamGeometry();
         using (StreamGeometryContext g = geom.Open())
@@ -97,21 +97,21 @@ public sealed class ChartView : SafeRenderControl
             g.LineTo(new Point(cx - w / 2, cy + h / 2));
             g.EndFigure(true);
         }
-        ctx.DrawGeometry(Theme.cwt, null, geom);
+        ctx.DrawGeometry(Charting.Theme.cwt, null, geom);
         ctx.DrawText(f, new Point(cx - f.Width / 2, cy - f.Height / 2));
     }
 
     private double DrawLegendChip(DrawingContext ctx, double left, double y, IBrush swatch, string name, string text, string? copy = null)
     {
-        FormattedText fName  = Theme.A(name, 9.5, Theme.c, false);
-        FormattedText fText  = Theme.A(text, 10.5, Theme.cwt, true);
-        FormattedText fValue = Theme.A(StringTable.aHF(), 10, Theme.c, false);
+        FormattedText fName  = Charting.Theme.A(name, 9.5, Charting.Theme.c, false);
+        FormattedText fText  = Charting.Theme.A(text, 10.5, Charting.Theme.cwt, true);
+        FormattedText fValue = Charting.Theme.A(StringTable.aHF(), 10, Charting.Theme.c, false);
         // The width adds the swatch and padding to the name, the value and, when present, the text
         // plus a 10 px gap; the text is drawn 29 px in, after the name.
         double        w      = 22 + fName.Width + (text.Length > 0 ? fText.Width + 10 : 0) + fValue.Width + 16;
         Rect          rect   = new Rect(Math.Round(left) + 0.5, Math.Round(y) + 0.5, Math.Round(w), 26);
 
-        ctx.DrawRectangle(Theme.C(), Theme.cwz, rect);
+        ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.cwz, rect);
         ctx.FillRectangle(swatch, new Rect(rect.X + 8, rect.Y + 10.5, 5, 5));              // 图色点
 
         ctx.DrawText(fName, new Point(rect.X + 19, rect.Y + (rect.Height - fName.Height) / 2));
@@ -137,8 +137,8 @@ public sealed class ChartView : SafeRenderControl
         resetRect   = new Rect(bx + 56, by, 44, 22);
         foreach (var (r, t) in new[] { (zoomInRect, StringTable.FV()), (zoomOutRect, StringTable.Ha()), (resetRect, StringTable.fK()) })
         {
-            ctx.DrawRectangle(Theme.C(), Theme.cwz, r);
-            FormattedText f = Theme.A(t, 11, Theme.c, false);
+            ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.cwz, r);
+            FormattedText f = Charting.Theme.A(t, 11, Charting.Theme.c, false);
             ctx.DrawText(f, new Point(r.X + (r.Width - f.Width) / 2, r.Y + (r.Height - f.Height) / 2));
         }
     }
@@ -198,4 +198,132 @@ public sealed class ChartView : SafeRenderControl
     /// </summary>
     protected override void OnPointerReleased(PointerReleasedEventArgs e) { dragStart = null; e.Pointer.Capture(null); }
     protected override void OnPointerExited(PointerEventArgs e) { crosshair = null; InvalidateVisual(); }
+
+    /// <summary>Sets the curve mode and redraws.</summary>
+    public void A(Flow.Core.CurveMode mode) { curve = mode; InvalidateVisual(); }
+
+    /// <summary>Sets the underlying shown and redraws.</summary>
+    public void A(string underlying) { caption = underlying; InvalidateVisual(); }
+
+    /// <summary>Redraws after the options window changed.</summary>
+    public void B() => InvalidateVisual();
+
+    /// <summary>At-the-money volatility of a chain: the mean of call and put volatility at the strike nearest the price.</summary>
+    private static double AtmIv(OptionQuote chain)
+    {
+        if (chain.Legs.Count == 0) return double.NaN;
+        var atm = chain.Legs.MinBy(l => Math.Abs(l.Strike - chain.Price));
+        var ivs = new[] { atm.CallIv, atm.PutIv }.Where(v => v > 0).ToList();
+        return ivs.Count > 0 ? ivs.Average() : double.NaN;
+    }
+
+    private static double DaysTo(OptionQuote chain) =>
+        Math.Max(1, (DateTime.Parse(chain.Expiry, System.Globalization.CultureInfo.InvariantCulture).Date.AddHours(21) - chain.Time).TotalDays);
+
+    /// <summary>
+    /// The expected-move cone of the underlying from its at-the-money volatility, price over time:
+    /// Prediction draws the nearest expiry's one and two sigma cone, Walk puts the recent daily
+    /// path in front of the one sigma cone, and Layer draws one cone per expiry. The price, the call
+    /// and put walls are reference lines; each cone's end is flagged with its expiry.
+    /// </summary>
+    protected override void DrawContent(DrawingContext ctx)
+    {
+        chips.Clear();
+        ctx.FillRectangle(Charting.Theme.Bg, new Rect(Bounds.Size));
+        var plot = new Rect(LeftPad, TopPad, Math.Max(10, Bounds.Width - LeftPad - RightPad), Math.Max(10, Bounds.Height - TopPad - BottomPad));
+        ctx.DrawText(Charting.Theme.A(caption, 12, Charting.Theme.cwt, true), new Point(plot.X, 6));
+        DrawToolbar(ctx, new Rect(Bounds.Size));
+        var chains = tradeManager.GetPnl().GetChains(caption)?.Where(q => q.Price > 0 && AtmIv(q) > 0).ToList();
+        if (chains == null || chains.Count == 0)
+        {
+            ctx.DrawText(Charting.Theme.A(caption + StringTable.Ct() + (MarketDataClient.LastError ?? StringTable.FV()), 11, Charting.Theme.c, false), new Point(plot.X, plot.Y));
+            return;
+        }
+        var spot = chains[0].Price;
+        var shown = curve == Flow.Core.CurveMode.Layer ? chains.Take(4).ToList() : chains.Take(1).ToList();
+        double ahead = shown.Max(DaysTo), back = curve == Flow.Core.CurveMode.Walk ? Math.Max(10, ahead) : 0;
+        var path = back > 0 ? tradeManager.GetActivePlan().GetBars(caption, "1d", back) : new List<Bar>();
+        // Zoom narrows the days shown around their middle; a drag moves them by panX pixels.
+        double span = (back + ahead) / zoom, mid = (ahead - back) / 2 - panX / plot.Width * span, d0 = mid - span / 2, d1 = mid + span / 2;
+        int sigmas = curve == Flow.Core.CurveMode.Prediction ? 2 : 1;
+        double Move(OptionQuote q, double days) => Math.Sqrt(Math.Max(0, days) / 365) * AtmIv(q);
+        double top = shown.Max(q => spot * Math.Exp(sigmas * Move(q, DaysTo(q)))), bottom = shown.Min(q => spot * Math.Exp(-sigmas * Move(q, DaysTo(q))));
+        foreach (var b in path) { top = Math.Max(top, b.High); bottom = Math.Min(bottom, b.Low); }
+        double pad = (top - bottom) * 0.06 + spot * 1e-4;
+        top += pad; bottom -= pad;
+        double X(double days) => plot.X + (days - d0) / (d1 - d0) * plot.Width;
+        double Y(double price) => plot.Bottom - (price - bottom) / (top - bottom) * plot.Height;
+        var step = NiceStep((top - bottom) / Math.Max(2, plot.Height / 46));
+        for (var v = Math.Ceiling(bottom / step) * step; v <= top; v += step)
+        {
+            ctx.DrawLine(Charting.Theme.GridPen, new Point(plot.X, Y(v)), new Point(plot.Right, Y(v)));
+            var f = Charting.Theme.A(v.ToString(StringTable.cl()), 9.5, Charting.Theme.c, false);
+            ctx.DrawText(f, new Point(plot.X - f.Width - 6, Y(v) - f.Height / 2));
+        }
+        using (ctx.PushClip(plot))
+        {
+            if (path.Count > 1)
+            {
+                var g = new StreamGeometry();
+                using (var gc = g.Open())
+                {
+                    for (var i = 0; i < path.Count; i++)
+                    {
+                        var pt = new Point(X(i - path.Count + 1), Y(path[i].Close));
+                        if (i == 0) gc.BeginFigure(pt, false); else gc.LineTo(pt);
+                    }
+                    gc.EndFigure(false);
+                }
+                ctx.DrawGeometry(null, Charting.Theme.A(Charting.Theme.cwt, 1.4, null), g);
+            }
+            IBrush[] brushes = { Charting.Theme.Accent, Charting.Theme.Up, Charting.Theme.Down, Charting.Theme.c };
+            for (var k = 0; k < shown.Count; k++)
+                for (var s = 1; s <= sigmas; s++)
+                    foreach (var sign in new[] { 1, -1 })
+                    {
+                        var g = new StreamGeometry();
+                        using (var gc = g.Open())
+                        {
+                            gc.BeginFigure(new Point(X(0), Y(spot)), false);
+                            for (var i = 1; i <= 48; i++)
+                            {
+                                var days = DaysTo(shown[k]) * i / 48;
+                                gc.LineTo(new Point(X(days), Y(spot * Math.Exp(sign * s * Move(shown[k], days)))));
+                            }
+                            gc.EndFigure(false);
+                        }
+                        ctx.DrawGeometry(null, Charting.Theme.A(brushes[k], s == 1 ? 1.6 : 1, s == 1 ? null : new DashStyle(new double[] { 4, 3 }, 0)), g);
+                    }
+            for (var k = 0; k < shown.Count; k++)
+                DrawFlag(ctx, shown[k].Expiry, X(DaysTo(shown[k])), Y(spot * Math.Exp(Move(shown[k], DaysTo(shown[k])))) - 12);
+        }
+        var legs = chains[0].Legs;
+        var used = new List<Rect>();
+        DrawRef(ctx, plot, Y, spot, StringTable.av(), Charting.Theme.Accent, Charting.Theme.A(Charting.Theme.Accent, 1, null), used);
+        if (legs.Count > 0)
+        {
+            DrawRef(ctx, plot, Y, legs.MaxBy(l => l.CallExposure).Strike, StringTable.rJ(), Charting.Theme.Up, Charting.Theme.A(Charting.Theme.Up, 1, new DashStyle(new double[] { 4, 3 }, 0)), used);
+            DrawRef(ctx, plot, Y, legs.MinBy(l => l.PutExposure).Strike, StringTable.rj(), Charting.Theme.Down, Charting.Theme.A(Charting.Theme.Down, 1, new DashStyle(new double[] { 4, 3 }, 0)), used);
+        }
+        if (crosshair is { } ch && plot.Contains(ch))
+        {
+            ctx.DrawLine(Charting.Theme.CrosshairPen, new Point(plot.X, ch.Y), new Point(plot.Right, ch.Y));
+            DrawTextChip(ctx, plot.Right + 3, ch.Y, (bottom + (plot.Bottom - ch.Y) / plot.Height * (top - bottom)).ToString(StringTable.cl()));
+        }
+        double cx = plot.X;
+        foreach (var q in shown)
+        {
+            double up = spot * Math.Exp(Move(q, DaysTo(q))), down = spot * Math.Exp(-Move(q, DaysTo(q)));
+            var text = down.ToString(StringTable.cl()) + StringTable.Ct() + up.ToString(StringTable.cl());
+            cx = DrawLegendChip(ctx, cx, plot.Bottom + 28, Charting.Theme.Accent, q.Expiry, text);
+        }
+    }
+
+    protected override void OnPointerMoved(PointerEventArgs e)
+    {
+        var p = e.GetPosition(this);
+        crosshair = p;
+        if (dragStart is { } start) panX = panStart + (p.X - start.X);
+        InvalidateVisual();
+    }
 }

@@ -154,31 +154,31 @@ namespace Charting2
             Focusable = true;
         }
 
-        internal static Typeface RegularTypeface => Theme.a() ? Theme.cwm : tfRegular;
+        internal static Typeface RegularTypeface => Charting.Theme.a() ? Charting.Theme.cwm : tfRegular;
 
-        internal static Typeface BoldTypeface => Theme.a() ? Theme.cwn : tfBold;
+        internal static Typeface BoldTypeface => Charting.Theme.a() ? Charting.Theme.cwn : tfBold;
 
-        internal static IBrush LabelBackground => Theme.a() ? Theme.cwq : brGrid;
+        internal static IBrush LabelBackground => Charting.Theme.a() ? Charting.Theme.cwq : brGrid;
 
-        private static IBrush HeaderBrush => Theme.a() ? Theme.g : brHeaderBg;
+        private static IBrush HeaderBrush => Charting.Theme.a() ? Charting.Theme.g : brHeaderBg;
 
-        private static IPen BorderPen => Theme.a() ? Theme.A(Brushes.Transparent, 0, null) : penPadDashLine;
+        private static IPen BorderPen => Charting.Theme.a() ? Charting.Theme.A(Brushes.Transparent, 0, null) : penPadDashLine;
 
-        private static Color PositiveColor => Theme.a() ? Color.Parse(StringTable.aFY()) : Color.Parse(StringTable.bR());
+        private static Color PositiveColor => Charting.Theme.a() ? Color.Parse(StringTable.aFY()) : Color.Parse(StringTable.bR());
 
-        private static Color NegativeColor => Theme.a() ? Theme.cwv : Color.Parse(StringTable.wo());
+        private static Color NegativeColor => Charting.Theme.a() ? Charting.Theme.cwv : Color.Parse(StringTable.wo());
 
         /// <summary>
         /// Each brush is created on first access and then kept for the life of the process. The
-        /// Theme.a() check in the colour is evaluated only once.
+        /// Charting.Theme.a() check in the colour is evaluated only once.
         /// </summary>
         private static IBrush PositiveBrush => positiveBrush ??= new ImmutableSolidColorBrush(PositiveColor);
 
         private static IBrush NegativeBrush => negativeBrush ??= new ImmutableSolidColorBrush(NegativeColor);
 
-        private static IBrush PositiveFillBrush => positiveFillBrush ??= new ImmutableSolidColorBrush(PositiveColor, Theme.a() ? 0.9 : 0.85);
+        private static IBrush PositiveFillBrush => positiveFillBrush ??= new ImmutableSolidColorBrush(PositiveColor, Charting.Theme.a() ? 0.9 : 0.85);
 
-        private static IBrush NegativeFillBrush => negativeFillBrush ??= new ImmutableSolidColorBrush(NegativeColor, Theme.a() ? 0.9 : 0.85);
+        private static IBrush NegativeFillBrush => negativeFillBrush ??= new ImmutableSolidColorBrush(NegativeColor, Charting.Theme.a() ? 0.9 : 0.85);
 
         private string TrendFilterLabel
         {
@@ -207,7 +207,7 @@ namespace Charting2
                 CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight,
                 bold ? BoldTypeface : RegularTypeface,
-                Theme.a() ? size : size * 0.9,
+                Charting.Theme.a() ? size : size * 0.9,
                 brush);
             ftCache[key] = ft;
             return ft;
@@ -245,7 +245,7 @@ namespace Charting2
                 topPerPoint.Add(magnitudes.OrderByDescending(v => v.Value).Take(2).Select(v => v.Strike).ToHashSet());
             }
 
-            IPen pen = Theme.A(new SolidColorBrush(Color.Parse(StringTable.aL())), 1.2, null);
+            IPen pen = Charting.Theme.A(new SolidColorBrush(Color.Parse(StringTable.aL())), 1.2, null);
             // The pill is 80% of the row height, clamped to 6–18 px. For example, rowHeight 10
             // gives 8 px and rowHeight 40 gives 18 px.
             double pillHeight = Math.Max(6, Math.Min(rowHeight * 0.8, 18));
@@ -288,9 +288,9 @@ namespace Charting2
 
         internal static string CapitalizeFirst(string text)
         {
-            // This only changes text when Theme.a() holds and the first character is a lowercase
+            // This only changes text when Charting.Theme.a() holds and the first character is a lowercase
             // letter. Empty text is returned unchanged.
-            if (Theme.a() && text.Length != 0 && !char.IsUpper(text[0]) && char.IsLetter(text[0]))
+            if (Charting.Theme.a() && text.Length != 0 && !char.IsUpper(text[0]) && char.IsLetter(text[0]))
                 return char.ToUpperInvariant(text[0]) + text.Substring(1);
             return text;
         }
@@ -303,7 +303,7 @@ namespace Charting2
                 ctx.DrawRectangle(LabelBackground, null, box, 4, 4);
                 // The translucent accent tint is layered over the opaque background so the label
                 // reads against any line behind it.
-                ctx.DrawRectangle(Theme.A(accent, 0.18), null, box, 4, 4);
+                ctx.DrawRectangle(Charting.Theme.A(accent, 0.18), null, box, 4, 4);
                 ctx.DrawText(label, origin);
             }
             // The queue is cleared so the next paint starts empty.
@@ -335,7 +335,7 @@ namespace Charting2
 
         private static void DrawCenteredMessage(DrawingContext ctx, Rect area, string text)
         {
-            FormattedText ft = FormattedTextFor(text, 11, Theme.c);
+            FormattedText ft = FormattedTextFor(text, 11, Charting.Theme.c);
             ctx.DrawText(ft, new Point(area.Center.X - ft.Width / 2, area.Center.Y - ft.Height / 2));
         }
 
@@ -379,11 +379,11 @@ namespace Charting2
 
             if (title != null)
             {
-                ctx.DrawEllipse(null, Theme.A(Theme.e, 1.2, null), new Point(area.X + 9, area.Y + 9), 3.5, 3.5);
-                ctx.DrawText(FormattedTextFor(Theme.a() ? CapitalizeFirst(title) : title.ToLowerInvariant(), Theme.a() ? 11.5 : 10.5, Theme.cwt, true), new Point(area.X + 18, area.Y + 2));
+                ctx.DrawEllipse(null, Charting.Theme.A(Charting.Theme.e, 1.2, null), new Point(area.X + 9, area.Y + 9), 3.5, 3.5);
+                ctx.DrawText(FormattedTextFor(Charting.Theme.a() ? CapitalizeFirst(title) : title.ToLowerInvariant(), Charting.Theme.a() ? 11.5 : 10.5, Charting.Theme.cwt, true), new Point(area.X + 18, area.Y + 2));
             }
 
-            IPen gridPen = Theme.A(Theme.A(Theme.cww, 0.06), 1, new DashStyle(new double[] { 1, 4 }, 0));
+            IPen gridPen = Charting.Theme.A(Charting.Theme.A(Charting.Theme.cww, 0.06), 1, new DashStyle(new double[] { 1, 4 }, 0));
             // This aims for one y tick per 46 px and never fewer than 3 intervals. For example,
             // 256 px over 0–100 gives a raw step of 18, which rounds to 20.
             double yStep = NiceStep((yMax - yMin) / Math.Max(3, plot.Height / 46));
@@ -395,7 +395,7 @@ namespace Charting2
                 // blurred across two rows.
                 double y = Math.Round(ToY(v)) + 0.5;
                 ctx.DrawLine(gridPen, new Point(plot.X, y), new Point(plot.Right, y));
-                FormattedText label = FormattedTextFor(formatY(v), 9.5, Theme.c);
+                FormattedText label = FormattedTextFor(formatY(v), 9.5, Charting.Theme.c);
                 ctx.DrawText(label, new Point(plot.Right + 8, y - label.Height / 2));
             }
 
@@ -403,14 +403,14 @@ namespace Charting2
             for (double v = Math.Ceiling(xMin / xStep) * xStep; v <= xMax + 1e-9; v += xStep)
             {
                 double x = Math.Round(ToX(v)) + 0.5;
-                FormattedText label = FormattedTextFor(formatX(v), 9.5, Theme.c);
+                FormattedText label = FormattedTextFor(formatX(v), 9.5, Charting.Theme.c);
                 ctx.DrawText(label, new Point(x - label.Width / 2, plot.Bottom + 5));
             }
 
             // The zero line is drawn only when the y range actually straddles zero.
             if (yMin < 0 && yMax > 0)
-                ctx.DrawLine(Theme.A(Theme.A(Theme.cww, 0.25), 1, null), new Point(plot.X, ToY(0)), new Point(plot.Right, ToY(0)));
-            ctx.DrawLine(Theme.A(Theme.A(Theme.cww, 0.12), 1, null), new Point(plot.Right + 0.5, plot.Y), new Point(plot.Right + 0.5, plot.Bottom));
+                ctx.DrawLine(Charting.Theme.A(Charting.Theme.A(Charting.Theme.cww, 0.25), 1, null), new Point(plot.X, ToY(0)), new Point(plot.Right, ToY(0)));
+            ctx.DrawLine(Charting.Theme.A(Charting.Theme.A(Charting.Theme.cww, 0.12), 1, null), new Point(plot.Right + 0.5, plot.Y), new Point(plot.Right + 0.5, plot.Bottom));
             return (new Func<double, double>(ToX), new Func<double, double>(ToY));
         }
 
@@ -456,11 +456,11 @@ namespace Charting2
         private void DrawVerticalMarker(DrawingContext ctx, double x, Rect plot, IBrush brush, string text, int lane)
         {
             if (x < plot.X || x > plot.Right) return;
-            FormattedText label = FormattedTextFor(Theme.a() ? text : text.ToLowerInvariant(), Theme.a() ? 9.5 : 9, brush, Theme.a());
+            FormattedText label = FormattedTextFor(Charting.Theme.a() ? text : text.ToLowerInvariant(), Charting.Theme.a() ? 9.5 : 9, brush, Charting.Theme.a());
             // The label is clamped so it stays inside the plot horizontally, even for markers near
             // the edges.
             var origin = new Point(Math.Clamp(x - label.Width / 2, plot.X, plot.Right - label.Width), 0);
-            if (Theme.a())
+            if (Charting.Theme.a())
             {
                 if (lane == 0)
                 {
@@ -481,15 +481,15 @@ namespace Charting2
                 oiBarQueue[free].Add((lo, hi));
                 lane = free;
             }
-            double laneHeight = Theme.a() ? 14 : 12;
+            double laneHeight = Charting.Theme.a() ? 14 : 12;
             origin = origin.WithY(plot.Y + 2 + lane * laneHeight);
             // The dotted line starts below the label's lane so it does not run through the text.
-            ctx.DrawLine(Theme.A(brush, 1, new DashStyle(new double[] { 1, 3 }, 0)), new Point(Math.Round(x) + 0.5, origin.Y + laneHeight), new Point(Math.Round(x) + 0.5, plot.Bottom));
-            if (Theme.a())
+            ctx.DrawLine(Charting.Theme.A(brush, 1, new DashStyle(new double[] { 1, 3 }, 0)), new Point(Math.Round(x) + 0.5, origin.Y + laneHeight), new Point(Math.Round(x) + 0.5, plot.Bottom));
+            if (Charting.Theme.a())
             {
                 // Labels are queued here so they are painted after all marker lines and sit on top
-                // of them. The accent falls back to Theme.cww for non-solid brushes.
-                oiDeferredLabels.Add((label, origin, brush is ISolidColorBrush solid ? solid.Color : Theme.cww));
+                // of them. The accent falls back to Charting.Theme.cww for non-solid brushes.
+                oiDeferredLabels.Add((label, origin, brush is ISolidColorBrush solid ? solid.Color : Charting.Theme.cww));
                 return;
             }
             ctx.FillRectangle(LabelBackground, new Rect(origin.X - 2, origin.Y, label.Width + 4, label.Height));
@@ -533,7 +533,7 @@ namespace Charting2
                 }
                 g.EndFigure(false);
             }
-            ctx.DrawGeometry(null, Theme.A(brush, 1.6, null), geometry);
+            ctx.DrawGeometry(null, Charting.Theme.A(brush, 1.6, null), geometry);
         }
 
         /// <summary>
@@ -645,6 +645,86 @@ namespace Charting2
             public double[,] Gammas { get; init; }
             public double[,] Charms { get; init; }
             public StrikeBand Band { get; init; }
+        }
+
+        /// <summary>
+        /// Draws the levels service's exposure data for the shown underlying. The list mode lists the
+        /// newest exposure and volatility by strike; the three surface modes draw gamma, charm or
+        /// absolute gamma over strike and time as a turnable surface; every other mode draws where the
+        /// two largest strikes stayed over time above the newest gamma (or, in the charm modes, charm)
+        /// by strike with the price marked.
+        /// </summary>
+        protected override void DrawContent(DrawingContext ctx)
+        {
+            var bounds = new Rect(Bounds.Size);
+            ctx.FillRectangle(Charting.Theme.Bg, bounds);
+            string underlying = DisplaySymbol;
+            headerH = 30;
+            ctx.DrawText(FormattedTextFor(underlying + StringTable.Ct() + UnderlyingDisplayName(Symbol) + StringTable.Ct() + TrendFilterLabel, 12, Charting.Theme.cwt, true), new Point(8, 6));
+            var levels = MarketDataClient.Get("gex/" + Uri.EscapeDataString(underlying), App.Controls.J.Levels.Parse);
+            renderState = levels;
+            var body = new Rect(0, headerH, bounds.Width, Math.Max(10, bounds.Height - headerH));
+            if (levels == null || levels.History.Count == 0)
+            {
+                DrawCenteredMessage(ctx, body, statusText.Length > 0 ? statusText : MarketDataClient.LastError ?? StringTable.aFN());
+                return;
+            }
+            var last = levels.History[^1];
+            bool charm = Symbol == StringTable.rn() || Symbol == StringTable.rO();
+            if (Symbol == StringTable.rm())
+            {
+                double y = body.Y + 4 - yOffset;
+                for (int k = 0; k < last.Strikes.Length; k++, y += 18)
+                {
+                    if (y < body.Y - 18 || y > body.Bottom) continue;
+                    var quote = levels.Quotes.FirstOrDefault(q => q.A == last.Strikes[k]);
+                    double iv = quote == null ? double.NaN : PickIv(quote, levels.Price, double.NaN);
+                    var line = FormatStrike(last.Strikes[k]) + StringTable.Ct() + FormatCompact(last.Gex[k]) + StringTable.Ct() + FormatCompact(last.Charm[k])
+                        + (double.IsNaN(iv) ? StringTable.E() : StringTable.Ct() + (iv * 100).ToString(StringTable.cL(), CultureInfo.InvariantCulture));
+                    ctx.DrawText(FormattedTextFor(line, 10.5, last.Gex[k] >= 0 ? PositiveBrush : NegativeBrush), new Point(12, y));
+                }
+                return;
+            }
+            if (Symbol == StringTable.RZ() || Symbol == StringTable.rn() || Symbol == StringTable.Rz())
+            {
+                headerRect = body;
+                DrawSurface(ctx, body, levels.History, charm, Symbol == StringTable.Rz());
+                return;
+            }
+            headerRect = default;
+            double[] strikes = last.Strikes.OrderBy(v => v).ToArray();
+            var top = new Rect(body.X + 4, body.Y, body.Width - 8, body.Height * 0.5);
+            var bottom = new Rect(body.X + 4, top.Bottom + 6, body.Width - 8, body.Height - top.Height - 10);
+            var (toX, toY) = DrawAxes(ctx, top, levels.History[0].Ts, last.Ts, strikes[0], strikes[^1],
+                v => DateTimeOffset.FromUnixTimeMilliseconds((long)v).ToLocalTime().ToString(StringTable.jF()), FormatStrike, Title);
+            DrawTopStrikeRuns(ctx, levels.History, strikes, toX, toY, top.Height / Math.Max(1, strikes.Length), charm);
+            DrawPolyline(ctx, Charting.Theme.A(accentBrush, 1, null), new[] { new Point(toX(levels.History[0].Ts), toY(levels.Price)), new Point(toX(last.Ts), toY(levels.Price)) });
+            double[] values = charm ? last.Charm : last.Gex;
+            var order = Enumerable.Range(0, last.Strikes.Length).OrderBy(k => last.Strikes[k]).ToArray();
+            var (bx, by) = DrawAxes(ctx, bottom, strikes[0], strikes[^1], Math.Min(0, values.Min()), Math.Max(0, values.Max()), FormatStrike, FormatCompact, Subtitle);
+            DrawStepLine(ctx, order.Select(k => new Point(bx(last.Strikes[k]), by(values[k]))).ToList(), values.Sum() >= 0 ? PositiveBrush : NegativeBrush, by(0));
+            DrawVerticalMarker(ctx, bx(levels.Price), bottom, accentBrush, FormatStrike(levels.Price), 0);
+            int top2 = order.OrderByDescending(k => Math.Abs(values[k])).FirstOrDefault();
+            DrawVerticalMarker(ctx, bx(last.Strikes[top2]), bottom, values[top2] >= 0 ? PositiveBrush : NegativeBrush, FormatStrike(last.Strikes[top2]), 1);
+            FlushDeferredLabels(ctx);
+            DrawPriceTag(ctx, bottom.Right - 60, by(0), FormatCompact(values.Sum()), LabelBackground, Charting.Theme.cwt);
+        }
+
+        /// <summary>Strike across, time in depth, the value up: one line per history point, turned by the view state.</summary>
+        private void DrawSurface(DrawingContext ctx, Rect area, List<App.Controls.J.HistoryPoint> history, bool charm, bool absolute)
+        {
+            double lo = history.Min(h => h.Strikes.DefaultIfEmpty(0).Min()), hi = history.Max(h => h.Strikes.DefaultIfEmpty(0).Max());
+            double Value(App.Controls.J.HistoryPoint h, int k) => absolute ? Math.Abs(h.Gex[k]) : charm ? h.Charm[k] : h.Gex[k];
+            double max = Math.Max(1e-9, history.Max(h => Enumerable.Range(0, h.Strikes.Length).Select(k => Math.Abs(Value(h, k))).DefaultIfEmpty(0).Max()));
+            for (int i = 0; i < history.Count; i++)
+            {
+                var h = history[i];
+                double depth = history.Count > 1 ? (double)i / (history.Count - 1) * 2 - 1 : 0;
+                var order = Enumerable.Range(0, h.Strikes.Length).OrderBy(k => h.Strikes[k]);
+                var points = order.Select(k => viewState.Project(hi > lo ? (h.Strikes[k] - lo) / (hi - lo) * 2 - 1 : 0, depth, Value(h, k) / max, area)).ToList();
+                var brush = h.Strikes.Length > 0 && Value(h, order.Last()) < 0 ? NegativeBrush : PositiveBrush;
+                DrawPolyline(ctx, Charting.Theme.A(i == history.Count - 1 ? accentBrush : brush, i == history.Count - 1 ? 1.6 : 0.8, null), points);
+            }
         }
     }
 }

@@ -6,6 +6,8 @@ using App.Resources;
 using Charting;
 using Flow.Terminal;
 using Flow.Terminal.Controls;
+// A level label's price is written with the decimals of its instrument's tick size.
+using PriceFormat = Charting.Instrument;
 
 namespace App.Controls;
 
@@ -91,13 +93,13 @@ public sealed class ChartRenderer
         if (!showLabel || !plot.Settings.VpLabels) return;
 
         var prefix = plot.UseRelative ? StringTable.RelativeLevelPrefix() : plot.Prefix + StringTable.LevelLabelSeparator();
-        var text = Theme.Text(prefix + label + StringTable.LevelLabelSeparator() + LevelLabels.FormatPrice(plot.Style, price), 8.5, brush, false);
+        var text = Theme.FormatText(prefix + label + StringTable.LevelLabelSeparator() + OverlayPainter.FormatPrice(plot.Style, price), 8.5, brush, false);
         var textX = plot.LineEnd - text.Width - 2d;
         var centerY = y - text.Height / 2d - 1d;
         // When exclusion rectangles are given, placement may move the label away from labels
         // already drawn; otherwise it is centred on the line.
         var textY = plot.Exclusions != null
-            ? LevelLabels.Place(plot.Exclusions, textX, centerY, text.Width, text.Height, false)
+            ? OverlayPainter.PlaceLabelRow(plot.Exclusions, textX, centerY, text.Width, text.Height, false)
             : centerY;
         plot.Canvas.FillRectangle(
             Theme.Brush(Color.Parse(StringTable.LevelLabelBackground()), 0.6),

@@ -52,7 +52,7 @@ public static class LevelRenderer
                 if (!labelPositions.Any(y => System.Math.Abs(y - labelY) < 11.0))
                 {
                     labelPositions.Add(labelY);
-                    FormattedText text = Theme.CreateText(level.Name + StringTable.Ct() + PriceFormatter.Format(instrument, (level.Low + level.High) / 2.0), 9.0, new SolidColorBrush(color, 1.0), false);
+                    FormattedText text = Theme.CreateText(level.Name + StringTable.Ct() + OverlayPainter.FormatPrice(instrument, (level.Low + level.High) / 2.0), 9.0, new SolidColorBrush(color, 1.0), false);
                     context.DrawText(text, new Point(bounds.Right - rightInset - text.Width - 6.0, labelY - text.Height - 1.0));
                 }
             }

@@ -9,6 +9,9 @@ namespace App.Resources
 
 		private static string gar(int slot, int offset, int length) => "S" + slot;
 
+		// Slot 4545 is read as a number format (K.Panel_B.cs): the neutral format placeholder.
+		static StringTable() => StringCache[4545] = "G";
+
 		public static string AccentClass() => nameof(AccentClass);
 		public static string ActiveClass() => nameof(ActiveClass);
 		public static string AddDeskHint() => nameof(AddDeskHint);
@@ -25,8 +28,8 @@ namespace App.Resources
 		public static string AppTitlePrefix() => nameof(AppTitlePrefix);
 		public static string ArrowSeparator() => nameof(ArrowSeparator);
 		public static string AvgPriceColumn() => nameof(AvgPriceColumn);
-		public static string AxisDark() => nameof(AxisDark);
-		public static string AxisLight() => nameof(AxisLight);
+		public static string AxisDark() => "Gray";
+		public static string AxisLight() => "Gray";
 		public static string BA() => nameof(BA);
 		public static string BB() => nameof(BB);
 		public static string BC() => nameof(BC);
@@ -163,7 +166,7 @@ namespace App.Resources
 		public static string DR() => nameof(DR);
 		public static string DS() => nameof(DS);
 		public static string DW() => "avares://Charting/Assets/placeholder.png";
-		public static string DarkOverlayColor() => nameof(DarkOverlayColor);
+		public static string DarkOverlayColor() => "Gray";
 		public static string DashboardTitlePrefix() => nameof(DashboardTitlePrefix);
 		public static string DayPnlLabel() => nameof(DayPnlLabel);
 		public static string DayPnlNote() => nameof(DayPnlNote);
@@ -179,8 +182,8 @@ namespace App.Resources
 		public static string Dg() => nameof(Dg);
 		public static string Dh() => nameof(Dh);
 		public static string Do() => "UTC";
-		public static string DownDark() => nameof(DownDark);
-		public static string DownLight() => nameof(DownLight);
+		public static string DownDark() => "Gray";
+		public static string DownLight() => "Gray";
 		public static string Dp() => nameof(Dp);
 		public static string Dq() => nameof(Dq);
 		public static string Dr() => nameof(Dr);
@@ -320,8 +323,8 @@ namespace App.Resources
 		public static string Gq() => nameof(Gq);
 		public static string Gr() => nameof(Gr);
 		public static string GradeColumn() => nameof(GradeColumn);
-		public static string GridDark() => nameof(GridDark);
-		public static string GridLight() => nameof(GridLight);
+		public static string GridDark() => "Gray";
+		public static string GridLight() => "Gray";
 		public static string Group1() => nameof(Group1);
 		public static string Group1Prefix1() => nameof(Group1Prefix1);
 		public static string Group1Prefix2() => nameof(Group1Prefix2);
@@ -486,8 +489,8 @@ namespace App.Resources
 		public static string LY() => nameof(LY);
 		public static string LZ() => nameof(LZ);
 		public static string La() => nameof(La);
-		public static string LabelDark() => nameof(LabelDark);
-		public static string LabelLight() => nameof(LabelLight);
+		public static string LabelDark() => "Gray";
+		public static string LabelLight() => "Gray";
 		public static string LabeledRowColumns() => nameof(LabeledRowColumns);
 		public static string LayoutKey1() => nameof(LayoutKey1);
 		public static string LayoutKey2() => nameof(LayoutKey2);
@@ -522,7 +525,7 @@ namespace App.Resources
 		public static string Lg() => nameof(Lg);
 		public static string Lh() => nameof(Lh);
 		public static string Li() => nameof(Li);
-		public static string LightOverlayColor() => nameof(LightOverlayColor);
+		public static string LightOverlayColor() => "Gray";
 		public static string LimitPrefix() => nameof(LimitPrefix);
 		public static string Lj() => nameof(Lj);
 		public static string Lk() => nameof(Lk);
@@ -590,8 +593,8 @@ namespace App.Resources
 		public static string Nc() => nameof(Nc);
 		public static string Nd() => nameof(Nd);
 		public static string Ne() => nameof(Ne);
-		public static string NeutralDark() => nameof(NeutralDark);
-		public static string NeutralLight() => nameof(NeutralLight);
+		public static string NeutralDark() => "Gray";
+		public static string NeutralLight() => "Gray";
 		public static string Nf() => nameof(Nf);
 		public static string Ng() => nameof(Ng);
 		public static string Nh() => nameof(Nh);
@@ -766,10 +769,10 @@ namespace App.Resources
 		public static string PriceSeparator() => nameof(PriceSeparator);
 		public static string PricesTitlePrefix() => nameof(PricesTitlePrefix);
 		public static string PrimaryClass() => nameof(PrimaryClass);
-		public static string PrimaryDark() => nameof(PrimaryDark);
+		public static string PrimaryDark() => "Gray";
 		public static string PrimaryDialogLabel() => nameof(PrimaryDialogLabel);
 		public static string PrimaryDialogTip() => nameof(PrimaryDialogTip);
-		public static string PrimaryLight() => nameof(PrimaryLight);
+		public static string PrimaryLight() => "Gray";
 		public static string ProfileTip() => nameof(ProfileTip);
 		public static string PropBalanceLabel() => nameof(PropBalanceLabel);
 		public static string PropBalanceNone() => nameof(PropBalanceNone);
@@ -834,9 +837,9 @@ namespace App.Resources
 		public static string R() => nameof(R);
 		public static string RA() => nameof(RA);
 		public static string RB() => "G";
-		public static string RC() => nameof(RC);
-		public static string RD() => nameof(RD);
-		public static string RG() => nameof(RG);
+		public static string RC() => "Gray";
+		public static string RD() => "Gray";
+		public static string RG() => "Gray";
 		public static string RM() => nameof(RM);
 		public static string RN() => nameof(RN);
 		public static string RO() => nameof(RO);
@@ -852,7 +855,7 @@ namespace App.Resources
 		public static string RY() => nameof(RY);
 		public static string RZ() => nameof(RZ);
 		public static string Ra() => nameof(Ra);
-		public static string Re() => nameof(Re);
+		public static string Re() => "Gray";
 		public static string RelativeLevelPrefix() => nameof(RelativeLevelPrefix);
 		public static string RemoveDesk() => nameof(RemoveDesk);
 		public static string RemoveSymbol() => nameof(RemoveSymbol);
@@ -914,10 +917,10 @@ namespace App.Resources
 		public static string SecondUnit() => nameof(SecondUnit);
 		public static string SecondViewKey() => nameof(SecondViewKey);
 		public static string SecondViewLabel() => nameof(SecondViewLabel);
-		public static string SecondaryDark() => nameof(SecondaryDark);
+		public static string SecondaryDark() => "Gray";
 		public static string SecondaryDialogLabel() => nameof(SecondaryDialogLabel);
 		public static string SecondaryDialogTip() => nameof(SecondaryDialogTip);
-		public static string SecondaryLight() => nameof(SecondaryLight);
+		public static string SecondaryLight() => "Gray";
 		public static string SecondsSuffix() => nameof(SecondsSuffix);
 		public static string SellMarket() => nameof(SellMarket);
 		public static string SellText() => nameof(SellText);
@@ -942,7 +945,7 @@ namespace App.Resources
 		public static string StatusOn() => nameof(StatusOn);
 		public static string StopTargetTooClose() => nameof(StopTargetTooClose);
 		public static string SubItemPrefix() => nameof(SubItemPrefix);
-		public static string SubtleLight() => nameof(SubtleLight);
+		public static string SubtleLight() => "Gray";
 		public static string SuccessLevel() => nameof(SuccessLevel);
 		public static string Sw() => nameof(Sw);
 		public static string SwitchTabsSuffix() => nameof(SwitchTabsSuffix);
@@ -960,8 +963,8 @@ namespace App.Resources
 		public static string TQ() => nameof(TQ);
 		public static string TU() => nameof(TU);
 		public static string TagClass() => nameof(TagClass);
-		public static string TertiaryDark() => nameof(TertiaryDark);
-		public static string TertiaryLight() => nameof(TertiaryLight);
+		public static string TertiaryDark() => "Gray";
+		public static string TertiaryLight() => "Gray";
 		public static string TimeColumn() => nameof(TimeColumn);
 		public static string TimeFormat() => "G";
 		public static string TimeframeLabel15m() => nameof(TimeframeLabel15m);
@@ -1008,9 +1011,9 @@ namespace App.Resources
 		public static string UnitK() => nameof(UnitK);
 		public static string UnitKSmall() => nameof(UnitKSmall);
 		public static string UnitM() => nameof(UnitM);
-		public static string Up() => nameof(Up);
-		public static string UpDark() => nameof(UpDark);
-		public static string UpLight() => nameof(UpLight);
+		public static string Up() => "*";
+		public static string UpDark() => "Gray";
+		public static string UpLight() => "Gray";
 		public static string Ut() => nameof(Ut);
 		public static string Uu() => nameof(Uu);
 		public static string Uv() => nameof(Uv);
@@ -1149,7 +1152,7 @@ namespace App.Resources
 		public static string aID() => nameof(aID);
 		public static string aIE() => nameof(aIE);
 		public static string aIL() => nameof(aIL);
-		public static string aIM() => nameof(aIM);
+		public static string aIM() => "Gray";
 		public static string aIN() => nameof(aIN);
 		public static string aIO() => nameof(aIO);
 		public static string aIP() => nameof(aIP);
@@ -1257,6 +1260,7 @@ namespace App.Resources
 		public static string aQ() => nameof(aQ);
 		public static string aR() => nameof(aR);
 		public static string aS() => nameof(aS);
+		public static string @as() => nameof(@as);
 		public static string aT() => nameof(aT);
 		public static string aU() => nameof(aU);
 		public static string aV() => nameof(aV);
@@ -1295,7 +1299,7 @@ namespace App.Resources
 		public static string abV() => nameof(abV);
 		public static string abW() => nameof(abW);
 		public static string abX() => nameof(abX);
-		public static string abY() => nameof(abY);
+		public static string abY() => "Gray";
 		public static string abs() => nameof(abs);
 		public static string abt() => nameof(abt);
 		public static string abu() => nameof(abu);
@@ -1474,7 +1478,7 @@ namespace App.Resources
 		public static string akn() => nameof(akn);
 		public static string akr() => nameof(akr);
 		public static string aks() => nameof(aks);
-		public static string al() => nameof(al);
+		public static string al() => "Gray";
 		public static string alB() => nameof(alB);
 		public static string ala() => nameof(ala);
 		public static string am() => nameof(am);
@@ -1565,10 +1569,10 @@ namespace App.Resources
 		public static string bK() => nameof(bK);
 		public static string bL() => nameof(bL);
 		public static string bM() => nameof(bM);
-		public static string bN() => nameof(bN);
-		public static string bO() => nameof(bO);
-		public static string bP() => nameof(bP);
-		public static string bQ() => nameof(bQ);
+		public static string bN() => "Gray";
+		public static string bO() => "Gray";
+		public static string bP() => "Gray";
+		public static string bQ() => "Gray";
 		public static string bR() => "Gray";
 		public static string bS() => nameof(bS);
 		public static string bT() => nameof(bT);
@@ -1586,15 +1590,15 @@ namespace App.Resources
 		public static string bf() => nameof(bf);
 		public static string bg() => nameof(bg);
 		public static string bh() => nameof(bh);
-		public static string bi() => nameof(bi);
+		public static string bi() => "Gray";
 		public static string bj() => nameof(bj);
 		public static string bk() => nameof(bk);
 		public static string bl() => nameof(bl);
-		public static string bm() => nameof(bm);
-		public static string bn() => nameof(bn);
-		public static string bo() => nameof(bo);
-		public static string bp() => nameof(bp);
-		public static string bq() => nameof(bq);
+		public static string bm() => "Gray";
+		public static string bn() => "Gray";
+		public static string bo() => "Gray";
+		public static string bp() => "Gray";
+		public static string bq() => "Gray";
 		public static string br() => nameof(br);
 		public static string bs() => nameof(bs);
 		public static string bt() => nameof(bt);
@@ -1652,6 +1656,7 @@ namespace App.Resources
 		public static string dZ() => nameof(dZ);
 		public static string db() => nameof(db);
 		public static string dd() => nameof(dd);
+		public static string @do() => "G";
 		public static string dg() => nameof(dg);
 		public static string dgn() => nameof(dgn);
 		public static string dh() => nameof(dh);
@@ -1953,6 +1958,7 @@ namespace App.Resources
 		public static string oo() => nameof(oo);
 		public static string op() => nameof(op);
 		public static string oq() => nameof(oq);
+		public static string @or() => nameof(@or);
 		public static string os() => nameof(os);
 		public static string ot() => nameof(ot);
 		public static string ou() => nameof(ou);
@@ -1982,7 +1988,7 @@ namespace App.Resources
 		public static string pg() => nameof(pg);
 		public static string ph() => nameof(ph);
 		public static string pi() => nameof(pi);
-		public static string pj() => nameof(pj);
+		public static string pj() => "*";
 		public static string pk() => nameof(pk);
 		public static string pl() => "G";
 		public static string pm() => nameof(pm);
@@ -2169,7 +2175,7 @@ namespace App.Resources
 		public static string wU() => nameof(wU);
 		public static string wV() => nameof(wV);
 		public static string wW() => nameof(wW);
-		public static string wX() => "G";
+		public static string wX() => "D";
 		public static string wY() => nameof(wY);
 		public static string wn() => nameof(wn);
 		public static string wo() => "Gray";
@@ -2184,7 +2190,7 @@ namespace App.Resources
 		public static string wx() => nameof(wx);
 		public static string wy() => nameof(wy);
 		public static string x() => nameof(x);
-		public static string xR() => nameof(xR);
+		public static string xR() => "Gray";
 		public static string zK() => "G";
 		public static string zX() => nameof(zX);
 		public static string zY() => nameof(zY);
@@ -2194,5 +2200,6 @@ namespace App.Resources
 		public static string zx() => nameof(zx);
 		public static string zy() => nameof(zy);
 		public static string zz() => nameof(zz);
+		public static string splash() => nameof(splash);
 	}
 }

@@ -27,7 +27,7 @@ public sealed class AccountCard : App.Controls.SafeRenderControl
     protected override void DrawContent(DrawingContext ctx)
     {
         var bounds = Bounds;
-        ctx.FillRectangle(Theme.CanvasBrush(), new Rect(bounds.Size), 0f);
+        ctx.FillRectangle(Charting.Theme.CanvasBrush(), new Rect(bounds.Size), 0f);
         var content = new Rect(20, 16, bounds.Width - 40, bounds.Height - 28);
         var model = _manager.EvaluateRisk();
         // Measure is invalidated only when the model appears or disappears. It is posted rather
@@ -40,8 +40,8 @@ public sealed class AccountCard : App.Controls.SafeRenderControl
 
         if (model == null)
         {
-            ChartRenderer.DrawTextAndMeasure(ctx, "PROP DASHBOARD", content.X, content.Y, 15, Theme.TextStrong, true);
-            ChartRenderer.DrawTextAndMeasure(ctx, "enable a prop system color card to activate prop rules", content.X, content.Y + 24, 12, Theme.TextMuted, false);
+            ChartRenderer.DrawTextAndMeasure(ctx, "PROP DASHBOARD", content.X, content.Y, 15, Charting.Theme.TextStrong, true);
+            ChartRenderer.DrawTextAndMeasure(ctx, "enable a prop system color card to activate prop rules", content.X, content.Y + 24, 12, Charting.Theme.TextMuted, false);
             return;
         }
 
@@ -49,20 +49,20 @@ public sealed class AccountCard : App.Controls.SafeRenderControl
         var activeStatus = model.Status();
         var statusBrush = activeStatus switch
         {
-            PropStatus.Passed => Theme.AlertBull,
-            PropStatus.Failed or PropStatus.Breached => Theme.AlertBear,
-            PropStatus.Pending => Theme.Warning,
-            _ => Theme.TextStrong
+            PropStatus.Passed => Charting.Theme.AlertBull,
+            PropStatus.Failed or PropStatus.Breached => Charting.Theme.AlertBear,
+            PropStatus.Pending => Charting.Theme.Warning,
+            _ => Charting.Theme.TextStrong
         };
-        var title = ChartRenderer.DrawTextAndMeasure(ctx, "PROP DASHBOARD", content.X, content.Y, 15, Theme.TextStrong, true);
+        var title = ChartRenderer.DrawTextAndMeasure(ctx, "PROP DASHBOARD", content.X, content.Y, 15, Charting.Theme.TextStrong, true);
         var x = content.X + title + 12;
-        x += ChartRenderer.DrawInlineText(ctx, x, content.Y + 2, plan.Name, Theme.Accent, 10.5) + 8;
-        ChartRenderer.DrawInlineText(ctx, x, content.Y + 2, _manager.GetAccountId(), Theme.TextMuted, 10.5);
+        x += ChartRenderer.DrawInlineText(ctx, x, content.Y + 2, plan.Name, Charting.Theme.Accent, 10.5) + 8;
+        ChartRenderer.DrawInlineText(ctx, x, content.Y + 2, _manager.GetAccountId(), Charting.Theme.TextMuted, 10.5);
         // Any account without a confirmed state, including one missing from the rules, is flagged
         // as a manual balance.
         if (!(_manager.GetPropRules().Accounts.TryGetValue(_manager.GetAccountId(), out var accountState) && accountState.Confirmed))
         {
-            ChartRenderer.DrawTextRight(ctx, "MANUAL · confirm for real balance", content.Right, content.Y + 3, 11, Theme.AlertBear, true);
+            ChartRenderer.DrawTextRight(ctx, "MANUAL · confirm for real balance", content.Right, content.Y + 3, 11, Charting.Theme.AlertBear, true);
         }
         ChartRenderer.DrawTextAndMeasure(ctx, model.StatusText(), content.X, content.Y + 26, 13, statusBrush, true);
 
@@ -73,20 +73,20 @@ public sealed class AccountCard : App.Controls.SafeRenderControl
         var cardW = (content.Width - 12 * (cards - 1)) / cards;
         var cardH = 104;
         DrawCard(ctx, new Rect(content.X, gaugeY, cardW, cardH),
-            "TOTAL DRAWDOWN",
+            "PROFIT TARGET",
             CurrencyFormat.Money(model.Balance() - plan.StartBalance) + " of " + CurrencyFormat.Money(plan.ProfitTarget),
-            model.TotalDrawdownUsed() > 0 ? $"{CurrencyFormat.Money(model.TotalDrawdownUsed())}% used{CurrencyFormat.Money(model.TotalDrawdownCap())}" : "profile total cap unlimited",
+            model.TotalDrawdownUsed() > 0 ? $"{CurrencyFormat.Money(model.TotalDrawdownUsed())} used of {CurrencyFormat.Money(model.TotalDrawdownCap())}" : "profile total cap unlimited",
             Math.Clamp(model.PnlTowardTarget(), 0, 1),
-            Theme.AlertBull);
-        // This gauge shows the share of the drawdown still unused, not the share used, clamped to
-        // 0..1. A drawdown of zero divides to infinity or NaN before the clamp.
-        var total = Math.Clamp(1 - model.BalanceDrawdownFromHigh() / plan.Drawdown, 0, 1);
+            Charting.Theme.AlertBull);
+        // This gauge shows the share of the drawdown used, clamped to 0..1. A drawdown of zero
+        // divides to infinity or NaN before the clamp.
+        var total = Math.Clamp(model.BalanceDrawdownFromHigh() / plan.Drawdown, 0, 1);
         DrawCard(ctx, new Rect(content.X + cardW + 12, gaugeY, cardW, cardH),
             (plan.DrawdownType == "EOD" ? "EOD" : "TRAILING") + " DRAWDOWN",
             CurrencyFormat.Money(model.BalanceDrawdownFromHigh()) + " of " + CurrencyFormat.Money(model.DrawdownLimit()),
             model.DrawdownFloorLocked() ? "FLOOR LOCKED" : (plan.DrawdownType == "EOD" ? "cap from prior EOD balance" : "current trailing floor"),
             total,
-            total > 0.75 ? Theme.AlertBear : total > 0.5 ? Theme.Warning : Theme.Accent);
+            total > 0.75 ? Charting.Theme.AlertBear : total > 0.5 ? Charting.Theme.Warning : Charting.Theme.Accent);
         if (plan.DailyLossLimit > 0)
         {
             // Only a loss on the day fills the gauge: a day P&L of -300 against a 1000 limit gives
@@ -97,7 +97,7 @@ public sealed class AccountCard : App.Controls.SafeRenderControl
                 CurrencyFormat.Money(Math.Max(0, model.RemainingDaily())) + " left today",
                 "closed loss " + CurrencyFormat.Money(model.PnlCurrentDay()) + " of " + CurrencyFormat.Money(plan.DailyLossLimit) + " cap · $" + _manager.GetSettings().PropLockBuffer.ToString("0.#") + " cushion",
                 conservative,
-                conservative > 0.75 ? Theme.AlertBear : conservative > 0.5 ? Theme.Warning : Theme.Accent);
+                conservative > 0.75 ? Charting.Theme.AlertBear : conservative > 0.5 ? Charting.Theme.Warning : Charting.Theme.Accent);
         }
 
         string consistencyText;
@@ -118,18 +118,18 @@ public sealed class AccountCard : App.Controls.SafeRenderControl
         {
             // The figures are laid out left to right with 8px gaps and are never wrapped, so on a
             // narrow card the later ones run past the edge and are clipped.
-            infoX += ChartRenderer.DrawInlineText(ctx, infoX, infoY, text, Theme.TextMuted, 11) + 8;
+            infoX += ChartRenderer.DrawInlineText(ctx, infoX, infoY, text, Charting.Theme.TextMuted, 11) + 8;
         }
     }
 
     private static void DrawCard(DrawingContext ctx, Rect rect, string label, string value, string footer, double progress, IBrush? brush)
     {
-        ctx.DrawRectangle(ChartRenderer.PanelBrush(), Theme.Pen(Theme.Border, 1, null), rect, 10, 10);
-        ChartRenderer.DrawTextAndMeasure(ctx, label, rect.X + 16, rect.Y + 13, 11, Theme.TextMuted, false);
+        ctx.DrawRectangle(ChartRenderer.PanelBrush(), Charting.Theme.Pen(Charting.Theme.Border, 1, null), rect, 10, 10);
+        ChartRenderer.DrawTextAndMeasure(ctx, label, rect.X + 16, rect.Y + 13, 11, Charting.Theme.TextMuted, false);
         ChartRenderer.DrawTextRight(ctx, (progress * 100).ToString("0.#") + "%", rect.Right - 16, rect.Y + 13, 11, brush, true);
-        ChartRenderer.DrawTextFitted(ctx, value, rect.X + 16, rect.Y + 31, rect.Width - 32, 17, Theme.TextStrong, true);
+        ChartRenderer.DrawTextFitted(ctx, value, rect.X + 16, rect.Y + 31, rect.Width - 32, 17, Charting.Theme.TextStrong, true);
         var track = new Rect(rect.X + 16, rect.Y + 62, rect.Width - 32, 8);
-        ctx.DrawRectangle(Theme.Brush(Theme.ForegroundColor, 0.08), null, track, 4, 4);
+        ctx.DrawRectangle(Charting.Theme.Brush(Charting.Theme.ForegroundColor, 0.08), null, track, 4, 4);
         // Any positive progress draws a bar at least 8px wide, so a tiny value stays visible; zero
         // progress draws a zero-width bar.
         ctx.DrawRectangle(brush, null, new Rect(track.X, track.Y, Math.Max(progress > 0 ? 8 : 0, track.Width * progress), track.Height), 4, 4);

@@ -16,6 +16,7 @@ using Flow.Protocol;
 using Flow.Terminal;
 using Flow.Terminal.Controls;
 using Selvolor.Indicators;
+using ChartRenderer = App.Controls.ChartRenderer;
 
 namespace App.Views;
 
@@ -259,7 +260,7 @@ public sealed partial class ChartPane : SafeRenderControl
 
 	private double RoundToTick(double price)
 	{
-		return PriceRounding.RoundToTick(price, tickStep);
+		return PriceMath.A(price, tickStep);
 	}
 
 	private OrderOverlay.OrderLine? FindOrderLine(Point l)
@@ -391,7 +392,7 @@ public sealed partial class ChartPane : SafeRenderControl
 		}
 		else if (string.IsNullOrEmpty(drawing.Text))
 		{
-			GetDrawings().GetContext().GetItems().Remove(drawing);
+			GetDrawings().GetContext().GetDrawings().Remove(drawing);
 		}
 		GetDrawings().GetContext().Save();
 		InvalidateVisual();
@@ -457,7 +458,7 @@ public sealed partial class ChartPane : SafeRenderControl
 			{
 				var box = buttons[j].Box;
 				var text = buttons[j].Text;
-				context.DrawRectangle(Charting.Theme.PanelBackground(), Charting.Theme.BorderPen, box);
+				context.DrawRectangle(Charting.Theme.PanelBackground, Charting.Theme.BorderPen, box);
 				FormattedText formattedText = Charting.Theme.CreateText(text, 11.0, Charting.Theme.TextBrush, false);
 				context.DrawText(formattedText, new Point(box.X + (box.Width - formattedText.Width) / 2.0, box.Y + (box.Height - formattedText.Height) / 2.0));
 			}
@@ -696,11 +697,9 @@ public sealed partial class ChartPane : SafeRenderControl
 	{
 		Point point = e.GetPosition(this);
 		cursorPosition = point;
-		// The names are crossed: isShiftHeld holds the Control state and isCtrlHeld holds the
-		// Shift state. All later uses rely on this mapping as written.
-		isShiftHeld = e.KeyModifiers.HasFlag(KeyModifiers.Control);
-		isCtrlHeld = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
-		base.Cursor = ((draggedVp != null || FindOrderLine(point) != null) ? new Cursor(StandardCursorType.SizeNorthSouth) : (isShiftHeld ? new Cursor(StandardCursorType.Cross) : (((dragOrigin.HasValue && dragMode == 1) || IsOnPriceAxis(point)) ? new Cursor(StandardCursorType.SizeNorthSouth) : (((dragOrigin.HasValue && dragMode == 2) || IsOnTimeAxis(point)) ? new Cursor(StandardCursorType.SizeWestEast) : Cursor.Default))));
+		isShiftHeld = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
+		isCtrlHeld = e.KeyModifiers.HasFlag(KeyModifiers.Control);
+		base.Cursor = ((draggedVp != null || FindOrderLine(point) != null) ? new Cursor(StandardCursorType.SizeNorthSouth) : (isCtrlHeld ? new Cursor(StandardCursorType.Cross) : (((dragOrigin.HasValue && dragMode == 1) || IsOnPriceAxis(point)) ? new Cursor(StandardCursorType.SizeNorthSouth) : (((dragOrigin.HasValue && dragMode == 2) || IsOnTimeAxis(point)) ? new Cursor(StandardCursorType.SizeWestEast) : Cursor.Default))));
 		if (draggedVp != null || isDraggingVp)
 		{
 			if (isDraggingVp)
@@ -727,7 +726,7 @@ public sealed partial class ChartPane : SafeRenderControl
 		}
 		else
 		{
-			if (activeDrawingTool != null && !isShiftHeld && GetDrawings().IsHit(activeDrawingTool, point, defaultTool))
+			if (activeDrawingTool != null && !isCtrlHeld && GetDrawings().IsHit(activeDrawingTool, point, defaultTool))
 			{
 				base.Cursor = new Cursor(StandardCursorType.Hand);
 			}
@@ -765,7 +764,7 @@ public sealed partial class ChartPane : SafeRenderControl
 			}
 			else
 			{
-				ChartViewport? hovered = ((!isShiftHeld) ? FindVp(point, true) : null);
+				ChartViewport? hovered = ((!isCtrlHeld) ? FindVp(point, true) : null);
 				if (hovered != null)
 				{
 					Rect bounds = hovered.Bounds;

@@ -7,6 +7,9 @@ using Charting;
 using Flow.Core;
 using Flow.Core.MarketProfile;
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using Flow.Protocol;
 
 namespace App.Views;
 
@@ -73,7 +76,7 @@ public sealed class ZoomableChartView : SafeRenderControl
 
     private static void DrawTextAt(DrawingContext context, string text, double x, double y, IBrush brush, double fontSize, IBrush? box = null)
     {
-        FormattedText formatted = Theme.CreateText(text, fontSize, brush, false);
+        FormattedText formatted = Charting.Theme.CreateText(text, fontSize, brush, false);
         if (box != null)
         {
             context.FillRectangle(box, new Rect(x - 2.0, y, formatted.Width + 4.0, formatted.Height));
@@ -84,7 +87,7 @@ public sealed class ZoomableChartView : SafeRenderControl
 
     private static void DrawAxisText(DrawingContext context, string text, double x, double y)
     {
-        context.DrawText(Theme.CreateText(text, 9.5, Theme.SecondaryBrush, true), new Point(x, y - 12.0 > 0.0 ? y - 0.0 : y));
+        context.DrawText(Charting.Theme.CreateText(text, 9.5, Charting.Theme.SecondaryBrush, true), new Point(x, y - 12.0 > 0.0 ? y - 0.0 : y));
     }
 
     private static void DrawCurve(DrawingContext context, double startX, double endX, Func<double, double> yAt, IBrush brush)
@@ -102,7 +105,7 @@ public sealed class ZoomableChartView : SafeRenderControl
             figure.EndFigure(false);
         }
 
-        context.DrawGeometry(null, Theme.CreatePen(brush, 1.0, null), geometry);
+        context.DrawGeometry(null, Charting.Theme.CreatePen(brush, 1.0, null), geometry);
     }
 
     private static void DrawConnector(DrawingContext context, Point from, Point to, IBrush brush, double overshoot)
@@ -124,14 +127,14 @@ public sealed class ZoomableChartView : SafeRenderControl
             figure.EndFigure(false);
         }
 
-        context.DrawGeometry(null, Theme.CreatePen(brush, 1.0, null), geometry);
+        context.DrawGeometry(null, Charting.Theme.CreatePen(brush, 1.0, null), geometry);
     }
 
     private static void DrawArrow(DrawingContext context, double x, double fromY, double toY, IBrush brush, string label)
     {
         // Rounding and adding 0.5 puts the vertical line on a pixel centre, so it stays sharp.
         x = System.Math.Round(x) + 0.5;
-        context.DrawLine(Theme.CreatePen(brush, 1.4, null), new Point(x, fromY), new Point(x, toY));
+        context.DrawLine(Charting.Theme.CreatePen(brush, 1.4, null), new Point(x, fromY), new Point(x, toY));
         // The head's base sits 12 px back from the tip toward fromY, so the arrow points at toY.
         double direction = toY < fromY ? 1 : -1;
         var head = new StreamGeometry();
@@ -144,35 +147,35 @@ public sealed class ZoomableChartView : SafeRenderControl
         }
 
         context.DrawGeometry(brush, null, head);
-        FormattedText text = Theme.CreateText(label, 9.0, Theme.PrimaryBrush, false);
+        FormattedText text = Charting.Theme.CreateText(label, 9.0, Charting.Theme.PrimaryBrush, false);
         context.DrawText(text, new Point(x - text.Width / 2.0, (fromY + toY) / 2.0 - text.Height / 2.0));
     }
 
     private static void DrawTag(DrawingContext context, double x, double y, string text, IBrush borderBrush)
     {
-        FormattedText formatted = Theme.CreateText(text, 10.0, Theme.AccentBrush, true);
+        FormattedText formatted = Charting.Theme.CreateText(text, 10.0, Charting.Theme.AccentBrush, true);
         var box = new Rect(System.Math.Round(x) + 0.5, System.Math.Round(y - formatted.Height / 2.0 - 2.0) + 0.5, formatted.Width + 10.0, formatted.Height + 4.0);
-        context.FillRectangle(Theme.SecondaryBrush, box);
-        context.DrawRectangle(null, Theme.CreatePen(borderBrush, 1.0, null), box, 0.0, 0.0, default);
+        context.FillRectangle(Charting.Theme.SecondaryBrush, box);
+        context.DrawRectangle(null, Charting.Theme.CreatePen(borderBrush, 1.0, null), box, 0.0, 0.0, default);
         context.DrawText(formatted, new Point(box.X + 5.0, box.Y + 2.0));
     }
 
     private static void DrawBoxedText(DrawingContext context, string text, double x, double y)
     {
-        FormattedText formatted = Theme.CreateText(text, 9.5, Theme.AccentBrush, true);
-        context.FillRectangle(Theme.SecondaryBrush, new Rect(x - 3.0, y, formatted.Width + 6.0, formatted.Height + 2.0));
+        FormattedText formatted = Charting.Theme.CreateText(text, 9.5, Charting.Theme.AccentBrush, true);
+        context.FillRectangle(Charting.Theme.SecondaryBrush, new Rect(x - 3.0, y, formatted.Width + 6.0, formatted.Height + 2.0));
         context.DrawText(formatted, new Point(x, y + 1.0));
     }
 
     private static void DrawVolumeStats(DrawingContext context, double x, double y, string label, double bidVolume, double askVolume)
     {
         double total = bidVolume + askVolume;
-        DrawTextAt(context, label, x, y, Theme.PrimaryBrush, 9.5, null);
-        DrawTextAt(context, StringTable.anu() + bidVolume.ToString(StringTable.wO()), x, y + 13.0, Theme.SecondaryBrush, 9.5, null);
-        DrawTextAt(context, StringTable.anV() + askVolume.ToString(StringTable.wO()), x, y + 26.0, Theme.SecondaryBrush, 9.5, null);
+        DrawTextAt(context, label, x, y, Charting.Theme.PrimaryBrush, 9.5, null);
+        DrawTextAt(context, StringTable.anu() + bidVolume.ToString(StringTable.wO()), x, y + 13.0, Charting.Theme.SecondaryBrush, 9.5, null);
+        DrawTextAt(context, StringTable.anV() + askVolume.ToString(StringTable.wO()), x, y + 26.0, Charting.Theme.SecondaryBrush, 9.5, null);
         // A zero total shows 0% rather than NaN.
         double share = total > 0.0 ? askVolume / total * 100.0 : 0.0;
-        DrawTextAt(context, StringTable.anv() + share.ToString(StringTable.qb()) + StringTable.Qa(), x, y + 39.0, Theme.SecondaryBrush, 9.5, null);
+        DrawTextAt(context, StringTable.anv() + share.ToString(StringTable.qb()) + StringTable.Qa(), x, y + 39.0, Charting.Theme.SecondaryBrush, 9.5, null);
     }
 
     protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
@@ -245,5 +248,88 @@ public sealed class ZoomableChartView : SafeRenderControl
     {
         _hoverPoint = null;
         InvalidateVisual();
+    }
+
+    /// <summary>
+    /// The volume profile of the current instrument's trades: bid and ask volume by price, the point
+    /// of control, the value area and the last price, with the bid and ask totals below. The wheel
+    /// zooms the price range around the last price and a vertical drag pans it.
+    /// </summary>
+    protected override void DrawContent(DrawingContext context)
+    {
+        var bounds = Bounds;
+        context.FillRectangle(Charting.Theme.Bg, new Rect(bounds.Size));
+        var instrument = _tradeManager.CurrentInstrument;
+        DrawTextAt(context, instrument == null ? Title : Title + StringTable.Ct() + instrument.GetInfo().Sym, 8, 8, Charting.Theme.PrimaryBrush, 12);
+        if (instrument == null) return;
+        List<TradeTick> ticks;
+        lock (_tradeManager.GetState().SyncRoot) ticks = instrument.GetTicks().ToList();
+        if (ticks.Count == 0) return;
+        // The profile is rebuilt when trades arrive or their price extent changes; bins are whole
+        // ticks, widened so that the extent spans at most 200 of them.
+        double extent = ticks.Max(t => t.Px) - ticks.Min(t => t.Px);
+        if (_profile == null || ticks.Count != _cachedCount || extent != _cachedExtent)
+        {
+            double tick = instrument.GetInfo().TickSize > 0 ? instrument.GetInfo().TickSize : 0.01;
+            var profile = new VolumeProfile(tick * Math.Max(1, Math.Ceiling(extent / tick / 200)));
+            foreach (var t in ticks) profile.Add(t.Px, t.Qty, t.Side > 0);
+            _profile = profile;
+            _cachedCount = ticks.Count;
+            _cachedExtent = extent;
+        }
+        double reference = _profile.ReferencePrice;
+        var near = _profile.FindNearestLevel(0.01);
+        // The same half-range the drag uses: the nearest level's reach padded by 8 %, at least 1.2 %
+        // of the price, shrinking with zoom.
+        double half = Math.Max(reference * 0.012, near.HasValue ? Math.Max(near.Value.High - reference, reference - near.Value.Low) * 1.08 : reference * 0.02) / _scale;
+        double top = TopMargin + HeaderHeight, height = Math.Max(50, bounds.Height - top - BottomSummaryHeight);
+        double center = reference + _panY;
+        double width = Math.Min(MaxProfileWidth, Math.Max(40, bounds.Width - 140));
+        _layout = new ProfileLayout(_profile, top, height, center - half, center + half, width);
+        var mode = _profile.Match(reference, 0.01);
+        DrawTextAt(context, GetMatchModeLabel(mode), bounds.Width - 120, 8, Charting.Theme.SecondaryBrush, 10);
+        double x0 = 12;
+        using (context.PushClip(new Rect(0, top, bounds.Width, height)))
+        {
+            if (ShowGrid)
+                for (var i = 0; i <= 4; i++)
+                    context.DrawLine(Charting.Theme.GridPen, new Point(0, top + height * i / 4), new Point(bounds.Width, top + height * i / 4));
+            foreach (var level in _layout.Levels)
+            {
+                double yTop = _layout.Y(level.High), yBottom = _layout.Y(level.Low), h = Math.Max(1, yBottom - yTop - 1);
+                double bid = _layout.Width(level.BidVolume), ask = _layout.Width(level.AskVolume);
+                context.FillRectangle(Charting.Theme.Down, new Rect(x0, yTop, bid, h));
+                context.FillRectangle(Charting.Theme.Up, new Rect(x0 + bid, yTop, ask, h));
+            }
+            // The cumulative share of volume from the lowest band up, as a curve across the profile.
+            var levels = _profile.Levels;
+            if (levels.Count > 1 && _profile.TotalVolume > 0)
+            {
+                var cumulative = new List<(double Share, double Price)>();
+                double sum = 0;
+                foreach (var l in levels) { sum += l.Volume; cumulative.Add((sum / _profile.TotalVolume, l.High)); }
+                DrawCurve(context, x0, x0 + width, t => _layout.Y(cumulative.First(c => c.Share >= t - 1e-9).Price), Charting.Theme.SecondaryBrush);
+            }
+            if (_profile.PointOfControl is { } poc)
+            {
+                DrawTag(context, x0 + width + 8, _layout.Y(poc.Price), poc.Price.ToString(StringTable.cl()), Charting.Theme.AccentBrush);
+                DrawConnector(context, new Point(x0 + _layout.Width(poc.Volume), _layout.Y(poc.Price)), new Point(x0 + width + 8, _layout.Y(reference)), Charting.Theme.SecondaryBrush, 6);
+            }
+            if (_profile.ValueArea() is { } va)
+                DrawArrow(context, x0 + width + 90, _layout.Y(va.Low), _layout.Y(va.High), Charting.Theme.AccentBrush, (va.High - va.Low).ToString(StringTable.cl()));
+            context.DrawLine(Charting.Theme.CreatePen(Charting.Theme.PrimaryBrush, 1, new DashStyle(new double[] { 4, 3 }, 0)), new Point(0, _layout.Y(reference)), new Point(bounds.Width, _layout.Y(reference)));
+            if (ShowPriceAxis)
+                for (var i = 0; i <= 4; i++)
+                    DrawAxisText(context, (center + half - 2 * half * i / 4).ToString(StringTable.cl()), bounds.Width - 60, top + height * i / 4);
+            if (_hoverPoint is { } hover && hover.Y > top && hover.Y < top + height)
+                DrawTextAt(context, (center + half - (hover.Y - top) / height * 2 * half).ToString(StringTable.cl()), hover.X + 8, hover.Y - 6, Charting.Theme.PrimaryBrush, 9.5, Charting.Theme.SecondaryBrush);
+        }
+        if (ShowLegend && _profile.ValueArea() is { } area)
+            DrawBoxedText(context, area.Low.ToString(StringTable.cl()) + StringTable.Ct() + area.High.ToString(StringTable.cl()), bounds.Width - 220, 10);
+        double yStats = top + height + 6;
+        DrawVolumeStats(context, 12, yStats, Title, _profile.Levels.Sum(l => l.BidVolume), _profile.Levels.Sum(l => l.AskVolume));
+        if (near is { } inside) DrawVolumeStats(context, 160, yStats, GetMatchModeLabel(mode), inside.BidVolume, inside.AskVolume);
+        if (ShowTimeAxis)
+            DrawAxisText(context, DateTimeOffset.FromUnixTimeMilliseconds(ticks[0].Ts).ToLocalTime().ToString(StringTable.jF()) + StringTable.Ct() + DateTimeOffset.FromUnixTimeMilliseconds(ticks[^1].Ts).ToLocalTime().ToString(StringTable.jF()), 310, yStats + 12);
     }
 }

@@ -10,6 +10,7 @@ using Flow.Terminal;
 using Charting;
 using App.Controls;
 using App.Resources;
+using ChartRenderer = Charting.ChartRenderer;
 
 namespace App.Views;
 
@@ -108,10 +109,10 @@ public sealed class JournalCalendar : SafeRenderControl
 	/// <summary>
 	/// The fallback colours apply when the theme brush is not a solid colour brush.
 	/// </summary>
-	private static Color ProfitColor => (Theme.Profit as ISolidColorBrush)?.Color ?? Colors.LightGreen;
-	private static Color LossColor => (Theme.Loss as ISolidColorBrush)?.Color ?? Colors.HotPink;
+	private static Color ProfitColor => (Charting.Theme.Profit as ISolidColorBrush)?.Color ?? Colors.LightGreen;
+	private static Color LossColor => (Charting.Theme.Loss as ISolidColorBrush)?.Color ?? Colors.HotPink;
 
-	private static IBrush PnlBrush(double v) => v > 0 ? Theme.Profit : v < 0 ? Theme.Loss : Theme.Muted;
+	private static IBrush PnlBrush(double v) => v > 0 ? Charting.Theme.Profit : v < 0 ? Charting.Theme.Loss : Charting.Theme.Muted;
 
 	protected override void OnPointerPressed(PointerPressedEventArgs e)
 	{
@@ -153,7 +154,7 @@ public sealed class JournalCalendar : SafeRenderControl
 	protected override void DrawContent(DrawingContext dc)
 	{
 		var bounds = Bounds;
-		dc.FillRectangle(Theme.Background(), new Rect(bounds.Size), 0);
+		dc.FillRectangle(Charting.Theme.Background(), new Rect(bounds.Size), 0);
 
 		var journal = Statistics();
 		double w = bounds.Width, x = 20, content = w - 40;
@@ -162,22 +163,22 @@ public sealed class JournalCalendar : SafeRenderControl
 		double y = 16;
 		y = ChartRenderer.DrawStatCards(dc, new Rect(x, y, content, 84), new ChartRenderer.StatCard[]
 		{
-			new(StringTable.amj(), FormatMoney(summary.NetPnl()), $"{summary.TradeCount()}{StringTable.amK()}", PnlBrush(summary.NetPnl())),
-			new(StringTable.qB(), (summary.WinRate() * 100).ToString(StringTable.qb()) + StringTable.Qa(),
+			new(StringTable.amj(), FormatMoney(summary.NetPnl), $"{summary.TradeCount}{StringTable.amK()}", PnlBrush(summary.NetPnl)),
+			new(StringTable.qB(), (summary.WinRate * 100).ToString(StringTable.qb()) + StringTable.Qa(),
 				$"{journal.MaxConsecutiveWins()}{StringTable.amk()}{journal.MaxConsecutiveLosses()}{StringTable.amL()}",
-				summary.WinRate() >= 0.5 ? Theme.Profit : Theme.TextPrimary),
+				summary.WinRate >= 0.5 ? Charting.Theme.Profit : Charting.Theme.TextPrimary),
 			new(StringTable.qd(), double.IsInfinity(journal.ProfitFactor()) ? StringTable.GQ() : journal.ProfitFactor().ToString(StringTable.cl(), Invariant),
-				StringTable.aml(), journal.ProfitFactor() >= 1 ? Theme.Profit : Theme.Loss),
-			new(StringTable.amM(), FormatMoney(summary.Expectancy()), StringTable.amm(), PnlBrush(summary.Expectancy())),
-			new(StringTable.amN(), (summary.AverageR() is { } avgR ? avgR.ToString(StringTable.cr(), Invariant) + StringTable.cH() : StringTable.FV()),
-				journal.HasEdge() ? StringTable.amO() : StringTable.amn(), PnlBrush(summary.AverageR() ?? 0)),
-			new(StringTable.to(), FormatMoney(-journal.MaxDrawdown()), StringTable.amo(), journal.MaxDrawdown() > 0 ? Theme.Loss : Theme.TextPrimary),
+				StringTable.aml(), journal.ProfitFactor() >= 1 ? Charting.Theme.Profit : Charting.Theme.Loss),
+			new(StringTable.amM(), FormatMoney(summary.Expectancy), StringTable.amm(), PnlBrush(summary.Expectancy)),
+			new(StringTable.amN(), (summary.AverageR is { } avgR ? avgR.ToString(StringTable.cr(), Invariant) + StringTable.cH() : StringTable.FV()),
+				journal.HasEdge() ? StringTable.amO() : StringTable.amn(), PnlBrush(summary.AverageR ?? 0)),
+			new(StringTable.to(), FormatMoney(-journal.MaxDrawdown()), StringTable.amo(), journal.MaxDrawdown() > 0 ? Charting.Theme.Loss : Charting.Theme.TextPrimary),
 		});
 
 		y = ChartRenderer.DrawStatCards(dc, new Rect(x, y, content, 84), new ChartRenderer.StatCard[]
 		{
-			new(StringTable.amP(), FormatMoney(summary.GrossProfit()), null, Theme.Profit),
-			new(StringTable.amp(), FormatMoney(summary.GrossLoss()), null, Theme.Loss),
+			new(StringTable.amP(), FormatMoney(summary.GrossProfit()), null, Charting.Theme.Profit),
+			new(StringTable.amp(), FormatMoney(summary.GrossLoss()), null, Charting.Theme.Loss),
 			new(StringTable.amQ(), FormatMoney(journal.LargestWin()), null, PnlBrush(journal.LargestWin())),
 			new(StringTable.Ud(), FormatMoney(journal.LargestLoss()), null, PnlBrush(journal.LargestLoss())),
 			new(StringTable.amq(), FormatDuration(journal.AverageTrade()), null, null),
@@ -211,16 +212,16 @@ public sealed class JournalCalendar : SafeRenderControl
 			// of the final equity value.
 			var eq = journal.EquityCurve.Select(p => p.Item2).Prepend(0).ToList();
 			ChartRenderer.DrawLineChart(dc, eqRect,
-				new[] { new ChartRenderer.ChartSeries(eq, eq[^1] >= 0 ? Theme.Profit : Theme.Loss, true, 1.8, null, false) },
+				new[] { new ChartRenderer.ChartSeries(eq, eq[^1] >= 0 ? Charting.Theme.Profit : Charting.Theme.Loss, true, 1.8, null, false) },
 				StringTable.wO(), null, null, true, null, null, true);
 
 			var perf = ChartRenderer.DrawCard(dc, new Rect(x + plotW + 12, y, plotW, plotH), StringTable.amX(), StringTable.amx());
 			ChartRenderer.DrawColumnChart(dc, perf, journal.ByHour()
-				.Select(d => (d.Key().Length > 3 && d.Key().EndsWith(StringTable.aCH()) ? d.Key().Substring(0, 2) : d.Key(), d.NetPnl(), FormatCompact(d.NetPnl())))
-				.ToList(), Theme.Profit, Theme.Loss);
+				.Select(d => (d.Key.Length > 3 && d.Key.EndsWith(StringTable.aCH()) ? d.Key.Substring(0, 2) : d.Key, d.NetPnl, FormatCompact(d.NetPnl)))
+				.ToList(), Charting.Theme.Profit, Charting.Theme.Loss);
 
 			var codes = ChartRenderer.DrawCard(dc, new Rect(x + (plotW + 12) * 2, y, plotW, plotH), StringTable.amY(), null);
-			ChartRenderer.DrawColumnChart(dc, codes, journal.ByDayOfWeek().Select(d => (d.Key(), d.NetPnl(), FormatCompact(d.NetPnl()))).ToList(), Theme.Profit, Theme.Loss);
+			ChartRenderer.DrawColumnChart(dc, codes, journal.ByDayOfWeek().Select(d => (d.Key, d.NetPnl, FormatCompact(d.NetPnl))).ToList(), Charting.Theme.Profit, Charting.Theme.Loss);
 
 			y += plotH + 12;
 			double halfW = (content - 12) / 2;
@@ -287,7 +288,7 @@ public sealed class JournalCalendar : SafeRenderControl
 		double left = panel.X, top = panel.Y;
 
 		_prevRect = new Rect(left, top, 28, 28);
-		var title = ChartRenderer.CreateText(_month.ToString(StringTable.aNC(), Invariant), 16, Theme.TextPrimary, true);
+		var title = ChartRenderer.CreateText(_month.ToString(StringTable.aNC(), Invariant), 16, Charting.Theme.TextPrimary, true);
 		// The next button sits after the measured month title, so the button rectangles move with
 		// the title's width. The hit rectangles are stored before drawing so that clicks match
 		// what is drawn.
@@ -297,8 +298,8 @@ public sealed class JournalCalendar : SafeRenderControl
 		// Кнопки — одинаковые по высоте и краям карточки.
 		foreach (var (btn, label) in new[] { (_prevRect, StringTable.aNc()), (_nextRect, StringTable.aND()), (_todayRect, StringTable.HM()) })
 		{
-			dc.DrawRectangle(Theme.WithAlpha(Theme.ForegroundColor, 0.06), null, btn, 6, 6);
-			var ft = ChartRenderer.CreateText(label, label.Length == 1 ? 15 : 11.5, Theme.TextPrimary, true);
+			dc.DrawRectangle(Charting.Theme.WithAlpha(Charting.Theme.ForegroundColor, 0.06), null, btn, 6, 6);
+			var ft = ChartRenderer.CreateText(label, label.Length == 1 ? 15 : 11.5, Charting.Theme.TextPrimary, true);
 			dc.DrawText(ft, new Point(btn.X + (btn.Width - ft.Width) / 2, btn.Y + (btn.Height - ft.Height) / 2 - (label.Length == 1 ? 1 : 0)));
 		}
 
@@ -311,7 +312,7 @@ public sealed class JournalCalendar : SafeRenderControl
 		string[] dows = { StringTable.Dp(), StringTable.DQ(), StringTable.Dq(), StringTable.DR(), StringTable.Dr(), StringTable.DS(), StringTable.Ds(), StringTable.HN() };
 		// Eight columns: seven weekdays plus a weekly total column.
 		double cellW = panel.Width / 8;
-		for (int i = 0; i < 8; i++) ChartRenderer.DrawTextAndMeasure(dc, dows[i], left + i * cellW + 8, top, 10.5, Theme.Muted, true);
+		for (int i = 0; i < 8; i++) ChartRenderer.DrawTextAndMeasure(dc, dows[i], left + i * cellW + 8, top, 10.5, Charting.Theme.Muted, true);
 		top += 22;
 
 		// Colour intensity is relative to the largest absolute day P&L this month, with a floor of
@@ -335,10 +336,10 @@ public sealed class JournalCalendar : SafeRenderControl
 				bool hovered = _hoverPoint is { } hp && cell.Contains(hp) && inMonth;
 
 				var fill = inMonth && info.Item2 > 0
-					? Theme.WithAlpha(info.Item1 >= 0 ? ProfitColor : LossColor, 0.14 + 0.42 * Math.Clamp(Math.Abs(info.Item1) / scale, 0.12, 1))
-					: Theme.WithAlpha(Theme.ForegroundColor, inMonth ? (hovered ? 0.07 : 0.03) : 0.01);
+					? Charting.Theme.WithAlpha(info.Item1 >= 0 ? ProfitColor : LossColor, 0.14 + 0.42 * Math.Clamp(Math.Abs(info.Item1) / scale, 0.12, 1))
+					: Charting.Theme.WithAlpha(Charting.Theme.ForegroundColor, inMonth ? (hovered ? 0.07 : 0.03) : 0.01);
 				dc.DrawRectangle(fill,
-					_repeatDay == day ? Theme.CreatePen(Theme.TextPrimary, 1.5, null) : day == DateTime.Today ? Theme.CreatePen(Theme.Accent, 1.5, null) : null, cell, 7, 7);
+					_repeatDay == day ? Charting.Theme.CreatePen(Charting.Theme.TextPrimary, 1.5, null) : day == DateTime.Today ? Charting.Theme.CreatePen(Charting.Theme.Accent, 1.5, null) : null, cell, 7, 7);
 
 				// Weekly totals include only in-month days, so the first and last rows leave out
 				// neighbouring-month days.
@@ -348,22 +349,22 @@ public sealed class JournalCalendar : SafeRenderControl
 					weekTrades += info.Item2;
 				}
 
-				ChartRenderer.DrawTextAndMeasure(dc, day.Day.ToString(Invariant), cell.X + 7, cell.Y + 5, 10.5, inMonth ? Theme.Muted : Theme.Faint, false);
+				ChartRenderer.DrawTextAndMeasure(dc, day.Day.ToString(Invariant), cell.X + 7, cell.Y + 5, 10.5, inMonth ? Charting.Theme.Muted : Charting.Theme.Faint, false);
 
 				if (inMonth && info.Item2 > 0)
 				{
-					ChartRenderer.DrawTextCenter(dc, FormatCompact(info.Item1), cell.X + cell.Width / 2, cell.Y + 24, cellW > 90 ? 13 : 11, Theme.TextPrimary, true);
+					ChartRenderer.DrawTextCenter(dc, FormatCompact(info.Item1), cell.X + cell.Width / 2, cell.Y + 24, cellW > 90 ? 13 : 11, Charting.Theme.TextPrimary, true);
 					// Win percentage uses integer division by the trade count; the guard above
 					// keeps that count above zero.
 					ChartRenderer.DrawTextCenter(dc, $"{info.Item2}{StringTable.aNE()}{info.Item3 * 100 / info.Item2}{StringTable.Qa()}",
-						cell.X + cell.Width / 2, cell.Y + 44, 10, Theme.WithAlpha(Theme.ForegroundColor, 0.7), false);
+						cell.X + cell.Width / 2, cell.Y + 44, 10, Charting.Theme.WithAlpha(Charting.Theme.ForegroundColor, 0.7), false);
 				}
 
 				if (inMonth) _hits.Add((cell, day));
 			}
 
 			var weekCell = new Rect(left + 7 * cellW + 2, top + row * cellH + 2, cellW - 4, cellH - 4);
-			dc.DrawRectangle(Theme.WithAlpha(Theme.AccentColor, 0.07), null, weekCell, 7, 7);
+			dc.DrawRectangle(Charting.Theme.WithAlpha(Charting.Theme.AccentColor, 0.07), null, weekCell, 7, 7);
 			ChartRenderer.DrawTextAndMeasure(dc, $"{StringTable.aNe()}{row + 1}", weekCell.X + 7, weekCell.Y + 5, 10, ChartRenderer.SecondaryTextBrush(), false);
 
 			if (weekTrades > 0)
@@ -396,12 +397,12 @@ public sealed class JournalCalendar : SafeRenderControl
 		var rows = day.Select(x => new ChartRenderer.TableCell[]
 		{
 			new(x.Time.ToString(StringTable.JT(), Invariant), ChartRenderer.SecondaryTextBrush(), false, null),
-			new(x.Side == StringTable.cp() ? StringTable.aIU() : StringTable.aIu(), null, false, x.Side == StringTable.cp() ? Theme.Buy : Theme.Sell),
+			new(x.Side == StringTable.cp() ? StringTable.aIU() : StringTable.aIu(), null, false, x.Side == StringTable.cp() ? Charting.Theme.Buy : Charting.Theme.Sell),
 			new(TradeManager.NormalizeSymbol(x.Sym), null, false, null),
 			new(x.Qty.ToString(StringTable.cM(), Invariant), null, false, null),
-			new(x.Entry.ToString(StringTable.cL(), Invariant) + StringTable.cq() + x.Exit.ToString(StringTable.cL(), Invariant), Theme.Muted, false, null),
+			new(x.Entry.ToString(StringTable.cL(), Invariant) + StringTable.cq() + x.Exit.ToString(StringTable.cL(), Invariant), Charting.Theme.Muted, false, null),
 			new(FormatMoney(x.Pnl), PnlBrush(x.Pnl), true, null),
-			new(x.Setup, Theme.Muted, false, null),
+			new(x.Setup, Charting.Theme.Muted, false, null),
 		}).ToList();
 
 		// The header and total are drawn before this check, so an empty day still shows its date
@@ -442,12 +443,12 @@ public sealed class JournalCalendar : SafeRenderControl
 
 		var cells = rows.Take(12).Select(x => new ChartRenderer.TableCell[]
 		{
-			new(x.Key(), null, false, null),
-			new(x.TradeCount().ToString(), null, false, null),
-			new((x.WinRate() * 100).ToString(StringTable.cM()) + StringTable.Qa(), x.WinRate() >= 0.5 ? Theme.Profit : Theme.TextPrimary, false, null),
-			new(CurrencyFormat.Format(x.NetPnl()), PnlBrush(x.NetPnl()), true, null),
-			new(CurrencyFormat.Format(x.Expectancy()), PnlBrush(x.Expectancy()), false, null),
-			new((x.AverageR() is { } avgR ? avgR.ToString(StringTable.cr(), Invariant) + StringTable.cH() : StringTable.FV()), PnlBrush(x.AverageR() ?? 0), false, null),
+			new(x.Key, null, false, null),
+			new(x.TradeCount.ToString(), null, false, null),
+			new((x.WinRate * 100).ToString(StringTable.cM()) + StringTable.Qa(), x.WinRate >= 0.5 ? Charting.Theme.Profit : Charting.Theme.TextPrimary, false, null),
+			new(CurrencyFormat.Format(x.NetPnl), PnlBrush(x.NetPnl), true, null),
+			new(CurrencyFormat.Format(x.Expectancy), PnlBrush(x.Expectancy), false, null),
+			new((x.AverageR is { } avgR ? avgR.ToString(StringTable.cr(), Invariant) + StringTable.cH() : StringTable.FV()), PnlBrush(x.AverageR ?? 0), false, null),
 		}).ToList();
 
 		ChartRenderer.DrawStackedBarTable(dc, titleRect, new ChartRenderer.StackSegment[]

@@ -5,6 +5,7 @@ using Avalonia.Media;
 using App.Controls;
 using App.Resources;
 using Charting;
+using ChartRenderer = Charting.ChartRenderer;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -89,7 +90,7 @@ public sealed partial class MacroDashboard : SafeRenderControl
             StringTable.aIP() + report.GetName() + StringTable.aIp() + last.GetDate().ToString(StringTable.adG()) + StringTable.aIQ(), selectedCode);
         var brushes = new IBrush[]
         {
-            Theme.Text, Theme.Accent, Theme.Foreground, Theme.Alert
+            Charting.Theme.Text, Charting.Theme.Accent, Charting.Theme.Foreground, Charting.Theme.Alert
         };
         var cards = new List<ChartRenderer.StatCard>
         {
@@ -151,9 +152,9 @@ public sealed partial class MacroDashboard : SafeRenderControl
                     change >= 0 ? ChartRenderer.AccentBrush() : ChartRenderer.MutedBrush(), false, null),
                 new(percentile.ToString(StringTable.cM()) + StringTable.Qa(),
                     percentile is >= 90 or <= 10
-                        ? Theme.Alert : Theme.Foreground, false, null),
+                        ? Charting.Theme.Alert : Charting.Theme.Foreground, false, null),
                 new(ChartRenderer.FormatSignedValue(last.GetOpenInterest() > 0 ? net / last.GetOpenInterest() * 100 : 0,
-                    StringTable.qb()) + StringTable.Qa(), Theme.Text, false, null)
+                    StringTable.qb()) + StringTable.Qa(), Charting.Theme.Text, false, null)
             ]);
         }
         ChartRenderer.DrawStackedBarTable(context, table,
@@ -170,8 +171,8 @@ public sealed partial class MacroDashboard : SafeRenderControl
         // The rectangle is recorded on every draw so a press outside it can end text entry; only
         // one input is drawn per tab, so this always holds the current one.
         inputRect = rect;
-        context.DrawRectangle(Theme.InputBackground, Theme.Pen(IsActive
-            ? Theme.Accent : Theme.Border, 1, null), rect, 8, 8);
+        context.DrawRectangle(Charting.Theme.InputBackground, Charting.Theme.Pen(IsActive
+            ? Charting.Theme.Accent : Charting.Theme.Border, 1, null), rect, 8, 8);
         // While active the value is shown with a trailing marker even when empty, so the
         // placeholder appears only when the box is both empty and inactive.
         var text = value.Length > 0 || IsActive
@@ -180,7 +181,7 @@ public sealed partial class MacroDashboard : SafeRenderControl
             rect.Y + (rect.Height - 16) / 2,
             12.5,
             value.Length > 0 || IsActive
-                ? Theme.Foreground : ChartRenderer.SecondaryTextBrush(), false);
+                ? Charting.Theme.Foreground : ChartRenderer.SecondaryTextBrush(), false);
         // Hit targets are added during drawing, so a press acts on whatever was drawn last.
         hitTargets.Add((rect, ActivateInput));
     }
@@ -217,7 +218,7 @@ public sealed partial class MacroDashboard : SafeRenderControl
             return;
         }
         ChartRenderer.DrawTextAndMeasure(context, fund.GetName() + StringTable.hp() + fund.GetTicker(), area.X + 276,
-            top - 42, 13, Theme.Foreground, true);
+            top - 42, 13, Charting.Theme.Foreground, true);
         ChartRenderer.DrawTextAndMeasure(context, fund.GetFilerName() + StringTable.aJl() +
             fund.GetPeriodDate().ToString(StringTable.adG()) + StringTable.aJM()
             + fund.GetFiledDate().ToString(StringTable.adG()), area.X + 276,
@@ -228,7 +229,7 @@ public sealed partial class MacroDashboard : SafeRenderControl
         var cards = new List<ChartRenderer.StatCard>
         {
             new(StringTable.aJm(), FormatMoney(fund.GetNetAssets()),
-                StringTable.aJN() + FormatMoney(fund.GetTotalAssets()), Theme.Accent),
+                StringTable.aJN() + FormatMoney(fund.GetTotalAssets()), Charting.Theme.Accent),
             new(StringTable.aJn(),
                 fund.GetHoldings().Count.ToString(StringTable.PO()),
                 StringTable.aJO() + topTen.ToString(StringTable.qb()) +
@@ -381,12 +382,12 @@ public sealed partial class MacroDashboard : SafeRenderControl
             // Selection is compared by id, so a reloaded list still highlights the same filer.
             var selected = selectedFiler?.GetId() == filer.GetId();
             var hovered = hoverPoint is { } point && row.Contains(point);
-            if (selected) context.DrawRectangle(Theme.Selection, null, row, 6, 6);
-            else if (hovered) context.DrawRectangle(Theme.WithOpacity(Theme.Hover, 0.05), null,
+            if (selected) context.DrawRectangle(Charting.Theme.Selection, null, row, 6, 6);
+            else if (hovered) context.DrawRectangle(Charting.Theme.WithOpacity(Charting.Theme.Hover, 0.05), null,
                 row, 6, 6);
             ChartRenderer.DrawTextFitted(context, filer.GetName(), row.X + 10, row.Y + 5,
                 row.Width - 20, 11.5,
-                selected ? Theme.Foreground : Theme.Text, selected);
+                selected ? Charting.Theme.Foreground : Charting.Theme.Text, selected);
             hitTargets.Add((row, SelectFiler));
             // The local function captures this iteration's filer, so each row's target selects its
             // own entry; selecting resets the holdings table to its top.
@@ -419,14 +420,14 @@ public sealed partial class MacroDashboard : SafeRenderControl
         ChartRenderer.DrawTextFitted(context, selectedFiler.GetName() + StringTable.aJy() +
             selectedFiler.GetPeriodDate().ToString(StringTable.adG()) + StringTable.aJM() +
             selectedFiler.GetFiledDate().ToString(StringTable.adG()),
-            detail.X, detail.Y, detail.Width, 12, Theme.Text, false);
+            detail.X, detail.Y, detail.Width, 12, Charting.Theme.Text, false);
         var cardsBottom = ChartRenderer.DrawStatCards(context, new Rect(detail.X, detail.Y + 22,
             detail.Width, 84),
         [
             new(StringTable.aJU(),
                 FormatMoney(summary.GetValue()),
                 (summary.GetPreviousValue() > 0 ? summary.GetValue() / summary.GetPreviousValue() * 100
-                    : 0).ToString(StringTable.cM()) + StringTable.aJZ(), Theme.Accent),
+                    : 0).ToString(StringTable.cM()) + StringTable.aJZ(), Charting.Theme.Accent),
             new(StringTable.aJz(), summary.GetPositionCount().ToString(),
                 StringTable.ajA() + summary.GetNewCount(), null),
             new(StringTable.aja(), (summary.GetConcentration() * 100).ToString(StringTable.cl())
@@ -439,11 +440,11 @@ public sealed partial class MacroDashboard : SafeRenderControl
                 StringTable.ajc() + summary.GetOptionsNotional().ToString(StringTable.qb())
                 + StringTable.Qa(),
                 summary.GetOptionsShare() > 5 || summary.GetOptionsNotional() > 10
-                    ? Theme.Alert : Theme.Foreground),
+                    ? Charting.Theme.Alert : Charting.Theme.Foreground),
             new(StringTable.ajD(), summary.GetTurnover().ToString(StringTable.qb())
                 + StringTable.Qa(), StringTable.ajd(),
                 summary.GetTurnover() > 10
-                    ? Theme.Alert : Theme.Foreground)
+                    ? Charting.Theme.Alert : Charting.Theme.Foreground)
         ]);
         var chartHeight = 196;
         var chartWidth = (detail.Width - 24) / 3;
@@ -488,18 +489,18 @@ public sealed partial class MacroDashboard : SafeRenderControl
         // Options and new positions take the alert colour first; otherwise a known price ratio
         // below 1 takes the caution colour.
         IBrush brush = FundFilings.IsOption(position.GetPutCall()) || position.IsNew()
-            ? Theme.Alert
+            ? Charting.Theme.Alert
             : !double.IsNaN(position.GetPriceRatio()) && position.GetPriceRatio() < 1
-                ? Theme.Caution
-                : Theme.Foreground;
+                ? Charting.Theme.Caution
+                : Charting.Theme.Foreground;
         return
         [
             new(position.GetRank().ToString(), ChartRenderer.SecondaryTextBrush(), false, null),
             new(position.GetIssuer(), brush, false, null),
-            new(position.GetTitle(), Theme.Text, false, null),
-            new(position.GetShares() + StringTable.le() + position.GetShareType(), Theme.Text, false, null),
+            new(position.GetTitle(), Charting.Theme.Text, false, null),
+            new(position.GetShares() + StringTable.le() + position.GetShareType(), Charting.Theme.Text, false, null),
             new((position.GetValue() / 1e6).ToString(StringTable.qb()) + StringTable.aBS(),
-                Theme.Foreground, true, null),
+                Charting.Theme.Foreground, true, null),
             new((position.GetWeight() * 100).ToString(StringTable.cl()) + StringTable.Qa(), null, false, null),
             new(double.IsNaN(position.GetPriceRatio())
                 ? StringTable.FV()
@@ -509,7 +510,7 @@ public sealed partial class MacroDashboard : SafeRenderControl
                 : (position.GetChange() * 100).ToString(StringTable.cM()) + StringTable.Qa(), null, false, null),
             new(position.GetFirstSeen() == default ? StringTable.E()
                 : position.GetFirstSeen()
-                .ToString(StringTable.ahA()), Theme.Text, false, null),
+                .ToString(StringTable.ahA()), Charting.Theme.Text, false, null),
             new(FundFilings.PutCallLabel(position.GetPutCall())
                 + (position.IsNew() ? StringTable.StringAt4542() : StringTable.E())
                 + (position.IsIncreased()

@@ -131,7 +131,7 @@ public sealed class MarketChart : SafeRenderControl
             c.DrawRectangle(null, Charting.Theme.GridPen, pill);
             c.DrawText(label, new Point(pill.X + 6, pill.Y + 2));
             var captured = tenor;
-            // Hit rectangles are appended on every draw and never cleared in this class.
+            // Hit rectangles are appended on every draw and cleared when a draw starts.
             // OnPointerPressed acts on the first match it finds.
             _hits.Add((pill, () => _selectedIvTenor = captured));
             tenorX = pill.Right + 4;
@@ -311,6 +311,40 @@ public sealed class MarketChart : SafeRenderControl
         // Samples are assumed to be in time order: minTs and maxTs come from the first and last
         // samples, not from a search.
         double TimeX(long ts) => rect.X + 60 + (ts - minTs) / (double)(maxTs - minTs) * (rect.Width - 140);
+    }
+
+    /// <summary>Refreshes after the options window changed.</summary>
+    public void B() => Reset();
+
+    /// <summary>
+    /// The first market mode shows the chain, the second the exposure by strike and the third the
+    /// volatility history; the other two show the exposure above the history.
+    /// </summary>
+    protected override void DrawContent(DrawingContext c)
+    {
+        _hits.Clear();
+        var area = new Rect(Bounds.Size).Deflate(8);
+        c.FillRectangle(Charting.Theme.Bg, new Rect(Bounds.Size));
+        if (_timeframe == StringTable.dW())
+        {
+            DrawHistory(c, area);
+            return;
+        }
+        var chain = _trades.GetPnl().GetChain(Symbol);
+        if (chain == null)
+        {
+            CurrencyFormat.Text(c, Symbol + StringTable.Ct() + (MarketDataClient.IsLoading("options/" + Uri.EscapeDataString(Symbol)) ? StringTable.aFN() : MarketDataClient.LastError ?? StringTable.FV()), area.X + 12, area.Y + 12, Charting.Theme.Text, 11);
+            return;
+        }
+        if (_timeframe == StringTable.dT())
+            DrawChain(c, area, chain, chain.Legs);
+        else if (_timeframe == StringTable.du())
+            DrawVol(c, area, chain, chain.Legs);
+        else
+        {
+            DrawVol(c, new Rect(area.X, area.Y, area.Width, area.Height * 0.55), chain, chain.Legs);
+            DrawHistory(c, new Rect(area.X, area.Y + area.Height * 0.55, area.Width, area.Height * 0.45));
+        }
     }
 
     protected override void OnPointerPressed(PointerPressedEventArgs e)

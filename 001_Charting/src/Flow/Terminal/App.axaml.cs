@@ -20,6 +20,33 @@ public partial class App : Application
         AvaloniaXamlLoader.Load(this);
     }
 
+    /// <summary>
+    /// Creates the trading session and the main window from the saved settings and shows the
+    /// splash, which hands over to the main window. A refused trial check shows its message instead.
+    /// </summary>
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            if (TrialGuard.ExpiryDate != null && TrialGuard.CheckStatus() is string refusal)
+            {
+                var message = TrialGuard.CreateMessageWindow(refusal);
+                message.Closed += (_, _) => desktop.Shutdown();
+                desktop.MainWindow = message;
+            }
+            else
+            {
+                var manager = new TradeManager();
+                ApplyStyle(manager.GetSettings().UiStyle);
+                var main = new MainWindow3(manager);
+                Launch(desktop, main);
+                if (Program.outputPath != null && Program.Mode == global::App.Resources.StringTable.splash())
+                    _ = SelfShot((StartupWindow)desktop.MainWindow, Program.outputPath);
+            }
+        }
+        base.OnFrameworkInitializationCompleted();
+    }
+
     public static void ApplyStyle(string style)
     {
         Theme.Apply(style);
@@ -40,7 +67,7 @@ public partial class App : Application
     /// </summary>
     private static void Launch(IClassicDesktopStyleApplicationLifetime desktop, MainWindow3 main, bool show = false)
     {
-        var splash = new StartupWindow(main, main.HostContext());
+        var splash = new StartupWindow(main, main.HostContext);
         splash.SetReadyHandler(() =>
         {
             desktop.MainWindow = main;

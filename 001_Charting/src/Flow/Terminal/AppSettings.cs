@@ -453,9 +453,9 @@ public sealed class AppSettings
                 s.OptionsView = StringTable.aM();
             foreach (var desk in s.Desks)
             {
-                var view = desk.b();
+                var view = desk.Content;
                 if (view != StringTable.aM() && view != StringTable.am())
-                    desk.b(StringTable.aM());
+                    desk.Content = StringTable.aM();
             }
             s.StyleVersion = 8;
             if (File.Exists(path)) { try { s.Save(); } catch { } }

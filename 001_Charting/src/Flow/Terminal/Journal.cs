@@ -38,7 +38,14 @@ namespace Charting {
         readonly string folderPath;
         public string FolderPath => folderPath;
         readonly System.Collections.Generic.List<Flow.Terminal.JournalEntry> entries=new System.Collections.Generic.List<Flow.Terminal.JournalEntry>();
-        public System.Collections.Generic.List<Flow.Terminal.JournalEntry> Entries => entries;
+        public System.Collections.Generic.List<Flow.Terminal.JournalEntry> Entries() => entries;
+        public System.Collections.Generic.List<Flow.Terminal.JournalEntry> GetEntries() => entries;
+        public System.Collections.Generic.List<Flow.Terminal.JournalEntry> a() => entries;
+        public string GetFolderPath() => folderPath;
+        public string GetFilePath() => System.IO.Path.Combine(folderPath,StringTable.cI());
+        /// <summary>The journal folder (opened in the file browser).</summary>
+        public string A() => folderPath;
+        public void A(Flow.Terminal.JournalEntry entry) => Append(entry);
         static readonly System.Text.Json.JsonSerializerOptions JsonOptions=new System.Text.Json.JsonSerializerOptions{WriteIndented=false};
 
         public JournalStore(string folder=null) {
@@ -49,14 +56,14 @@ namespace Charting {
             if(System.IO.File.Exists(jsonPath)) {
                 foreach(string line in System.IO.File.ReadAllLines(jsonPath)) {
                     // Each line is parsed alone, so one bad line skips only that entry.
-                    try { Flow.Terminal.JournalEntry entry=System.Text.Json.JsonSerializer.Deserialize<Flow.Terminal.JournalEntry>(line); if(entry!=null)Entries.Add(entry); } catch { }
+                    try { Flow.Terminal.JournalEntry entry=System.Text.Json.JsonSerializer.Deserialize<Flow.Terminal.JournalEntry>(line); if(entry!=null)entries.Add(entry); } catch { }
                 }
             }
         }
         public void Append(Flow.Terminal.JournalEntry entry) {
             // The entry goes into memory before the files are written. If a write throws, memory
             // and disk can differ.
-            Entries.Add(entry);
+            entries.Add(entry);
             System.IO.File.AppendAllText(System.IO.Path.Combine(FolderPath,StringTable.cI()),System.Text.Json.JsonSerializer.Serialize(entry,JsonOptions)+StringTable.ci());
             string csvPath=System.IO.Path.Combine(FolderPath,StringTable.cJ());
             // The header is written only when the CSV is new.

@@ -97,6 +97,9 @@ namespace Selvolor.Indicators
         public DateTime TimeNy(int i) =>
             TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(Time[i]), Ny).DateTime;
 
+        /// <summary>True on the first bar and on each bar whose New-York date differs from the bar before.</summary>
+        public bool IsNewSession(int i) => i == 0 || TimeNy(i).Date != TimeNy(i - 1).Date;
+
         static readonly TimeZoneInfo Ny = FindNy();
         static TimeZoneInfo FindNy()
         {

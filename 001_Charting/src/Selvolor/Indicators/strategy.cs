@@ -103,4 +103,7 @@ public abstract class Strategy : Indicator
     }
 
     protected Bars Bars { get; private set; } = new Bars();
+
+    /// <summary>The simulated account the script trades in; the runner feeds it prices.</summary>
+    internal Broker Broker { get; } = new Broker();
 }
