@@ -102,8 +102,8 @@ namespace Analysis
         public static int FindBreakoutIndex(IReadOnlyList<Bar> bars, Swing swing)
         {
             // Searches only bars after the swing ends; -1 means no later bar reached its extreme.
-            for (var index = swing.EndIndex + 1; index < bars.Count; index++)
-                if (swing.Direction > 0 ? bars[index].High >= swing.ExtremePrice : bars[index].Low <= swing.ExtremePrice) return index;
+            for (var index = swing.EndIndex() + 1; index < bars.Count; index++)
+                if (swing.Direction() > 0 ? bars[index].High >= swing.ExtremePrice : bars[index].Low <= swing.ExtremePrice) return index;
             return -1;
         }
 
@@ -147,7 +147,7 @@ namespace Analysis
         }
 
         public static List<double> SortedSwingSizes(IEnumerable<Swing> swings, int direction)
-            => swings.Where(swing => swing.IsClosed && swing.Direction == direction && !double.IsNaN(swing.Size)).Select(swing => swing.Size).OrderBy(size => size).ToList();
+            => swings.Where(swing => swing.IsClosed && swing.Direction() == direction && !double.IsNaN(swing.Size)).Select(swing => swing.Size).OrderBy(size => size).ToList();
 
         public static double ShareOfSwingsAtLeast(IReadOnlyList<Swing> swings, int direction, int minBars)
         {
@@ -155,7 +155,7 @@ namespace Analysis
             var matching = 0;
             foreach (var swing in swings)
             {
-                if (!swing.IsClosed || swing.Direction != direction) continue;
+                if (!swing.IsClosed || swing.Direction() != direction) continue;
                 total++;
                 if (swing.Duration >= minBars) matching++;
             }
@@ -207,8 +207,8 @@ namespace Analysis
         {
             var clusters = new List<ClusterLevel>();
             if (!(range > 0) || !(price > 0)) return clusters;
-            var maxGap = 0.15 * range;
-            var maxSpan = 0.4 * range;
+            var maxGap = RangeGapRatio * range;
+            var maxSpan = RangeSpanRatio * range;
             foreach (var direction in new[] { 1, -1 })
             {
                 // Extremes equal to the price go to the upper side. Swings of both directions are
@@ -255,7 +255,7 @@ namespace Analysis
         }
     }
 
-    public readonly record struct Band(double Upper, double Lower, bool IsBullish);
+    public readonly record struct Band(double Share, double Price, bool IsBullish);
 
-    public readonly record struct Snapshot(double Price, long Timestamp, bool IsLong, bool IsClosed, int Bars);
+    public readonly record struct Snapshot(double Price, long Timestamp, bool IsLong, bool IsOpen, int Bars);
 }

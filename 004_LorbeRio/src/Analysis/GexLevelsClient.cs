@@ -30,10 +30,13 @@ internal static class GexLevelsClient
 
     // önbellek güncellendiğinde tetiklenir; arka plan thread'inden çağrılır
     public static event Action? Changed;
+    public static void AddChangedHandler(Action handler) => Changed += handler;
+    public static void RemoveChangedHandler(Action handler) => Changed -= handler;
 
     static HttpClient CreateClient() => new()
     {
-        BaseAddress = new Uri(StringTable.GetText070()),
+        // GEX_LEVELS_URL points the client at a levels service of the user's choice (the loopback stand-in).
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("GEX_LEVELS_URL") ?? StringTable.GetText070()),
         Timeout = TimeSpan.FromSeconds(30),
         DefaultRequestHeaders = { UserAgent = { new ProductInfoHeaderValue(StringTable.GetText071(), StringTable.GetText072()) } },
     };
@@ -90,7 +93,7 @@ internal static class GexLevelsClient
             return (null, StringTable.GetText075());
 
         var şimdi = DateTime.UtcNow;
-        var giriş = LevelsCache.TryGetValue(symbol, out var mevcut)
+        (DateTime FetchedUtc, GexLevels? Levels, string Error, bool Fetching) giriş = LevelsCache.TryGetValue(symbol, out var mevcut)
             ? mevcut
             : (default(DateTime), (GexLevels?)null, StringTable.GetText038(), false);
 
@@ -142,14 +145,14 @@ internal static class GexLevelsClient
     /// istenen anahtarın sayısal değerini önbellekten döner; API anahtarı ya da
     /// istenen anahtar boşsa 0 döner. kayıt 60 saniyeden eskiyse yenilenir
     /// </summary>
-    public static (double Deger, string Hata) GetLevelValue(string key, string apiKey)
+    public static (double Deger, string Dayanak) GetLevelValue(string key, string apiKey)
     {
         SetApiKey(apiKey);
         if (_apiKey.Length == 0 || string.IsNullOrEmpty(key))
             return (0, StringTable.GetText038());
 
         var şimdi = DateTime.UtcNow;
-        var giriş = ValueCache.TryGetValue(key, out var mevcut)
+        (DateTime FetchedUtc, double Value, string Error, bool Fetching) giriş = ValueCache.TryGetValue(key, out var mevcut)
             ? mevcut
             : (default(DateTime), 0d, StringTable.GetText038(), false);
 
@@ -160,7 +163,7 @@ internal static class GexLevelsClient
             {
                 var deger = giriş.Value;
                 // Unlike GetLevels, a failed or rejected fetch keeps both the old value and the
-                // old error, because the catch below is empty.
+                // old underlying the value was given for, because the catch below is empty.
                 var hata = giriş.Error;
                 try
                 {

@@ -264,7 +264,7 @@ public sealed class SelvolorBridge : Indicator
             }
             // Trades are sorted by time because ticks from several cumulative trades can
             // interleave.
-            list.Sort((a, b) => a.Time().CompareTo(b.Time()));
+            list.Sort((a, b) => a.Time.CompareTo(b.Time));
         }
         catch (Exception ex) { BridgeRegistry.Log(StringTable.GetText101() + ex.Message); }
         tcs.TrySetResult(list);

@@ -344,7 +344,7 @@ public sealed class SelvolorWaveClusters : Indicator
             DrawDensity(context, f, plot, Y);
         }
         DrawBands(context, f, plot, Y, used);
-        if (_kind != ClusterKind.Off)
+        if (_kind != ClusterKind.None)
         {
             DrawClusters(context, f, plot, Y, used);
         }
@@ -380,29 +380,29 @@ public sealed class SelvolorWaveClusters : Indicator
             {
                 // A band sitting within one tick of the mean is skipped because the pivot line
                 // already marks that price.
-                if (Math.Abs(band.Lower - f.MeanPrice) < tick)
+                if (Math.Abs(band.Price - f.MeanPrice) < tick)
                 {
                     continue;
                 }
-                var y = Y(band.Lower);
+                var y = Y(band.Price);
                 // Bands above or below the visible area become text in the edge strips instead of
                 // being drawn.
                 if (y < plot.Top)
                 {
-                    edgeUp.Add($"{(band.IsBullish ? StringTable.GetText038() : StringTable.GetText138())}{(band.Upper * 100).ToString(StringTable.GetText034())}{StringTable.GetText139()}{Fmt(band.Lower)}");
+                    edgeUp.Add($"{(band.IsBullish ? StringTable.GetText038() : StringTable.GetText138())}{(band.Share * 100).ToString(StringTable.GetText034())}{StringTable.GetText139()}{Fmt(band.Price)}");
                     continue;
                 }
                 if (y > plot.Bottom)
                 {
-                    edgeDn.Add($"{(band.IsBullish ? StringTable.GetText038() : StringTable.GetText138())}{(band.Upper * 100).ToString(StringTable.GetText034())}{StringTable.GetText139()}{Fmt(band.Lower)}");
+                    edgeDn.Add($"{(band.IsBullish ? StringTable.GetText038() : StringTable.GetText138())}{(band.Share * 100).ToString(StringTable.GetText034())}{StringTable.GetText139()}{Fmt(band.Price)}");
                     continue;
                 }
                 var col = band.IsBullish ? Up : Dn;
                 // Alpha steps with the band's value: 0.30 at 0.5 and above, 0.22 at 0.2 and above,
                 // otherwise 0.15.
-                var a = band.Upper >= 0.5 ? 0.30 : band.Upper >= 0.2 ? 0.22 : 0.15;
+                var a = band.Share >= 0.5 ? 0.30 : band.Share >= 0.2 ? 0.22 : 0.15;
                 dc.FillRectangle(C(col, a), new Rectangle(plot.Left, y - 2, plot.Width, 4));
-                var label = $"{(band.Upper * 100).ToString(StringTable.GetText034())}{StringTable.GetText140()}{Fmt(band.Lower)}";
+                var label = $"{(band.Share * 100).ToString(StringTable.GetText034())}{StringTable.GetText140()}{Fmt(band.Price)}";
                 var sz = dc.MeasureString(label, _f95b);
                 var w = sz.Width + 8;
                 var h = sz.Height + 2;
@@ -471,7 +471,7 @@ public sealed class SelvolorWaveClusters : Indicator
         {
             all.AddRange(f.UpProjections);
         }
-        if (_kind is ClusterKind.Body or ClusterKind.Both)
+        if (_kind is ClusterKind.Price or ClusterKind.Both)
         {
             all.AddRange(f.DownProjections);
         }
@@ -632,7 +632,7 @@ public sealed class SelvolorWaveClusters : Indicator
                     continue;
                 }
                 dc.DrawLine(new RenderPen(_text, 2f), plot.Right - 8, y, plot.Right - 1, y);
-                if (im.IsClosed)
+                if (im.IsOpen)
                 {
                     // When the signal's bar is off screen, the open line starts at the plot's left
                     // edge.
@@ -691,7 +691,7 @@ public sealed class SelvolorWaveClusters : Indicator
             $"{f.Headline}{StringTable.GetText057()}{(f.LastSwingDirection > 0 ? StringTable.GetText164() : StringTable.GetText163())}{StringTable.GetText165()}{Fmt(f.MeanPrice)}{StringTable.GetText166()}{last2.ToString(StringTable.GetText167())}",
             winLine,
             f.Summary,
-            $"{StringTable.GetText174()}{f.AverageUpRun.ToString(pct)}{StringTable.GetText175()}{f.AverageDownRun.ToString(pct)}{StringTable.GetText176()}{f.AverageFlatRun.ToString(pct)}{StringTable.GetText177()}{f.MaxFlatRun}{StringTable.GetText178()}{f.Signals.Count(s => s.IsClosed && s.IsLong)}{StringTable.GetText179()}{f.Signals.Count(s => s.IsClosed && !s.IsLong)}",
+            $"{StringTable.GetText174()}{f.AverageUpRun.ToString(pct)}{StringTable.GetText175()}{f.AverageDownRun.ToString(pct)}{StringTable.GetText176()}{f.AverageFlatRun.ToString(pct)}{StringTable.GetText177()}{f.MaxFlatRun}{StringTable.GetText178()}{f.Signals.Count(s => s.IsOpen && s.IsLong)}{StringTable.GetText179()}{f.Signals.Count(s => s.IsOpen && !s.IsLong)}",
             $"{StringTable.GetText180()}{f.UpProjections.Count}{StringTable.GetText181()}{f.DownProjections.Count}{StringTable.GetText182()}",
         };
     }

@@ -1,7 +1,8 @@
 // Stand-in for the hidden texts of App.Text.StringTable: the resource behind it is not in the project.
 // Every accessor returns its own name as a key; where the code parses the value it returns one neutral
 // placeholder of that kind (format "G"; "N" where a slot is both a Guid format and a numeric format prefix;
-// time zone "UTC"; an address "http://localhost/", which a setting replaces). No hidden text is decoded.
+// time zone "UTC"; media type "application/octet-stream"; an address "http://localhost/", which the setting
+// GEX_LEVELS_URL replaces). No hidden text is decoded.
 namespace App.Text
 {
     internal static class StringTable
@@ -211,7 +212,7 @@ namespace App.Text
         public static string GetText263() => nameof(GetText263);
         public static string GetText264() => nameof(GetText264);
         public static string GetText265() => nameof(GetText265);
-        public static string GetText266() => nameof(GetText266);
+        public static string GetText266() => "application/octet-stream";
         public static string GetText267() => nameof(GetText267);
         public static string GetText268() => nameof(GetText268);
         public static string GetText269() => nameof(GetText269);
