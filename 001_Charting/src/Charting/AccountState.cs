@@ -61,6 +61,9 @@ public sealed class AccountState
     public Dictionary<(string, string), PositionUpdate> GetPositions() => _positions;
     public Dictionary<(string, string), PositionUpdate> GetPositionsSnapshot() => _positions;
 
+    /// <summary>The positions as a list (open and flat).</summary>
+    public List<PositionUpdate> d() => _positions.Values.ToList();
+
     /// <summary>Net quantity of an account in a symbol, 0 when flat or unknown.</summary>
     public double a(string account, string sym)
     {
@@ -219,4 +222,10 @@ public sealed class AccountState
             _orders.Clear();
         }
     }
+}
+
+/// <summary>A message as one wire line.</summary>
+public static class MsgLines
+{
+    public static string jV(this Msg m) => Wire.Encode(m);
 }

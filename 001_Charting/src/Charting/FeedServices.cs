@@ -33,10 +33,20 @@ namespace Charting
     {
     }
 
-    /// <summary>Fund filings feed.</summary>
+    /// <summary>
+    /// Fund filings feed: a fund's holdings and the filers' positions. The filings come from an
+    /// outside service; none is configured in this build, so every request reports LastError.
+    /// </summary>
     public sealed class TradeFeed : ModeFeed
     {
+        private const string NoSource = "no filings source configured";
+
         public bool IsAvailable() => false;
+        public FundFilings.Fund GetFund(string code) { LastError = NoSource; return null; }
+        public bool IsFundLoading(string code) => false;
+        public List<FundFilings.Filer> GetFilers() { LastError = NoSource; return null; }
+        public List<FundFilings.Position> GetPositions(FundFilings.Filer filer) { LastError = NoSource; return null; }
+        public bool IsFilerLoading(FundFilings.Filer filer) => false;
     }
 
     /// <summary>

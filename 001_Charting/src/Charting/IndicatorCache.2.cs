@@ -74,7 +74,7 @@ public sealed partial class IndicatorCache
     }
 
     /// <summary>Calculate, then for a strategy the bar-by-bar replay; an exception becomes the output's Error.</summary>
-    private static IndicatorOutput Run(Indicator instance, Bars bars, IReadOnlyList<Tick> ticks)
+    internal static IndicatorOutput Run(Indicator instance, Bars bars, IReadOnlyList<Tick> ticks)
     {
         IndicatorOutput output = instance.Out;
         try

@@ -298,7 +298,7 @@ public sealed partial class IndicatorCache : IDisposable
         return sr.ReadToEnd();
     }
 
-    private Indicator CreateInstance(StrategyInfo s, out string compileError, IReadOnlyDictionary<string, double> overrides = null)
+    internal Indicator CreateInstance(StrategyInfo s, out string compileError, IReadOnlyDictionary<string, double> overrides = null)
     {
         compileError = null;
         if (s.StrategyType == null)

@@ -106,7 +106,7 @@ public static class IndicatorRenderer
                     new Point(rect.Left, y), new Point(rect.Right, y));
                 if (hl.Label != null)
                 {
-                    var ft = Theme.Text(hl.Label, 9.5, Brush(hl.Color));
+                    var ft = Theme.FormatText(hl.Label, 9.5, Brush(hl.Color));
                     ctx.DrawText(ft, new Point(rect.Left + 6, y - ft.Height - 1));
                 }
             }
@@ -199,7 +199,7 @@ public static class IndicatorRenderer
                 }
                 if (!string.IsNullOrEmpty(mk.Text))
                 {
-                    var ft = Theme.Text(mk.Text, 9.5, mk.Shape == MarkerShape.Label ? Theme.Mantle : br, mk.Shape == MarkerShape.Label);
+                    var ft = Theme.FormatText(mk.Text, 9.5, mk.Shape == MarkerShape.Label ? Theme.Mantle : br, mk.Shape == MarkerShape.Label);
                     // Text goes beyond the triangle on the side away from the price. Cross text
                     // goes to the right of the cross, and all other shapes centre the text
                     // vertically on the price.
@@ -358,13 +358,13 @@ public static class IndicatorRenderer
     public static void DrawLegend(DrawingContext ctx, IndicatorOutput o, Point at, int bar)
     {
         double x = at.X;
-        var name = Theme.Text(o.Name, 10.5, Theme.Text_);
+        var name = Theme.FormatText(o.Name, 10.5, Theme.Text_);
         ctx.DrawText(name, new Point(x, at.Y));
         x += name.Width + 8;
         // When an error is present, it replaces the values in the legend.
         if (o.Error != null)
         {
-            var e = Theme.Text(o.Error, 10, Theme.Red);
+            var e = Theme.FormatText(o.Error, 10, Theme.Red);
             ctx.DrawText(e, new Point(x, at.Y));
             return;
         }
@@ -375,7 +375,7 @@ public static class IndicatorRenderer
             if (bar < 0 || bar >= p.Values.Length || double.IsNaN(p.Values[bar])) continue;
             var c = p.Colors != null && bar < p.Colors.Length && !string.IsNullOrEmpty(p.Colors[bar])
                 ? p.Colors[bar] : p.Color;
-            var v = Theme.Text(IndicatorOutput.Fmt(p.Values[bar]), 10.5, Brush(c));
+            var v = Theme.FormatText(IndicatorOutput.Fmt(p.Values[bar]), 10.5, Brush(c));
             ctx.DrawText(v, new Point(x, at.Y));
             x += v.Width + 8;
         }

@@ -34,6 +34,7 @@ public sealed class Instrument
     private readonly List<TradeTick> _ticks = new();
     private readonly SortedDictionary<long, List<Bar>> _bars = new();
     private MinuteLevels _levels;
+    private long _liveFrom = long.MaxValue;
     private readonly AccountState _owner;
     private readonly Series _series;
 
@@ -73,6 +74,7 @@ public sealed class Instrument
                 _info = ContractSpecs.Sanitize(si);
                 break;
             case TradeTick t:
+                if (_liveFrom == long.MaxValue) _liveFrom = t.Ts;
                 _last = t.Px;
                 if (_ticks.Count == 0 || _ticks[^1].Ts <= t.Ts) _ticks.Add(t);
                 else _ticks.Insert(UpperBound(t.Ts), t);
@@ -81,9 +83,11 @@ public sealed class Instrument
             case TradeHistory h:
                 var older = new List<TradeTick>(h.Ts.Length);
                 for (int i = 0; i < h.Ts.Length; i++) older.Add(new TradeTick(h.Sym, h.Ts[i], h.Px[i], h.Qty[i], h.Side[i]));
-                // History comes before what the tape already holds; overlapping trades are kept once.
-                long firstLive = _ticks.Count > 0 ? _ticks[0].Ts : long.MaxValue;
-                _ticks.InsertRange(0, older.Where(x => x.Ts < firstLive).OrderBy(x => x.Ts));
+                // History fills in before the first live trade; what the tape holds from then on stays.
+                var held = _ticks.Where(x => x.Ts < _liveFrom).ToHashSet();
+                var merged = _ticks.Concat(older.Where(x => x.Ts < _liveFrom && !held.Contains(x))).OrderBy(x => x.Ts).ToList();
+                _ticks.Clear();
+                _ticks.AddRange(merged);
                 if (_last <= 0 && _ticks.Count > 0) _last = _ticks[^1].Px;
                 break;
             case BarHistory bh:

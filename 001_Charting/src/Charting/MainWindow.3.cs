@@ -102,7 +102,8 @@ namespace Charting
                 var from = DateTimeOffset.FromUnixTimeMilliseconds(Session.startedTicks).UtcDateTime;
                 var to = trades.Count > 0 ? trades.Max(t => t.Time.AddSeconds(t.DurationSec)) : from;
                 var path = Target + ".pdf";
-                await Task.Run(() => ReportWriter.RenderReport(path, trades, Session.account, Profile.GetShortName(), from, to, Session.startingCapital, Window.inputBox.Text ?? StringTable.E()), token);
+                var notes = Window.inputBox.Text ?? "";
+                await Task.Run(() => ReportWriter.RenderReport(path, trades, Session.account, Profile.GetShortName(), from, to, Session.startingCapital, notes), token);
                 progress.Report(path);
             }
         }

@@ -207,7 +207,7 @@ namespace Charting
         public bool H() => tags.Count > 0;
         public string I() => GetDescription();
         public int J() => parameters.Count;
-        public string E() => StrategyType?.Name ?? StringTable.E();
+        public string E() => StrategyType?.Name ?? "";
         public string F() => GetName();
     }
 }

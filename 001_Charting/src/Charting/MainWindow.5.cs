@@ -78,7 +78,7 @@ public sealed partial class MainWindow
 
         // The data title docks at the bottom and the costs title carries the dgn tip: the two
         // markers ReorganizeSections cuts the groups at.
-        var dataTitle = CreateSectionTitle(nameof(modeSessionRadio));
+        var dataTitle = CreateSectionTitle(nameof(instrumentSource));
         DockPanel.SetDock(dataTitle, Dock.Bottom);
         var costTitle = CreateSectionTitle(StringTable.dgn());
         ToolTip.SetTip(costTitle, StringTable.dgn());
@@ -132,7 +132,7 @@ public sealed partial class MainWindow
 
         // Guided layout: step list and navigator on the left, the active step's slot beside it.
         sectionSlots = Enumerable.Range(0, MaxSectionCount).Select(_ => (Panel)new StackPanel { Spacing = 8 }).ToArray();
-        sectionSlots[0].Children.Add(new TextBlock { Text = StringTable.UY(), TextWrapping = TextWrapping.Wrap });
+        sectionSlots[0].Children.Add(new TextBlock { Text = nameof(sectionSlots), TextWrapping = TextWrapping.Wrap });
         var guidedRun = new Button { Content = nameof(runButton) };
         guidedRun.Classes.Add(StringTable.U());
         guidedRun.Click += OnApplyClicked;
@@ -203,7 +203,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Symbol root for comparing journal and backtest symbols (ESZ6 and ES both give ES).</summary>
-    internal static string C(string symbol) => ContractSpecs.Root(symbol ?? StringTable.E());
+    internal static string C(string symbol) => ContractSpecs.Root(symbol ?? "");
 
     private void ShowSymbolInfo(string symbol)
     {
@@ -227,7 +227,7 @@ public sealed partial class MainWindow
         /// <summary>Stores a number typed into a parameter box; other text puts the stored value back.</summary>
         internal void HandleApply(object sender, RoutedEventArgs e)
         {
-            string text = (InputBox.Text ?? StringTable.E()).Trim();
+            string text = (InputBox.Text ?? "").Trim();
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
             {
                 Descriptor.Value = text;
@@ -394,7 +394,7 @@ public sealed partial class MainWindow
         }
         else
         {
-            string symbol = (manualValueBox.Text ?? StringTable.E()).Trim();
+            string symbol = (manualValueBox.Text ?? "").Trim();
             if (symbol.Length == 0) { statusText.Text = StringTable.TO(); return null; }
             DateTime end = TryReadDate(manualEndBox, out DateTime e) ? e : DateTime.UtcNow;
             double days = TryReadDate(manualStartBox, out DateTime s) && s < end ? (end - s).TotalDays : settings.BarDays;
@@ -414,7 +414,7 @@ public sealed partial class MainWindow
     }
 
     private static bool TryReadDate(TextBox box, out DateTime value) =>
-        DateTime.TryParse((box.Text ?? StringTable.E()).Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out value);
+        DateTime.TryParse((box.Text ?? "").Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out value);
 
     private static Bars ToBars(List<Bar> bars, FilterState plan) => new Bars
     {
@@ -522,10 +522,10 @@ public sealed partial class MainWindow
     /// </summary>
     private IEnumerable<JournalEntry> FilterTrades(FilterState plan)
     {
-        string filter = (filterBox.Text ?? StringTable.E()).Trim();
+        string filter = (filterBox.Text ?? "").Trim();
         IEnumerable<JournalEntry> trades = plan.trades.Where(t => filter.Length == 0 ||
             t.Side.Contains(filter, StringComparison.OrdinalIgnoreCase) || t.Setup.Contains(filter, StringComparison.OrdinalIgnoreCase));
-        if (!int.TryParse((sortBox.Text ?? StringTable.E()).Trim(), out int column) || column == 0 || Math.Abs(column) > columnWidths.Length)
+        if (!int.TryParse((sortBox.Text ?? "").Trim(), out int column) || column == 0 || Math.Abs(column) > columnWidths.Length)
             return trades;
         Func<JournalEntry, IComparable> key = Math.Abs(column) switch
         {

@@ -279,7 +279,7 @@ public sealed partial class MainWindow3 : Window
         searchButton.CornerRadius = new CornerRadius(8);
 
         var searchContent = new Grid { ColumnDefinitions = new ColumnDefinitions(StringTable.KO()) };
-        searchContent.Children.Add(IconFactory.Create(StringTable.Ko(), 14, null, 1.5));
+        searchContent.Children.Add(IconLibrary.CreateIcon(StringTable.Ko(), 14, null, 1.5));
         var searchHint = new TextBlock
         {
             Text = StringTable.KP(),

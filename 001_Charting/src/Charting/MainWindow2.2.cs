@@ -53,7 +53,7 @@ namespace Charting
         /// <summary>Runs one search at a time off the UI thread and lists its hits.</summary>
         internal async Task RunAsync()
         {
-            string query = (searchBox.Text ?? StringTable.E()).Trim();
+            string query = (searchBox.Text ?? "").Trim();
             if (busy || query.Length == 0) return;
             busy = true;
             try
@@ -90,7 +90,7 @@ namespace Charting
             foreach (PropertyInfo p in typeof(AppSettings).GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
                 object value = p.GetIndexParameters().Length == 0 ? p.GetValue(settings) : null;
-                string text = value is string || value is ValueType ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : StringTable.E();
+                string text = value is string || value is ValueType ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : "";
                 if (p.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || text.Contains(query, StringComparison.OrdinalIgnoreCase))
                     hits.Add((p.Name + StringTable.dd() + text, null));
             }

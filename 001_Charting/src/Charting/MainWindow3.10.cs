@@ -635,7 +635,7 @@ public sealed partial class MainWindow3 : Window
 			}
 			try
 			{
-				ReportWriter.RenderReport(path, entries, account, accountName, fromTime, toTime, balance, Owner.appState.A().TraderName);
+				ReportWriter.RenderReport(path, entries, Owner.appState.A().TraderName, accountName, fromTime, toTime, balance);
 				Owner.appState.a().A(StringTable.Ji(), StringTable.aOS() + path);
 				// Opens the written report with the shell's default handler; a failure here is
 				// reported through the same error message as a failed write.

@@ -115,7 +115,7 @@ public sealed partial class MainWindow3
                 // The account map is read under its lock because the feed may update balances on
                 // another thread. The account's live balance seeds a new state; when the account
                 // is absent, the plan's start balance is used instead.
-                lock (Owner.appState.a().A)
+                lock (Owner.appState.a().SyncRoot)
                 {
                     peakBal = Owner.appState.a().B().TryGetValue(Owner.appState.k(), out var account) ? account.Balance : AccountPlan.StartBalance;
                 }
@@ -134,7 +134,7 @@ public sealed partial class MainWindow3
             if (value?.Trim().Length > 0 && Owner.appState.k() != StringTable.E() && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed))
             {
                 double balance;
-                lock (Owner.appState.a().A)
+                lock (Owner.appState.a().SyncRoot)
                 {
                     balance = Owner.appState.a().B().TryGetValue(Owner.appState.k(), out var account) ? account.Balance : AccountPlan.StartBalance;
                 }

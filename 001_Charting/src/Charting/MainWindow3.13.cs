@@ -79,18 +79,18 @@ public sealed partial class MainWindow3 : Window
         // read.
         await appState.LoadAsync();
         appState.SetSymbol(appState.GetSettings().LastSymbol);
-        if (!Program.HasInputs() && !Program.Debug)
+        if (!Program.HasInputs && !Program.Debug)
             SelectDesk(appState.GetSettings().ActiveDesk, false);
-        if (!Program.HasInputs() && !Program.Debug)
-            appState.Mcp = McpServer.TryStart(appState);
+        if (!Program.HasInputs && !Program.Debug)
+            appState.ReportSink = McpServer.TryStart(appState);
         if (!Program.Debug)
         {
             try
             {
-                var invoker = new SafeInvoker();
-                appState.Indicators = new IndicatorCache(appState.GetSettings());
-                appState.Indicators.AddChangedHandler(OnIndicatorsChanged);
-                invoker.Target = appState.Indicators;
+                var invoker = new SafeInvoker<IndicatorCache>();
+                appState.Reports = new IndicatorCache(appState.GetSettings());
+                appState.Reports.AddChangedHandler(OnIndicatorsChanged);
+                invoker.Target = appState.Reports;
                 // Started without awaiting, so startup carries on while the indicators load. A
                 // failure in the synchronous setup above is swallowed and leaves indicators unset.
                 Task.Run(invoker.TryInvoke);

@@ -23,7 +23,7 @@ public sealed partial class MainWindow3 : Window
         editor.Rows = new List<(TextBox, ComboBox, TextBox, TextBox, Control)>();
         editor.Container = new StackPanel { Spacing = 6 };
         // One name for each entry in _tfList, used by the rows added below.
-        editor.ChartNames = _tfList.Select<(string, int), string>(DelegateCache.Instance.GetButton).ToList();
+        editor.ChartNames = _tfList.Select<(string, int), string>(DelegateCache.Instance.GetTupleKey).ToList();
         foreach (var p in editor.Settings.FractalPresets)
             editor.AddRow(p.Name, p.TfSec, p.Wave, p.Days);
 
@@ -174,7 +174,7 @@ public sealed partial class MainWindow3 : Window
                 {
                     // Switches to that page first so the layout applies to a page that is shown.
                     SelectPage(StringTable.Ec());
-                    layoutListener.A(args2);
+                    layoutListener.OpenWorkspaceForView(args2);
                 }
                 else if (cmd == StringTable.X())
                     SetTimeframe(int.Parse(args2));
@@ -223,11 +223,11 @@ public sealed partial class MainWindow3 : Window
         appState.n();
         appState.B(1);
         await Task.Delay(400);
-        var instrument = appState.A;
+        var instrument = appState.ResolveInstrument(appState.GetSelectedSymbol());
         if (instrument == null) return;
         double price;
         // Reads the price under the lock that is taken on appState.a().A.
-        lock (appState.a().A)
+        lock (appState.a().SyncRoot)
         {
             price = instrument.b();
         }

@@ -26,7 +26,7 @@ namespace Charting
                 if (Program.Platform == StringTable.eL()) this.chartStyle.A(profile);
                 else if (Program.Platform == StringTable.el()) this.candleSetting.A(profile);
                 else if (Program.Platform == StringTable.EE()) this.ApplyOptionsView(profile);
-                else this.layoutListener.A(profile);
+                else this.layoutListener.OpenWorkspaceForView(profile);
             }
             // A positive DelayMilliseconds overrides the default wait of 9000 ms when verbose and
             // 6000 ms otherwise.
@@ -36,8 +36,8 @@ namespace Charting
             Window window;
             // When appState.b is null, window stays null and the run falls back to capturing this
             // window.
-            if (mode == StringTable.acx()) window = this.appState.b != null ? new MainWindow(this.appState, this.bsk) : null;
-            else if (mode == StringTable.wV()) window = this.appState.b != null ? new ScriptEditorWindow(this.appState.b) : null;
+            if (mode == StringTable.acx()) window = this.appState.Reports != null ? new MainWindow(this.appState, this.bsk) : null;
+            else if (mode == StringTable.wV()) window = this.appState.Reports != null ? new ScriptEditorWindow(this.appState.Reports) : null;
             else if (mode == StringTable.acY()) window = new SettingsWindow(this.appState.A(), this.RefreshVisuals);
             else if (mode == StringTable.acZ()) window = new MainWindow4(this.appState);
             else if (mode == StringTable.acz()) window = new SymbolPickerWindow(this.BuildMenuEntries(), static _ => { }, this.appState.A().Watchlist);
@@ -50,7 +50,7 @@ namespace Charting
                 this.V();
                 await Task.Delay(600);
                 // A Profile that does not parse as an integer selects index 0.
-                this.navigator.A(int.TryParse(Program.Profile, out var n) ? n : 0);
+                this.navigator.GoToStep(int.TryParse(Program.Profile, out var n) ? n : 0);
                 await Task.Delay(1500);
             }
             if (window is OnboardingWindow onboarding && int.TryParse(Program.Profile, out var v)) onboarding.GoToStep(v);
@@ -91,7 +91,7 @@ namespace Charting
                     }
                     // Both collections are read while holding this lock. Entries from d() come
                     // first, then the values of C(), one jV() line each.
-                    lock (this.appState.a().A())
+                    lock (this.appState.a().SyncRoot)
                         File.WriteAllLines(Path.ChangeExtension(outputPath, StringTable.aDa()),
                             this.appState.a().d().Select(static x => x.jV()).Concat(this.appState.a().C().Values.Select(static update => update.jV())));
                     this.Close();

@@ -246,7 +246,7 @@ public sealed partial class MainWindow3 : Window
         menu.Items.Add(alertItem);
         StackPanel menuContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
         menuContent.Children.Add(new TextBlock { Text = StringTable.MenuButtonText(), VerticalAlignment = VerticalAlignment.Center });
-        menuContent.Children.Add(IconFactory.Create(StringTable.MenuIconGlyph(), 10, global::Charting.Theme.MutedBrush, 1.6));
+        menuContent.Children.Add(IconLibrary.CreateIcon(StringTable.MenuIconGlyph(), 10, global::Charting.Theme.MutedBrush, 1.6));
         Button menuButton = new Button { Classes = { StringTable.HeaderButtonClass() }, Flyout = menu, Content = menuContent };
         ToolTip.SetTip(menuButton, StringTable.MenuButtonTip());
         actions.Children.Add(menuButton);

@@ -225,19 +225,19 @@ public sealed partial class MainWindow3 : Window
         // concrete type for the typed fields.
         itemView = (PriceChart2)TrackVisual(new PriceChart2(appState));
         curvePanel = (ChartView)TrackVisual(new ChartView(appState));
-        var summary = new p(appState);
+        var summary = new SummaryView(appState);
         summary.A(appState.GetSettings().WaveSpaghetti);
         summary.a(appState.GetSettings().WaveColor);
         summary.B(appState.GetSettings().WaveBackground);
         summary.b(appState.GetSettings().WaveStats);
-        summaryView = (p)TrackVisual(summary);
+        summaryView = (SummaryView)TrackVisual(summary);
         content.Children.Add(summaryView);
         content.Children.Add(curvePanel);
         content.Children.Add(itemView);
         detailView = (MarketChart)TrackVisual(new MarketChart(appState));
         content.Children.Add(detailView);
         clipboardHelper = new ClusterSettingsPanel(appState);
-        navControls.Add(clipboardHelper.Chart());
+        navControls.Add(clipboardHelper.Chart);
         content.Children.Add(clipboardHelper);
         root.Children.Add(WrapCard(content, null));
 
@@ -280,7 +280,7 @@ public sealed partial class MainWindow3 : Window
         // three.
         itemView.IsVisible = mode == StringTable.dr();
         detailView.IsVisible = mode == StringTable.dT() || mode == StringTable.du() || mode == StringTable.dW() || mode == StringTable.dx() || mode == StringTable.dZ();
-        detailView.Timeframe(mode);
+        detailView.Timeframe = mode;
         foreach (var item in optionsControls) item.IsVisible = mode == StringTable.aM();
         foreach (var item in curveControls) item.IsVisible = mode == StringTable.am();
         foreach (var button in pendingButtons)
@@ -296,7 +296,7 @@ public sealed partial class MainWindow3 : Window
 
     private void ApplyUnderlying(string underlying)
     {
-        itemView.Caption(underlying);
+        itemView.Caption = underlying;
         curvePanel.A(underlying);
         summaryView.A(underlying);
         // ApplyUnderlying is also handed to WorkspacePanel as a callback, and it can run when
@@ -304,7 +304,7 @@ public sealed partial class MainWindow3 : Window
         // exist before the first call.
         if (detailView != null)
         {
-            detailView.Symbol(underlying);
+            detailView.Symbol = underlying;
             detailView.Reset();
         }
         // The selection is saved before the buttons are highlighted and the panels are reset, so

@@ -158,6 +158,14 @@ public sealed partial class MainWindow3 : Window
         var trailBtn = new Button { Content = StringTable.HH(), Classes = { StringTable.X() } };
         beBtn.Classes.Set(StringTable.V(), appState.GetSettings().BeEnabled);
         trailBtn.Classes.Set(StringTable.V(), appState.GetSettings().TrailEnabled);
+        // The row's tooltip lists the break-even and trailing settings (TradeSettingsPanel).
+        var tradePanel = new TradeSettingsPanel { Owner = this, TooltipPanel = beTrailRow, BeToggle = beBtn, TrailToggle = trailBtn };
+        void UpdateTooltip()
+        {
+            beBtn.Classes.Set(StringTable.V(), appState.GetSettings().BeEnabled);
+            trailBtn.Classes.Set(StringTable.V(), appState.GetSettings().TrailEnabled);
+            tradePanel.UpdateTooltip();
+        }
         // Run once at build time so the tooltip matches the initial break-even and trailing
         // settings before any click.
         UpdateTooltip();
@@ -171,7 +179,7 @@ public sealed partial class MainWindow3 : Window
 
         // Kill Switch
         var killSwitchBtn = new Button { Content = StringTable.HI(), Classes = { StringTable.aF() }, HorizontalAlignment = HorizontalAlignment.Stretch };
-        killSwitchBtn.Click += (_, _) => BuildMenuEntries();
+        killSwitchBtn.Click += (_, _) => { appState.FlattenPosition(); hintText.IsVisible = true; };
         header.Children.Add(killSwitchBtn);
 
         // Status text
@@ -197,7 +205,7 @@ public sealed partial class MainWindow3 : Window
     /// Lays out the summary, two trade tapes and the delta readout in a grid whose columns and rows
     /// come from the string table.
     /// </summary>
-    private Control BuildBookGrid()
+    private Control BuildLayout2()
     {
         var grid = new Grid
         {
@@ -213,14 +221,14 @@ public sealed partial class MainWindow3 : Window
 
         // The bid tape (isAsks false) takes column 0 across rows 1 and 2, with a right border
         // separating it from column 1.
-        var book = WrapWithOptionalBorder(TrackVisual(new TradeTapeControl(appState, isAsks: false)), new Thickness(0, 0, 1, 0));
+        var book = WrapWithOptionalBorder(TrackVisual(new TradeTapeControl(appState, false)), new Thickness(0, 0, 1, 0));
         Grid.SetRow(book, 1);
         Grid.SetRowSpan(book, 2);
         grid.Children.Add(book);
 
         // The ask tape and the delta readout share column 1, stacked in rows 1 and 2; the bottom
         // border divides them.
-        var trades = WrapWithOptionalBorder(TrackVisual(new TradeTapeControl(appState, isAsks: true)), new Thickness(0, 0, 0, 1));
+        var trades = WrapWithOptionalBorder(TrackVisual(new TradeTapeControl(appState, true)), new Thickness(0, 0, 0, 1));
         Grid.SetColumn(trades, 1);
         Grid.SetRow(trades, 1);
         grid.Children.Add(trades);

@@ -370,7 +370,7 @@ public sealed partial class MainWindow3 : Window
             return;
         }
         // An active dashboard keeps its own keys, so hotkeys cannot fire underneath it.
-        if (e.Source is MacroDashboard dashboard && dashboard.IsActive())
+        if (e.Source is MacroDashboard dashboard && dashboard.IsActive)
         {
             return;
         }
@@ -432,12 +432,12 @@ public sealed partial class MainWindow3 : Window
         }
         else if (command == StringTable.HotkeyBuy())
         {
-            // Sign gives direction: 1 buys and -1 sells.
-            appState.SubmitMarketOrder(1);
+            // Sign gives direction: 1 buys and -1 sells; the order waits for the confirmation.
+            SubmitConfirmedAsync(1);
         }
         else if (command == StringTable.HotkeySell())
         {
-            appState.SubmitMarketOrder(-1);
+            SubmitConfirmedAsync(-1);
         }
         else if (command == StringTable.HotkeyResetView())
         {

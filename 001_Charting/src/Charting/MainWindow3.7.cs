@@ -135,7 +135,7 @@ public sealed partial class MainWindow3 : Window
         // 1 and indexing is safe.
         if (prefs.Desks.Count == 0)
         {
-            var desk = new Desk();
+            var desk = new DeskConfig();
             desk.Name(StringTable.DefaultDeskName());
             desk.View(StringTable.ViewChart());
             desk.Symbol(prefs.LastSymbol);
@@ -255,7 +255,7 @@ public sealed partial class MainWindow3 : Window
                 ApplyUnderlying(desk.Underlying());
             ApplyOptionsView(desk.OptionsView());
             chartStyle.Timeframe(desk.Timeframe());
-            candleSetting.ActiveTab(desk.Tab());
+            candleSetting.ActiveTab = desk.Tab();
             // An unknown view name falls back to the chart page.
             SelectPage(controlsByName.ContainsKey(desk.View()) ? desk.View() : StringTable.ViewChart());
         }
@@ -279,7 +279,7 @@ public sealed partial class MainWindow3 : Window
         desk.OptionsView(prefs.OptionsView);
         desk.Underlying(prefs.LastUnderlying);
         desk.Timeframe(chartStyle.Timeframe());
-        desk.Tab(candleSetting.ActiveTab());
+        desk.Tab(candleSetting.ActiveTab);
     }
 
     /// <summary>
@@ -324,22 +324,22 @@ public sealed partial class MainWindow3 : Window
             if (v == StringTable.OptionsModePrice())
             {
                 var price = new PriceChart2(appState);
-                price.Caption(u);
+                price.Caption = u;
                 content = price;
             }
             else if (v == StringTable.OptionsModeCurve())
             {
                 var curve = new ChartView(appState);
-                curve.Caption(u);
-                curve.Curve(curvePanel.Curve());
+                curve.Caption = u;
+                curve.Curve = curvePanel.Curve;
                 content = curve;
             }
             else if (v == StringTable.OptionsModeMarket1() || v == StringTable.OptionsModeMarket2() || v == StringTable.OptionsModeMarket3()
                      || v == StringTable.OptionsModeMarket4() || v == StringTable.OptionsModeMarket5())
             {
                 var market = new MarketChart(appState);
-                market.Symbol(u);
-                market.Timeframe(v);
+                market.Symbol = u;
+                market.Timeframe = v;
                 content = market;
             }
             else
@@ -365,9 +365,9 @@ public sealed partial class MainWindow3 : Window
         else if (view == StringTable.ViewDashboard())
         {
             var dashboard = new MacroDashboard(appState);
-            dashboard.ActiveTab(candleSetting.ActiveTab());
+            dashboard.ActiveTab = candleSetting.ActiveTab;
             content = dashboard;
-            name = StringTable.DashboardTitlePrefix() + candleSetting.ActiveTab();
+            name = StringTable.DashboardTitlePrefix() + candleSetting.ActiveTab;
         }
         else if (view == StringTable.ViewBook())
         {

@@ -333,7 +333,7 @@ public sealed partial class MainWindow3 : Window
 
  private sealed class OrderClickHandler
  {
-  public D Order;
+  public JournalForm Order;
 
   public MainWindow3 Owner;
 
@@ -353,7 +353,7 @@ public sealed partial class MainWindow3 : Window
    }
    // The counter drops even when no order is attached if D.a is set. It is floored at zero so it
    // never goes negative.
-   if (Order.A() is not null || D.a)
+   if (Order.A() is not null || JournalForm.a)
     this.Owner.appState.crh = Math.Max(0, this.Owner.appState.crh - 1);
    this.Owner.activeChart = null;
    this.Owner.RefreshVisuals();
@@ -430,7 +430,7 @@ public sealed partial class MainWindow3 : Window
  {
   public int DeskIndex;
 
-  public Desk Desk;
+  public DeskConfig Desk;
 
   public AddDeskHandler AddHandler;
 
@@ -1026,8 +1026,8 @@ public sealed partial class MainWindow3 : Window
   public void OpenReport()
   {
    // The window is opened only when appState.b is set.
-   if (this.Owner.appState.b is null) return;
-   new ScriptEditorWindow(this.Owner.appState.b).Show(this.Owner);
+   if (this.Owner.appState.Reports is null) return;
+   new ScriptEditorWindow(this.Owner.appState.Reports).Show(this.Owner);
   }
 
   public void RefreshView()
@@ -1042,7 +1042,7 @@ public sealed partial class MainWindow3 : Window
 
   public void OpenHistory()
   {
-   if (this.Owner.appState.b is null) return;
+   if (this.Owner.appState.Reports is null) return;
    new MainWindow(this.Owner.appState, Owner.bsk).Show(this.Owner);
   }
 
@@ -1062,7 +1062,10 @@ public sealed partial class MainWindow3 : Window
 
   public void RenameCurrentDesk()
   {
-   this.Owner.OpenView(Owner.currentPage);
+   var settings = this.Owner.appState.A();
+   int index = Math.Clamp(settings.ActiveDesk, 0, settings.Desks.Count - 1);
+   new DeskItemHandlers { AddHandler = new AddDeskHandler { Owner = this.Owner, Settings = settings }, DeskIndex = index, Desk = settings.Desks[index] }
+    .OnRenameDeskClicked(null, null);
   }
  }
 }

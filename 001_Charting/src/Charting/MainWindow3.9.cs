@@ -11,6 +11,7 @@ using System.Linq;
 using Avalonia.Threading;
 using Avalonia.Interactivity;
 using App.Resources;
+using App.Views;
 
 namespace Charting;
 
@@ -42,7 +43,7 @@ public sealed partial class MainWindow3 : Window
             // The page is switched before the theme key is passed on, so the listener acts on the
             // new page.
             Owner.Owner.SelectPage(StringTable.Ec());
-            Owner.Owner.layoutListener.a(ThemeKey);
+            Owner.Owner.layoutListener.ShowPreviewTab(ThemeKey);
         }
 
         internal void ShowMessage()
@@ -449,21 +450,21 @@ public sealed partial class MainWindow3 : Window
         internal void OnShowPrimaryDialog(object sender, RoutedEventArgs e)
         {
             // Both dialogs need appState.b. Without it the click does nothing.
-            if (Owner.appState.b != null)
+            if (Owner.appState.Reports != null)
             {
-                new ScriptEditorWindow(Owner.appState.b).Show(Owner);
+                new ScriptEditorWindow(Owner.appState.Reports).Show(Owner);
             }
         }
 
         internal void OnShowSecondaryDialog(object sender, RoutedEventArgs e)
         {
-            if (Owner.appState.b != null)
+            if (Owner.appState.Reports != null)
                 new MainWindow(Owner.appState, Owner.bsk).Show(Owner);
         }
 
         internal void OnShowSettingsDialog(object sender, RoutedEventArgs e)
         {
-            new MainWindow4(Owner.appState).Show(Owner);
+            new SettingsWindow(Owner.appState.A(), Owner.RefreshVisuals).Show(Owner);
         }
 
         internal async void OnCopyClicked(object sender, RoutedEventArgs e)
@@ -482,7 +483,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void OnShowAlertDialog(object sender, RoutedEventArgs e)
         {
-            new SettingsWindow(Owner.appState.A(), Owner.RefreshVisuals).Show(Owner);
+            new MainWindow4(Owner.appState).Show(Owner);
         }
 
         internal void OnResetDefaults(object sender, RoutedEventArgs e)
@@ -615,7 +616,7 @@ public sealed partial class MainWindow3 : Window
     {
         public ComboBox SymbolCombo;
         public Flow.Terminal.ExtraChart Chart;
-        public ChartView View;
+        public ChartPane Pane;
         public MainWindow3 Owner;
         public List<(Button, int)> Buttons;
 
@@ -628,8 +629,8 @@ public sealed partial class MainWindow3 : Window
             Chart.Symbol = symbol;
             // The model and view are both updated so they stay on the same symbol before the view
             // reloads.
-            View.a = symbol;
-            View.I();
+            Pane.a = symbol;
+            Pane.I();
             // Persist the chosen symbol so the panel reopens on it.
             try { Owner.appState.A().Save(); } catch { }
         }
@@ -649,10 +650,10 @@ public sealed partial class MainWindow3 : Window
             Owner.Chart.TfSec = Minutes;
             // The view is given Minutes multiplied by 1000 as a long. Example: 5 gives 5000. The
             // long literal keeps large values from overflowing int.
-            Owner.View.A(Minutes * 1000L);
+            Owner.Pane.A(Minutes * 1000L);
             foreach (var (button, timeframe) in Owner.Buttons)
                 button.Classes.Set(StringTable.V(), timeframe == Minutes);
-            Owner.View.InvalidateVisual();
+            Owner.Pane.InvalidateVisual();
             try { Owner.Owner.appState.A().Save(); } catch { }
         }
     }
@@ -660,7 +661,7 @@ public sealed partial class MainWindow3 : Window
     private sealed class DrawToolsBar
     {
         public StackPanel ButtonPanel;
-        public ChartView Chart;
+        public ChartPane Chart;
         public List<(Button, Flow.Terminal.Controls.DrawTool)> DrawToolButtons;
         public Button ToolsToggleButton;
         public (Flow.Terminal.Controls.DrawTool, string)[] DrawTools;

@@ -80,7 +80,7 @@ public sealed partial class MainWindow3 : Window
     private string pendingMessage;
     private DateTime nextRefreshTime;
     private readonly Queue<global::App.Controls.Notification> notificationQueue;
-    private ChartHost activeChart;
+    private JournalForm activeChart;
     private string currentPage;
     private StackPanel deskPanel;
     private bool isExpanded;

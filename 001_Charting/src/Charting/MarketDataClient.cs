@@ -53,8 +53,15 @@ public static class MarketDataClient
     /// <summary>Completes when the load of <paramref name="path"/> has ended (at once when none runs).</summary>
     public static Task WhenLoaded(string path) { lock (Cache) return Loading.TryGetValue(path, out var t) ? t : Task.CompletedTask; }
 
-    /// <summary>Drops what was kept, so the next read loads again.</summary>
-    public static void Clear() { lock (Cache) { Cache.Clear(); Loading.Clear(); } }
+    /// <summary>Drops what was kept of <paramref name="path"/> (of everything when null), so the next read loads again.</summary>
+    public static void Clear(string path = null)
+    {
+        lock (Cache)
+        {
+            if (path == null) { Cache.Clear(); Loading.Clear(); }
+            else { Cache.Remove(path); Loading.Remove(path); }
+        }
+    }
 
     /// <summary>Rebases an address of an outside service onto <see cref="BaseUrl"/>, keeping its path and query.</summary>
     public static string Rebase(string address) => new Uri(address).PathAndQuery;

@@ -634,6 +634,13 @@ namespace Charting
                 Settings.LseApiKey = key;
                 Owner.Persist();
             }
+
+            /// <summary>Saves the key and says whether one is set.</summary>
+            internal void OnSaveClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+            {
+                Owner.Persist();
+                StatusText.Text = Settings.LseApiKey.Length > 0 ? StringTable.StatusOn() : StringTable.StatusOff();
+            }
         }
     }
 }

@@ -91,8 +91,9 @@ public sealed class ReplaySession : IDisposable
 {
     private readonly AccountState state;
     private readonly Timer timer;
+    private readonly object gate = new();
     private TradeTick[] ticks = Array.Empty<TradeTick>();
-    private string symbol = StringTable.E();
+    private string symbol = "";
     private int position;
     private long clock;
     private double speed = 1;
@@ -109,17 +110,18 @@ public sealed class ReplaySession : IDisposable
 
     public void Load(Document recording)
     {
-        lock (state.Sync)
+        TradeTick[] loaded = recording.ReadTicks().OrderBy(t => t.Ts).ToArray();
+        lock (gate)
         {
             playing = false;
-            state.GetSymbols().Remove(symbol);
-            ticks = recording.ReadTicks().OrderBy(t => t.Ts).ToArray();
+            lock (state.Sync) state.GetSymbols().Remove(symbol);
+            ticks = loaded;
             symbol = recording.A() + StringTable.PF();
             position = 0;
             clock = ticks.Length > 0 ? ticks[0].Ts : 0;
-            state.GetSymbols().Remove(symbol);
-            state.Apply(ContractSpecs.Sanitize(new SymbolInfo(recording.A(), recording.A(), StringTable.E(), 0, 0, StringTable.E())) with { Sym = symbol });
+            lock (state.Sync) state.GetSymbols().Remove(symbol);
         }
+        state.Apply(ContractSpecs.Sanitize(new SymbolInfo(recording.A(), recording.A(), "", 0, 0, "")) with { Sym = symbol });
     }
 
     public void Play() { lastWall = Environment.TickCount64; playing = ticks.Length > 0; }
@@ -132,13 +134,16 @@ public sealed class ReplaySession : IDisposable
     /// <summary>Moves the replay clock forward by ms of recorded time and applies the trades up to it.</summary>
     public void Advance(long ms)
     {
-        lock (state.Sync)
+        var due = new List<TradeTick>();
+        lock (gate)
         {
             clock += ms;
             while (position < ticks.Length && ticks[position].Ts <= clock)
-                state.Apply(ticks[position++] with { Sym = symbol });
+                due.Add(ticks[position++] with { Sym = symbol });
             if (position >= ticks.Length) playing = false;
         }
+        // Applied outside the gate: the state raises its change event, whose handlers may wait on the UI.
+        foreach (TradeTick t in due) state.Apply(t);
     }
 
     private void OnTimer()

@@ -27,7 +27,7 @@ namespace Charting
         public static string BuildMessage(string aa, string ab) => StringTable.wp() + aa + StringTable.wQ() + ab.Replace(StringTable.cm(), StringTable.E()) + StringTable.wq();
     }
 
-    public sealed class StrategyInfo
+    public sealed partial class StrategyInfo
     {
         public string GetName() => name; public void SetName(string aa) => name = aa;
         public string GetShortName() => Path.GetFileNameWithoutExtension(GetName());

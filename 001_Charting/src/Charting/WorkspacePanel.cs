@@ -11,6 +11,7 @@ using App.Resources;
 using App.Views;
 using Charting2;
 using Flow.Terminal;
+using TerminalView = Charting2.GexChart;
 
 namespace Charting;
 
@@ -405,14 +406,14 @@ public sealed partial class WorkspacePanel : DockPanel
             if (chartKind == StringTable.dr())
             {
                 PriceChart2 priceChart = new PriceChart2(manager);
-                priceChart.Caption(symbol);
+                priceChart.Caption = symbol;
                 content = priceChart;
             }
             else
             {
                 MarketChart marketChart = new MarketChart(manager);
-                marketChart.Symbol(symbol);
-                marketChart.Timeframe(chartKind);
+                marketChart.Symbol = symbol;
+                marketChart.Timeframe = chartKind;
                 content = marketChart;
             }
 

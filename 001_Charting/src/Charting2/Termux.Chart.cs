@@ -626,6 +626,27 @@ namespace Charting2
             }
         }
 
+        // The workspace hands a tab's settings to the view through these (WorkspacePanel.ApplyTab).
+        public void A(string view) => Symbol = view;
+        public void d(string symbol) => Caption = symbol;
+        public void a(string window) => Interval = window;
+        public void A(bool vertical) => ShowGrid = vertical;
+        public void B(string fieldZ) => Title = fieldZ;
+        public void b(string fieldY) => Subtitle = fieldY;
+        public void C(string moneyness) => XAxisLabel = moneyness;
+        public void c(string legs) => YAxisLabel = legs;
+        public void D(string heatMetric) => Footer = heatMetric;
+        public void E(string symbols) => LegendText = symbols;
+        /// <summary>Reloads: drops what the levels service gave, then repaints.</summary>
+        public void l()
+        {
+            MarketDataClient.Clear("gex/" + Uri.EscapeDataString(DisplaySymbol));
+            Refresh();
+        }
+
+        /// <summary>Background of the panel the view sits in.</summary>
+        public static IBrush B() => Charting.Theme.a() ? Charting.Theme.Bg : new ImmutableSolidColorBrush(selvolorPanelBg);
+
         public void Refresh()
         {
             // The status text is cleared so the next paint does not show a stale message.
@@ -666,7 +687,7 @@ namespace Charting2
             var body = new Rect(0, headerH, bounds.Width, Math.Max(10, bounds.Height - headerH));
             if (levels == null || levels.History.Count == 0)
             {
-                DrawCenteredMessage(ctx, body, statusText.Length > 0 ? statusText : MarketDataClient.LastError ?? StringTable.aFN());
+                DrawCenteredMessage(ctx, body, statusText != StringTable.E() ? statusText : MarketDataClient.LastError ?? StringTable.aFN());
                 return;
             }
             var last = levels.History[^1];

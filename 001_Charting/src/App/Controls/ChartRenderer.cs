@@ -8,6 +8,8 @@ using Flow.Terminal;
 using Flow.Terminal.Controls;
 // A level label's price is written with the decimals of its instrument's tick size.
 using PriceFormat = Charting.Instrument;
+// The cached and drawn volume profiles.
+using ProfileData = Flow.Core.MarketProfile.VolumeProfile;
 
 namespace App.Controls;
 

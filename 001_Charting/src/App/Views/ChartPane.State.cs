@@ -115,7 +115,9 @@ public sealed partial class ChartPane
 		{
 			index = ~index - 1;
 		}
-		return IndexToX(index + Math.Min(1.0, (double)(time - timeStamps[index]) / barDurationMs));
+		// Inside the bars a time falls within its bar; past the last bar it is extended by the interval.
+		double fraction = (double)(time - timeStamps[index]) / barDurationMs;
+		return IndexToX(index + (index < timeStamps.Length - 1 ? Math.Min(1.0, fraction) : fraction));
 	}
 
 	private double PriceToY(double price)

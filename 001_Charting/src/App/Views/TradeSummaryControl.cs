@@ -366,10 +366,10 @@ namespace App.Views
             long topRow = (long)Math.Ceiling(anchorPrice + grid.Height / 2 / rowHeight), bottomRow = (long)Math.Floor(anchorPrice - grid.Height / 2 / rowHeight);
             FormattedText SmallText(string text, IBrush brush) => Charting.Theme.CreateText(text, Math.Min(11, rowHeight * .75), brush, false);
 
-            using (context.PushClip(grid))
+            // Columns run from the newest at the right; scrolling moves older ones into view.
+            var keys = columns.Keys.ToList();
+            using (context.PushClip(new Rect(0, grid.Top, bounds.Width - PriceAxisWidth, grid.Height)))
             {
-                // Columns run from the newest at the right; scrolling moves older ones into view.
-                var keys = columns.Keys.ToList();
                 double maxCell = columns.Values.SelectMany(c => c.Values).Select(c => c.Sell + c.Buy).DefaultIfEmpty(1).Max();
                 for (int k = 0; k < keys.Count; k++)
                 {
@@ -401,19 +401,6 @@ namespace App.Views
                     foreach (TradeTick big in ticks.Where(t => t.Qty >= bigTradeSize && t.Ts >= keys[k] && t.Ts < keys[k] + columnMs))
                         DrawMarkerLabel(context, x, RowTop((long)Math.Round(big.Px / tick)) + rowHeight / 2, big.Side > 0);
 
-                    // Delta row under the cells.
-                    if (DeltaRowHeight > 0)
-                    {
-                        double delta = cells.Values.Sum(c => c.Buy - c.Sell);
-                        Rect deltaRect = new Rect(x, grid.Bottom, columnWidth - 1, DeltaRowHeight - 2);
-                        using (context.PushClip(new Rect(grid.Left, grid.Bottom, grid.Width, DeltaRowHeight)))
-                        {
-                            context.FillRectangle(Charting.Theme.WithAlpha(delta >= 0 ? Charting.Theme.BuyColor : Charting.Theme.SellColor, .18), deltaRect);
-                            ChartRenderer.DrawTextRight(context, DeltaLabelControl.FormatSignedAmount(delta), deltaRect.Right - 4, deltaRect.Y + 9, 11, delta >= 0 ? Charting.Theme.BuyBrush : Charting.Theme.SellBrush, true);
-                        }
-                    }
-                    if (k % PickLabelStep(keys.Count, columnWidth) == 0)
-                        ChartRenderer.DrawTextAndMeasure(context, DateTimeOffset.FromUnixTimeMilliseconds(keys[k]).ToLocalTime().ToString(StringTable.JT()), x + 2, bounds.Height - TimeAxisHeight + 2, 10, ChartRenderer.SecondaryTextBrush());
                 }
 
                 // The book: bid and ask sizes as bars beside the newest column.
@@ -433,6 +420,23 @@ namespace App.Views
                 }
                 if (hoverPoint is { } hover && grid.Contains(hover))
                     context.DrawLine(Charting.Theme.BorderPen, new Point(grid.Left, hover.Y), new Point(grid.Right, hover.Y));
+            }
+
+            // Delta row and time axis under the columns.
+            for (int k = 0; k < keys.Count; k++)
+            {
+                double x = cellsRight - (keys.Count - k - scrollColumns) * columnWidth;
+                if (x + columnWidth < grid.Left || x > cellsRight)
+                    continue;
+                if (DeltaRowHeight > 0)
+                {
+                    double delta = columns[keys[k]].Values.Sum(c => c.Buy - c.Sell);
+                    Rect deltaRect = new Rect(x, grid.Bottom + 1, columnWidth - 1, DeltaRowHeight - 2);
+                    context.FillRectangle(Charting.Theme.WithAlpha(delta >= 0 ? Charting.Theme.BuyColor : Charting.Theme.SellColor, .18), deltaRect);
+                    ChartRenderer.DrawTextRight(context, DeltaLabelControl.FormatSignedAmount(delta), deltaRect.Right - 4, deltaRect.Y + 9, 11, delta >= 0 ? Charting.Theme.BuyBrush : Charting.Theme.SellBrush, true);
+                }
+                if (k % PickLabelStep(keys.Count, columnWidth) == 0)
+                    ChartRenderer.DrawTextAndMeasure(context, DateTimeOffset.FromUnixTimeMilliseconds(keys[k]).ToLocalTime().ToString(StringTable.JT()), x + 2, bounds.Height - TimeAxisHeight + 2, 10, ChartRenderer.SecondaryTextBrush());
             }
 
             // Price axis: a label every few rows, the last price marked.
