@@ -374,11 +374,12 @@ public sealed partial class MainWindow
         plan.qty = Math.Max(1, qty);
         string interval = SelectedUnitSymbol();
         List<Bar> bars;
+        List<TradeTick> ticks = new();
         if (modeAutoRadio.IsChecked == true)
         {
             Instrument instrument = instrumentSource?.ActiveInstrument;
             if (instrument == null) { statusText.Text = StringTable.TO(); return null; }
-            lock (settingsStore.GetState().Sync) bars = instrument.d().A(instrument.D());
+            lock (settingsStore.GetState().Sync) (bars, ticks) = (instrument.d().A(instrument.D()), instrument.GetTicks().ToList());
             plan.path = instrument.A().Sym;
             plan.intervalMs = instrument.D();
         }
@@ -387,7 +388,8 @@ public sealed partial class MainWindow
             List<Document> chosen = sessionPanel.Children.OfType<CheckBox>().Where(c => c.IsChecked == true).Select(c => (Document)c.Tag).ToList();
             if (chosen.Count == 0) { statusText.Text = StringTable.TP(); return null; }
             var replay = new Instrument(chosen[0].A(), null);
-            foreach (TradeTick t in chosen.SelectMany(d => d.ReadTicks()).OrderBy(t => t.Ts)) replay.Apply(t);
+            ticks = chosen.SelectMany(d => d.ReadTicks()).OrderBy(t => t.Ts).ToList();
+            foreach (TradeTick t in ticks) replay.Apply(t);
             plan.intervalMs = CandleBuilder.ParseInterval(interval);
             bars = replay.d().A(plan.intervalMs);
             plan.path = chosen[0].A();
@@ -409,31 +411,12 @@ public sealed partial class MainWindow
             return null;
         }
         plan.startedTicks = bars[0].Ts;
-        plan.bars = ToBars(bars, plan);
+        plan.bars = IndicatorCache.ToBars(bars, ticks, new SymbolInfo(plan.path, plan.path, "", plan.tickSize, plan.tickValue, ""), plan.intervalMs);
         return plan;
     }
 
     private static bool TryReadDate(TextBox box, out DateTime value) =>
         DateTime.TryParse((box.Text ?? "").Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out value);
-
-    private static Bars ToBars(List<Bar> bars, FilterState plan) => new Bars
-    {
-        Count = bars.Count,
-        Time = bars.Select(b => b.Ts).ToArray(),
-        Open = bars.Select(b => b.Open).ToArray(),
-        High = bars.Select(b => b.High).ToArray(),
-        Low = bars.Select(b => b.Low).ToArray(),
-        Close = bars.Select(b => b.Close).ToArray(),
-        Volume = bars.Select(b => b.Volume).ToArray(),
-        BuyVolume = new double[bars.Count],
-        SellVolume = new double[bars.Count],
-        Delta = new double[bars.Count],
-        HasDelta = new bool[bars.Count],
-        Symbol = plan.path,
-        TickSize = plan.tickSize,
-        TickValue = plan.tickValue,
-        TimeframeSec = (int)(plan.intervalMs / 1000),
-    };
 
     /// <summary>What a run reads (the bars and costs) and what it gives (the trades and their statistics).</summary>
     internal sealed class FilterState

@@ -87,6 +87,13 @@ public sealed partial class MainWindow3 : Window
         };
         navigator = new TourOverlay();
         rootPanel = BuildContentPanel();
+        // Each page's nav button can pop its view out into a window of its own.
+        foreach (var (key, button) in buttonsByKey)
+        {
+            var popOut = new MenuItem { Header = StringTable.PopOutView() };
+            popOut.Click += (_, _) => OpenView(key);
+            button.ContextMenu = new ContextMenu { Items = { popOut } };
+        }
         var layers = new Panel();
         layers.Children.Add(rootPanel);
         layers.Children.Add(alertStack);
@@ -411,14 +418,6 @@ public sealed partial class MainWindow3 : Window
     private Task ConfirmAsync(string inputPath, string outputPath) => PlayMacroAsync(inputPath, outputPath);
 
     private Task LoadDataAsync() => PlaceDemoOrdersAsync();
-}
-
-/// <summary>One step of the guided tour: the page it shows, its texts and the control it points at.</summary>
-public sealed record TourStep(string Page, string Title, string Description, Func<Control> Target)
-{
-    public string GetPage() => Page;
-    public string GetTitle() => Title;
-    public string GetDescription() => Description;
 }
 
 /// <summary>What the indicator scripts are started through (see SafeInvoker).</summary>

@@ -1023,11 +1023,11 @@ namespace App.Resources
 		public static string Uz() => nameof(Uz);
 		public static string V() => nameof(V);
 		public static string VI() => nameof(VI);
-		public static string ViewBook() => nameof(ViewBook);
+		public static string ViewBook() => eG();
 		public static string ViewChart() => dH();
-		public static string ViewDashboard() => nameof(ViewDashboard);
-		public static string ViewOptions() => nameof(ViewOptions);
-		public static string ViewPrices() => nameof(ViewPrices);
+		public static string ViewDashboard() => el();
+		public static string ViewOptions() => EE();
+		public static string ViewPrices() => eL();
 		public static string VolumePrefix() => nameof(VolumePrefix);
 		public static string VolumeProfileGroupTitle() => nameof(VolumeProfileGroupTitle);
 		public static string VpOvnLabel() => nameof(VpOvnLabel);
@@ -2201,6 +2201,7 @@ namespace App.Resources
 		public static string zy() => nameof(zy);
 		public static string zz() => nameof(zz);
 		public static string splash() => nameof(splash);
+		public static string PopOutView() => nameof(PopOutView);
 		public static string TerminalVertical() => nameof(TerminalVertical);
 		public static string ScriptEnabled() => nameof(ScriptEnabled);
 		public static string ScriptEditorTitle() => nameof(ScriptEditorTitle);
