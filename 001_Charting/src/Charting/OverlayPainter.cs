@@ -75,7 +75,7 @@ public static class OverlayPainter
             {
                 OrdType.Limit => "LMT",
                 OrdType.Stop => "STP",
-                OrdType.Stop2 => "STK",
+                OrdType.StopLimit => "STK",
                 _ => "MKT"
             };
             CurrencyFormat.Draw(

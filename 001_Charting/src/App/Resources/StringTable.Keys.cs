@@ -1564,8 +1564,8 @@ namespace App.Resources
 		public static string bF() => nameof(bF);
 		public static string bG() => nameof(bG);
 		public static string bH() => nameof(bH);
-		public static string bI() => nameof(bI);
-		public static string bJ() => nameof(bJ);
+		public static string bI() => "Gray";
+		public static string bJ() => "Gray";
 		public static string bK() => nameof(bK);
 		public static string bL() => nameof(bL);
 		public static string bM() => nameof(bM);
@@ -1593,7 +1593,7 @@ namespace App.Resources
 		public static string bi() => "Gray";
 		public static string bj() => nameof(bj);
 		public static string bk() => nameof(bk);
-		public static string bl() => nameof(bl);
+		public static string bl() => "Gray";
 		public static string bm() => "Gray";
 		public static string bn() => "Gray";
 		public static string bo() => "Gray";

@@ -1,0 +1,168 @@
+using System.Diagnostics;
+using System.Reflection;
+using App.Views;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Charting;
+using Charting2;
+using Flow.Protocol;
+using Flow.Terminal;
+using Flow.Terminal.Controls;
+using Xunit;
+
+namespace Charting.Tests.Views;
+
+public class ViewsTests
+{
+    const string Sym = "ESZ6";
+
+    /// <summary>Render failures that SafeRenderControl caught and traced.</summary>
+    sealed class RenderErrors : TraceListener
+    {
+        public readonly List<string> Lines = new();
+        public override void Write(string message) { }
+        static readonly string[] Views = { nameof(ChartPane), nameof(LadderControl), nameof(TradeTapeControl), nameof(DeltaLabelControl), nameof(TradeSummaryControl), nameof(WatchlistPanel), nameof(ScatterChart), nameof(AccountPanel), nameof(AccountCard), nameof(JournalCalendar) };
+        public override void WriteLine(string message) { if (Views.Any(v => message.StartsWith($"[{v}]"))) Lines.Add(message); }
+    }
+
+    static readonly RenderErrors Errors = new();
+
+    /// <summary>The program keeps settings, journal and drawings under the user's config folder: point it at a temp folder.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseTempConfigFolder()
+    {
+        if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") is not { } dir || !dir.StartsWith(Path.GetTempPath()))
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("charting-views-").FullName);
+    }
+
+    static ViewsTests() => Trace.Listeners.Add(Errors);
+
+    /// <summary>A session in simulator mode on one symbol, as the main window starts it, with trades, book and account in.</summary>
+    static TradeManager Start()
+    {
+        var manager = new TradeManager(new AppSettings { Watchlist = new() { Sym }, LastSymbol = Sym, UseSimulator = true });
+        Task.Run(manager.StartAsync).Wait();
+        manager.SetSymbol(Sym);
+        Until(() => manager.CurrentInstrument is { } i && i.GetTicks().Count > 0 && i.a() != null && manager.GetAccountId() != AccountState.Disconnected);
+        return manager;
+    }
+
+    static void Until(Func<bool> condition)
+    {
+        for (var sw = Stopwatch.StartNew(); !condition(); Thread.Sleep(20))
+        {
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(sw.ElapsedMilliseconds < 15000, "timed out");
+        }
+    }
+
+    static Window Show(Control view)
+    {
+        var window = new Window { Width = 900, Height = 520, Content = view };
+        window.Show();
+        Draw(window);
+        return window;
+    }
+
+    static void Draw(Window window)
+    {
+        ((Control)window.Content!).InvalidateVisual();
+        window.CaptureRenderedFrame();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Errors.Lines.Count == 0, string.Join("\n", Errors.Lines));
+    }
+
+    /// <summary>
+    /// Closes a window with its view taken out, and drops the theme's cached texts: each test runs in
+    /// its own Avalonia session, whose text and charts must not reach the next one.
+    /// </summary>
+    static void Close(Window window)
+    {
+        window.Content = null;
+        window.Close();
+        Charting.Theme.Configure(Charting.Theme.UiStyle);
+    }
+
+    static OrderUpdate LiveOrder(TradeManager m)
+    {
+        lock (m.GetState().SyncRoot) return m.GetState().GetOrders().Values.FirstOrDefault(o => o.IsLive);
+    }
+
+    static void Click(Window w, Point p, RawInputModifiers modifiers = RawInputModifiers.None)
+    {
+        w.MouseDown(p, MouseButton.Left, modifiers);
+        w.MouseUp(p, MouseButton.Left, modifiers);
+    }
+
+    [AvaloniaFact]
+    public void ChartDrawsTheBarsCtrlClickPlacesAnOrderAndDraggingItsLineModifiesIt()
+    {
+        var manager = Start();
+        var chart = new ChartPane(manager);
+        var window = Show(chart);
+        Assert.True(chart.LastPrice > 0);
+
+        // Near the bottom of the price area lies a price under every bar: a Ctrl-click there buys at a limit.
+        double y = 520 - 20 - manager.GetSettings().Chart.VolumeHeight - 8;
+        Click(window, new Point(300, y), RawInputModifiers.Control);
+        Until(() => LiveOrder(manager) != null);
+        OrderUpdate order = LiveOrder(manager);
+        Assert.Equal((1, OrdType.Limit), (order.Side, order.Type));
+        Assert.True(order.Price < chart.LastPrice);
+
+        Draw(window);
+        var line = Assert.Single((List<OrderOverlay.OrderLine>)typeof(ChartPane).GetField("hitBars", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(chart)!);
+        window.MouseDown(new Point(300, line.GetY()), MouseButton.Left);
+        window.MouseMove(new Point(300, line.GetY() + 40));
+        window.MouseUp(new Point(300, line.GetY() + 40), MouseButton.Left);
+        Until(() => LiveOrder(manager)?.Price < order.Price);
+        Assert.Equal(order.OrderId, LiveOrder(manager).OrderId);
+        Close(window);
+    }
+
+    [AvaloniaFact]
+    public void LongPlannerIsSavedAndReloadedAndItsLabelSendsTheBracket()
+    {
+        var manager = Start();
+        var chart = new ChartPane(manager);
+        var window = Show(chart);
+        double y = 520 - 20 - manager.GetSettings().Chart.VolumeHeight - 8;
+
+        chart.BeginDrawing(DrawTool.Long);
+        Click(window, new Point(300, y));
+        var saved = DrawingStore.Load(DrawingStore.GetInstance().FilePath).GetDrawings();
+        var planner = Assert.Single(saved, d => d.Tool == DrawTool.Long && d.Root == TradeManager.NormalizeSymbol(Sym));
+        Assert.True(planner.Stop < planner.Pts[0].Px && planner.Pts[0].Px < planner.Target);
+
+        // The selected planner's label sits right of its end: clicking it sends a buy with the bracket.
+        Draw(window);
+        Click(window, new Point(300 + 15 * chart.GetBarWidth() + 30, y));
+        Until(() => LiveOrder(manager) != null);
+        Assert.Equal(1, LiveOrder(manager).Side);
+        chart.ApplyDefaultTool();
+        Close(window);
+    }
+
+    [AvaloniaFact]
+    public void TradingPageViewsDrawTheSimulatorsBookTradesAndAccount()
+    {
+        var manager = Start();
+        manager.SubmitMarketOrder(1);
+        Until(() => { lock (manager.GetState().SyncRoot) return manager.GetState().GetFills().Count > 0; });
+        var chart = new ChartPane(manager);
+        var windows = new[] { Show(chart) }.Concat(new Control[] { new LadderControl(manager), new TradeTapeControl(manager, false), new TradeTapeControl(manager, true), new DeltaLabelControl(manager), new TradeSummaryControl(manager), new WatchlistPanel(manager), new ScatterChart(manager, chart), new AccountPanel(manager), new AccountCard(manager) }.Select(Show));
+        foreach (var window in windows.ToList()) Close(window);
+    }
+
+    [AvaloniaFact]
+    public void JournalCalendarDrawsTheJournalEntries()
+    {
+        var manager = new TradeManager(new AppSettings());
+        manager.GetJournal().Append(new JournalEntry { Account = "SIM-1", Sym = Sym, Side = "Buy", Qty = 1, Entry = 100, Exit = 101, Pnl = 50, Time = DateTime.Now, Setup = "A" });
+        Close(Show(new JournalCalendar(manager)));
+    }
+}
