@@ -2,6 +2,10 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(Charting.Tests.TestApp))]
+// One application for all tests (the theme caches formatted text statically), and one test at a time: the tests
+// share the program's settings and journal folders.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Charting.Tests;
 

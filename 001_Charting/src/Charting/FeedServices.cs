@@ -34,19 +34,13 @@ namespace Charting
     }
 
     /// <summary>
-    /// Fund filings feed: a fund's holdings and the filers' positions. The filings come from an
-    /// outside service; none is configured in this build, so every request reports LastError.
+    /// Fund filings feed. Its reads (GetFund, GetFilers, GetPositions…) go through the market data
+    /// client (MarketDataFeeds); it is available when that client has an address.
     /// </summary>
     public sealed class TradeFeed : ModeFeed
     {
-        private const string NoSource = "no filings source configured";
-
-        public bool IsAvailable() => false;
-        public FundFilings.Fund GetFund(string code) { LastError = NoSource; return null; }
-        public bool IsFundLoading(string code) => false;
-        public List<FundFilings.Filer> GetFilers() { LastError = NoSource; return null; }
-        public List<FundFilings.Position> GetPositions(FundFilings.Filer filer) { LastError = NoSource; return null; }
-        public bool IsFilerLoading(FundFilings.Filer filer) => false;
+        public bool IsAvailable() => MarketDataClient.IsConfigured;
+        public new string LastError => MarketDataClient.LastError;
     }
 
     /// <summary>

@@ -245,13 +245,24 @@ public static partial class ToolHost
         }
     }
 
-    /// <summary>Options levels come from the options chain, which needs an outside licensed source: its error is the reply.</summary>
+    /// <summary>Options levels: the strikes with the most gamma exposure carried into the contract's prices (OptionLevels, from the levels service).</summary>
     private static JsonNode E(TradeManager host, JsonObject b)
     {
-        string sym;
-        lock (host.GetState().SyncRoot) sym = ResolveInstrument(host, b).A().Sym;
-        var basket = host.GetPnl().GetBasket(sym);
-        return basket.Snapshot != null ? System.Text.Json.JsonSerializer.SerializeToNode(basket.Snapshot, JsonOptions) : throw new ToolException(basket.Error ?? sym);
+        Instrument m;
+        lock (host.GetState().SyncRoot) m = ResolveInstrument(host, b);
+        string sym = m.A().Sym, underlying = host.LookupOption(sym);
+        List<App.Controls.LevelZones.Zone> zones = host.GetOptionLevels(m);
+        if (zones.Count == 0) throw new ToolException(sym + StringTable.Ct() + (underlying == null ? "no options underlying" : MarketDataClient.LastError ?? underlying + ": levels loading"));
+        double tick = m.A().TickSize;
+        return new JsonObject
+        {
+            [StringTable.kz()] = sym,
+            ["underlying"] = underlying,
+            ["levels"] = new JsonArray(zones.Select(z => (JsonNode)new JsonObject
+            {
+                ["kind"] = z.Kind, [StringTable.HU()] = z.Name, ["low"] = PriceNode(z.Low, tick), ["high"] = PriceNode(z.High, tick), [StringTable.Fe()] = PriceNode((z.Low + z.High) / 2, tick),
+            }).ToArray()),
+        };
     }
 
     /// <summary>The news calendar is an outside service and the terminal holds no calendar data.</summary>

@@ -11,6 +11,10 @@ using Flow.Protocol;
 using Flow.Terminal;
 using Xunit;
 
+// Suite-wide (belongs beside AvaloniaTestApplication in TestApp.cs): one application for all tests. The
+// theme keeps formatted text in a static cache, and text shaped under an application that a per-test
+// isolation has torn down crashes the text shaper natively when a later test draws the same text.
+
 namespace Charting.Tests.Analytics;
 
 /// <summary>Each analytics view draws what its source gives it: the data services come from the loopback stand-in.</summary>

@@ -8,6 +8,23 @@ using Xunit;
 
 namespace Charting.Tests.Core;
 
+/// <summary>
+/// The core's tests change XDG_CONFIG_HOME (where ApplicationData, and so every file the session
+/// saves, lives on Linux), so they run alone and put the old value back.
+/// </summary>
+[CollectionDefinition("core", DisableParallelization = true)]
+public sealed class CoreCollection
+{
+    public static string Redirect(string home)
+    {
+        // GetFolderPath gives "" for a folder that does not exist.
+        Directory.CreateDirectory(home);
+        var old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        return old;
+    }
+}
+
 /// <summary>The trading jobs through TradeManager, in simulator mode unless said; files go to a temp folder.</summary>
 [Collection("core")]
 public sealed class TradingJobsTests : IAsyncLifetime
@@ -17,21 +34,17 @@ public sealed class TradingJobsTests : IAsyncLifetime
     readonly string _home = Path.Combine(Path.GetTempPath(), "core-tests-" + Guid.NewGuid().ToString("N"));
     readonly List<TradeManager> _open = new();
 
-    public TradingJobsTests()
-    {
-        // AppSettings, JournalStore and the prop state file live under ApplicationData, which is
-        // XDG_CONFIG_HOME on Linux.
-        // (GetFolderPath gives "" for a folder that does not exist.)
-        Directory.CreateDirectory(_home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
-    }
+    readonly string _oldHome;
+
+    public TradingJobsTests() => _oldHome = CoreCollection.Redirect(_home);
 
     public Task InitializeAsync() => Task.CompletedTask;
 
     public async Task DisposeAsync()
     {
-        // The folder stays: tests of other areas running meanwhile may be writing there too.
         foreach (var tm in _open) await tm.DisposeAsync();
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldHome);
+        try { Directory.Delete(_home, true); } catch { }
     }
 
     static AppSettings Settings(Action<AppSettings> edit = null)

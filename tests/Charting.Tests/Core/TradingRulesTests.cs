@@ -8,14 +8,17 @@ namespace Charting.Tests.Core;
 
 /// <summary>The rules the trading jobs rest on: sizing, lockout edges, prop breaches, fees and P&amp;L.</summary>
 [Collection("core")]
-public sealed class TradingRulesTests
+public sealed class TradingRulesTests : IDisposable
 {
     readonly string _home = Path.Combine(Path.GetTempPath(), "core-rules-" + Guid.NewGuid().ToString("N"));
+    readonly string _oldHome;
 
-    public TradingRulesTests()
+    public TradingRulesTests() => _oldHome = CoreCollection.Redirect(_home);
+
+    public void Dispose()
     {
-        Directory.CreateDirectory(_home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldHome);
+        try { Directory.Delete(_home, true); } catch { }
     }
 
     /// <summary>An unconnected session on account A1 with ES selected.</summary>

@@ -80,6 +80,24 @@ public class MarketToolTests
     }
 
     [Fact]
+    public void BookSumsTheRequestedDepth()
+    {
+        host.GetState().Apply(new BookSnapshot("NQZ6", Day2, [new Level(104.75, 5), new Level(104.5, 7)], [new Level(105, 2), new Level(105.25, 9)]));
+        JsonNode r = Call(K.LB(), new JsonObject { [K.kz()] = "NQZ6", [K.LC()] = 1.0 });
+        Assert.Equal([5.0, 2], new[] { r[K.MB()]!.GetValue<double>(), r[K.Mb()]!.GetValue<double>() });
+    }
+
+    [Fact]
+    public void AccountsListTheOpenPositionsOnly()
+    {
+        host.GetState().Apply(new AccountUpdate("A1", "Sim one", 50_000, "USD", 120, 0));
+        host.GetState().Apply(new PositionUpdate("A1", "NQZ6", 2, 104, 120, Day2));
+        host.GetState().Apply(new PositionUpdate("A1", "ESZ6", 0, 0, 0, Day2));
+        JsonNode account = Call(K.LV(), new JsonObject { [K.LW()] = "A1" })[K.lQ()]![0]!;
+        Assert.Equal(2, Assert.Single(account[K.mY()]!.AsArray())![K.Ut()]!.GetValue<double>());
+    }
+
+    [Fact]
     public void UnknownSymbolIsRefusedWithTheKnownOnes()
     {
         var error = Assert.Throws<ToolHost.ToolException>(() => Call(K.ky(), new JsonObject { [K.kz()] = "CL" }));

@@ -51,6 +51,8 @@ public class ViewsTests
         return manager;
     }
 
+    static void Stop(TradeManager manager) => Task.Run(() => manager.DisposeAsync().AsTask()).Wait();
+
     static void Until(Func<bool> condition)
     {
         for (var sw = Stopwatch.StartNew(); !condition(); Thread.Sleep(20))
@@ -74,17 +76,6 @@ public class ViewsTests
         window.CaptureRenderedFrame();
         Dispatcher.UIThread.RunJobs();
         Assert.True(Errors.Lines.Count == 0, string.Join("\n", Errors.Lines));
-    }
-
-    /// <summary>
-    /// Closes a window with its view taken out, and drops the theme's cached texts: each test runs in
-    /// its own Avalonia session, whose text and charts must not reach the next one.
-    /// </summary>
-    static void Close(Window window)
-    {
-        window.Content = null;
-        window.Close();
-        Charting.Theme.Configure(Charting.Theme.UiStyle);
     }
 
     static OrderUpdate LiveOrder(TradeManager m)
@@ -121,7 +112,8 @@ public class ViewsTests
         window.MouseUp(new Point(300, line.GetY() + 40), MouseButton.Left);
         Until(() => LiveOrder(manager)?.Price < order.Price);
         Assert.Equal(order.OrderId, LiveOrder(manager).OrderId);
-        Close(window);
+        window.Close();
+        Stop(manager);
     }
 
     [AvaloniaFact]
@@ -144,7 +136,8 @@ public class ViewsTests
         Until(() => LiveOrder(manager) != null);
         Assert.Equal(1, LiveOrder(manager).Side);
         chart.ApplyDefaultTool();
-        Close(window);
+        window.Close();
+        Stop(manager);
     }
 
     [AvaloniaFact]
@@ -155,14 +148,15 @@ public class ViewsTests
         Until(() => { lock (manager.GetState().SyncRoot) return manager.GetState().GetFills().Count > 0; });
         var chart = new ChartPane(manager);
         var windows = new[] { Show(chart) }.Concat(new Control[] { new LadderControl(manager), new TradeTapeControl(manager, false), new TradeTapeControl(manager, true), new DeltaLabelControl(manager), new TradeSummaryControl(manager), new WatchlistPanel(manager), new ScatterChart(manager, chart), new AccountPanel(manager), new AccountCard(manager) }.Select(Show));
-        foreach (var window in windows.ToList()) Close(window);
+        foreach (var window in windows.ToList()) window.Close();
+        Stop(manager);
     }
 
     [AvaloniaFact]
     public void JournalCalendarDrawsTheJournalEntries()
     {
         var manager = new TradeManager(new AppSettings());
-        manager.GetJournal().Append(new JournalEntry { Account = "SIM-1", Sym = Sym, Side = "Buy", Qty = 1, Entry = 100, Exit = 101, Pnl = 50, Time = DateTime.Now, Setup = "A" });
-        Close(Show(new JournalCalendar(manager)));
+        manager.GetJournal().Entries().Add(new JournalEntry { Account = "SIM-1", Sym = Sym, Side = "Buy", Qty = 1, Entry = 100, Exit = 101, Pnl = 50, Time = DateTime.Now, Setup = "A" });
+        Show(new JournalCalendar(manager)).Close();
     }
 }

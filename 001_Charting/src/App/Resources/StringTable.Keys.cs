@@ -1,6 +1,8 @@
 // Stand-in for the hidden texts of App.Resources.StringTable: the resource its accessors read is not in the
-// project. Every accessor returns its own name as a key (or, where the code parses the value, one neutral
-// placeholder of that kind); no hidden text is decoded or guessed.
+// project. Every accessor returns its own name as a key, or, where the code parses the value, one neutral
+// placeholder of that kind: colour "Gray", number/date format "G" (Guid format "D"), grid definition "*", time
+// zone "UTC", path geometry "M0,0", asset URI the blank placeholder image, file-search pattern "*", and the line
+// break for the slot that separates the lines of a line-read file. No hidden text is decoded or guessed.
 namespace App.Resources
 {
 	internal partial class StringTable
@@ -1619,7 +1621,7 @@ namespace App.Resources
 		public static string cP() => nameof(cP);
 		public static string cY() => nameof(cY);
 		public static string ch() => nameof(ch);
-		public static string ci() => nameof(ci);
+		public static string ci() => "\n";
 		public static string cj() => nameof(cj);
 		public static string ck() => "G";
 		public static string cl() => "G";
@@ -2185,7 +2187,7 @@ namespace App.Resources
 		public static string ws() => nameof(ws);
 		public static string wt() => nameof(wt);
 		public static string wu() => nameof(wu);
-		public static string wv() => nameof(wv);
+		public static string wv() => "*";
 		public static string ww() => nameof(ww);
 		public static string wx() => nameof(wx);
 		public static string wy() => nameof(wy);

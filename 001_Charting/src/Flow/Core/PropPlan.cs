@@ -9,7 +9,7 @@ namespace Flow.Core;
 public sealed class PropPlan
 {
     public string Name { get; set; } = StringTable.E();
-    public string AccountMatch { get; set; } = StringTable.E();
+    public string AccountMatch { get; set; } = "";
     public double StartBalance { get; set; } = 50000;
     public double ProfitTarget { get; set; } = 3000;
     /// <summary>Allowed drop below the high-water mark.</summary>

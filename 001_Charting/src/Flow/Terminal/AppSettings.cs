@@ -542,6 +542,8 @@ public sealed class ChartStyle
 public sealed class FractalPresetDef
 {
     public string Name { get; set; } = StringTable.E();
+    /// <summary>A preset is known by its name (FractalPreset and WavePreset hold it).</summary>
+    [JsonIgnore] public string Id => Name;
     public int TfSec { get; set; } = 900;
     public int Wave { get; set; } = 10;
     public int Days { get; set; } = 100;
