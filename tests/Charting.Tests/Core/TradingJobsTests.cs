@@ -257,7 +257,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
         tm.F().A(entry);
         Assert.Same(entry, tm.F().GetEntries().Single());
         Assert.StartsWith(Path.Combine(_home, ""), tm.F().GetFilePath());
-        Assert.Contains(Sym, File.ReadAllText(tm.F().GetFilePath()));
+        Assert.Equal(trade.Pnl, new JournalStore(tm.F().GetFolderPath()).GetEntries().Single().Pnl);
     }
 
     [Theory]

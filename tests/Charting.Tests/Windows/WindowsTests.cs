@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Charting;
 using Flow.Protocol;
@@ -13,6 +14,11 @@ namespace Charting.Tests.Windows;
 
 public class WindowsTests
 {
+    static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+    static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
     [Fact]
     public void Replay_steps_through_a_recording_under_its_own_symbol()
     {
@@ -35,6 +41,27 @@ public class WindowsTests
         Assert.Equal(3, session.GetPosition());
         Assert.False(session.IsPlaying());
         Assert.Equal(11.0, state.GetSymbols()[session.GetSymbol()].b());
+    }
+
+    [AvaloniaFact]
+    public void Replay_window_loads_the_chosen_recording_into_its_chart_and_skips_15_seconds()
+    {
+        foreach (var (ts, px) in new[] { (1_000L, 10.0), (9_000L, 10.5), (30_000L, 11.0) })
+            Document.Record(new TradeTick("NQ", ts, px, 1, -1));
+        var recording = ReplaySession.ListRecordings(null).Single(r => r.A() == "NQ");
+        try
+        {
+            var window = new MainWindow4(new TradeManager(AppSettings.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json"))));
+            var buttons = window.GetLogicalDescendants().OfType<Button>().ToList();
+            window.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = ReplaySession.ListRecordings(null).FindIndex(r => r.A() == "NQ");
+            Click(buttons.Single(b => (string)b.Content == "Pf"));
+            Click(buttons.Single(b => (string)b.Content == "PL"));
+
+            var session = Field<ReplaySession>(window, "session");
+            Assert.Equal((3, 2), (session.GetTotalCount(), session.GetPosition()));
+            Assert.Equal(session.GetSymbol(), Field<App.Views.ChartPane>(window, "chart").DrawingKey);
+        }
+        finally { File.Delete(recording.GetPath()); }
     }
 
     [Fact]

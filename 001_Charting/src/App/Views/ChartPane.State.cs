@@ -271,6 +271,12 @@ public sealed partial class ChartPane
 
 			using (context.PushClip(plotBounds))
 			{
+				if (chartHost.GetSettings().ShowOptionsLevelsOnChart)
+					LevelRenderer.DrawLevelLines(context, instrument, chartHost.GetOptionLevels(instrument), plotBounds, PriceToY, 0);
+				// The enabled indicator scripts that draw over the price.
+				if (chartHost.Reports is { } scripts)
+					foreach (IndicatorOutput output in scripts.RunEnabled(IndicatorCache.ToBars(bars, ticks, instrument.GetSpec(), barDurationMs)))
+						if (output.Overlay) IndicatorRenderer.RenderIndicator(context, output, plotBounds, i => IndexToX(i), PriceToY, first, last, barWidth);
 				// Drawings of this symbol.
 				activeDrawingTool = new ChartTransform(TimeToX, PriceToY, XToTime, YToPrice, plotBounds, instrument, barDurationMs, barWidth);
 				GetDrawings().Render(context, activeDrawingTool, defaultTool);
