@@ -73,7 +73,7 @@ public sealed partial class MainWindow
         manualModePanel.Children.Add(CreateRow(new Control[] { SessionButton(true), SessionButton(false) }));
         manualModePanel.Children.Add(sessionPanel);
         manualPanel = new StackPanel { Spacing = 6 };
-        manualPanel.Children.Add(CreateRow(new Control[] { manualValueBox, unitCombo }));
+        manualPanel.Children.Add(manualValueBox);
         manualPanel.Children.Add(CreateRow(new Control[] { manualStartBox, manualEndBox }));
 
         // The data title docks at the bottom and the costs title carries the dgn tip: the two
@@ -86,7 +86,7 @@ public sealed partial class MainWindow
         foreach (Control c in new Control[]
         {
             CreateSectionTitle(nameof(profileCombo)), profileCombo, parameterPanel, inputBox,
-            dataTitle, CreateRow(new Control[] { modeAutoRadio, modeSessionRadio, modeManualRadio }), autoPanel, manualModePanel, manualPanel, symbolInfoText,
+            dataTitle, CreateRow(new Control[] { modeAutoRadio, modeSessionRadio, modeManualRadio, unitCombo }), autoPanel, manualModePanel, manualPanel, symbolInfoText,
             costTitle, CreateRow(new Control[] { CreateLabel(nameof(tickSizeText)), tickSizeText, CreateLabel(nameof(tickValueText)), tickValueText }),
             runButton, statusText,
         })
@@ -314,6 +314,7 @@ public sealed partial class MainWindow
     /// </summary>
     private async Task RunWithCancellationAsync(Func<CancellationToken, IProgress<string>, Task> job)
     {
+        if (isBusy) return;
         using var source = new CancellationTokenSource();
         cancelSource = source;
         isBusy = true;
@@ -347,7 +348,7 @@ public sealed partial class MainWindow
         target = null;
         if (profile == null || session?.trades == null)
         {
-            statusText.Text = StringTable.aep();
+            statusText.Text = nameof(cachedPlan);
             return false;
         }
         target = Path.Combine(IndicatorCache.GetStorageDirectory(), profile.GetShortName() + "_" +
