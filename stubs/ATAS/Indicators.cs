@@ -162,11 +162,10 @@ public abstract class Indicator
     protected int FirstVisibleBarNumber => _chart?.FirstVisibleBar ?? 0;
     protected int LastVisibleBarNumber => (_chart?.Count ?? 0) - 1;
     protected Rectangle ChartArea => _chart?.Area ?? Rectangle.Empty;
-    /// <summary>Set by RedrawChart; the platform clears it when it renders.</summary>
-    public bool RedrawRequested { get; internal set; }
 
     protected IndicatorCandle GetCandle(int bar) => _chart.Candle(bar);
-    public void RedrawChart() => RedrawRequested = true;
+    /// <summary>The stand-in draws a frame whenever Chart.Render is called, so there is nothing to ask for.</summary>
+    public void RedrawChart() { }
     protected void SubscribeToDrawingEvents(DrawingLayouts layouts) { }
 
     protected void RecalculateValues()
@@ -233,5 +232,5 @@ public abstract class Indicator
     internal void Trade(MarketDataArg t) => OnNewTrade(t);
     internal void BestBidAsk(MarketDataArg d) => OnBestBidAskChanged(d);
     internal void Depths(IEnumerable<MarketDataArg> d) => MarketDepthsChanged(d);
-    internal void Render(RenderContext context) { RedrawRequested = false; OnRender(context, DrawingLayouts.Final); }
+    internal void Render(RenderContext context) => OnRender(context, DrawingLayouts.Final);
 }

@@ -7,17 +7,13 @@ namespace OFT.Rendering.Tools
 {
     public sealed class RenderFont
     {
-        public RenderFont(string family, float size, FontStyle style = FontStyle.Regular) { Family = family; Size = size; Style = style; }
-        public string Family { get; }
+        public RenderFont(string family, float size, FontStyle style = FontStyle.Regular) => Size = size;
         public float Size { get; }
-        public FontStyle Style { get; }
     }
 
     public sealed class RenderPen
     {
-        public RenderPen(Color color, float width = 1f) { Color = color; Width = width; }
-        public Color Color { get; }
-        public float Width { get; }
+        public RenderPen(Color color, float width = 1f) { }
     }
 }
 

@@ -4,16 +4,12 @@ namespace TradingPlatform.BusinessLayer;
 
 public enum StrategyLoggingLevel { Trading, Info, Error }
 
+/// <summary>Marks a strategy input for the platform's settings; the stand-in has no settings window.</summary>
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
-public sealed class InputParameterAttribute(string name, int sortIndex = 0, double minimum = 0, double maximum = 0,
-    double increment = 0, int decimalPlaces = 0) : Attribute
+public sealed class InputParameterAttribute : Attribute
 {
-    public string Name { get; } = name;
-    public int SortIndex { get; } = sortIndex;
-    public double Minimum { get; } = minimum;
-    public double Maximum { get; } = maximum;
-    public double Increment { get; } = increment;
-    public int DecimalPlaces { get; } = decimalPlaces;
+    public InputParameterAttribute(string name, int sortIndex = 0, double minimum = 0, double maximum = 0,
+        double increment = 0, int decimalPlaces = 0) { }
 }
 
 public abstract class Strategy

@@ -106,7 +106,7 @@ public class SetupTests : IClassFixture<XDisplay>, IDisposable
         using var find = Start(null, "xdotool", "search", "--sync", "--name", "TorsaVan");
         Assert.True(find.WaitForExit(60_000), "the setup window did not open");
         var window = find.StandardOutput.ReadLine();
-        void Click(int x, int y) => Start(null, "xdotool", "mousemove", "--window", window, x.ToString(), y.ToString(), "click", "1").WaitForExit();
+        void Click(int x, int y) => Start(null, "xdotool", "mousemove", "--window", window, x.ToString(), y.ToString(), "sleep", "0.3", "click", "1").WaitForExit();
 
         Click(30, 274);   // "Launch SELVOLOR TERMINAL": off, the payload's terminal is a Windows program
         Click(382, 366);  // INSTALL

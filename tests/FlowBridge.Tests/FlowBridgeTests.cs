@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Flow.Bridge;
 using Flow.Protocol;
+using Program.Tests.Protocol;
 using TradingPlatform.BusinessLayer;
 using Xunit;
 
@@ -17,12 +18,6 @@ public class FlowBridgeTests
         var c = new Connection("sim", "Simulator", "stand-in");
         Core.Instance.Connections.Add(c);
         return c;
-    }
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p;
     }
 
     static Symbol NewSymbol(string name, double px)
@@ -44,7 +39,7 @@ public class FlowBridgeTests
 
         public static async Task<Client> Start()
         {
-            var s = new FlowBridgeStrategy { Port = FreePort(), Token = "test-token", MaxOrderQty = 2, MaxPositionQty = 2 };
+            var s = new FlowBridgeStrategy { Port = Loopback.FreePort(), Token = "test-token", MaxOrderQty = 2, MaxPositionQty = 2 };
             s.Run();
             var c = new Client { Strategy = s, Conn = await LineConnection.ConnectAsync("127.0.0.1", s.Port, CancellationToken.None) };
             c.Conn.Received += m => { lock (c._seen) c._seen.Add(m); };
@@ -102,7 +97,7 @@ public class FlowBridgeTests
     [InlineData("change-me")]
     public async Task Blank_or_default_token_refuses_to_start(string token)
     {
-        var s = new FlowBridgeStrategy { Port = FreePort(), Token = token };
+        var s = new FlowBridgeStrategy { Port = Loopback.FreePort(), Token = token };
         s.Run();
         Assert.False(s.IsRunning);
         using var tcp = new TcpClient();

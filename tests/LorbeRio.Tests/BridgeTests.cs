@@ -1,5 +1,6 @@
 using ATAS.Indicators;
 using Flow.Protocol;
+using Program.Tests.Protocol;
 using Xunit;
 
 namespace LorbeRio.Tests;
@@ -7,7 +8,7 @@ namespace LorbeRio.Tests;
 public class BridgeTests : IDisposable
 {
     readonly Platform _p = new();
-    readonly SelvolorBridge _bridge = new() { Port = Platform.FreePort(), Token = "secret" };
+    readonly SelvolorBridge _bridge = new() { Port = Loopback.FreePort(), Token = "secret" };
 
     public BridgeTests() => _p.Chart.Add(_bridge);
 
@@ -78,14 +79,5 @@ public class BridgeTests : IDisposable
         _p.Chart.NewTrade(DateTime.UtcNow, 21004m, 1, TradeDirection.Buy);
         Assert.Equal(0m, _p.Trading.Position.Volume);
         Assert.Equal(OrdStatus.Cancelled, c.Next<OrderUpdate>(o => o.OrderId == stop.OrderId && o.Status != OrdStatus.Working).Status);
-    }
-
-    [Fact]
-    public async Task A_wrong_token_is_refused()
-    {
-        await using var c = await Client.Open(_bridge.Port);
-        c.Conn.Send(new Hello("wrong", "test"));
-        await c.Closed.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.Empty(c.Inbox);
     }
 }

@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Analysis;
 using App.Text;
 using GexLevelsServer;
+using Program.Tests.Protocol;
 using Xunit;
 
 namespace LorbeRio.Tests;
@@ -31,7 +32,7 @@ public class GexLevelsTests
                 ["NQZ6"] = new JsonObject { [StringTable.GetText291()] = 42.5, [StringTable.GetText292()] = StringTable.GetText293(), [StringTable.GetText294()] = "QQQ" },
             },
         }.ToJsonString());
-        using var server = new LevelsServer(data, Platform.FreePort());
+        using var server = new LevelsServer(data, Loopback.FreePort());
         server.Start();
         Environment.SetEnvironmentVariable("GEX_LEVELS_URL", server.BaseUrl);
         int changes = 0;

@@ -72,37 +72,76 @@ namespace Charting
     }
 
     /// <summary>
-    /// Options chain of the selected underlying. The chain needs an outside licensed source; none
-    /// is configured, so a load reports its error.
+    /// Options chain of the selected underlying, read through the market data client
+    /// (MarketDataFeeds.GetChains); the selected expiry window picks the chain the views show. Each
+    /// chain that arrives hands its at-the-money volatilities on (see A(Action)).
     /// </summary>
     public sealed class PnlTracker : ModeFeed
     {
         private string _symbol = StringTable.E();
         private string _window = StringTable.E();
-        private DateTime _loadedAt;
+        private Action<string, EventDetails> _onDetails;
+        private readonly Dictionary<string, DateTime> _reported = new(StringComparer.OrdinalIgnoreCase);
+
+        public PnlTracker() => MarketDataClient.Loaded += OnLoaded;
 
         public void A(string symbol) => SetSymbol(symbol);
         public void A(string symbol, string window) { SetSymbol(symbol); _window = window ?? StringTable.E(); }
         public void SetSymbol(string symbol) => _symbol = symbol ?? StringTable.E();
 
-        /// <summary>Whether a load runs, the expiry windows known for the symbol, the error and the load time.</summary>
-        public (bool Loading, List<string> Windows, string Error, DateTime LoadedAt) a(string symbol) => (false, new List<string>(), LastError, _loadedAt);
+        /// <summary>Receives the symbol and the at-the-money volatilities (percent) of each new chain.</summary>
+        public void A(Action<string, EventDetails> onDetails) => _onDetails = onDetails;
+
+        /// <summary>The selected expiry's chain (null while it loads), the expiry windows known for the symbol, the error and the chain's time.</summary>
+        public (OptionQuote Selected, List<string> Windows, string Error, DateTime LoadedAt) a(string symbol)
+        {
+            var chains = this.GetChains(symbol);
+            if (chains == null)
+                return (null, new List<string>(), MarketDataClient.IsLoading(Path(symbol)) ? null : LastError ?? MarketDataClient.LastError, default);
+            var selected = Select(symbol, chains);
+            return (selected, chains.Select(q => q.a).ToList(), selected == null ? $"{symbol}: no expiries" : null, selected?.Time ?? default);
+        }
+
+        /// <summary>The chain of the selected window when the symbol is the selected one and has it, else the nearest expiry.</summary>
+        internal OptionQuote Select(string symbol, List<OptionQuote> chains) =>
+            (string.Equals(symbol, _symbol, StringComparison.OrdinalIgnoreCase) ? chains.FirstOrDefault(q => q.a == _window) : null) ?? chains.FirstOrDefault();
 
         public void a() => ReloadNow();
 
         public void ReloadNow()
         {
-            _loadedAt = default;
-            LastError = Simulator ? null : $"{_symbol}: no options source";
+            LastError = null;
+            MarketDataClient.Clear(Path(_symbol));
         }
 
+        /// <summary>
+        /// The selected chain, window and error. No licence service confirms the levels key here, so
+        /// the licence time stays unset.
+        /// </summary>
         public (object Snapshot, string Window, string Error, DateTime LicensedAt) GetBasket(string symbol)
         {
-            ReloadNow();
-            return (null, _window, LastError ?? $"{symbol}: no options source", _loadedAt);
+            var (selected, _, error, _) = a(symbol);
+            return (selected, selected?.a ?? _window, error, default);
         }
 
-        public override void B() { _loadedAt = default; LastError = null; }
+        public override void B() { LastError = null; MarketDataClient.Clear(Path(_symbol)); }
+
+        public override void Dispose() => MarketDataClient.Loaded -= OnLoaded;
+
+        private static string Path(string symbol) => "options/" + Uri.EscapeDataString(symbol ?? StringTable.E());
+
+        private void OnLoaded()
+        {
+            var symbol = _symbol;
+            if (symbol.Length == 0 || this.GetChain(symbol) is not { } chain || chain.Legs.Count == 0) return;
+            lock (_reported)
+            {
+                if (_reported.TryGetValue(symbol, out var t) && t == chain.Time) return;
+                _reported[symbol] = chain.Time;
+            }
+            var atm = chain.Legs.MinBy(l => Math.Abs(l.Strike - chain.Price));
+            if (!double.IsNaN(atm.CallIv) && !double.IsNaN(atm.PutIv)) _onDetails?.Invoke(symbol, new EventDetails(atm.CallIv * 100, atm.PutIv * 100));
+        }
     }
 
     /// <summary>Options levels service: the price and option-chain lookups it uses, and its licence key.</summary>

@@ -94,7 +94,7 @@ namespace Charting
                 if (p.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || text.Contains(query, StringComparison.OrdinalIgnoreCase))
                     hits.Add((p.Name + StringTable.dd() + text, null));
             }
-            foreach (string folder in new[] { IndicatorCache.GetStorageDirectory(), ToolHost.GetDataFolder() }.Distinct())
+            foreach (string folder in new[] { IndicatorCache.GetStorageDirectory(), BackupArchive.GetDataFolder() }.Distinct())
             {
                 if (!Directory.Exists(folder)) continue;
                 foreach (string file in Directory.EnumerateFiles(folder))

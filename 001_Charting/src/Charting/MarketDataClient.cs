@@ -97,8 +97,8 @@ public static class MarketDataFeeds
 
     public static bool IsFilerLoading(this TradeFeed feed, FundFilings.Filer filer) => MarketDataClient.IsLoading("filers/" + Uri.EscapeDataString(filer.Id));
 
-    /// <summary>The nearest expiry's chain of a symbol, or null while it loads.</summary>
-    public static OptionQuote GetChain(this PnlTracker tracker, string symbol) => tracker.GetChains(symbol)?.FirstOrDefault();
+    /// <summary>The chain of the selected expiry window (else the nearest expiry) of a symbol, or null while it loads.</summary>
+    public static OptionQuote GetChain(this PnlTracker tracker, string symbol) => tracker.GetChains(symbol) is { } chains ? tracker.Select(symbol, chains) : null;
 
     /// <summary>Every expiry's chain of a symbol, nearest first, or null while it loads.</summary>
     public static List<OptionQuote> GetChains(this PnlTracker tracker, string symbol) =>

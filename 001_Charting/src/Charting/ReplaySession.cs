@@ -34,7 +34,7 @@ public sealed class Document
             : File.GetCreationTime(file);
     }
 
-    public static string GetFolder() => Path.Combine(ToolHost.GetDataFolder(), nameof(Document));
+    public static string GetFolder() => Path.Combine(BackupArchive.GetDataFolder(), nameof(Document));
 
     /// <summary>The recordings of a folder (null: the default one), oldest first.</summary>
     public static List<Document> a(string folder)

@@ -34,10 +34,12 @@ public sealed partial class TradeManager
         _orders = new OrderRouter(_state, OnMessage);
         _bridge = _orders;
         _pnl = new PnlTracker();
+        _pnl.A(OnEventDetails);
         _eventLog = new EventLog();
         _quotes = new FixedBuffer();
         _trades = new TradeFeed();
         _activePlan = new RiskPlan();
+        FractalCache.AddRefreshed(_activePlan.C);
         _journal = new JournalStore();
         _propRules = new PropRules();
         _propRules.Load(GetStatePath());

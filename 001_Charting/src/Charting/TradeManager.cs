@@ -223,6 +223,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         else
         {
             GetOrders().A(GetSettings().BridgeHost, GetSettings().BridgePort, GetSettings().Token);
+            FractalCache.RefreshWatchlist(GetSettings());
         }
     }
 
@@ -234,7 +235,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         _simulatorMode = simulator;
         b().A(simulator ? new Func<string, double>(GetReferencePrice) : null);
         b().A(simulator ? new Func<string, string?>(LookupOption) : null);
-        GetActivePlan().A(simulator ? new Func<string, string, double, List<Bar>>(BuildBars) : null);
+        GetActivePlan().A(simulator ? new Func<string, string, double, List<Bar>>(BuildBars) : (sym, interval, span) => FractalCache.GetBars(GetSettings(), sym, interval, span));
         GetQuotes().A(simulator);
         GetTrades().A(simulator);
         GetFees().A(simulator);
@@ -522,6 +523,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         b().Dispose();
         s().Dispose();
         U().Dispose();
+        FractalCache.RemoveRefreshed(GetActivePlan().C);
         GetActivePlan().Dispose();
         if (_bridgeHost != null)
             await _bridgeHost.DisposeAsync();

@@ -79,6 +79,10 @@ private void ClearCacheKey()
 
     public LineChart(TradeManager manager) { trades = manager; ClipToBounds = true; }
 
+    // History that arrives later (FractalCache) redraws the chart.
+    protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e) { base.OnAttachedToVisualTree(e); FractalCache.AddRefreshed(Schedule); }
+    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e) { FractalCache.RemoveRefreshed(Schedule); base.OnDetachedFromVisualTree(e); }
+
     /// <summary>
     /// Bars of the cluster symbol and timeframe over the chosen days, with the wave channel and,
     /// as the panel's toggles say, the session breaks, the zones between swings, the most traded

@@ -21,8 +21,8 @@ namespace Charting.Tests.Analytics;
 public class AnalyticsViewsTests
 {
     const string Sym = "SPX";
-    static readonly string Folder = Directory.CreateTempSubdirectory("analytics-data-").FullName;
-    static readonly MarketData.DataServer Server = StartServer();
+    internal static readonly string Folder = Directory.CreateTempSubdirectory("analytics-data-").FullName;
+    internal static readonly MarketData.DataServer Server = StartServer();
 
     static MarketData.DataServer StartServer()
     {

@@ -209,16 +209,17 @@ public sealed class TradingJobsTests : IAsyncLifetime
             s.BeEnabled = true; s.BeTriggerTicks = 4; s.BeOffsetTicks = 1;
             s.TrailEnabled = true; s.TrailTriggerTicks = 12; s.TrailDistanceTicks = 4; s.TrailStepTicks = 1;
         }));
+        // Only the test's prints move the price; each print is a state change that runs the checks
+        // again, so the waits need no delay past the one-second gate between stop moves.
+        var walk = (Timer)typeof(SimulatorBackend).GetField("_timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(tm.GetSimulator());
+        using (var stopped = new ManualResetEvent(false)) if (walk.Dispose(stopped)) stopped.WaitOne();
         tm.B(1);
         await Until(() => Pos(tm) == 1, "long");
         double avg = Position(tm).AvgPx;
         tm.ProtectPosition(Sym, avg - 10 * Tick);
         await Until(() => Live(tm).Count == 1, "stop");
-        Print(tm, avg + 5 * Tick);
-        await Until(() => Live(tm).Single().TriggerPrice == avg + Tick, "stop at break-even plus one tick");
-        await Task.Delay(1100);
-        Print(tm, avg + 14 * Tick);
-        await Until(() => Live(tm).Single().TriggerPrice == avg + 10 * Tick, "stop trailing four ticks behind");
+        await Until(() => { Print(tm, avg + 5 * Tick); return Live(tm).Single().TriggerPrice == avg + Tick; }, "stop at break-even plus one tick");
+        await Until(() => { Print(tm, avg + 14 * Tick); return Live(tm).Single().TriggerPrice == avg + 10 * Tick; }, "stop trailing four ticks behind");
     }
 
     [Fact]

@@ -13,6 +13,8 @@ namespace Charting.Tests.Main;
 /// <summary>The main window's dialogs, each doing its job.</summary>
 public class DialogTests
 {
+    static DialogTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
+
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static void Enter(TextBox box, string text)
@@ -71,5 +73,29 @@ public class DialogTests
         Click(form.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, StringTable.JournalSkip())));
         Assert.Null(form.A());
         Assert.True(JournalForm.a);
+    }
+
+    [AvaloniaFact]
+    public void Onboarding_finished_on_its_last_step_is_done_and_launches()
+    {
+        var manager = new TradeManager(AppSettings.Load(Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json")));
+        bool launched = false;
+        var onboarding = new OnboardingWindow(manager, () => launched = true);
+        onboarding.Show();
+        onboarding.GoToStep(99);
+        Click(onboarding.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, StringTable.hI())));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(manager.GetSettings().OnboardingDone && launched);
+        Assert.True(AppSettings.Load(manager.GetSettings().FilePath).OnboardingDone);
+    }
+
+    [AvaloniaFact]
+    public void Journal_notes_are_kept_when_the_window_closes()
+    {
+        var notes = new JournalNotesWindow();
+        notes.Show();
+        notes.GetLogicalDescendants().OfType<TextBox>().First().Text = "plan: fade the open";
+        notes.Close();
+        Assert.Equal("plan: fade the open", File.ReadAllText(JournalNotesWindow.NotesPath));
     }
 }

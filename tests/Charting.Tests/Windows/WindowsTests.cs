@@ -1,10 +1,8 @@
 using System.Reflection;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using Charting;
 using Flow.Protocol;
 using Flow.Terminal;
@@ -12,7 +10,7 @@ using Xunit;
 
 namespace Charting.Tests.Windows;
 
-public class WindowsTests
+public partial class WindowsTests
 {
     static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using Flow.Protocol;
@@ -9,13 +8,12 @@ namespace Program.Tests.Protocol;
 /// <summary>Test helper: the smallest backend that a BridgeHost can serve.</summary>
 sealed class TestBackend : IBridgeBackend
 {
-    public double Position;
     public Welcome BuildWelcome() => new(1, "test", new[] { new AccountRef("A1", "Acct", "sim") }, 0, 0);
     public void SendSnapshot(Action<Msg> send) => send(new AccountUpdate("A1", "Acct", 50_000, "USD", 0, 0));
     public SymbolInfo Subscribe(string query, int depthLevels, int historyMinutes, int barDays, int dailyBars, int levelHours, string connection = null, int htfDays = 0)
         => query == "ESZ6" ? new SymbolInfo("ESZ6", "ES", "E-mini", 0.25, 12.5, "sim") : null;
     public void Unsubscribe(string sym) { }
-    public (double Pos, double BuyWork, double SellWork) Exposure(string account, string sym) => (Position, 0, 0);
+    public (double Pos, double BuyWork, double SellWork) Exposure(string account, string sym) => (0, 0, 0);
     public CommandResult Place(PlaceOrder p) => new(p.ReqId, true, "ok", "O1");
     public CommandResult Modify(ModifyOrder m) => new(m.ReqId, true, "ok");
     public CommandResult Cancel(CancelOrder c) => new(c.ReqId, true, "ok");
@@ -25,47 +23,19 @@ sealed class TestBackend : IBridgeBackend
 
 public class ProtocolTests
 {
-    static int FreePort()
+    static async Task<BridgeHost> StartHost()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p;
-    }
-
-    sealed class Client : IAsyncDisposable
-    {
-        public readonly BlockingCollection<Msg> Inbox = new();
-        public readonly TaskCompletionSource<string> Closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public LineConnection Conn;
-        public static async Task<Client> Open(int port)
-        {
-            var c = new Client { Conn = await LineConnection.ConnectAsync("127.0.0.1", port, CancellationToken.None) };
-            c.Conn.Received += m => c.Inbox.Add(m);
-            c.Conn.Closed += r => c.Closed.TrySetResult(r);
-            _ = c.Conn.RunReaderAsync();
-            return c;
-        }
-        public T Next<T>() where T : Msg
-        {
-            while (Inbox.TryTake(out var m, TimeSpan.FromSeconds(5))) if (m is T t) return t;
-            throw new TimeoutException(typeof(T).Name);
-        }
-        public ValueTask DisposeAsync() => Conn.DisposeAsync();
-    }
-
-    static async Task<(BridgeHost, TestBackend)> StartHost()
-    {
-        var be = new TestBackend();
-        var host = new BridgeHost(be, FreePort(), "secret", _ => { });
+        var host = new BridgeHost(new TestBackend(), Loopback.FreePort(), "secret", _ => { });
         host.Risk.MaxOrderQty = 2; host.Risk.MaxPositionQty = 3;
         host.Start();
         await Task.Yield();
-        return (host, be);
+        return host;
     }
 
     [Fact]
     public async Task Hello_with_the_token_gets_welcome_then_snapshot_and_serves_commands()
     {
-        var (host, _) = await StartHost();
+        var host = await StartHost();
         await using var _h = host;
         await using var c = await Client.Open(host.Port);
         c.Conn.Send(new Hello("secret", "test"));
@@ -85,7 +55,7 @@ public class ProtocolTests
     [InlineData("secret", 2)]
     public async Task Wrong_token_or_protocol_is_refused(string token, int protocol)
     {
-        var (host, _) = await StartHost();
+        var host = await StartHost();
         await using var _h = host;
         await using var c = await Client.Open(host.Port);
         c.Conn.Send(new Hello(token, "test", protocol));
