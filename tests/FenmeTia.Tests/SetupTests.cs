@@ -106,6 +106,9 @@ public class SetupTests : IClassFixture<XDisplay>, IDisposable
         using var find = Start(null, "xdotool", "search", "--sync", "--name", "TorsaVan");
         Assert.True(find.WaitForExit(60_000), "the setup window did not open");
         var window = find.StandardOutput.ReadLine();
+        Thread.Sleep(2000); // the window is mapped before the form takes input: an early click was seen to be lost
+        // the pause lets the form see the pointer enter the control first: on a loaded machine a click sent with the
+        // move was seen to miss the checkbox
         void Click(int x, int y) => Start(null, "xdotool", "mousemove", "--window", window, x.ToString(), y.ToString(), "sleep", "0.3", "click", "1").WaitForExit();
 
         Click(30, 274);   // "Launch SELVOLOR TERMINAL": off, the payload's terminal is a Windows program

@@ -69,12 +69,12 @@ namespace Charting
             public FilterState Session;
             public string Target;
 
-            /// <summary>Saves the shown trades of the last run as CSV beside the scripts.</summary>
+            /// <summary>Saves the shown trades of the last run as a journal (JSON lines and CSV) beside the scripts.</summary>
             internal Task RunAsync(CancellationToken token, IProgress<string> progress)
             {
-                var export = new ExportContext { Window = Window, Session = Session, Target = Target + ".csv" };
-                export.WriteTrades(Window.FilterTrades(Session));
-                progress.Report(export.Target);
+                var journal = new JournalStore(Target);
+                foreach (Flow.Terminal.JournalEntry trade in Window.FilterTrades(Session)) journal.Append(trade);
+                progress.Report(journal.GetFolderPath());
                 return Task.CompletedTask;
             }
         }

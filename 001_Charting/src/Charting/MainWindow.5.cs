@@ -562,20 +562,12 @@ public sealed partial class MainWindow
             gridPanel.Children.Add(BuildRow(TradeCells(t), t.Pnl >= 0 ? Charting.Theme.f : Charting.Theme.G, false));
     }
 
-    /// <summary>Writes the shown trades of the last run as CSV lines in the journal's column order.</summary>
+    /// <summary>An export job's state: the window, the run and where it goes.</summary>
     private sealed class ExportContext
     {
         public MainWindow Window;
         public FilterState Session;
         public string Target;
-
-        public void WriteTrades(IEnumerable<JournalEntry> trades)
-        {
-            var inv = CultureInfo.InvariantCulture;
-            File.WriteAllLines(Target, trades.Select(t => string.Join(StringTable.cK(),
-                t.Time.ToString(StringTable.ck(), inv), t.Sym, t.Side, t.Qty.ToString(inv), t.Entry.ToString(inv),
-                t.Exit.ToString(inv), t.Points.ToString(inv), t.Pnl.ToString(inv), t.DurationSec.ToString(inv), t.Setup)));
-        }
     }
 
     /// <summary>Matches a text equal to Expected, ignoring case.</summary>

@@ -76,15 +76,15 @@ public partial class WindowsTests
         Click(Field<StackPanel>(window, "stagePanelTwo").Children.OfType<Button>().Single(b => (string)b.Content == "uJ"));
         Assert.Equal(1 + expected.Count(e => e.isLong), grid.Children.Count);
 
-        // Exports take the shown trades: CSV lines and a PDF report beside the scripts.
-        var before = Directory.CreateDirectory(IndicatorCache.GetStorageDirectory()).GetFiles().Select(f => f.FullName).ToList();
+        // Exports take the shown trades: a journal folder and a PDF report beside the scripts.
+        var before = Directory.GetFileSystemEntries(Directory.CreateDirectory(IndicatorCache.GetStorageDirectory()).FullName).ToList();
         var actions = Field<StackPanel>(window, "dec").Children.OfType<Button>().ToList();
         Click(actions.Single(b => (string)b.Content == "ur"));
         Click(actions.Single(b => (string)b.Content == "uT"));
         PumpUntil(() => Field<TextBlock>(window, "statusText").Text.EndsWith(".pdf"));
-        var files = Directory.GetFiles(IndicatorCache.GetStorageDirectory()).Except(before).ToList();
-        Assert.Equal(expected.Count(e => e.isLong), File.ReadAllLines(files.Single(f => f.EndsWith(".csv"))).Length);
-        Assert.True(new FileInfo(files.Single(f => f.EndsWith(".pdf"))).Length > 0);
+        var added = Directory.GetFileSystemEntries(IndicatorCache.GetStorageDirectory()).Except(before).ToList();
+        Assert.Equal(expected.Where(e => e.isLong).Select(e => e.pnl), new JournalStore(added.Single(Directory.Exists)).Entries().Select(e => e.Pnl));
+        Assert.True(new FileInfo(added.Single(f => f.EndsWith(".pdf"))).Length > 0);
     }
 
     [AvaloniaFact]
