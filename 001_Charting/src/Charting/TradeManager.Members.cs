@@ -62,6 +62,7 @@ public sealed partial class TradeManager
     private void OnMessage(Msg m)
     {
         if (m is Fill f) GetTradeJournal().OnFill(f);
+        else if (m is TradeTick t && _settings.RecordTicks) Document.Record(t);
     }
 
     /// <summary>The rules that follow the account: run on state changes, at most ten times a second.</summary>

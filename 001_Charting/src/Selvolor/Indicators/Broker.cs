@@ -33,6 +33,17 @@ public sealed class Broker
     public IReadOnlyList<StrategyTrade> Trades() => trades;
     public int EntryBar() => entryBar;
 
+    /// <summary>Adds qty (negative: sell) at the last price; an order against the position closes it first.</summary>
+    public void Enter(int qty, string tag)
+    {
+        if (qty == 0) return;
+        if (position != 0 && Math.Sign(position) != Math.Sign(qty)) FlattenAll(tag);
+        if (position == 0) { entryBar = barIndex; avgPrice = lastPrice; }
+        else avgPrice = (avgPrice * position + lastPrice * qty) / (position + qty);
+        position += qty;
+        UpdateBrackets();
+    }
+
     /// <summary>Closes the whole position at the last price and drops the brackets.</summary>
     public void FlattenAll(string tag)
     {

@@ -76,6 +76,10 @@ public abstract class Strategy : Indicator
     protected double LiveLow => LiveL;
     protected double LiveClose => LiveC;
 
+    protected void EnterLong(int qty = 1, string tag = "long") => Broker.Enter(Math.Abs(qty), tag);
+
+    protected void EnterShort(int qty = 1, string tag = "short") => Broker.Enter(-Math.Abs(qty), tag);
+
     protected void Flatten(string tag = "flatten")
     {
         Broker.FlattenAll(tag);
