@@ -59,6 +59,10 @@ public sealed class Instrument
     public List<TradeTick> GetTicks() => _ticks;
     public List<TradeTick> GetRecentTicks() => _ticks;
     public MinuteLevels GetLevels() => _levels;
+    /// <summary>The daily bars of the history, empty until they arrive.</summary>
+    public List<Bar> e() => _bars.TryGetValue(86_400_000, out var daily) ? daily : new List<Bar>();
+    /// <summary>The back-filled and live trades.</summary>
+    public List<TradeTick> H() => _ticks;
 
     /// <summary>Bar interval the charts use, in milliseconds.</summary>
     public long D() => _owner?.GetBarIntervalMs() ?? 60_000;

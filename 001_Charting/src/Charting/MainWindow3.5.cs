@@ -196,7 +196,7 @@ public sealed partial class MainWindow3 : Window
         dockPanel.Children.Add(headerBorder);
 
         // ===== MAIN CONTENT =====
-        pageState = (OrderLadderPanel)TrackVisual(new OrderLadderPanel(appState));
+        pageState = (global::App.Views.LadderControl)TrackVisual(new global::App.Views.LadderControl(appState));
         dockPanel.Children.Add(pageState);
 
         return dockPanel;

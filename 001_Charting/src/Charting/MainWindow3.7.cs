@@ -476,7 +476,7 @@ public sealed partial class MainWindow3 : Window
         return StringTable.OtherGroup();
     }
 
-    private static Control CreateLabeledRow(string item, Control ctrl, bool compact = false)
+    internal static Control CreateLabeledRow(string item, Control ctrl, bool compact = false)
     {
         // Sub-items are indented by 22 and drawn in the normal text colour, while top-level labels
         // are muted. Trim removes the leading prefix whitespace from the displayed label.

@@ -64,7 +64,7 @@ public sealed partial class MainWindow3 : Window
     private ComboBox fractalPresetBox;
     private ComboBox densitySelector;
     private bool isBusy;
-    private global::Charting2.OrderLadderPanel pageState;
+    private global::App.Views.LadderControl pageState;
     private DispatcherTimer idleTimer;
     private bool isClosing;
     private Grid chartGrid;

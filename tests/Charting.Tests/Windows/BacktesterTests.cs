@@ -1,6 +1,5 @@
 // The backtester (Charting.MainWindow) joins the build once MainWindow3.CreateLabeledRow is internal and
 // ReportTemplates.cs gives way to MainWindow.4.cs; then this symbol goes.
-#if BACKTESTER
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
@@ -113,4 +112,3 @@ public partial class WindowsTests
         Assert.Same(Field<StackPanel>(window, "mainPanel"), Field<Panel>(window, "trainingPanel").Parent);
     }
 }
-#endif

@@ -56,5 +56,7 @@ public enum LinkStatus
     Connecting,
     Connected,
     /// <summary>The bridge refused the handshake or the link broke before a Welcome arrived.</summary>
-    Crashed
+    Crashed,
+    /// <summary>The name the splash and the start use for <see cref="Crashed"/>.</summary>
+    Error = Crashed
 }

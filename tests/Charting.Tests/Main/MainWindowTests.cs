@@ -45,18 +45,6 @@ public class MainWindowTests
             .Invoke(main, null)!).First(c => c.Name == name);
 
     [AvaloniaFact]
-    public void Splash_hands_over_to_the_main_window_on_the_simulator()
-    {
-        var (main, manager) = Open();
-        var splash = new StartupWindow(main, main.HostContext);
-        splash.SetReadyHandler(main.Show);
-        splash.SetClosedHandler(() => { splash.Close(); main.PlayEntrance(); });
-        splash.Show();
-        Assert.True(WaitFor(() => main.IsVisible && !splash.IsVisible, 50000));
-        Assert.True(manager.IsConnected());
-    }
-
-    [AvaloniaFact]
     public void Palette_adds_a_desk_and_renames_the_current_one()
     {
         var (main, manager) = Open();

@@ -1,0 +1,48 @@
+using Charting;
+using Flow.Terminal;
+using Flow.Terminal.Controls;
+
+namespace App.Views;
+
+/// <summary>The pane's members under the names the main window calls them by.</summary>
+public sealed partial class ChartPane
+{
+	public PaneTools f() => tools ??= new PaneTools(this);
+	private PaneTools? tools;
+
+	public void A(DrawTool tool) => BeginDrawing(tool);
+	public void SetDrawTool(DrawTool tool) => BeginDrawing(tool);
+	public bool DeleteSelectedDrawing() => CommitDrawing();
+	public void ClearDrawings() => ApplyDefaultTool();
+	public void h() => ApplyDefaultTool();
+	public void SetSnapEnabled(bool value) => GetDrawings().SetIsPinned(value);
+	public bool IsSnapEnabled() => GetDrawings().GetIsPinned();
+	/// <summary>The Alt-drag range mode (custom volume profile) without holding Alt.</summary>
+	public bool D() => IsBusy();
+	public void A(bool value) => SetIsBusy(value);
+	public ChartInstrument? B => ActiveInstrument;
+	public void I() => ResetView();
+	public void H() => ResetView();
+	/// <summary>The symbol the pane shows instead of the session's current one.</summary>
+	public string? a { get => DrawingKey; set { DrawingKey = value; InvalidateVisual(); } }
+	/// <summary>The bar interval in milliseconds.</summary>
+	public void A(long barMs) => SetPendingTime(barMs);
+
+	/// <summary>The drawing tool state and the chart's overlay toggles (session levels, VWAP bands, VWAP).</summary>
+	public sealed class PaneTools
+	{
+		private readonly ChartPane pane;
+		internal PaneTools(ChartPane owner) => pane = owner;
+		private ChartStyle Style => pane.chartHost.GetSettings().Chart;
+
+		public DrawTool GetCurrentTool() => pane.GetDrawings().GetCurrentTool();
+		public DrawTool a() => GetCurrentTool();
+		public void SetColor(string color) => pane.GetDrawings().SetColor(color);
+		public bool C() => Style.SessionLevels;
+		public void B(bool value) { Style.SessionLevels = value; pane.InvalidateVisual(); }
+		public bool B() => Style.VwapBands;
+		public void A(bool value) { Style.VwapBands = value; pane.InvalidateVisual(); }
+		public bool b() => Style.Vwap;
+		public void a(bool value) => Style.Vwap = value;
+	}
+}
