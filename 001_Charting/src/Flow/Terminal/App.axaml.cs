@@ -38,6 +38,7 @@ public partial class App : Application
             {
                 var manager = new TradeManager();
                 ApplyStyle(manager.GetSettings().UiStyle);
+                Theme.Apply(manager.GetSettings().Colors);
                 var main = new MainWindow3(manager);
                 Launch(desktop, main);
                 if (Program.outputPath != null && Program.Mode == global::App.Resources.StringTable.splash())
