@@ -71,4 +71,30 @@ public class MainWindowTests
         main.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control);
         Assert.True(WaitFor(() => manager.GetState().GetFills().Count > 0));
     }
+
+    [AvaloniaFact]
+    public void Every_page_opens_and_draws_without_a_render_failure()
+    {
+        var listener = new TextWriterTraceListener(new StringWriter());
+        var (main, manager) = Open();
+        main.Show();
+        _ = main.RefreshAsync();
+        Assert.True(WaitFor(() => manager.IsConnected()));
+        var pages = (System.Collections.IDictionary)typeof(MainWindow3).GetField("controlsByName", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
+        var select = typeof(MainWindow3).GetMethod("SelectPage", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        Trace.Listeners.Add(listener);
+        try
+        {
+            foreach (string key in pages.Keys.Cast<string>().ToList())
+            {
+                select.Invoke(main, new object[] { key });
+                WaitFor(() => false, 300);
+                Assert.NotNull(main.CaptureRenderedFrame());
+                Assert.True(((Control)pages[key]!).IsVisible, key);
+            }
+        }
+        finally { Trace.Listeners.Remove(listener); }
+        // SafeRenderControl traces a view's drawing failure as "[View] …".
+        Assert.DoesNotContain(((StringWriter)listener.Writer!).ToString().Split('\n'), line => line.StartsWith("["));
+    }
 }
