@@ -152,6 +152,30 @@ public class ViewsTests
         Stop(manager);
     }
 
+    /// <summary>The chart's session profiles split the tape at 9:30 and 16:00 New York time; after the close the trades open the next overnight session.</summary>
+    [AvaloniaFact]
+    public void ChartRendererSplitsTheTapeIntoSessionProfiles()
+    {
+        var ny = TimeZoneInfo.FindSystemTimeZoneById("America/New_York");
+        long At(int day, double hours) { var t = new DateTime(2026, 12, day).AddHours(hours); return new DateTimeOffset(t, ny.GetUtcOffset(t)).ToUnixTimeMilliseconds(); }
+        var ticks = new[] { (10, 10.0), (10, 15.0), (10, 20.0), (11, 3.0), (11, 10.0), (11, 11.0) }.Select((p, i) => new TradeTick(Sym, At(p.Item1, p.Item2), 100 + i, 2, 1)).ToList();
+        var settings = new AppSettings();
+        List<(VpKind, long, long)> Draw()
+        {
+            var viewports = new List<App.Controls.ChartViewport>();
+            using var bmp = new Avalonia.Media.Imaging.RenderTargetBitmap(new PixelSize(600, 400));
+            using (var dc = bmp.CreateDrawingContext())
+                new App.Controls.ChartRenderer().DrawSessionProfiles(dc, settings, new Instrument(Sym, null!), ticks, t => (t - ticks[0].Ts) / 3e5, p => 300 - p, new Rect(0, 0, 600, 400), viewports);
+            return viewports.Select(v => (v.Kind, v.StartTick, v.EndTick)).ToList();
+        }
+        Assert.Equal(new[] { (VpKind.Rth, At(11, 9.5), ticks[^1].Ts + 1), (VpKind.PrevRth, At(10, 9.5), At(10, 16)), (VpKind.Ovn, At(10, 16), At(11, 9.5)) }, Draw());
+        settings.VpOvn = false;
+        Assert.DoesNotContain(Draw(), v => v.Item1 == VpKind.Ovn);
+        settings.VpOvn = true;
+        ticks.Add(new TradeTick(Sym, At(11, 17), 99, 1, -1));
+        Assert.Equal(new[] { (VpKind.PrevRth, At(11, 9.5), At(11, 16)), (VpKind.Ovn, At(11, 16), At(11, 17) + 1) }, Draw());
+    }
+
     [AvaloniaFact]
     public void JournalCalendarDrawsTheJournalEntries()
     {

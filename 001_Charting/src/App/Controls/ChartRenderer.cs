@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Avalonia;
 using Avalonia.Media;
 using App.Resources;
 using Charting;
 using Flow.Terminal;
+using Flow.Protocol;
 using Flow.Terminal.Controls;
 // A level label's price is written with the decimals of its instrument's tick size.
 using PriceFormat = Charting.Instrument;
@@ -107,6 +109,101 @@ public sealed class ChartRenderer
             Theme.Brush(Color.Parse(StringTable.LevelLabelBackground()), 0.6),
             new Rect(textX - 1d, textY - text.Height / 2d, text.Width + 2d, text.Height), 0f);
         plot.Canvas.DrawText(text, new Point(textX, textY - text.Height / 2d));
+    }
+
+    private static readonly TimeZoneInfo NewYork = TimeZoneInfo.TryFindSystemTimeZoneById(OperatingSystem.IsWindows() ? "Eastern Standard Time" : "America/New_York", out var zone) ? zone : TimeZoneInfo.Utc;
+
+    /// <summary>
+    /// The session profiles of the tape (the previous regular session, the overnight session and the
+    /// current regular session, 9:30 to 16:00 New York time), each as its share of the tape's volume
+    /// by price from the session's first x, with the point of control and the value area as level
+    /// lines. Every profile drawn is added to <paramref name="viewports"/>.
+    /// </summary>
+    public void DrawSessionProfiles(DrawingContext canvas, AppSettings settings, PriceFormat instrument, List<TradeTick> ticks, Func<long, double> timeToX, Func<double, double> priceToY, Rect plotArea, List<ChartViewport> viewports)
+    {
+        if (ticks.Count == 0) return;
+        var exclusions = new List<Rect>();
+        var sessions = new List<(VpKind Kind, long From, long To)>();
+        DateTime day = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(ticks[^1].Ts), NewYork).Date;
+        // After the close the trades belong to the next day's overnight session.
+        if (ticks[^1].Ts >= SessionTime(day, 16)) day = day.AddDays(1);
+        long open = SessionTime(day, 9.5), previousClose = long.MinValue;
+        if (ticks[^1].Ts >= open) sessions.Add((VpKind.Rth, open, Math.Min(SessionTime(day, 16), ticks[^1].Ts + 1)));
+        // The previous regular session is the last earlier day with trades between its open and close.
+        for (DateTime before = day.AddDays(-1); before > day.AddDays(-8) && previousClose == long.MinValue; before = before.AddDays(-1))
+            if (CountBetween(ticks, SessionTime(before, 9.5), SessionTime(before, 16)) > 0)
+            {
+                previousClose = SessionTime(before, 16);
+                sessions.Add((VpKind.PrevRth, SessionTime(before, 9.5), previousClose));
+            }
+        sessions.Add((VpKind.Ovn, previousClose == long.MinValue ? ticks[0].Ts : previousClose, Math.Min(open, ticks[^1].Ts + 1)));
+
+        foreach (var (kind, from, to) in sessions)
+        {
+            if (!(kind == VpKind.PrevRth ? settings.VpPrevRth : kind == VpKind.Ovn ? settings.VpOvn : settings.VpRth)) continue;
+            int count = CountBetween(ticks, from, to);
+            if (count == 0) continue;
+            string key = instrument.Spec.Sym + kind;
+            if (!_vpCache.TryGetValue(key, out var cached) || cached.Time != DateTimeOffset.FromUnixTimeMilliseconds(from).UtcDateTime || cached.Volume != count)
+            {
+                var built = new ProfileData(instrument.Spec.TickSize > 0 ? instrument.Spec.TickSize : 0.25);
+                foreach (TradeTick t in ticks.GetRange(LowerBound(ticks, from), count)) built.Add(t.Px, t.Qty, t.Side > 0);
+                _vpCache[key] = cached = (built, DateTimeOffset.FromUnixTimeMilliseconds(from).UtcDateTime, count, 0);
+            }
+            ProfileData profile = cached.Profile;
+            double left = timeToX(from), right = timeToX(to);
+            if (right < plotArea.Left || left > plotArea.Right) continue;
+            var plot = new PlotContext
+            {
+                Series = profile, Canvas = canvas, ValueToPixel = priceToY, PlotArea = plotArea, Settings = settings, Style = instrument, Exclusions = exclusions,
+                Prefix = kind == VpKind.PrevRth ? StringTable.VpPrevRthLabel() : kind == VpKind.Ovn ? StringTable.VpOvnLabel() : StringTable.VpRthLabel(),
+                LineStart = left, Width = Math.Max(20d, right - left) * Math.Clamp(settings.VpWidthPct, 1, 100) / 100,
+                LineEnd = kind == VpKind.PrevRth && settings.VpExtendPrev ? plotArea.Right : Math.Max(right, left + 20d),
+            };
+            Color color = kind == VpKind.PrevRth ? TertiaryColor : kind == VpKind.Ovn ? SecondaryColor : PrimaryColor;
+            DrawProfile(color, ref plot);
+            viewports.Add(new ChartViewport(kind, kind.ToString(), new Rect(new Point(left, priceToY(profile.Levels[^1].High)), new Point(Math.Max(right, left + plot.Width), priceToY(profile.Levels[0].Low))), from, to));
+        }
+    }
+
+    /// <summary>The bands of one profile, smoothed over VpSmoothTicks, brighter inside the value area, then its level lines.</summary>
+    private static void DrawProfile(Color color, ref PlotContext plot)
+    {
+        ProfileData profile = plot.Series;
+        var levels = profile.Levels;
+        double low = levels[0].Low, step = profile.BinSize;
+        var volume = new double[(int)Math.Round((levels[^1].Low - low) / step) + 1];
+        foreach (var level in levels) volume[(int)Math.Round((level.Low - low) / step)] += level.Volume;
+        double[] shape = plot.Settings.VpSmoothTicks > 0 ? GaussianSmooth(volume, plot.Settings.VpSmoothTicks) : volume;
+        double most = shape.Max();
+        var valueArea = profile.ValueArea(Math.Clamp(plot.Settings.ProfileValueArea, 1, 100) / 100)!.Value;
+        for (int i = 0; i < shape.Length && most > 0; i++)
+        {
+            double price = low + i * step, top = plot.ValueToPixel(price + step), bottom = plot.ValueToPixel(price);
+            bool inside = price >= valueArea.Low - step / 2 && price < valueArea.High;
+            plot.Canvas.FillRectangle(Theme.Brush(color, inside ? 0.45 : 0.2), new Rect(plot.LineStart, top, plot.Width * shape[i] / most, Math.Max(1d, bottom - top - 0.5)));
+        }
+        var brush = new SolidColorBrush(color, 1d);
+        DrawLevelLine(profile.PointOfControl!.Value.Price, FixedBrush, null, 1.5, StringTable.VpPocLabel(), true, ref plot);
+        DrawLevelLine(valueArea.High, brush, new double[] { 4, 3 }, 1, StringTable.VpHighLabel(), true, ref plot);
+        DrawLevelLine(valueArea.Low, brush, new double[] { 4, 3 }, 1, StringTable.VpLowLabel(), true, ref plot);
+    }
+
+    private static long SessionTime(DateTime day, double hours) =>
+        new DateTimeOffset(day.AddHours(hours), NewYork.GetUtcOffset(day.AddHours(hours))).ToUnixTimeMilliseconds();
+
+    /// <summary>The number of trades from <paramref name="from"/> up to <paramref name="to"/>; the tape is in time order.</summary>
+    private static int CountBetween(List<TradeTick> ticks, long from, long to) => LowerBound(ticks, to) - LowerBound(ticks, from);
+
+    private static int LowerBound(List<TradeTick> ticks, long time)
+    {
+        int lo = 0, hi = ticks.Count;
+        while (lo < hi)
+        {
+            int mid = (lo + hi) / 2;
+            if (ticks[mid].Ts < time) lo = mid + 1; else hi = mid;
+        }
+        return lo;
     }
 
     private struct PlotContext

@@ -1032,7 +1032,10 @@ namespace App.Resources
 		public static string ViewPrices() => eL();
 		public static string VolumePrefix() => nameof(VolumePrefix);
 		public static string VolumeProfileGroupTitle() => nameof(VolumeProfileGroupTitle);
+		public static string VpHighLabel() => nameof(VpHighLabel);
+		public static string VpLowLabel() => nameof(VpLowLabel);
 		public static string VpOvnLabel() => nameof(VpOvnLabel);
+		public static string VpPocLabel() => nameof(VpPocLabel);
 		public static string VpPrevRthLabel() => nameof(VpPrevRthLabel);
 		public static string VpRthLabel() => nameof(VpRthLabel);
 		public static string VwapBandsLabel() => nameof(VwapBandsLabel);

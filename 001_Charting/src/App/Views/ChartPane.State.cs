@@ -247,6 +247,7 @@ public sealed partial class ChartPane
 
 		using (context.PushClip(new Rect(0.0, 0.0, plotBounds.Right, timeTop)))
 		{
+			indicatorSelector.DrawSessionProfiles(context, settings, instrument, ticks, TimeToX, PriceToY, plotBounds, vpList);
 			DrawCustomProfiles(context, settings, ticks);
 			// Candles and volume.
 			double bodyWidth = Math.Max(1.0, barWidth * 0.7);
