@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Charting;
 using Charting2;
@@ -146,6 +147,8 @@ public class ViewsTests
         var manager = Start();
         manager.SubmitMarketOrder(1);
         Until(() => { lock (manager.GetState().SyncRoot) return manager.GetState().GetFills().Count > 0; });
+        var style = manager.GetSettings().Chart;
+        (style.Vwap, style.VwapBands, style.VwapBandSigmas) = (true, true, "1,2");
         var chart = new ChartPane(manager);
         var windows = new[] { Show(chart) }.Concat(new Control[] { new LadderControl(manager), new TradeTapeControl(manager, false), new TradeTapeControl(manager, true), new DeltaLabelControl(manager), new TradeSummaryControl(manager), new WatchlistPanel(manager), new ScatterChart(manager, chart), new AccountPanel(manager), new AccountCard(manager) }.Select(Show));
         foreach (var window in windows.ToList()) window.Close();
@@ -174,6 +177,52 @@ public class ViewsTests
         settings.VpOvn = true;
         ticks.Add(new TradeTick(Sym, At(11, 17), 99, 1, -1));
         Assert.Equal(new[] { (VpKind.PrevRth, At(11, 9.5), At(11, 16)), (VpKind.Ovn, At(11, 16), At(11, 17) + 1) }, Draw());
+    }
+
+    /// <summary>Draws on a blank bitmap and tells which of the rows (or columns) at <paramref name="at"/> got paint.</summary>
+    static bool[] Painted(Action<Avalonia.Media.DrawingContext> draw, params PixelPoint[] at)
+    {
+        using var bmp = new Avalonia.Media.Imaging.RenderTargetBitmap(new PixelSize(600, 400));
+        using (var dc = bmp.CreateDrawingContext()) draw(dc);
+        var pixel = new byte[4];
+        return at.Select(p =>
+        {
+            var buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
+            bmp.CopyPixels(new PixelRect(p.X, p.Y, 1, 1), buffer, 4, 4);
+            System.Runtime.InteropServices.Marshal.Copy(buffer, pixel, 0, 4);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            return pixel[3] > 0;
+        }).ToArray();
+    }
+
+    /// <summary>Session levels: the previous session's high and low, the overnight range and the initial balance (first IbMinutes), each switchable.</summary>
+    [AvaloniaFact]
+    public void ChartRendererDrawsTheSessionLevels()
+    {
+        var ny = TimeZoneInfo.FindSystemTimeZoneById("America/New_York");
+        long At(int day, double hours) { var t = new DateTime(2026, 12, day).AddHours(hours); return new DateTimeOffset(t, ny.GetUtcOffset(t)).ToUnixTimeMilliseconds(); }
+        var ticks = new[] { (10, 10.0), (10, 15.0), (10, 20.0), (11, 3.0), (11, 10.0), (11, 11.0) }.Select((p, i) => new TradeTick(Sym, At(p.Item1, p.Item2), 100 + i, 2, 1)).ToList();
+        var style = new ChartStyle { IbMinutes = 60 };
+        // Prices 100..105 at y 300, 280, ... 200; the initial balance holds only the 10:00 trade (104).
+        bool[] Rows() => Painted(dc => new App.Controls.ChartRenderer().DrawSessionLevels(dc, style, ticks, p => 300 - (p - 100) * 20, new Rect(0, 0, 600, 400)),
+            new[] { 300, 280, 260, 240, 220, 200, 230 }.Select(y => new PixelPoint(2, y)).ToArray());
+        Assert.Equal(new[] { true, true, true, true, true, false, false }, Rows());
+        style.SessOn = false;
+        Assert.Equal(new[] { true, true, false, false, true, false, false }, Rows());
+    }
+
+    /// <summary>Bubbles: a one-sided sweep inside the window and one big print qualify; the same volume spread wider than the window does not.</summary>
+    [AvaloniaFact]
+    public void ChartMathDrawsBigTradesAsBubbles()
+    {
+        var settings = new AppSettings { BigTradeMinVolume = 90, BigTradeSinglePrint = 30, BigTradeWindowMs = 100, BigTradeMaxSpanTicks = 10, BubbleMinPx = 10, BubbleMaxPx = 30 };
+        var ticks = Enumerable.Range(0, 5).Select(i => new TradeTick(Sym, 1000 + i * 20, 100, 20, 1))
+            .Append(new TradeTick(Sym, 2000, 101, 40, -1))
+            .Concat(Enumerable.Range(0, 5).Select(i => new TradeTick(Sym, 3000 + i * 200, 102, 20, 1))).ToList();
+        // One pixel per 10 ms, prices 100, 101, 102 at y 300, 200, 100.
+        bool[] hits = Painted(dc => new App.Controls.ChartMath().DrawBigTrades(dc, settings, ticks, 0.25, t => t / 10.0, p => 300 - (p - 100) * 100, Brushes.Green, Brushes.Red),
+            new PixelPoint(100, 300), new PixelPoint(200, 200), new PixelPoint(300, 100), new PixelPoint(340, 100));
+        Assert.Equal(new[] { true, true, false, false }, hits);
     }
 
     [AvaloniaFact]

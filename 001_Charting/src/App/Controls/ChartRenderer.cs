@@ -123,22 +123,7 @@ public sealed class ChartRenderer
     {
         if (ticks.Count == 0) return;
         var exclusions = new List<Rect>();
-        var sessions = new List<(VpKind Kind, long From, long To)>();
-        DateTime day = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(ticks[^1].Ts), NewYork).Date;
-        // After the close the trades belong to the next day's overnight session.
-        if (ticks[^1].Ts >= SessionTime(day, 16)) day = day.AddDays(1);
-        long open = SessionTime(day, 9.5), previousClose = long.MinValue;
-        if (ticks[^1].Ts >= open) sessions.Add((VpKind.Rth, open, Math.Min(SessionTime(day, 16), ticks[^1].Ts + 1)));
-        // The previous regular session is the last earlier day with trades between its open and close.
-        for (DateTime before = day.AddDays(-1); before > day.AddDays(-8) && previousClose == long.MinValue; before = before.AddDays(-1))
-            if (CountBetween(ticks, SessionTime(before, 9.5), SessionTime(before, 16)) > 0)
-            {
-                previousClose = SessionTime(before, 16);
-                sessions.Add((VpKind.PrevRth, SessionTime(before, 9.5), previousClose));
-            }
-        sessions.Add((VpKind.Ovn, previousClose == long.MinValue ? ticks[0].Ts : previousClose, Math.Min(open, ticks[^1].Ts + 1)));
-
-        foreach (var (kind, from, to) in sessions)
+        foreach (var (kind, from, to) in Sessions(ticks))
         {
             if (!(kind == VpKind.PrevRth ? settings.VpPrevRth : kind == VpKind.Ovn ? settings.VpOvn : settings.VpRth)) continue;
             int count = CountBetween(ticks, from, to);
@@ -163,6 +148,54 @@ public sealed class ChartRenderer
             Color color = kind == VpKind.PrevRth ? TertiaryColor : kind == VpKind.Ovn ? SecondaryColor : PrimaryColor;
             DrawProfile(color, ref plot);
             viewports.Add(new ChartViewport(kind, kind.ToString(), new Rect(new Point(left, priceToY(profile.Levels[^1].High)), new Point(Math.Max(right, left + plot.Width), priceToY(profile.Levels[0].Low))), from, to));
+        }
+    }
+
+    /// <summary>
+    /// The sessions of the tape in New York time: the current regular session (9:30 to 16:00) once
+    /// it has opened, the previous regular session (the last earlier day with trades in it) and the
+    /// overnight session between them.
+    /// </summary>
+    private static List<(VpKind Kind, long From, long To)> Sessions(List<TradeTick> ticks)
+    {
+        var sessions = new List<(VpKind Kind, long From, long To)>();
+        DateTime day = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(ticks[^1].Ts), NewYork).Date;
+        // After the close the trades belong to the next day's overnight session.
+        if (ticks[^1].Ts >= SessionTime(day, 16)) day = day.AddDays(1);
+        long open = SessionTime(day, 9.5), previousClose = long.MinValue;
+        if (ticks[^1].Ts >= open) sessions.Add((VpKind.Rth, open, Math.Min(SessionTime(day, 16), ticks[^1].Ts + 1)));
+        // The previous regular session is the last earlier day with trades between its open and close.
+        for (DateTime before = day.AddDays(-1); before > day.AddDays(-8) && previousClose == long.MinValue; before = before.AddDays(-1))
+            if (CountBetween(ticks, SessionTime(before, 9.5), SessionTime(before, 16)) > 0)
+            {
+                previousClose = SessionTime(before, 16);
+                sessions.Add((VpKind.PrevRth, SessionTime(before, 9.5), previousClose));
+            }
+        sessions.Add((VpKind.Ovn, previousClose == long.MinValue ? ticks[0].Ts : previousClose, Math.Min(open, ticks[^1].Ts + 1)));
+        return sessions;
+    }
+
+    /// <summary>
+    /// The session levels across the plot: the previous regular session's high and low (SessPd),
+    /// the overnight high and low (SessOn) and the initial balance, the first IbMinutes of the
+    /// regular session (SessIb), each in its colour.
+    /// </summary>
+    public void DrawSessionLevels(DrawingContext canvas, ChartStyle style, List<TradeTick> ticks, Func<double, double> priceToY, Rect plotArea)
+    {
+        if (ticks.Count == 0) return;
+        var plot = new PlotContext { Canvas = canvas, ValueToPixel = priceToY, PlotArea = plotArea, LineStart = plotArea.Left, LineEnd = plotArea.Right };
+        foreach (var (kind, from, sessionEnd) in Sessions(ticks))
+        {
+            if (!(kind == VpKind.PrevRth ? style.SessPd : kind == VpKind.Ovn ? style.SessOn : style.SessIb)) continue;
+            long to = kind == VpKind.Rth ? Math.Min(sessionEnd, from + style.IbMinutes * 60_000L) : sessionEnd;
+            int start = LowerBound(ticks, from), count = CountBetween(ticks, from, to);
+            if (count == 0) continue;
+            var prices = ticks.GetRange(start, count).Select(t => t.Px).ToList();
+            string colour = kind == VpKind.PrevRth ? style.PdColor : kind == VpKind.Ovn ? style.OnColor : style.IbColor;
+            IBrush brush = new SolidColorBrush(Color.TryParse(colour, out Color parsed) ? parsed : kind == VpKind.PrevRth ? TertiaryColor : kind == VpKind.Ovn ? SecondaryColor : PrimaryColor, 1d);
+            double[]? dash = kind == VpKind.Ovn ? new double[] { 4, 3 } : null;
+            DrawLevelLine(prices.Max(), brush, dash, 1, StringTable.E(), false, ref plot);
+            DrawLevelLine(prices.Min(), brush, dash, 1, StringTable.E(), false, ref plot);
         }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using App.Controls;
 using App.Resources;
@@ -278,6 +279,12 @@ public sealed partial class ChartPane
 				if (chartHost.Reports is { } scripts)
 					foreach (IndicatorOutput output in scripts.RunEnabled(IndicatorCache.ToBars(bars, ticks, instrument.GetSpec(), barDurationMs)))
 						if (output.Overlay) IndicatorRenderer.RenderIndicator(context, output, plotBounds, i => IndexToX(i), PriceToY, first, last, barWidth);
+				if (style.SessionLevels)
+					indicatorSelector.DrawSessionLevels(context, style, ticks, PriceToY, plotBounds);
+				if ((style.Vwap || style.VwapBands) && bars.Count > 0)
+					DrawVwap(context, style, IndicatorCache.ToBars(bars, ticks, instrument.GetSpec(), barDurationMs), first, last);
+				if (settings.ShowBubbles && bars.Count > 0)
+					indicatorSorter.DrawBigTrades(context, settings, ticks.Where(t => t.Ts >= timeStamps[first]).ToList(), tickStep, TimeToX, PriceToY, upBrush, downBrush);
 				// Drawings of this symbol.
 				activeDrawingTool = new ChartTransform(TimeToX, PriceToY, XToTime, YToPrice, plotBounds, instrument, barDurationMs, barWidth);
 				GetDrawings().Render(context, activeDrawingTool, defaultTool);
@@ -369,6 +376,42 @@ public sealed partial class ChartPane
 		}
 		context.DrawText(Charting.Theme.FormatText(legend, 11.0, Charting.Theme.Text, true), new Point(8.0, 6.0));
 		DrawZoomButtons(context, plotBounds);
+	}
+
+	/// <summary>
+	/// The VWAP of the bars, reset at each New York day, and its bands at the multiples in
+	/// VwapBandSigmas of the volume-weighted deviation from it.
+	/// </summary>
+	private void DrawVwap(DrawingContext context, ChartStyle style, Bars series, int first, int last)
+	{
+		IBrush brush = ParseBrush(style.VwapColor) ?? Charting.Theme.Accent;
+		List<double> sigmas = style.VwapBands
+			? style.VwapBandSigmas.Split(',').Select(k => double.TryParse(k, NumberStyles.Float, CultureInfo.InvariantCulture, out double m) ? m : 0.0).Where(m => m > 0.0).ToList()
+			: new List<double>();
+		var vwap = new double[series.Count];
+		var deviation = new double[series.Count];
+		double volume = 0.0, weighted = 0.0, weightedSquares = 0.0;
+		for (int i = 0; i <= last; i++)
+		{
+			if (series.IsNewSession(i)) volume = weighted = weightedSquares = 0.0;
+			double typical = (series.High[i] + series.Low[i] + series.Close[i]) / 3.0;
+			volume += series.Volume[i];
+			weighted += typical * series.Volume[i];
+			weightedSquares += typical * typical * series.Volume[i];
+			vwap[i] = volume > 0.0 ? weighted / volume : typical;
+			deviation[i] = volume > 0.0 ? Math.Sqrt(Math.Max(0.0, weightedSquares / volume - vwap[i] * vwap[i])) : 0.0;
+		}
+		IPen line = Charting.Theme.CreatePen(brush, 1.5);
+		IPen band = Charting.Theme.CreatePen(brush, 1.0, new DashStyle(new double[] { 4.0, 3.0 }, 0.0));
+		for (int i = Math.Max(1, first); i <= last; i++)
+		{
+			if (series.IsNewSession(i)) continue;
+			double x0 = IndexToX(i - 1), x1 = IndexToX(i);
+			if (style.Vwap) context.DrawLine(line, new Point(x0, PriceToY(vwap[i - 1])), new Point(x1, PriceToY(vwap[i])));
+			foreach (double m in sigmas)
+				foreach (int sign in new[] { 1, -1 })
+					context.DrawLine(band, new Point(x0, PriceToY(vwap[i - 1] + sign * m * deviation[i - 1])), new Point(x1, PriceToY(vwap[i] + sign * m * deviation[i])));
+		}
 	}
 
 	/// <summary>Custom volume profiles of this symbol: traded volume per price over each saved range.</summary>
