@@ -281,9 +281,9 @@ public sealed partial class ChartPane
 						if (output.Overlay) IndicatorRenderer.RenderIndicator(context, output, plotBounds, i => IndexToX(i), PriceToY, first, last, barWidth);
 				if (style.SessionLevels)
 					indicatorSelector.DrawSessionLevels(context, style, ticks, PriceToY, plotBounds);
-				if ((style.Vwap || style.VwapBands) && bars.Count > 0)
+				if ((style.Vwap || style.VwapBands) && first <= last)
 					DrawVwap(context, style, IndicatorCache.ToBars(bars, ticks, instrument.GetSpec(), barDurationMs), first, last);
-				if (settings.ShowBubbles && bars.Count > 0)
+				if (settings.ShowBubbles && first <= last)
 					indicatorSorter.DrawBigTrades(context, settings, ticks.Where(t => t.Ts >= timeStamps[first]).ToList(), tickStep, TimeToX, PriceToY, upBrush, downBrush);
 				// Drawings of this symbol.
 				activeDrawingTool = new ChartTransform(TimeToX, PriceToY, XToTime, YToPrice, plotBounds, instrument, barDurationMs, barWidth);
