@@ -108,7 +108,8 @@ public sealed class Instrument
                 _book = b;
                 break;
             case MinuteLevels l:
-                _levels = l;
+                // The back-fill comes in slices; the one after a final slice starts a new back-fill.
+                _levels = _levels is { Final: false } ? new MinuteLevels(l.Sym, _levels.Ts.Concat(l.Ts).ToArray(), _levels.Px.Concat(l.Px).ToArray(), _levels.Ask.Concat(l.Ask).ToArray(), _levels.Bid.Concat(l.Bid).ToArray(), l.Final) : l;
                 break;
         }
     }

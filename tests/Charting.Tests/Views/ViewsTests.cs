@@ -155,28 +155,41 @@ public class ViewsTests
         Stop(manager);
     }
 
-    /// <summary>The chart's session profiles split the tape at 9:30 and 16:00 New York time; after the close the trades open the next overnight session.</summary>
+    static readonly TimeZoneInfo NewYork = TimeZoneInfo.FindSystemTimeZoneById("America/New_York");
+
+    static long NyTime(int day, double hours) { var t = new DateTime(2026, 12, day).AddHours(hours); return new DateTimeOffset(t, NewYork.GetUtcOffset(t)).ToUnixTimeMilliseconds(); }
+
+    /// <summary>
+    /// Thursday's regular session (prices 100, 101 at 10:00 and 15:00) comes as a back-fill in two slices;
+    /// the tape holds the overnight (102 at 20:00, 103 at 3:00) and Friday's session (104 at 10:00, 105 at 11:00).
+    /// </summary>
+    static (Instrument, List<TradeTick>) Sessions()
+    {
+        var instrument = new Instrument(Sym, null!);
+        instrument.Apply(new MinuteLevels(Sym, new[] { NyTime(10, 10) }, new[] { 100.0 }, new[] { 2.0 }, new[] { 0.0 }, false));
+        instrument.Apply(new MinuteLevels(Sym, new[] { NyTime(10, 15) }, new[] { 101.0 }, new[] { 1.0 }, new[] { 1.0 }, true));
+        var ticks = new[] { (10, 20.0), (11, 3.0), (11, 10.0), (11, 11.0) }.Select((p, i) => new TradeTick(Sym, NyTime(p.Item1, p.Item2), 102 + i, 2, 1)).ToList();
+        return (instrument, ticks);
+    }
+
+    /// <summary>The chart's session profiles split the back-fill and the tape at 9:30 and 16:00 New York time; after the close the trades open the next overnight session.</summary>
     [AvaloniaFact]
     public void ChartRendererSplitsTheTapeIntoSessionProfiles()
     {
-        var ny = TimeZoneInfo.FindSystemTimeZoneById("America/New_York");
-        long At(int day, double hours) { var t = new DateTime(2026, 12, day).AddHours(hours); return new DateTimeOffset(t, ny.GetUtcOffset(t)).ToUnixTimeMilliseconds(); }
-        var ticks = new[] { (10, 10.0), (10, 15.0), (10, 20.0), (11, 3.0), (11, 10.0), (11, 11.0) }.Select((p, i) => new TradeTick(Sym, At(p.Item1, p.Item2), 100 + i, 2, 1)).ToList();
+        var (instrument, ticks) = Sessions();
         var settings = new AppSettings();
         List<(VpKind, long, long)> Draw()
         {
             var viewports = new List<App.Controls.ChartViewport>();
-            using var bmp = new Avalonia.Media.Imaging.RenderTargetBitmap(new PixelSize(600, 400));
-            using (var dc = bmp.CreateDrawingContext())
-                new App.Controls.ChartRenderer().DrawSessionProfiles(dc, settings, new Instrument(Sym, null!), ticks, t => (t - ticks[0].Ts) / 3e5, p => 300 - p, new Rect(0, 0, 600, 400), viewports);
+            Painted(dc => new App.Controls.ChartRenderer().DrawSessionProfiles(dc, settings, instrument, ticks, t => (t - NyTime(10, 10)) / 3e5, p => 300 - p, new Rect(0, 0, 600, 400), viewports));
             return viewports.Select(v => (v.Kind, v.StartTick, v.EndTick)).ToList();
         }
-        Assert.Equal(new[] { (VpKind.Rth, At(11, 9.5), ticks[^1].Ts + 1), (VpKind.PrevRth, At(10, 9.5), At(10, 16)), (VpKind.Ovn, At(10, 16), At(11, 9.5)) }, Draw());
+        Assert.Equal(new[] { (VpKind.Rth, NyTime(11, 9.5), ticks[^1].Ts + 1), (VpKind.PrevRth, NyTime(10, 9.5), NyTime(10, 16)), (VpKind.Ovn, NyTime(10, 16), NyTime(11, 9.5)) }, Draw());
         settings.VpOvn = false;
         Assert.DoesNotContain(Draw(), v => v.Item1 == VpKind.Ovn);
         settings.VpOvn = true;
-        ticks.Add(new TradeTick(Sym, At(11, 17), 99, 1, -1));
-        Assert.Equal(new[] { (VpKind.PrevRth, At(11, 9.5), At(11, 16)), (VpKind.Ovn, At(11, 16), At(11, 17) + 1) }, Draw());
+        ticks.Add(new TradeTick(Sym, NyTime(11, 17), 99, 1, -1));
+        Assert.Equal(new[] { (VpKind.PrevRth, NyTime(11, 9.5), NyTime(11, 16)), (VpKind.Ovn, NyTime(11, 16), NyTime(11, 17) + 1) }, Draw());
     }
 
     /// <summary>Draws on a blank bitmap and tells which of the rows (or columns) at <paramref name="at"/> got paint.</summary>
@@ -199,12 +212,10 @@ public class ViewsTests
     [AvaloniaFact]
     public void ChartRendererDrawsTheSessionLevels()
     {
-        var ny = TimeZoneInfo.FindSystemTimeZoneById("America/New_York");
-        long At(int day, double hours) { var t = new DateTime(2026, 12, day).AddHours(hours); return new DateTimeOffset(t, ny.GetUtcOffset(t)).ToUnixTimeMilliseconds(); }
-        var ticks = new[] { (10, 10.0), (10, 15.0), (10, 20.0), (11, 3.0), (11, 10.0), (11, 11.0) }.Select((p, i) => new TradeTick(Sym, At(p.Item1, p.Item2), 100 + i, 2, 1)).ToList();
+        var (instrument, ticks) = Sessions();
         var style = new ChartStyle { IbMinutes = 60 };
         // Prices 100..105 at y 300, 280, ... 200; the initial balance holds only the 10:00 trade (104).
-        bool[] Rows() => Painted(dc => new App.Controls.ChartRenderer().DrawSessionLevels(dc, style, ticks, p => 300 - (p - 100) * 20, new Rect(0, 0, 600, 400)),
+        bool[] Rows() => Painted(dc => new App.Controls.ChartRenderer().DrawSessionLevels(dc, style, instrument, ticks, p => 300 - (p - 100) * 20, new Rect(0, 0, 600, 400)),
             new[] { 300, 280, 260, 240, 220, 200, 230 }.Select(y => new PixelPoint(2, y)).ToArray());
         Assert.Equal(new[] { true, true, true, true, true, false, false }, Rows());
         style.SessOn = false;

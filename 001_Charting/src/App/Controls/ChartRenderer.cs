@@ -115,29 +115,29 @@ public sealed class ChartRenderer
 
     /// <summary>
     /// The session profiles of the tape (the previous regular session, the overnight session and the
-    /// current regular session, 9:30 to 16:00 New York time), each as its share of the tape's volume
-    /// by price from the session's first x, with the point of control and the value area as level
-    /// lines. Every profile drawn is added to <paramref name="viewports"/>.
+    /// current regular session, 9:30 to 16:00 New York time), each as its volume by price from the
+    /// session's first x, with the point of control and the value area as level lines. Every profile
+    /// drawn is added to <paramref name="viewports"/>.
     /// </summary>
     public void DrawSessionProfiles(DrawingContext canvas, AppSettings settings, PriceFormat instrument, List<TradeTick> ticks, Func<long, double> timeToX, Func<double, double> priceToY, Rect plotArea, List<ChartViewport> viewports)
     {
-        if (ticks.Count == 0) return;
+        MinuteLevels? backfill = instrument.GetLevels();
         var exclusions = new List<Rect>();
-        foreach (var (kind, from, to) in Sessions(ticks))
+        foreach (var (kind, from, to) in Sessions(ticks, backfill))
         {
             if (!(kind == VpKind.PrevRth ? settings.VpPrevRth : kind == VpKind.Ovn ? settings.VpOvn : settings.VpRth)) continue;
-            int count = CountBetween(ticks, from, to);
-            if (count == 0) continue;
             string key = instrument.Spec.Sym + kind;
-            if (!_vpCache.TryGetValue(key, out var cached) || cached.Time != DateTimeOffset.FromUnixTimeMilliseconds(from).UtcDateTime || cached.Volume != count)
+            DateTime start = DateTimeOffset.FromUnixTimeMilliseconds(from).UtcDateTime;
+            int count = CountBetween(ticks, from, to), rows = backfill?.Ts.Length ?? 0;
+            if (!_vpCache.TryGetValue(key, out var cached) || cached.Time != start || cached.Volume != count || cached.Tf != rows)
             {
                 var built = new ProfileData(instrument.Spec.TickSize > 0 ? instrument.Spec.TickSize : 0.25);
-                foreach (TradeTick t in ticks.GetRange(LowerBound(ticks, from), count)) built.Add(t.Px, t.Qty, t.Side > 0);
-                _vpCache[key] = cached = (built, DateTimeOffset.FromUnixTimeMilliseconds(from).UtcDateTime, count, 0);
+                foreach (var (price, size, atAsk) in Trades(ticks, backfill, from, to)) built.Add(price, size, atAsk);
+                _vpCache[key] = cached = (built, start, count, rows);
             }
             ProfileData profile = cached.Profile;
             double left = timeToX(from), right = timeToX(to);
-            if (right < plotArea.Left || left > plotArea.Right) continue;
+            if (profile.Count == 0 || right < plotArea.Left || left > plotArea.Right) continue;
             var plot = new PlotContext
             {
                 Series = profile, Canvas = canvas, ValueToPixel = priceToY, PlotArea = plotArea, Settings = settings, Style = instrument, Exclusions = exclusions,
@@ -152,26 +152,51 @@ public sealed class ChartRenderer
     }
 
     /// <summary>
+    /// The trades from <paramref name="from"/> up to <paramref name="to"/>: the volume at price of
+    /// each back-filled minute (bought at the ask, sold at the bid), then the tape after the
+    /// back-fill's last minute.
+    /// </summary>
+    private static IEnumerable<(double Price, double Size, bool AtAsk)> Trades(List<TradeTick> ticks, MinuteLevels? backfill, long from, long to)
+    {
+        long tapeFrom = from;
+        if (backfill != null && backfill.Ts.Length > 0)
+        {
+            for (int i = LowerBound(backfill.Ts.Length, i => backfill.Ts[i], from); i < backfill.Ts.Length && backfill.Ts[i] < to; i++)
+            {
+                yield return (backfill.Px[i], backfill.Ask[i], true);
+                yield return (backfill.Px[i], backfill.Bid[i], false);
+            }
+            tapeFrom = Math.Max(from, backfill.Ts[^1] + 60_000);
+        }
+        for (int i = LowerBound(ticks.Count, i => ticks[i].Ts, tapeFrom); i < ticks.Count && ticks[i].Ts < to; i++)
+            yield return (ticks[i].Px, ticks[i].Qty, ticks[i].Side > 0);
+    }
+
+    /// <summary>
     /// The sessions of the tape in New York time: the current regular session (9:30 to 16:00) once
     /// it has opened, the previous regular session (the last earlier day with trades in it) and the
-    /// overnight session between them.
+    /// overnight session between them. After the close the trades belong to the next day's
+    /// overnight session.
     /// </summary>
-    private static List<(VpKind Kind, long From, long To)> Sessions(List<TradeTick> ticks)
+    private static List<(VpKind Kind, long From, long To)> Sessions(List<TradeTick> ticks, MinuteLevels? backfill)
     {
         var sessions = new List<(VpKind Kind, long From, long To)>();
-        DateTime day = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(ticks[^1].Ts), NewYork).Date;
-        // After the close the trades belong to the next day's overnight session.
-        if (ticks[^1].Ts >= SessionTime(day, 16)) day = day.AddDays(1);
+        bool filled = backfill != null && backfill.Ts.Length > 0;
+        if (ticks.Count == 0 && !filled) return sessions;
+        long first = Math.Min(ticks.Count > 0 ? ticks[0].Ts : long.MaxValue, filled ? backfill!.Ts[0] : long.MaxValue);
+        long last = Math.Max(ticks.Count > 0 ? ticks[^1].Ts : long.MinValue, filled ? backfill!.Ts[^1] + 59_999 : long.MinValue);
+        DateTime day = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(last), NewYork).Date;
+        if (last >= SessionTime(day, 16)) day = day.AddDays(1);
         long open = SessionTime(day, 9.5), previousClose = long.MinValue;
-        if (ticks[^1].Ts >= open) sessions.Add((VpKind.Rth, open, Math.Min(SessionTime(day, 16), ticks[^1].Ts + 1)));
+        if (last >= open) sessions.Add((VpKind.Rth, open, Math.Min(SessionTime(day, 16), last + 1)));
         // The previous regular session is the last earlier day with trades between its open and close.
         for (DateTime before = day.AddDays(-1); before > day.AddDays(-8) && previousClose == long.MinValue; before = before.AddDays(-1))
-            if (CountBetween(ticks, SessionTime(before, 9.5), SessionTime(before, 16)) > 0)
+            if (Trades(ticks, backfill, SessionTime(before, 9.5), SessionTime(before, 16)).Any())
             {
                 previousClose = SessionTime(before, 16);
                 sessions.Add((VpKind.PrevRth, SessionTime(before, 9.5), previousClose));
             }
-        sessions.Add((VpKind.Ovn, previousClose == long.MinValue ? ticks[0].Ts : previousClose, Math.Min(open, ticks[^1].Ts + 1)));
+        sessions.Add((VpKind.Ovn, previousClose == long.MinValue ? first : previousClose, Math.Min(open, last + 1)));
         return sessions;
     }
 
@@ -180,17 +205,16 @@ public sealed class ChartRenderer
     /// the overnight high and low (SessOn) and the initial balance, the first IbMinutes of the
     /// regular session (SessIb), each in its colour.
     /// </summary>
-    public void DrawSessionLevels(DrawingContext canvas, ChartStyle style, List<TradeTick> ticks, Func<double, double> priceToY, Rect plotArea)
+    public void DrawSessionLevels(DrawingContext canvas, ChartStyle style, PriceFormat instrument, List<TradeTick> ticks, Func<double, double> priceToY, Rect plotArea)
     {
-        if (ticks.Count == 0) return;
         var plot = new PlotContext { Canvas = canvas, ValueToPixel = priceToY, PlotArea = plotArea, LineStart = plotArea.Left, LineEnd = plotArea.Right };
-        foreach (var (kind, from, sessionEnd) in Sessions(ticks))
+        MinuteLevels? backfill = instrument.GetLevels();
+        foreach (var (kind, from, sessionEnd) in Sessions(ticks, backfill))
         {
             if (!(kind == VpKind.PrevRth ? style.SessPd : kind == VpKind.Ovn ? style.SessOn : style.SessIb)) continue;
             long to = kind == VpKind.Rth ? Math.Min(sessionEnd, from + style.IbMinutes * 60_000L) : sessionEnd;
-            int start = LowerBound(ticks, from), count = CountBetween(ticks, from, to);
-            if (count == 0) continue;
-            var prices = ticks.GetRange(start, count).Select(t => t.Px).ToList();
+            var prices = Trades(ticks, backfill, from, to).Where(t => t.Size > 0).Select(t => t.Price).ToList();
+            if (prices.Count == 0) continue;
             string colour = kind == VpKind.PrevRth ? style.PdColor : kind == VpKind.Ovn ? style.OnColor : style.IbColor;
             IBrush brush = new SolidColorBrush(Color.TryParse(colour, out Color parsed) ? parsed : kind == VpKind.PrevRth ? TertiaryColor : kind == VpKind.Ovn ? SecondaryColor : PrimaryColor, 1d);
             double[]? dash = kind == VpKind.Ovn ? new double[] { 4, 3 } : null;
@@ -226,15 +250,17 @@ public sealed class ChartRenderer
         new DateTimeOffset(day.AddHours(hours), NewYork.GetUtcOffset(day.AddHours(hours))).ToUnixTimeMilliseconds();
 
     /// <summary>The number of trades from <paramref name="from"/> up to <paramref name="to"/>; the tape is in time order.</summary>
-    private static int CountBetween(List<TradeTick> ticks, long from, long to) => LowerBound(ticks, to) - LowerBound(ticks, from);
+    private static int CountBetween(List<TradeTick> ticks, long from, long to) =>
+        LowerBound(ticks.Count, i => ticks[i].Ts, to) - LowerBound(ticks.Count, i => ticks[i].Ts, from);
 
-    private static int LowerBound(List<TradeTick> ticks, long time)
+    /// <summary>The first of <paramref name="count"/> times in order that is not before <paramref name="time"/>.</summary>
+    private static int LowerBound(int count, Func<int, long> timeAt, long time)
     {
-        int lo = 0, hi = ticks.Count;
+        int lo = 0, hi = count;
         while (lo < hi)
         {
             int mid = (lo + hi) / 2;
-            if (ticks[mid].Ts < time) lo = mid + 1; else hi = mid;
+            if (timeAt(mid) < time) lo = mid + 1; else hi = mid;
         }
         return lo;
     }

@@ -280,7 +280,7 @@ public sealed partial class ChartPane
 					foreach (IndicatorOutput output in scripts.RunEnabled(IndicatorCache.ToBars(bars, ticks, instrument.GetSpec(), barDurationMs)))
 						if (output.Overlay) IndicatorRenderer.RenderIndicator(context, output, plotBounds, i => IndexToX(i), PriceToY, first, last, barWidth);
 				if (style.SessionLevels)
-					indicatorSelector.DrawSessionLevels(context, style, ticks, PriceToY, plotBounds);
+					indicatorSelector.DrawSessionLevels(context, style, instrument, ticks, PriceToY, plotBounds);
 				if ((style.Vwap || style.VwapBands) && first <= last)
 					DrawVwap(context, style, IndicatorCache.ToBars(bars, ticks, instrument.GetSpec(), barDurationMs), first, last);
 				if (settings.ShowBubbles && first <= last)
