@@ -236,6 +236,22 @@ public class ViewsTests
         Assert.Equal(new[] { true, true, false, false }, hits);
     }
 
+    /// <summary>Heatmap: each recorded book paints its sizes in its bucket's column; an empty level stays clear and books older than the hours kept go.</summary>
+    [AvaloniaFact]
+    public void HeatmapPaintsTheRecordedBooks()
+    {
+        var heat = new App.Controls.HeatColorPalette();
+        BookSnapshot Book(long ts, double bid, double ask) => new(Sym, ts, new[] { new Level(100, bid) }, new[] { new Level(101, ask) });
+        // One pixel per 10 ms, prices 100 and 101 at y 300 and 200.
+        bool[] Cells() => Painted(dc => heat.Draw(dc, t => t / 10.0, p => 300 - (p - 100) * 100, new Rect(0, 0, 600, 400), 1, 500, 99.5, 1),
+            new PixelPoint(25, 300), new PixelPoint(25, 200), new PixelPoint(75, 300), new PixelPoint(125, 200));
+        heat.Record(Book(0, 10, 0), 500, 1 / 3600.0);
+        heat.Record(Book(1000, 0, 10), 500, 1 / 3600.0);
+        Assert.Equal(new[] { true, false, false, true }, Cells());
+        heat.Record(Book(2000, 0, 0), 500, 1 / 3600.0);
+        Assert.Equal(new[] { false, false, false, true }, Cells());
+    }
+
     [AvaloniaFact]
     public void JournalCalendarDrawsTheJournalEntries()
     {

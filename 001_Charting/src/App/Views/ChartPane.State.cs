@@ -249,6 +249,11 @@ public sealed partial class ChartPane
 		using (context.PushClip(new Rect(0.0, 0.0, plotBounds.Right, timeTop)))
 		{
 			indicatorSelector.DrawSessionProfiles(context, settings, instrument, ticks, TimeToX, PriceToY, plotBounds, vpList);
+			if (settings.ShowHeatmap && instrument.a() is { } book)
+			{
+				indicatorLabeler.Record(book, settings.HeatmapBucketMs, settings.HeatmapHours);
+				indicatorLabeler.Draw(context, TimeToX, PriceToY, plotBounds, tickStep, settings.HeatmapBucketMs, settings.HeatmapClipPct, settings.HeatmapOpacity);
+			}
 			DrawCustomProfiles(context, settings, ticks);
 			// Candles and volume.
 			double bodyWidth = Math.Max(1.0, barWidth * 0.7);
