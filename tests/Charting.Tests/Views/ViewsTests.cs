@@ -134,8 +134,8 @@ public class ViewsTests
         // The selected planner's label sits right of its end: clicking it sends a buy with the bracket.
         Draw(window);
         Click(window, new Point(300 + 15 * chart.GetBarWidth() + 30, y));
-        Until(() => LiveOrder(manager) != null);
-        Assert.Equal(1, LiveOrder(manager).Side);
+        // The buy itself may fill at once and leave only its bracket live.
+        Until(() => { lock (manager.GetState().SyncRoot) return manager.GetState().GetOrders().Values.Any(o => o.Side == 1); });
         chart.ApplyDefaultTool();
         window.Close();
         Stop(manager);
