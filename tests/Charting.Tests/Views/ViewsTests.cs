@@ -141,6 +141,25 @@ public class ViewsTests
         Stop(manager);
     }
 
+    /// <summary>An enabled script that is not an overlay gets its own pane under the volume: the price area gives up its height.</summary>
+    [AvaloniaFact]
+    public void ChartGivesAScriptThatIsNotAnOverlayItsOwnPane()
+    {
+        var manager = Start();
+        string path = Path.Combine(Directory.CreateTempSubdirectory("charting-pane-").FullName, "Osc.cs");
+        File.WriteAllText(path, "public class Osc : Indicator { public override bool Overlay => false; public override void Calculate(Bars bars) => Plot(\"close\", bars.Close); }");
+        manager.GetSettings().IndicatorsEnabled.Add(path);
+        using var scripts = manager.Reports = new IndicatorCache(manager.GetSettings());
+        scripts.LoadIndicator(path);
+        var chart = new ChartPane(manager);
+        var window = Show(chart);
+        var plot = (Rect)typeof(ChartPane).GetField("plotBounds", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(chart)!;
+        Assert.Equal(520 - 20 - manager.GetSettings().Chart.VolumeHeight - 100, plot.Height);
+        window.Close();
+        manager.Reports = null;
+        Stop(manager);
+    }
+
     [AvaloniaFact]
     public void TradingPageViewsDrawTheSimulatorsBookTradesAndAccount()
     {

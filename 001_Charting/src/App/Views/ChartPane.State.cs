@@ -175,6 +175,15 @@ public sealed partial class ChartPane
 		timeIndexBase = bars.Count - 1;
 		timeIndexShift = barOffset;
 
+		// The enabled indicator scripts; those that are not overlays get panes of their own under the
+		// volume, each PaneHeight high, shrunk together when they would take more than half the height.
+		Bars series = IndicatorCache.ToBars(bars, ticks, instrument.GetSpec(), barDurationMs);
+		List<IndicatorOutput> outputs = chartHost.Reports is { } scripts ? scripts.RunEnabled(series) : new List<IndicatorOutput>();
+		double panes = outputs.Where(o => !o.Overlay).Sum(o => o.PaneHeight);
+		double paneScale = panes > 0.0 ? Math.Min(1.0, (bounds.Height - TimeAxisHeight - volumeHeight) / 2.0 / panes) : 1.0;
+		plotBounds = new Rect(0.0, 0.0, plotBounds.Width, Math.Max(0.0, plotBounds.Height - panes * paneScale));
+		volumeBounds = new Rect(0.0, plotBounds.Bottom, plotBounds.Width, volumeHeight);
+
 		// Visible bars set the automatic price range; zoom and vertical pan apply on top of it.
 		int first = Math.Max(0, (int)Math.Floor(timeIndexBase - barOffset - (plotBounds.Width - GetRightMargin()) / barWidth) - 1);
 		int last = Math.Min(timeIndexBase, (int)Math.Ceiling(timeIndexBase - barOffset) + 1);
@@ -280,14 +289,17 @@ public sealed partial class ChartPane
 			{
 				if (chartHost.GetSettings().ShowOptionsLevelsOnChart)
 					LevelRenderer.DrawLevelLines(context, instrument, chartHost.GetOptionLevels(instrument), plotBounds, PriceToY, 0);
-				// The enabled indicator scripts that draw over the price.
-				if (chartHost.Reports is { } scripts)
-					foreach (IndicatorOutput output in scripts.RunEnabled(IndicatorCache.ToBars(bars, ticks, instrument.GetSpec(), barDurationMs)))
-						if (output.Overlay) IndicatorRenderer.RenderIndicator(context, output, plotBounds, i => IndexToX(i), PriceToY, first, last, barWidth);
+				// The enabled indicator scripts that draw over the price, with their legends under the chart's.
+				int legendRow = 0;
+				foreach (IndicatorOutput output in outputs.Where(o => o.Overlay))
+				{
+					IndicatorRenderer.RenderIndicator(context, output, plotBounds, i => IndexToX(i), PriceToY, first, last, barWidth);
+					IndicatorRenderer.DrawLegend(context, output, new Point(8.0, 24.0 + 15.0 * legendRow++), last);
+				}
 				if (style.SessionLevels)
 					indicatorSelector.DrawSessionLevels(context, style, instrument, ticks, PriceToY, plotBounds);
 				if ((style.Vwap || style.VwapBands) && first <= last)
-					DrawVwap(context, style, IndicatorCache.ToBars(bars, ticks, instrument.GetSpec(), barDurationMs), first, last);
+					DrawVwap(context, style, series, first, last);
 				if (settings.ShowBubbles && first <= last)
 					indicatorSorter.DrawBigTrades(context, settings, ticks.Where(t => t.Ts >= timeStamps[first]).ToList(), tickStep, TimeToX, PriceToY, upBrush, downBrush);
 				// Drawings of this symbol.
@@ -332,6 +344,21 @@ public sealed partial class ChartPane
 					context.FillRectangle(overlayBrush, new Rect(new Point(anchor, plotBounds.Top), new Point(rangeEnd.X, plotBounds.Bottom)).Normalize());
 				}
 			}
+		}
+
+		// Indicator panes: each scaled to its visible values, with its legend and its range on the axis.
+		double paneTop = volumeBounds.Bottom;
+		foreach (IndicatorOutput output in outputs.Where(o => !o.Overlay))
+		{
+			Rect pane = new Rect(0.0, paneTop, plotBounds.Width, output.PaneHeight * paneScale);
+			paneTop = pane.Bottom;
+			var (paneLow, paneHigh) = IndicatorRenderer.ComputePaneRange(output, first, last);
+			context.DrawLine(Charting.Theme.LinePen, new Point(0.0, pane.Top + 0.5), new Point(bounds.Width, pane.Top + 0.5));
+			IndicatorRenderer.RenderIndicator(context, output, pane, i => IndexToX(i), v => pane.Bottom - (v - paneLow) / (paneHigh - paneLow) * pane.Height, first, last, barWidth);
+			IndicatorRenderer.DrawLegend(context, output, new Point(8.0, pane.Top + 2.0), last);
+			FormattedText top = Charting.Theme.FormatText(IndicatorOutput.Fmt(paneHigh), axisFont, Charting.Theme.Dim), bottom = Charting.Theme.FormatText(IndicatorOutput.Fmt(paneLow), axisFont, Charting.Theme.Dim);
+			context.DrawText(top, new Point(plotBounds.Right + 6.0, pane.Top + 2.0));
+			context.DrawText(bottom, new Point(plotBounds.Right + 6.0, pane.Bottom - bottom.Height - 2.0));
 		}
 
 		// Last price tag on the axis.
