@@ -177,8 +177,9 @@ public sealed partial class ChartPane
 
 		// The enabled indicator scripts; those that are not overlays get panes of their own under the
 		// volume, each PaneHeight high, shrunk together when they would take more than half the height.
-		Bars series = IndicatorCache.ToBars(bars, ticks, instrument.GetSpec(), barDurationMs);
-		List<IndicatorOutput> outputs = chartHost.Reports is { } scripts ? scripts.RunEnabled(series) : new List<IndicatorOutput>();
+		// The script input is built only when scripts or the VWAP read it.
+		Bars? series = chartHost.Reports != null || style.Vwap || style.VwapBands ? IndicatorCache.ToBars(bars, ticks, instrument.GetSpec(), barDurationMs) : null;
+		List<IndicatorOutput> outputs = chartHost.Reports is { } scripts ? scripts.RunEnabled(series!) : new List<IndicatorOutput>();
 		double panes = outputs.Where(o => !o.Overlay).Sum(o => o.PaneHeight);
 		double paneScale = panes > 0.0 ? Math.Min(1.0, (bounds.Height - TimeAxisHeight - volumeHeight) / 2.0 / panes) : 1.0;
 		plotBounds = new Rect(0.0, 0.0, plotBounds.Width, Math.Max(0.0, plotBounds.Height - panes * paneScale));
@@ -299,7 +300,7 @@ public sealed partial class ChartPane
 				if (style.SessionLevels)
 					indicatorSelector.DrawSessionLevels(context, style, instrument, ticks, PriceToY, plotBounds);
 				if ((style.Vwap || style.VwapBands) && first <= last)
-					DrawVwap(context, style, series, first, last);
+					DrawVwap(context, style, series!, first, last);
 				if (settings.ShowBubbles && first <= last)
 					indicatorSorter.DrawBigTrades(context, settings, ticks.Where(t => t.Ts >= timeStamps[first]).ToList(), tickStep, TimeToX, PriceToY, upBrush, downBrush);
 				// Drawings of this symbol.
