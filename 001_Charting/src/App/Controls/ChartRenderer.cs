@@ -111,8 +111,6 @@ public sealed class ChartRenderer
         plot.Canvas.DrawText(text, new Point(textX, textY - text.Height / 2d));
     }
 
-    private static readonly TimeZoneInfo NewYork = TimeZoneInfo.TryFindSystemTimeZoneById(OperatingSystem.IsWindows() ? "Eastern Standard Time" : "America/New_York", out var zone) ? zone : TimeZoneInfo.Utc;
-
     /// <summary>
     /// The session profiles of the tape (the previous regular session, the overnight session and the
     /// current regular session, 9:30 to 16:00 New York time), each as its volume by price from the
@@ -185,7 +183,7 @@ public sealed class ChartRenderer
         if (ticks.Count == 0 && !filled) return sessions;
         long first = Math.Min(ticks.Count > 0 ? ticks[0].Ts : long.MaxValue, filled ? backfill!.Ts[0] : long.MaxValue);
         long last = Math.Max(ticks.Count > 0 ? ticks[^1].Ts : long.MinValue, filled ? backfill!.Ts[^1] + 59_999 : long.MinValue);
-        DateTime day = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(last), NewYork).Date;
+        DateTime day = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(last), App.Views.PriceChart.NewYorkTime).Date;
         if (last >= SessionTime(day, 16)) day = day.AddDays(1);
         long open = SessionTime(day, 9.5), previousClose = long.MinValue;
         if (last >= open) sessions.Add((VpKind.Rth, open, Math.Min(SessionTime(day, 16), last + 1)));
@@ -247,7 +245,7 @@ public sealed class ChartRenderer
     }
 
     private static long SessionTime(DateTime day, double hours) =>
-        new DateTimeOffset(day.AddHours(hours), NewYork.GetUtcOffset(day.AddHours(hours))).ToUnixTimeMilliseconds();
+        new DateTimeOffset(day.AddHours(hours), App.Views.PriceChart.NewYorkTime.GetUtcOffset(day.AddHours(hours))).ToUnixTimeMilliseconds();
 
     /// <summary>The number of trades from <paramref name="from"/> up to <paramref name="to"/>; the tape is in time order.</summary>
     private static int CountBetween(List<TradeTick> ticks, long from, long to) =>

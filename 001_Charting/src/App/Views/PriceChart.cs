@@ -22,7 +22,7 @@ namespace App.Views
         /// The time zone id differs between Windows and other systems; where the system has no zone
         /// data (Linux without tzdata) the page shows UTC instead of failing to load.
         /// </summary>
-        private static readonly TimeZoneInfo NewYorkTime = TimeZoneInfo.TryFindSystemTimeZoneById(OperatingSystem.IsWindows() ? "Eastern Standard Time" : "America/New_York", out var zone) ? zone : TimeZoneInfo.Utc;
+        internal static readonly TimeZoneInfo NewYorkTime = TimeZoneInfo.TryFindSystemTimeZoneById(OperatingSystem.IsWindows() ? "Eastern Standard Time" : "America/New_York", out var zone) ? zone : TimeZoneInfo.Utc;
         private static readonly Dictionary<string, string> InflationEndpoint = new() { ["EUR"] = "https://api.eurostat.ec.europa.eu/statistics/1.0/data/prc_hicp_midx?coicop=CP00&unit=I15&geo=EA",
             ["JPY"] = "https://stats-data.oecd.org/restsdmx/sdmx.ashx/GetData/DP_LIVE/JPN.CPI.CPSRC.IDX2015.Q/all?startPeriod=2024-Q1",
             ["GBP"] = "https://api.ons.gov.uk/timeseries/L55O/dataset/MM23/data", ["CNY"] = "https://api.worldbank.org/v2/country/CN/indicator/FP.CPI.TOTL?format=json" };
