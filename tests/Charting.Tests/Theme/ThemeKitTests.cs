@@ -34,19 +34,21 @@ public class ThemeKitTests
         Rect r;
         using (var dc = bmp.CreateDrawingContext())
             r = CurrencyFormat.Pill(dc, "1.25", new Point(10, 20), Charting.Theme.Accent, Charting.Theme.Text);
-        Color At(int x, int y)
+        return (PixelAt(bmp, (int)(r.X + 1), (int)(r.Y + 1)), PixelAt(bmp, (int)(r.X + 2), (int)r.Center.Y));
+    }
+
+    /// <summary>The colour of one pixel of a rendered bitmap.</summary>
+    internal static Color PixelAt(RenderTargetBitmap bmp, int x, int y)
+    {
+        var buffer = Marshal.AllocHGlobal(4);
+        try
         {
-            var buffer = Marshal.AllocHGlobal(4);
-            try
-            {
-                bmp.CopyPixels(new PixelRect(x, y, 1, 1), buffer, 4, 4);
-                var bgra = new byte[4];
-                Marshal.Copy(buffer, bgra, 0, 4);
-                return Color.FromArgb(bgra[3], bgra[2], bgra[1], bgra[0]);
-            }
-            finally { Marshal.FreeHGlobal(buffer); }
+            bmp.CopyPixels(new PixelRect(x, y, 1, 1), buffer, 4, 4);
+            var bgra = new byte[4];
+            Marshal.Copy(buffer, bgra, 0, 4);
+            return Color.FromArgb(bgra[3], bgra[2], bgra[1], bgra[0]);
         }
-        return (At((int)(r.X + 1), (int)(r.Y + 1)), At((int)(r.X + 2), (int)r.Center.Y));
+        finally { Marshal.FreeHGlobal(buffer); }
     }
 
     [AvaloniaFact]

@@ -216,15 +216,7 @@ public class ViewsTests
     {
         using var bmp = new Avalonia.Media.Imaging.RenderTargetBitmap(new PixelSize(600, 400));
         using (var dc = bmp.CreateDrawingContext()) draw(dc);
-        var pixel = new byte[4];
-        return at.Select(p =>
-        {
-            var buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
-            bmp.CopyPixels(new PixelRect(p.X, p.Y, 1, 1), buffer, 4, 4);
-            System.Runtime.InteropServices.Marshal.Copy(buffer, pixel, 0, 4);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
-            return pixel[3] > 0;
-        }).ToArray();
+        return at.Select(p => ThemeKitTests.PixelAt(bmp, p.X, p.Y).A > 0).ToArray();
     }
 
     /// <summary>Session levels: the previous session's high and low, the overnight range and the initial balance (first IbMinutes), each switchable.</summary>
