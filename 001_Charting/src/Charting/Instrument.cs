@@ -35,6 +35,9 @@ public sealed class Instrument
     private readonly SortedDictionary<long, List<Bar>> _bars = new();
     private MinuteLevels _levels;
     private long _liveFrom = long.MaxValue;
+    /// <summary>Time of the newest live trade, and its value when each interval's bar history came.</summary>
+    private long _lastLive = long.MinValue;
+    private readonly Dictionary<long, long> _liveAtBars = new();
     private readonly AccountState _owner;
     private readonly Series _series;
 
@@ -79,6 +82,7 @@ public sealed class Instrument
                 break;
             case TradeTick t:
                 if (_liveFrom == long.MaxValue) _liveFrom = t.Ts;
+                _lastLive = Math.Max(_lastLive, t.Ts);
                 _last = t.Px;
                 if (_ticks.Count == 0 || _ticks[^1].Ts <= t.Ts) _ticks.Add(t);
                 else _ticks.Insert(UpperBound(t.Ts), t);
@@ -99,6 +103,7 @@ public sealed class Instrument
                 for (int i = 0; i < bh.Ts.Length; i++)
                     list.Add(new Bar { Ts = bh.Ts[i], Open = bh.O[i], High = bh.H[i], Low = bh.L[i], Close = bh.C[i], Volume = bh.V[i] });
                 _bars[bh.BarMs] = list;
+                _liveAtBars[bh.BarMs] = _lastLive;
                 if (_last <= 0 && list.Count > 0) _last = list[^1].Close;
                 break;
             case QuoteTick q:
@@ -121,7 +126,10 @@ public sealed class Instrument
         return lo;
     }
 
-    /// <summary>Bars of any interval: the finest history that divides it, then the tape after it.</summary>
+    /// <summary>
+    /// Bars of any interval: the finest history that divides it, then the tape after it; live trades that came after
+    /// the history also go into its last bar, which may still have been forming.
+    /// </summary>
     public sealed class Series
     {
         private readonly Instrument _owner;
@@ -148,15 +156,17 @@ public sealed class Instrument
                 current.Close = c;
                 current.Volume += v;
             }
-            long end = long.MinValue;
+            long end = long.MinValue, from = long.MaxValue;
             var source = _owner._bars.Where(p => p.Key <= intervalMs && intervalMs % p.Key == 0).Select(p => p.Value).LastOrDefault();
             if (source != null)
             {
                 foreach (var b in source) Add(b.Ts, b.Open, b.High, b.Low, b.Close, b.Volume);
-                if (source.Count > 0) end = source[^1].Ts + (long)_owner._bars.First(p => p.Value == source).Key;
+                long barMs = _owner._bars.First(p => p.Value == source).Key;
+                if (source.Count > 0) end = source[^1].Ts + barMs;
+                if (source.Count > 0) from = Math.Max(source[^1].Ts, Math.Max(_owner._liveFrom, _owner._liveAtBars[barMs] + 1));
             }
             foreach (var t in _owner._ticks)
-                if (t.Ts >= end) Add(t.Ts, t.Px, t.Px, t.Px, t.Px, t.Qty);
+                if (t.Ts >= end || t.Ts >= from) Add(t.Ts, t.Px, t.Px, t.Px, t.Px, t.Qty);
             return result;
         }
     }

@@ -282,4 +282,33 @@ public sealed class TradingJobsTests : IAsyncLifetime
         Assert.Equal(accepted, tm.IsConnected());
         Assert.Equal(accepted ? 1 : 0, host.ClientCount);
     }
+
+    [Fact]
+    public async Task Live_trades_after_the_back_fill_add_to_its_forming_bar()
+    {
+        // The bridge's last back-filled minute is the one that is forming: the test needs it to stay current.
+        while (DateTime.UtcNow.Second > 40) await Task.Delay(500);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var backend = new SimulatorBackend(1, false);
+        await using var host = new BridgeHost(backend, port, "secret", _ => { });
+        backend.A(host);
+        host.Start();
+        var tm = new TradeManager(Settings(s => { s.UseSimulator = false; s.BridgeHost = "127.0.0.1"; s.BridgePort = port; s.Token = "secret"; }));
+        _open.Add(tm);
+        await tm.StartAsync();
+        tm.SetSymbol(Sym);
+        long minute = Wire.NowMs() / 60_000 * 60_000;
+        Bar Forming() { lock (tm.GetState().SyncRoot) return tm.CurrentInstrument?.d().A(60_000).LastOrDefault(); }
+        await Until(() => Forming()?.Ts == minute, "the back-filled forming bar");
+        var before = Forming();
+        double volume = before.Volume, px = before.Close + 4 * Tick;
+        backend.Print(Sym, px, 7, 1);
+        backend.Print(Sym, px, 7, 1);
+        await Until(() => Forming().Volume == volume + 14, "the live trades in the forming bar");
+        Assert.Equal(minute, Forming().Ts);
+        Assert.Equal(px, Forming().Close);
+    }
 }
