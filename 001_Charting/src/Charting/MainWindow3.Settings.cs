@@ -51,6 +51,14 @@ public sealed partial class MainWindow3 : Window
         ctx.AddTextSetting(StringTable.SettingLabel("AutoFlattenOnLossLimit"), ctx.AutoFlattenOnLossLimit, ctx.AutoFlattenOnLossLimit);
         ctx.AddTextSetting(StringTable.SettingLabel("ConfirmMarketOrders"), ctx.ConfirmMarketOrders, ctx.ConfirmMarketOrders);
         ctx.AddTextSetting(StringTable.SettingLabel("DefaultQty"), ctx.DefaultQty, ctx.DefaultQty);
+        foreach (var command in new[] { StringTable.HotkeyCancelEntries(), StringTable.HotkeyCancelSymbolOrders(), StringTable.HotkeyFlatten(), StringTable.HotkeyBuy(), StringTable.HotkeySell(),
+            StringTable.HotkeyResetView(), StringTable.HotkeyToggleCvd(), StringTable.HotkeyToggleBracket(), StringTable.HotkeyQtyUp(), StringTable.HotkeyQtyDown(), StringTable.HotkeyViewCandle(),
+            StringTable.HotkeyViewBar(), StringTable.HotkeyDeleteDrawing(), StringTable.HotkeyDrawTrend(), StringTable.HotkeyDrawHLine(), StringTable.HotkeyDrawRect(), StringTable.HotkeyDrawFib(),
+            StringTable.HotkeyDrawLong(), StringTable.HotkeyDrawShort(), StringTable.HotkeyDrawMeasure(), StringTable.HotkeyDrawText(), StringTable.HotkeyToggleSnap() })
+        {
+            var hotkey = new HotkeyRow { HotkeyName = command, Owner = ctx };
+            ctx.AddTextSetting(StringTable.SettingLabel(command), hotkey.GetHotkey, hotkey.SetHotkey);
+        }
         ctx.AddSection(StringTable.SettingsSectionOrderFlow());
         ctx.AddTextSetting(StringTable.SettingLabel("BigTradeMinVolume"), ctx.BigTradeMinVolume, ctx.BigTradeMinVolume);
         ctx.AddTextSetting(StringTable.SettingLabel("BigTradeSinglePrint"), ctx.BigTradeSinglePrint, ctx.BigTradeSinglePrint);
@@ -78,6 +86,9 @@ public sealed partial class MainWindow3 : Window
         ctx.AddSection(StringTable.SettingsSectionAlerts());
         ctx.AddTextSetting(StringTable.SettingLabel("AlertsEnabled"), ctx.AlertsEnabled, ctx.AlertsEnabled);
         ctx.AddTextSetting(StringTable.SettingLabel("AlertSound"), ctx.AlertSound, ctx.AlertSound);
+        var sound = new AlertSoundHandler { SoundComboBox = new ComboBox { ItemsSource = SoundPlayer.SoundNames, SelectedItem = settings.AlertSoundName }, Owner = ctx };
+        sound.SoundComboBox.SelectionChanged += sound.OnSoundSelected;
+        ctx.ContentPanel.Children.Add(CreateLabeledRow(StringTable.SettingLabel("AlertSoundName"), sound.SoundComboBox));
         ctx.AddTextSetting(StringTable.SettingLabel("AlertVolume"), ctx.AlertVolume, ctx.AlertVolume);
         ctx.AddTextSetting(StringTable.SettingLabel("AlertSoundFile"), ctx.AlertSoundFile, ctx.AlertSoundFile);
         ctx.AddTextSetting(StringTable.SettingLabel("AlertOptionsLevels"), ctx.AlertOptionsLevels, ctx.AlertOptionsLevels);
@@ -139,6 +150,11 @@ public sealed partial class MainWindow3 : Window
         ctx.AddTextSetting(StringTable.SettingLabel("PropLockBuffer"), ctx.GetPropLockBuffer, ctx.SetPropLockBuffer);
         ctx.AddSection(StringTable.SettingsSectionChart());
         ctx.AddTextSetting(StringTable.SettingLabel("FractalHistoryDays"), ctx.GetFractalHistoryDays, ctx.SetFractalHistoryDays);
+        foreach (var preset in settings.FractalPresets)
+        {
+            var row = new FractalPresetRow { Preset = preset };
+            ctx.AddTextSetting(StringTable.SettingLabel("FractalPresets"), row.ToText, row.ParseText);
+        }
         ctx.AddTextSetting(StringTable.SettingLabel("ImbalanceRatio"), ctx.GetImbalanceRatio, ctx.SetImbalanceRatio);
         ctx.AddTextSetting(StringTable.SettingLabel("ImbalanceMinVolume"), ctx.GetImbalanceMinVolume, ctx.SetImbalanceMinVolume);
         ctx.AddTextSetting(StringTable.SettingLabel("BigTradeSize"), ctx.GetBigTradeSize, ctx.SetBigTradeSize);

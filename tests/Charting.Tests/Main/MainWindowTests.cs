@@ -6,6 +6,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Flow.Terminal;
 using Xunit;
@@ -62,12 +63,19 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public void Buy_hotkey_places_an_order_that_fills_in_the_simulator()
+    public void Buy_hotkey_set_on_the_settings_page_places_an_order_that_fills_in_the_simulator()
     {
-        var (main, manager) = Open(s => s.Hotkeys[StringTable.HotkeyBuy()] = "Ctrl+B");
+        var (main, manager) = Open();
         main.Show();
         _ = main.RefreshAsync();
         Assert.True(WaitFor(() => manager.IsConnected() && manager.GetAccountId() != StringTable.E()));
+        var page = (Control)((System.Collections.IDictionary)typeof(MainWindow3).GetField("controlsByName", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!)[StringTable.ek()]!;
+        Button PageButton(Func<string, bool> label) => page.GetLogicalDescendants().OfType<Button>().First(b => b.Content is string s && label(s));
+        // The trading card's tab shows the section title in the page's own casing.
+        PageButton(s => s.Equals(StringTable.SettingsSectionTrading(), StringComparison.OrdinalIgnoreCase)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var row = page.GetLogicalDescendants().OfType<Grid>().Single(g => g.Children.OfType<TextBlock>().Any(t => t.Text == StringTable.SettingLabel(StringTable.HotkeyBuy())));
+        row.Children.OfType<TextBox>().Single().Text = "Ctrl+B";
+        PageButton(s => s == StringTable.SettingsApply()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         main.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control);
         Assert.True(WaitFor(() => manager.GetState().GetFills().Count > 0));
     }
