@@ -375,7 +375,8 @@ public sealed partial class MainWindow3 : Window
             return;
         }
         // Escape and Delete/Backspace act on the drawing chart first. They reach the hotkey table
-        // only when there is no drawing chart or, for delete, nothing is selected to delete.
+        // only when there is no drawing chart or, for delete, no drawing is selected to delete
+        // (a selected custom profile range is removed on the way).
         if (e.Key == Key.Escape && drawingChart != null)
         {
             drawingChart.CancelDrawing();
@@ -388,6 +389,7 @@ public sealed partial class MainWindow3 : Window
             e.Handled = true;
             return;
         }
+        if (isDeleteKey) drawingChart?.RemoveSelectedVp();
         // Gestures are parsed again on every key press, so edited hotkey settings apply without a
         // restart. The first matching entry wins and the rest are not checked.
         foreach (var (command, gestureText) in appState.GetSettings().Hotkeys)
@@ -475,6 +477,7 @@ public sealed partial class MainWindow3 : Window
         {
             if (!drawingChart.DeleteSelectedDrawing())
             {
+                drawingChart.RemoveSelectedVp();
                 drawingChart.ClearDrawings();
             }
         }

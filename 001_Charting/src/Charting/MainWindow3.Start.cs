@@ -334,7 +334,10 @@ public sealed partial class MainWindow3 : Window
             Padding = new Thickness(2, 8),
         };
         ToolTip.SetTip(button, label);
-        button.Click += (_, _) => SelectPage(key);
+        var hover = new PathHoverHandlers { PathName = key, ShapePath = path, Owner = this };
+        button.Click += hover.OnClicked;
+        button.PointerEntered += hover.OnPointerEnter;
+        button.PointerExited += hover.OnPointerLeave;
         buttonsByKey[key] = button;
         return button;
     }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
 using App.Resources;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -78,6 +79,27 @@ public class MainWindowTests
         PageButton(s => s == StringTable.SettingsApply()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         main.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control);
         Assert.True(WaitFor(() => manager.GetState().GetFills().Count > 0));
+    }
+
+    [AvaloniaFact]
+    public void Delete_key_removes_the_custom_profile_range_that_an_alt_drag_selected()
+    {
+        var (main, manager) = Open();
+        main.Show();
+        _ = main.RefreshAsync();
+        Assert.True(WaitFor(() => manager.IsConnected() && manager.CurrentInstrument?.GetTicks().Count > 0));
+        var chart = (App.Views.ChartPane)typeof(MainWindow3).GetField("chartPane", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
+        // The main window's grid definitions are hidden slots that leave the chart no room: give it a size.
+        (chart.Width, chart.Height) = (700, 500);
+        WaitFor(() => false, 300);
+        Point At(double share) => chart.TranslatePoint(new Point(chart.Bounds.Width * share, chart.Bounds.Height / 2), main)!.Value;
+        main.MouseDown(At(0.3), MouseButton.Left, RawInputModifiers.Alt);
+        main.MouseMove(At(0.5), RawInputModifiers.Alt);
+        main.MouseUp(At(0.5), MouseButton.Left, RawInputModifiers.Alt);
+        Assert.Single(manager.GetSettings().CustomVps);
+        main.KeyPressQwerty(PhysicalKey.Delete, RawInputModifiers.None);
+        Assert.Empty(manager.GetSettings().CustomVps);
+        Assert.Empty(AppSettings.Load(manager.GetSettings().FilePath).CustomVps);
     }
 
     [AvaloniaFact]
