@@ -81,6 +81,29 @@ public class MainWindowTests
         Assert.True(WaitFor(() => manager.GetState().GetFills().Count > 0));
     }
 
+    [AvaloniaFact, System.Runtime.Versioning.SupportedOSPlatform("linux")]
+    public void Macro_with_a_wait_and_a_buy_gives_the_encoder_frames_and_a_long_position()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName, frames = Path.Combine(dir, "frames.raw"), encoder = Path.Combine(dir, "encoder.sh");
+        // The encoder keeps its input; it then stays until this test host ends, since the macro ends the process
+        // once the encoder has exited.
+        File.WriteAllText(encoder, $"#!/bin/sh\ncat > '{frames}.part' && mv '{frames}.part' '{frames}'\nwhile kill -0 $PPID 2>/dev/null; do sleep 1; done\n");
+        File.SetUnixFileMode(encoder, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        File.WriteAllLines(Path.Combine(dir, "macro.txt"), new[] { StringTable.acQ() + " 1", StringTable.aE(), StringTable.acQ() + " 1" });
+        (Program.SourcePath, Program.TargetPath, Program.Label) = (Path.Combine(dir, "macro.txt"), Path.Combine(dir, "out.mp4"), encoder);
+        try
+        {
+            var (main, manager) = Open();
+            main.Show();
+            _ = main.RefreshAsync();
+            Assert.True(WaitFor(() => File.Exists(frames), 30000));
+            Assert.True(new FileInfo(frames).Length > 0);
+            Assert.Equal(0, new FileInfo(frames).Length % ((int)main.Bounds.Width / 2 * 2 * ((int)main.Bounds.Height / 2 * 2) * 4));
+            Assert.True(WaitFor(() => { lock (manager.GetState().SyncRoot) return manager.GetState().GetPositions().Values.Any(p => p.Qty > 0); }));
+        }
+        finally { (Program.SourcePath, Program.TargetPath, Program.Label) = (null, null, null); }
+    }
+
     [AvaloniaFact]
     public void Delete_key_removes_the_custom_profile_range_that_an_alt_drag_selected()
     {

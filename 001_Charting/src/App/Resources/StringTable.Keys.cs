@@ -2,7 +2,10 @@
 // project. Every accessor returns its own name as a key, or, where the code parses the value, one neutral
 // placeholder of that kind: colour "Gray", number/date format "G" (Guid format "D"), grid definition "*" twelve times (the code indexes the columns), time
 // zone "UTC", path geometry "M0,0", asset URI the blank placeholder image, file-search pattern "*", and the line
-// break for the slot that separates the lines of a line-read file. No hidden text is decoded or guessed.
+// break for the slot that separates the lines of a line-read file. A slot the code compares with text it has lower-
+// or upper-cased (the oq modes, the oN pages, macro commands and their page and underlying arguments) returns its
+// own name in that case with "_" before each letter whose case changed ("acY" -> "ac_y", "eL" -> "_EL"), so it
+// stays distinct from every other key. No hidden text is decoded or guessed.
 namespace App.Resources
 {
 	internal partial class StringTable
@@ -226,7 +229,7 @@ namespace App.Resources
 		public static string EZ() => nameof(EZ);
 		public static string Ea() => nameof(Ea);
 		public static string Eb() => nameof(Eb);
-		public static string Ec() => nameof(Ec);
+		public static string Ec() => "E_C";
 		public static string Ed() => nameof(Ed);
 		public static string Ee() => nameof(Ee);
 		public static string Ef() => nameof(Ef);
@@ -1048,7 +1051,7 @@ namespace App.Resources
 		public static string Within1To400() => nameof(Within1To400);
 		public static string WorkspaceRows() => "*,*,*,*,*,*,*,*,*,*,*,*";
 		public static string WorkspaceRowsRetro() => "*,*,*,*,*,*,*,*,*,*,*,*";
-		public static string X() => nameof(X);
+		public static string X() => "_x";
 		public static string XB() => nameof(XB);
 		public static string XD() => nameof(XD);
 		public static string XP() => nameof(XP);
@@ -1140,7 +1143,7 @@ namespace App.Resources
 		public static string aDv() => nameof(aDv);
 		public static string aDw() => nameof(aDw);
 		public static string aDx() => "G";
-		public static string aE() => nameof(aE);
+		public static string aE() => "a_e";
 		public static string aF() => nameof(aF);
 		public static string aFN() => nameof(aFN);
 		public static string aFY() => "Gray";
@@ -1269,10 +1272,10 @@ namespace App.Resources
 		public static string aT() => nameof(aT);
 		public static string aU() => nameof(aU);
 		public static string aV() => nameof(aV);
-		public static string aW() => nameof(aW);
-		public static string aX() => nameof(aX);
-		public static string aY() => nameof(aY);
-		public static string aZ() => nameof(aZ);
+		public static string aW() => "_AW";
+		public static string aX() => "_AX";
+		public static string aY() => "_AY";
+		public static string aZ() => "_AZ";
 		public static string aaE() => nameof(aaE);
 		public static string aaF() => nameof(aaF);
 		public static string aaG() => "G";
@@ -1324,16 +1327,16 @@ namespace App.Resources
 		public static string acN() => nameof(acN);
 		public static string acO() => nameof(acO);
 		public static string acP() => nameof(acP);
-		public static string acQ() => nameof(acQ);
-		public static string acR() => nameof(acR);
-		public static string acS() => nameof(acS);
-		public static string acT() => nameof(acT);
-		public static string acU() => nameof(acU);
+		public static string acQ() => "ac_q";
+		public static string acR() => "ac_r";
+		public static string acS() => "ac_s";
+		public static string acT() => "ac_t";
+		public static string acU() => "ac_u";
 		public static string acV() => nameof(acV);
 		public static string acW() => nameof(acW);
-		public static string acX() => nameof(acX);
-		public static string acY() => nameof(acY);
-		public static string acZ() => nameof(acZ);
+		public static string acX() => "ac_x";
+		public static string acY() => "ac_y";
+		public static string acZ() => "ac_z";
 		public static string aca() => nameof(aca);
 		public static string acb() => nameof(acb);
 		public static string ach() => nameof(ach);
@@ -1556,10 +1559,10 @@ namespace App.Resources
 		public static string ar() => nameof(ar);
 		public static string at() => nameof(at);
 		public static string au() => nameof(au);
-		public static string av() => nameof(av);
-		public static string aw() => nameof(aw);
-		public static string ax() => nameof(ax);
-		public static string ay() => nameof(ay);
+		public static string av() => "_A_V";
+		public static string aw() => "_A_W";
+		public static string ax() => "_A_X";
+		public static string ay() => "_A_Y";
 		public static string az() => nameof(az);
 		public static string bA() => nameof(bA);
 		public static string bB() => nameof(bB);
@@ -1640,7 +1643,7 @@ namespace App.Resources
 		public static string dD() => nameof(dD);
 		public static string dE() => nameof(dE);
 		public static string dG() => nameof(dG);
-		public static string dH() => nameof(dH);
+		public static string dH() => "_DH";
 		public static string dI() => nameof(dI);
 		public static string dJ() => nameof(dJ);
 		public static string dK() => nameof(dK);
@@ -1688,12 +1691,12 @@ namespace App.Resources
 		public static string eD() => nameof(eD);
 		public static string eE() => nameof(eE);
 		public static string eF() => nameof(eF);
-		public static string eG() => nameof(eG);
+		public static string eG() => "_EG";
 		public static string eH() => nameof(eH);
-		public static string eI() => nameof(eI);
+		public static string eI() => "_EI";
 		public static string eJ() => nameof(eJ);
 		public static string eK() => nameof(eK);
-		public static string eL() => nameof(eL);
+		public static string eL() => "_EL";
 		public static string eM() => "*,*,*,*,*,*,*,*,*,*,*,*";
 		public static string eN() => nameof(eN);
 		public static string eO() => nameof(eO);
@@ -1709,10 +1712,10 @@ namespace App.Resources
 		public static string ef() => nameof(ef);
 		public static string eg() => nameof(eg);
 		public static string eh() => nameof(eh);
-		public static string ei() => nameof(ei);
+		public static string ei() => "_E_I";
 		public static string ej() => nameof(ej);
-		public static string ek() => nameof(ek);
-		public static string el() => nameof(el);
+		public static string ek() => "_E_K";
+		public static string el() => "_E_L";
 		public static string em() => "avares://Charting/Assets/placeholder.png";
 		public static string en() => nameof(en);
 		public static string eo() => nameof(eo);
@@ -2178,7 +2181,7 @@ namespace App.Resources
 		public static string wS() => nameof(wS);
 		public static string wT() => nameof(wT);
 		public static string wU() => nameof(wU);
-		public static string wV() => nameof(wV);
+		public static string wV() => "w_v";
 		public static string wW() => nameof(wW);
 		public static string wX() => "D";
 		public static string wY() => nameof(wY);
