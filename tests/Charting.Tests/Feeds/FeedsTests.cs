@@ -111,4 +111,16 @@ public sealed class FeedsTests : IDisposable
         }
         finally { FractalCache.RemoveRefreshed(count); }
     }
+
+    [Fact]
+    public async Task Outside_the_simulator_the_cluster_bars_request_the_intraday_history_of_their_interval()
+    {
+        long bar = 1_800_000, now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / bar * bar;
+        Put("history/FDE/30min", $$"""[ { "ts": {{now - bar}}, "open": 10, "high": 12, "low": 9, "close": 11, "volume": 100 }, { "ts": {{now}}, "open": 11, "high": 13, "low": 10, "close": 12.5, "volume": 80 } ]""");
+        var tm = new TradeManager(new AppSettings { UseSimulator = false, BridgeHost = "127.0.0.1", BridgePort = 1, Watchlist = new() { "FDE" }, LseApiKey = "key", LseFractalHistory = true });
+        _open.Add(tm);
+        await tm.StartAsync();
+        Until(() => tm.GetActivePlan().GetBars("FDE", "1800", 1).Count == 2, "intraday history");
+        Assert.Equal(new[] { 11, 12.5 }, tm.GetActivePlan().GetBars("FDE", "1800", 1).Select(b => b.Close));
+    }
 }

@@ -2,10 +2,11 @@
 // project. Every accessor returns its own name as a key, or, where the code parses the value, one neutral
 // placeholder of that kind: colour "Gray", number/date format "G" (Guid format "D"), grid definition "*" twelve times (the code indexes the columns), time
 // zone "UTC", path geometry "M0,0", asset URI the blank placeholder image, file-search pattern "*", and the line
-// break for the slot that separates the lines of a line-read file. A slot the code compares with text it has lower-
-// or upper-cased (the oq modes, the oN pages, macro commands and their page and underlying arguments) returns its
-// own name in that case with "_" before each letter whose case changed ("acY" -> "ac_y", "eL" -> "_EL"), so it
-// stays distinct from every other key. No hidden text is decoded or guessed.
+// break for the slot that separates the lines of a line-read file; the slot the code uses for "nothing" (E())
+// returns the empty string. A slot the code compares with text it has lower- or upper-cased (the oq modes, the oN
+// pages, macro commands and their page and underlying arguments) returns its own name in that case with "_" before
+// each letter whose case changed ("acY" -> "ac_y", "eL" -> "_EL"), so it stays distinct from every other key. No
+// hidden text is decoded or guessed.
 namespace App.Resources
 {
 	internal partial class StringTable
@@ -200,7 +201,7 @@ namespace App.Resources
 		public static string DuplicateDesk() => nameof(DuplicateDesk);
 		public static string DuplicateNameColon() => nameof(DuplicateNameColon);
 		public static string Dy() => nameof(Dy);
-		public static string E() => nameof(E);
+		public static string E() => "";
 		public static string EA() => nameof(EA);
 		public static string EB() => nameof(EB);
 		public static string EC() => nameof(EC);

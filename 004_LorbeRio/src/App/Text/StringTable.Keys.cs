@@ -2,7 +2,8 @@
 // Every accessor returns its own name as a key; where the code parses the value it returns one neutral
 // placeholder of that kind (format "G"; "N" where a slot is both a Guid format and a numeric format prefix;
 // time zone "UTC"; media type "application/octet-stream"; an address "http://localhost/", which the setting
-// GEX_LEVELS_URL replaces). No hidden text is decoded.
+// GEX_LEVELS_URL replaces; the empty string for the slot the code uses for "nothing", GetText038). No hidden text is
+// decoded.
 namespace App.Text
 {
     internal static class StringTable
@@ -16,7 +17,7 @@ namespace App.Text
         public static string GetText035() => nameof(GetText035);
         public static string GetText036() => nameof(GetText036);
         public static string GetText037() => nameof(GetText037);
-        public static string GetText038() => nameof(GetText038);
+        public static string GetText038() => "";
         public static string GetText046() => nameof(GetText046);
         public static string GetText057() => nameof(GetText057);
         public static string GetText058() => nameof(GetText058);
