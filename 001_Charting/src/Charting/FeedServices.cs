@@ -12,20 +12,26 @@ namespace Charting
     public abstract class ModeFeed : IDisposable
     {
         protected volatile bool Simulator;
+        private Timer _reload;
 
         public string LastError { get; protected set; }
 
         public void A(bool simulator) => Simulator = simulator;
 
-        /// <summary>Seconds between automatic reloads; 0 reloads only on request.</summary>
+        /// <summary>Seconds between automatic reloads (through B()); 0 reloads only on request.</summary>
         public int RefreshSeconds { get; private set; }
 
-        public void A(int refreshSeconds) => RefreshSeconds = Math.Max(0, refreshSeconds);
+        public void A(int refreshSeconds)
+        {
+            RefreshSeconds = Math.Max(0, refreshSeconds);
+            _reload?.Dispose();
+            _reload = RefreshSeconds > 0 ? new Timer(_ => B(), null, RefreshSeconds * 1000, RefreshSeconds * 1000) : null;
+        }
 
         /// <summary>Drops what was loaded, so the next read loads again.</summary>
         public virtual void B() => LastError = null;
 
-        public virtual void Dispose() { }
+        public virtual void Dispose() => _reload?.Dispose();
     }
 
     /// <summary>Positioning reports feed.</summary>
@@ -40,7 +46,6 @@ namespace Charting
     public sealed class TradeFeed : ModeFeed
     {
         public bool IsAvailable() => MarketDataClient.IsConfigured;
-        public new string LastError => MarketDataClient.LastError;
     }
 
     /// <summary>
@@ -97,7 +102,7 @@ namespace Charting
         {
             var chains = this.GetChains(symbol);
             if (chains == null)
-                return (null, new List<string>(), MarketDataClient.IsLoading(Path(symbol)) ? null : LastError ?? MarketDataClient.LastError, default);
+                return (null, new List<string>(), MarketDataClient.IsLoading(Path(symbol)) ? null : LastError ?? MarketDataClient.Error(Path(symbol)), default);
             var selected = Select(symbol, chains);
             return (selected, chains.Select(q => q.a).ToList(), selected == null ? $"{symbol}: no expiries" : null, selected?.Time ?? default);
         }
@@ -126,7 +131,7 @@ namespace Charting
 
         public override void B() { LastError = null; MarketDataClient.Clear(Path(_symbol)); }
 
-        public override void Dispose() => MarketDataClient.Loaded -= OnLoaded;
+        public override void Dispose() { MarketDataClient.Loaded -= OnLoaded; base.Dispose(); }
 
         private static string Path(string symbol) => "options/" + Uri.EscapeDataString(symbol ?? StringTable.E());
 

@@ -241,6 +241,9 @@ public sealed partial class MainWindow3 : Window
         content.Children.Add(clipboardHelper);
         root.Children.Add(WrapCard(content, null));
 
+        // The options feed reloads on the settings' period from the start; the settings page gives
+        // it again on apply.
+        appState.C().A(appState.GetSettings().OptionsRefreshSeconds);
         // These calls run after every panel is built and added, because each one sets visibility
         // or state on summaryView, curvePanel, itemView, detailView and clipboardHelper.
         ApplyUnderlying(appState.GetSettings().LastUnderlying);

@@ -13,17 +13,19 @@ namespace Charting;
 /// fund filings, option chains). Each answer is JSON read from the base address
 /// (<see cref="BaseUrl"/>, the FLOW_MARKETDATA_URL environment variable) plus the service's path; it
 /// loads in the background, is kept, and <see cref="Loaded"/> fires when it arrives. Without an
-/// address nothing is fetched and <see cref="LastError"/> says so.
+/// address nothing is fetched and <see cref="Error"/> says so.
 /// </summary>
 public static class MarketDataClient
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private static readonly Dictionary<string, object> Cache = new();
     private static readonly Dictionary<string, Task> Loading = new();
+    private static readonly Dictionary<string, string> Errors = new();
 
     public static string BaseUrl { get; set; } = Environment.GetEnvironmentVariable("FLOW_MARKETDATA_URL") ?? "";
 
-    public static string LastError { get; private set; }
+    /// <summary>Why the last load of <paramref name="path"/> failed, or null.</summary>
+    public static string Error(string path) { lock (Cache) return Errors.GetValueOrDefault(path); }
 
     public static event Action Loaded;
 
@@ -41,7 +43,7 @@ public static class MarketDataClient
             if (Cache.TryGetValue(path, out var v)) return v as T;
             if (!Loading.ContainsKey(path))
             {
-                if (!IsConfigured) { LastError = "FLOW_MARKETDATA_URL not set"; return null; }
+                if (!IsConfigured) { Errors[path] = "FLOW_MARKETDATA_URL not set"; return null; }
                 Loading[path] = Task.Run(() => LoadAsync(path, parse));
             }
             return null;
@@ -72,12 +74,11 @@ public static class MarketDataClient
         {
             var url = BaseUrl.TrimEnd('/') + "/" + path.TrimStart('/');
             var value = parse(await Http.GetStringAsync(url));
-            lock (Cache) Cache[path] = value;
-            LastError = null;
+            lock (Cache) { Cache[path] = value; Errors.Remove(path); }
         }
         catch (Exception ex)
         {
-            LastError = path + ": " + ex.Message;
+            lock (Cache) Errors[path] = path + ": " + ex.Message;
         }
         Loaded?.Invoke();
     }

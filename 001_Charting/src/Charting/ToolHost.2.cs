@@ -252,7 +252,7 @@ public static partial class ToolHost
         lock (host.GetState().SyncRoot) m = ResolveInstrument(host, b);
         string sym = m.A().Sym, underlying = host.LookupOption(sym);
         List<App.Controls.LevelZones.Zone> zones = host.GetOptionLevels(m);
-        if (zones.Count == 0) throw new ToolException(sym + StringTable.Ct() + (underlying == null ? "no options underlying" : MarketDataClient.LastError ?? underlying + ": levels loading"));
+        if (zones.Count == 0) throw new ToolException(sym + StringTable.Ct() + (underlying == null ? "no options underlying" : MarketDataClient.Error("gex/" + Uri.EscapeDataString(underlying)) ?? underlying + ": levels loading"));
         double tick = m.A().TickSize;
         return new JsonObject
         {

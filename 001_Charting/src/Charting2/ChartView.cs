@@ -236,7 +236,7 @@ public sealed class ChartView : SafeRenderControl
         var chains = tradeManager.GetPnl().GetChains(caption)?.Where(q => q.Price > 0 && AtmIv(q) > 0).ToList();
         if (chains == null || chains.Count == 0)
         {
-            ctx.DrawText(Charting.Theme.A(caption + StringTable.Ct() + (MarketDataClient.LastError ?? StringTable.FV()), 11, Charting.Theme.c, false), new Point(plot.X, plot.Y));
+            ctx.DrawText(Charting.Theme.A(caption + StringTable.Ct() + (tradeManager.GetPnl().a(caption).Error ?? StringTable.FV()), 11, Charting.Theme.c, false), new Point(plot.X, plot.Y));
             return;
         }
         var spot = chains[0].Price;

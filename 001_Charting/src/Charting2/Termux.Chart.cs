@@ -687,7 +687,7 @@ namespace Charting2
             var body = new Rect(0, headerH, bounds.Width, Math.Max(10, bounds.Height - headerH));
             if (levels == null || levels.History.Count == 0)
             {
-                DrawCenteredMessage(ctx, body, statusText != StringTable.E() ? statusText : MarketDataClient.LastError ?? StringTable.aFN());
+                DrawCenteredMessage(ctx, body, statusText != StringTable.E() ? statusText : MarketDataClient.Error("gex/" + Uri.EscapeDataString(underlying)) ?? StringTable.aFN());
                 return;
             }
             var last = levels.History[^1];

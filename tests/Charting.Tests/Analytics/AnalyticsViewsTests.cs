@@ -89,6 +89,17 @@ public class AnalyticsViewsTests
     }
 
     [AvaloniaFact]
+    public void EachViewShowsTheErrorOfItsOwnPath()
+    {
+        // The views draw these messages in capitals.
+        var manager = Manager();
+        Drawn(new MarketChart(manager) { Symbol = "NOSYM", Timeframe = "dT" }, "404");
+        Assert.Contains("gex/NOSYM: ", Drawn(new GexChart(manager) { Caption = "NOSYM", Symbol = "rm" }, "404"), StringComparison.OrdinalIgnoreCase);
+        Drawn(new MarketChart(manager) { Symbol = Sym, Timeframe = "dT" }, "5050"); // loads that fail, then one that succeeds
+        Assert.Contains("options/NOSYM: ", Drawn(new MarketChart(manager) { Symbol = "NOSYM", Timeframe = "dT" }, "404"), StringComparison.OrdinalIgnoreCase);
+    }
+
+    [AvaloniaFact]
     public void MacroDashboardDrawsThePositioningReport()
     {
         var text = Drawn(new MacroDashboard(Manager()), "Report-Name-1");

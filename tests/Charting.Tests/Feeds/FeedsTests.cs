@@ -36,7 +36,7 @@ public sealed class FeedsTests : IDisposable
     static void Until(Func<bool> condition, string what)
     {
         for (var end = DateTime.UtcNow.AddSeconds(8); !condition(); Thread.Sleep(20))
-            if (DateTime.UtcNow > end) Assert.Fail("timed out: " + what + " | " + MarketDataClient.LastError);
+            if (DateTime.UtcNow > end) Assert.Fail("timed out: " + what);
     }
 
     static string Day(int days) => DateTime.UtcNow.AddDays(days).ToString("yyyy-MM-dd");
@@ -88,6 +88,23 @@ public sealed class FeedsTests : IDisposable
         Assert.Equal(20, sample.CallIv(), 6);
         Assert.Equal(25, sample.PutIv(), 6);
         Assert.Equal(5, sample.Skew(), 6);
+    }
+
+    [Fact]
+    public void A_feed_given_a_period_reloads_the_chain_and_the_volatility_history_by_itself()
+    {
+        PutChain("FDD");
+        var tm = Manager("FDD");
+        tm.GetPnl().A("FDD");
+        tm.GetPnl().A(1);
+        Until(() => tm.GetPnl().a("FDD").Selected != null && tm.GetEventLog().ForSymbol("FDD").Count == 1, "chain");
+        Put("options/FDD.json", $$"""
+            { "symbol": "FDD", "price": 6001, "expiries": [ { "expiry": "{{Day(10)}}", "strikes": [
+              { "strike": 6000, "call": { "bid": 50, "ask": 52, "iv": 0.3 }, "put": { "bid": 49, "ask": 51, "iv": 0.35 } } ] } ] }
+            """);
+        // The reads are the ones the views make; nothing asks for a reload.
+        Until(() => tm.GetPnl().a("FDD").Selected?.Price == 6001, "reloaded chain");
+        Until(() => tm.GetEventLog().ForSymbol("FDD").LastOrDefault()?.CallIv() == 30, "volatility of the new chain");
     }
 
     [Fact]

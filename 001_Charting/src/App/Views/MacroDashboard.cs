@@ -208,13 +208,13 @@ public sealed partial class MacroDashboard : SafeRenderControl
         if (fundCode.Length == 0) return;
         var fund = manager.GetTrades().GetFund(fundCode);
         // With no fund yet, the message depends on whether a load is in progress for this code;
-        // the last error, when present, replaces the loading text.
+        // the error of this code's load, when present, replaces the text of an ended load.
         if (fund == null)
         {
             ChartRenderer.DrawCenteredText(context, RemainingArea(area, top),
                 !manager.GetTrades().IsFundLoading(fundCode)
-                    ? fundCode + StringTable.aJL()
-                    : manager.GetTrades().LastError ?? fundCode + StringTable.aFN());
+                    ? MarketDataClient.Error("funds/" + Uri.EscapeDataString(fundCode)) ?? fundCode + StringTable.aJL()
+                    : fundCode + StringTable.aFN());
             return;
         }
         ChartRenderer.DrawTextAndMeasure(context, fund.GetName() + StringTable.hp() + fund.GetTicker(), area.X + 276,
@@ -354,11 +354,11 @@ public sealed partial class MacroDashboard : SafeRenderControl
         top += 42;
         if (!EnsureData(context, RemainingArea(area, top))) return;
         var filers = manager.GetTrades().GetFilers();
-        // A null filer list means not yet loaded or failed; the last error is shown when present.
+        // A null filer list means not yet loaded or failed; the list's error is shown when present.
         if (filers == null)
         {
             ChartRenderer.DrawCenteredText(context, RemainingArea(area, top),
-                manager.GetTrades().LastError ?? StringTable.aJW());
+                MarketDataClient.Error("filers") ?? StringTable.aJW());
             return;
         }
         var matches = filers.Where(MatchesFilter).ToList();
@@ -408,12 +408,12 @@ public sealed partial class MacroDashboard : SafeRenderControl
         var positions = manager.GetTrades().GetPositions(selectedFiler);
         if (positions == null)
         {
-            // With no positions, a load in progress shows the last error or a loading text, and
-            // otherwise a distinct message.
+            // With no positions, a load in progress shows a loading text, and otherwise the
+            // filer's error or a distinct message.
             ChartRenderer.DrawCenteredText(context, detail,
                 manager.GetTrades().IsFilerLoading(selectedFiler)
-                    ? manager.GetTrades().LastError ?? StringTable.aJY()
-                    : StringTable.aJx());
+                    ? StringTable.aJY()
+                    : MarketDataClient.Error("filers/" + Uri.EscapeDataString(selectedFiler.Id)) ?? StringTable.aJx());
             return;
         }
         var summary = FundFilings.Summarize(positions);

@@ -333,7 +333,7 @@ public sealed class MarketChart : SafeRenderControl
         var chain = _trades.GetPnl().GetChain(Symbol);
         if (chain == null)
         {
-            CurrencyFormat.Text(c, Symbol + StringTable.Ct() + (MarketDataClient.IsLoading("options/" + Uri.EscapeDataString(Symbol)) ? StringTable.aFN() : MarketDataClient.LastError ?? StringTable.FV()), area.X + 12, area.Y + 12, Charting.Theme.Text, 11);
+            CurrencyFormat.Text(c, Symbol + StringTable.Ct() + (MarketDataClient.IsLoading("options/" + Uri.EscapeDataString(Symbol)) ? StringTable.aFN() : _trades.GetPnl().a(Symbol).Error ?? StringTable.FV()), area.X + 12, area.Y + 12, Charting.Theme.Text, 11);
             return;
         }
         if (_timeframe == StringTable.dT())

@@ -75,7 +75,7 @@ namespace App.Views
             ctx.DrawLine(pen, P(0, -f.scale, ref f), P(0, f.scale, ref f));
             ChartRenderer.DrawTextAndMeasure(ctx, f.scale.ToString(StringTable.qb()) + StringTable.Qa(), f.Bounds.Right - 40, P(0, 0, ref f).Y + 4, 10, ChartRenderer.SecondaryTextBrush(), false);
             if (points.Count == 0)
-                ChartRenderer.DrawCenteredText(ctx, f.Bounds, MarketDataClient.LastError ?? StringTable.E());
+                ChartRenderer.DrawCenteredText(ctx, f.Bounds, InflationEndpoint.Values.Select(a => MarketDataClient.Error(MarketDataClient.Rebase(a))).FirstOrDefault(e => e != null) ?? StringTable.E());
             foreach (var (currency, rate, change) in points)
             {
                 var at = P(rate, change, ref f);
