@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using App.Resources;
 using App.Views;
 using Charting2;
@@ -190,9 +191,11 @@ public sealed partial class MainWindow3 : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
         ToolTip.SetTip(languageSelector, StringTable.gX());
-        // The selector starts with no items. Its selection is routed to the account handler on the
-        // shared settings panel.
+        // The selector is filled with the underlying's expiries by RefreshExpiries, on every change
+        // of underlying and every load of the market data. Its selection is routed to the account
+        // handler on the shared settings panel.
         languageSelector.SelectionChanged += settings.OnAccountSelectionChanged;
+        MarketDataClient.Loaded += () => Dispatcher.UIThread.Post(RefreshExpiries);
         dockedControls.Add(languageSelector);
         strip.Children.Add(languageSelector);
 
@@ -316,6 +319,7 @@ public sealed partial class MainWindow3 : Window
         foreach (var button in contextButtons)
             button.Classes.Set(StringTable.V(), button.Tag is string text && text == underlying);
         appState.GetPnl().A(underlying);
+        RefreshExpiries();
         // The selected key is cleared on every underlying change so that no selection from the
         // previous instrument carries over.
         selectedKey = StringTable.E();
@@ -324,6 +328,22 @@ public sealed partial class MainWindow3 : Window
         summaryView.c();
         // Null-conditional, because layoutListener is set only once CreateSummaryPanel has run.
         layoutListener?.SyncUnderlyingSelection();
+    }
+
+    /// <summary>
+    /// Fills the expiry selector and the hint from what the options feed answers for the page's
+    /// underlying: its expiry windows, and the error or the chain's time. isCollapsed keeps the
+    /// selection handler from acting on the changes made here; an open list is left alone.
+    /// </summary>
+    private void RefreshExpiries()
+    {
+        var (selected, windows, error, loadedAt) = appState.C().a(itemView.A());
+        if (languageSelector.IsDropDownOpen) return;
+        isCollapsed = true;
+        languageSelector.ItemsSource = windows;
+        languageSelector.SelectedItem = selected?.a;
+        isCollapsed = false;
+        hintLabel.Text = error ?? (loadedAt == default ? StringTable.E() : loadedAt.ToLocalTime().ToString(StringTable.JT()));
     }
 
     private void ApplyChartView(string view)

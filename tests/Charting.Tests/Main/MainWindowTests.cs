@@ -126,6 +126,33 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void Options_page_lists_the_underlyings_expiries_and_shows_the_chosen_one()
+    {
+        Assert.NotNull(Charting.Tests.Analytics.AnalyticsViewsTests.Server);   // the data stand-in
+        string Day(int days) => DateTime.UtcNow.AddDays(days).ToString("yyyy-MM-dd");
+        void Put(string sym, params int[] days) => File.WriteAllText(Path.Combine(Charting.Tests.Analytics.AnalyticsViewsTests.Folder, "options", sym + ".json"),
+            $"{{ \"symbol\": \"{sym}\", \"price\": 500, \"expiries\": [ {string.Join(", ", days.Select(d => $"{{ \"expiry\": \"{Day(d)}\", \"strikes\": [] }}"))} ] }}");
+        Put("MWA", 10, 40);
+        Put("MWB", 20, 50, 80);
+        var (main, manager) = Open(s => { s.LastUnderlying = "MWA"; s.OptionsUnderlyings = new() { "MWA", "MWB", "MWC" }; });
+        main.Show();
+        T Field<T>(string name) => (T)typeof(MainWindow3).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
+        var (selector, hint) = (Field<ComboBox>("languageSelector"), Field<TextBlock>("hintLabel"));
+        void Choose(string underlying) => Field<List<Button>>("contextButtons").First(b => (string)b.Tag! == underlying).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.True(WaitFor(() => selector.ItemCount == 2, 8000));
+        Assert.Equal(new[] { Day(10), Day(40) }, selector.Items.Cast<string>());
+        Assert.Equal(manager.GetPnl().a("MWA").LoadedAt.ToLocalTime().ToString(StringTable.JT()), hint.Text);
+        selector.SelectedIndex = 1;
+        Assert.Equal(Day(40), manager.GetPnl().GetChain("MWA").Expiry);   // the chain the page's views draw
+
+        Choose("MWB");
+        Assert.True(WaitFor(() => selector.Items.Cast<string>().SequenceEqual(new[] { Day(20), Day(50), Day(80) }), 8000));
+        Choose("MWC");   // no file: the service answers 404
+        Assert.True(WaitFor(() => hint.Text?.Contains("options/MWC: ") == true && selector.ItemCount == 0, 8000), hint.Text);
+    }
+
+    [AvaloniaFact]
     public void Every_page_opens_and_draws_without_a_render_failure()
     {
         var listener = new TextWriterTraceListener(new StringWriter());
