@@ -11,7 +11,7 @@ static partial class Program
     /// </summary>
     static void RunBackground()
     {
-        if (TrialGuard.CheckStatus() is string refusal)
+        if (TrialGuard.ExpiryDate != null && TrialGuard.CheckStatus() is string refusal)
         {
             Console.Error.WriteLine(refusal);
             return;

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO.Compression;
+using System.Text.Json.Nodes;
 using Charting;
 using Flow.Terminal;
 using Xunit;
@@ -55,6 +57,40 @@ public class ModeTests
         try { NumberFormatter.Run("1234.5", 2, 10, "de-DE"); }
         finally { Console.SetOut(console); }
         Assert.Equal("  1.234,50" + Environment.NewLine, output.ToString());
+    }
+
+    [Fact]
+    public void BackgroundModeAnswersAQuoteThroughTheRelayUntilCtrlC()
+    {
+        string config = ToolsSetup.TempDir(), discovery = Path.Combine(config, K.d(), K.kT());
+        AppSettings settings = AppSettings.Load(Path.Combine(config, K.d(), K.aJ()));
+        settings.McpPort = 0;
+        settings.Save();
+        Process Start(string option)
+        {
+            ProcessStartInfo info = new("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Charting.dll"), option }) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.Environment["XDG_CONFIG_HOME"] = config;
+            return Process.Start(info)!;
+        }
+        using Process background = Start(K.ov());
+        try
+        {
+            for (Stopwatch clock = Stopwatch.StartNew(); !File.Exists(discovery) && !background.HasExited && clock.Elapsed < TimeSpan.FromSeconds(60);) Thread.Sleep(200);
+            Assert.True(File.Exists(discovery), background.HasExited ? background.StandardError.ReadToEnd() : "no discovery file");
+            using Process relay = Start(K.os());
+            JsonNode quote = null;
+            for (int id = 1; quote?["bid"] == null && id <= 100; id++, Thread.Sleep(200))
+            {
+                relay.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":" + id + ",\"method\":\"tools/call\",\"params\":{\"name\":\"" + K.ky() + "\",\"arguments\":{\"" + K.kz() + "\":\"" + settings.Watchlist[0] + "\"}}}");
+                quote = JsonNode.Parse(JsonNode.Parse(relay.StandardOutput.ReadLine()!)!["result"]!["content"]![0]!["text"]!.GetValue<string>());
+            }
+            relay.StandardInput.Close();
+            Assert.NotNull(quote["bid"]);
+
+            Process.Start("kill", $"-INT {background.Id}")!.WaitForExit();
+            Assert.True(background.WaitForExit(20000));
+        }
+        finally { if (!background.HasExited) background.Kill(); }
     }
 
     [Fact]
