@@ -42,19 +42,22 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
 
     /// <summary>
     /// Opens the link to a bridge and keeps it open. A bridge accepts loopback peers only, so a host
-    /// that is not an IP address (a name, or an unset setting) is taken as this machine.
+    /// that is not an IP address (a name, or an unset setting) is taken as this machine. The task
+    /// ends once the link is up or its first attempt has failed.
     /// </summary>
-    public void A(string host, int port, string token)
+    public Task A(string host, int port, string token)
     {
         var address = IPAddress.TryParse(host, out var ip) ? ip : IPAddress.Loopback;
         _endpoint = $"{address}:{port}";
         var cts = new CancellationTokenSource();
+        var ready = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         lock (_gate)
         {
             _cts?.Cancel();
             _cts = cts;
-            _loop = Task.Run(() => RunAsync(address.ToString(), port, token, cts.Token));
+            _loop = Task.Run(() => RunAsync(address.ToString(), port, token, ready, cts.Token));
         }
+        return ready.Task;
     }
 
     /// <summary>Closes the link and waits for it to end.</summary>
@@ -72,7 +75,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
         _status = LinkStatus.Disconnected;
     }
 
-    private async Task RunAsync(string host, int port, string token, CancellationToken ct)
+    private async Task RunAsync(string host, int port, string token, TaskCompletionSource ready, CancellationToken ct)
     {
         while (!ct.IsCancellationRequested)
         {
@@ -83,6 +86,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
             {
                 if (ct.IsCancellationRequested) break;
                 _status = LinkStatus.Disconnected;
+                ready.TrySetResult();
                 _state.A(StringTable.Nq(), $"{_endpoint}: {ex.Message}");
                 await Delay(2000, ct);
                 continue;
@@ -101,6 +105,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
                 {
                     _status = LinkStatus.Connected;
                     foreach (var sym in Symbols()) Send(SubscribeFor(sym));
+                    ready.TrySetResult();
                 }
                 else if (m is CommandResult r && !r.Ok)
                     _state.A(StringTable.Nq(), r.Message);
@@ -118,9 +123,11 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
             if (ct.IsCancellationRequested) break;
             // A link that ends before its Welcome was refused (token or protocol).
             _status = welcomed ? LinkStatus.Disconnected : LinkStatus.Crashed;
+            ready.TrySetResult();
             _state.A(StringTable.Nq(), $"{_endpoint}: {why}");
             await Delay(welcomed ? 1000 : 3000, ct);
         }
+        ready.TrySetResult();
     }
 
     private static async Task Delay(int ms, CancellationToken ct)

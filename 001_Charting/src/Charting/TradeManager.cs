@@ -218,11 +218,11 @@ public sealed partial class TradeManager : IAsyncDisposable
             _simulator.A(_bridgeHost);
             GetTradeJournal().Attach(_simulator);
             _bridgeHost.Start();
-            GetOrders().A(StringTable.an(), port, StringTable.adB());
+            await GetOrders().A(StringTable.an(), port, StringTable.adB());
         }
         else
         {
-            GetOrders().A(GetSettings().BridgeHost, GetSettings().BridgePort, GetSettings().Token);
+            await GetOrders().A(GetSettings().BridgeHost, GetSettings().BridgePort, GetSettings().Token);
             FractalCache.RefreshWatchlist(GetSettings());
         }
     }

@@ -153,6 +153,21 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void Verbose_start_places_the_demo_orders_once_the_link_is_up()
+    {
+        var (main, manager) = Open();
+        main.Show();
+        Program.Verbose = true;
+        try
+        {
+            _ = main.RefreshAsync();
+            // A market buy, three working orders, then the flatten's market sell.
+            Assert.True(WaitFor(() => manager.GetState().GetFills().Count == 2 && manager.GetState().C().Count == 5));
+        }
+        finally { Program.Verbose = false; }
+    }
+
+    [AvaloniaFact]
     public void Every_page_opens_and_draws_without_a_render_failure()
     {
         var listener = new TextWriterTraceListener(new StringWriter());
