@@ -68,7 +68,8 @@ public class ModeTests
         settings.Save();
         Process Start(string option)
         {
-            ProcessStartInfo info = new("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Charting.dll"), option }) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            // env resets Ctrl+C to its default: a test run started in the background inherits it ignored.
+            ProcessStartInfo info = new("env", new[] { "--default-signal=INT", "dotnet", Path.Combine(AppContext.BaseDirectory, "Charting.dll"), option }) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             info.Environment["XDG_CONFIG_HOME"] = config;
             return Process.Start(info)!;
         }
