@@ -33,6 +33,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
     const double Tick = 0.25;
     readonly string _home = Path.Combine(Path.GetTempPath(), "core-tests-" + Guid.NewGuid().ToString("N"));
     readonly List<TradeManager> _open = new();
+    readonly List<(BridgeHost, SimulatorBackend)> _bridges = new();
 
     readonly string _oldHome;
 
@@ -43,6 +44,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         foreach (var tm in _open) await tm.DisposeAsync();
+        foreach (var (host, backend) in _bridges) { await host.DisposeAsync(); backend.Dispose(); }
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldHome);
         try { Directory.Delete(_home, true); } catch { }
     }
@@ -75,6 +77,24 @@ public sealed class TradingJobsTests : IAsyncLifetime
         tm.SetSymbol(tm.GetSettings().LastSymbol);
         await Until(() => tm.IsConnected() && tm.GetAccountId() != AccountState.Disconnected && Last(tm) > 0, "connected with a price");
         return tm;
+    }
+
+    /// <summary>A bridge (token "secret") serving a simulator that moves only when a test prints, and a terminal started on it in remote mode.</summary>
+    async Task<(TradeManager, SimulatorBackend, BridgeHost)> StartRemote(string token)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var backend = new SimulatorBackend(1, false);
+        var host = new BridgeHost(backend, port, "secret", _ => { });
+        _bridges.Add((host, backend));
+        backend.A(host);
+        host.Start();
+        var tm = new TradeManager(Settings(s => { s.UseSimulator = false; s.BridgeHost = "127.0.0.1"; s.BridgePort = port; s.Token = token; }));
+        _open.Add(tm);
+        await tm.StartAsync();
+        return (tm, backend, host);
     }
 
     static double Last(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.CurrentInstrument?.b() ?? 0; }
@@ -266,17 +286,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
     [InlineData("wrong", false)]
     public async Task Remote_mode_connects_to_a_bridge_with_its_token_only(string token, bool accepted)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        using var backend = new SimulatorBackend(1, false);
-        await using var host = new BridgeHost(backend, port, "secret", _ => { });
-        backend.A(host);
-        host.Start();
-        var tm = new TradeManager(Settings(s => { s.UseSimulator = false; s.BridgeHost = "127.0.0.1"; s.BridgePort = port; s.Token = token; }));
-        _open.Add(tm);
-        await tm.StartAsync();
+        var (tm, _, host) = await StartRemote(token);
         await Until(() => tm.IsConnected() || tm.GetOrders().A() == LinkStatus.Crashed, "handshake answered");
         Assert.False(tm.HasSimulator());
         Assert.Equal(accepted, tm.IsConnected());
@@ -288,17 +298,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
     {
         // The bridge's last back-filled minute is the one that is forming: the test needs it to stay current.
         while (DateTime.UtcNow.Second > 40) await Task.Delay(500);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        using var backend = new SimulatorBackend(1, false);
-        await using var host = new BridgeHost(backend, port, "secret", _ => { });
-        backend.A(host);
-        host.Start();
-        var tm = new TradeManager(Settings(s => { s.UseSimulator = false; s.BridgeHost = "127.0.0.1"; s.BridgePort = port; s.Token = "secret"; }));
-        _open.Add(tm);
-        await tm.StartAsync();
+        var (tm, backend, _) = await StartRemote("secret");
         tm.SetSymbol(Sym);
         long minute = Wire.NowMs() / 60_000 * 60_000;
         Bar Forming() { lock (tm.GetState().SyncRoot) return tm.CurrentInstrument?.d().A(60_000).LastOrDefault(); }
