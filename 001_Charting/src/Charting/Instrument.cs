@@ -157,13 +157,12 @@ public sealed class Instrument
                 current.Volume += v;
             }
             long end = long.MinValue, from = long.MaxValue;
-            var source = _owner._bars.Where(p => p.Key <= intervalMs && intervalMs % p.Key == 0).Select(p => p.Value).LastOrDefault();
-            if (source != null)
+            var history = _owner._bars.Where(p => p.Key <= intervalMs && intervalMs % p.Key == 0).LastOrDefault();
+            if (history.Value is { Count: > 0 } source)
             {
                 foreach (var b in source) Add(b.Ts, b.Open, b.High, b.Low, b.Close, b.Volume);
-                long barMs = _owner._bars.First(p => p.Value == source).Key;
-                if (source.Count > 0) end = source[^1].Ts + barMs;
-                if (source.Count > 0) from = Math.Max(source[^1].Ts, Math.Max(_owner._liveFrom, _owner._liveAtBars[barMs] + 1));
+                end = source[^1].Ts + history.Key;
+                from = Math.Max(source[^1].Ts, Math.Max(_owner._liveFrom, _owner._liveAtBars[history.Key] + 1));
             }
             foreach (var t in _owner._ticks)
                 if (t.Ts >= end || t.Ts >= from) Add(t.Ts, t.Px, t.Px, t.Px, t.Px, t.Qty);
