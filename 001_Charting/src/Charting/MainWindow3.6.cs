@@ -375,8 +375,7 @@ public sealed partial class MainWindow3 : Window
             return;
         }
         // Escape and Delete/Backspace act on the drawing chart first. They reach the hotkey table
-        // only when there is no drawing chart or, for delete, no drawing is selected to delete
-        // (a selected custom profile range is removed on the way).
+        // only when there is no drawing chart or, for delete, nothing is selected to delete.
         if (e.Key == Key.Escape && drawingChart != null)
         {
             drawingChart.CancelDrawing();
@@ -384,12 +383,11 @@ public sealed partial class MainWindow3 : Window
             return;
         }
         var isDeleteKey = e.Key == Key.Back || e.Key == Key.Delete;
-        if (isDeleteKey && drawingChart != null && drawingChart.DeleteSelectedDrawing())
+        if (isDeleteKey && drawingChart != null && (drawingChart.DeleteSelectedDrawing() || drawingChart.RemoveSelectedVp()))
         {
             e.Handled = true;
             return;
         }
-        if (isDeleteKey) drawingChart?.RemoveSelectedVp();
         // Gestures are parsed again on every key press, so edited hotkey settings apply without a
         // restart. The first matching entry wins and the rest are not checked.
         foreach (var (command, gestureText) in appState.GetSettings().Hotkeys)
@@ -475,9 +473,8 @@ public sealed partial class MainWindow3 : Window
         }
         else if (command == StringTable.HotkeyDeleteDrawing())
         {
-            if (!drawingChart.DeleteSelectedDrawing())
+            if (!drawingChart.DeleteSelectedDrawing() && !drawingChart.RemoveSelectedVp())
             {
-                drawingChart.RemoveSelectedVp();
                 drawingChart.ClearDrawings();
             }
         }

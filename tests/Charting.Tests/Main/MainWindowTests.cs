@@ -10,6 +10,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Flow.Terminal;
+using Flow.Terminal.Controls;
 using Xunit;
 
 namespace Charting.Tests.Main;
@@ -107,15 +108,21 @@ public class MainWindowTests
     [AvaloniaFact]
     public void Delete_key_removes_the_custom_profile_range_that_an_alt_drag_selected()
     {
-        var (main, manager) = Open();
+        // The delete-drawing hotkey on the same key must not also clear the symbol's drawings.
+        var (main, manager) = Open(s => { s.ShowCvd = false; s.Hotkeys[StringTable.HotkeyDeleteDrawing()] = "Delete"; });
         main.Show();
         _ = main.RefreshAsync();
         Assert.True(WaitFor(() => manager.IsConnected() && manager.CurrentInstrument?.GetTicks().Count > 0));
         var chart = (App.Views.ChartPane)typeof(MainWindow3).GetField("chartPane", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
-        // The main window's grid definitions are hidden slots that leave the chart no room: give it a size.
-        (chart.Width, chart.Height) = (700, 500);
         WaitFor(() => false, 300);
-        Point At(double share) => chart.TranslatePoint(new Point(chart.Bounds.Width * share, chart.Bounds.Height / 2), main)!.Value;
+        Assert.True(chart.Bounds.Width > 300, chart.Bounds.ToString());
+        Point At(double share, double y = 0.5) => chart.TranslatePoint(new Point(chart.Bounds.Width * share, chart.Bounds.Height * y), main)!.Value;
+        var drawings = DrawingStore.GetInstance().GetDrawings();
+        var drawn = drawings.Count;
+        chart.SetDrawTool(DrawTool.HLine);
+        main.MouseDown(At(0.4, 0.2), MouseButton.Left);
+        main.MouseUp(At(0.4, 0.2), MouseButton.Left);
+        Assert.Equal(drawn + 1, drawings.Count);
         main.MouseDown(At(0.3), MouseButton.Left, RawInputModifiers.Alt);
         main.MouseMove(At(0.5), RawInputModifiers.Alt);
         main.MouseUp(At(0.5), MouseButton.Left, RawInputModifiers.Alt);
@@ -123,6 +130,7 @@ public class MainWindowTests
         main.KeyPressQwerty(PhysicalKey.Delete, RawInputModifiers.None);
         Assert.Empty(manager.GetSettings().CustomVps);
         Assert.Empty(AppSettings.Load(manager.GetSettings().FilePath).CustomVps);
+        Assert.Equal(drawn + 1, drawings.Count);
     }
 
     [AvaloniaFact]

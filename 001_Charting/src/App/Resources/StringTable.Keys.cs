@@ -1,12 +1,12 @@
 // Stand-in for the hidden texts of App.Resources.StringTable: the resource its accessors read is not in the
 // project. Every accessor returns its own name as a key, or, where the code parses the value, one neutral
-// placeholder of that kind: colour "Gray", number/date format "G" (Guid format "D"), grid definition "*" twelve times (the code indexes the columns), time
-// zone "UTC", path geometry "M0,0", asset URI the blank placeholder image, file-search pattern "*", and the line
-// break for the slot that separates the lines of a line-read file; the slot the code uses for "nothing" (E())
-// returns the empty string. A slot the code compares with text it has lower- or upper-cased (the oq modes, the oN
-// pages, macro commands and their page and underlying arguments) returns its own name in that case with "_" before
-// each letter whose case changed ("acY" -> "ac_y", "eL" -> "_EL"), so it stays distinct from every other key. No
-// hidden text is decoded or guessed.
+// placeholder of that kind: colour "Gray", number/date format "G" (Guid format "D"), grid definition "*" once for
+// each row or column the code places a child at or reads, time zone "UTC", path geometry "M0,0", asset URI the blank
+// placeholder image, file-search pattern "*", and the line break for the slot that separates the lines of a
+// line-read file; the slot the code uses for "nothing" (E()) returns the empty string. A slot the code compares
+// with text it has lower- or upper-cased (the oq modes, the oN pages, macro commands and their page and underlying
+// arguments) returns its own name in that case with "_" before each letter whose case changed ("acY" -> "ac_y",
+// "eL" -> "_EL"), so it stays distinct from every other key. No hidden text is decoded or guessed.
 namespace App.Resources
 {
 	internal partial class StringTable
@@ -80,7 +80,7 @@ namespace App.Resources
 		public static string Bm() => nameof(Bm);
 		public static string Bn() => nameof(Bn);
 		public static string Bo() => nameof(Bo);
-		public static string BookGrid() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string BookGrid() => "*,*";
 		public static string BookTitle() => nameof(BookTitle);
 		public static string Bp() => nameof(Bp);
 		public static string Bq() => nameof(Bq);
@@ -148,7 +148,7 @@ namespace App.Resources
 		public static string Cm() => nameof(Cm);
 		public static string Cn() => "G";
 		public static string Co() => nameof(Co);
-		public static string CompactColumns() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string CompactColumns() => "*,*";
 		public static string CompareSectionTip() => nameof(CompareSectionTip);
 		public static string CompareSectionTitle() => nameof(CompareSectionTitle);
 		public static string ConfirmTitle() => nameof(ConfirmTitle);
@@ -183,7 +183,7 @@ namespace App.Resources
 		public static string DefaultProtocolVersion() => nameof(DefaultProtocolVersion);
 		public static string DeltaRowLabel() => nameof(DeltaRowLabel);
 		public static string DeltaRowTip() => nameof(DeltaRowTip);
-		public static string DeskBarColumns() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string DeskBarColumns() => "*,*";
 		public static string DeskToolTipHint() => nameof(DeskToolTipHint);
 		public static string Dg() => nameof(Dg);
 		public static string Dh() => nameof(Dh);
@@ -376,7 +376,7 @@ namespace App.Resources
 		public static string HH() => nameof(HH);
 		public static string HI() => nameof(HI);
 		public static string HJ() => nameof(HJ);
-		public static string HK() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string HK() => "*,*,*";
 		public static string HM() => nameof(HM);
 		public static string HN() => nameof(HN);
 		public static string HU() => nameof(HU);
@@ -392,7 +392,7 @@ namespace App.Resources
 		public static string Hg() => nameof(Hg);
 		public static string Hh() => nameof(Hh);
 		public static string Hi() => nameof(Hi);
-		public static string Hj() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string Hj() => "*,*";
 		public static string Hl() => nameof(Hl);
 		public static string Hm() => nameof(Hm);
 		public static string Hn() => nameof(Hn);
@@ -444,7 +444,7 @@ namespace App.Resources
 		public static string JournalFilterLabel4() => nameof(JournalFilterLabel4);
 		public static string JournalOpenFolder() => nameof(JournalOpenFolder);
 		public static string JournalOpenFolderRetro() => nameof(JournalOpenFolderRetro);
-		public static string JournalPageRows() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string JournalPageRows() => "*,*";
 		public static string JournalTab() => nameof(JournalTab);
 		public static string JournalTimeFormat() => "G";
 		public static string JournalTitle() => nameof(JournalTitle);
@@ -454,13 +454,13 @@ namespace App.Resources
 		public static string KE() => nameof(KE);
 		public static string KM() => "M0,0";
 		public static string KN() => nameof(KN);
-		public static string KO() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string KO() => "*,*,*";
 		public static string KP() => nameof(KP);
 		public static string KQ() => nameof(KQ);
 		public static string KR() => nameof(KR);
 		public static string Kc() => nameof(Kc);
 		public static string Kl() => nameof(Kl);
-		public static string Km() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string Km() => "*,*,*,*,*";
 		public static string Kn() => nameof(Kn);
 		public static string Ko() => "M0,0";
 		public static string Kp() => nameof(Kp);
@@ -497,7 +497,7 @@ namespace App.Resources
 		public static string La() => nameof(La);
 		public static string LabelDark() => "Gray";
 		public static string LabelLight() => "Gray";
-		public static string LabeledRowColumns() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string LabeledRowColumns() => "*,*";
 		public static string LayoutKey1() => nameof(LayoutKey1);
 		public static string LayoutKey2() => nameof(LayoutKey2);
 		public static string LayoutKey3() => nameof(LayoutKey3);
@@ -563,9 +563,9 @@ namespace App.Resources
 		public static string ME() => nameof(ME);
 		public static string MG() => nameof(MG);
 		public static string Ma() => nameof(Ma);
-		public static string MainColumns() => "*,*,*,*,*,*,*,*,*,*,*,*";
-		public static string MainGridColumns() => "*,*,*,*,*,*,*,*,*,*,*,*";
-		public static string MainRows() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string MainColumns() => "*,*,*";
+		public static string MainGridColumns() => "*,*,*";
+		public static string MainRows() => "*,*,*";
 		public static string MarketFillNote() => nameof(MarketFillNote);
 		public static string Mb() => nameof(Mb);
 		public static string MenuButtonText() => nameof(MenuButtonText);
@@ -1005,7 +1005,7 @@ namespace App.Resources
 		public static string U() => nameof(U);
 		public static string UN() => nameof(UN);
 		public static string UO() => nameof(UO);
-		public static string UP() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string UP() => "*,*,*,*";
 		public static string UU() => nameof(UU);
 		public static string UV() => nameof(UV);
 		public static string UW() => nameof(UW);
@@ -1017,7 +1017,7 @@ namespace App.Resources
 		public static string UnitK() => nameof(UnitK);
 		public static string UnitKSmall() => nameof(UnitKSmall);
 		public static string UnitM() => nameof(UnitM);
-		public static string Up() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string Up() => "*";
 		public static string UpDark() => "Gray";
 		public static string UpLight() => "Gray";
 		public static string Ut() => nameof(Ut);
@@ -1050,8 +1050,8 @@ namespace App.Resources
 		public static string WholeNumberFormat() => nameof(WholeNumberFormat);
 		public static string Within1To200Days() => nameof(Within1To200Days);
 		public static string Within1To400() => nameof(Within1To400);
-		public static string WorkspaceRows() => "*,*,*,*,*,*,*,*,*,*,*,*";
-		public static string WorkspaceRowsRetro() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string WorkspaceRows() => "*,*,*";
+		public static string WorkspaceRowsRetro() => "*,*,*";
 		public static string X() => "_x";
 		public static string XB() => nameof(XB);
 		public static string XD() => nameof(XD);
@@ -1076,7 +1076,7 @@ namespace App.Resources
 		public static string aBr() => nameof(aBr);
 		public static string aBz() => nameof(aBz);
 		public static string aC() => nameof(aC);
-		public static string aCA() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string aCA() => "*,*";
 		public static string aCB() => nameof(aCB);
 		public static string aCE() => nameof(aCE);
 		public static string aCF() => nameof(aCF);
@@ -1110,7 +1110,7 @@ namespace App.Resources
 		public static string aCw() => nameof(aCw);
 		public static string aCx() => nameof(aCx);
 		public static string aCy() => nameof(aCy);
-		public static string aCz() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string aCz() => "*,*";
 		public static string aD() => nameof(aD);
 		public static string aDA() => nameof(aDA);
 		public static string aDE() => nameof(aDE);
@@ -1698,7 +1698,7 @@ namespace App.Resources
 		public static string eJ() => nameof(eJ);
 		public static string eK() => nameof(eK);
 		public static string eL() => "_EL";
-		public static string eM() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string eM() => "*,*,*,*";
 		public static string eN() => nameof(eN);
 		public static string eO() => nameof(eO);
 		public static string eP() => nameof(eP);
@@ -1746,7 +1746,7 @@ namespace App.Resources
 		public static string fb() => nameof(fb);
 		public static string fc() => nameof(fc);
 		public static string fl() => nameof(fl);
-		public static string fm() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string fm() => "*,*,*";
 		public static string fn() => nameof(fn);
 		public static string fo() => nameof(fo);
 		public static string fp() => nameof(fp);
@@ -1763,7 +1763,7 @@ namespace App.Resources
 		public static string g() => nameof(g);
 		public static string gA() => nameof(gA);
 		public static string gB() => nameof(gB);
-		public static string gC() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string gC() => "*,*,*,*,*,*";
 		public static string gD() => nameof(gD);
 		public static string gE() => nameof(gE);
 		public static string gF() => nameof(gF);
@@ -1785,10 +1785,10 @@ namespace App.Resources
 		public static string gV() => nameof(gV);
 		public static string gW() => nameof(gW);
 		public static string gX() => nameof(gX);
-		public static string gY() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string gY() => "*,*";
 		public static string gZ() => nameof(gZ);
 		public static string ga() => nameof(ga);
-		public static string gb() => "*,*,*,*,*,*,*,*,*,*,*,*";
+		public static string gb() => "*,*";
 		public static string gc() => nameof(gc);
 		public static string gd() => nameof(gd);
 		public static string ge() => nameof(ge);

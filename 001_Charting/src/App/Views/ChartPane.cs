@@ -215,7 +215,7 @@ public sealed partial class ChartPane : SafeRenderControl
 		return vpList.Where((ChartViewport vp) => (!customOnly || vp.Kind == VpKind.Custom) && vp.Bounds.Inflate(6.0).Contains(point)).LastOrDefault();
 	}
 
-	public void RemoveSelectedVp()
+	public bool RemoveSelectedVp()
 	{
 		if (selectedVpId != null)
 		{
@@ -229,7 +229,9 @@ public sealed partial class ChartPane : SafeRenderControl
 			{
 			}
 			InvalidateVisual();
+			return true;
 		}
+		return false;
 	}
 
 	private bool IsOnPositionLine(Point point)
