@@ -9,6 +9,7 @@ public class BridgeTests : IDisposable
 {
     readonly Platform _p = new();
     readonly SelvolorBridge _bridge = new() { Port = Loopback.FreePort(), Token = "secret" };
+    BarHistory _bars;
 
     public BridgeTests() => _p.Chart.Add(_bridge);
 
@@ -20,7 +21,10 @@ public class BridgeTests : IDisposable
         c.Conn.Send(new Hello("secret", "test"));
         Assert.Contains(c.Next<Welcome>().Accounts, a => a.Id == "SIM1");
         c.Conn.Send(new Subscribe("NQZ6", BarDays: 1));
-        Assert.Equal(0.25, c.Next<SymbolInfo>().TickSize);
+        // The bridge sends the bars from a task, so they may come before the symbol's info.
+        SymbolInfo info = null;
+        c.Next<Msg>(m => (info ??= m as SymbolInfo) != null & (_bars ??= m as BarHistory) != null);
+        Assert.Equal(0.25, info.TickSize);
         return c;
     }
 
@@ -28,7 +32,7 @@ public class BridgeTests : IDisposable
     public async Task A_client_gets_the_bars_trades_and_quotes_the_indicator_was_fed()
     {
         await using var c = await Connect();
-        var bars = c.Next<BarHistory>();
+        var bars = _bars;
         Assert.Equal(30, bars.C.Length);
         Assert.Equal(21029, bars.C[^1]);
 

@@ -21,7 +21,9 @@ sealed class Client : IAsyncDisposable
 
     public T Next<T>(Func<T, bool> match = null) where T : Msg
     {
-        while (Inbox.TryTake(out var m, TimeSpan.FromSeconds(5)))
+        // The bridges send account and position updates every half second, so the wait has one deadline.
+        var until = DateTime.UtcNow.AddSeconds(5);
+        while (Inbox.TryTake(out var m, TimeSpan.FromTicks(Math.Max(0, (until - DateTime.UtcNow).Ticks))))
             if (m is T t && (match == null || match(t))) return t;
         throw new TimeoutException(typeof(T).Name);
     }
