@@ -682,12 +682,13 @@ namespace Charting2
             string underlying = DisplaySymbol;
             headerH = 30;
             ctx.DrawText(FormattedTextFor(underlying + StringTable.Ct() + UnderlyingDisplayName(Symbol) + StringTable.Ct() + TrendFilterLabel, 12, Charting.Theme.cwt, true), new Point(8, 6));
-            var levels = MarketDataClient.Get("gex/" + Uri.EscapeDataString(underlying), App.Controls.J.Levels.Parse);
+            string path = "gex/" + Uri.EscapeDataString(underlying);
+            var levels = MarketDataClient.Get(path, App.Controls.J.Levels.Parse);
             renderState = levels;
             var body = new Rect(0, headerH, bounds.Width, Math.Max(10, bounds.Height - headerH));
             if (levels == null || levels.History.Count == 0)
             {
-                DrawCenteredMessage(ctx, body, statusText != StringTable.E() ? statusText : MarketDataClient.Error("gex/" + Uri.EscapeDataString(underlying)) ?? StringTable.aFN());
+                DrawCenteredMessage(ctx, body, statusText != StringTable.E() ? statusText : MarketDataClient.Error(path) ?? StringTable.aFN());
                 return;
             }
             var last = levels.History[^1];

@@ -31,6 +31,8 @@ public class MainWindowTests
         return (new MainWindow3(manager), manager);
     }
 
+    private static T Field<T>(MainWindow3 main, string name) => (T)typeof(MainWindow3).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
+
     private static bool WaitFor(Func<bool> done, int ms = 20000)
     {
         var clock = Stopwatch.StartNew();
@@ -71,7 +73,7 @@ public class MainWindowTests
         main.Show();
         _ = main.RefreshAsync();
         Assert.True(WaitFor(() => manager.IsConnected() && manager.GetAccountId() != StringTable.E()));
-        var page = (Control)((System.Collections.IDictionary)typeof(MainWindow3).GetField("controlsByName", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!)[StringTable.ek()]!;
+        var page = (Control)Field<System.Collections.IDictionary>(main, "controlsByName")[StringTable.ek()]!;
         Button PageButton(Func<string, bool> label) => page.GetLogicalDescendants().OfType<Button>().First(b => b.Content is string s && label(s));
         // The trading card's tab shows the section title in the page's own casing.
         PageButton(s => s.Equals(StringTable.SettingsSectionTrading(), StringComparison.OrdinalIgnoreCase)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -113,7 +115,7 @@ public class MainWindowTests
         main.Show();
         _ = main.RefreshAsync();
         Assert.True(WaitFor(() => manager.IsConnected() && manager.CurrentInstrument?.GetTicks().Count > 0));
-        var chart = (App.Views.ChartPane)typeof(MainWindow3).GetField("chartPane", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
+        var chart = Field<App.Views.ChartPane>(main, "chartPane");
         WaitFor(() => false, 300);
         Assert.True(chart.Bounds.Width > 300, chart.Bounds.ToString());
         Point At(double share, double y = 0.5) => chart.TranslatePoint(new Point(chart.Bounds.Width * share, chart.Bounds.Height * y), main)!.Value;
@@ -144,9 +146,8 @@ public class MainWindowTests
         Put("MWB", 20, 50, 80);
         var (main, manager) = Open(s => { s.LastUnderlying = "MWA"; s.OptionsUnderlyings = new() { "MWA", "MWB", "MWC" }; });
         main.Show();
-        T Field<T>(string name) => (T)typeof(MainWindow3).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
-        var (selector, hint) = (Field<ComboBox>("languageSelector"), Field<TextBlock>("hintLabel"));
-        void Choose(string underlying) => Field<List<Button>>("contextButtons").First(b => (string)b.Tag! == underlying).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var (selector, hint) = (Field<ComboBox>(main, "languageSelector"), Field<TextBlock>(main, "hintLabel"));
+        void Choose(string underlying) => Field<List<Button>>(main, "contextButtons").First(b => (string)b.Tag! == underlying).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
         Assert.True(WaitFor(() => selector.ItemCount == 2, 8000));
         Assert.Equal(new[] { Day(10), Day(40) }, selector.Items.Cast<string>());
@@ -183,7 +184,7 @@ public class MainWindowTests
         main.Show();
         _ = main.RefreshAsync();
         Assert.True(WaitFor(() => manager.IsConnected()));
-        var pages = (System.Collections.IDictionary)typeof(MainWindow3).GetField("controlsByName", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
+        var pages = Field<System.Collections.IDictionary>(main, "controlsByName");
         var select = typeof(MainWindow3).GetMethod("SelectPage", BindingFlags.Instance | BindingFlags.NonPublic)!;
         Trace.Listeners.Add(listener);
         try
