@@ -119,14 +119,17 @@ public sealed class TradingJobsTests : IAsyncLifetime
     [Fact]
     public async Task Market_order_fills_and_the_position_carries_its_pnl()
     {
-        var tm = await Start();
+        // On the remote helper's bridge only the test's prints move the price, so the mark stays where it puts it.
+        var (tm, backend, _) = await StartRemote("secret");
+        tm.SetSymbol(Sym);
+        await Until(() => tm.GetAccountId() != AccountState.Disconnected && Last(tm) > 0, "connected with a price");
         tm.SetQuantityLots(2);
         tm.B(1);
         await Until(() => Pos(tm) == 2, "long 2");
         double avg = Position(tm).AvgPx;
-        Print(tm, avg + 4 * Tick);
-        await Until(() => Position(tm).OpenPnl == 4 * 12.5 * 2, "open P&L of 4 ticks on 2 lots");
-        Assert.Equal(100, Account(tm).OpenPnl);
+        backend.Print(Sym, avg + 4 * Tick, 1, 1);
+        // The account's update follows the position's over the socket, so both are waited for.
+        await Until(() => Position(tm).OpenPnl == 4 * 12.5 * 2 && Account(tm).OpenPnl == 100, "open P&L of 4 ticks on 2 lots");
     }
 
     [Fact]
