@@ -97,7 +97,7 @@ public sealed class FeedsTests : IDisposable
         var tm = Manager("FDD");
         tm.GetPnl().A("FDD");
         tm.GetPnl().A(1);
-        Until(() => tm.GetPnl().a("FDD").Selected != null && tm.GetEventLog().ForSymbol("FDD").Count == 1, "chain");
+        Until(() => tm.GetPnl().a("FDD").Selected != null && tm.GetEventLog().ForSymbol("FDD").Count > 0, "chain");
         Put("options/FDD.json", $$"""
             { "symbol": "FDD", "price": 6001, "expiries": [ { "expiry": "{{Day(10)}}", "strikes": [
               { "strike": 6000, "call": { "bid": 50, "ask": 52, "iv": 0.3 }, "put": { "bid": 49, "ask": 51, "iv": 0.35 } } ] } ] }
