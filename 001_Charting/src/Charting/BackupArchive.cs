@@ -43,7 +43,7 @@ public static class BackupArchive
         Directory.CreateDirectory(backup);
         foreach (string name in Paths.Append(StringTable.PU())) if (File.Exists(Path.Combine(GetDataFolder(), name))) File.Copy(Path.Combine(GetDataFolder(), name), Path.Combine(backup, name), true);
         int count = 0;
-        string root = Path.GetFullPath(GetDataFolder());
+        string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(GetDataFolder())) + Path.DirectorySeparatorChar;
         foreach (ZipArchiveEntry entry in archive.Entries)
         {
             // Directory entries have an empty Name and carry no data.
