@@ -514,7 +514,8 @@ namespace Charting
                 // baseline.
                 var r = new Rect(cx - barW / 2, h >= 0 ? zero - h : zero, barW, Math.Max(1, Math.Abs(h)));
                 dc.DrawRectangle(color, null, r, 3, 3);
-                DrawTextCenter(dc, cap!, cx, h >= 0 ? r.Y - 16 : r.Bottom + 2, 10.5, Theme.TextSecondary);
+                if (cap != null)
+                    DrawTextCenter(dc, cap, cx, h >= 0 ? r.Y - 16 : r.Bottom + 2, 10.5, Theme.TextSecondary);
                 DrawTextCenter(dc, lab, cx, b.Bottom - 16, 11, Theme.TextBright);
             }
         }
@@ -543,7 +544,8 @@ namespace Charting
                 dc.DrawRectangle(Theme.WithAlpha(Theme.ForegroundColor, 0.06), null, track, 3, 3);
                 dc.DrawRectangle(brush ?? Theme.Accent, null,
                     new Rect(track.X, track.Y, Math.Max(2, track.Width * Math.Abs(v) / max), track.Height), 3, 3);
-                DrawTextRight(dc, suffix!, b.Right, y + 3, 11.5, Theme.TextSecondary);
+                if (suffix != null)
+                    DrawTextRight(dc, suffix, b.Right, y + 3, 11.5, Theme.TextSecondary);
                 y += rowH;
             }
         }
