@@ -63,7 +63,7 @@ public sealed class ClusterSettingsPanel : DockPanel
         _symbol.DropDownOpened += (_, _) => PopulateInstruments();
         _symbol.SelectionChanged += (_, _) =>
         {
-            if (_symbol.SelectedItem is string s) { settings.ClusterSymbol = s; OnSettingsChanged(); }
+            if (_symbol.SelectedItem is string s && s != settings.ClusterSymbol) { settings.ClusterSymbol = s; OnSettingsChanged(); }
         };
         bar.Children.Add(_symbol);
 
