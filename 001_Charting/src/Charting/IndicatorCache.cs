@@ -82,8 +82,8 @@ public sealed partial class IndicatorCache : IDisposable
             ReportTemplates.WriteTemplates(GetStorageDirectory(), _settings); //create default
         }
 
-        // Runs on every start and overwrites the settings file in the storage folder whenever a
-        // seed file sits next to the executable.
+        // Runs on every start and copies a seed file next to the executable into the storage
+        // folder only when no settings file exists there yet.
         CopySeedSettings();
 
         // The initial load passes false, so no notification per file. A single NotifyChanged
@@ -401,7 +401,7 @@ public sealed partial class IndicatorCache : IDisposable
         try
         {
             string BOUND = Path.Combine(AppContext.BaseDirectory, StringTable.Xd());
-            if (File.Exists(BOUND)) File.Copy(BOUND, GetSettingsFilePath(), overwrite: true);
+            if (File.Exists(BOUND) && !File.Exists(GetSettingsFilePath())) File.Copy(BOUND, GetSettingsFilePath(), overwrite: true);
         }
         catch { }
     }
