@@ -236,7 +236,7 @@ public sealed partial class MainWindow : Window
             fieldsPanel.Children.Add(MainWindow3.CreateLabeledRow(label, box));
         }
 
-        // This checks the fieldBoxes dictionary, not just the boxes added in this call.
+        // This checks the fieldBoxes dictionary, which holds only the boxes added in this call.
         if (fieldBoxes.Count == 0)
         {
             var none = new TextBlock { Text = StringTable.uL() };
