@@ -349,9 +349,9 @@ public sealed partial class MainWindow3 : Window
         internal void OptionsMap(string value)
         {
             // Entries are split into pairs and invalid pairs are dropped. Keys compare
-            // case-insensitively, and ToDictionary throws on duplicate keys, so two entries whose
-            // keys differ only in case cannot both be kept.
-            Settings.OptionsMap = value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(DelegateCache.Instance.SplitKeyValue).Where(DelegateCache.Instance.IsValidPair).ToDictionary(DelegateCache.Instance.GetUpperKey, DelegateCache.Instance.GetUpperValue, StringComparer.OrdinalIgnoreCase);
+            // case-insensitively, so entries whose keys differ only in case are merged and the
+            // last one is kept.
+            Settings.OptionsMap = value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(DelegateCache.Instance.SplitKeyValue).Where(DelegateCache.Instance.IsValidPair).GroupBy(DelegateCache.Instance.GetUpperKey, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => DelegateCache.Instance.GetUpperValue(g.Last()), StringComparer.OrdinalIgnoreCase);
         }
 
         internal string DailyLossLimit()

@@ -75,11 +75,17 @@ public class MainWindowTests
         Assert.True(WaitFor(() => manager.IsConnected() && manager.GetAccountId() != StringTable.E()));
         var page = (Control)Field<System.Collections.IDictionary>(main, "controlsByName")[StringTable.ek()]!;
         Button PageButton(Func<string, bool> label) => page.GetLogicalDescendants().OfType<Button>().First(b => b.Content is string s && label(s));
-        // The trading card's tab shows the section title in the page's own casing.
-        PageButton(s => s.Equals(StringTable.SettingsSectionTrading(), StringComparison.OrdinalIgnoreCase)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        var row = page.GetLogicalDescendants().OfType<Grid>().Single(g => g.Children.OfType<TextBlock>().Any(t => t.Text == StringTable.SettingLabel(StringTable.HotkeyBuy())));
-        row.Children.OfType<TextBox>().Single().Text = "Ctrl+B";
+        // A card's tab shows the section title in the page's own casing.
+        TextBox Row(string section, string label)
+        {
+            PageButton(s => s.Equals(section, StringComparison.OrdinalIgnoreCase)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            return page.GetLogicalDescendants().OfType<Grid>().Single(g => g.Children.OfType<TextBlock>().Any(t => t.Text == StringTable.SettingLabel(label))).Children.OfType<TextBox>().Single();
+        }
+        // Two entries for one underlying, in different case, are committed before the hotkeys: the last one is kept.
+        Row(StringTable.SettingsSectionData(), "OptionsMap").Text = "es=SPX, ES=SPY";
+        Row(StringTable.SettingsSectionTrading(), StringTable.HotkeyBuy()).Text = "Ctrl+B";
         PageButton(s => s == StringTable.SettingsApply()).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("SPY", manager.GetSettings().OptionsMap["ES"]);
         main.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control);
         Assert.True(WaitFor(() => manager.GetState().GetFills().Count > 0));
     }
