@@ -138,9 +138,9 @@ public sealed partial class MainWindow3 : Window
             appState.GetSettings().RiskSizing = !appState.GetSettings().RiskSizing;
             appState.cHH();
         };
-        // Parsed with the current culture, while the box is filled with InvariantCulture, so a
-        // value such as "1.5" may read differently on a locale that uses a comma separator.
-        riskUsdBox.LostFocus += (_, _) => { if (decimal.TryParse(riskUsdBox.Text, out var v)) appState.cHH(riskUsd: v); };
+        // Parsed with InvariantCulture, the same culture the box is filled with, so a value such
+        // as "1.5" reads the same on every locale.
+        riskUsdBox.LostFocus += (_, _) => { if (decimal.TryParse(riskUsdBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var v)) appState.cHH(riskUsd: v); };
         // A second LostFocus handler on the stop box; both run, so a stop edit is applied with
         // stopTicks and then cHH runs again with no arguments.
         bracketStopBox.LostFocus += (_, _) => appState.cHH();

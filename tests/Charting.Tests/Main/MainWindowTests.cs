@@ -90,6 +90,23 @@ public class MainWindowTests
         Assert.True(WaitFor(() => manager.GetState().GetFills().Count > 0));
     }
 
+    [AvaloniaFact]
+    public void Risk_typed_in_the_order_panel_reads_the_same_on_a_comma_decimal_locale()
+    {
+        var (main, manager) = Open();
+        main.Show();
+        var box = main.GetLogicalDescendants().OfType<TextBox>().Single(b => b.Width == 64 && b.Text == "200");
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            box.Text = "1.5";
+            box.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        Assert.Equal(1.5, manager.GetSettings().RiskUsd);
+    }
+
     [AvaloniaFact, System.Runtime.Versioning.SupportedOSPlatform("linux")]
     public void Macro_with_a_wait_and_a_buy_gives_the_encoder_frames_and_a_long_position()
     {
