@@ -114,8 +114,10 @@ namespace Charting {
             Background =global::Charting.Theme.cwp;
 
             string text=StringTable.E();
+            bool canSave=true;
             // A missing or unreadable file opens an empty editor instead of failing the window.
-            try { if(System.IO.File.Exists(NotesPath)) text=System.IO.File.ReadAllText(NotesPath); } catch { }
+            // An unreadable file is never overwritten.
+            try { if(System.IO.File.Exists(NotesPath)) text=System.IO.File.ReadAllText(NotesPath); } catch { canSave=false; }
 
             Avalonia.Controls.TextBox editor=new Avalonia.Controls.TextBox {
                 Text= text,AcceptsReturn=true,AcceptsTab=true,TextWrapping=Avalonia.Media.TextWrapping.Wrap,
@@ -138,7 +140,7 @@ namespace Charting {
             bool isDirty=false;
             editor.TextChanged+=(_, _) => isDirty=true;
             saveTimer.Tick+=(_, _) => {
-                if(!isDirty) return;
+                if(!isDirty||!canSave) return;
                 // The flag is cleared before writing. A failed write is then not retried until the
                 // next edit, although Closed still writes.
                 isDirty=false;
@@ -154,7 +156,7 @@ namespace Charting {
             // and no tick fires after closing.
             Closed+=(_, _) => {
                 saveTimer.Stop();
-                try {
+                if(canSave) try {
                     System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(NotesPath));
                     System.IO.File.WriteAllText(NotesPath, editor.Text??StringTable.E());
                 } catch { }
