@@ -44,8 +44,10 @@ public static class SoundPlayer
                 Cache[key!] = bytes;
             }
             if (!OperatingSystem.IsWindows()) { PlayFile(bytes); return; }
-            playing = bytes;
-            PlaySound(playing, IntPtr.Zero, SndAsync | SndNoDefault | SndMemory); // async + no default sound + memory
+            var buffer = GC.AllocateUninitializedArray<byte>(bytes.Length, pinned: true);
+            bytes.CopyTo(buffer, 0);
+            PlaySound(buffer, IntPtr.Zero, SndAsync | SndNoDefault | SndMemory); // async + no default sound + memory
+            playing = buffer;
         }
         catch { }
     }
