@@ -101,23 +101,28 @@ public static class StdioRelay
     {
         // Two attempts: the first may fail on a connection left stale by a restarted server, and
         // the second runs after a fresh Connect.
+        bool sent = false;
         for (int attempt = 0; attempt < 2; attempt++)
         {
             try
             {
                 // Connected only reflects the last I/O, so a dead socket is often caught only when
                 // the write or read below throws.
-                if (_tcp is null || !_tcp.Connected) Connect();
+                if (_tcp is null || !_tcp.Connected
+                    || (_tcp.Client.Poll(0, System.Net.Sockets.SelectMode.SelectRead) && _tcp.Client.Available == 0)) Connect();
                 _tcpWrite!.WriteLine(request);
+                sent = true;
                 var resp = _tcpRead!.ReadLine();
                 // A null response means the server closed the stream, usually after rejecting the
-                // token, so the loop resets and retries.
+                // token, so the connection is reset; a request already written is not sent again.
                 if (resp is not null) return resp;
             }
             catch (FileNotFoundException) { break; }                // no Axon running — no point retrying
             catch (System.Exception) { /* fall through to reconnect */ }
             // Reached on every failed attempt so the next one starts from a clean Connect.
             ResetConn();
+            if (sent)
+                return Ok(id, CreateToolResult("Axon did not reply to the tool call; it was not sent again.", true));
         }
         return Ok(id, CreateToolResult("Axon is not running. Start Axon (GitHub Release) and try again.", true));
     }
