@@ -248,8 +248,8 @@ namespace Charting
             card.Measure(new Size(card.Width, double.PositiveInfinity));
             var cardWidth = card.Width;
             var cardHeight = card.DesiredSize.Height;
-            var areaWidth = Bounds.Width;
-            var areaHeight = Bounds.Height;
+            var areaWidth = Math.Max(Bounds.Width, cardWidth + 20);
+            var areaHeight = Math.Max(Bounds.Height, cardHeight + 20);
             const double gap = CardGap;
             // The card is placed against the final target rather than the animated rect, so it
             // moves once per step and does not slide along with the cut-out.
