@@ -458,8 +458,8 @@ namespace Charting2
             if (x < plot.X || x > plot.Right) return;
             FormattedText label = FormattedTextFor(Charting.Theme.a() ? text : text.ToLowerInvariant(), Charting.Theme.a() ? 9.5 : 9, brush, Charting.Theme.a());
             // The label is clamped so it stays inside the plot horizontally, even for markers near
-            // the edges.
-            var origin = new Point(Math.Clamp(x - label.Width / 2, plot.X, plot.Right - label.Width), 0);
+            // the edges. A plot narrower than the label keeps the label at its left edge.
+            var origin = new Point(Math.Max(plot.X, Math.Min(x - label.Width / 2, plot.Right - label.Width)), 0);
             if (Charting.Theme.a())
             {
                 if (lane == 0)
