@@ -53,7 +53,7 @@ public static class ContractSpecs
         bool goodValue = si.TickValue > 0 && double.IsFinite(si.TickValue);
         if (goodTick && goodValue) return si;
         if (!TryGet(si.Sym, out var tick, out var value))
-            return goodTick ? si : si with { TickSize = 0.01, TickValue = goodValue ? si.TickValue : 1d };
+            return si with { TickSize = goodTick ? si.TickSize : 0.01, TickValue = goodValue ? si.TickValue : 1d };
         // Only the invalid field is replaced; a valid field from the record wins over the table.
         return si with { TickSize = goodTick ? si.TickSize : tick, TickValue = goodValue ? si.TickValue : value };
     }
