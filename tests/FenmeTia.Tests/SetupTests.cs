@@ -92,7 +92,10 @@ public class SetupTests : IClassFixture<XDisplay>, IDisposable
     public void SilentSwitchesLeaveOutShortcutsBridgeAndEntry()
     {
         var dir = Path.Combine(_home, "SELVOLOR TERMINAL");
+        // A folder that holds no earlier install keeps what the user had in it.
+        Directory.CreateDirectory(Path.Combine(dir, "notes"));
         Run(Exe, "/silent", "/dir:" + dir, "/noshortcuts", "/nobridge", "/noregister");
+        Assert.True(Directory.Exists(Path.Combine(dir, "notes")));
         Assert.True(File.Exists(Path.Combine(dir, "uninstall.exe")));
         Assert.False(Directory.Exists(Indicators));
         Assert.False(File.Exists(DesktopLink));

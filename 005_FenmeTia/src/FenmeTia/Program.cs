@@ -105,15 +105,16 @@ internal static class Program
         // extracted.
         var appEntries = zip.Entries.Where(e => N(e).StartsWith("app/") && e.Name.Length > 0).ToList();
         if (appEntries.Count == 0) throw new InvalidOperationException("installer payload has no program files");
-        // Only top-level files and subfolders are cleared, so a reinstall leaves no stale files
-        // from the previous version.
-        foreach (var old in Directory.GetFiles(dir))
+        // When the folder already holds a previous install, its top-level files and subfolders are
+        // cleared, so a reinstall leaves no stale files from the previous version.
+        var upgrade = File.Exists(Path.Combine(dir, ExeName));
+        foreach (var old in upgrade ? Directory.GetFiles(dir) : Array.Empty<string>())
         {
             // The uninstaller may be this very process; keep it until after the copy.
             if (old.EndsWith("uninstall.exe", StringComparison.OrdinalIgnoreCase)) continue;
             try { File.Delete(old); } catch { }
         }
-        foreach (var sub in Directory.GetDirectories(dir))
+        foreach (var sub in upgrade ? Directory.GetDirectories(dir) : Array.Empty<string>())
         {
             try { Directory.Delete(sub, recursive: true); } catch { }
         }
