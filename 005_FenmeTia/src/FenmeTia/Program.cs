@@ -128,7 +128,7 @@ internal static class Program
             var target = Path.GetFullPath(Path.Combine(dir, N(e).Substring("app/".Length)));
             // An entry whose path climbs out of dir with ".." resolves outside it and is skipped
             // rather than written.
-            if (!target.StartsWith(Path.GetFullPath(dir), StringComparison.OrdinalIgnoreCase)) continue;
+            if (!target.StartsWith(Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             e.ExtractToFile(target, overwrite: true);
             done += e.Length;
