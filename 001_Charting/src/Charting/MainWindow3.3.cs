@@ -71,15 +71,15 @@ public sealed partial class MainWindow3 : Window
         row.Children.Add(selector.SymbolCombo);
 
         selector.Buttons = new List<(Button, int)>();
-        foreach (var (label, minutes) in timeframePresets)
+        foreach (var (label, seconds) in timeframePresets)
         {
-            var handler = new TimeframeSelector { Owner = selector, Minutes = minutes };
+            var handler = new TimeframeSelector { Owner = selector, Seconds = seconds };
             var button = new Button { Content = label, Classes = { StringTable.X() }, FontSize = 10, Padding = new Thickness(5, 1) };
             // The highlight class is set only on the button whose preset matches the chart's
             // stored TfSec value.
-            button.Classes.Set(StringTable.V(), handler.Owner.Chart.TfSec == handler.Minutes);
+            button.Classes.Set(StringTable.V(), handler.Owner.Chart.TfSec == handler.Seconds);
             button.Click += handler.Execute;
-            handler.Owner.Buttons.Add((button, handler.Minutes));
+            handler.Owner.Buttons.Add((button, handler.Seconds));
             row.Children.Add(button);
         }
 

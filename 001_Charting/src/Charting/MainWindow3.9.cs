@@ -640,19 +640,16 @@ public sealed partial class MainWindow3 : Window
 
     private sealed class TimeframeSelector
     {
-        public int Minutes;
+        public int Seconds;
         public SymbolSelector Owner;
 
         internal void Execute(object sender, RoutedEventArgs e)
         {
-            // TfSec is assigned Minutes unchanged, so the same number goes into a field with a
-            // seconds-style name.
-            Owner.Chart.TfSec = Minutes;
-            // The view is given Minutes multiplied by 1000 as a long. Example: 5 gives 5000. The
-            // long literal keeps large values from overflowing int.
-            Owner.Pane.A(Minutes * 1000L);
+            Owner.Chart.TfSec = Seconds;
+            // The view takes the bar length in milliseconds.
+            Owner.Pane.A(Seconds * 1000L);
             foreach (var (button, timeframe) in Owner.Buttons)
-                button.Classes.Set(StringTable.V(), timeframe == Minutes);
+                button.Classes.Set(StringTable.V(), timeframe == Seconds);
             Owner.Pane.InvalidateVisual();
             try { Owner.Owner.appState.A().Save(); } catch { }
         }
