@@ -132,10 +132,10 @@ public sealed class ChartView : SafeRenderControl
         // The toolbar is anchored 112 px from the right and 30 px above the bottom, and its hit
         // rectangles are rebuilt on every draw.
         double bx = area.Right - 112, by = area.Bottom - 30;
-        zoomInRect  = new Rect(bx,      by, 28, 22);
-        zoomOutRect = new Rect(bx + 28, by, 28, 22);
+        zoomOutRect = new Rect(bx,      by, 28, 22);
+        zoomInRect  = new Rect(bx + 28, by, 28, 22);
         resetRect   = new Rect(bx + 56, by, 44, 22);
-        foreach (var (r, t) in new[] { (zoomInRect, StringTable.FV()), (zoomOutRect, StringTable.Ha()), (resetRect, StringTable.fK()) })
+        foreach (var (r, t) in new[] { (zoomOutRect, StringTable.FV()), (zoomInRect, StringTable.Ha()), (resetRect, StringTable.fK()) })
         {
             ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.cwz, r);
             FormattedText f = Charting.Theme.A(t, 11, Charting.Theme.c, false);
@@ -167,10 +167,9 @@ public sealed class ChartView : SafeRenderControl
     protected override async void OnPointerPressed(PointerPressedEventArgs e)
     {
         Point p = e.GetPosition(this);
-        // The zoom-in button divides zoom, the opposite of the wheel, where a positive delta
-        // multiplies it; both paths stay within 0.3 to 12.
-        if (zoomInRect.Contains(p))  { zoom = System.Math.Max(0.3, zoom / 1.25); InvalidateVisual(); return; }
-        if (zoomOutRect.Contains(p)) { zoom = System.Math.Min(12, zoom * 1.25); InvalidateVisual(); return; }
+        // The buttons step zoom by 1.25 within the wheel's 0.3 to 12.
+        if (zoomOutRect.Contains(p)) { zoom = System.Math.Max(0.3, zoom / 1.25); InvalidateVisual(); return; }
+        if (zoomInRect.Contains(p))  { zoom = System.Math.Min(12, zoom * 1.25); InvalidateVisual(); return; }
         // A double click anywhere outside the toolbar buttons resets the view before any chip or
         // drag handling.
         if (resetRect.Contains(p) || e.ClickCount == 2) { ResetView(); return; }
