@@ -1,5 +1,3 @@
-// The backtester (Charting.MainWindow) joins the build once MainWindow3.CreateLabeledRow is internal and
-// ReportTemplates.cs gives way to MainWindow.4.cs; then this symbol goes.
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
