@@ -35,8 +35,6 @@ public static partial class ClipboardFormatter {
         return builder.ToString();
     }
 
-    public static string A(string symbol, IReadOnlyList<PriceLine> rows) => Format(symbol, rows);
-
     /// <summary>A named price level with its colour.</summary>
     public sealed record PriceLine(string Name, double Price, string Color);
 }

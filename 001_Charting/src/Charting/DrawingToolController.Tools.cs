@@ -27,11 +27,11 @@ namespace Charting {
             Point p0 = pts[0];
             Point p1 = pts.Count > 1 ? pts[1] : p0;
             Color color = ParseColor(drawing.Color);
-            IBrush fill = Theme.A(color, 0.12);
-            IPen faint = Theme.A(Theme.A(color, 0.6), 1.0, new DashStyle(new double[] { 4.0, 3.0 }, 0.0));
+            IBrush fill = Theme.Alpha(color, 0.12);
+            IPen faint = Theme.CreatePen(Theme.Alpha(color, 0.6), 1.0, new DashStyle(new double[] { 4.0, 3.0 }, 0.0));
 
             void Label(string text, Point at) {
-                FormattedText label = Theme.A(text, 9.5, brush, false);
+                FormattedText label = Theme.FormatText(text, 9.5, brush, false);
                 context.DrawText(label, new Point(at.X + 3.0, at.Y - label.Height - 1.0));
             }
 
@@ -139,14 +139,14 @@ namespace Charting {
                         // Zones run from their left point to the right edge of the plot.
                         Color zone = drawing.Tool == DrawTool.Supply ? Theme.cwv : Theme.cwu;
                         Rect box = new Rect(new Point(Math.Min(p0.X, p1.X), Math.Min(p0.Y, p1.Y)), new Point(bounds.Right, Math.Max(p0.Y, p1.Y)));
-                        context.FillRectangle(Theme.A(zone, 0.16), box);
-                        context.DrawRectangle(null, Theme.A(new SolidColorBrush(zone), 1.0, null), box);
+                        context.FillRectangle(Theme.Alpha(zone, 0.16), box);
+                        context.DrawRectangle(null, Theme.CreatePen(new SolidColorBrush(zone), 1.0, null), box);
                         Label(formatPrice(Math.Max(drawing.Pts[0].Px, drawing.Pts.Count > 1 ? drawing.Pts[1].Px : drawing.Pts[0].Px)), box.TopLeft + new Vector(0, 14.0));
                         return;
                     }
                 case DrawTool.Callout: {
                         context.DrawLine(pen, p0, p1);
-                        FormattedText text = Theme.A(string.IsNullOrEmpty(drawing.Text) ? StringTable.Gf() : drawing.Text, 11.0, Theme.cwp, true);
+                        FormattedText text = Theme.FormatText(string.IsNullOrEmpty(drawing.Text) ? StringTable.Gf() : drawing.Text, 11.0, Theme.cwp, true);
                         Rect box = new Rect(p1.X - 5.0, p1.Y - text.Height - 6.0, text.Width + 10.0, text.Height + 6.0);
                         context.FillRectangle(brush, box);
                         context.DrawText(text, new Point(box.X + 5.0, box.Y + 3.0));
@@ -158,7 +158,7 @@ namespace Charting {
                         // Wave labels: 1-5 for an impulse, A-C for a correction; the start point has none.
                         for (int i = 1; i < pts.Count; i++) {
                             string label = drawing.Tool == DrawTool.Elliott ? i.ToString(CultureInfo.InvariantCulture) : ((char)('A' + i - 1)).ToString();
-                            FormattedText text = Theme.A(label, 11.0, brush, true);
+                            FormattedText text = Theme.FormatText(label, 11.0, brush, true);
                             bool above = pts[i].Y <= pts[i - 1].Y;
                             context.DrawText(text, new Point(pts[i].X - text.Width / 2.0, above ? pts[i].Y - text.Height - 4.0 : pts[i].Y + 4.0));
                         }
@@ -180,7 +180,7 @@ namespace Charting {
                             long span = (drawing.Pts.Count > 1 ? drawing.Pts[1].Ts : drawing.Pts[0].Ts) - drawing.Pts[0].Ts;
                             text = Math.Round((double)span / Math.Max(1L, transform.GetInterval())).ToString(StringTable.cM()) + StringTable.aaH();
                         }
-                        FormattedText measured = Theme.A(text, 10.0, brush, true);
+                        FormattedText measured = Theme.FormatText(text, 10.0, brush, true);
                         context.DrawText(measured, new Point(box.Center.X - measured.Width / 2.0, box.Bottom + 4.0));
                         return;
                     }

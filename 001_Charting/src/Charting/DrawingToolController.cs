@@ -573,7 +573,7 @@ namespace Charting {
                 case DrawTool.Text: {
                         // An empty text is measured with the same placeholder that is drawn, so
                         // the blank label can still be hit.
-                        FormattedText text = Theme.A(string.IsNullOrEmpty(drawing.Text) ? StringTable.Gf() : drawing.Text, 12.0, Theme.cwt, false);
+                        FormattedText text = Theme.FormatText(string.IsNullOrEmpty(drawing.Text) ? StringTable.Gf() : drawing.Text, 12.0, Theme.cwt, false);
                         area = new Rect(first.X - 2.0, first.Y - text.Height / 2.0 - 2.0, text.Width + 4.0, text.Height + 4.0);
                         return area.Contains(probe);
                     }
@@ -638,7 +638,7 @@ namespace Charting {
                 foreach (Point handle in GetHandles(transform, drawing)) {
                     Rect box = new Rect(handle.X - 4.0, handle.Y - 4.0, 8.0, 8.0);
                     context.FillRectangle(Theme.C(), box);
-                    context.DrawRectangle(null, Theme.A(ParseBrush(drawing.Color), 1.2, null), box);
+                    context.DrawRectangle(null, Theme.CreatePen(ParseBrush(drawing.Color), 1.2, null), box);
                 }
             }
         }
@@ -654,7 +654,7 @@ namespace Charting {
             string text = StringTable.aae() + (direction > 0 ? StringTable.aAI() : StringTable.aAh()) + StringTable.Ct()
                 + (triggered ? StringTable.aAG() : StringTable.aAf()) + StringTable.Ct() + drawing.Qty + StringTable.jH()
                 + OverlayPainter.FormatPrice(transform.GetInstrument(), entry);
-            FormattedText label = Theme.A(text, 10.5, Theme.cwp, true);
+            FormattedText label = Theme.FormatText(text, 10.5, Theme.cwp, true);
             // The label is anchored right of whichever point is further right on screen.
             double x = Math.Max(transform.GetTimeToX().Invoke(drawing.Pts[0].Ts), transform.GetTimeToX().Invoke(drawing.Pts[1].Ts));
             Rect box = new Rect(x + 8.0, transform.GetPriceToY().Invoke(entry) - label.Height / 2.0 - 4.0, label.Width + 14.0, label.Height + 8.0);
@@ -688,7 +688,7 @@ namespace Charting {
         private static void DrawDrawing(DrawingContext context, ChartTransform transform, ChartDrawing drawing) {
             Instrument instrument = transform.GetInstrument();
             IBrush brush = ParseBrush(drawing.Color);
-            IPen pen = Theme.A(brush, drawing.Width, null);
+            IPen pen = Theme.CreatePen(brush, drawing.Width, null);
             Point start = ToScreen(transform, drawing.Pts[0]);
             Point end = drawing.Pts.Count > 1 ? ToScreen(transform, drawing.Pts[1]) : start;
             double tickSize = instrument.A().TickSize > 0 ? instrument.A().TickSize : 0.25;
@@ -733,18 +733,18 @@ namespace Charting {
                     }
                 case DrawTool.HLine:
                     context.DrawLine(pen, new Point(transform.GetBounds().Left, start.Y), new Point(transform.GetBounds().Right, start.Y));
-                    CurrencyFormat.A(context, FormatPrice(drawing.Pts[0].Px), new Point(transform.GetBounds().Right - 4.0, start.Y), brush, Theme.cwp, 10.5, true, true, null);
+                    CurrencyFormat.Pill(context, FormatPrice(drawing.Pts[0].Px), new Point(transform.GetBounds().Right - 4.0, start.Y), brush, Theme.cwp, 10.5, true, true, null);
                     return;
                 case DrawTool.HRay:
                     context.DrawLine(pen, start, new Point(transform.GetBounds().Right, start.Y));
-                    CurrencyFormat.A(context, FormatPrice(drawing.Pts[0].Px), new Point(transform.GetBounds().Right - 4.0, start.Y), brush, Theme.cwp, 10.5, true, true, null);
+                    CurrencyFormat.Pill(context, FormatPrice(drawing.Pts[0].Px), new Point(transform.GetBounds().Right - 4.0, start.Y), brush, Theme.cwp, 10.5, true, true, null);
                     return;
                 case DrawTool.VLine:
                     context.DrawLine(pen, new Point(start.X, transform.GetBounds().Top), new Point(start.X, transform.GetBounds().Bottom));
                     return;
                 case DrawTool.Rect: {
                         Rect box = new Rect(start, end).Normalize();
-                        context.FillRectangle(Theme.A(ParseColor(drawing.Color), 0.14), box);
+                        context.FillRectangle(Theme.Alpha(ParseColor(drawing.Color), 0.14), box);
                         context.DrawRectangle(null, pen, box);
                         return;
                     }
@@ -753,7 +753,7 @@ namespace Charting {
                         double right = Math.Max(start.X, end.X);
                         double firstPrice = drawing.Pts[0].Px;
                         double secondPrice = drawing.Pts[1].Px;
-                        context.DrawLine(Theme.A(Theme.A(ParseColor(drawing.Color), 0.5), 1.0, new DashStyle(new double[] { 3.0, 3.0 }, 0.0)), start, end);
+                        context.DrawLine(Theme.CreatePen(Theme.Alpha(ParseColor(drawing.Color), 0.5), 1.0, new DashStyle(new double[] { 3.0, 3.0 }, 0.0)), start, end);
                         foreach (double level in FibLevels) {
                             // Level 0 sits at the second point's price and level 1 at the first.
                             double levelPrice = secondPrice + (firstPrice - secondPrice) * level;
@@ -761,9 +761,9 @@ namespace Charting {
                             // render crisp.
                             double levelY = Math.Round(transform.GetPriceToY().Invoke(levelPrice)) + 0.5;
                             bool isEdge = level == 0.0 || level == 1.0;
-                            IPen levelPen = Theme.A(Theme.A(ParseColor(drawing.Color), isEdge ? 1.0 : 0.75), 1.0, null);
+                            IPen levelPen = Theme.CreatePen(Theme.Alpha(ParseColor(drawing.Color), isEdge ? 1.0 : 0.75), 1.0, null);
                             context.DrawLine(levelPen, new Point(left, levelY), new Point(right, levelY));
-                            FormattedText levelLabel = Theme.A(level.ToString(StringTable.zK(), CultureInfo.InvariantCulture) + StringTable.jw() + FormatPrice(levelPrice) + StringTable.NX(), 9.5, brush, false);
+                            FormattedText levelLabel = Theme.FormatText(level.ToString(StringTable.zK(), CultureInfo.InvariantCulture) + StringTable.jw() + FormatPrice(levelPrice) + StringTable.NX(), 9.5, brush, false);
                             context.DrawText(levelLabel, new Point(left - levelLabel.Width - 4.0, levelY - levelLabel.Height / 2.0));
                         }
 
@@ -773,9 +773,9 @@ namespace Charting {
                         Rect box = new Rect(start, end).Normalize();
                         double change = drawing.Pts[1].Px - drawing.Pts[0].Px;
                         Color color = change >= 0.0 ? Theme.cwu : Theme.cwv;
-                        context.FillRectangle(Theme.A(color, 0.15), box);
-                        context.DrawLine(Theme.A(new SolidColorBrush(color), 1.0, null), new Point(box.Center.X, start.Y), new Point(box.Center.X, end.Y));
-                        context.DrawLine(Theme.A(new SolidColorBrush(color), 1.0, null), new Point(start.X, box.Center.Y), new Point(end.X, box.Center.Y));
+                        context.FillRectangle(Theme.Alpha(color, 0.15), box);
+                        context.DrawLine(Theme.CreatePen(new SolidColorBrush(color), 1.0, null), new Point(box.Center.X, start.Y), new Point(box.Center.X, end.Y));
+                        context.DrawLine(Theme.CreatePen(new SolidColorBrush(color), 1.0, null), new Point(start.X, box.Center.Y), new Point(end.X, box.Center.Y));
                         double ticks = Math.Round(change / tickSize);
                         // A zero start price would divide by zero, so the percentage is shown as
                         // 0.
@@ -801,17 +801,17 @@ namespace Charting {
                             + ticks.ToString(StringTable.aaG()) + StringTable.aag()
                             + bars.ToString(StringTable.cM()) + StringTable.aaH()
                             + timeText + StringTable.hp()
-                            + CurrencyFormat.a(ticks * instrument.A().TickValue) + StringTable.aah();
-                        FormattedText measured = Theme.A(measureText, 10.0, Theme.cwt, true);
+                            + CurrencyFormat.SignedPercent(ticks * instrument.A().TickValue) + StringTable.aah();
+                        FormattedText measured = Theme.FormatText(measureText, 10.0, Theme.cwt, true);
                         // A rise puts the label above the box and a fall below it.
                         double labelTop = change >= 0.0 ? box.Top - measured.Height - 6.0 : box.Bottom + 6.0;
                         Rect labelBox = new Rect(box.Center.X - measured.Width / 2.0 - 6.0, labelTop - 2.0, measured.Width + 12.0, measured.Height + 4.0);
                         context.FillRectangle(new SolidColorBrush(color), labelBox);
-                        context.DrawText(Theme.A(measureText, 10.0, Theme.cwp, true), new Point(labelBox.X + 6.0, labelBox.Y + 2.0));
+                        context.DrawText(Theme.FormatText(measureText, 10.0, Theme.cwp, true), new Point(labelBox.X + 6.0, labelBox.Y + 2.0));
                         return;
                     }
                 case DrawTool.Text: {
-                        FormattedText text = Theme.A(string.IsNullOrEmpty(drawing.Text) ? StringTable.Gf() : drawing.Text, 12.0, brush, true);
+                        FormattedText text = Theme.FormatText(string.IsNullOrEmpty(drawing.Text) ? StringTable.Gf() : drawing.Text, 12.0, brush, true);
                         context.DrawText(text, new Point(start.X, start.Y - text.Height / 2.0));
                         return;
                     }
@@ -843,11 +843,11 @@ namespace Charting {
                         double targetY = transform.GetPriceToY().Invoke(drawing.Target);
                         Color profitColor = Theme.cwu;
                         Color lossColor = Theme.cwv;
-                        context.FillRectangle(Theme.A(profitColor, 0.18), new Rect(new Point(left, entryY), new Point(right, targetY)).Normalize());
-                        context.FillRectangle(Theme.A(lossColor, 0.18), new Rect(new Point(left, entryY), new Point(right, stopY)).Normalize());
-                        context.DrawLine(Theme.A(Theme.cwt, 1.0, null), new Point(left, entryY), new Point(right, entryY));
-                        context.DrawLine(Theme.A(new SolidColorBrush(profitColor), 1.0, null), new Point(left, targetY), new Point(right, targetY));
-                        context.DrawLine(Theme.A(new SolidColorBrush(lossColor), 1.0, null), new Point(left, stopY), new Point(right, stopY));
+                        context.FillRectangle(Theme.Alpha(profitColor, 0.18), new Rect(new Point(left, entryY), new Point(right, targetY)).Normalize());
+                        context.FillRectangle(Theme.Alpha(lossColor, 0.18), new Rect(new Point(left, entryY), new Point(right, stopY)).Normalize());
+                        context.DrawLine(Theme.CreatePen(Theme.cwt, 1.0, null), new Point(left, entryY), new Point(right, entryY));
+                        context.DrawLine(Theme.CreatePen(new SolidColorBrush(profitColor), 1.0, null), new Point(left, targetY), new Point(right, targetY));
+                        context.DrawLine(Theme.CreatePen(new SolidColorBrush(lossColor), 1.0, null), new Point(left, stopY), new Point(right, stopY));
                         double entry = drawing.Pts[0].Px;
                         // Ticks are signed by side, so a stop or target dragged onto the wrong
                         // side of entry shows negative ticks and money.
@@ -864,18 +864,18 @@ namespace Charting {
                         bool targetAbove = targetY < entryY;
 
                         void DrawTag(string tagText, double tagY, Color tagColor, bool above) {
-                            FormattedText tag = Theme.A(tagText, 10.0, Theme.cwp, true);
+                            FormattedText tag = Theme.FormatText(tagText, 10.0, Theme.cwp, true);
                             Rect tagBox = new Rect(centerX - tag.Width / 2.0 - 5.0, above ? tagY - tag.Height - 6.0 : tagY + 3.0, tag.Width + 10.0, tag.Height + 3.0);
                             context.FillRectangle(new SolidColorBrush(tagColor), tagBox);
                             context.DrawText(tag, new Point(tagBox.X + 5.0, tagBox.Y + 1.5));
                         }
 
-                        DrawTag(StringTable.aaI() + FormatPrice(drawing.Target) + StringTable.hp() + targetTicks.ToString(StringTable.cM()) + StringTable.aai() + CurrencyFormat.a(reward), targetY, profitColor, targetAbove);
-                        DrawTag(StringTable.aaJ() + FormatPrice(drawing.Stop) + StringTable.hp() + stopTicks.ToString(StringTable.cM()) + StringTable.aai() + CurrencyFormat.a(-risk), stopY, lossColor, !targetAbove);
-                        FormattedText entryText = Theme.A((direction > 0 ? StringTable.cp() : StringTable.cP()) + StringTable.Ct() + drawing.Qty + StringTable.jH() + FormatPrice(entry) + StringTable.aaj() + ratio.ToString(StringTable.cl()), 10.0, Theme.cwt, true);
+                        DrawTag(StringTable.aaI() + FormatPrice(drawing.Target) + StringTable.hp() + targetTicks.ToString(StringTable.cM()) + StringTable.aai() + CurrencyFormat.SignedPercent(reward), targetY, profitColor, targetAbove);
+                        DrawTag(StringTable.aaJ() + FormatPrice(drawing.Stop) + StringTable.hp() + stopTicks.ToString(StringTable.cM()) + StringTable.aai() + CurrencyFormat.SignedPercent(-risk), stopY, lossColor, !targetAbove);
+                        FormattedText entryText = Theme.FormatText((direction > 0 ? StringTable.cp() : StringTable.cP()) + StringTable.Ct() + drawing.Qty + StringTable.jH() + FormatPrice(entry) + StringTable.aaj() + ratio.ToString(StringTable.cl()), 10.0, Theme.cwt, true);
                         Rect entryBox = new Rect(centerX - entryText.Width / 2.0 - 5.0, entryY - entryText.Height / 2.0 - 1.0, entryText.Width + 10.0, entryText.Height + 2.0);
                         context.FillRectangle(Theme.C(), entryBox);
-                        context.DrawRectangle(null, Theme.A(Theme.cwt, 1.0, null), entryBox);
+                        context.DrawRectangle(null, Theme.CreatePen(Theme.cwt, 1.0, null), entryBox);
                         context.DrawText(entryText, new Point(entryBox.X + 5.0, entryBox.Y + 1.0));
                         long now = Wire.NowMs();
                         // Live profit is drawn only while a positive last price exists and the
@@ -884,7 +884,7 @@ namespace Charting {
                             // For example, long 2 at 100 with the price at 101 and 50 per point
                             // gives (101 − 100) × 1 × 50 × 2 = 100.
                             double profit = (instrument.b() - entry) * direction * pointValue * drawing.Qty;
-                            FormattedText profitText = Theme.A(StringTable.aaK() + CurrencyFormat.a(profit), 9.5, profit >= 0.0 ? Theme.d : Theme.E, true);
+                            FormattedText profitText = Theme.FormatText(StringTable.aaK() + CurrencyFormat.SignedPercent(profit), 9.5, profit >= 0.0 ? Theme.d : Theme.E, true);
                             context.DrawText(profitText, new Point(right + 4.0, transform.GetPriceToY().Invoke(instrument.b()) - profitText.Height / 2.0));
                         }
 

@@ -89,8 +89,6 @@ namespace Charting
         private readonly Dictionary<string, DateTime> _reported = new(StringComparer.OrdinalIgnoreCase);
 
         public PnlTracker() => MarketDataClient.Loaded += OnLoaded;
-
-        public void A(string symbol) => SetSymbol(symbol);
         public void A(string symbol, string window) { SetSymbol(symbol); _window = window ?? StringTable.E(); }
         public void SetSymbol(string symbol) => _symbol = symbol ?? StringTable.E();
 
@@ -110,8 +108,6 @@ namespace Charting
         /// <summary>The chain of the selected window when the symbol is the selected one and has it, else the nearest expiry.</summary>
         internal OptionQuote Select(string symbol, List<OptionQuote> chains) =>
             (string.Equals(symbol, _symbol, StringComparison.OrdinalIgnoreCase) ? chains.FirstOrDefault(q => q.a == _window) : null) ?? chains.FirstOrDefault();
-
-        public void a() => ReloadNow();
 
         public void ReloadNow()
         {
@@ -158,7 +154,6 @@ namespace Charting
 
         public void A(Func<string, double> referencePrice) => ReferencePrice = referencePrice;
         public void A(Func<string, string> optionLookup) => OptionLookup = optionLookup;
-        public void A(string licenseKey) => SetLicenseKey(licenseKey);
         public void SetLicenseKey(string key) => LicenseKey = key ?? StringTable.E();
         public void Dispose() { ReferencePrice = null; OptionLookup = null; }
     }

@@ -26,8 +26,6 @@ public sealed partial class IndicatorCache
             .Select(p => (MetadataReference)MetadataReference.CreateFromFile(p)).ToList();
     }
 
-    public void A(string path, string key, string value) => SetIndicatorInput(path, key, value);
-
     /// <summary>Runs every enabled indicator over the bars, one output each, for the chart to draw.</summary>
     public List<IndicatorOutput> RunEnabled(Bars bars)
     {

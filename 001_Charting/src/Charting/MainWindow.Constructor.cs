@@ -231,7 +231,7 @@ public sealed partial class MainWindow
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
             {
                 Descriptor.Value = text;
-                Descriptor.Selection.Window.GetSettings().A(Descriptor.Selection.Profile.GetShortName(), Descriptor.OptionName, text);
+                Descriptor.Selection.Window.GetSettings().SetIndicatorInput(Descriptor.Selection.Profile.GetShortName(), Descriptor.OptionName, text);
             }
             else InputBox.Text = Descriptor.Value;
         }

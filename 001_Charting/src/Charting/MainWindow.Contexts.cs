@@ -476,7 +476,7 @@ namespace Charting
             {
                 // The checkbox state is stored as one of two fixed strings from the string table;
                 // an indeterminate or null state counts as unchecked.
-                Option.Selection.Window.GetSettings().A(Option.Selection.Profile.GetShortName(), Option.OptionName, CheckBox.IsChecked.GetValueOrDefault() ? StringTable.Tn() : StringTable.VI());
+                Option.Selection.Window.GetSettings().SetIndicatorInput(Option.Selection.Profile.GetShortName(), Option.OptionName, CheckBox.IsChecked.GetValueOrDefault() ? StringTable.Tn() : StringTable.VI());
             }
         }
 
@@ -492,7 +492,7 @@ namespace Charting
                 string selected = ComboBox.SelectedItem as string;
                 if (selected != null)
                 {
-                    Option.Selection.Window.GetSettings().A(Option.Selection.Profile.GetShortName(), Option.OptionName, selected);
+                    Option.Selection.Window.GetSettings().SetIndicatorInput(Option.Selection.Profile.GetShortName(), Option.OptionName, selected);
                 }
             }
         }

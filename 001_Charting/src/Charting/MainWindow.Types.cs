@@ -107,7 +107,7 @@ namespace Charting
             // centred placeholder label is drawn instead.
             if (points.Length < 2)
             {
-                var label = Charting.Theme.A(StringTable.wn(), 11, Charting.Theme.c);
+                var label = Charting.Theme.FormatText(StringTable.wn(), 11, Charting.Theme.c);
                 context.DrawText(label, new Point(bounds.Width / 2 - label.Width / 2, bounds.Height / 2 - label.Height / 2));
                 return;
             }
@@ -126,11 +126,11 @@ namespace Charting
             double ToY(double value) => plotArea.Bottom - (value - minValue) / (maxValue - minValue) * plotArea.Height;
             double ToX(int index) => plotArea.X + plotArea.Width * index / (points.Length - 1);
             // gridline at the threshold
-            context.DrawLine(Charting.Theme.A(Charting.Theme.cwr, 1, new DashStyle(new[] { 3d, 3d }, 0)),
+            context.DrawLine(Charting.Theme.CreatePen(Charting.Theme.cwr, 1, new DashStyle(new[] { 3d, 3d }, 0)),
                 new Point(plotArea.X, ToY(threshold)), new Point(plotArea.Right, ToY(threshold)));
             foreach (double value in new[] { maxValue, threshold, minValue })
             {
-                var label = Charting.Theme.A(StringTable.HG() + value.ToString(StringTable.wO(), CultureInfo.InvariantCulture), 10, Charting.Theme.c);
+                var label = Charting.Theme.FormatText(StringTable.HG() + value.ToString(StringTable.wO(), CultureInfo.InvariantCulture), 10, Charting.Theme.c);
                 // Labels are clamped to the control's height so the max and min labels are not cut
                 // off at the edges.
                 context.DrawText(label, new Point(plotArea.Right + 6, Math.Clamp(ToY(value) - label.Height / 2, 0, bounds.Height - label.Height)));
@@ -161,7 +161,7 @@ namespace Charting
             }
             // The line colour depends only on whether the last value is at or above the threshold.
             var brush = points[^1].Item2 >= threshold ? Charting.Theme.f : Charting.Theme.G;
-            context.DrawGeometry(null, Charting.Theme.A(brush, 1.6), line);
+            context.DrawGeometry(null, Charting.Theme.CreatePen(brush, 1.6), line);
         }
     }
 
@@ -205,9 +205,7 @@ namespace Charting
         public int B => IsStrategy() || StrategyType == null && MainWindow.FileContainsMarker(GetName()) ? 28 : 0;
         /// <summary>Errors of the last compile or load.</summary>
         public bool H() => tags.Count > 0;
-        public string I() => GetDescription();
         public int J() => parameters.Count;
         public string E() => StrategyType?.Name ?? "";
-        public string F() => GetName();
     }
 }

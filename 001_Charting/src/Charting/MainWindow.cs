@@ -309,7 +309,7 @@ public sealed partial class MainWindow : Window
             {
                 FontSize = 11.0,
                 Foreground = Charting.Theme.A(125, 140, 155),
-                Text = e.H() ? string.Join(StringTable.ci(), e.GetTags()) : StringTable.th(e.I(), e.J(), e.E(), e.F())
+                Text = e.H() ? string.Join(StringTable.ci(), e.GetTags()) : StringTable.th(e.GetDescription(), e.J(), e.E(), e.GetName())
             });
 
             return new ComboBoxItem

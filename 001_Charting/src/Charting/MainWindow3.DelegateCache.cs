@@ -344,12 +344,12 @@ public sealed partial class MainWindow3 : Window
    {
     // The record and log entry are written only when an order exists. The log text uses the
     // order's side, symbol and formatted Pnl.
-    this.Owner.appState.F()
-      .A(Order.A()!);
+    this.Owner.appState.GetJournal()
+      .Append(Order.A()!);
 
-    this.Owner.appState.a()
+    this.Owner.appState.GetState()
       .A(StringTable.Ji(),
-        $"{StringTable.aCP()}{Order.A()!.Side}{StringTable.Ct()}{Order.A()!.Sym}{StringTable.Ct()}{CurrencyFormat.a(Order.A()!.Pnl)}");
+        $"{StringTable.aCP()}{Order.A()!.Side}{StringTable.Ct()}{Order.A()!.Sym}{StringTable.Ct()}{CurrencyFormat.SignedPercent(Order.A()!.Pnl)}");
    }
    // The counter drops even when no order is attached if D.a is set. It is floored at zero so it
    // never goes negative.
@@ -389,7 +389,7 @@ public sealed partial class MainWindow3 : Window
 
   public bool IsSameAccount(Fill fill)
   {
-   return fill.Account == this.Owner.appState.k();
+   return fill.Account == this.Owner.appState.GetAccountId();
   }
  }
 
@@ -1008,7 +1008,7 @@ public sealed partial class MainWindow3 : Window
 
   public void ToggleTpo()
   {
-   this.Owner.appState.A().ShowTpo = !this.Owner.appState.A().ShowTpo;
+   this.Owner.appState.GetSettings().ShowTpo = !this.Owner.appState.GetSettings().ShowTpo;
    this.Owner.SelectPage(StringTable.dH());
    this.Owner.RefreshVisuals();
   }
@@ -1051,18 +1051,18 @@ public sealed partial class MainWindow3 : Window
    // Unlike AddDeskHandler, ActiveDesk is used here without clamping, so it must already be a
    // valid index.
    this.Owner.SaveActiveDesk();
-   var src = this.Owner.appState.A()
-       .Desks[this.Owner.appState.A().ActiveDesk]
+   var src = this.Owner.appState.GetSettings()
+       .Desks[this.Owner.appState.GetSettings().ActiveDesk]
        .d();
-   src.A($"{StringTable.aCp()}{this.Owner.appState.A().Desks.Count + 1}");
-   this.Owner.appState.A().Desks.Add(src);
+   src.A($"{StringTable.aCp()}{this.Owner.appState.GetSettings().Desks.Count + 1}");
+   this.Owner.appState.GetSettings().Desks.Add(src);
    this.Owner.SelectDesk(
-      this.Owner.appState.A().Desks.Count - 1, false);
+      this.Owner.appState.GetSettings().Desks.Count - 1, false);
   }
 
   public void RenameCurrentDesk()
   {
-   var settings = this.Owner.appState.A();
+   var settings = this.Owner.appState.GetSettings();
    int index = Math.Clamp(settings.ActiveDesk, 0, settings.Desks.Count - 1);
    new DeskItemHandlers { AddHandler = new AddDeskHandler { Owner = this.Owner, Settings = settings }, DeskIndex = index, Desk = settings.Desks[index] }
     .OnRenameDeskClicked(null, null);

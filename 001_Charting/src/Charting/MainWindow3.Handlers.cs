@@ -231,39 +231,39 @@ public sealed partial class MainWindow3 : Window
             // Selection events that fire while isBusy is set are ignored, so changing the combo
             // programmatically then doesn't reapply a preset.
             if (Owner.isBusy) return;
-            var preset = Owner.appState.A().FractalPresets.FirstOrDefault(
+            var preset = Owner.appState.GetSettings().FractalPresets.FirstOrDefault(
                 PresetMatcher ??= MatchesSelectedPreset);
             // When no preset name matches, such as after the selection is cleared, the preset name
             // is cleared and wave and days are zeroed, which marks that no preset is active.
             // Nothing is saved in this branch.
             if (preset == null)
             {
-                Owner.appState.A().FractalPreset = StringTable.E();
-                Owner.appState.A().FractalWave = 0;
-                Owner.appState.A().FractalDays = 0;
+                Owner.appState.GetSettings().FractalPreset = StringTable.E();
+                Owner.appState.GetSettings().FractalWave = 0;
+                Owner.appState.GetSettings().FractalDays = 0;
                 Owner.RefreshVisuals();
                 return;
             }
-            Owner.appState.A().FractalPreset = preset.Name;
+            Owner.appState.GetSettings().FractalPreset = preset.Name;
             // Wave and days are clamped to at least 1, so a preset that stores 0 or a negative
             // value never reaches state as a zero. Example: Wave = 0 gives 1, Days = 5 stays 5.
-            Owner.appState.A().FractalWave = Math.Max(1, preset.Wave);
-            Owner.appState.A().FractalDays = Math.Max(1, preset.Days);
+            Owner.appState.GetSettings().FractalWave = Math.Max(1, preset.Wave);
+            Owner.appState.GetSettings().FractalDays = Math.Max(1, preset.Days);
             // Choosing a preset also forces the fractal lens. The lens buttons are re-highlighted
             // right after so they match the forced value.
-            Owner.appState.A().FractalLens = StringTable.ex();
+            Owner.appState.GetSettings().FractalLens = StringTable.ex();
             foreach (var button in Owner.overflowButtons)
                 button.Classes.Set(StringTable.V(),
                     button.Tag is string tag && tag == StringTable.ex());
             // The chart view is switched only when it differs, which avoids reapplying the same
             // view.
-            if (Owner.appState.A().ChartView != StringTable.ar()) Owner.ApplyChartView(StringTable.ar());
+            if (Owner.appState.GetSettings().ChartView != StringTable.ar()) Owner.ApplyChartView(StringTable.ar());
             Owner.SetTimeframe(preset.TfSec);
             // Save failures are ignored, so the in-memory state changes even if it can't be
             // written. The same holds for every swallowed Save below.
             try
             {
-                Owner.appState.A().Save();
+                Owner.appState.GetSettings().Save();
             }
             catch
             {
@@ -282,7 +282,7 @@ public sealed partial class MainWindow3 : Window
 
         internal bool IsLensNotDefault()
         {
-            return Owner.appState.A().FractalLens != StringTable.aS();
+            return Owner.appState.GetSettings().FractalLens != StringTable.aS();
         }
 
         internal Button AddToggleButton(Panel panel, string content, Func<bool> getState, Action<bool> setState,
@@ -306,144 +306,144 @@ public sealed partial class MainWindow3 : Window
 
         internal bool GetShowOptionsLevels()
         {
-            return Owner.appState.A().ShowOptionsLevelsOnChart;
+            return Owner.appState.GetSettings().ShowOptionsLevelsOnChart;
         }
 
         internal void SetShowOptionsLevels(bool value)
         {
-            Owner.appState.A().ShowOptionsLevelsOnChart = value;
+            Owner.appState.GetSettings().ShowOptionsLevelsOnChart = value;
         }
 
         internal bool GetSessionLevels()
         {
-            return Owner.appState.A().Chart.SessionLevels;
+            return Owner.appState.GetSettings().Chart.SessionLevels;
         }
 
         internal void SetSessionLevels(bool value)
         {
-            Owner.appState.A().Chart.SessionLevels = value;
+            Owner.appState.GetSettings().Chart.SessionLevels = value;
         }
 
         internal bool GetVwapBands()
         {
-            return Owner.appState.A().Chart.VwapBands;
+            return Owner.appState.GetSettings().Chart.VwapBands;
         }
 
         internal void SetVwapBands(bool value)
         {
-            Owner.appState.A().Chart.VwapBands = value;
+            Owner.appState.GetSettings().Chart.VwapBands = value;
         }
 
         internal bool GetShowTpo()
         {
-            return Owner.appState.A().ShowTpo;
+            return Owner.appState.GetSettings().ShowTpo;
         }
 
         internal void SetShowTpo(bool value)
         {
-            Owner.appState.A().ShowTpo = value;
+            Owner.appState.GetSettings().ShowTpo = value;
         }
 
         internal bool GetShowHeatmap()
         {
-            return Owner.appState.A().ShowHeatmap;
+            return Owner.appState.GetSettings().ShowHeatmap;
         }
 
         internal void SetShowHeatmap(bool value)
         {
-            Owner.appState.A().ShowHeatmap = value;
+            Owner.appState.GetSettings().ShowHeatmap = value;
         }
 
         internal bool GetShowBubbles()
         {
-            return Owner.appState.A().ShowBubbles;
+            return Owner.appState.GetSettings().ShowBubbles;
         }
 
         internal void SetShowBubbles(bool value)
         {
-            Owner.appState.A().ShowBubbles = value;
+            Owner.appState.GetSettings().ShowBubbles = value;
         }
 
         internal bool GetShowOptFlow()
         {
-            return Owner.appState.A().ShowOptFlow;
+            return Owner.appState.GetSettings().ShowOptFlow;
         }
 
         internal void SetShowOptFlow(bool value)
         {
-            Owner.appState.A().ShowOptFlow = value;
+            Owner.appState.GetSettings().ShowOptFlow = value;
         }
 
         internal bool GetShowDeltaRow()
         {
-            return Owner.appState.A().ShowDeltaRow;
+            return Owner.appState.GetSettings().ShowDeltaRow;
         }
 
         internal void SetShowDeltaRow(bool value)
         {
-            Owner.appState.A().ShowDeltaRow = value;
+            Owner.appState.GetSettings().ShowDeltaRow = value;
         }
 
         internal bool GetVpPrevRth()
         {
-            return Owner.appState.A().VpPrevRth;
+            return Owner.appState.GetSettings().VpPrevRth;
         }
 
         internal void SetVpPrevRth(bool value)
         {
-            Owner.appState.A().VpPrevRth = value;
+            Owner.appState.GetSettings().VpPrevRth = value;
         }
 
         internal bool GetVpOvn()
         {
-            return Owner.appState.A().VpOvn;
+            return Owner.appState.GetSettings().VpOvn;
         }
 
         internal void SetVpOvn(bool value)
         {
-            Owner.appState.A().VpOvn = value;
+            Owner.appState.GetSettings().VpOvn = value;
         }
 
         internal bool GetVpRth()
         {
-            return Owner.appState.A().VpRth;
+            return Owner.appState.GetSettings().VpRth;
         }
 
         internal void SetVpRth(bool value)
         {
-            Owner.appState.A().VpRth = value;
+            Owner.appState.GetSettings().VpRth = value;
         }
 
         internal void OnBubblesToggled(object sender, RoutedEventArgs e)
         {
-            Owner.bsk.A(!Owner.bsk.D());
-            ToggleButton.Classes.Set(StringTable.V(), Owner.bsk.D());
+            Owner.bsk.SetIsBusy(!Owner.bsk.IsBusy());
+            ToggleButton.Classes.Set(StringTable.V(), Owner.bsk.IsBusy());
         }
 
         internal void OnCvdToggled(object sender, RoutedEventArgs e)
         {
-            Owner.appState.A().ShowCvd = !Owner.appState.A().ShowCvd;
-            Owner.F();
+            Owner.appState.GetSettings().ShowCvd = !Owner.appState.GetSettings().ShowCvd;
+            Owner.ApplyCvdVisibility();
         }
 
         internal void OnCvdCompareChanged(object sender, SelectionChangedEventArgs e)
         {
             // Picking the sentinel entry, or no selection, stores an empty compare value, which
             // turns comparison off. The price comparison below follows the same rule.
-            Owner.appState.A().CvdCompare = Owner.chartCombo.SelectedItem as string is { } selected && selected != StringTable.FV() ? selected : StringTable.E();
+            Owner.appState.GetSettings().CvdCompare = Owner.chartCombo.SelectedItem as string is { } selected && selected != StringTable.FV() ? selected : StringTable.E();
             Owner.RefreshVisuals();
         }
 
         internal void OnPriceCompareChanged(object sender, SelectionChangedEventArgs e)
         {
-            Owner.appState.A().PriceCompare = PriceCompareCombo.SelectedItem as string is { } selected && selected != StringTable.FV() ? selected : StringTable.E();
+            Owner.appState.GetSettings().PriceCompare = PriceCompareCombo.SelectedItem as string is { } selected && selected != StringTable.FV() ? selected : StringTable.E();
             Owner.RefreshVisuals();
         }
 
         internal void OnPriceCompareModeChanged(object sender, SelectionChangedEventArgs e)
         {
             // With no mode selected, a fixed default mode is stored instead of null.
-            Owner.appState.A().PriceCompareMode = PriceCompareModeCombo.SelectedItem as string ?? StringTable.au();
+            Owner.appState.GetSettings().PriceCompareMode = PriceCompareModeCombo.SelectedItem as string ?? StringTable.au();
             Owner.RefreshVisuals();
         }
 
@@ -464,7 +464,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void OnShowSettingsDialog(object sender, RoutedEventArgs e)
         {
-            new SettingsWindow(Owner.appState.A(), Owner.RefreshVisuals).Show(Owner);
+            new SettingsWindow(Owner.appState.GetSettings(), Owner.RefreshVisuals).Show(Owner);
         }
 
         internal async void OnCopyClicked(object sender, RoutedEventArgs e)
@@ -477,8 +477,8 @@ public sealed partial class MainWindow3 : Window
             // The clipboard can be unavailable. The count notice below is still posted even when
             // nothing reached the clipboard.
             if (clipboard != null)
-                await clipboard.SetTextAsync(ClipboardFormatter.A(instrument.A().Sym, items));
-            Owner.appState.a().A(StringTable.Ji(), items.Count + StringTable.aOO());
+                await clipboard.SetTextAsync(ClipboardFormatter.Format(instrument.A().Sym, items));
+            Owner.appState.GetState().A(StringTable.Ji(), items.Count + StringTable.aOO());
         }
 
         internal void OnShowAlertDialog(object sender, RoutedEventArgs e)
@@ -488,14 +488,14 @@ public sealed partial class MainWindow3 : Window
 
         internal void OnResetDefaults(object sender, RoutedEventArgs e)
         {
-            Owner.bsk.I();
-            Owner.chartPanel.B();
-            Owner.pageState.a();
+            Owner.bsk.ResetView();
+            Owner.chartPanel.ResetView();
+            Owner.pageState.ResetView();
         }
 
         internal void RefreshToggleState()
         {
-            Owner.secondaryButton?.Classes.Set(StringTable.V(), Owner.bsk.D());
+            Owner.secondaryButton?.Classes.Set(StringTable.V(), Owner.bsk.IsBusy());
         }
     }
 
@@ -528,7 +528,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void Execute(object sender, RoutedEventArgs e)
         {
-            Owner.Owner.appState.A().FractalLens = Lens;
+            Owner.Owner.appState.GetSettings().FractalLens = Lens;
             foreach (var button in Owner.Owner.overflowButtons)
                 button.Classes.Set(StringTable.V(),
                     button.Tag is string tag && tag == Lens);
@@ -544,13 +544,13 @@ public sealed partial class MainWindow3 : Window
 
         internal void Execute(object sender, RoutedEventArgs e)
         {
-            Owner.Owner.appState.A().FractalClusters = Clusters;
+            Owner.Owner.appState.GetSettings().FractalClusters = Clusters;
             // Only the clicked cluster button stays highlighted, so the buttons work as a
             // single-choice group.
             foreach (var button in Owner.ClusterButtons)
                 button.Classes.Set(StringTable.V(), button == ClusterButton);
             Owner.Owner.RefreshVisuals();
-            try { Owner.Owner.appState.A().Save(); } catch { }
+            try { Owner.Owner.appState.GetSettings().Save(); } catch { }
         }
     }
 
@@ -581,13 +581,13 @@ public sealed partial class MainWindow3 : Window
         {
             // ZoneTools is stored as a comma-separated list. Empty entries are dropped, and the
             // set collapses duplicates, so one click removes every copy of a tool.
-            var tools = Owner.Owner.appState.A().ZoneTools
+            var tools = Owner.Owner.appState.GetSettings().ZoneTools
                 .Split(',', StringSplitOptions.RemoveEmptyEntries)
                 .ToHashSet();
             // Remove returns false when the tool is absent, so the tool is added then. One click
             // toggles membership.
             if (!tools.Remove(ZoneTool)) tools.Add(ZoneTool);
-            Owner.Owner.appState.A().ZoneTools = string.Join(StringTable.cK(), tools);
+            Owner.Owner.appState.GetSettings().ZoneTools = string.Join(StringTable.cK(), tools);
             ZoneMenuItem.IsChecked = tools.Contains(ZoneTool);
             // The zone tools button shows as active while at least one tool is on, not only the
             // one just clicked.
@@ -603,12 +603,12 @@ public sealed partial class MainWindow3 : Window
 
         internal void Execute(object sender, RoutedEventArgs e)
         {
-            Owner.Owner.appState.A().ChartLayout = Layout;
+            Owner.Owner.appState.GetSettings().ChartLayout = Layout;
             // The layout buttons form a single-choice group keyed by their layout string.
             foreach (var (button, layout) in Owner.ChartLayoutButtons)
                 button.Classes.Set(StringTable.V(), layout == Layout);
-            Owner.Owner.e();
-            try { Owner.Owner.appState.A().Save(); } catch { }
+            Owner.Owner.LayoutCharts();
+            try { Owner.Owner.appState.GetSettings().Save(); } catch { }
         }
     }
 
@@ -630,12 +630,12 @@ public sealed partial class MainWindow3 : Window
             // The model and view are both updated so they stay on the same symbol before the view
             // reloads.
             Pane.a = symbol;
-            Pane.I();
+            Pane.ResetView();
             // Persist the chosen symbol so the panel reopens on it.
-            try { Owner.appState.A().Save(); } catch { }
+            try { Owner.appState.GetSettings().Save(); } catch { }
         }
 
-        internal void OnSymbolApplied(object sender, RoutedEventArgs e) => Owner.appState.E(Chart.Symbol);
+        internal void OnSymbolApplied(object sender, RoutedEventArgs e) => Owner.appState.SetSymbol(Chart.Symbol);
     }
 
     private sealed class TimeframeSelector
@@ -651,7 +651,7 @@ public sealed partial class MainWindow3 : Window
             foreach (var (button, timeframe) in Owner.Buttons)
                 button.Classes.Set(StringTable.V(), timeframe == Seconds);
             Owner.Pane.InvalidateVisual();
-            try { Owner.Owner.appState.A().Save(); } catch { }
+            try { Owner.Owner.appState.GetSettings().Save(); } catch { }
         }
     }
 
@@ -672,7 +672,7 @@ public sealed partial class MainWindow3 : Window
         {
             // The theme picks between two button styles. Only the non-themed one sets an explicit
             // size, padding and left alignment.
-            var button = global::Charting.Theme.A() ? new Button { Content = content, Classes = { StringTable.aD() }, HorizontalAlignment = HorizontalAlignment.Center } : new Button
+            var button = global::Charting.Theme.IsModern() ? new Button { Content = content, Classes = { StringTable.aD() }, HorizontalAlignment = HorizontalAlignment.Center } : new Button
             {
                 Content = content,
                 Classes = { StringTable.X() },
@@ -689,15 +689,15 @@ public sealed partial class MainWindow3 : Window
         internal void UpdateToolStates()
         {
             foreach (var (button, tool) in DrawToolButtons)
-                button.Classes.Set(StringTable.V(), Chart.f().a() == tool);
+                button.Classes.Set(StringTable.V(), Chart.f().GetCurrentTool() == tool);
             // The toolbar toggle lights up whenever the active tool is one of the listed draw
             // tools.
-            ToolsToggleButton.Classes.Set(StringTable.V(), DrawTools.Any(entry => entry.Item1 == Chart.f().a()));
+            ToolsToggleButton.Classes.Set(StringTable.V(), DrawTools.Any(entry => entry.Item1 == Chart.f().GetCurrentTool()));
         }
 
         internal bool MatchesActiveTool((Flow.Terminal.Controls.DrawTool, string) x)
         {
-            return x.Item1 == Chart.f().a();
+            return x.Item1 == Chart.f().GetCurrentTool();
         }
 
         internal void OnLevelsToggled(object sender, RoutedEventArgs e)
@@ -723,12 +723,12 @@ public sealed partial class MainWindow3 : Window
 
         internal void OnRebuildClicked(object sender, RoutedEventArgs e)
         {
-            Chart.H();
+            Chart.ResetView();
         }
 
         internal void OnClearClicked(object sender, RoutedEventArgs e)
         {
-            string defaultText = global::Charting.Theme.A() ? StringTable.eQ() : StringTable.Gv();
+            string defaultText = global::Charting.Theme.IsModern() ? StringTable.eQ() : StringTable.Gv();
             // The window compares against LastClickTime, which starts at its default and is reset
             // to DateTime.MinValue after a clear, so the first click after either never clears.
             // Example: a click at 10.0 s arms it and a click at 12.5 s clears, but a click at 13.1
@@ -736,7 +736,7 @@ public sealed partial class MainWindow3 : Window
             if (DateTime.UtcNow - LastClickTime < TimeSpan.FromSeconds(3))
             {
                 // Second click within 3 s — confirmed, proceed with clear
-                Chart.h();
+                Chart.ApplyDefaultTool();
                 ConfirmButton.Content = defaultText;
                 // Resetting to MinValue disarms the confirmation, so a third quick click starts a
                 // new arming cycle instead of clearing twice.
@@ -745,7 +745,7 @@ public sealed partial class MainWindow3 : Window
             }
             // First click — arm confirmation for 3 s
             LastClickTime = DateTime.UtcNow;
-            ConfirmButton.Content = global::Charting.Theme.A() ? StringTable.aCS() : StringTable.aCr();
+            ConfirmButton.Content = global::Charting.Theme.IsModern() ? StringTable.aCS() : StringTable.aCr();
             // This timer is not cancelled by a confirming click. A timer from an earlier arming
             // can still fire and restore the default text while a newer confirmation is armed, so
             // the label can disagree with the armed state.

@@ -68,8 +68,8 @@ public sealed partial class MainWindow3 : Window
         curveControls.Add(curveButtons);
         strip.Children.Add(curveButtons);
 
-        var choices = A(420.0);
-        settings.ButtonPanel = A(A(choices, StringTable.Gy(), null));
+        var choices = CreateSection(420.0);
+        settings.ButtonPanel = AddWrapRow(AddGroup(choices, StringTable.Gy(), null));
         settings.CreateToggleButton(StringTable.GZ(), settings.GetWaveSpaghetti, settings.SetWaveSpaghetti);
         settings.CreateToggleButton(StringTable.Gz(), settings.GetWaveColor, settings.SetWaveColor);
         settings.CreateToggleButton(StringTable.ag(), settings.GetWaveBackground, settings.SetWaveBackground);
@@ -80,7 +80,7 @@ public sealed partial class MainWindow3 : Window
             ColumnDefinitions = new ColumnDefinitions(StringTable.gb()),
             RowDefinitions = new RowDefinitions(StringTable.gC()),
         };
-        A(choices, StringTable.gc(), null).Children.Add(settings.FormGrid);
+        AddGroup(choices, StringTable.gc(), null).Children.Add(settings.FormGrid);
         // RowIndex is reset before the first AddSettingRow call, because rows are placed into
         // FormGrid in call order.
         settings.RowIndex = 0;
@@ -163,12 +163,12 @@ public sealed partial class MainWindow3 : Window
         // densitySelector points at the same ComboBox instance as PresetBox, so changes to either
         // affect the same control.
         densitySelector = settings.PresetBox;
-        A(choices, StringTable.gV(), StringTable.gv()).Children.Add(settings.PresetBox);
+        AddGroup(choices, StringTable.gV(), StringTable.gv()).Children.Add(settings.PresetBox);
 
-        var view = A(StringTable.gW(), choices, StringTable.gw(), null);
+        var view = CreateMenuSection(StringTable.gW(), choices, StringTable.gw(), null);
         optionsControls.Add(view);
         strip.Children.Add(view);
-        strip.Children.Add(t());
+        strip.Children.Add(CreateSeparator());
 
         foreach (var underlying in appState.GetSettings().OptionsUnderlyings)
         {
@@ -229,10 +229,10 @@ public sealed partial class MainWindow3 : Window
         itemView = (PriceChart2)TrackVisual(new PriceChart2(appState));
         curvePanel = (ChartView)TrackVisual(new ChartView(appState));
         var summary = new SummaryView(appState);
-        summary.A(appState.GetSettings().WaveSpaghetti);
-        summary.a(appState.GetSettings().WaveColor);
-        summary.B(appState.GetSettings().WaveBackground);
-        summary.b(appState.GetSettings().WaveStats);
+        summary.SetSpaghetti(appState.GetSettings().WaveSpaghetti);
+        summary.SetPalette(appState.GetSettings().WaveColor);
+        summary.SetWaveBackground(appState.GetSettings().WaveBackground);
+        summary.SetPanelStats(appState.GetSettings().WaveStats);
         summaryView = (SummaryView)TrackVisual(summary);
         content.Children.Add(summaryView);
         content.Children.Add(curvePanel);
@@ -246,7 +246,7 @@ public sealed partial class MainWindow3 : Window
 
         // The options feed reloads on the settings' period from the start; the settings page gives
         // it again on apply.
-        appState.C().A(appState.GetSettings().OptionsRefreshSeconds);
+        appState.GetPnl().A(appState.GetSettings().OptionsRefreshSeconds);
         // These calls run after every panel is built and added, because each one sets visibility
         // or state on summaryView, curvePanel, itemView, detailView and clipboardHelper.
         ApplyUnderlying(appState.GetSettings().LastUnderlying);
@@ -304,7 +304,7 @@ public sealed partial class MainWindow3 : Window
     {
         itemView.Caption = underlying;
         curvePanel.A(underlying);
-        summaryView.A(underlying);
+        summaryView.SetUnderlying(underlying);
         // ApplyUnderlying is also handed to WorkspacePanel as a callback, and it can run when
         // detailView is null. The other panels are dereferenced without a check, so they must
         // exist before the first call.
@@ -318,7 +318,7 @@ public sealed partial class MainWindow3 : Window
         appState.GetSettings().LastUnderlying = underlying;
         foreach (var button in contextButtons)
             button.Classes.Set(StringTable.V(), button.Tag is string text && text == underlying);
-        appState.GetPnl().A(underlying);
+        appState.GetPnl().SetSymbol(underlying);
         RefreshExpiries();
         // The selected key is cleared on every underlying change so that no selection from the
         // previous instrument carries over.
@@ -337,7 +337,7 @@ public sealed partial class MainWindow3 : Window
     /// </summary>
     private void RefreshExpiries()
     {
-        var (selected, windows, error, loadedAt) = appState.C().a(itemView.A());
+        var (selected, windows, error, loadedAt) = appState.GetPnl().a(itemView.A());
         if (languageSelector.IsDropDownOpen) return;
         isCollapsed = true;
         languageSelector.ItemsSource = windows;
@@ -357,7 +357,7 @@ public sealed partial class MainWindow3 : Window
         chartCombo.IsVisible = view == StringTable.ar();
         // F runs between the two visibility groups. The first group's flags are already set for
         // this view when it runs, but the second group's flags are not.
-        F();
+        ApplyCvdVisibility();
         chartPanel.IsVisible = view == StringTable.eT();
         chartToggle.IsVisible = view == StringTable.eT();
         foreach (var button in chartButtons)

@@ -19,7 +19,7 @@ public sealed partial class MainWindow3 : Window
     {
         FractalPresetEditor editor = new FractalPresetEditor();
         editor.Owner = this;
-        editor.Settings = appState.A();
+        editor.Settings = appState.GetSettings();
         editor.Rows = new List<(TextBox, ComboBox, TextBox, TextBox, Control)>();
         editor.Container = new StackPanel { Spacing = 6 };
         // One name for each entry in _tfList, used by the rows added below.
@@ -165,7 +165,7 @@ public sealed partial class MainWindow3 : Window
                 else if (cmd == StringTable.act())
                     ApplyChartView(args2);
                 else if (cmd == StringTable.kz())
-                    appState.E(args2.ToUpperInvariant());
+                    appState.SetSymbol(args2.ToUpperInvariant());
                 else if (cmd == StringTable.ez())
                     candleSetting.A(args2);
                 else if (cmd == StringTable.acU())
@@ -179,23 +179,23 @@ public sealed partial class MainWindow3 : Window
                 else if (cmd == StringTable.X())
                     SetTimeframe(int.Parse(args2));
                 else if (cmd == StringTable.acT())
-                    appState.A().ShowTpo = args2 == StringTable.acV();
+                    appState.GetSettings().ShowTpo = args2 == StringTable.acV();
                 else if (cmd == StringTable.aE())
                 {
-                    appState.n();
-                    appState.B(1);
+                    appState.EnsureAccount();
+                    appState.SubmitMarketOrder(1);
                 }
                 else if (cmd == StringTable.ae())
                 {
-                    appState.n();
-                    appState.B(-1);
+                    appState.EnsureAccount();
+                    appState.SubmitMarketOrder(-1);
                 }
                 else if (cmd == StringTable.acS())
-                    appState.P();
+                    appState.FlattenPosition();
             }
             catch (Exception ex)
             {
-                appState.a().A(StringTable.Nq(), StringTable.acv() + l + StringTable.mL() + ex.Message);
+                appState.GetState().A(StringTable.Nq(), StringTable.acv() + l + StringTable.mL() + ex.Message);
             }
 
             RefreshVisuals();
@@ -211,7 +211,7 @@ public sealed partial class MainWindow3 : Window
         // The marks are written next to the output with the extension swapped, and only after the
         // encoder has exited.
         File.WriteAllLines(Path.ChangeExtension(outputPath, StringTable.acW()), metaLines);
-        appState.A(true);
+        appState.SetStopping(true);
         // The process exits here, so Close() on the next line is never reached.
         Environment.Exit(0);
         Close();
@@ -220,24 +220,24 @@ public sealed partial class MainWindow3 : Window
     private async Task PlaceDemoOrdersAsync()
     {
         await Task.Delay(2500);
-        appState.n();
-        appState.B(1);
+        appState.EnsureAccount();
+        appState.SubmitMarketOrder(1);
         await Task.Delay(400);
         var instrument = appState.ResolveInstrument(appState.GetSelectedSymbol());
         if (instrument == null) return;
         double price;
         // Reads the price under the lock that is taken on appState.a().A.
-        lock (appState.a().SyncRoot)
+        lock (appState.GetState().SyncRoot)
         {
             price = instrument.b();
         }
         double tick = instrument.A().TickSize;
         // Places one buy 12 ticks below the price, one sell 20 ticks below and one sell 16 ticks
         // above. With a 0.25 tick and a price of 100, these are 97, 95 and 104.
-        appState.a(1, price - 12.0 * tick);
-        appState.a(-1, price - 20.0 * tick);
-        appState.a(-1, price + 16.0 * tick);
+        appState.SubmitMarketableOrder(1, price - 12.0 * tick);
+        appState.SubmitMarketableOrder(-1, price - 20.0 * tick);
+        appState.SubmitMarketableOrder(-1, price + 16.0 * tick);
         await Task.Delay(2500);
-        appState.P();
+        appState.FlattenPosition();
     }
 }

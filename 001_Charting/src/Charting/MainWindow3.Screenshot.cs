@@ -38,9 +38,9 @@ namespace Charting
             // window.
             if (mode == StringTable.acx()) window = this.appState.Reports != null ? new MainWindow(this.appState, this.bsk) : null;
             else if (mode == StringTable.wV()) window = this.appState.Reports != null ? new ScriptEditorWindow(this.appState.Reports) : null;
-            else if (mode == StringTable.acY()) window = new SettingsWindow(this.appState.A(), this.RefreshVisuals);
+            else if (mode == StringTable.acY()) window = new SettingsWindow(this.appState.GetSettings(), this.RefreshVisuals);
             else if (mode == StringTable.acZ()) window = new MainWindow4(this.appState);
-            else if (mode == StringTable.acz()) window = new SymbolPickerWindow(this.BuildMenuEntries(), static _ => { }, this.appState.A().Watchlist);
+            else if (mode == StringTable.acz()) window = new SymbolPickerWindow(this.BuildMenuEntries(), static _ => { }, this.appState.GetSettings().Watchlist);
             else if (mode == StringTable.acy()) window = new JournalNotesWindow();
             else if (mode == StringTable.acX()) window = new OnboardingWindow(this.appState, static () => { });
             else window = null;
@@ -91,9 +91,9 @@ namespace Charting
                     }
                     // Both collections are read while holding this lock. Entries from d() come
                     // first, then the values of C(), one jV() line each.
-                    lock (this.appState.a().SyncRoot)
+                    lock (this.appState.GetState().SyncRoot)
                         File.WriteAllLines(Path.ChangeExtension(outputPath, StringTable.aDa()),
-                            this.appState.a().d().Select(static x => x.jV()).Concat(this.appState.a().C().Values.Select(static update => update.jV())));
+                            this.appState.GetState().d().Select(static x => x.jV()).Concat(this.appState.GetState().C().Values.Select(static update => update.jV())));
                     this.Close();
                 }
                 finally { bitmap.Dispose(); }

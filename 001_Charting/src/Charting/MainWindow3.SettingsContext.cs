@@ -51,33 +51,33 @@ public sealed partial class MainWindow3 : Window
             // The selection is cleared after the account list changes, so a stale index is not
             // used.
             Owner.selectedIndex = -1;
-            Owner.appState.a().A(StringTable.Ji(), StringTable.aCX() + account.Name + StringTable.aCx());
+            Owner.appState.GetState().A(StringTable.Ji(), StringTable.aCX() + account.Name + StringTable.aCx());
         }
 
         internal void ResetPaperAccount(object sender, RoutedEventArgs e)
         {
             // Reset and delete both check first and show a message instead of acting when the
             // check fails. The same key from k() is passed to the check and to the action.
-            if (!Owner.appState.J().a(Owner.appState.k()))
+            if (!Owner.appState.GetTradeJournal().a(Owner.appState.GetAccountId()))
             {
-                Owner.appState.a().A(StringTable.Nq(), StringTable.aCY());
+                Owner.appState.GetState().A(StringTable.Nq(), StringTable.aCY());
                 return;
             }
-            Owner.appState.J().B(Owner.appState.k());
-            Owner.appState.a().A(StringTable.Ji(), StringTable.aCy());
+            Owner.appState.GetTradeJournal().B(Owner.appState.GetAccountId());
+            Owner.appState.GetState().A(StringTable.Ji(), StringTable.aCy());
         }
 
         internal void DeletePaperAccount(object sender, RoutedEventArgs e)
         {
-            if (!Owner.appState.J().a(Owner.appState.k()))
+            if (!Owner.appState.GetTradeJournal().a(Owner.appState.GetAccountId()))
             {
-                Owner.appState.a().A(StringTable.Nq(), StringTable.aCY());
+                Owner.appState.GetState().A(StringTable.Nq(), StringTable.aCY());
                 return;
             }
             // The selection is cleared after deletion, as in StartPaperAccount.
-            Owner.appState.b(Owner.appState.k());
+            Owner.appState.b(Owner.appState.GetAccountId());
             Owner.selectedIndex = -1;
-            Owner.appState.a().A(StringTable.Ji(), StringTable.aCZ());
+            Owner.appState.GetState().A(StringTable.Ji(), StringTable.aCZ());
         }
     }
 

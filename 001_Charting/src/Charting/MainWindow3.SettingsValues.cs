@@ -109,39 +109,39 @@ public sealed partial class MainWindow3
         /// equals the empty table string. In each case nothing is written.
         /// </summary>
         internal void SetPeakEod(string value) {
-            if (value.Trim().Length > 0 && Owner.appState.k() != StringTable.E() && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed))
+            if (value.Trim().Length > 0 && Owner.appState.GetAccountId() != StringTable.E() && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed))
             {
                 double peakBal;
                 // The account map is read under its lock because the feed may update balances on
                 // another thread. The account's live balance seeds a new state; when the account
                 // is absent, the plan's start balance is used instead.
-                lock (Owner.appState.a().SyncRoot)
+                lock (Owner.appState.GetState().SyncRoot)
                 {
-                    peakBal = Owner.appState.a().B().TryGetValue(Owner.appState.k(), out var account) ? account.Balance : AccountPlan.StartBalance;
+                    peakBal = Owner.appState.GetState().B().TryGetValue(Owner.appState.GetAccountId(), out var account) ? account.Balance : AccountPlan.StartBalance;
                 }
-                PropAccountState state = Owner.appState.H().StateFor(Owner.appState.k(), AccountPlan, peakBal);
+                PropAccountState state = Owner.appState.GetPropRules().StateFor(Owner.appState.GetAccountId(), AccountPlan, peakBal);
                 // Marking the state Confirmed records that the peak was set by hand. The call that
                 // follows then persists or propagates the change.
                 state.PeakEod = parsed;
                 state.Confirmed = true;
-                Owner.appState.I();
+                Owner.appState.SaveState();
             }
         }
         internal void SetSessionStartBalance(string? value) {
             // This follows the same guard and seeding rules as SetPeakEod, but it writes the
             // session start balance instead. The null-conditional makes a null value compare as
             // false, so it is skipped.
-            if (value?.Trim().Length > 0 && Owner.appState.k() != StringTable.E() && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed))
+            if (value?.Trim().Length > 0 && Owner.appState.GetAccountId() != StringTable.E() && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed))
             {
                 double balance;
-                lock (Owner.appState.a().SyncRoot)
+                lock (Owner.appState.GetState().SyncRoot)
                 {
-                    balance = Owner.appState.a().B().TryGetValue(Owner.appState.k(), out var account) ? account.Balance : AccountPlan.StartBalance;
+                    balance = Owner.appState.GetState().B().TryGetValue(Owner.appState.GetAccountId(), out var account) ? account.Balance : AccountPlan.StartBalance;
                 }
-                PropAccountState state = Owner.appState.H().StateFor(Owner.appState.k(), AccountPlan, balance);
+                PropAccountState state = Owner.appState.GetPropRules().StateFor(Owner.appState.GetAccountId(), AccountPlan, balance);
                 state.SessionStartBalance = parsed;
                 state.Confirmed = true;
-                Owner.appState.I();
+                Owner.appState.SaveState();
             }
         }
         internal string? GetFractalHistoryDays() {
@@ -275,7 +275,7 @@ public sealed partial class MainWindow3
             }
             try
             {
-                global::Charting.Theme.a(Settings.Colors);
+                global::Charting.Theme.Apply(Settings.Colors);
             }
             catch (Exception ex)
             {
@@ -286,22 +286,22 @@ public sealed partial class MainWindow3
             // new values. A throw from Save escapes this async void handler and skips every step
             // below.
             Settings.Save();
-            Owner.appState.B().A(Settings.DepthLevels);
-            Owner.appState.B().a(Settings.HistoryMinutes);
-            Owner.appState.B().B(Settings.BarDays);
-            Owner.appState.B().b(Settings.DailyBars);
-            Owner.appState.B().C(Settings.LevelHours);
-            Owner.appState.B().a(Settings.DataConnection);
-            Owner.appState.B().c(Settings.FractalHistoryDays);
-            Owner.appState.b().A(Settings.GexLevelsLicenseKey);
-            Owner.appState.C().A(Settings.OptionsRefreshSeconds);
-            Owner.appState.C().a();
-            Owner.appState.e().A(Settings.OptionsRefreshSeconds);
-            Owner.appState.e().B();
+            Owner.appState.GetOrders().A(Settings.DepthLevels);
+            Owner.appState.GetOrders().a(Settings.HistoryMinutes);
+            Owner.appState.GetOrders().B(Settings.BarDays);
+            Owner.appState.GetOrders().b(Settings.DailyBars);
+            Owner.appState.GetOrders().C(Settings.LevelHours);
+            Owner.appState.GetOrders().a(Settings.DataConnection);
+            Owner.appState.GetOrders().c(Settings.FractalHistoryDays);
+            Owner.appState.b().SetLicenseKey(Settings.GexLevelsLicenseKey);
+            Owner.appState.GetPnl().A(Settings.OptionsRefreshSeconds);
+            Owner.appState.GetPnl().ReloadNow();
+            Owner.appState.GetEventLog().A(Settings.OptionsRefreshSeconds);
+            Owner.appState.GetEventLog().B();
             // This is awaited before the refresh and the status text, so the timestamp shown only
             // appears once this step has finished.
-            await Owner.appState.M();
-            Owner.appState.E(Owner.appState.K());
+            await Owner.appState.StartAsync();
+            Owner.appState.SetSymbol(Owner.appState.GetSelectedSymbol());
             // The status line records the local time of the last apply, formatted with a fixed
             // pattern from the string table.
             ErrorText.Text = StringTable.aOy() + DateTime.Now.ToString(StringTable.JT()) + StringTable.aOZ();

@@ -179,8 +179,6 @@ public sealed partial class MainWindow3 : Window
     /// <summary>The body of a drop-down section of the given width.</summary>
     private static StackPanel CreateSection(double width) => new() { Width = width, Spacing = 10, Margin = new Thickness(4) };
 
-    private static StackPanel A(double width) => CreateSection(width);
-
     /// <summary>A titled group inside a section; the tip, when given, goes on the title.</summary>
     private static StackPanel AddGroup(StackPanel section, string title, string tip)
     {
@@ -193,8 +191,6 @@ public sealed partial class MainWindow3 : Window
         return group;
     }
 
-    private static StackPanel A(StackPanel section, string title, string tip) => AddGroup(section, title, tip);
-
     /// <summary>A wrapping row of buttons at the end of a group.</summary>
     private static WrapPanel AddWrapRow(StackPanel group)
     {
@@ -202,8 +198,6 @@ public sealed partial class MainWindow3 : Window
         group.Children.Add(row);
         return row;
     }
-
-    private static WrapPanel A(StackPanel group) => AddWrapRow(group);
 
     /// <summary>
     /// A toolbar button that opens the section in a flyout. When isActive is given, the button is
@@ -220,10 +214,6 @@ public sealed partial class MainWindow3 : Window
         return button;
     }
 
-    private static Control A(string title, StackPanel section, string tip, Func<bool> isActive) => CreateMenuSection(title, section, tip, isActive);
-
-    private static Control t() => CreateSeparator();
-
     private void PlaceInGrid(Control control, int row, int column)
     {
         Grid.SetRow(control, row);
@@ -236,10 +226,6 @@ public sealed partial class MainWindow3 : Window
         Background = global::Charting.Theme.Line,
         ResizeDirection = vertical ? GridResizeDirection.Columns : GridResizeDirection.Rows,
     };
-
-    private void F() => ApplyCvdVisibility();
-
-    private void e() => LayoutCharts();
 
     private void RefreshChartToggles()
     {
@@ -448,5 +434,4 @@ internal static class ZoneToolCatalog
 public sealed partial class IndicatorCache : IAiChat
 {
     public void C() => Initialize();
-    public bool a() => IsInitialized();
 }

@@ -26,7 +26,7 @@ public sealed partial class MainWindow3 : Window
 		internal void OnClick(object sender, RoutedEventArgs e)
 		{
 			// Clicking the active tool again switches to None; clicking any other tool selects it.
-			Host.Chart.A(Host.Chart.f().GetCurrentTool() == Tool ? DrawTool.None : Tool);
+			Host.Chart.BeginDrawing(Host.Chart.f().GetCurrentTool() == Tool ? DrawTool.None : Tool);
 		}
 	}
 
@@ -37,7 +37,7 @@ public sealed partial class MainWindow3 : Window
 
 		internal void OnClick(object sender, RoutedEventArgs e)
 		{
-			Host.Chart.A(Tool);
+			Host.Chart.BeginDrawing(Tool);
 		}
 	}
 
@@ -107,61 +107,61 @@ public sealed partial class MainWindow3 : Window
 
 		internal bool GetWaveSpaghetti()
 		{
-			return Owner.appState.A().WaveSpaghetti;
+			return Owner.appState.GetSettings().WaveSpaghetti;
 		}
 
 		internal void SetWaveSpaghetti(bool value)
 		{
-			Owner.appState.A().WaveSpaghetti = value;
-			Owner.summaryView.A(value);
+			Owner.appState.GetSettings().WaveSpaghetti = value;
+			Owner.summaryView.SetSpaghetti(value);
 		}
 
 		internal bool GetWaveColor()
 		{
-			return Owner.appState.A().WaveColor;
+			return Owner.appState.GetSettings().WaveColor;
 		}
 
 		internal void SetWaveColor(bool value)
 		{
-			Owner.appState.A().WaveColor = value;
-			Owner.summaryView.a(value);
+			Owner.appState.GetSettings().WaveColor = value;
+			Owner.summaryView.SetPalette(value);
 		}
 
 		internal bool GetWaveBackground()
 		{
-			return Owner.appState.A().WaveBackground;
+			return Owner.appState.GetSettings().WaveBackground;
 		}
 
 		internal void SetWaveBackground(bool value)
 		{
-			Owner.appState.A().WaveBackground = value;
-			Owner.summaryView.B(value);
+			Owner.appState.GetSettings().WaveBackground = value;
+			Owner.summaryView.SetWaveBackground(value);
 		}
 
 		internal bool GetWaveStats()
 		{
-			return Owner.appState.A().WaveStats;
+			return Owner.appState.GetSettings().WaveStats;
 		}
 
 		internal void SetWaveStats(bool value)
 		{
-			Owner.appState.A().WaveStats = value;
-			Owner.summaryView.b(value);
+			Owner.appState.GetSettings().WaveStats = value;
+			Owner.summaryView.SetPanelStats(value);
 		}
 
 		internal bool GetWaveStatic()
 		{
-			return Owner.appState.A().WaveStatic;
+			return Owner.appState.GetSettings().WaveStatic;
 		}
 
 		internal void SetWaveStatic(bool value)
 		{
-			Owner.appState.A().WaveStatic = value;
+			Owner.appState.GetSettings().WaveStatic = value;
 			// Save failures are swallowed: the in-memory value stays changed even if it could not
 			// be persisted, and no error is shown.
 			try
 			{
-				Owner.appState.A().Save();
+				Owner.appState.GetSettings().Save();
 			}
 			catch
 			{
@@ -195,10 +195,10 @@ public sealed partial class MainWindow3 : Window
 		{
 			// A SelectedIndex of -1 (nothing selected) is clamped to 0, so the first option is
 			// stored instead of throwing on a negative index.
-			Owner.appState.A().WaveShape = WaveShapeOptions[Math.Max(0, WaveShapeBox.SelectedIndex)];
+			Owner.appState.GetSettings().WaveShape = WaveShapeOptions[Math.Max(0, WaveShapeBox.SelectedIndex)];
 			try
 			{
-				Owner.appState.A().Save();
+				Owner.appState.GetSettings().Save();
 			}
 			catch
 			{
@@ -208,10 +208,10 @@ public sealed partial class MainWindow3 : Window
 
 		internal void OnWaveForwardChanged(object sender, SelectionChangedEventArgs e)
 		{
-			Owner.appState.A().WaveForward = WaveForwardValues[Math.Max(0, WaveForwardBox.SelectedIndex)];
+			Owner.appState.GetSettings().WaveForward = WaveForwardValues[Math.Max(0, WaveForwardBox.SelectedIndex)];
 			try
 			{
-				Owner.appState.A().Save();
+				Owner.appState.GetSettings().Save();
 			}
 			catch
 			{
@@ -221,10 +221,10 @@ public sealed partial class MainWindow3 : Window
 
 		internal void OnWaveMatchChanged(object sender, SelectionChangedEventArgs e)
 		{
-			Owner.appState.A().WaveMatch = WaveMatchOptions[Math.Max(0, WaveMatchBox.SelectedIndex)];
+			Owner.appState.GetSettings().WaveMatch = WaveMatchOptions[Math.Max(0, WaveMatchBox.SelectedIndex)];
 			try
 			{
-				Owner.appState.A().Save();
+				Owner.appState.GetSettings().Save();
 			}
 			catch
 			{
@@ -234,10 +234,10 @@ public sealed partial class MainWindow3 : Window
 
 		internal void OnWaveSessionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			Owner.appState.A().WaveSession = WaveSessionOptions[Math.Max(0, WaveSessionBox.SelectedIndex)];
+			Owner.appState.GetSettings().WaveSession = WaveSessionOptions[Math.Max(0, WaveSessionBox.SelectedIndex)];
 			try
 			{
-				Owner.appState.A().Save();
+				Owner.appState.GetSettings().Save();
 			}
 			catch
 			{
@@ -247,10 +247,10 @@ public sealed partial class MainWindow3 : Window
 
 		internal void OnMonsterDaysChanged(object sender, SelectionChangedEventArgs e)
 		{
-			Owner.appState.A().MonsterDays = MonsterDayValues[Math.Max(0, MonsterDaysBox.SelectedIndex)];
+			Owner.appState.GetSettings().MonsterDays = MonsterDayValues[Math.Max(0, MonsterDaysBox.SelectedIndex)];
 			try
 			{
-				Owner.appState.A().Save();
+				Owner.appState.GetSettings().Save();
 			}
 			catch
 			{
@@ -263,14 +263,14 @@ public sealed partial class MainWindow3 : Window
 			int index = Math.Max(0, WallModeBox.SelectedIndex);
 			// Index 0 selects the first wall mode; every later index selects the second mode and
 			// also picks a reach, so WallReachValues[index - 1] lines up with box item index.
-			Owner.appState.A().WallMode = index == 0 ? StringTable.BE() : StringTable.aCs();
+			Owner.appState.GetSettings().WallMode = index == 0 ? StringTable.BE() : StringTable.aCs();
 			if (index > 0)
 			{
-				Owner.appState.A().WallReach = WallReachValues[index - 1];
+				Owner.appState.GetSettings().WallReach = WallReachValues[index - 1];
 			}
 			try
 			{
-				Owner.appState.A().Save();
+				Owner.appState.GetSettings().Save();
 			}
 			catch
 			{
@@ -286,31 +286,31 @@ public sealed partial class MainWindow3 : Window
 			{
 				return;
 			}
-			FractalPresetDef preset = Owner.appState.A().FractalPresets.FirstOrDefault(MatchesSelectedPreset);
+			FractalPresetDef preset = Owner.appState.GetSettings().FractalPresets.FirstOrDefault(MatchesSelectedPreset);
 			if (preset == null)
 			{
 				// No preset name matches the selection, so wave settings fall back to fixed
 				// defaults of one-day aggregation (86400 s) over 200 days; FractalWave is left as
 				// it was.
-				Owner.appState.A().WavePreset = StringTable.E();
-				Owner.appState.A().WaveAggSec = 86400;
-				Owner.appState.A().WaveDays = 200;
+				Owner.appState.GetSettings().WavePreset = StringTable.E();
+				Owner.appState.GetSettings().WaveAggSec = 86400;
+				Owner.appState.GetSettings().WaveDays = 200;
 			}
 			else
 			{
-				Owner.appState.A().WavePreset = preset.Name;
+				Owner.appState.GetSettings().WavePreset = preset.Name;
 				// Buckets the preset timeframe into one of three aggregation sizes: a TfSec of
 				// 1800 gives 900, 7200 gives 3600, and anything under 900 (including 0 or
 				// negative) gives 300.
-				Owner.appState.A().WaveAggSec = preset.TfSec >= 3600 ? 3600 : preset.TfSec >= 900 ? 900 : 300;
+				Owner.appState.GetSettings().WaveAggSec = preset.TfSec >= 3600 ? 3600 : preset.TfSec >= 900 ? 900 : 300;
 				// Days and Wave are clamped to at least 1, so a preset with 0 or a negative count
 				// still yields a usable range.
-				Owner.appState.A().WaveDays = Math.Max(1, preset.Days);
-				Owner.appState.A().FractalWave = Math.Max(1, preset.Wave);
+				Owner.appState.GetSettings().WaveDays = Math.Max(1, preset.Days);
+				Owner.appState.GetSettings().FractalWave = Math.Max(1, preset.Wave);
 			}
 			try
 			{
-				Owner.appState.A().Save();
+				Owner.appState.GetSettings().Save();
 			}
 			catch
 			{
@@ -333,20 +333,20 @@ public sealed partial class MainWindow3 : Window
 			{
 				return;
 			}
-			Owner.appState.C().A(Owner.itemView.A(), selected);
+			Owner.appState.GetPnl().A(Owner.itemView.A(), selected);
 		}
 
 		internal void OnRefreshAccountClick(object sender, RoutedEventArgs e)
 		{
-			Owner.appState.C().a();
+			Owner.appState.GetPnl().ReloadNow();
 		}
 
 		internal void OnResetAllClick(object sender, RoutedEventArgs e)
 		{
-			Owner.itemView.a();
+			Owner.itemView.ResetView();
 			Owner.curvePanel.B();
 			Owner.summaryView.c();
-			Owner.detailView.B();
+			Owner.detailView.Reset();
 		}
 	}
 
@@ -415,19 +415,19 @@ public sealed partial class MainWindow3 : Window
 
 		internal void OnDecrementClick(object sender, RoutedEventArgs e)
 		{
-			Owner.SetPeriod(Owner.appState.crq() - 1);
+			Owner.SetPeriod(Owner.appState.GetQuantityLots() - 1);
 		}
 
 		internal void OnIncrementClick(object sender, RoutedEventArgs e)
 		{
-			Owner.SetPeriod(Owner.appState.crq() + 1);
+			Owner.SetPeriod(Owner.appState.GetQuantityLots() + 1);
 		}
 
 		internal void OnSetTickClick(object sender, RoutedEventArgs e)
 		{
 			// Unparseable text falls back to the current value, so SetPeriod gets called with an
 			// unchanged number rather than rejecting the input.
-			Owner.SetPeriod(int.TryParse(Owner.periodTextBox.Text, out int value) ? value : Owner.appState.crq());
+			Owner.SetPeriod(int.TryParse(Owner.periodTextBox.Text, out int value) ? value : Owner.appState.GetQuantityLots());
 		}
 
 		internal async void OnStepDownClick(object sender, RoutedEventArgs e)
@@ -436,7 +436,7 @@ public sealed partial class MainWindow3 : Window
 			// exceptions here are not observed by the caller.
 			if (await Owner.TryApplyAsync(-1))
 			{
-				Owner.appState.B(-1);
+				Owner.appState.SubmitMarketOrder(-1);
 			}
 		}
 
@@ -444,24 +444,24 @@ public sealed partial class MainWindow3 : Window
 		{
 			if (await Owner.TryApplyAsync(1))
 			{
-				Owner.appState.B(1);
+				Owner.appState.SubmitMarketOrder(1);
 			}
 		}
 
 		internal void OnPrimaryClick(object sender, RoutedEventArgs e)
 		{
-			Owner.appState.P();
+			Owner.appState.FlattenPosition();
 		}
 
 		internal void OnSecondaryClick(object sender, RoutedEventArgs e)
 		{
-			Owner.appState.p();
+			Owner.appState.CancelSymbolOrders();
 		}
 
 		internal void OnBracketToggleClick(object sender, RoutedEventArgs e)
 		{
-			Owner.appState.A().BracketEnabled = !Owner.appState.A().BracketEnabled;
-			BracketToggle.Classes.Set(StringTable.V(), Owner.appState.A().BracketEnabled);
+			Owner.appState.GetSettings().BracketEnabled = !Owner.appState.GetSettings().BracketEnabled;
+			BracketToggle.Classes.Set(StringTable.V(), Owner.appState.GetSettings().BracketEnabled);
 		}
 
 		internal void OnBracketStopCommit(object sender, RoutedEventArgs e)
@@ -470,24 +470,24 @@ public sealed partial class MainWindow3 : Window
 			// stored value, so invalid text is reverted on commit.
 			if (int.TryParse(BracketStopBox.Text, out int ticks) && ticks >= 0)
 			{
-				Owner.appState.A().BracketStopTicks = ticks;
+				Owner.appState.GetSettings().BracketStopTicks = ticks;
 			}
-			BracketStopBox.Text = Owner.appState.A().BracketStopTicks.ToString();
+			BracketStopBox.Text = Owner.appState.GetSettings().BracketStopTicks.ToString();
 		}
 
 		internal void OnBracketTargetCommit(object sender, RoutedEventArgs e)
 		{
 			if (int.TryParse(BracketTargetBox.Text, out int ticks) && ticks >= 0)
 			{
-				Owner.appState.A().BracketTargetTicks = ticks;
+				Owner.appState.GetSettings().BracketTargetTicks = ticks;
 			}
-			BracketTargetBox.Text = Owner.appState.A().BracketTargetTicks.ToString();
+			BracketTargetBox.Text = Owner.appState.GetSettings().BracketTargetTicks.ToString();
 		}
 
 		internal void OnRiskSizingToggleClick(object sender, RoutedEventArgs e)
 		{
-			Owner.appState.A().RiskSizing = !Owner.appState.A().RiskSizing;
-			RiskToggle.Classes.Set(StringTable.V(), Owner.appState.A().RiskSizing);
+			Owner.appState.GetSettings().RiskSizing = !Owner.appState.GetSettings().RiskSizing;
+			RiskToggle.Classes.Set(StringTable.V(), Owner.appState.GetSettings().RiskSizing);
 			Owner.UpdateRiskLabel();
 		}
 
@@ -497,9 +497,9 @@ public sealed partial class MainWindow3 : Window
 			// user's locale; zero and negatives are rejected and the text reset.
 			if (double.TryParse(RiskUsdBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double amount) && amount > 0)
 			{
-				Owner.appState.A().RiskUsd = amount;
+				Owner.appState.GetSettings().RiskUsd = amount;
 			}
-			RiskUsdBox.Text = Owner.appState.A().RiskUsd.ToString(StringTable.cL(), CultureInfo.InvariantCulture);
+			RiskUsdBox.Text = Owner.appState.GetSettings().RiskUsd.ToString(StringTable.cL(), CultureInfo.InvariantCulture);
 			Owner.UpdateRiskLabel();
 		}
 
@@ -512,26 +512,26 @@ public sealed partial class MainWindow3 : Window
 		{
 			// Concatenates the break-even and trailing tick settings into one tooltip; rebuilt
 			// whenever either toggle changes.
-			string tip = StringTable.aCT() + Owner.appState.A().BeOffsetTicks
-				+ StringTable.aCt() + Owner.appState.A().BeTriggerTicks
-				+ StringTable.aCU() + Owner.appState.A().TrailDistanceTicks
-				+ StringTable.aCu() + Owner.appState.A().TrailTriggerTicks
-				+ StringTable.aCV() + Owner.appState.A().TrailStepTicks
+			string tip = StringTable.aCT() + Owner.appState.GetSettings().BeOffsetTicks
+				+ StringTable.aCt() + Owner.appState.GetSettings().BeTriggerTicks
+				+ StringTable.aCU() + Owner.appState.GetSettings().TrailDistanceTicks
+				+ StringTable.aCu() + Owner.appState.GetSettings().TrailTriggerTicks
+				+ StringTable.aCV() + Owner.appState.GetSettings().TrailStepTicks
 				+ StringTable.aCv();
 			ToolTip.SetTip(TooltipPanel, tip);
 		}
 
 		internal void OnBeToggleClick(object sender, RoutedEventArgs e)
 		{
-			Owner.appState.A().BeEnabled = !Owner.appState.A().BeEnabled;
-			BeToggle.Classes.Set(StringTable.V(), Owner.appState.A().BeEnabled);
+			Owner.appState.GetSettings().BeEnabled = !Owner.appState.GetSettings().BeEnabled;
+			BeToggle.Classes.Set(StringTable.V(), Owner.appState.GetSettings().BeEnabled);
 			UpdateTooltip();
 		}
 
 		internal void OnTrailToggleClick(object sender, RoutedEventArgs e)
 		{
-			Owner.appState.A().TrailEnabled = !Owner.appState.A().TrailEnabled;
-			TrailToggle.Classes.Set(StringTable.V(), Owner.appState.A().TrailEnabled);
+			Owner.appState.GetSettings().TrailEnabled = !Owner.appState.GetSettings().TrailEnabled;
+			TrailToggle.Classes.Set(StringTable.V(), Owner.appState.GetSettings().TrailEnabled);
 			UpdateTooltip();
 		}
 
@@ -564,7 +564,7 @@ public sealed partial class MainWindow3 : Window
 			// The "all" entry always comes first, followed by each distinct, non-default account
 			// found in the journal.
 			List<string> items = new List<string> { StringTable.aCW() };
-			items.AddRange(Owner.appState.F().a()
+			items.AddRange(Owner.appState.GetJournal().a()
 				.Select(DelegateCache.Instance.GetJournalAccount)
 				.Where(DelegateCache.Instance.IsNotDefault)
 				.Distinct());
@@ -594,7 +594,7 @@ public sealed partial class MainWindow3 : Window
 			// With nothing in range, reports a message and skips the file picker entirely.
 			if (entries.Count == 0)
 			{
-				Owner.appState.a().A(StringTable.Nq(), StringTable.aOo());
+				Owner.appState.GetState().A(StringTable.Nq(), StringTable.aOo());
 				return;
 			}
 			string account = Chart.Account;
@@ -603,9 +603,9 @@ public sealed partial class MainWindow3 : Window
 			// Locks the account dictionary while reading it, since it may be updated from
 			// elsewhere; the looked-up name and balance replace the defaults only for a specific
 			// account found there.
-			lock (Owner.appState.a().B())
+			lock (Owner.appState.GetState().B())
 			{
-				if (account != StringTable.E() && Owner.appState.a().B().TryGetValue(account, out AccountUpdate update))
+				if (account != StringTable.E() && Owner.appState.GetState().B().TryGetValue(account, out AccountUpdate update))
 				{
 					accountName = update.Name;
 					balance = update.Balance;
@@ -635,15 +635,15 @@ public sealed partial class MainWindow3 : Window
 			}
 			try
 			{
-				ReportWriter.RenderReport(path, entries, Owner.appState.A().TraderName, accountName, fromTime, toTime, balance);
-				Owner.appState.a().A(StringTable.Ji(), StringTable.aOS() + path);
+				ReportWriter.RenderReport(path, entries, Owner.appState.GetSettings().TraderName, accountName, fromTime, toTime, balance);
+				Owner.appState.GetState().A(StringTable.Ji(), StringTable.aOS() + path);
 				// Opens the written report with the shell's default handler; a failure here is
 				// reported through the same error message as a failed write.
 				Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
 			}
 			catch (Exception ex)
 			{
-				Owner.appState.a().A(StringTable.Nq(), StringTable.aOs() + ex.Message);
+				Owner.appState.GetState().A(StringTable.Nq(), StringTable.aOs() + ex.Message);
 			}
 		}
 
@@ -652,7 +652,7 @@ public sealed partial class MainWindow3 : Window
 			try
 			{
 				// Opens the journal folder through the shell; any failure is silently ignored.
-				Process.Start(new ProcessStartInfo(Owner.appState.F().A()) { UseShellExecute = true });
+				Process.Start(new ProcessStartInfo(Owner.appState.GetJournal().A()) { UseShellExecute = true });
 			}
 			catch
 			{

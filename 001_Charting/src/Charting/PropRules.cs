@@ -116,7 +116,6 @@ public sealed class RiskMonitor
 
     /// <summary>Equity level at which the account fails.</summary>
     public double DrawdownFloor() => DrawdownFloorLocked() ? _plan.TrailStopsAt : High - _plan.Drawdown;
-    public double D() => DrawdownFloor();
 
     /// <summary>The drawdown now allowed from the high-water mark (less than the plan's once the floor is locked).</summary>
     public double DrawdownLimit() => High - DrawdownFloor();
@@ -124,7 +123,6 @@ public sealed class RiskMonitor
 
     /// <summary>How far equity may still fall before the floor.</summary>
     public double GetDrawdownRoom() => Equity - DrawdownFloor();
-    public double e() => GetDrawdownRoom();
 
     public double BalanceDrawdownFromHigh() => Math.Max(0, High - Equity);
     public double TotalDrawdownCap() => _plan.Drawdown;
@@ -133,20 +131,16 @@ public sealed class RiskMonitor
 
     /// <summary>Progress toward the profit target, 1 at the target.</summary>
     public double PnlTowardTarget() => _plan.ProfitTarget > 0 ? (Equity - _plan.StartBalance) / _plan.ProfitTarget : 0;
-    public double d() => PnlTowardTarget();
 
     /// <summary>Today's result: equity against the session's starting balance.</summary>
     public double PnlCurrentDay() => Equity - _s.SessionStartBalance;
-    public double E() => PnlCurrentDay();
 
     /// <summary>What may still be lost today; infinite without a daily limit.</summary>
     public double RemainingDaily() => _plan.DailyLossLimit > 0 ? _plan.DailyLossLimit + PnlCurrentDay() : double.PositiveInfinity;
     public double GetDailyLossRoom() => RemainingDaily();
-    public double f() => RemainingDaily();
 
     /// <summary>Days with at least one fill.</summary>
     public int TradedDays() => _s.TradedDays.Count;
-    public int F() => TradedDays();
     public int G() => _plan.MinTradingDays;
 
     /// <summary>The best day's share of the total profit, or null while there is no profit.</summary>
@@ -156,8 +150,6 @@ public sealed class RiskMonitor
         double total = Equity - _plan.StartBalance;
         return total > 0 ? Math.Max(0, days.Max()) / total : null;
     }
-
-    public double? g() => ConsistencyRatio();
 
     /// <summary>
     /// Failed at or below the floor; breached when today's loss reached the daily limit; passed once
@@ -172,8 +164,6 @@ public sealed class RiskMonitor
         return PropStatus.Pending;
     }
 
-    public PropStatus H() => Status();
-
     public string StatusText() => Status() switch
     {
         PropStatus.Failed => $"FAILED · equity {Equity:0.00} at or below floor {DrawdownFloor():0.00}",
@@ -181,6 +171,4 @@ public sealed class RiskMonitor
         PropStatus.Passed => $"PASSED · {Equity - _plan.StartBalance:0.00} of {_plan.ProfitTarget:0.00}",
         _ => $"PENDING · {Equity - _plan.StartBalance:0.00} of {_plan.ProfitTarget:0.00}, {TradedDays()} of {_plan.MinTradingDays} days",
     };
-
-    public string h() => StatusText();
 }

@@ -186,7 +186,7 @@ public sealed class SettingsWindow : Window
         // border.
         Content = !global::Charting.Theme.a()
             ? new ScrollViewer { Content = stack }
-            : new Border { Padding = new Thickness(10), Child = global::Charting.Theme.A(new ScrollViewer { Content = stack }, 4, 0) };
+            : new Border { Padding = new Thickness(10), Child = global::Charting.Theme.WrapChrome(new ScrollViewer { Content = stack }, 4, 0) };
     }
 
     /// <summary>#RRGGBB or one of the known Avalonia color names.</summary>

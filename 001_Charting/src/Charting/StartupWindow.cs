@@ -48,7 +48,7 @@ public sealed class StartupWindow : Window
             }));
         }
         checks.Add((StringTable.pV(), 1, () => { if (LinkGaveUp) return true; var c = runtime.GetPnl().a(settings.LastUnderlying); return c.Item4 != default || c.Item3 != null || Elapsed > 20; }));
-        if (!Program.Debug) checks.Add((StringTable.pv(), 1, () => runtime.Reports?.a() == true || Elapsed > 20));
+        if (!Program.Debug) checks.Add((StringTable.pv(), 1, () => runtime.Reports?.IsInitialized() == true || Elapsed > 20));
     }
     void Tick(object? sender, EventArgs e)
     {

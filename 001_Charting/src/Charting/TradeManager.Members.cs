@@ -78,25 +78,8 @@ public sealed partial class TradeManager
     }
 
     internal SimulatorBackend GetSimulator() => _simulator;
-
-    // ---- the names callers use ---------------------------------------------
-
-    public AppSettings A() => GetSettings();
-    public AccountState a() => GetState();
-    public OrderRouter B() => GetOrders();
     public GexLevelsService b() => _gex;
     public GexLevelsService GetGexLicense() => _gex;
-    public JournalStore F() => GetJournal();
-    /// <summary>The options chain feed.</summary>
-    public PnlTracker C() => GetPnl();
-    /// <summary>The volatility history feed.</summary>
-    public EventLog e() => GetEventLog();
-    public PropRules H() => GetPropRules();
-    public void I() => SaveState();
-    public TradeJournal J() => GetTradeJournal();
-    public string K() => GetSelectedSymbol();
-    public string k() => GetAccountId();
-    public int crq() => GetQuantityLots();
     public int OrderQuantity() => GetQuantityLots();
     public string Symbol => GetSelectedSymbol();
     public FractalFeed s() => _fractal;
@@ -108,12 +91,7 @@ public sealed partial class TradeManager
     public void AddRefreshedHandler(Action handler) => Refreshed += handler;
 
     public Task LoadAsync() => StartAsync();
-    public Task M() => StartAsync();
     public void Q() => _ = StartAsync();
-    public void n() => EnsureAccount();
-    public void P() => FlattenPosition();
-    public void p() => CancelSymbolOrders();
-    public void A(bool stopping) => SetStopping(stopping);
 
     /// <summary>Selects the account.</summary>
     public void B(string accountId)
@@ -121,12 +99,6 @@ public sealed partial class TradeManager
         SetAccountId(accountId ?? AccountState.Disconnected);
         GetSettings().LastAccount = GetAccountId();
     }
-
-    /// <summary>A market order of the current size.</summary>
-    public void B(int side) => SubmitMarketOrder(side);
-
-    /// <summary>A working order of the current size at the price.</summary>
-    public void a(int side, double price) => SubmitMarketableOrder(side, price);
 
     public PaperAccount A(string name, double balance, double fee, int period, bool enabled) => OpenPaperAccount(name, balance, fee, period, enabled);
 
@@ -148,8 +120,6 @@ public sealed partial class TradeManager
         SetSelectedSymbol(symbol);
         GetOrders().b(symbol);
     }
-
-    public void E(string symbol) => SetSymbol(symbol);
 
     /// <summary>
     /// Applies order settings: size, bracket ticks, risk amount. With risk sizing on, the size is

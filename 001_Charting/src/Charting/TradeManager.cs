@@ -381,8 +381,8 @@ public sealed partial class TradeManager : IAsyncDisposable
         {
             // A negative lock buffer is treated as zero.
             double buffer = Math.Max(0, GetSettings().PropLockBuffer);
-            if (risk.e() <= buffer) return true;
-            if (risk.a().DailyLossLimit > 0 && risk.f() <= buffer) return true;
+            if (risk.GetDrawdownRoom() <= buffer) return true;
+            if (risk.a().DailyLossLimit > 0 && risk.RemainingDaily() <= buffer) return true;
         }
         // A daily loss limit of zero or less turns that check off.
         if (GetSettings().DailyLossLimit <= 0) return false;

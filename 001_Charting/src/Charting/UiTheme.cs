@@ -248,7 +248,6 @@ public static class Theme {
     public static bool IsSquare() => !IsRounded();
     // Rounded corners, hover-only chart buttons and the short tool labels go with every rounded style.
     public static bool IsModern() => IsRounded();
-    public static bool A() => IsModern();
     // Cards, the sidebar and the larger headings come only with the default style.
     public static bool UsesCards() => IsDefaultStyle;
     public static bool CardsEnabled() => IsDefaultStyle;
@@ -260,11 +259,8 @@ public static class Theme {
     public static double b() => ShellPadding;
     /// <summary>The shell's corners follow its padding: 8, 4 or 0 by style.</summary>
     public static double ChromeRadius() => ShellPadding;
-    public static double B() => ChromeRadius();
     public static void Apply(string uiStyle) => Configure(uiStyle);
-    public static void a(Flow.Terminal.ThemeColors theme) => Apply(theme);
     public static Avalonia.Controls.Control Card(Avalonia.Controls.Control content, double padding = 12, double margin = 0) => WrapChrome(content, padding, margin);
-    public static Avalonia.Controls.Control A(Avalonia.Controls.Control content, double padding = 12, double margin = 0) => WrapChrome(content, padding, margin);
 
     public static FontFamily FontFamily => CurrentFontFamily;
     public static FontFamily cwl => CurrentFontFamily;
@@ -276,17 +272,14 @@ public static class Theme {
     public static FormattedText MakeText(string text, double fontSize, IBrush? brush, bool bold = false) => FormatText(text, fontSize, brush, bold);
     public static FormattedText Build(string text, double fontSize, IBrush? brush, bool bold = false) => FormatText(text, fontSize, brush, bold);
     public static FormattedText Format(string text, double fontSize, IBrush? brush, bool bold = false) => FormatText(text, fontSize, brush, bold);
-    public static FormattedText A(string text, double fontSize, IBrush? brush, bool bold = false) => FormatText(text, fontSize, brush, bold);
     public static Avalonia.Media.IPen MakePen(IBrush brush, double thickness = 1, IDashStyle? dash = null) => CreatePen(brush, thickness, dash);
     public static Avalonia.Media.IPen Pen(IBrush brush, double thickness = 1, IDashStyle? dash = null) => CreatePen(brush, thickness, dash);
-    public static Avalonia.Media.IPen A(IBrush brush, double thickness = 1, IDashStyle? dash = null) => CreatePen(brush, thickness, dash);
     public static IBrush WithAlpha(Avalonia.Media.Color color, double opacity) => Alpha(color, opacity);
     public static IBrush WithAlpha(IBrush brush, double opacity) => Alpha(ColorOf(brush), opacity);
     public static IBrush WithOpacity(Avalonia.Media.Color color, double opacity) => Alpha(color, opacity);
     public static IBrush WithOpacity(IBrush brush, double opacity) => Alpha(ColorOf(brush), opacity);
     public static IBrush Brush(Avalonia.Media.Color color, double opacity = 1) => Alpha(color, opacity);
     public static IBrush CreateBrush(Avalonia.Media.Color color, double opacity = 1) => Alpha(color, opacity);
-    public static IBrush A(Avalonia.Media.Color color, double opacity) => Alpha(color, opacity);
     public static IBrush A(byte r, byte g, byte b) => Alpha(Avalonia.Media.Color.FromRgb(r, g, b), 1);
     public static IBrush Solid(Avalonia.Media.Color color) => Alpha(color, 1);
     public static Avalonia.Media.Color Lerp(Avalonia.Media.Color a, Avalonia.Media.Color b, double t) => Blend(a, b, t);
@@ -454,14 +447,10 @@ public static class CurrencyFormat {
     /// </summary>
     public static string Compact(double value) => value >= 10000 ? (value / 1000).ToString(K.RB()) : value.ToString(K.cM(), CultureInfo.InvariantCulture);
     public static string SignedPercent(double value) => (value >= 0 ? K.Ha() : K.HA()) + K.HG() + Math.Abs(value).ToString(K.QV(), CultureInfo.InvariantCulture);
-
-    // ---- the names the views use for the members above ----
-    public static Avalonia.Rect A(Avalonia.Media.DrawingContext ctx, string text, Avalonia.Point tip, Avalonia.Media.IBrush color, Avalonia.Media.IBrush textBrush, double fontSize = 10.5, bool left = false, bool vertical = true, Avalonia.Media.IBrush? border = null) => Pill(ctx, text, tip, color, textBrush, fontSize, left, vertical, border);
     public static Avalonia.Rect Draw(Avalonia.Media.DrawingContext ctx, string label, string value, Avalonia.Point tip, Avalonia.Media.IBrush color, bool left, double fontSize = 10.5) => Pill(ctx, label, value, tip, color, left, fontSize);
     public static void Text(Avalonia.Media.DrawingContext ctx, string t, double x, double y, Avalonia.Media.IBrush? brush = null, double size = 10) => Label(ctx, t, x, y, brush, size);
     /// <summary>Signed money, e.g. +$12.50 / −$3.00 (the sign, the currency symbol, the amount).</summary>
     public static string FormatPnl(double value) => SignedPercent(value);
-    public static string a(double value) => SignedPercent(value);
     /// <summary>Unsigned amounts keep only a leading minus: −$3.00, $12.50.</summary>
     public static string Money(double value) => (value < 0 ? K.HA() : K.E()) + K.HG() + Math.Abs(value).ToString(K.QV(), CultureInfo.InvariantCulture);
     /// <summary>A plain amount in the money number format, without the currency symbol.</summary>

@@ -402,7 +402,7 @@ public sealed partial class WorkspacePanel : DockPanel
             symbol = activeTab.Symbol.Length > 0 ? activeTab.Symbol : Settings.LastUnderlying;
         if (LayoutCatalog.ViewTitles.TryGetValue(activeTab.View, out string? chartKind))
         {
-            manager.GetPnl().A(symbol);
+            manager.GetPnl().SetSymbol(symbol);
             if (chartKind == StringTable.dr())
             {
                 PriceChart2 priceChart = new PriceChart2(manager);
@@ -601,7 +601,7 @@ public sealed partial class WorkspacePanel : DockPanel
             Background = TerminalView.B(),
             BorderBrush = PanelBorderBrush,
             BorderThickness = new Thickness(!global::Charting.Theme.a() ? 1 : 0),
-            CornerRadius = new(global::Charting.Theme.B()),
+            CornerRadius = new(global::Charting.Theme.ChromeRadius()),
             ClipToBounds = true,
             Margin = new(global::Charting.Theme.b()),
         };
@@ -742,7 +742,7 @@ public sealed partial class WorkspacePanel : DockPanel
         border2.VerticalAlignment = VerticalAlignment.Center;
         border2.PointerPressed += (_, e_) =>
         {
-            manager.GetPnl().a();
+            manager.GetPnl().ReloadNow();
             RepopulateTabsMenu();
             e_.Handled = true;
         };
@@ -1006,8 +1006,8 @@ public sealed partial class WorkspacePanel : DockPanel
         {
             Child = content,
             Padding = new Thickness(8, 3),
-            CornerRadius = new CornerRadius(global::Charting.Theme.A() ? 4 : 0),
-            Background = isActive ? (global::Charting.Theme.a() ? global::Charting.Theme.I : global::Charting.Theme.A(global::Charting.Theme.cww, 0.08)) : Brushes.Transparent,
+            CornerRadius = new CornerRadius(global::Charting.Theme.IsModern() ? 4 : 0),
+            Background = isActive ? (global::Charting.Theme.a() ? global::Charting.Theme.I : global::Charting.Theme.Alpha(global::Charting.Theme.cww, 0.08)) : Brushes.Transparent,
             BorderBrush = !isActive || global::Charting.Theme.a() ? Brushes.Transparent : global::Charting.Theme.e,
             BorderThickness = new Thickness(0, 0, 0, !isActive || global::Charting.Theme.a() ? 0 : 1),
             Cursor = new Cursor(StandardCursorType.Hand),
@@ -1015,7 +1015,7 @@ public sealed partial class WorkspacePanel : DockPanel
         };
         chip.PointerEntered += (_, _) =>
         {
-            if (!isActive) chip.Background = global::Charting.Theme.A(global::Charting.Theme.cww, 0.05);
+            if (!isActive) chip.Background = global::Charting.Theme.Alpha(global::Charting.Theme.cww, 0.05);
         };
         chip.PointerExited += (_, _) =>
         {

@@ -52,7 +52,7 @@ public sealed class ChartView : SafeRenderControl
     // =================== 绘制 ===================
     private static void DrawTextChip(DrawingContext ctx, double left, double centerY, string text)
     {
-        FormattedText f = Charting.Theme.A(text, 9.5, Charting.Theme.cwt, true);
+        FormattedText f = Charting.Theme.FormatText(text, 9.5, Charting.Theme.cwt, true);
         Rect          r = new Rect(Math.Round(left) + 0.5, Math.Round(centerY - f.Height / 2 - 2) + 0.5,
                                     f.Width + 8, f.Height + 4);
         ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.cxb, r);
@@ -68,21 +68,21 @@ public sealed class ChartView : SafeRenderControl
         // A value that maps outside the plot draws neither a line nor a label.
         if (py < r.Top || py > r.Bottom) return;
         ctx.DrawLine(lp, new Point(r.X, py), new Point(r.Right, py));
-        FormattedText f = Charting.Theme.A(label + StringTable.Ct() + val.ToString(StringTable.cl()), 10, Charting.Theme.cwt, true);
+        FormattedText f = Charting.Theme.FormatText(label + StringTable.Ct() + val.ToString(StringTable.cl()), 10, Charting.Theme.cwt, true);
         double w = f.Width + 10, h = f.Height + 4;
         // The label's centre y is picked against the rectangles already in used, so labels at
         // nearby prices don't overlap.
         double y = W.A(used, r.Right + 3, py, w, h, false);
         Rect lb = new Rect(Math.Round(r.Right + 3) + 0.5, Math.Round(y - h / 2) + 0.5,
                            Math.Round(w), Math.Round(h));
-        ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.A(c, 1, null), lb);
+        ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.CreatePen(c, 1, null), lb);
         ctx.DrawText(f, new Point(lb.X + 5, lb.Y + 2));
     }
 
     /// <summary>箭头标注。</summary>
     private static void DrawFlag(DrawingContext ctx, string text, double cx, double cy)
     {
-        FormattedText f = Charting.Theme.A(text, 10.5, Charting.Theme.cwp, true);
+        FormattedText f = Charting.Theme.FormatText(text, 10.5, Charting.Theme.cwp, true);
         double w = f.Width + 12, h = f.Height + 4;
         StreamGeometry geom = new StreamGeometry();
         using (StreamGeometryContext g = geom.Open())
@@ -103,9 +103,9 @@ public sealed class ChartView : SafeRenderControl
 
     private double DrawLegendChip(DrawingContext ctx, double left, double y, IBrush swatch, string name, string text, string? copy = null)
     {
-        FormattedText fName  = Charting.Theme.A(name, 9.5, Charting.Theme.c, false);
-        FormattedText fText  = Charting.Theme.A(text, 10.5, Charting.Theme.cwt, true);
-        FormattedText fValue = Charting.Theme.A(StringTable.aHF(), 10, Charting.Theme.c, false);
+        FormattedText fName  = Charting.Theme.FormatText(name, 9.5, Charting.Theme.c, false);
+        FormattedText fText  = Charting.Theme.FormatText(text, 10.5, Charting.Theme.cwt, true);
+        FormattedText fValue = Charting.Theme.FormatText(StringTable.aHF(), 10, Charting.Theme.c, false);
         // The width adds the swatch and padding to the name, the value and, when present, the text
         // plus a 10 px gap; the text is drawn 29 px in, after the name.
         double        w      = 22 + fName.Width + (text.Length > 0 ? fText.Width + 10 : 0) + fValue.Width + 16;
@@ -138,7 +138,7 @@ public sealed class ChartView : SafeRenderControl
         foreach (var (r, t) in new[] { (zoomOutRect, StringTable.FV()), (zoomInRect, StringTable.Ha()), (resetRect, StringTable.fK()) })
         {
             ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.cwz, r);
-            FormattedText f = Charting.Theme.A(t, 11, Charting.Theme.c, false);
+            FormattedText f = Charting.Theme.FormatText(t, 11, Charting.Theme.c, false);
             ctx.DrawText(f, new Point(r.X + (r.Width - f.Width) / 2, r.Y + (r.Height - f.Height) / 2));
         }
     }
@@ -230,12 +230,12 @@ public sealed class ChartView : SafeRenderControl
         chips.Clear();
         ctx.FillRectangle(Charting.Theme.Bg, new Rect(Bounds.Size));
         var plot = new Rect(LeftPad, TopPad, Math.Max(10, Bounds.Width - LeftPad - RightPad), Math.Max(10, Bounds.Height - TopPad - BottomPad));
-        ctx.DrawText(Charting.Theme.A(caption, 12, Charting.Theme.cwt, true), new Point(plot.X, 6));
+        ctx.DrawText(Charting.Theme.FormatText(caption, 12, Charting.Theme.cwt, true), new Point(plot.X, 6));
         DrawToolbar(ctx, new Rect(Bounds.Size));
         var chains = tradeManager.GetPnl().GetChains(caption)?.Where(q => q.Price > 0 && AtmIv(q) > 0).ToList();
         if (chains == null || chains.Count == 0)
         {
-            ctx.DrawText(Charting.Theme.A(caption + StringTable.Ct() + (tradeManager.GetPnl().a(caption).Error ?? StringTable.FV()), 11, Charting.Theme.c, false), new Point(plot.X, plot.Y));
+            ctx.DrawText(Charting.Theme.FormatText(caption + StringTable.Ct() + (tradeManager.GetPnl().a(caption).Error ?? StringTable.FV()), 11, Charting.Theme.c, false), new Point(plot.X, plot.Y));
             return;
         }
         var spot = chains[0].Price;
@@ -256,7 +256,7 @@ public sealed class ChartView : SafeRenderControl
         for (var v = Math.Ceiling(bottom / step) * step; v <= top; v += step)
         {
             ctx.DrawLine(Charting.Theme.GridPen, new Point(plot.X, Y(v)), new Point(plot.Right, Y(v)));
-            var f = Charting.Theme.A(v.ToString(StringTable.cl()), 9.5, Charting.Theme.c, false);
+            var f = Charting.Theme.FormatText(v.ToString(StringTable.cl()), 9.5, Charting.Theme.c, false);
             ctx.DrawText(f, new Point(plot.X - f.Width - 6, Y(v) - f.Height / 2));
         }
         using (ctx.PushClip(plot))
@@ -273,7 +273,7 @@ public sealed class ChartView : SafeRenderControl
                     }
                     gc.EndFigure(false);
                 }
-                ctx.DrawGeometry(null, Charting.Theme.A(Charting.Theme.cwt, 1.4, null), g);
+                ctx.DrawGeometry(null, Charting.Theme.CreatePen(Charting.Theme.cwt, 1.4, null), g);
             }
             IBrush[] brushes = { Charting.Theme.Accent, Charting.Theme.Up, Charting.Theme.Down, Charting.Theme.c };
             for (var k = 0; k < shown.Count; k++)
@@ -291,18 +291,18 @@ public sealed class ChartView : SafeRenderControl
                             }
                             gc.EndFigure(false);
                         }
-                        ctx.DrawGeometry(null, Charting.Theme.A(brushes[k], s == 1 ? 1.6 : 1, s == 1 ? null : new DashStyle(new double[] { 4, 3 }, 0)), g);
+                        ctx.DrawGeometry(null, Charting.Theme.CreatePen(brushes[k], s == 1 ? 1.6 : 1, s == 1 ? null : new DashStyle(new double[] { 4, 3 }, 0)), g);
                     }
             for (var k = 0; k < shown.Count; k++)
                 DrawFlag(ctx, shown[k].Expiry, X(DaysTo(shown[k])), Y(spot * Math.Exp(Move(shown[k], DaysTo(shown[k])))) - 12);
         }
         var legs = chains[0].Legs;
         var used = new List<Rect>();
-        DrawRef(ctx, plot, Y, spot, StringTable.av(), Charting.Theme.Accent, Charting.Theme.A(Charting.Theme.Accent, 1, null), used);
+        DrawRef(ctx, plot, Y, spot, StringTable.av(), Charting.Theme.Accent, Charting.Theme.CreatePen(Charting.Theme.Accent, 1, null), used);
         if (legs.Count > 0)
         {
-            DrawRef(ctx, plot, Y, legs.MaxBy(l => l.CallExposure).Strike, StringTable.rJ(), Charting.Theme.Up, Charting.Theme.A(Charting.Theme.Up, 1, new DashStyle(new double[] { 4, 3 }, 0)), used);
-            DrawRef(ctx, plot, Y, legs.MinBy(l => l.PutExposure).Strike, StringTable.rj(), Charting.Theme.Down, Charting.Theme.A(Charting.Theme.Down, 1, new DashStyle(new double[] { 4, 3 }, 0)), used);
+            DrawRef(ctx, plot, Y, legs.MaxBy(l => l.CallExposure).Strike, StringTable.rJ(), Charting.Theme.Up, Charting.Theme.CreatePen(Charting.Theme.Up, 1, new DashStyle(new double[] { 4, 3 }, 0)), used);
+            DrawRef(ctx, plot, Y, legs.MinBy(l => l.PutExposure).Strike, StringTable.rj(), Charting.Theme.Down, Charting.Theme.CreatePen(Charting.Theme.Down, 1, new DashStyle(new double[] { 4, 3 }, 0)), used);
         }
         if (crosshair is { } ch && plot.Contains(ch))
         {

@@ -162,7 +162,7 @@ namespace Charting2
 
         private static IBrush HeaderBrush => Charting.Theme.a() ? Charting.Theme.g : brHeaderBg;
 
-        private static IPen BorderPen => Charting.Theme.a() ? Charting.Theme.A(Brushes.Transparent, 0, null) : penPadDashLine;
+        private static IPen BorderPen => Charting.Theme.a() ? Charting.Theme.CreatePen(Brushes.Transparent, 0, null) : penPadDashLine;
 
         private static Color PositiveColor => Charting.Theme.a() ? Color.Parse(StringTable.aFY()) : Color.Parse(StringTable.bR());
 
@@ -245,7 +245,7 @@ namespace Charting2
                 topPerPoint.Add(magnitudes.OrderByDescending(v => v.Value).Take(2).Select(v => v.Strike).ToHashSet());
             }
 
-            IPen pen = Charting.Theme.A(new SolidColorBrush(Color.Parse(StringTable.aL())), 1.2, null);
+            IPen pen = Charting.Theme.CreatePen(new SolidColorBrush(Color.Parse(StringTable.aL())), 1.2, null);
             // The pill is 80% of the row height, clamped to 6–18 px. For example, rowHeight 10
             // gives 8 px and rowHeight 40 gives 18 px.
             double pillHeight = Math.Max(6, Math.Min(rowHeight * 0.8, 18));
@@ -303,7 +303,7 @@ namespace Charting2
                 ctx.DrawRectangle(LabelBackground, null, box, 4, 4);
                 // The translucent accent tint is layered over the opaque background so the label
                 // reads against any line behind it.
-                ctx.DrawRectangle(Charting.Theme.A(accent, 0.18), null, box, 4, 4);
+                ctx.DrawRectangle(Charting.Theme.Alpha(accent, 0.18), null, box, 4, 4);
                 ctx.DrawText(label, origin);
             }
             // The queue is cleared so the next paint starts empty.
@@ -379,11 +379,11 @@ namespace Charting2
 
             if (title != null)
             {
-                ctx.DrawEllipse(null, Charting.Theme.A(Charting.Theme.e, 1.2, null), new Point(area.X + 9, area.Y + 9), 3.5, 3.5);
+                ctx.DrawEllipse(null, Charting.Theme.CreatePen(Charting.Theme.e, 1.2, null), new Point(area.X + 9, area.Y + 9), 3.5, 3.5);
                 ctx.DrawText(FormattedTextFor(Charting.Theme.a() ? CapitalizeFirst(title) : title.ToLowerInvariant(), Charting.Theme.a() ? 11.5 : 10.5, Charting.Theme.cwt, true), new Point(area.X + 18, area.Y + 2));
             }
 
-            IPen gridPen = Charting.Theme.A(Charting.Theme.A(Charting.Theme.cww, 0.06), 1, new DashStyle(new double[] { 1, 4 }, 0));
+            IPen gridPen = Charting.Theme.CreatePen(Charting.Theme.Alpha(Charting.Theme.cww, 0.06), 1, new DashStyle(new double[] { 1, 4 }, 0));
             // This aims for one y tick per 46 px and never fewer than 3 intervals. For example,
             // 256 px over 0–100 gives a raw step of 18, which rounds to 20.
             double yStep = NiceStep((yMax - yMin) / Math.Max(3, plot.Height / 46));
@@ -409,8 +409,8 @@ namespace Charting2
 
             // The zero line is drawn only when the y range actually straddles zero.
             if (yMin < 0 && yMax > 0)
-                ctx.DrawLine(Charting.Theme.A(Charting.Theme.A(Charting.Theme.cww, 0.25), 1, null), new Point(plot.X, ToY(0)), new Point(plot.Right, ToY(0)));
-            ctx.DrawLine(Charting.Theme.A(Charting.Theme.A(Charting.Theme.cww, 0.12), 1, null), new Point(plot.Right + 0.5, plot.Y), new Point(plot.Right + 0.5, plot.Bottom));
+                ctx.DrawLine(Charting.Theme.CreatePen(Charting.Theme.Alpha(Charting.Theme.cww, 0.25), 1, null), new Point(plot.X, ToY(0)), new Point(plot.Right, ToY(0)));
+            ctx.DrawLine(Charting.Theme.CreatePen(Charting.Theme.Alpha(Charting.Theme.cww, 0.12), 1, null), new Point(plot.Right + 0.5, plot.Y), new Point(plot.Right + 0.5, plot.Bottom));
             return (new Func<double, double>(ToX), new Func<double, double>(ToY));
         }
 
@@ -484,7 +484,7 @@ namespace Charting2
             double laneHeight = Charting.Theme.a() ? 14 : 12;
             origin = origin.WithY(plot.Y + 2 + lane * laneHeight);
             // The dotted line starts below the label's lane so it does not run through the text.
-            ctx.DrawLine(Charting.Theme.A(brush, 1, new DashStyle(new double[] { 1, 3 }, 0)), new Point(Math.Round(x) + 0.5, origin.Y + laneHeight), new Point(Math.Round(x) + 0.5, plot.Bottom));
+            ctx.DrawLine(Charting.Theme.CreatePen(brush, 1, new DashStyle(new double[] { 1, 3 }, 0)), new Point(Math.Round(x) + 0.5, origin.Y + laneHeight), new Point(Math.Round(x) + 0.5, plot.Bottom));
             if (Charting.Theme.a())
             {
                 // Labels are queued here so they are painted after all marker lines and sit on top
@@ -533,7 +533,7 @@ namespace Charting2
                 }
                 g.EndFigure(false);
             }
-            ctx.DrawGeometry(null, Charting.Theme.A(brush, 1.6, null), geometry);
+            ctx.DrawGeometry(null, Charting.Theme.CreatePen(brush, 1.6, null), geometry);
         }
 
         /// <summary>
@@ -720,7 +720,7 @@ namespace Charting2
             var (toX, toY) = DrawAxes(ctx, top, levels.History[0].Ts, last.Ts, strikes[0], strikes[^1],
                 v => DateTimeOffset.FromUnixTimeMilliseconds((long)v).ToLocalTime().ToString(StringTable.jF()), FormatStrike, Title);
             DrawTopStrikeRuns(ctx, levels.History, strikes, toX, toY, top.Height / Math.Max(1, strikes.Length), charm);
-            DrawPolyline(ctx, Charting.Theme.A(accentBrush, 1, null), new[] { new Point(toX(levels.History[0].Ts), toY(levels.Price)), new Point(toX(last.Ts), toY(levels.Price)) });
+            DrawPolyline(ctx, Charting.Theme.CreatePen(accentBrush, 1, null), new[] { new Point(toX(levels.History[0].Ts), toY(levels.Price)), new Point(toX(last.Ts), toY(levels.Price)) });
             double[] values = charm ? last.Charm : last.Gex;
             var order = Enumerable.Range(0, last.Strikes.Length).OrderBy(k => last.Strikes[k]).ToArray();
             var (bx, by) = DrawAxes(ctx, bottom, strikes[0], strikes[^1], Math.Min(0, values.Min()), Math.Max(0, values.Max()), FormatStrike, FormatCompact, Subtitle);
@@ -745,7 +745,7 @@ namespace Charting2
                 var order = Enumerable.Range(0, h.Strikes.Length).OrderBy(k => h.Strikes[k]);
                 var points = order.Select(k => viewState.Project(hi > lo ? (h.Strikes[k] - lo) / (hi - lo) * 2 - 1 : 0, depth, Value(h, k) / max, area)).ToList();
                 var brush = h.Strikes.Length > 0 && Value(h, order.Last()) < 0 ? NegativeBrush : PositiveBrush;
-                DrawPolyline(ctx, Charting.Theme.A(i == history.Count - 1 ? accentBrush : brush, i == history.Count - 1 ? 1.6 : 0.8, null), points);
+                DrawPolyline(ctx, Charting.Theme.CreatePen(i == history.Count - 1 ? accentBrush : brush, i == history.Count - 1 ? 1.6 : 0.8, null), points);
             }
         }
     }

@@ -107,7 +107,7 @@ private void ClearCacheKey()
         statusText = candle.Count == 0 ? sym + " · " + s.ClusterTfSec + "s" : null;
         if (statusText != null)
         {
-            dc.DrawText(Charting.Theme.A(statusText, 11, Charting.Theme.c, false), new Point(plot.X, plot.Y));
+            dc.DrawText(Charting.Theme.FormatText(statusText, 11, Charting.Theme.c, false), new Point(plot.X, plot.Y));
             return;
         }
         if (double.IsNaN(visibleBars)) visibleBars = Math.Min(candle.Count, 150);
@@ -125,13 +125,13 @@ private void ClearCacheKey()
         for (var v = Math.Ceiling(lo / step) * step; v <= hi; v += step)
         {
             dc.DrawLine(Charting.Theme.GridPen, new Point(plot.X, YAt(v)), new Point(plot.Right, YAt(v)));
-            dc.DrawText(Charting.Theme.A(v.ToString("0.##", Invariant), 9.5, Charting.Theme.c, false), new Point(plot.Right + 6, YAt(v) - 7));
+            dc.DrawText(Charting.Theme.FormatText(v.ToString("0.##", Invariant), 9.5, Charting.Theme.c, false), new Point(plot.Right + 6, YAt(v) - 7));
         }
         using (dc.PushClip(plot))
         {
             for (int i = from + 1; i <= to && s.ClusterSessions; i++)
                 if (DateTimeOffset.FromUnixTimeMilliseconds(candle.T[i]).Date != DateTimeOffset.FromUnixTimeMilliseconds(candle.T[i - 1]).Date)
-                    dc.DrawLine(Charting.Theme.A(Charting.Theme.c, 1, new DashStyle(new double[] { 2, 4 }, 0)), new Point(XAt(i) - barW / 2, plot.Y), new Point(XAt(i) - barW / 2, plot.Bottom));
+                    dc.DrawLine(Charting.Theme.CreatePen(Charting.Theme.c, 1, new DashStyle(new double[] { 2, 4 }, 0)), new Point(XAt(i) - barW / 2, plot.Y), new Point(XAt(i) - barW / 2, plot.Bottom));
             if (s.ClusterZones)
                 for (int k = 1; k < candle.Swings.Count; k++)
                 {
@@ -143,24 +143,24 @@ private void ClearCacheKey()
             for (int i = from; i <= to; i++)
             {
                 var brush = candle.C[i] >= candle.O[i] ? Charting.Theme.Up : Charting.Theme.Down;
-                dc.DrawLine(Charting.Theme.A(brush, 1, null), new Point(XAt(i), YAt(candle.H[i])), new Point(XAt(i), YAt(candle.L[i])));
+                dc.DrawLine(Charting.Theme.CreatePen(brush, 1, null), new Point(XAt(i), YAt(candle.H[i])), new Point(XAt(i), YAt(candle.L[i])));
                 double top = YAt(Math.Max(candle.O[i], candle.C[i]));
                 dc.FillRectangle(brush, new Rect(XAt(i) - barW * 0.35, top, Math.Max(1, barW * 0.7), Math.Max(1, YAt(Math.Min(candle.O[i], candle.C[i])) - top)));
             }
-            StepLine(dc, from, to, XAt, YAt, candle.Upper, Charting.Theme.A(Charting.Theme.Up, 1.2, null));
-            StepLine(dc, from, to, XAt, YAt, candle.Lower, Charting.Theme.A(Charting.Theme.Down, 1.2, null));
-            Line(dc, from, to, XAt, YAt, candle.Mid, Charting.Theme.A(Charting.Theme.c, 1, new DashStyle(new double[] { 4, 3 }, 0)));
+            StepLine(dc, from, to, XAt, YAt, candle.Upper, Charting.Theme.CreatePen(Charting.Theme.Up, 1.2, null));
+            StepLine(dc, from, to, XAt, YAt, candle.Lower, Charting.Theme.CreatePen(Charting.Theme.Down, 1.2, null));
+            Line(dc, from, to, XAt, YAt, candle.Mid, Charting.Theme.CreatePen(Charting.Theme.c, 1, new DashStyle(new double[] { 4, 3 }, 0)));
             if (s.ClusterLevels)
                 foreach (var (price, volume) in candle.Levels)
                 {
-                    dc.DrawLine(Charting.Theme.A(Charting.Theme.Accent, 1, null), new Point(plot.X, YAt(price)), new Point(plot.Right, YAt(price)));
-                    dc.DrawText(Charting.Theme.A(CompactInt((long)volume), 9, Charting.Theme.Accent, false), new Point(plot.X + 4, YAt(price) - 12));
+                    dc.DrawLine(Charting.Theme.CreatePen(Charting.Theme.Accent, 1, null), new Point(plot.X, YAt(price)), new Point(plot.Right, YAt(price)));
+                    dc.DrawText(Charting.Theme.FormatText(CompactInt((long)volume), 9, Charting.Theme.Accent, false), new Point(plot.X + 4, YAt(price) - 12));
                 }
             if (s.ClusterLabels)
                 foreach (var (i, price, high) in candle.Swings)
                     if (i >= from && i <= to)
                     {
-                        var f = Charting.Theme.A(price.ToString("0.##", Invariant), 9, high ? Charting.Theme.Up : Charting.Theme.Down, false);
+                        var f = Charting.Theme.FormatText(price.ToString("0.##", Invariant), 9, high ? Charting.Theme.Up : Charting.Theme.Down, false);
                         dc.DrawText(f, new Point(XAt(i) - f.Width / 2, high ? YAt(price) - f.Height - 2 : YAt(price) + 2));
                     }
         }
@@ -171,7 +171,7 @@ private void ClearCacheKey()
                 + "  " + candle.O[i].ToString("0.##", Invariant) + " / " + candle.H[i].ToString("0.##", Invariant) + " / " + candle.L[i].ToString("0.##", Invariant)
                 + " / " + candle.C[i].ToString("0.##", Invariant) + "  " + CompactInt((long)candle.V[i]);
             dc.DrawLine(Charting.Theme.CrosshairPen, new Point(XAt(i), plot.Y), new Point(XAt(i), plot.Bottom));
-            dc.DrawText(Charting.Theme.A(hoverText, 10, Charting.Theme.cwt, false), new Point(plot.X, plot.Bottom + 8));
+            dc.DrawText(Charting.Theme.FormatText(hoverText, 10, Charting.Theme.cwt, false), new Point(plot.X, plot.Bottom + 8));
         }
         if (s.ClusterStats)
         {
@@ -188,7 +188,7 @@ private void ClearCacheKey()
                 DorteTra.Rules.RulesLoc.ClusterVolume + " " + CompactInt((long)candle.V.Skip(from).Take(to - from + 1).Sum())
             };
             for (int k = 0; k < lines.Count; k++)
-                dc.DrawText(Charting.Theme.A(lines[k], k == 0 ? 12 : 10.5, k == 0 ? Charting.Theme.cwt : Charting.Theme.c, k == 0), new Point(panel.X, panel.Y + k * 18));
+                dc.DrawText(Charting.Theme.FormatText(lines[k], k == 0 ? 12 : 10.5, k == 0 ? Charting.Theme.cwt : Charting.Theme.c, k == 0), new Point(panel.X, panel.Y + k * 18));
         }
     }
 }

@@ -165,7 +165,7 @@ public class AnalyticsViewsTests
         var manager = Manager();
         manager.GetActivePlan().A((s, i, span) => Enumerable.Range(0, 200).Select(k => new Bar { Ts = k * 86_400_000L, Close = 100 + 5 * Math.Sin(k / 4.0) + k * 0.01 }).ToList());
         var view = new SummaryView(manager);
-        view.A(Sym);
+        view.SetUnderlying(Sym);
         Assert.Contains("R² 1.00", Drawn(view, "R²"));
     }
 

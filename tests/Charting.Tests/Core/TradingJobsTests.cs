@@ -124,7 +124,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
         tm.SetSymbol(Sym);
         await Until(() => tm.GetAccountId() != AccountState.Disconnected && Last(tm) > 0, "connected with a price");
         tm.SetQuantityLots(2);
-        tm.B(1);
+        tm.SubmitMarketOrder(1);
         await Until(() => Pos(tm) == 2, "long 2");
         double avg = Position(tm).AvgPx;
         backend.Print(Sym, avg + 4 * Tick, 1, 1);
@@ -137,14 +137,14 @@ public sealed class TradingJobsTests : IAsyncLifetime
     {
         var tm = await Start();
         double px = Last(tm);
-        tm.a(1, px - 40 * Tick);                        // below the ask: a buy limit
+        tm.SubmitMarketableOrder(1, px - 40 * Tick);                        // below the ask: a buy limit
         await Until(() => Live(tm).Any(o => o.Type == OrdType.Limit), "working limit");
         Assert.Equal(0, Pos(tm));
         Print(tm, px - 40 * Tick, -1);
         await Until(() => Pos(tm) == 1, "limit filled");
         Assert.Equal(px - 40 * Tick, Position(tm).AvgPx);
 
-        tm.a(-1, px - 80 * Tick);                       // at or below the bid: a sell stop
+        tm.SubmitMarketableOrder(-1, px - 80 * Tick);                       // at or below the bid: a sell stop
         await Until(() => Live(tm).Any(o => o.Type == OrdType.Stop && o.TriggerPrice == px - 80 * Tick), "working stop");
         Print(tm, px - 80 * Tick, -1);
         await Until(() => Pos(tm) == 0, "stop filled");
@@ -154,7 +154,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
     public async Task Entry_with_a_bracket_gets_target_and_stop_and_one_cancels_the_other()
     {
         var tm = await Start(Settings(s => { s.BracketEnabled = true; s.BracketStopTicks = 8; s.BracketTargetTicks = 16; }));
-        tm.B(1);
+        tm.SubmitMarketOrder(1);
         await Until(() => Live(tm).Count == 2, "bracket placed");
         double avg = Position(tm).AvgPx;
         var live = Live(tm);
@@ -168,7 +168,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
     public async Task Protective_stop_is_modified_in_place_and_cancel_all_and_flatten_clear_the_symbol()
     {
         var tm = await Start();
-        tm.B(1);
+        tm.SubmitMarketOrder(1);
         await Until(() => Pos(tm) == 1, "long");
         double avg = Position(tm).AvgPx;
         tm.ProtectPosition(Sym, avg - 30 * Tick);
@@ -178,7 +178,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
         await Until(() => Live(tm).Single().TriggerPrice == avg - 20 * Tick, "stop moved");
         Assert.Equal(id, Live(tm).Single().OrderId);
 
-        tm.a(1, avg - 60 * Tick);
+        tm.SubmitMarketableOrder(1, avg - 60 * Tick);
         await Until(() => Live(tm).Count == 2, "two working");
         tm.CancelSymbolOrders();
         await Until(() => Live(tm).Count == 0, "all cancelled");
@@ -192,13 +192,13 @@ public sealed class TradingJobsTests : IAsyncLifetime
     {
         var tm = await Start(Settings(s => { s.DailyLossLimit = 100; s.AutoFlattenOnLossLimit = true; }));
         tm.SetQuantityLots(2);
-        tm.B(1);
+        tm.SubmitMarketOrder(1);
         await Until(() => Pos(tm) == 2, "long 2");
         Print(tm, Position(tm).AvgPx - 10 * Tick, -1);  // -250 open
         await Until(() => Pos(tm) == 0, "flattened by the loss limit");
         Assert.True(tm.IsLossLimitBreached());
         Assert.False(tm.A(1, 1));
-        tm.B(1);
+        tm.SubmitMarketOrder(1);
         await Task.Delay(300);
         Assert.Equal(0, Pos(tm));
     }
@@ -210,10 +210,10 @@ public sealed class TradingJobsTests : IAsyncLifetime
         var tm = await Start(Settings(s => s.PropPlans = new() { plan }));
         var risk = tm.EvaluateRisk();
         Assert.Equal(50_000, risk.GetBalance());
-        var state = tm.H().StateFor(tm.k(), plan, 50_000);
+        var state = tm.GetPropRules().StateFor(tm.GetAccountId(), plan, 50_000);
         state.PeakEod = 51_000;
         state.Confirmed = true;
-        tm.I();
+        tm.SaveState();
         Assert.Equal(1000, tm.EvaluateRisk().GetDrawdownRoom());
         await tm.DisposeAsync();
         _open.Remove(tm);
@@ -236,7 +236,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
         // again, so the waits need no delay past the one-second gate between stop moves.
         var walk = (Timer)typeof(SimulatorBackend).GetField("_timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(tm.GetSimulator());
         using (var stopped = new ManualResetEvent(false)) if (walk.Dispose(stopped)) stopped.WaitOne();
-        tm.B(1);
+        tm.SubmitMarketOrder(1);
         await Until(() => Pos(tm) == 1, "long");
         double avg = Position(tm).AvgPx;
         tm.ProtectPosition(Sym, avg - 10 * Tick);
@@ -252,36 +252,36 @@ public sealed class TradingJobsTests : IAsyncLifetime
         var paper = tm.A("Paper", 25_000, 2.5, 0, true);
         Assert.Equal(paper.Id, tm.GetAccountId());
         await Until(() => Account(tm)?.Balance == 25_000, "paper balance");
-        tm.B(1);
+        tm.SubmitMarketOrder(1);
         await Until(() => Pos(tm) == 1, "long");
         double buy = Position(tm).AvgPx;
         Print(tm, buy + 4 * Tick, -1);
-        tm.B(-1);
+        tm.SubmitMarketOrder(-1);
         await Until(() => Pos(tm) == 0, "flat");
         Fill sell;
         lock (tm.GetState().SyncRoot) sell = tm.GetState().D().Last(f => f.Account == paper.Id);
         await Until(() => Account(tm).Balance == 25_000 + (sell.Px - buy) * 50 - 2 * 2.5, "balance after the round trip and fees");
-        Assert.True(tm.J().a(paper.Id));
+        Assert.True(tm.GetTradeJournal().a(paper.Id));
     }
 
     [Fact]
     public async Task Closed_trade_is_queued_and_its_entry_appended_to_the_journal()
     {
         var tm = await Start();
-        tm.B(1);
+        tm.SubmitMarketOrder(1);
         await Until(() => Pos(tm) == 1, "long");
         Print(tm, Position(tm).AvgPx + 8 * Tick, -1);
-        tm.B(-1);
+        tm.SubmitMarketOrder(-1);
         await Until(() => { lock (tm.GetState().SyncRoot) return tm.GetState().GetNotifications().Count == 1; }, "closed trade");
         Notification trade;
         lock (tm.GetState().SyncRoot) trade = tm.GetState().GetNotifications().Dequeue();
         Assert.Equal(Sym, trade.GetSymbol());
         Assert.Equal((trade.Exit - trade.Entry) * 50, trade.Pnl);
         var entry = new JournalEntry { Account = trade.a(), Sym = trade.B(), Side = "Long", Qty = trade.GetQuantity(), Entry = trade.c(), Exit = trade.Exit, Pnl = trade.Pnl };
-        tm.F().A(entry);
-        Assert.Same(entry, tm.F().GetEntries().Single());
-        Assert.StartsWith(Path.Combine(_home, ""), tm.F().GetFilePath());
-        Assert.Equal(trade.Pnl, new JournalStore(tm.F().GetFolderPath()).GetEntries().Single().Pnl);
+        tm.GetJournal().Append(entry);
+        Assert.Same(entry, tm.GetJournal().GetEntries().Single());
+        Assert.StartsWith(Path.Combine(_home, ""), tm.GetJournal().GetFilePath());
+        Assert.Equal(trade.Pnl, new JournalStore(tm.GetJournal().GetFolderPath()).GetEntries().Single().Pnl);
     }
 
     [Theory]

@@ -67,7 +67,7 @@ public sealed class TradingRulesTests : IDisposable
         tm.GetSettings().PropPlans = new() { plan };
         Day(tm, 48_050, 0, 0);                                   // 50 above the floor, buffer 100
         Assert.False(tm.IsLossLimitBreached());
-        tm.H().StateFor("A1", plan, 50_000).Confirmed = true;
+        tm.GetPropRules().StateFor("A1", plan, 50_000).Confirmed = true;
         Assert.True(tm.IsLossLimitBreached());
         Assert.True(tm.A(1, 1) == false);
     }

@@ -62,7 +62,7 @@ public sealed class FeedsTests : IDisposable
     {
         PutChain("FDA");
         var pnl = Manager("FDA").GetPnl();
-        pnl.A("FDA");
+        pnl.SetSymbol("FDA");
         Until(() => pnl.a("FDA").Selected != null, "chain");
         var (selected, windows, error, time) = pnl.a("FDA");
         Assert.Equal(new[] { Day(10), Day(40) }, windows);
@@ -81,7 +81,7 @@ public sealed class FeedsTests : IDisposable
     {
         PutChain("FDB");
         var tm = Manager("FDB");
-        tm.GetPnl().A("FDB");
+        tm.GetPnl().SetSymbol("FDB");
         tm.GetPnl().a("FDB");
         Until(() => tm.GetEventLog().ForSymbol("FDB").Count == 1, "vol history point");
         var sample = tm.GetEventLog().ForSymbol("FDB").Single();
@@ -95,7 +95,7 @@ public sealed class FeedsTests : IDisposable
     {
         PutChain("FDD");
         var tm = Manager("FDD");
-        tm.GetPnl().A("FDD");
+        tm.GetPnl().SetSymbol("FDD");
         tm.GetPnl().A(1);
         Until(() => tm.GetPnl().a("FDD").Selected != null && tm.GetEventLog().ForSymbol("FDD").Count > 0, "chain");
         Put("options/FDD.json", $$"""

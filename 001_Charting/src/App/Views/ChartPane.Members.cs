@@ -9,20 +9,12 @@ public sealed partial class ChartPane
 {
 	public PaneTools f() => tools ??= new PaneTools(this);
 	private PaneTools? tools;
-
-	public void A(DrawTool tool) => BeginDrawing(tool);
 	public void SetDrawTool(DrawTool tool) => BeginDrawing(tool);
 	public bool DeleteSelectedDrawing() => CommitDrawing();
 	public void ClearDrawings() => ApplyDefaultTool();
-	public void h() => ApplyDefaultTool();
 	public void SetSnapEnabled(bool value) => GetDrawings().SetIsPinned(value);
 	public bool IsSnapEnabled() => GetDrawings().GetIsPinned();
-	/// <summary>The Alt-drag range mode (custom volume profile) without holding Alt.</summary>
-	public bool D() => IsBusy();
-	public void A(bool value) => SetIsBusy(value);
 	public ChartInstrument? B => ActiveInstrument;
-	public void I() => ResetView();
-	public void H() => ResetView();
 	/// <summary>The symbol the pane shows instead of the session's current one.</summary>
 	public string? a { get => DrawingKey; set { DrawingKey = value; InvalidateVisual(); } }
 	/// <summary>The bar interval in milliseconds.</summary>
@@ -36,7 +28,6 @@ public sealed partial class ChartPane
 		private ChartStyle Style => pane.chartHost.GetSettings().Chart;
 
 		public DrawTool GetCurrentTool() => pane.GetDrawings().GetCurrentTool();
-		public DrawTool a() => GetCurrentTool();
 		public void SetColor(string color) => pane.GetDrawings().SetColor(color);
 		public bool C() => Style.SessionLevels;
 		public void B(bool value) { Style.SessionLevels = value; pane.InvalidateVisual(); }

@@ -313,9 +313,6 @@ public sealed class MarketChart : SafeRenderControl
         double TimeX(long ts) => rect.X + 60 + (ts - minTs) / (double)(maxTs - minTs) * (rect.Width - 140);
     }
 
-    /// <summary>Refreshes after the options window changed.</summary>
-    public void B() => Reset();
-
     /// <summary>
     /// The first market mode shows the chain, the second the exposure by strike and the third the
     /// volatility history; the other two show the exposure above the history.

@@ -146,9 +146,6 @@ public sealed class PriceChart2 : SafeRenderControl
     /// <summary>The underlying shown (the options page's window list reads it).</summary>
     public string A() => _caption;
 
-    /// <summary>Refreshes after the options window changed.</summary>
-    public void a() => ResetView();
-
     /// <summary>
     /// Recent bars of the underlying on a price scale of _scale pixels per strike step, centred on the
     /// last price until dragged; beside the price axis the strikes with their net gamma exposure, and

@@ -35,11 +35,6 @@ public sealed class SummaryView : SafeRenderControl
     public void SetPalette(bool value) { palette = value; InvalidateVisual(); }
     public void SetWaveBackground(bool value) { background = value; InvalidateVisual(); }
     public void SetPanelStats(bool value) { stats = value; InvalidateVisual(); }
-    public void A(string value) => SetUnderlying(value);
-    public void A(bool value) => SetSpaghetti(value);
-    public void a(bool value) => SetPalette(value);
-    public void B(bool value) => SetWaveBackground(value);
-    public void b(bool value) => SetPanelStats(value);
     /// <summary>Redraws from fresh bars.</summary>
     public void c() => InvalidateVisual();
 
@@ -78,7 +73,7 @@ public sealed class SummaryView : SafeRenderControl
         var settings = manager.GetSettings();
         var closes = manager.GetActivePlan().GetBars(underlying, settings.WaveAggSec.ToString(CultureInfo.InvariantCulture), settings.WaveDays)
             .Select(b => b.Close).Where(c => c > 0).ToList();
-        ctx.DrawText(Charting.Theme.A(underlying, 12, Charting.Theme.cwt, true), new Point(10, 6));
+        ctx.DrawText(Charting.Theme.FormatText(underlying, 12, Charting.Theme.cwt, true), new Point(10, 6));
         var matches = Match(closes);
         if (matches.Count == 0) return;
         var shown = spaghetti ? matches : matches.Take(1).ToList();
@@ -97,13 +92,13 @@ public sealed class SummaryView : SafeRenderControl
         {
             double v = lo + (hi - lo) * k / 4;
             ctx.DrawLine(Charting.Theme.GridPen, new Point(plot.X, Y(v)), new Point(plot.Right, Y(v)));
-            ctx.DrawText(Charting.Theme.A(v.ToString("0.##", CultureInfo.InvariantCulture), 9.5, Charting.Theme.c, false), new Point(plot.Right + 6, Y(v) - 7));
+            ctx.DrawText(Charting.Theme.FormatText(v.ToString("0.##", CultureInfo.InvariantCulture), 9.5, Charting.Theme.c, false), new Point(plot.Right + 6, Y(v) - 7));
         }
-        Polyline(ctx, history.Select((p, i) => new Point(X(i), Y(p))), Charting.Theme.A(Charting.Theme.cwt, 1.6, null));
+        Polyline(ctx, history.Select((p, i) => new Point(X(i), Y(p))), Charting.Theme.CreatePen(Charting.Theme.cwt, 1.6, null));
         foreach (var path in paths)
         {
             var brush = !palette ? Charting.Theme.Accent : path[^1] >= last ? Charting.Theme.Up : Charting.Theme.Down;
-            Polyline(ctx, new[] { new Point(X(Window - 1), Y(last)) }.Concat(path.Select((p, h) => new Point(X(Window + h), Y(p)))), Charting.Theme.A(brush, spaghetti ? 1 : 1.8, null));
+            Polyline(ctx, new[] { new Point(X(Window - 1), Y(last)) }.Concat(path.Select((p, h) => new Point(X(Window + h), Y(p)))), Charting.Theme.CreatePen(brush, spaghetti ? 1 : 1.8, null));
         }
         if (!stats) return;
         // Best fit, the average forecast's move per bar, and the share of matches whose move beats one standard deviation of them all.
@@ -112,7 +107,7 @@ public sealed class SummaryView : SafeRenderControl
         var line = "R² " + (matches[0].R * matches[0].R).ToString("0.00", CultureInfo.InvariantCulture)
             + "   Δ " + ((mean - last) / Horizon).ToString("0.##", CultureInfo.InvariantCulture)
             + "   σ " + (moves.Count(m => Math.Abs(m - moves.Average()) > sd) * 100.0 / moves.Count).ToString("0", CultureInfo.InvariantCulture) + "%";
-        ctx.DrawText(Charting.Theme.A(line, 10.5, Charting.Theme.c, false), new Point(plot.X, plot.Bottom + 10));
+        ctx.DrawText(Charting.Theme.FormatText(line, 10.5, Charting.Theme.c, false), new Point(plot.X, plot.Bottom + 10));
     }
 
     private static void Polyline(DrawingContext ctx, IEnumerable<Point> points, IPen pen)

@@ -456,10 +456,6 @@ namespace App.Views
             DrawZoomButtons(context, grid);
         }
 
-        /// <summary>The reset the main window calls by these names.</summary>
-        public void B() => ResetView();
-        public void a() => ResetView();
-
         public void ResetView()
         {
             // Unlike a data refresh, a reset also restores row height and column width from the

@@ -45,7 +45,6 @@ namespace Charting {
         public string GetFilePath() => System.IO.Path.Combine(folderPath,StringTable.cI());
         /// <summary>The journal folder (opened in the file browser).</summary>
         public string A() => folderPath;
-        public void A(Flow.Terminal.JournalEntry entry) => Append(entry);
         static readonly System.Text.Json.JsonSerializerOptions JsonOptions=new System.Text.Json.JsonSerializerOptions{WriteIndented=false};
 
         public JournalStore(string folder=null) {
