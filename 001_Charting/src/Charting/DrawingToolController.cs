@@ -801,7 +801,7 @@ namespace Charting {
                             + ticks.ToString(StringTable.aaG()) + StringTable.aag()
                             + bars.ToString(StringTable.cM()) + StringTable.aaH()
                             + timeText + StringTable.hp()
-                            + CurrencyFormat.SignedPercent(ticks * instrument.A().TickValue) + StringTable.aah();
+                            + CurrencyFormat.FormatPnl(ticks * instrument.A().TickValue) + StringTable.aah();
                         FormattedText measured = Theme.FormatText(measureText, 10.0, Theme.cwt, true);
                         // A rise puts the label above the box and a fall below it.
                         double labelTop = change >= 0.0 ? box.Top - measured.Height - 6.0 : box.Bottom + 6.0;
@@ -870,8 +870,8 @@ namespace Charting {
                             context.DrawText(tag, new Point(tagBox.X + 5.0, tagBox.Y + 1.5));
                         }
 
-                        DrawTag(StringTable.aaI() + FormatPrice(drawing.Target) + StringTable.hp() + targetTicks.ToString(StringTable.cM()) + StringTable.aai() + CurrencyFormat.SignedPercent(reward), targetY, profitColor, targetAbove);
-                        DrawTag(StringTable.aaJ() + FormatPrice(drawing.Stop) + StringTable.hp() + stopTicks.ToString(StringTable.cM()) + StringTable.aai() + CurrencyFormat.SignedPercent(-risk), stopY, lossColor, !targetAbove);
+                        DrawTag(StringTable.aaI() + FormatPrice(drawing.Target) + StringTable.hp() + targetTicks.ToString(StringTable.cM()) + StringTable.aai() + CurrencyFormat.FormatPnl(reward), targetY, profitColor, targetAbove);
+                        DrawTag(StringTable.aaJ() + FormatPrice(drawing.Stop) + StringTable.hp() + stopTicks.ToString(StringTable.cM()) + StringTable.aai() + CurrencyFormat.FormatPnl(-risk), stopY, lossColor, !targetAbove);
                         FormattedText entryText = Theme.FormatText((direction > 0 ? StringTable.cp() : StringTable.cP()) + StringTable.Ct() + drawing.Qty + StringTable.jH() + FormatPrice(entry) + StringTable.aaj() + ratio.ToString(StringTable.cl()), 10.0, Theme.cwt, true);
                         Rect entryBox = new Rect(centerX - entryText.Width / 2.0 - 5.0, entryY - entryText.Height / 2.0 - 1.0, entryText.Width + 10.0, entryText.Height + 2.0);
                         context.FillRectangle(Theme.C(), entryBox);
@@ -884,7 +884,7 @@ namespace Charting {
                             // For example, long 2 at 100 with the price at 101 and 50 per point
                             // gives (101 − 100) × 1 × 50 × 2 = 100.
                             double profit = (instrument.b() - entry) * direction * pointValue * drawing.Qty;
-                            FormattedText profitText = Theme.FormatText(StringTable.aaK() + CurrencyFormat.SignedPercent(profit), 9.5, profit >= 0.0 ? Theme.d : Theme.E, true);
+                            FormattedText profitText = Theme.FormatText(StringTable.aaK() + CurrencyFormat.FormatPnl(profit), 9.5, profit >= 0.0 ? Theme.d : Theme.E, true);
                             context.DrawText(profitText, new Point(right + 4.0, transform.GetPriceToY().Invoke(instrument.b()) - profitText.Height / 2.0));
                         }
 

@@ -349,7 +349,7 @@ public sealed partial class MainWindow3 : Window
 
     this.Owner.appState.GetState()
       .A(StringTable.Ji(),
-        $"{StringTable.aCP()}{Order.A()!.Side}{StringTable.Ct()}{Order.A()!.Sym}{StringTable.Ct()}{CurrencyFormat.SignedPercent(Order.A()!.Pnl)}");
+        $"{StringTable.aCP()}{Order.A()!.Side}{StringTable.Ct()}{Order.A()!.Sym}{StringTable.Ct()}{CurrencyFormat.FormatPnl(Order.A()!.Pnl)}");
    }
    // The counter drops even when no order is attached if D.a is set. It is floored at zero so it
    // never goes negative.

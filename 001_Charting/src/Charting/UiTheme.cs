@@ -446,11 +446,10 @@ public static class CurrencyFormat {
     /// Values from 10000 up are shown divided by 1000, e.g. 25000 formats from 25.
     /// </summary>
     public static string Compact(double value) => value >= 10000 ? (value / 1000).ToString(K.RB()) : value.ToString(K.cM(), CultureInfo.InvariantCulture);
-    public static string SignedPercent(double value) => (value >= 0 ? K.Ha() : K.HA()) + K.HG() + Math.Abs(value).ToString(K.QV(), CultureInfo.InvariantCulture);
+    /// <summary>Signed money, e.g. +$12.50 / −$3.00 (the sign, the currency symbol, the amount).</summary>
+    public static string FormatPnl(double value) => (value >= 0 ? K.Ha() : K.HA()) + K.HG() + Math.Abs(value).ToString(K.QV(), CultureInfo.InvariantCulture);
     public static Avalonia.Rect Draw(Avalonia.Media.DrawingContext ctx, string label, string value, Avalonia.Point tip, Avalonia.Media.IBrush color, bool left, double fontSize = 10.5) => Pill(ctx, label, value, tip, color, left, fontSize);
     public static void Text(Avalonia.Media.DrawingContext ctx, string t, double x, double y, Avalonia.Media.IBrush? brush = null, double size = 10) => Label(ctx, t, x, y, brush, size);
-    /// <summary>Signed money, e.g. +$12.50 / −$3.00 (the sign, the currency symbol, the amount).</summary>
-    public static string FormatPnl(double value) => SignedPercent(value);
     /// <summary>Unsigned amounts keep only a leading minus: −$3.00, $12.50.</summary>
     public static string Money(double value) => (value < 0 ? K.HA() : K.E()) + K.HG() + Math.Abs(value).ToString(K.QV(), CultureInfo.InvariantCulture);
     /// <summary>A plain amount in the money number format, without the currency symbol.</summary>
