@@ -16,14 +16,7 @@ public sealed record BreakdownRow(string Key, int Count, int Wins, double Net, d
     public double? AverageR => AvgR;
 
     public string a() => Key;
-    public int B() => Count;
-    public int b() => Wins;
-    public double e() => WinRate;
     public double C() => Net;
-    public double c() => AvgWin;
-    public double D() => AvgLoss;
-    public double bmk() => AvgTrade;
-    public double? E() => AvgR;
     /// <summary>Sum of the winning trades.</summary>
     public double GrossProfit() => AvgWin * Wins;
     /// <summary>Sum of the losing trades (negative).</summary>

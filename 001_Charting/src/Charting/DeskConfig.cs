@@ -32,9 +32,6 @@ namespace Charting
         /// the source unchanged.
         /// </summary>
         public DeskConfig Clone() => (DeskConfig)MemberwiseClone();
-
-        /// <summary>The desk's view (the settings upgrade reads and resets it); held in Content.</summary>
-        public string b() => Content;
         public void b(string view) => Content = view;
     }
 

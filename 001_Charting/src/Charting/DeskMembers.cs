@@ -17,7 +17,7 @@ public static class DeskMembers
     public static void Symbol(this DeskConfig desk, string value) => desk.Sidebar = value;
     public static string Underlying(this DeskConfig desk) => desk.Accent ?? string.Empty;
     public static void Underlying(this DeskConfig desk, string value) => desk.Accent = value;
-    public static string OptionsView(this DeskConfig desk) => desk.b();
+    public static string OptionsView(this DeskConfig desk) => desk.Content;
     public static void OptionsView(this DeskConfig desk, string value) => desk.b(value);
     public static string Timeframe(this DeskConfig desk) => desk.Border;
     public static void Timeframe(this DeskConfig desk, string value) => desk.Border = value;

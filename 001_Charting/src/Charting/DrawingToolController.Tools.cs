@@ -146,7 +146,7 @@ namespace Charting {
                     }
                 case DrawTool.Callout: {
                         context.DrawLine(pen, p0, p1);
-                        FormattedText text = Theme.FormatText(string.IsNullOrEmpty(drawing.Text) ? StringTable.Gf() : drawing.Text, 11.0, Theme.cwp, true);
+                        FormattedText text = Theme.FormatText(string.IsNullOrEmpty(drawing.Text) ? StringTable.Gf() : drawing.Text, 11.0, Theme.Panel, true);
                         Rect box = new Rect(p1.X - 5.0, p1.Y - text.Height - 6.0, text.Width + 10.0, text.Height + 6.0);
                         context.FillRectangle(brush, box);
                         context.DrawText(text, new Point(box.X + 5.0, box.Y + 3.0));

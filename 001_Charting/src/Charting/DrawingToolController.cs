@@ -573,7 +573,7 @@ namespace Charting {
                 case DrawTool.Text: {
                         // An empty text is measured with the same placeholder that is drawn, so
                         // the blank label can still be hit.
-                        FormattedText text = Theme.FormatText(string.IsNullOrEmpty(drawing.Text) ? StringTable.Gf() : drawing.Text, 12.0, Theme.cwt, false);
+                        FormattedText text = Theme.FormatText(string.IsNullOrEmpty(drawing.Text) ? StringTable.Gf() : drawing.Text, 12.0, Theme.Text, false);
                         area = new Rect(first.X - 2.0, first.Y - text.Height / 2.0 - 2.0, text.Width + 4.0, text.Height + 4.0);
                         return area.Contains(probe);
                     }
@@ -637,7 +637,7 @@ namespace Charting {
                 if (drawing.Id != HintText) { continue; }
                 foreach (Point handle in GetHandles(transform, drawing)) {
                     Rect box = new Rect(handle.X - 4.0, handle.Y - 4.0, 8.0, 8.0);
-                    context.FillRectangle(Theme.C(), box);
+                    context.FillRectangle(Theme.Panel, box);
                     context.DrawRectangle(null, Theme.CreatePen(ParseBrush(drawing.Color), 1.2, null), box);
                 }
             }
@@ -654,11 +654,11 @@ namespace Charting {
             string text = StringTable.aae() + (direction > 0 ? StringTable.aAI() : StringTable.aAh()) + StringTable.Ct()
                 + (triggered ? StringTable.aAG() : StringTable.aAf()) + StringTable.Ct() + drawing.Qty + StringTable.jH()
                 + OverlayPainter.FormatPrice(transform.GetInstrument(), entry);
-            FormattedText label = Theme.FormatText(text, 10.5, Theme.cwp, true);
+            FormattedText label = Theme.FormatText(text, 10.5, Theme.Panel, true);
             // The label is anchored right of whichever point is further right on screen.
             double x = Math.Max(transform.GetTimeToX().Invoke(drawing.Pts[0].Ts), transform.GetTimeToX().Invoke(drawing.Pts[1].Ts));
             Rect box = new Rect(x + 8.0, transform.GetPriceToY().Invoke(entry) - label.Height / 2.0 - 4.0, label.Width + 14.0, label.Height + 8.0);
-            context.FillRectangle(direction > 0 ? Theme.d : Theme.E, box);
+            context.FillRectangle(direction > 0 ? Theme.d : Theme.Sell, box);
             context.DrawText(label, new Point(box.X + 7.0, box.Y + 4.0));
             // Only the last selected position drawn keeps a clickable label.
             labelHit = (box, drawing.Id);
@@ -671,7 +671,7 @@ namespace Charting {
                 return new SolidColorBrush(Color.Parse(color));
             }
             catch {
-                return Theme.cwt;
+                return Theme.Text;
             }
         }
 
@@ -733,11 +733,11 @@ namespace Charting {
                     }
                 case DrawTool.HLine:
                     context.DrawLine(pen, new Point(transform.GetBounds().Left, start.Y), new Point(transform.GetBounds().Right, start.Y));
-                    CurrencyFormat.Pill(context, FormatPrice(drawing.Pts[0].Px), new Point(transform.GetBounds().Right - 4.0, start.Y), brush, Theme.cwp, 10.5, true, true, null);
+                    CurrencyFormat.Pill(context, FormatPrice(drawing.Pts[0].Px), new Point(transform.GetBounds().Right - 4.0, start.Y), brush, Theme.Panel, 10.5, true, true, null);
                     return;
                 case DrawTool.HRay:
                     context.DrawLine(pen, start, new Point(transform.GetBounds().Right, start.Y));
-                    CurrencyFormat.Pill(context, FormatPrice(drawing.Pts[0].Px), new Point(transform.GetBounds().Right - 4.0, start.Y), brush, Theme.cwp, 10.5, true, true, null);
+                    CurrencyFormat.Pill(context, FormatPrice(drawing.Pts[0].Px), new Point(transform.GetBounds().Right - 4.0, start.Y), brush, Theme.Panel, 10.5, true, true, null);
                     return;
                 case DrawTool.VLine:
                     context.DrawLine(pen, new Point(start.X, transform.GetBounds().Top), new Point(start.X, transform.GetBounds().Bottom));
@@ -802,12 +802,12 @@ namespace Charting {
                             + bars.ToString(StringTable.cM()) + StringTable.aaH()
                             + timeText + StringTable.hp()
                             + CurrencyFormat.FormatPnl(ticks * instrument.A().TickValue) + StringTable.aah();
-                        FormattedText measured = Theme.FormatText(measureText, 10.0, Theme.cwt, true);
+                        FormattedText measured = Theme.FormatText(measureText, 10.0, Theme.Text, true);
                         // A rise puts the label above the box and a fall below it.
                         double labelTop = change >= 0.0 ? box.Top - measured.Height - 6.0 : box.Bottom + 6.0;
                         Rect labelBox = new Rect(box.Center.X - measured.Width / 2.0 - 6.0, labelTop - 2.0, measured.Width + 12.0, measured.Height + 4.0);
                         context.FillRectangle(new SolidColorBrush(color), labelBox);
-                        context.DrawText(Theme.FormatText(measureText, 10.0, Theme.cwp, true), new Point(labelBox.X + 6.0, labelBox.Y + 2.0));
+                        context.DrawText(Theme.FormatText(measureText, 10.0, Theme.Panel, true), new Point(labelBox.X + 6.0, labelBox.Y + 2.0));
                         return;
                     }
                 case DrawTool.Text: {
@@ -845,7 +845,7 @@ namespace Charting {
                         Color lossColor = Theme.cwv;
                         context.FillRectangle(Theme.Alpha(profitColor, 0.18), new Rect(new Point(left, entryY), new Point(right, targetY)).Normalize());
                         context.FillRectangle(Theme.Alpha(lossColor, 0.18), new Rect(new Point(left, entryY), new Point(right, stopY)).Normalize());
-                        context.DrawLine(Theme.CreatePen(Theme.cwt, 1.0, null), new Point(left, entryY), new Point(right, entryY));
+                        context.DrawLine(Theme.CreatePen(Theme.Text, 1.0, null), new Point(left, entryY), new Point(right, entryY));
                         context.DrawLine(Theme.CreatePen(new SolidColorBrush(profitColor), 1.0, null), new Point(left, targetY), new Point(right, targetY));
                         context.DrawLine(Theme.CreatePen(new SolidColorBrush(lossColor), 1.0, null), new Point(left, stopY), new Point(right, stopY));
                         double entry = drawing.Pts[0].Px;
@@ -864,7 +864,7 @@ namespace Charting {
                         bool targetAbove = targetY < entryY;
 
                         void DrawTag(string tagText, double tagY, Color tagColor, bool above) {
-                            FormattedText tag = Theme.FormatText(tagText, 10.0, Theme.cwp, true);
+                            FormattedText tag = Theme.FormatText(tagText, 10.0, Theme.Panel, true);
                             Rect tagBox = new Rect(centerX - tag.Width / 2.0 - 5.0, above ? tagY - tag.Height - 6.0 : tagY + 3.0, tag.Width + 10.0, tag.Height + 3.0);
                             context.FillRectangle(new SolidColorBrush(tagColor), tagBox);
                             context.DrawText(tag, new Point(tagBox.X + 5.0, tagBox.Y + 1.5));
@@ -872,10 +872,10 @@ namespace Charting {
 
                         DrawTag(StringTable.aaI() + FormatPrice(drawing.Target) + StringTable.hp() + targetTicks.ToString(StringTable.cM()) + StringTable.aai() + CurrencyFormat.FormatPnl(reward), targetY, profitColor, targetAbove);
                         DrawTag(StringTable.aaJ() + FormatPrice(drawing.Stop) + StringTable.hp() + stopTicks.ToString(StringTable.cM()) + StringTable.aai() + CurrencyFormat.FormatPnl(-risk), stopY, lossColor, !targetAbove);
-                        FormattedText entryText = Theme.FormatText((direction > 0 ? StringTable.cp() : StringTable.cP()) + StringTable.Ct() + drawing.Qty + StringTable.jH() + FormatPrice(entry) + StringTable.aaj() + ratio.ToString(StringTable.cl()), 10.0, Theme.cwt, true);
+                        FormattedText entryText = Theme.FormatText((direction > 0 ? StringTable.cp() : StringTable.cP()) + StringTable.Ct() + drawing.Qty + StringTable.jH() + FormatPrice(entry) + StringTable.aaj() + ratio.ToString(StringTable.cl()), 10.0, Theme.Text, true);
                         Rect entryBox = new Rect(centerX - entryText.Width / 2.0 - 5.0, entryY - entryText.Height / 2.0 - 1.0, entryText.Width + 10.0, entryText.Height + 2.0);
-                        context.FillRectangle(Theme.C(), entryBox);
-                        context.DrawRectangle(null, Theme.CreatePen(Theme.cwt, 1.0, null), entryBox);
+                        context.FillRectangle(Theme.Panel, entryBox);
+                        context.DrawRectangle(null, Theme.CreatePen(Theme.Text, 1.0, null), entryBox);
                         context.DrawText(entryText, new Point(entryBox.X + 5.0, entryBox.Y + 1.0));
                         long now = Wire.NowMs();
                         // Live profit is drawn only while a positive last price exists and the
@@ -884,7 +884,7 @@ namespace Charting {
                             // For example, long 2 at 100 with the price at 101 and 50 per point
                             // gives (101 − 100) × 1 × 50 × 2 = 100.
                             double profit = (instrument.b() - entry) * direction * pointValue * drawing.Qty;
-                            FormattedText profitText = Theme.FormatText(StringTable.aaK() + CurrencyFormat.FormatPnl(profit), 9.5, profit >= 0.0 ? Theme.d : Theme.E, true);
+                            FormattedText profitText = Theme.FormatText(StringTable.aaK() + CurrencyFormat.FormatPnl(profit), 9.5, profit >= 0.0 ? Theme.d : Theme.Sell, true);
                             context.DrawText(profitText, new Point(right + 4.0, transform.GetPriceToY().Invoke(instrument.b()) - profitText.Height / 2.0));
                         }
 

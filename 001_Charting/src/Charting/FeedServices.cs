@@ -102,12 +102,12 @@ namespace Charting
             if (chains == null)
                 return (null, new List<string>(), MarketDataClient.IsLoading(Path(symbol)) ? null : LastError ?? MarketDataClient.Error(Path(symbol)), default);
             var selected = Select(symbol, chains);
-            return (selected, chains.Select(q => q.a).ToList(), selected == null ? $"{symbol}: no expiries" : null, selected?.Time ?? default);
+            return (selected, chains.Select(q => q.Expiry).ToList(), selected == null ? $"{symbol}: no expiries" : null, selected?.Time ?? default);
         }
 
         /// <summary>The chain of the selected window when the symbol is the selected one and has it, else the nearest expiry.</summary>
         internal OptionQuote Select(string symbol, List<OptionQuote> chains) =>
-            (string.Equals(symbol, _symbol, StringComparison.OrdinalIgnoreCase) ? chains.FirstOrDefault(q => q.a == _window) : null) ?? chains.FirstOrDefault();
+            (string.Equals(symbol, _symbol, StringComparison.OrdinalIgnoreCase) ? chains.FirstOrDefault(q => q.Expiry == _window) : null) ?? chains.FirstOrDefault();
 
         public void ReloadNow()
         {
@@ -122,7 +122,7 @@ namespace Charting
         public (object Snapshot, string Window, string Error, DateTime LicensedAt) GetBasket(string symbol)
         {
             var (selected, _, error, _) = a(symbol);
-            return (selected, selected?.a ?? _window, error, default);
+            return (selected, selected?.Expiry ?? _window, error, default);
         }
 
         public override void B() { LastError = null; MarketDataClient.Clear(Path(_symbol)); }

@@ -536,14 +536,14 @@ public sealed partial class MainWindow
         var stats = new TradeStatistics(shown);
         guidedPanel.Children.Clear();
         guidedPanel.Children.Add(new TextBlock { Text = currentProfile == null ? plan.path : BuildSummary(currentProfile, plan), FontWeight = FontWeight.SemiBold });
-        if (plan.error != null) guidedPanel.Children.Add(new TextBlock { Text = plan.error, Foreground = Charting.Theme.G, TextWrapping = TextWrapping.Wrap });
+        if (plan.error != null) guidedPanel.Children.Add(new TextBlock { Text = plan.error, Foreground = Charting.Theme.Loss, TextWrapping = TextWrapping.Wrap });
         headerPanel.Children.Clear();
         BreakdownRow all = stats.Overall();
         headerPanel.Children.Add(BuildGrid(new List<string[]>
         {
             new[] { nameof(stats), nameof(all.Count) },
-            new[] { nameof(all.Count), all.B().ToString(CultureInfo.InvariantCulture) },
-            new[] { nameof(all.WinRate), FormatPercent(all.B() > 0 ? all.e() : double.NaN) },
+            new[] { nameof(all.Count), all.Count.ToString(CultureInfo.InvariantCulture) },
+            new[] { nameof(all.WinRate), FormatPercent(all.Count > 0 ? all.WinRate : double.NaN) },
             new[] { nameof(all.Net), FormatSignedNumber(all.C()) },
             new[] { nameof(stats.ProfitFactor), FormatNumber(stats.ProfitFactor()) },
             new[] { nameof(stats.MaxDrawdown), FormatNumber(stats.MaxDrawdown()) },
@@ -559,7 +559,7 @@ public sealed partial class MainWindow
         gridPanel.Children.Clear();
         gridPanel.Children.Add(BuildHeaderRow());
         foreach (JournalEntry t in shown)
-            gridPanel.Children.Add(BuildRow(TradeCells(t), t.Pnl >= 0 ? Charting.Theme.f : Charting.Theme.G, false));
+            gridPanel.Children.Add(BuildRow(TradeCells(t), t.Pnl >= 0 ? Charting.Theme.Profit : Charting.Theme.Loss, false));
     }
 
     /// <summary>An export job's state: the window, the run and where it goes.</summary>

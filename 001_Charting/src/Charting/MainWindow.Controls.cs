@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window
     // `cursor` marks one data column.
     private static Control BuildGrid(List<string[]> rows, int[] widths, int cursor = -1)
     {
-        var col = Charting.Theme.cwt;
+        var col = Charting.Theme.Text;
         var panel = new StackPanel();
         for (var r = 0; r < rows.Count; r++)
         {
@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
                 var s = rows[r][c];
                 // Row 0 is always treated as the header. Only the cursor column of data rows is
                 // coloured by the text's prefix.
-                var fg = r == 0 ? Charting.Theme.c : c == cursor ? (s.StartsWith(StringTable.FV()) ? Charting.Theme.G : Charting.Theme.f) : col;
+                var fg = r == 0 ? Charting.Theme.c : c == cursor ? (s.StartsWith(StringTable.FV()) ? Charting.Theme.Loss : Charting.Theme.Profit) : col;
                 line.Children.Add(new TextBlock
                 {
                     Text = s,
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
             Grid.SetColumn(k, colBase);
             grid.Children.Add(k);
             // A null brush falls back to the default text colour.
-            var v = new TextBlock { Text = cells[i].value, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 2, 24, 2), Foreground = cells[i].brush ?? Charting.Theme.cwt };
+            var v = new TextBlock { Text = cells[i].value, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 2, 24, 2), Foreground = cells[i].brush ?? Charting.Theme.Text };
             Grid.SetRow(v, row);
             Grid.SetColumn(v, colBase + 1);
             grid.Children.Add(v);
@@ -139,8 +139,8 @@ public sealed partial class MainWindow : Window
             // comparing its text. Every other column uses the default colour.
             var fg = header ? Charting.Theme.c
                 : c == 7 ? brush
-                : c == 0 ? (cells[0] == StringTable.cp() ? Charting.Theme.d : Charting.Theme.E)
-                : Charting.Theme.cwt;
+                : c == 0 ? (cells[0] == StringTable.cp() ? Charting.Theme.d : Charting.Theme.Sell)
+                : Charting.Theme.Text;
             line.Children.Add(new TextBlock
             {
                 Text = cells[c],
@@ -331,9 +331,9 @@ public sealed partial class MainWindow : Window
     {
         var title = new TextBlock { Text = s };
         // Theme.a() switches both the style class and the top margin, 12 instead of 8.
-        title.Classes.Add(Charting.Theme.a() ? StringTable.r() : StringTable.R());
+        title.Classes.Add(Charting.Theme.IsDefaultStyle ? StringTable.r() : StringTable.R());
         title.FontWeight = FontWeight.Bold;
-        title.Margin = new Thickness(0, Charting.Theme.a() ? 12 : 8, 0, 0);
+        title.Margin = new Thickness(0, Charting.Theme.IsDefaultStyle ? 12 : 8, 0, 0);
         return title;
     }
 }

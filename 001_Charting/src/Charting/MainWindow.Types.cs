@@ -102,7 +102,7 @@ namespace Charting
         public override void Render(Avalonia.Media.DrawingContext context)
         {
             var bounds = new Avalonia.Rect(Bounds.Size);
-            context.FillRectangle(Charting.Theme.C(), bounds, 0);
+            context.FillRectangle(Charting.Theme.Panel, bounds, 0);
             // ToX divides by points.Length - 1, so fewer than two points would divide by zero; a
             // centred placeholder label is drawn instead.
             if (points.Length < 2)
@@ -126,7 +126,7 @@ namespace Charting
             double ToY(double value) => plotArea.Bottom - (value - minValue) / (maxValue - minValue) * plotArea.Height;
             double ToX(int index) => plotArea.X + plotArea.Width * index / (points.Length - 1);
             // gridline at the threshold
-            context.DrawLine(Charting.Theme.CreatePen(Charting.Theme.cwr, 1, new DashStyle(new[] { 3d, 3d }, 0)),
+            context.DrawLine(Charting.Theme.CreatePen(Charting.Theme.Line, 1, new DashStyle(new[] { 3d, 3d }, 0)),
                 new Point(plotArea.X, ToY(threshold)), new Point(plotArea.Right, ToY(threshold)));
             foreach (double value in new[] { maxValue, threshold, minValue })
             {
@@ -160,7 +160,7 @@ namespace Charting
                 ctx.EndFigure(false);
             }
             // The line colour depends only on whether the last value is at or above the threshold.
-            var brush = points[^1].Item2 >= threshold ? Charting.Theme.f : Charting.Theme.G;
+            var brush = points[^1].Item2 >= threshold ? Charting.Theme.Profit : Charting.Theme.Loss;
             context.DrawGeometry(null, Charting.Theme.CreatePen(brush, 1.6), line);
         }
     }

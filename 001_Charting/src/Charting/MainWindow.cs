@@ -196,7 +196,7 @@ public sealed partial class MainWindow : Window
             Spacing = 6.0,
             Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
         };
-        if (Charting.Theme.a())
+        if (Charting.Theme.IsDefaultStyle)
         {
             stackPanel.Children.Add(new TextBlock
             {
@@ -394,7 +394,7 @@ public sealed partial class MainWindow : Window
         {
             parameterPanel.Children.Add(new TextBlock
             {
-                Foreground = Charting.Theme.F,
+                Foreground = Charting.Theme.Warn,
                 Text = string.Join(StringTable.ci(), selection.Profile.GetTags()),
                 TextWrapping = TextWrapping.Wrap
             });

@@ -369,12 +369,12 @@ public sealed partial class MainWindow3 : Window
    // A stop order counts as this position's trigger when it is on the same account and symbol, on
    // the opposite side, and has a positive trigger price. Its timestamp must fall between 2000
    // before d() and 5000 after E(), in the same units as Ts.
-   return o.Account == this.Position.a() &&
+   return o.Account == this.Position.Account &&
           o.Sym == this.Position.B() &&
           o.Type == OrdType.Stop &&
-          o.Side == -this.Position.b() &&
-          o.Ts >= this.Position.d() - 2000 &&
-          o.Ts <= this.Position.E() + 5000 &&
+          o.Side == -this.Position.Side &&
+          o.Ts >= this.Position.EntryTs - 2000 &&
+          o.Ts <= this.Position.ExitTs + 5000 &&
           o.TriggerPrice > 0;
   }
  }
@@ -685,7 +685,7 @@ public sealed partial class MainWindow3 : Window
   {
    // Hover coloring is skipped for the current page, so its stroke keeps its selected look.
    if (Owner.currentPage != PathName)
-    ShapePath.Stroke = global::Charting.Theme.cwt;
+    ShapePath.Stroke = global::Charting.Theme.Text;
   }
 
   public void OnPointerLeave(
@@ -1043,7 +1043,7 @@ public sealed partial class MainWindow3 : Window
   public void OpenHistory()
   {
    if (this.Owner.appState.Reports is null) return;
-   new MainWindow(this.Owner.appState, Owner.bsk).Show(this.Owner);
+   new MainWindow(this.Owner.appState, Owner.chartPane).Show(this.Owner);
   }
 
   public void AddDesk()

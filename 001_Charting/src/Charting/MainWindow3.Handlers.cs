@@ -416,8 +416,8 @@ public sealed partial class MainWindow3 : Window
 
         internal void OnBubblesToggled(object sender, RoutedEventArgs e)
         {
-            Owner.bsk.SetIsBusy(!Owner.bsk.IsBusy());
-            ToggleButton.Classes.Set(StringTable.V(), Owner.bsk.IsBusy());
+            Owner.chartPane.SetIsBusy(!Owner.chartPane.IsBusy());
+            ToggleButton.Classes.Set(StringTable.V(), Owner.chartPane.IsBusy());
         }
 
         internal void OnCvdToggled(object sender, RoutedEventArgs e)
@@ -459,7 +459,7 @@ public sealed partial class MainWindow3 : Window
         internal void OnShowSecondaryDialog(object sender, RoutedEventArgs e)
         {
             if (Owner.appState.Reports != null)
-                new MainWindow(Owner.appState, Owner.bsk).Show(Owner);
+                new MainWindow(Owner.appState, Owner.chartPane).Show(Owner);
         }
 
         internal void OnShowSettingsDialog(object sender, RoutedEventArgs e)
@@ -471,7 +471,7 @@ public sealed partial class MainWindow3 : Window
         {
             // Copying needs a current instrument. Without one, nothing is copied and no notice is
             // posted.
-            if (Owner.bsk.B is not { } instrument) return;
+            if (Owner.chartPane.ActiveInstrument is not { } instrument) return;
             var items = ClipboardFormatter.A(Owner.appState, instrument);
             var clipboard = TopLevel.GetTopLevel(Owner)?.Clipboard;
             // The clipboard can be unavailable. The count notice below is still posted even when
@@ -488,14 +488,14 @@ public sealed partial class MainWindow3 : Window
 
         internal void OnResetDefaults(object sender, RoutedEventArgs e)
         {
-            Owner.bsk.ResetView();
+            Owner.chartPane.ResetView();
             Owner.chartPanel.ResetView();
             Owner.pageState.ResetView();
         }
 
         internal void RefreshToggleState()
         {
-            Owner.secondaryButton?.Classes.Set(StringTable.V(), Owner.bsk.IsBusy());
+            Owner.secondaryButton?.Classes.Set(StringTable.V(), Owner.chartPane.IsBusy());
         }
     }
 

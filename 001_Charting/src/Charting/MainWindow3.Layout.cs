@@ -219,7 +219,7 @@ public sealed partial class MainWindow3 : Window
         DockPanel.SetDock(utilityActions, Dock.Right);
         chrome.Children.Add(utilityActions);
         chrome.Children.Add(strip);
-        Control header = Charting.Theme.a() ? WrapCard(chrome, null) : WrapWithBorder(chrome, new Thickness(0, 0, 0, 1));
+        Control header = Charting.Theme.IsDefaultStyle ? WrapCard(chrome, null) : WrapWithBorder(chrome, new Thickness(0, 0, 0, 1));
         DockPanel.SetDock(header, Dock.Top);
         root.Children.Add(header);
 
@@ -341,7 +341,7 @@ public sealed partial class MainWindow3 : Window
         if (languageSelector.IsDropDownOpen) return;
         isCollapsed = true;
         languageSelector.ItemsSource = windows;
-        languageSelector.SelectedItem = selected?.a;
+        languageSelector.SelectedItem = selected?.Expiry;
         isCollapsed = false;
         hintLabel.Text = error ?? (loadedAt == default ? StringTable.E() : loadedAt.ToLocalTime().ToString(StringTable.JT()));
     }

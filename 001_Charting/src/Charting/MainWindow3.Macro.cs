@@ -33,7 +33,7 @@ public sealed partial class MainWindow3 : Window
             Height              = 440,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Title               = StringTable.ach(),
-            Background          = global::Charting.Theme.cwp
+            Background          = global::Charting.Theme.Panel
         };
 
         StackPanel header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -45,7 +45,7 @@ public sealed partial class MainWindow3 : Window
         Button btnDefault = new Button { Content = StringTable.acK() };
         ToolTip.SetTip(btnDefault, StringTable.ack());
         btnDefault.Click += editor.OnDefaultClicked;
-        editor.StatusText = new TextBlock { Foreground = global::Charting.Theme.E };
+        editor.StatusText = new TextBlock { Foreground = global::Charting.Theme.Sell };
 
         Button btnSave = new Button { Content = StringTable.acL(), Classes = { StringTable.U() } };
         Button btnCancel = new Button { Content = StringTable.acG() };

@@ -21,7 +21,7 @@ public sealed partial class MainWindow3 : Window
     /// </summary>
     private Control BuildContent()
     {
-        var dockPanel = new DockPanel { Background = global::Charting.Theme.cwq };
+        var dockPanel = new DockPanel { Background = global::Charting.Theme.Display };
 
         // ===== HEADER =====
         var header = new StackPanel
@@ -183,7 +183,7 @@ public sealed partial class MainWindow3 : Window
         header.Children.Add(killSwitchBtn);
 
         // Status text
-        hintText = new TextBlock { Foreground = global::Charting.Theme.F, TextWrapping = TextWrapping.Wrap, IsVisible = false, FontWeight = FontWeight.SemiBold, Text = StringTable.Hi() };
+        hintText = new TextBlock { Foreground = global::Charting.Theme.Warn, TextWrapping = TextWrapping.Wrap, IsVisible = false, FontWeight = FontWeight.SemiBold, Text = StringTable.Hi() };
         header.Children.Add(hintText);
 
         // Safety note
@@ -215,7 +215,7 @@ public sealed partial class MainWindow3 : Window
         // The summary sits in row 0 and spans both columns; its margin is Theme.b() on the left,
         // top and right, and zero at the bottom so it sits flush with the tapes below.
         var bal = TrackVisual(new TradeSummaryControl(appState));
-        bal.Margin = new Thickness(global::Charting.Theme.b(), global::Charting.Theme.b(), global::Charting.Theme.b(), 0);
+        bal.Margin = new Thickness(global::Charting.Theme.ShellPadding, global::Charting.Theme.ShellPadding, global::Charting.Theme.ShellPadding, 0);
         Grid.SetColumnSpan(bal, 2);
         grid.Children.Add(bal);
 

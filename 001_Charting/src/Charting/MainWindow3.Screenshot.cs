@@ -36,7 +36,7 @@ namespace Charting
             Window window;
             // When appState.b is null, window stays null and the run falls back to capturing this
             // window.
-            if (mode == StringTable.acx()) window = this.appState.Reports != null ? new MainWindow(this.appState, this.bsk) : null;
+            if (mode == StringTable.acx()) window = this.appState.Reports != null ? new MainWindow(this.appState, this.chartPane) : null;
             else if (mode == StringTable.wV()) window = this.appState.Reports != null ? new ScriptEditorWindow(this.appState.Reports) : null;
             else if (mode == StringTable.acY()) window = new SettingsWindow(this.appState.GetSettings(), this.RefreshVisuals);
             else if (mode == StringTable.acZ()) window = new MainWindow4(this.appState);

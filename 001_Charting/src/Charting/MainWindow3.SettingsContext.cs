@@ -22,12 +22,12 @@ public sealed partial class MainWindow3 : Window
             string text = aLabel;
             // The length check keeps aLabel[0] from throwing on an empty label. Only the first
             // character is upper-cased, so "max qty" becomes "Max qty".
-            if (global::Charting.Theme.a() && aLabel.Length > 0)
+            if (global::Charting.Theme.IsDefaultStyle && aLabel.Length > 0)
             {
                 text = char.ToUpperInvariant(aLabel[0]) + aLabel.Substring(1);
             }
             // The left margin is 16 or 10 depending on the same Theme.a() check used for casing.
-            Panel.Children.Add(new TextBlock { Classes = { StringTable.R() }, Text = text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(global::Charting.Theme.a() ? 16 : 10, 0.0, 6.0, 0.0) });
+            Panel.Children.Add(new TextBlock { Classes = { StringTable.R() }, Text = text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(global::Charting.Theme.IsDefaultStyle ? 16 : 10, 0.0, 6.0, 0.0) });
             TextBox item = new TextBox { Text = aValue, Width = aWidth };
             Panel.Children.Add(item);
             return item;
@@ -170,7 +170,7 @@ public sealed partial class MainWindow3 : Window
             {
                 CheckBoxBinding checkBinding = new CheckBoxBinding();
                 checkBinding.Parent = binding;
-                checkBinding.CheckBox = new CheckBox { Content = label, IsChecked = getter(), Foreground = global::Charting.Theme.cwt };
+                checkBinding.CheckBox = new CheckBox { Content = label, IsChecked = getter(), Foreground = global::Charting.Theme.Text };
                 CommitActions.Add(checkBinding.Notify);
                 ContentPanel.Children.Add(checkBinding.CheckBox);
                 return;

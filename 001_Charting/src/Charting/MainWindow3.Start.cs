@@ -28,7 +28,6 @@ public sealed partial class MainWindow3 : Window
     private ChartPane chartPane;
     private ChartPane mainChart => chartPane;
     private ChartPane drawingChart => chartPane;
-    private ChartPane bsk => chartPane;
     private readonly List<(Control, ChartPane)> extraPanes = new();
     private Control accountPanelHost;
     private Button bus;

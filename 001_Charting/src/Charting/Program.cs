@@ -14,13 +14,13 @@ namespace Charting {
             this.CanResize = false;
             this.SystemDecorations = Avalonia.Controls.SystemDecorations.BorderOnly;
             this.WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterOwner;
-            this.Background = global::Charting.Theme.cwq;
+            this.Background = global::Charting.Theme.Display;
             this.Title = StringTable.Ck();
 
             Avalonia.Controls.TextBox searchBox = new Avalonia.Controls.TextBox { Watermark = StringTable.CL() ,
                 Margin = new Avalonia.Thickness(10, 10, 10, 6) };
             Avalonia.Controls.ListBox resultList = new Avalonia.Controls.ListBox { Margin = new Avalonia.Thickness(10, 0, 10, 10) ,
-                Background = global::Charting.Theme.cwp };
+                Background = global::Charting.Theme.Panel };
             // Starts as a full copy so the picker has a target even before the first filter pass.
             System.Collections.Generic.List<PaletteCommand> filtered = new System.Collections.Generic.List<PaletteCommand>(commands);
 
@@ -111,7 +111,7 @@ namespace Charting {
             Title = StringTable.CM();
             Width = 700;
             Height = 600;
-            Background =global::Charting.Theme.cwp;
+            Background =global::Charting.Theme.Panel;
 
             string text=StringTable.E();
             bool canSave=true;

@@ -73,7 +73,7 @@ public static class ReportWriter
             (StringTable.QX(), FormatMoney(grossLoss), LossRed)
         };
         
-        boxes.Add((StringTable.Qx(), overall.B().ToString(cus), DarkText));
+        boxes.Add((StringTable.Qx(), overall.Count.ToString(cus), DarkText));
         boxes.Add((StringTable.QY(), entries.Sum(j => j.Qty).ToString(StringTable.cM(), cus), DarkText));
         // Counts distinct calendar dates and ignores the time of day, so several trades on one day
         // add only one.
@@ -110,16 +110,16 @@ public static class ReportWriter
         
         DrawSection(StringTable.qa());
         
-        var sharpe = overall.E();
+        var sharpe = overall.AvgR;
         var captureRatio = stats.WinnerCaptureRatio();
         
         var metrics = new (string Label, string Value)[]
         {
-            (StringTable.qB(), (overall.e() * 100).ToString(StringTable.qb()) + StringTable.qC() + overall.b() + StringTable.qc() + (overall.B() - overall.b()) + StringTable.qD()),
+            (StringTable.qB(), (overall.WinRate * 100).ToString(StringTable.qb()) + StringTable.qC() + overall.Wins + StringTable.qc() + (overall.Count - overall.Wins) + StringTable.qD()),
             (StringTable.qd(),
                 double.IsInfinity(stats.ProfitFactor()) ? StringTable.qE() : stats.ProfitFactor().ToString(StringTable.cl(), cus)),
-            (StringTable.qe(), FormatMoney(overall.bmk())),
-            (StringTable.qF(), FormatMoney(overall.c()) + StringTable.Po() + FormatMoney(overall.D())),
+            (StringTable.qe(), FormatMoney(overall.AvgTrade)),
+            (StringTable.qF(), FormatMoney(overall.AvgWin) + StringTable.Po() + FormatMoney(overall.AvgLoss)),
             (StringTable.qf(), FormatMoney(stats.LargestWin()) + StringTable.Po() + FormatMoney(stats.LargestLoss())),
             (StringTable.qG(), FormatMoney(-stats.MaxDrawdown())),
             (StringTable.qg(), sharpe.HasValue
@@ -309,9 +309,9 @@ public static class ReportWriter
             var groupCells = stats.BySetup().Select(s => new[]
             {
                 s.a(),
-                s.B().ToString(cus),
-                (s.e() * 100).ToString(StringTable.cM(), cus),
-                FormatMoney(s.bmk()),
+                s.Count.ToString(cus),
+                (s.WinRate * 100).ToString(StringTable.cM(), cus),
+                FormatMoney(s.AvgTrade),
                 FormatMoney(s.C())
             }).ToList();
             

@@ -24,7 +24,7 @@ public sealed class SettingsWindow : Window
         Height = 720;
         CanResize = true;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Background = global::Charting.Theme.cwp;
+        Background = global::Charting.Theme.Panel;
 
         var style = settings.Chart;
         var stack = new StackPanel { Margin = new Thickness(16), Spacing = 6 };
@@ -33,7 +33,7 @@ public sealed class SettingsWindow : Window
                 Margin = new Thickness(0, 10, 0, 2) });
         void AddCheckBoxRow(string label, Func<bool> get, Action<bool> set)
         {
-            var cb = new CheckBox { Content = label, IsChecked = get(), Foreground = global::Charting.Theme.cwt };
+            var cb = new CheckBox { Content = label, IsChecked = get(), Foreground = global::Charting.Theme.Text };
             // IsChecked can be null for a three-state box; anything but true is stored as false.
             cb.IsCheckedChanged += (_, _) => { set(cb.IsChecked == true); onApplied(); };
             stack.Children.Add(cb);
@@ -102,7 +102,7 @@ public sealed class SettingsWindow : Window
                     Height = 16,
                     Padding = new Thickness(0),
                     BorderThickness = new Thickness(1),
-                    BorderBrush = global::Charting.Theme.cwr,
+                    BorderBrush = global::Charting.Theme.Line,
                     Background = color == StringTable.E()
                         ? Brushes.Transparent
                         : new SolidColorBrush(Color.Parse(color)),
@@ -184,7 +184,7 @@ public sealed class SettingsWindow : Window
         stack.Children.Add(reset);
         // Theme.a() picks between a bare scroll viewer and one wrapped by Theme.A inside a padded
         // border.
-        Content = !global::Charting.Theme.a()
+        Content = !global::Charting.Theme.IsDefaultStyle
             ? new ScrollViewer { Content = stack }
             : new Border { Padding = new Thickness(10), Child = global::Charting.Theme.WrapChrome(new ScrollViewer { Content = stack }, 4, 0) };
     }

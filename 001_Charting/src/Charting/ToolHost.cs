@@ -377,7 +377,7 @@ public static partial class ToolHost
         TradeStatistics h = new(j);
         r[StringTable.Nf()] = new JsonObject
         {
-            [StringTable.NG()] = Round(h.Overall().C(), 2), [StringTable.Ng()] = Round(h.Overall().e() * 100, 1), [StringTable.NH()] = Round(h.Overall().c(), 2), [StringTable.Nh()] = Round(h.Overall().D(), 2), [StringTable.NI()] = Round(h.Overall().bmk(), 2), [StringTable.Ni()] = Round(h.ProfitFactor(), 2),
+            [StringTable.NG()] = Round(h.Overall().C(), 2), [StringTable.Ng()] = Round(h.Overall().WinRate * 100, 1), [StringTable.NH()] = Round(h.Overall().AvgWin, 2), [StringTable.Nh()] = Round(h.Overall().AvgLoss, 2), [StringTable.NI()] = Round(h.Overall().AvgTrade, 2), [StringTable.Ni()] = Round(h.ProfitFactor(), 2),
             [StringTable.NJ()] = Round(h.MaxDrawdown(), 2), [StringTable.Nj()] = Round(h.LargestWin(), 2), [StringTable.NK()] = Round(h.LargestLoss(), 2), [StringTable.Nk()] = Round(h.AverageTrade() / 60.0, 1), [StringTable.NL()] = h.MaxConsecutiveWins(), [StringTable.Nl()] = h.MaxConsecutiveLosses(),
             [StringTable.NM()] = h.WinnerCaptureRatio() is double cc ? Round(cc * 100, 1) : null,
         };
@@ -407,8 +407,8 @@ public static partial class ToolHost
 
     internal static JsonArray BuildFractalStates(List<BreakdownRow> states) => new(states.Select(e => (JsonNode)new JsonObject
     {
-        [StringTable.kM()] = e.a(), [StringTable.mI()] = e.B(), [StringTable.Ng()] = Round(e.e() * 100, 1), [StringTable.NG()] = Round(e.C(), 2), [StringTable.NI()] = Round(e.bmk(), 2),
-        [StringTable.aDF()] = e.E() is double mm ? Round(mm, 2) : null,
+        [StringTable.kM()] = e.a(), [StringTable.mI()] = e.Count, [StringTable.Ng()] = Round(e.WinRate * 100, 1), [StringTable.NG()] = Round(e.C(), 2), [StringTable.NI()] = Round(e.AvgTrade, 2),
+        [StringTable.aDF()] = e.AvgR is double mm ? Round(mm, 2) : null,
     }).ToArray());
 
     public sealed class ToolException : Exception

@@ -61,7 +61,7 @@ namespace Charting {
         }
         public static Window CreateMessageWindow(string message) {
             Button okButton=new Button { Content= StringTable.CR(), Classes={StringTable.U() }, HorizontalAlignment=HorizontalAlignment.Right };
-            Window window=new Window {Title=StringTable.Cr(), Width=460, SizeToContent=SizeToContent.Height, CanResize=false, WindowStartupLocation=WindowStartupLocation.CenterScreen, Background=Theme.cwp };
+            Window window=new Window {Title=StringTable.Cr(), Width=460, SizeToContent=SizeToContent.Height, CanResize=false, WindowStartupLocation=WindowStartupLocation.CenterScreen, Background=Theme.Panel };
             StackPanel panel=new StackPanel {Margin=new Thickness(28,26), Spacing=14 };
             panel.Children.Add(new TextBlock { Text =StringTable.CS(), FontSize=20, FontWeight=FontWeight.Bold });
             panel.Children.Add(new TextBlock { Text =message, TextWrapping=TextWrapping.Wrap, Foreground=Theme.c, FontSize=13, LineHeight=20 });

@@ -253,20 +253,15 @@ public static class Theme {
     public static bool CardsEnabled() => IsDefaultStyle;
     public static bool UsesSidebar() => IsDefaultStyle;
     public static bool IsRetro() => IsDefaultStyle;
-    public static bool a() => IsDefaultStyle;
     public static bool IsMac() => OperatingSystem.IsMacOS();
     public static double CardGap() => ShellPadding;
-    public static double b() => ShellPadding;
     /// <summary>The shell's corners follow its padding: 8, 4 or 0 by style.</summary>
     public static double ChromeRadius() => ShellPadding;
     public static void Apply(string uiStyle) => Configure(uiStyle);
     public static Avalonia.Controls.Control Card(Avalonia.Controls.Control content, double padding = 12, double margin = 0) => WrapChrome(content, padding, margin);
 
     public static FontFamily FontFamily => CurrentFontFamily;
-    public static FontFamily cwl => CurrentFontFamily;
     public static Typeface UiTypeface => MonoTypeface;
-    public static Typeface cwm => MonoTypeface;
-    public static Typeface cwn => BoldTypeface;
 
     public static FormattedText CreateText(string text, double fontSize, IBrush? brush, bool bold = false) => FormatText(text, fontSize, brush, bold);
     public static FormattedText MakeText(string text, double fontSize, IBrush? brush, bool bold = false) => FormatText(text, fontSize, brush, bold);
@@ -286,7 +281,6 @@ public static class Theme {
     public static IBrush TextOn(Avalonia.Media.Color color) => ContrastBrush(color);
 
     public static Avalonia.Media.Color ForegroundColor => TextColor;
-    public static Avalonia.Media.Color cww => TextColor;
     public static Avalonia.Media.Color BrandColor => AccentColor;
     public static Avalonia.Media.Color PrimaryColor => AccentColor;
     public static Avalonia.Media.Color SecondaryColor => ColorOf(Dim);
@@ -300,7 +294,6 @@ public static class Theme {
     public static IBrush Canvas => Display;
     public static IBrush WindowBackground => Display;
     public static IBrush Mantle => Display;
-    public static IBrush cwq => Display;
     public static IBrush Background() => Display;
     public static IBrush BackgroundBrush() => Display;
     public static IBrush CanvasBrush() => Display;
@@ -310,9 +303,6 @@ public static class Theme {
     public static IBrush PanelFill => Panel;
     public static IBrush Surface => Panel;
     public static IBrush HeaderBackground => Panel;
-    public static IBrush cwp => Panel;
-    public static IBrush g => Panel;
-    public static IBrush C() => Panel;
     public static IBrush ControlBackground => Row;
     public static IBrush InputBackground => Row;
     public static IBrush ChipBackground => Row;
@@ -321,7 +311,6 @@ public static class Theme {
     public static IBrush Selection => Selected;
     public static IBrush ActiveBg => Selected;
     public static IBrush TabFill => Selected;
-    public static IBrush I => Selected;
     public static IBrush BrandSoft => Focus;
     public static IBrush Border => Line;
     public static IBrush BorderStrong => Line;
@@ -330,11 +319,8 @@ public static class Theme {
     public static IBrush Edge => Line;
     public static IBrush SplitterBrush => Line;
     public static IBrush PanelBorderBrush => Line;
-    public static IBrush cwr => Line;
     public static Avalonia.Media.IPen BorderPen => LinePen;
     public static Avalonia.Media.IPen BadgeBorder => LinePen;
-    public static Avalonia.Media.IPen cwz => LinePen;
-    public static Avalonia.Media.IPen cxb => LinePen;
     public static IBrush Text_ => Text;
     public static IBrush TextBrush => Text;
     public static IBrush TextBright => Text;
@@ -344,7 +330,6 @@ public static class Theme {
     public static IBrush FgBrush => Text;
     public static IBrush ButtonForeground => Text;
     public static IBrush PrimaryBrush => Text;
-    public static IBrush cwt => Text;
     public static IBrush Muted => Dim;
     public static IBrush MutedBrush => Dim;
     public static IBrush MutedText => Dim;
@@ -359,7 +344,6 @@ public static class Theme {
     public static IBrush Brand => Accent;
     public static IBrush InfoBrush => Accent;
     public static IBrush PriceChipText => Accent;
-    public static IBrush e => Accent;
     public static IBrush OnAccent => ContrastBrush(AccentColor);
     public static IBrush PriceBadgeText => ContrastBrush(AccentColor);
     public static Avalonia.Media.IPen PriceBadgeOutline => CreatePen(Accent);
@@ -370,25 +354,21 @@ public static class Theme {
     public static IBrush SellBrush => Sell;
     public static IBrush Rose => Sell;
     public static IBrush PutTint => Sell;
-    public static IBrush E => Sell;
     public static Avalonia.Media.IPen AvgLong => BuyDashPen;
     public static Avalonia.Media.IPen AvgShort => SellDashPen;
     public static IBrush Gain => Profit;
     public static IBrush Up => Profit;
     public static IBrush Success => Profit;
     public static IBrush AlertBull => Profit;
-    public static IBrush f => Profit;
     public static IBrush Down => Loss;
     public static IBrush Red => Loss;
     public static IBrush Alert => Loss;
     public static IBrush AlertBear => Loss;
     public static IBrush BearishBright => Loss;
-    public static IBrush G => Loss;
     public static IBrush Warning => Warn;
     public static IBrush WarningBrush => Warn;
     public static IBrush Caution => Warn;
     public static IBrush Coral => Warn;
-    public static IBrush F => Warn;
     public static IBrush WarningBackground => Alpha(ColorOf(Warn), .18);
 }
 

@@ -50,9 +50,9 @@ public sealed partial class WorkspacePanel : DockPanel
     private static readonly FontFamily FallbackFont = new(StringTable.Cm());
     private static readonly JsonSerializerOptions ExportJsonOptions = new() { WriteIndented = true };
 
-    private static IBrush PanelBorderBrush => global::Charting.Theme.a() ? global::Charting.Theme.cwr : FallbackBorderBrush;
+    private static IBrush PanelBorderBrush => global::Charting.Theme.IsDefaultStyle ? global::Charting.Theme.Line : FallbackBorderBrush;
 
-    private static FontFamily ChromeFont => global::Charting.Theme.a() ? global::Charting.Theme.cwl : FallbackFont;
+    private static FontFamily ChromeFont => global::Charting.Theme.IsDefaultStyle ? global::Charting.Theme.CurrentFontFamily : FallbackFont;
 
     public WorkspacePanel(TradeManager manager, Action<string> onUnderlyingChanged)
     {
@@ -129,19 +129,19 @@ public sealed partial class WorkspacePanel : DockPanel
             Children = { tabStrip, addButton }
         });
         Border stripBorder =
-            !global::Charting.Theme.a() ?
+            !global::Charting.Theme.IsDefaultStyle ?
                 new Border
                 {
                     Child = endPanel,
-                    Background = global::Charting.Theme.cwq,
-                    BorderBrush = global::Charting.Theme.cwr,
+                    Background = global::Charting.Theme.Display,
+                    BorderBrush = global::Charting.Theme.Line,
                     BorderThickness = new Thickness(0, 0, 0, 1)
                 } :
-                new Border { Child = endPanel, Classes = { StringTable.ac() }, Margin = new(global::Charting.Theme.b()) };
+                new Border { Child = endPanel, Classes = { StringTable.ac() }, Margin = new(global::Charting.Theme.ShellPadding) };
         DockPanel.SetDock(stripBorder, Dock.Top);
         Children.Add(stripBorder);
-        contentHost.Padding = new(global::Charting.Theme.a() ? 0 : 4);
-        contentHost.Background = !global::Charting.Theme.a() ? new SolidColorBrush(Color.Parse(StringTable.rY()))
+        contentHost.Padding = new(global::Charting.Theme.IsDefaultStyle ? 0 : 4);
+        contentHost.Background = !global::Charting.Theme.IsDefaultStyle ? new SolidColorBrush(Color.Parse(StringTable.rY()))
             : Brushes.Transparent;
         Children.Add(contentHost);
         Render();
@@ -247,7 +247,7 @@ public sealed partial class WorkspacePanel : DockPanel
             int index = i;
             string name = Settings.Workspaces[i].Name;
             string title;
-            if (!global::Charting.Theme.a())
+            if (!global::Charting.Theme.IsDefaultStyle)
             {
                 title = string.Concat(
                     (i + 1).ToString(CultureInfo.CurrentCulture), StringTable.Jv(),
@@ -444,7 +444,7 @@ public sealed partial class WorkspacePanel : DockPanel
                              ? StringTable.hp() + tab.Symbol
                              : StringTable.E();
             Border border = CreateChip(
-                (global::Charting.Theme.a()
+                (global::Charting.Theme.IsDefaultStyle
                     ? LayoutCatalog.ResolveViewName(tab.View)
                     : StringTable.rZ() + LayoutCatalog.NormalizeView(tab.View)) + suffix,
                 tabIndex == node.Active, true, onClose: () =>
@@ -587,7 +587,7 @@ public sealed partial class WorkspacePanel : DockPanel
             Child = headStack,
             BorderBrush = PanelBorderBrush,
             BorderThickness = new Thickness(0, 0, 0, 1),
-            Padding = new Thickness(global::Charting.Theme.a() ? 6 : 4, global::Charting.Theme.a() ? 2 : 0)
+            Padding = new Thickness(global::Charting.Theme.IsDefaultStyle ? 6 : 4, global::Charting.Theme.IsDefaultStyle ? 2 : 0)
         };
         DockPanel body = new DockPanel();
         DockPanel.SetDock(headBorder, Dock.Top);
@@ -600,10 +600,10 @@ public sealed partial class WorkspacePanel : DockPanel
             Tag = node,
             Background = TerminalView.B(),
             BorderBrush = PanelBorderBrush,
-            BorderThickness = new Thickness(!global::Charting.Theme.a() ? 1 : 0),
+            BorderThickness = new Thickness(!global::Charting.Theme.IsDefaultStyle ? 1 : 0),
             CornerRadius = new(global::Charting.Theme.ChromeRadius()),
             ClipToBounds = true,
-            Margin = new(global::Charting.Theme.b()),
+            Margin = new(global::Charting.Theme.ShellPadding),
         };
         return panelBorder;
     }
@@ -704,7 +704,7 @@ public sealed partial class WorkspacePanel : DockPanel
                 manager.GetPnl().a(symbol);
             string signature =
                 string.Join(StringTable.cK(), tabs) + StringTable.ji() +
-                editing?.a;
+                editing?.Expiry;
             // Skipped while the dropdown is open, so a periodic refresh does not swap the list the
             // user is picking from; the signature also avoids resetting an unchanged list.
             if (signature == lastSignature || combo1.IsDropDownOpen) return;
@@ -713,7 +713,7 @@ public sealed partial class WorkspacePanel : DockPanel
             // itself.
             isUpdatingTabsList = true;
             combo1.ItemsSource = tabs;
-            combo1.SelectedItem = editing?.a ?? tabs.FirstOrDefault();
+            combo1.SelectedItem = editing?.Expiry ?? tabs.FirstOrDefault();
             isUpdatingTabsList = false;
         }
 
@@ -972,10 +972,10 @@ public sealed partial class WorkspacePanel : DockPanel
         TextBlock label = new()
         {
             Text = text,
-            FontSize = global::Charting.Theme.a() ? 11 : 10,
+            FontSize = global::Charting.Theme.IsDefaultStyle ? 11 : 10,
             FontFamily = ChromeFont,
             VerticalAlignment = VerticalAlignment.Center,
-            Foreground = isActive ? global::Charting.Theme.cwt : global::Charting.Theme.c,
+            Foreground = isActive ? global::Charting.Theme.Text : global::Charting.Theme.c,
             FontWeight = isActive ? FontWeight.SemiBold : FontWeight.Normal
         };
         StackPanel content = new()
@@ -1007,15 +1007,15 @@ public sealed partial class WorkspacePanel : DockPanel
             Child = content,
             Padding = new Thickness(8, 3),
             CornerRadius = new CornerRadius(global::Charting.Theme.IsModern() ? 4 : 0),
-            Background = isActive ? (global::Charting.Theme.a() ? global::Charting.Theme.I : global::Charting.Theme.Alpha(global::Charting.Theme.cww, 0.08)) : Brushes.Transparent,
-            BorderBrush = !isActive || global::Charting.Theme.a() ? Brushes.Transparent : global::Charting.Theme.e,
-            BorderThickness = new Thickness(0, 0, 0, !isActive || global::Charting.Theme.a() ? 0 : 1),
+            Background = isActive ? (global::Charting.Theme.IsDefaultStyle ? global::Charting.Theme.Selected : global::Charting.Theme.Alpha(global::Charting.Theme.TextColor, 0.08)) : Brushes.Transparent,
+            BorderBrush = !isActive || global::Charting.Theme.IsDefaultStyle ? Brushes.Transparent : global::Charting.Theme.Accent,
+            BorderThickness = new Thickness(0, 0, 0, !isActive || global::Charting.Theme.IsDefaultStyle ? 0 : 1),
             Cursor = new Cursor(StandardCursorType.Hand),
             VerticalAlignment = VerticalAlignment.Center
         };
         chip.PointerEntered += (_, _) =>
         {
-            if (!isActive) chip.Background = global::Charting.Theme.Alpha(global::Charting.Theme.cww, 0.05);
+            if (!isActive) chip.Background = global::Charting.Theme.Alpha(global::Charting.Theme.TextColor, 0.05);
         };
         chip.PointerExited += (_, _) =>
         {

@@ -52,10 +52,10 @@ public sealed class ChartView : SafeRenderControl
     // =================== 绘制 ===================
     private static void DrawTextChip(DrawingContext ctx, double left, double centerY, string text)
     {
-        FormattedText f = Charting.Theme.FormatText(text, 9.5, Charting.Theme.cwt, true);
+        FormattedText f = Charting.Theme.FormatText(text, 9.5, Charting.Theme.Text, true);
         Rect          r = new Rect(Math.Round(left) + 0.5, Math.Round(centerY - f.Height / 2 - 2) + 0.5,
                                     f.Width + 8, f.Height + 4);
-        ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.cxb, r);
+        ctx.DrawRectangle(Charting.Theme.Panel, Charting.Theme.LinePen, r);
         ctx.DrawText(f, new Point(r.X + 4, r.Y + 2));
     }
 
@@ -68,21 +68,21 @@ public sealed class ChartView : SafeRenderControl
         // A value that maps outside the plot draws neither a line nor a label.
         if (py < r.Top || py > r.Bottom) return;
         ctx.DrawLine(lp, new Point(r.X, py), new Point(r.Right, py));
-        FormattedText f = Charting.Theme.FormatText(label + StringTable.Ct() + val.ToString(StringTable.cl()), 10, Charting.Theme.cwt, true);
+        FormattedText f = Charting.Theme.FormatText(label + StringTable.Ct() + val.ToString(StringTable.cl()), 10, Charting.Theme.Text, true);
         double w = f.Width + 10, h = f.Height + 4;
         // The label's centre y is picked against the rectangles already in used, so labels at
         // nearby prices don't overlap.
         double y = W.A(used, r.Right + 3, py, w, h, false);
         Rect lb = new Rect(Math.Round(r.Right + 3) + 0.5, Math.Round(y - h / 2) + 0.5,
                            Math.Round(w), Math.Round(h));
-        ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.CreatePen(c, 1, null), lb);
+        ctx.DrawRectangle(Charting.Theme.Panel, Charting.Theme.CreatePen(c, 1, null), lb);
         ctx.DrawText(f, new Point(lb.X + 5, lb.Y + 2));
     }
 
     /// <summary>箭头标注。</summary>
     private static void DrawFlag(DrawingContext ctx, string text, double cx, double cy)
     {
-        FormattedText f = Charting.Theme.FormatText(text, 10.5, Charting.Theme.cwp, true);
+        FormattedText f = Charting.Theme.FormatText(text, 10.5, Charting.Theme.Panel, true);
         double w = f.Width + 12, h = f.Height + 4;
         StreamGeometry geom = new StreamGeometry();
         using (StreamGeometryContext g = geom.Open())
@@ -97,21 +97,21 @@ public sealed class ChartView : SafeRenderControl
             g.LineTo(new Point(cx - w / 2, cy + h / 2));
             g.EndFigure(true);
         }
-        ctx.DrawGeometry(Charting.Theme.cwt, null, geom);
+        ctx.DrawGeometry(Charting.Theme.Text, null, geom);
         ctx.DrawText(f, new Point(cx - f.Width / 2, cy - f.Height / 2));
     }
 
     private double DrawLegendChip(DrawingContext ctx, double left, double y, IBrush swatch, string name, string text, string? copy = null)
     {
         FormattedText fName  = Charting.Theme.FormatText(name, 9.5, Charting.Theme.c, false);
-        FormattedText fText  = Charting.Theme.FormatText(text, 10.5, Charting.Theme.cwt, true);
+        FormattedText fText  = Charting.Theme.FormatText(text, 10.5, Charting.Theme.Text, true);
         FormattedText fValue = Charting.Theme.FormatText(StringTable.aHF(), 10, Charting.Theme.c, false);
         // The width adds the swatch and padding to the name, the value and, when present, the text
         // plus a 10 px gap; the text is drawn 29 px in, after the name.
         double        w      = 22 + fName.Width + (text.Length > 0 ? fText.Width + 10 : 0) + fValue.Width + 16;
         Rect          rect   = new Rect(Math.Round(left) + 0.5, Math.Round(y) + 0.5, Math.Round(w), 26);
 
-        ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.cwz, rect);
+        ctx.DrawRectangle(Charting.Theme.Panel, Charting.Theme.LinePen, rect);
         ctx.FillRectangle(swatch, new Rect(rect.X + 8, rect.Y + 10.5, 5, 5));              // 图色点
 
         ctx.DrawText(fName, new Point(rect.X + 19, rect.Y + (rect.Height - fName.Height) / 2));
@@ -137,7 +137,7 @@ public sealed class ChartView : SafeRenderControl
         resetRect   = new Rect(bx + 56, by, 44, 22);
         foreach (var (r, t) in new[] { (zoomOutRect, StringTable.FV()), (zoomInRect, StringTable.Ha()), (resetRect, StringTable.fK()) })
         {
-            ctx.DrawRectangle(Charting.Theme.C(), Charting.Theme.cwz, r);
+            ctx.DrawRectangle(Charting.Theme.Panel, Charting.Theme.LinePen, r);
             FormattedText f = Charting.Theme.FormatText(t, 11, Charting.Theme.c, false);
             ctx.DrawText(f, new Point(r.X + (r.Width - f.Width) / 2, r.Y + (r.Height - f.Height) / 2));
         }
@@ -230,7 +230,7 @@ public sealed class ChartView : SafeRenderControl
         chips.Clear();
         ctx.FillRectangle(Charting.Theme.Bg, new Rect(Bounds.Size));
         var plot = new Rect(LeftPad, TopPad, Math.Max(10, Bounds.Width - LeftPad - RightPad), Math.Max(10, Bounds.Height - TopPad - BottomPad));
-        ctx.DrawText(Charting.Theme.FormatText(caption, 12, Charting.Theme.cwt, true), new Point(plot.X, 6));
+        ctx.DrawText(Charting.Theme.FormatText(caption, 12, Charting.Theme.Text, true), new Point(plot.X, 6));
         DrawToolbar(ctx, new Rect(Bounds.Size));
         var chains = tradeManager.GetPnl().GetChains(caption)?.Where(q => q.Price > 0 && AtmIv(q) > 0).ToList();
         if (chains == null || chains.Count == 0)
@@ -273,7 +273,7 @@ public sealed class ChartView : SafeRenderControl
                     }
                     gc.EndFigure(false);
                 }
-                ctx.DrawGeometry(null, Charting.Theme.CreatePen(Charting.Theme.cwt, 1.4, null), g);
+                ctx.DrawGeometry(null, Charting.Theme.CreatePen(Charting.Theme.Text, 1.4, null), g);
             }
             IBrush[] brushes = { Charting.Theme.Accent, Charting.Theme.Up, Charting.Theme.Down, Charting.Theme.c };
             for (var k = 0; k < shown.Count; k++)

@@ -154,19 +154,19 @@ namespace Charting2
             Focusable = true;
         }
 
-        internal static Typeface RegularTypeface => Charting.Theme.a() ? Charting.Theme.cwm : tfRegular;
+        internal static Typeface RegularTypeface => Charting.Theme.IsDefaultStyle ? Charting.Theme.MonoTypeface : tfRegular;
 
-        internal static Typeface BoldTypeface => Charting.Theme.a() ? Charting.Theme.cwn : tfBold;
+        internal static Typeface BoldTypeface => Charting.Theme.IsDefaultStyle ? Charting.Theme.BoldTypeface : tfBold;
 
-        internal static IBrush LabelBackground => Charting.Theme.a() ? Charting.Theme.cwq : brGrid;
+        internal static IBrush LabelBackground => Charting.Theme.IsDefaultStyle ? Charting.Theme.Display : brGrid;
 
-        private static IBrush HeaderBrush => Charting.Theme.a() ? Charting.Theme.g : brHeaderBg;
+        private static IBrush HeaderBrush => Charting.Theme.IsDefaultStyle ? Charting.Theme.Panel : brHeaderBg;
 
-        private static IPen BorderPen => Charting.Theme.a() ? Charting.Theme.CreatePen(Brushes.Transparent, 0, null) : penPadDashLine;
+        private static IPen BorderPen => Charting.Theme.IsDefaultStyle ? Charting.Theme.CreatePen(Brushes.Transparent, 0, null) : penPadDashLine;
 
-        private static Color PositiveColor => Charting.Theme.a() ? Color.Parse(StringTable.aFY()) : Color.Parse(StringTable.bR());
+        private static Color PositiveColor => Charting.Theme.IsDefaultStyle ? Color.Parse(StringTable.aFY()) : Color.Parse(StringTable.bR());
 
-        private static Color NegativeColor => Charting.Theme.a() ? Charting.Theme.cwv : Color.Parse(StringTable.wo());
+        private static Color NegativeColor => Charting.Theme.IsDefaultStyle ? Charting.Theme.cwv : Color.Parse(StringTable.wo());
 
         /// <summary>
         /// Each brush is created on first access and then kept for the life of the process. The
@@ -176,9 +176,9 @@ namespace Charting2
 
         private static IBrush NegativeBrush => negativeBrush ??= new ImmutableSolidColorBrush(NegativeColor);
 
-        private static IBrush PositiveFillBrush => positiveFillBrush ??= new ImmutableSolidColorBrush(PositiveColor, Charting.Theme.a() ? 0.9 : 0.85);
+        private static IBrush PositiveFillBrush => positiveFillBrush ??= new ImmutableSolidColorBrush(PositiveColor, Charting.Theme.IsDefaultStyle ? 0.9 : 0.85);
 
-        private static IBrush NegativeFillBrush => negativeFillBrush ??= new ImmutableSolidColorBrush(NegativeColor, Charting.Theme.a() ? 0.9 : 0.85);
+        private static IBrush NegativeFillBrush => negativeFillBrush ??= new ImmutableSolidColorBrush(NegativeColor, Charting.Theme.IsDefaultStyle ? 0.9 : 0.85);
 
         private string TrendFilterLabel
         {
@@ -207,7 +207,7 @@ namespace Charting2
                 CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight,
                 bold ? BoldTypeface : RegularTypeface,
-                Charting.Theme.a() ? size : size * 0.9,
+                Charting.Theme.IsDefaultStyle ? size : size * 0.9,
                 brush);
             ftCache[key] = ft;
             return ft;
@@ -290,7 +290,7 @@ namespace Charting2
         {
             // This only changes text when Charting.Theme.a() holds and the first character is a lowercase
             // letter. Empty text is returned unchanged.
-            if (Charting.Theme.a() && text.Length != 0 && !char.IsUpper(text[0]) && char.IsLetter(text[0]))
+            if (Charting.Theme.IsDefaultStyle && text.Length != 0 && !char.IsUpper(text[0]) && char.IsLetter(text[0]))
                 return char.ToUpperInvariant(text[0]) + text.Substring(1);
             return text;
         }
@@ -379,11 +379,11 @@ namespace Charting2
 
             if (title != null)
             {
-                ctx.DrawEllipse(null, Charting.Theme.CreatePen(Charting.Theme.e, 1.2, null), new Point(area.X + 9, area.Y + 9), 3.5, 3.5);
-                ctx.DrawText(FormattedTextFor(Charting.Theme.a() ? CapitalizeFirst(title) : title.ToLowerInvariant(), Charting.Theme.a() ? 11.5 : 10.5, Charting.Theme.cwt, true), new Point(area.X + 18, area.Y + 2));
+                ctx.DrawEllipse(null, Charting.Theme.CreatePen(Charting.Theme.Accent, 1.2, null), new Point(area.X + 9, area.Y + 9), 3.5, 3.5);
+                ctx.DrawText(FormattedTextFor(Charting.Theme.IsDefaultStyle ? CapitalizeFirst(title) : title.ToLowerInvariant(), Charting.Theme.IsDefaultStyle ? 11.5 : 10.5, Charting.Theme.Text, true), new Point(area.X + 18, area.Y + 2));
             }
 
-            IPen gridPen = Charting.Theme.CreatePen(Charting.Theme.Alpha(Charting.Theme.cww, 0.06), 1, new DashStyle(new double[] { 1, 4 }, 0));
+            IPen gridPen = Charting.Theme.CreatePen(Charting.Theme.Alpha(Charting.Theme.TextColor, 0.06), 1, new DashStyle(new double[] { 1, 4 }, 0));
             // This aims for one y tick per 46 px and never fewer than 3 intervals. For example,
             // 256 px over 0–100 gives a raw step of 18, which rounds to 20.
             double yStep = NiceStep((yMax - yMin) / Math.Max(3, plot.Height / 46));
@@ -409,8 +409,8 @@ namespace Charting2
 
             // The zero line is drawn only when the y range actually straddles zero.
             if (yMin < 0 && yMax > 0)
-                ctx.DrawLine(Charting.Theme.CreatePen(Charting.Theme.Alpha(Charting.Theme.cww, 0.25), 1, null), new Point(plot.X, ToY(0)), new Point(plot.Right, ToY(0)));
-            ctx.DrawLine(Charting.Theme.CreatePen(Charting.Theme.Alpha(Charting.Theme.cww, 0.12), 1, null), new Point(plot.Right + 0.5, plot.Y), new Point(plot.Right + 0.5, plot.Bottom));
+                ctx.DrawLine(Charting.Theme.CreatePen(Charting.Theme.Alpha(Charting.Theme.TextColor, 0.25), 1, null), new Point(plot.X, ToY(0)), new Point(plot.Right, ToY(0)));
+            ctx.DrawLine(Charting.Theme.CreatePen(Charting.Theme.Alpha(Charting.Theme.TextColor, 0.12), 1, null), new Point(plot.Right + 0.5, plot.Y), new Point(plot.Right + 0.5, plot.Bottom));
             return (new Func<double, double>(ToX), new Func<double, double>(ToY));
         }
 
@@ -456,11 +456,11 @@ namespace Charting2
         private void DrawVerticalMarker(DrawingContext ctx, double x, Rect plot, IBrush brush, string text, int lane)
         {
             if (x < plot.X || x > plot.Right) return;
-            FormattedText label = FormattedTextFor(Charting.Theme.a() ? text : text.ToLowerInvariant(), Charting.Theme.a() ? 9.5 : 9, brush, Charting.Theme.a());
+            FormattedText label = FormattedTextFor(Charting.Theme.IsDefaultStyle ? text : text.ToLowerInvariant(), Charting.Theme.IsDefaultStyle ? 9.5 : 9, brush, Charting.Theme.IsDefaultStyle);
             // The label is clamped so it stays inside the plot horizontally, even for markers near
             // the edges. A plot narrower than the label keeps the label at its left edge.
             var origin = new Point(Math.Max(plot.X, Math.Min(x - label.Width / 2, plot.Right - label.Width)), 0);
-            if (Charting.Theme.a())
+            if (Charting.Theme.IsDefaultStyle)
             {
                 if (lane == 0)
                 {
@@ -481,15 +481,15 @@ namespace Charting2
                 oiBarQueue[free].Add((lo, hi));
                 lane = free;
             }
-            double laneHeight = Charting.Theme.a() ? 14 : 12;
+            double laneHeight = Charting.Theme.IsDefaultStyle ? 14 : 12;
             origin = origin.WithY(plot.Y + 2 + lane * laneHeight);
             // The dotted line starts below the label's lane so it does not run through the text.
             ctx.DrawLine(Charting.Theme.CreatePen(brush, 1, new DashStyle(new double[] { 1, 3 }, 0)), new Point(Math.Round(x) + 0.5, origin.Y + laneHeight), new Point(Math.Round(x) + 0.5, plot.Bottom));
-            if (Charting.Theme.a())
+            if (Charting.Theme.IsDefaultStyle)
             {
                 // Labels are queued here so they are painted after all marker lines and sit on top
                 // of them. The accent falls back to Charting.Theme.cww for non-solid brushes.
-                oiDeferredLabels.Add((label, origin, brush is ISolidColorBrush solid ? solid.Color : Charting.Theme.cww));
+                oiDeferredLabels.Add((label, origin, brush is ISolidColorBrush solid ? solid.Color : Charting.Theme.TextColor));
                 return;
             }
             ctx.FillRectangle(LabelBackground, new Rect(origin.X - 2, origin.Y, label.Width + 4, label.Height));
@@ -645,7 +645,7 @@ namespace Charting2
         }
 
         /// <summary>Background of the panel the view sits in.</summary>
-        public static IBrush B() => Charting.Theme.a() ? Charting.Theme.Bg : new ImmutableSolidColorBrush(selvolorPanelBg);
+        public static IBrush B() => Charting.Theme.IsDefaultStyle ? Charting.Theme.Bg : new ImmutableSolidColorBrush(selvolorPanelBg);
 
         public void Refresh()
         {
@@ -681,7 +681,7 @@ namespace Charting2
             ctx.FillRectangle(Charting.Theme.Bg, bounds);
             string underlying = DisplaySymbol;
             headerH = 30;
-            ctx.DrawText(FormattedTextFor(underlying + StringTable.Ct() + UnderlyingDisplayName(Symbol) + StringTable.Ct() + TrendFilterLabel, 12, Charting.Theme.cwt, true), new Point(8, 6));
+            ctx.DrawText(FormattedTextFor(underlying + StringTable.Ct() + UnderlyingDisplayName(Symbol) + StringTable.Ct() + TrendFilterLabel, 12, Charting.Theme.Text, true), new Point(8, 6));
             string path = "gex/" + Uri.EscapeDataString(underlying);
             var levels = MarketDataClient.Get(path, App.Controls.J.Levels.Parse);
             renderState = levels;
@@ -729,7 +729,7 @@ namespace Charting2
             int top2 = order.OrderByDescending(k => Math.Abs(values[k])).FirstOrDefault();
             DrawVerticalMarker(ctx, bx(last.Strikes[top2]), bottom, values[top2] >= 0 ? PositiveBrush : NegativeBrush, FormatStrike(last.Strikes[top2]), 1);
             FlushDeferredLabels(ctx);
-            DrawPriceTag(ctx, bottom.Right - 60, by(0), FormatCompact(values.Sum()), LabelBackground, Charting.Theme.cwt);
+            DrawPriceTag(ctx, bottom.Right - 60, by(0), FormatCompact(values.Sum()), LabelBackground, Charting.Theme.Text);
         }
 
         /// <summary>Strike across, time in depth, the value up: one line per history point, turned by the view state.</summary>

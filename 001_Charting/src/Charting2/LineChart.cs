@@ -171,7 +171,7 @@ private void ClearCacheKey()
                 + "  " + candle.O[i].ToString("0.##", Invariant) + " / " + candle.H[i].ToString("0.##", Invariant) + " / " + candle.L[i].ToString("0.##", Invariant)
                 + " / " + candle.C[i].ToString("0.##", Invariant) + "  " + CompactInt((long)candle.V[i]);
             dc.DrawLine(Charting.Theme.CrosshairPen, new Point(XAt(i), plot.Y), new Point(XAt(i), plot.Bottom));
-            dc.DrawText(Charting.Theme.FormatText(hoverText, 10, Charting.Theme.cwt, false), new Point(plot.X, plot.Bottom + 8));
+            dc.DrawText(Charting.Theme.FormatText(hoverText, 10, Charting.Theme.Text, false), new Point(plot.X, plot.Bottom + 8));
         }
         if (s.ClusterStats)
         {
@@ -188,7 +188,7 @@ private void ClearCacheKey()
                 DorteTra.Rules.RulesLoc.ClusterVolume + " " + CompactInt((long)candle.V.Skip(from).Take(to - from + 1).Sum())
             };
             for (int k = 0; k < lines.Count; k++)
-                dc.DrawText(Charting.Theme.FormatText(lines[k], k == 0 ? 12 : 10.5, k == 0 ? Charting.Theme.cwt : Charting.Theme.c, k == 0), new Point(panel.X, panel.Y + k * 18));
+                dc.DrawText(Charting.Theme.FormatText(lines[k], k == 0 ? 12 : 10.5, k == 0 ? Charting.Theme.Text : Charting.Theme.c, k == 0), new Point(panel.X, panel.Y + k * 18));
         }
     }
 }

@@ -66,12 +66,12 @@ public sealed class FeedsTests : IDisposable
         Until(() => pnl.a("FDA").Selected != null, "chain");
         var (selected, windows, error, time) = pnl.a("FDA");
         Assert.Equal(new[] { Day(10), Day(40) }, windows);
-        Assert.Equal(Day(10), selected.a);
+        Assert.Equal(Day(10), selected.Expiry);
         Assert.Null(error);
         Assert.NotEqual(default, time);
 
         pnl.A("FDA", Day(40));
-        Assert.Equal(Day(40), pnl.a("FDA").Selected.a);
+        Assert.Equal(Day(40), pnl.a("FDA").Selected.Expiry);
         Assert.Equal(Day(40), pnl.GetChain("FDA").Expiry);
         Assert.Equal(Day(40), pnl.GetBasket("FDA").Window);
     }

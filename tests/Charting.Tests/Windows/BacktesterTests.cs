@@ -64,7 +64,7 @@ public partial class WindowsTests
             Assert.Equal(expected[k].isLong ? "cp" : "cP", plan.trades[k].Side);
             Assert.Equal(expected[k].pnl, plan.trades[k].Pnl, 6);
         }
-        Assert.Equal(expected.Count, plan.statistics.Overall().B());
+        Assert.Equal(expected.Count, plan.statistics.Overall().Count);
         Assert.Equal(expected.Sum(e => e.pnl), plan.statistics.Overall().C(), 6);
 
         var grid = Field<StackPanel>(window, "gridPanel");

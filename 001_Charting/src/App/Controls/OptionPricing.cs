@@ -158,8 +158,6 @@ public sealed class OptionQuote
     public double Price { get; init; }
     public DateTime Time { get; init; }
     public List<OptionPricing.OptionLeg> Legs { get; init; } = new();
-    /// <summary>The expiry, as the options page's window list names it.</summary>
-    public string a => Expiry;
 
     /// <summary>
     /// Reads the chain service's answer, one quote per expiry (nearest first):

@@ -25,7 +25,7 @@ public abstract class SafeRenderControl : Control
             // out of Render.
             try
             {
-                ctx.FillRectangle(Charting.Theme.C(), new(Bounds.Size)); ctx.DrawText(Charting.Theme.FormatText($"{GetType().Name} error: {ex.Message}", 10d, Charting.Theme.F, false), new Point(10d, 10d));
+                ctx.FillRectangle(Charting.Theme.Panel, new(Bounds.Size)); ctx.DrawText(Charting.Theme.FormatText($"{GetType().Name} error: {ex.Message}", 10d, Charting.Theme.Warn, false), new Point(10d, 10d));
             }
             catch { }
             // Logs only when the message differs from the last one, so a failure that repeats on

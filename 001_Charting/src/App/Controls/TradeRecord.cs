@@ -21,13 +21,7 @@ namespace App.Controls
         /// <summary>Money result after fees.</summary>
         public double Pnl { get; init; }
         public double Fees { get; init; }
-
-        public string a() => Account;
         public string B() => Sym;
-        public int b() => Side;
-        public double c() => Entry;
-        public long d() => EntryTs;
-        public long E() => ExitTs;
         public string GetAccountId() => Account;
         public string GetSymbol() => Sym;
         public double GetEntryPrice() => Entry;

@@ -14,7 +14,6 @@ public sealed partial class ChartPane
 	public void ClearDrawings() => ApplyDefaultTool();
 	public void SetSnapEnabled(bool value) => GetDrawings().SetIsPinned(value);
 	public bool IsSnapEnabled() => GetDrawings().GetIsPinned();
-	public ChartInstrument? B => ActiveInstrument;
 	/// <summary>The symbol the pane shows instead of the session's current one.</summary>
 	public string? a { get => DrawingKey; set { DrawingKey = value; InvalidateVisual(); } }
 	/// <summary>The bar interval in milliseconds.</summary>

@@ -73,7 +73,7 @@ public sealed class SummaryView : SafeRenderControl
         var settings = manager.GetSettings();
         var closes = manager.GetActivePlan().GetBars(underlying, settings.WaveAggSec.ToString(CultureInfo.InvariantCulture), settings.WaveDays)
             .Select(b => b.Close).Where(c => c > 0).ToList();
-        ctx.DrawText(Charting.Theme.FormatText(underlying, 12, Charting.Theme.cwt, true), new Point(10, 6));
+        ctx.DrawText(Charting.Theme.FormatText(underlying, 12, Charting.Theme.Text, true), new Point(10, 6));
         var matches = Match(closes);
         if (matches.Count == 0) return;
         var shown = spaghetti ? matches : matches.Take(1).ToList();
@@ -94,7 +94,7 @@ public sealed class SummaryView : SafeRenderControl
             ctx.DrawLine(Charting.Theme.GridPen, new Point(plot.X, Y(v)), new Point(plot.Right, Y(v)));
             ctx.DrawText(Charting.Theme.FormatText(v.ToString("0.##", CultureInfo.InvariantCulture), 9.5, Charting.Theme.c, false), new Point(plot.Right + 6, Y(v) - 7));
         }
-        Polyline(ctx, history.Select((p, i) => new Point(X(i), Y(p))), Charting.Theme.CreatePen(Charting.Theme.cwt, 1.6, null));
+        Polyline(ctx, history.Select((p, i) => new Point(X(i), Y(p))), Charting.Theme.CreatePen(Charting.Theme.Text, 1.6, null));
         foreach (var path in paths)
         {
             var brush = !palette ? Charting.Theme.Accent : path[^1] >= last ? Charting.Theme.Up : Charting.Theme.Down;

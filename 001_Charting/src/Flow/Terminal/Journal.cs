@@ -75,13 +75,13 @@ namespace Charting {
         public static (double MaePts,double MfePts) ComputeExcursion(App.Controls.Z trade,System.Collections.Generic.IReadOnlyList<TradeTick> ticks) {
             double high=double.MinValue,low=double.MaxValue;
             // Only ticks between d() and E(), both ends included, count.
-            foreach(TradeTick tick in ticks) if(tick.Ts>=trade.d()&&tick.Ts<=trade.E()) { high=Math.Max(high,tick.Px);low=Math.Min(low,tick.Px); }
+            foreach(TradeTick tick in ticks) if(tick.Ts>=trade.EntryTs&&tick.Ts<=trade.ExitTs) { high=Math.Max(high,tick.Px);low=Math.Min(low,tick.Px); }
             // No tick in the window gives (0,0).
             if(high==double.MinValue) return (0,0);
             // Both results are distances from c(). When b() is positive the first is c() minus the
             // low. Otherwise the roles swap. Example: c()=100, low 98, high 103 gives (2,3) when
             // b() is positive and (3,2) otherwise.
-            return trade.b()>0?(trade.c()-low,high-trade.c()):(high-trade.c(),trade.c()-low);
+            return trade.Side>0?(trade.Entry-low,high-trade.Entry):(high-trade.Entry,trade.Entry-low);
         }
         /// <summary>
         /// Wraps the value in the quote token, doubles inner quotes, and turns line breaks into the
