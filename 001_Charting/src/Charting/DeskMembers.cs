@@ -7,8 +7,6 @@ namespace Charting;
 /// </summary>
 public static class DeskMembers
 {
-    public static string Name(this DeskConfig desk) => desk.Header;
-    public static void Name(this DeskConfig desk, string value) => desk.Header = value;
     public static string A(this DeskConfig desk) => desk.Header;
     public static void A(this DeskConfig desk, string name) => desk.Header = name;
     public static string View(this DeskConfig desk) => desk.Footer;

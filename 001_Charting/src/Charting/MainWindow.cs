@@ -548,7 +548,7 @@ public sealed partial class MainWindow : Window
     {
         TextMatchFilter filter = new TextMatchFilter();
         List<string> list = (from e in Document.a(null)
-            select e.i()).Distinct().ToList();
+            select e.A()).Distinct().ToList();
         symbolCombo.ItemsSource = list;
         filter.Expected = instrumentSource?.ActiveInstrument?.A().Sym ?? StringTable.E();
         // Selects the live instrument's symbol when it is in the list, otherwise the first symbol,
@@ -580,11 +580,11 @@ public sealed partial class MainWindow : Window
         // Sessions for the symbol are listed in order of b(), and all start checked.
         foreach (var item in (from x in Document.a(null)
                 where x.A() == symbol
-                select x).OrderBy(x => x.b()))
+                select x).OrderBy(x => x.GetStartTime()))
         {
             sessionPanel.Children.Add(new CheckBox
             {
-                Content = item.b().ToString(StringTable.Tp()) + StringTable.TQ() + (item.C() / 33L).ToString(StringTable.PO()) + StringTable.Tq(),
+                Content = item.GetStartTime().ToString(StringTable.Tp()) + StringTable.TQ() + (item.GetSize() / 33L).ToString(StringTable.PO()) + StringTable.Tq(),
                 Tag = item,
                 IsChecked = true
             });

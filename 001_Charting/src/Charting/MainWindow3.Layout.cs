@@ -48,7 +48,7 @@ public sealed partial class MainWindow3 : Window
         }
         // The buttons are collected in pendingButtons before A wraps them, because
         // ApplyOptionsView later finds them there by Tag to set the highlight.
-        strip.Children.Add(A(pendingButtons));
+        strip.Children.Add(CreateButtonGroup(pendingButtons));
         foreach (var (label, mode) in new[]
         {
             (StringTable.Gx(), StringTable.Be()),
@@ -64,7 +64,7 @@ public sealed partial class MainWindow3 : Window
             button.Click += handler.OnClick;
             activeButtons.Add(button);
         }
-        var curveButtons = A(activeButtons);
+        var curveButtons = CreateButtonGroup(activeButtons);
         curveControls.Add(curveButtons);
         strip.Children.Add(curveButtons);
 
@@ -181,7 +181,7 @@ public sealed partial class MainWindow3 : Window
             button.Click += handler.OnClick;
             contextButtons.Add(button);
         }
-        var underlyingButtons = A(contextButtons);
+        var underlyingButtons = CreateButtonGroup(contextButtons);
         dockedControls.Add(underlyingButtons);
         strip.Children.Add(underlyingButtons);
 

@@ -47,7 +47,7 @@ public sealed partial class MainWindow3 : Window
             // text becomes 50000. Fee is at least 0, with 2.1 when unparsable. The fourth value is
             // truncated to int and floored at 0, so "3.9" becomes 3. An indeterminate checkbox
             // counts as false.
-            PaperAccount account = Owner.appState.A(string.IsNullOrWhiteSpace(FirstBox.Text) ? StringTable.aCw() : FirstBox.Text.Trim(), Math.Max(1.0, ReadNumber(BalanceBox, 50000.0)), Math.Max(0.0, ReadNumber(FeeBox, 2.1)), Math.Max(0, (int)ReadNumber(FourthBox, 0.0)), EnableCheck.IsChecked.GetValueOrDefault());
+            PaperAccount account = Owner.appState.OpenPaperAccount(string.IsNullOrWhiteSpace(FirstBox.Text) ? StringTable.aCw() : FirstBox.Text.Trim(), Math.Max(1.0, ReadNumber(BalanceBox, 50000.0)), Math.Max(0.0, ReadNumber(FeeBox, 2.1)), Math.Max(0, (int)ReadNumber(FourthBox, 0.0)), EnableCheck.IsChecked.GetValueOrDefault());
             // The selection is cleared after the account list changes, so a stale index is not
             // used.
             Owner.selectedIndex = -1;

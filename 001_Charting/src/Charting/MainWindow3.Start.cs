@@ -127,7 +127,7 @@ public sealed partial class MainWindow3 : Window
     {
         lastRefresh = DateTime.Now;
         lastTickTicks = lastRefresh.Ticks;
-        var link = appState.GetOrders().A();
+        var link = appState.GetOrders().GetLinkStatus();
         statusLabel.Text = link.ToString();
         statusDot.Background = link == LinkStatus.Connected ? global::Charting.Theme.Accent
             : link == LinkStatus.Error ? global::Charting.Theme.Coral : global::Charting.Theme.Muted;
@@ -172,8 +172,6 @@ public sealed partial class MainWindow3 : Window
         foreach (var button in buttons) group.Children.Add(button);
         return group;
     }
-
-    private static Control A(List<Button> buttons) => CreateButtonGroup(buttons);
 
     /// <summary>The body of a drop-down section of the given width.</summary>
     private static StackPanel CreateSection(double width) => new() { Width = width, Spacing = 10, Margin = new Thickness(4) };
@@ -242,8 +240,6 @@ public sealed partial class MainWindow3 : Window
     /// <summary>Number typed in a settings box; text that does not parse keeps the fallback.</summary>
     private static double A(string text, double fallback) =>
         double.TryParse(text?.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : fallback;
-
-    private static double ParseNumber(string text, double fallback) => A(text, fallback);
 
     /// <summary>Settings whose label names a key, token or password are typed masked.</summary>
     private static bool F(string label) =>

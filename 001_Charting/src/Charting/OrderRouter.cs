@@ -31,10 +31,6 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
         _state = state;
         _received = received;
     }
-
-    // ---- link ------------------------------------------------------------
-
-    public LinkStatus A() => _status;
     public LinkStatus GetLinkStatus() => _status;
 
     /// <summary>Where the link goes, host:port.</summary>
@@ -199,9 +195,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
         Send(new ModifyOrder(NextId(), orderId, qty, price, triggerPrice));
 
     public void c(string orderId) => Send(new CancelOrder(NextId(), orderId));
-    public void CancelOrder(string orderId) => c(orderId);
     public void Cancel(string orderId) => c(orderId);
-    public void Modify(string orderId, double? qty, double? price, double? triggerPrice) => A(orderId, qty, price, triggerPrice);
 
     /// <summary>Cancels every working order of the account, in one symbol or (null) in all.</summary>
     public void A(string account, string sym) => Send(new CancelAll(NextId(), account, sym));

@@ -45,9 +45,6 @@ public sealed class Document
     }
 
     public string A() => symbol;
-    public string i() => symbol;
-    public DateTime b() => start;
-    public long C() => size;
     public string GetName() => Path.GetFileNameWithoutExtension(path);
     public DateTime GetStartTime() => start;
     public long GetSize() => size;

@@ -27,17 +27,17 @@ public sealed class StartupWindow : Window
     /// Only a live link can give up, and only after 12 s without connecting; the simulator never
     /// does.
     /// </summary>
-    bool LinkGaveUp => !runtime.GetSettings().UseSimulator && Elapsed > 12 && runtime.GetOrders().A() != LinkStatus.Connected;
+    bool LinkGaveUp => !runtime.GetSettings().UseSimulator && Elapsed > 12 && runtime.GetOrders().GetLinkStatus() != LinkStatus.Connected;
     private void BuildChecks()
     {
         var settings = runtime.GetSettings(); checks.Add((StringTable.ps(), 1, () => (DateTime.UtcNow - opened).TotalMilliseconds > 400));
         // An error counts as ready, so a failed link does not hold the screen open.
-        checks.Add((settings.UseSimulator ? StringTable.pt() : StringTable.pT(), 2, () => runtime.GetOrders().A() is LinkStatus.Connected or LinkStatus.Error || LinkGaveUp));
+        checks.Add((settings.UseSimulator ? StringTable.pt() : StringTable.pT(), 2, () => runtime.GetOrders().GetLinkStatus() is LinkStatus.Connected or LinkStatus.Error || LinkGaveUp));
         foreach (string symbol in settings.Watchlist.Select(input => input.ToUpperInvariant()).Distinct())
         {
             checks.Add(($"{StringTable.pU()}{symbol}{StringTable.pu()}", 1, () =>
             {
-                if (LinkGaveUp || runtime.GetOrders().A() == LinkStatus.Error) return true;
+                if (LinkGaveUp || runtime.GetOrders().GetLinkStatus() == LinkStatus.Error) return true;
                 Instrument? instrument = runtime.ResolveInstrument(symbol);
                 if (instrument == null) return Elapsed > 25;
                 bool bars = settings.DailyBars <= 0 || instrument.e().Count > 0;

@@ -238,7 +238,7 @@ public static partial class ToolHost
             {
                 [StringTable.lL()] = StringTable.Dy(),
                 [StringTable.ll()] = StringTable.lM(),
-                [StringTable.lm()] = host.HasSimulator() ? StringTable.lN() : host.GetOrders().A().ToString().ToLowerInvariant(),
+                [StringTable.lm()] = host.HasSimulator() ? StringTable.lN() : host.GetOrders().GetLinkStatus().ToString().ToLowerInvariant(),
                 [StringTable.ln()] = host.GetOrders().a(),
                 [StringTable.lO()] = host.GetState().A()?.Bridge,
                 [StringTable.lo()] = host.GetSelectedSymbol(),

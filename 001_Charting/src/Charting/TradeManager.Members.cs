@@ -82,12 +82,10 @@ public sealed partial class TradeManager
     public GexLevelsService GetGexLicense() => _gex;
     public int OrderQuantity() => GetQuantityLots();
     public string Symbol => GetSelectedSymbol();
-    public FractalFeed s() => _fractal;
     public FractalFeed GetFractalSettings() => _fractal;
-    public TelegramNotifier U() => _telegram;
     public TelegramNotifier GetTelegram() => _telegram;
     public System.Text.StringBuilder GetAlertLog() => _alertLog;
-    public bool IsConnected() => GetOrders().A() == LinkStatus.Connected;
+    public bool IsConnected() => GetOrders().GetLinkStatus() == LinkStatus.Connected;
     public void AddRefreshedHandler(Action handler) => Refreshed += handler;
 
     public Task LoadAsync() => StartAsync();
@@ -99,8 +97,6 @@ public sealed partial class TradeManager
         SetAccountId(accountId ?? AccountState.Disconnected);
         GetSettings().LastAccount = GetAccountId();
     }
-
-    public PaperAccount A(string name, double balance, double fee, int period, bool enabled) => OpenPaperAccount(name, balance, fee, period, enabled);
 
     /// <summary>Deletes a paper account.</summary>
     public void b(string accountId)

@@ -239,7 +239,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         GetQuotes().A(simulator);
         GetTrades().A(simulator);
         GetFees().A(simulator);
-        s().A(simulator);
+        GetFractalSettings().A(simulator);
         GetEventLog().A(simulator);
         // Cached sizing and lot data is cleared because it was computed under the other mode.
         _sizingCache.Clear();
@@ -521,8 +521,8 @@ public sealed partial class TradeManager : IAsyncDisposable
         GetPnl().Dispose();
         GetBridge().Dispose();
         b().Dispose();
-        s().Dispose();
-        U().Dispose();
+        GetFractalSettings().Dispose();
+        GetTelegram().Dispose();
         FractalCache.RemoveRefreshed(GetActivePlan().C);
         GetActivePlan().Dispose();
         if (_bridgeHost != null)

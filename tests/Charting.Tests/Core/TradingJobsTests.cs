@@ -249,7 +249,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
     public async Task Paper_account_opens_with_its_balance_and_charges_its_fees()
     {
         var tm = await Start();
-        var paper = tm.A("Paper", 25_000, 2.5, 0, true);
+        var paper = tm.OpenPaperAccount("Paper", 25_000, 2.5, 0, true);
         Assert.Equal(paper.Id, tm.GetAccountId());
         await Until(() => Account(tm)?.Balance == 25_000, "paper balance");
         tm.SubmitMarketOrder(1);
@@ -290,7 +290,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
     public async Task Remote_mode_connects_to_a_bridge_with_its_token_only(string token, bool accepted)
     {
         var (tm, _, host) = await StartRemote(token);
-        await Until(() => tm.IsConnected() || tm.GetOrders().A() == LinkStatus.Crashed, "handshake answered");
+        await Until(() => tm.IsConnected() || tm.GetOrders().GetLinkStatus() == LinkStatus.Crashed, "handshake answered");
         Assert.False(tm.HasSimulator());
         Assert.Equal(accepted, tm.IsConnected());
         Assert.Equal(accepted ? 1 : 0, host.ClientCount);

@@ -24,7 +24,7 @@ public partial class WindowsTests
         foreach (var (ts, px) in new[] { (1_000L, 10.0), (2_000L, 10.5), (5_000L, 11.0) })
             Document.Record(new TradeTick("ES", ts, px, 2, 1), dir);
         var recording = Assert.Single(ReplaySession.ListRecordings(dir));
-        Assert.Equal(3, recording.C() / Document.RecordSize);
+        Assert.Equal(3, recording.GetSize() / Document.RecordSize);
 
         var state = new AccountState();
         using var session = new ReplaySession(state);

@@ -893,11 +893,11 @@ public sealed partial class ChartPane : SafeRenderControl
 				// price.
 				if (line.GetOrdType() == OrdType.Stop)
 				{
-					chartHost.GetOrders().Modify(line.GetOrderId(), null, null, price);
+					chartHost.GetOrders().A(line.GetOrderId(), null, null, price);
 				}
 				else
 				{
-					chartHost.GetOrders().Modify(line.GetOrderId(), null, price, null);
+					chartHost.GetOrders().A(line.GetOrderId(), null, price, null);
 				}
 			}
 			draggedVp = null;
