@@ -90,12 +90,12 @@ namespace Charting
         (long, double)[] points = Array.Empty<(long, double)>();
         double threshold;
 
-        public void SetData(IReadOnlyList<(long, double)> pts, double aa)
+        public void SetData(IReadOnlyList<(long, double)> pts, double baseline)
         {
             // The list is copied so later changes by the caller do not alter what Render draws
             // until SetData is called again.
             points = pts.ToArray();
-            threshold = aa;
+            threshold = baseline;
             InvalidateVisual();
         }
 
@@ -172,25 +172,25 @@ namespace Charting
             (StringTable.wR(), StringTable.wr()), (StringTable.wS(), StringTable.ws()), (StringTable.wT(), StringTable.wt()), (StringTable.wU(), StringTable.wu())
         };
 
-        public static void WriteTemplates(string aa, AppSettings ab)
+        public static void WriteTemplates(string folder, AppSettings settings)
         {
             // Existing files with the same names are overwritten; ab is not used.
             foreach (var (name, content) in templates)
-                File.WriteAllText(Path.Combine(aa, name + StringTable.wP()), content);
+                File.WriteAllText(Path.Combine(folder, name + StringTable.wP()), content);
         }
 
-        public static void WriteTemplate(string aa, (string, string) ab) => File.WriteAllText(Path.Combine(aa, ab.Item1 + StringTable.wP()), ab.Item2);
+        public static void WriteTemplate(string folder, (string, string) template) => File.WriteAllText(Path.Combine(folder, template.Item1 + StringTable.wP()), template.Item2);
 
-        public static string BuildMessage(string aa, string ab) => StringTable.wp() + aa + StringTable.wQ() + ab.Replace(StringTable.cm(), StringTable.E()) + StringTable.wq();
+        public static string BuildMessage(string className, string displayName) => StringTable.wp() + className + StringTable.wQ() + displayName.Replace(StringTable.cm(), StringTable.E()) + StringTable.wq();
     }
 
     public sealed class StrategyInfo
     {
-        public string GetName() => name; public void SetName(string aa) => name = aa;
+        public string GetName() => name; public void SetName(string value) => name = value;
         public string GetShortName() => Path.GetFileNameWithoutExtension(GetName());
         Type? strategyType;
         public Type? StrategyType { get => strategyType; set => strategyType = value; }
-        public string GetDescription() => description; public void SetDescription(string aa) => description = aa;
+        public string GetDescription() => description; public void SetDescription(string value) => description = value;
         public List<string> GetTags() => tags;
         public List<(string Display, string Value, Type Type, object? Default)> Parameters { get => parameters; }
         /// <summary>

@@ -135,16 +135,16 @@ public sealed partial class MainWindow : Window
         return settingsStore.Reports;
     }
 
-    private void ReorganizeSections(StackPanel ba)
+    private void ReorganizeSections(StackPanel panel)
     {
-        List<Control> list = ba.Children.ToList();
+        List<Control> list = panel.Children.ToList();
         // Finds the split points used to regroup the children. FindIndex and IndexOf return -1
         // when nothing matches, so a missing marker makes every "i < num" test false and those
         // children move on to a later group.
         int num = list.FindIndex((Control e) => DockPanel.GetDock(e) == Dock.Bottom);
         int num2 = list.FindIndex((Control e) => ToolTip.GetTip(e)?.Equals(StringTable.dgn()) == true);
         int num3 = list.IndexOf(runButton);
-        ba.Children.Clear();
+        panel.Children.Clear();
         for (int i = 0; i < list.Count; i++)
         {
             ((i < num) ? trainingPanel : ((i < num2) ? warmupPanel : ((i < num3) ? signalPanel : reservePanel))).Children.Add(list[i]);
@@ -152,10 +152,10 @@ public sealed partial class MainWindow : Window
 
         // The four groups are added back in a fixed order. SetGuidedMode moves the first three out
         // of mainPanel at indexes 0, 1 and 2 and back again, so it relies on this layout.
-        ba.Children.Add(trainingPanel);
-        ba.Children.Add(warmupPanel);
-        ba.Children.Add(signalPanel);
-        ba.Children.Add(reservePanel);
+        panel.Children.Add(trainingPanel);
+        panel.Children.Add(warmupPanel);
+        panel.Children.Add(signalPanel);
+        panel.Children.Add(reservePanel);
     }
 
     /// <summary>
@@ -163,16 +163,16 @@ public sealed partial class MainWindow : Window
     /// parent. An index outside 0 to Count, including the default -1, appends the control at the
     /// end.
     /// </summary>
-    private static void MoveToPanel(Control ba, Panel bb, int bc = -1)
+    private static void MoveToPanel(Control control, Panel target, int index = -1)
     {
-        (ba.Parent as Panel)?.Children.Remove(ba);
-        if (bc >= 0 && bc <= bb.Children.Count)
+        (control.Parent as Panel)?.Children.Remove(control);
+        if (index >= 0 && index <= target.Children.Count)
         {
-            bb.Children.Insert(bc, ba);
+            target.Children.Insert(index, control);
         }
         else
         {
-            bb.Children.Add(ba);
+            target.Children.Add(control);
         }
     }
 
@@ -213,12 +213,12 @@ public sealed partial class MainWindow : Window
         return stackPanel;
     }
 
-    private void SetGuidedMode(bool ba)
+    private void SetGuidedMode(bool guided)
     {
-        guidedEnabled = ba;
-        guidedToggle.IsChecked = ba;
-        manualToggle.IsChecked = !ba;
-        if (ba)
+        guidedEnabled = guided;
+        guidedToggle.IsChecked = guided;
+        manualToggle.IsChecked = !guided;
+        if (guided)
         {
             // Guided mode spreads the three groups over section slots 1 to 3. reservePanel stays
             // where it is, and only statusText is taken into the step panel.
@@ -246,9 +246,9 @@ public sealed partial class MainWindow : Window
         // Only writes and saves when the stored flag actually changes, so repeated calls do not
         // rewrite the settings. Save failures are swallowed, which means the mode still switches
         // and just won't be remembered.
-        if (settingsStore.GetSettings().BtGuided != ba)
+        if (settingsStore.GetSettings().BtGuided != guided)
         {
-            settingsStore.GetSettings().BtGuided = ba;
+            settingsStore.GetSettings().BtGuided = guided;
             try
             {
                 settingsStore.GetSettings().Save();
@@ -259,19 +259,19 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private static TabItem CreateTab(string ba, Control bb)
+    private static TabItem CreateTab(string header, Control content)
     {
         return new TabItem
         {
             Header = new TextBlock
             {
-                Text = ba,
+                Text = header,
                 FontSize = 13.0
             },
             Content = new Border
             {
                 Padding = new Thickness(4.0, 10.0, 4.0, 4.0),
-                Child = bb
+                Child = content
             }
         };
     }
@@ -336,11 +336,11 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Any read error, such as a missing or locked file, counts as "no marker" and is not raised.
     /// </summary>
-    internal static bool FileContainsMarker(string ba)
+    internal static bool FileContainsMarker(string path)
     {
         try
         {
-            return File.ReadAllText(ba).Contains(StringTable.Tm());
+            return File.ReadAllText(path).Contains(StringTable.Tm());
         }
         catch
         {
@@ -474,14 +474,14 @@ public sealed partial class MainWindow : Window
     /// text that fails invariant-culture parsing is skipped instead of failing, so the result can
     /// have fewer keys than the profile has parameters.
     /// </summary>
-    private Dictionary<string, double> CollectNumericValues(StrategyInfo ba)
+    private Dictionary<string, double> CollectNumericValues(StrategyInfo profile)
     {
         Dictionary<string, double> dictionary = new Dictionary<string, double>();
-        foreach ((string key, string _, Type type, object value) in ba.Parameters)
+        foreach ((string key, string _, Type type, object value) in profile.Parameters)
         {
             if (type == typeof(int) || type == typeof(double) || type == typeof(bool))
             {
-                string text = GetSettings().GetIndicatorInput(ba.GetShortName(), key) ?? FormatValue(value);
+                string text = GetSettings().GetIndicatorInput(profile.GetShortName(), key) ?? FormatValue(value);
                 if (type == typeof(bool))
                 {
                     dictionary[key] = (text.Equals(StringTable.Tn(), StringComparison.OrdinalIgnoreCase) ? 1.0 : 0.0);
@@ -596,34 +596,34 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private void SetSessionChecks(bool ba)
+    private void SetSessionChecks(bool isChecked)
     {
         foreach (CheckBox item in sessionPanel.Children.OfType<CheckBox>())
         {
-            item.IsChecked = ba;
+            item.IsChecked = isChecked;
         }
     }
 
-    private void ShowTicks(double ba, double bb)
+    private void ShowTicks(double tickSize, double tickValue)
     {
         // Non-positive values leave the existing text in place, so a missing tick size or value
         // never overwrites one that is already shown.
-        if (ba > 0.0)
+        if (tickSize > 0.0)
         {
-            tickSizeText.Text = FormatValue((object)ba);
+            tickSizeText.Text = FormatValue((object)tickSize);
         }
 
-        if (bb > 0.0)
+        if (tickValue > 0.0)
         {
-            tickValueText.Text = FormatValue((object)bb);
+            tickValueText.Text = FormatValue((object)tickValue);
         }
     }
 
-    private static string NormalizeKey(string ba)
+    private static string NormalizeKey(string text)
     {
         // Turns each control character into a space. The length stays the same, so character
         // positions still line up with the original.
-        return new string((from he in ba
+        return new string((from he in text
             select (!char.IsControl(he)) ? he : ' ').ToArray());
     }
 
@@ -632,14 +632,14 @@ public sealed partial class MainWindow : Window
     /// bb, or Length if none is. For example, {2,4,4,9} with bb=4 gives 1, and with bb=10 gives 4.
     /// An empty array gives 0.
     /// </summary>
-    private static int LowerBound(int[] ba, int bb)
+    private static int LowerBound(int[] sorted, int value)
     {
         int num = 0;
-        int num2 = ba.Length;
+        int num2 = sorted.Length;
         while (num < num2)
         {
             int num3 = (num + num2) / 2;
-            if (ba[num3] < bb)
+            if (sorted[num3] < value)
             {
                 num = num3 + 1;
             }
@@ -663,25 +663,25 @@ public sealed partial class MainWindow : Window
     /// truncates. For example, 5400000 gives 1 hour, 90000 gives 1 minute, and 59999 gives 59
     /// seconds.
     /// </summary>
-    private static string FormatDuration(long ba)
+    private static string FormatDuration(long milliseconds)
     {
-        if (ba >= 60000)
+        if (milliseconds >= 60000)
         {
-            if (ba >= 3600000)
+            if (milliseconds >= 3600000)
             {
-                return $"{ba / 3600000}" + StringTable.lI();
+                return $"{milliseconds / 3600000}" + StringTable.lI();
             }
 
-            return $"{ba / 60000}" + StringTable.Dg();
+            return $"{milliseconds / 60000}" + StringTable.Dg();
         }
 
-        return $"{ba / 1000}" + StringTable.DF();
+        return $"{milliseconds / 1000}" + StringTable.DF();
     }
 
-    private static bool TryReadPositive(TextBox ba, out double bb)
+    private static bool TryReadPositive(TextBox box, out double value)
     {
         // Despite the name, zero is accepted. Only negative numbers or text that won't parse fail.
         // Parsing uses the invariant culture, so the decimal separator is always '.'.
-        return double.TryParse((ba.Text ?? StringTable.E()).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out bb) && bb >= 0.0;
+        return double.TryParse((box.Text ?? StringTable.E()).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value) && value >= 0.0;
     }
 }

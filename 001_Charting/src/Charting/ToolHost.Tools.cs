@@ -24,11 +24,11 @@ public static partial class ToolHost
     }
 
     /// <summary>Market data: last trade, quote, contract and the current session's range and change.</summary>
-    private static JsonNode a(TradeManager host, JsonObject b)
+    private static JsonNode a(TradeManager host, JsonObject args)
     {
         lock (host.GetState().SyncRoot)
         {
-            Instrument m = ResolveInstrument(host, b);
+            Instrument m = ResolveInstrument(host, args);
             SymbolInfo info = m.A();
             QuoteTick q = m.B();
             List<TradeTick> ticks = m.GetTicks();
@@ -57,13 +57,13 @@ public static partial class ToolHost
     }
 
     /// <summary>Candles of an interval with buy/sell volume and delta from the tape (null where the tape does not reach).</summary>
-    private static JsonNode b(TradeManager host, JsonObject b)
+    private static JsonNode b(TradeManager host, JsonObject args)
     {
-        long ms = ParseInterval(ReadString(b, StringTable.Le()), 60_000);
-        int n = ReadInt(b, StringTable.Lf(), 50, 1, 500);
+        long ms = ParseInterval(ReadString(args, StringTable.Le()), 60_000);
+        int n = ReadInt(args, StringTable.Lf(), 50, 1, 500);
         lock (host.GetState().SyncRoot)
         {
-            Instrument m = ResolveInstrument(host, b);
+            Instrument m = ResolveInstrument(host, args);
             double tick = m.A().TickSize;
             Dictionary<long, (double Buy, double Sell)> flow = new();
             foreach (TradeTick t in m.GetTicks())
@@ -92,13 +92,13 @@ public static partial class ToolHost
     /// each side), the leg running from the last pivot, and that leg measured against the median
     /// of the past legs.
     /// </summary>
-    private static JsonNode C(TradeManager host, JsonObject b)
+    private static JsonNode C(TradeManager host, JsonObject args)
     {
-        long ms = ParseInterval(ReadString(b, StringTable.Le()), 900_000);
-        int strength = ReadInt(b, StringTable.LJ(), 2, 1, 10), count = ReadInt(b, StringTable.LK(), 300, 20, 5000);
+        long ms = ParseInterval(ReadString(args, StringTable.Le()), 900_000);
+        int strength = ReadInt(args, StringTable.LJ(), 2, 1, 10), count = ReadInt(args, StringTable.LK(), 300, 20, 5000);
         lock (host.GetState().SyncRoot)
         {
-            Instrument m = ResolveInstrument(host, b);
+            Instrument m = ResolveInstrument(host, args);
             double tick = m.A().TickSize;
             List<Bar> bars = m.d().A(ms).TakeLast(count).ToList();
             List<(int Bar, double Price, bool High)> swings = new();
@@ -147,12 +147,12 @@ public static partial class ToolHost
     }
 
     /// <summary>Session levels: the current New-York day's open, high, low and VWAP, then the prior days' high, low and close.</summary>
-    private static JsonNode c(TradeManager host, JsonObject b)
+    private static JsonNode c(TradeManager host, JsonObject args)
     {
-        int prior = ReadInt(b, StringTable.LM(), 1, 1, 10);
+        int prior = ReadInt(args, StringTable.LM(), 1, 1, 10);
         lock (host.GetState().SyncRoot)
         {
-            Instrument m = ResolveInstrument(host, b);
+            Instrument m = ResolveInstrument(host, args);
             double tick = m.A().TickSize;
             List<List<Bar>> days = Sessions(m.d().A(60_000));
             if (days.Count == 0) throw new ToolException(m.A().Sym + StringTable.Ct() + "0 bars");
@@ -176,13 +176,13 @@ public static partial class ToolHost
     /// control and the value area (AppSettings.ProfileValueArea percent, grown from the POC toward
     /// the heavier neighbour).
     /// </summary>
-    private static JsonNode D(TradeManager host, JsonObject b)
+    private static JsonNode D(TradeManager host, JsonObject args)
     {
-        int days = ReadInt(b, StringTable.LO(), 1, 1, 20), rowTicks = ReadInt(b, StringTable.Lp(), 1, 1, 1000);
+        int days = ReadInt(args, StringTable.LO(), 1, 1, 20), rowTicks = ReadInt(args, StringTable.Lp(), 1, 1, 1000);
         double share = Math.Clamp(host.GetSettings().ProfileValueArea, 1, 100) / 100;
         lock (host.GetState().SyncRoot)
         {
-            Instrument m = ResolveInstrument(host, b);
+            Instrument m = ResolveInstrument(host, args);
             double tick = m.A().TickSize > 0 ? m.A().TickSize : 0.01, row = tick * rowTicks;
             List<TradeTick> ticks = m.GetTicks();
             if (ticks.Count == 0) throw new ToolException(m.A().Sym + StringTable.Ct() + "0 trades");
@@ -220,13 +220,13 @@ public static partial class ToolHost
     }
 
     /// <summary>Big trades: prints of at least the minimum size (AppSettings.BigTradeSize by default), newest first.</summary>
-    private static JsonNode d(TradeManager host, JsonObject b)
+    private static JsonNode d(TradeManager host, JsonObject args)
     {
-        double min = ReadNumber(b, StringTable.Lr()) ?? host.GetSettings().BigTradeSize;
-        int n = ReadInt(b, StringTable.Ls(), 20, 1, 200);
+        double min = ReadNumber(args, StringTable.Lr()) ?? host.GetSettings().BigTradeSize;
+        int n = ReadInt(args, StringTable.Ls(), 20, 1, 200);
         lock (host.GetState().SyncRoot)
         {
-            Instrument m = ResolveInstrument(host, b);
+            Instrument m = ResolveInstrument(host, args);
             double tick = m.A().TickSize;
             List<TradeTick> big = m.GetTicks().Where(t => t.Qty >= min).ToList();
             return new JsonObject
@@ -246,10 +246,10 @@ public static partial class ToolHost
     }
 
     /// <summary>Options levels: the strikes with the most gamma exposure carried into the contract's prices (OptionLevels, from the levels service).</summary>
-    private static JsonNode E(TradeManager host, JsonObject b)
+    private static JsonNode E(TradeManager host, JsonObject args)
     {
         Instrument m;
-        lock (host.GetState().SyncRoot) m = ResolveInstrument(host, b);
+        lock (host.GetState().SyncRoot) m = ResolveInstrument(host, args);
         string sym = m.A().Sym, underlying = host.LookupOption(sym);
         List<App.Controls.LevelZones.Zone> zones = host.GetOptionLevels(m);
         if (zones.Count == 0) throw new ToolException(sym + StringTable.Ct() + (underlying == null ? "no options underlying" : MarketDataClient.Error("gex/" + Uri.EscapeDataString(underlying)) ?? underlying + ": levels loading"));
@@ -266,6 +266,6 @@ public static partial class ToolHost
     }
 
     /// <summary>The news calendar is an outside service and the terminal holds no calendar data.</summary>
-    private static JsonNode f(TradeManager host, JsonObject b) =>
+    private static JsonNode f(TradeManager host, JsonObject args) =>
         throw new ToolException(StringTable.lB() + ": no calendar source");
 }
