@@ -38,22 +38,22 @@ public sealed class AccountState
 
     // ---- handshake -------------------------------------------------------
 
-    public Welcome A() => _welcome;
+    public Welcome GetWelcome() => _welcome;
     public Welcome GetStatus() => _welcome;
 
     // ---- accounts --------------------------------------------------------
 
-    public Dictionary<string, AccountUpdate> B() => _accounts;
+    public Dictionary<string, AccountUpdate> GetAccountsById() => _accounts;
     public Dictionary<string, AccountUpdate> GetAccounts() => _accounts;
 
     /// <summary>Day result of an account: realized today plus open P&amp;L; 0 when unknown.</summary>
-    public double A(string account)
+    public double GetDayResult(string account)
     {
         lock (_sync)
             return _accounts.TryGetValue(account ?? StringTable.E(), out var a) ? a.RealizedPnl + a.OpenPnl : 0;
     }
 
-    public double GetDayPnl(string account) => A(account);
+    public double GetDayPnl(string account) => GetDayResult(account);
 
     // ---- positions, orders, fills -----------------------------------------
 
@@ -62,34 +62,34 @@ public sealed class AccountState
     public Dictionary<(string, string), PositionUpdate> GetPositionsSnapshot() => _positions;
 
     /// <summary>The positions as a list (open and flat).</summary>
-    public List<PositionUpdate> d() => _positions.Values.ToList();
+    public List<PositionUpdate> GetPositionList() => _positions.Values.ToList();
 
     /// <summary>Net quantity of an account in a symbol, 0 when flat or unknown.</summary>
-    public double a(string account, string sym)
+    public double GetNetQuantity(string account, string sym)
     {
         lock (_sync)
             return sym != null && _positions.TryGetValue((account, sym), out var p) ? p.Qty : 0;
     }
 
-    public Dictionary<string, OrderUpdate> C() => _orders;
+    public Dictionary<string, OrderUpdate> GetOrdersById() => _orders;
     public Dictionary<string, OrderUpdate> GetOrders() => _orders;
     public Dictionary<string, OrderUpdate> GetOrderUpdates() => _orders;
 
     /// <summary>Live orders of an account in a symbol.</summary>
-    public IEnumerable<OrderUpdate> B(string account, string sym)
+    public IEnumerable<OrderUpdate> GetLiveOrders(string account, string sym)
     {
         lock (_sync)
             return _orders.Values.Where(o => o.IsLive && o.Account == account && o.Sym == sym).ToList();
     }
 
-    public IEnumerable<OrderUpdate> GetMyOrdersProjection(string account, string sym) => B(account, sym);
+    public IEnumerable<OrderUpdate> GetMyOrdersProjection(string account, string sym) => GetLiveOrders(account, sym);
 
-    public List<Fill> D() => _fills;
+    public List<Fill> GetFillList() => _fills;
     public List<Fill> GetFills() => _fills;
 
     // ---- instruments -----------------------------------------------------
 
-    public Dictionary<string, Instrument> a() => _instruments;
+    public Dictionary<string, Instrument> GetInstrumentsBySymbol() => _instruments;
     public Dictionary<string, Instrument> GetInstruments() => _instruments;
     public Dictionary<string, Instrument> GetSymbols() => _instruments;
 
@@ -114,7 +114,7 @@ public sealed class AccountState
     public List<TradeRecord> GetRecords() => _records;
 
     /// <summary>Adds a line to the session log.</summary>
-    public void A(string level, string text)
+    public void AddLogLine(string level, string text)
     {
         lock (_sync)
         {
@@ -124,9 +124,9 @@ public sealed class AccountState
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
-    public void Log(string level, string text) => A(level, text);
-    public void Notify(string title, string text) => A(title, text);
-    public void PostStatus(string key, string text) => A(key, text);
+    public void Log(string level, string text) => AddLogLine(level, text);
+    public void Notify(string title, string text) => AddLogLine(title, text);
+    public void PostStatus(string key, string text) => AddLogLine(key, text);
 
     // ---- closed trades ----------------------------------------------------
 
@@ -135,7 +135,7 @@ public sealed class AccountState
     // ---- change hook -----------------------------------------------------
 
     /// <summary>The hook the owner runs on each change, or null.</summary>
-    public Hook F() => _hook;
+    public Hook GetHook() => _hook;
 
     public void SetHook(Action action) => _hook = action == null ? null : new Hook(action);
 
@@ -147,7 +147,7 @@ public sealed class AccountState
         internal Hook(Action action) => _action = action;
 
         /// <summary>Runs the owner's checks; a call while one is running is skipped.</summary>
-        public void B()
+        public void Run()
         {
             if (Interlocked.Exchange(ref _running, 1) != 0) return;
             try { _action(); }
@@ -227,5 +227,5 @@ public sealed class AccountState
 /// <summary>A message as one wire line.</summary>
 public static class MsgLines
 {
-    public static string jV(this Msg m) => Wire.Encode(m);
+    public static string ToWireLine(this Msg m) => Wire.Encode(m);
 }

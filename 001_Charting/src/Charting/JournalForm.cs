@@ -22,11 +22,11 @@ public sealed class JournalForm : Window
     private JournalEntry entry;
 
     /// <summary>Set when the last dialog was answered with Skip.</summary>
-    public static bool a;
+    public static bool WasSkipped;
 
     public JournalForm(Notification trade, double maePts, double mfePts, string screenshot, List<string> setups, double riskUsd)
     {
-        a = false;
+        WasSkipped = false;
         Title = StringTable.JournalFormTitle();
         Width = 440;
         SizeToContent = SizeToContent.Height;
@@ -60,7 +60,7 @@ public sealed class JournalForm : Window
             };
             Close();
         };
-        skip.Click += (_, _) => { a = true; Close(); };
+        skip.Click += (_, _) => { WasSkipped = true; Close(); };
 
         var summary = new TextBlock
         {
@@ -80,7 +80,7 @@ public sealed class JournalForm : Window
     }
 
     /// <summary>The entry saved from the dialog, or null when it was skipped or closed.</summary>
-    public JournalEntry A() => entry;
+    public JournalEntry GetEntry() => entry;
 
     /// <summary>
     /// Saves an image of the window into the journal folder, named by the trade's exit time, and

@@ -388,12 +388,12 @@ public sealed partial class MainWindow
         {
             List<Document> chosen = sessionPanel.Children.OfType<CheckBox>().Where(c => c.IsChecked == true).Select(c => (Document)c.Tag).ToList();
             if (chosen.Count == 0) { statusText.Text = StringTable.TP(); return null; }
-            var replay = new Instrument(chosen[0].A(), null);
+            var replay = new Instrument(chosen[0].GetSymbol(), null);
             ticks = chosen.SelectMany(d => d.ReadTicks()).OrderBy(t => t.Ts).ToList();
             foreach (TradeTick t in ticks) replay.Apply(t);
             plan.intervalMs = CandleBuilder.ParseInterval(interval);
             bars = replay.d().A(plan.intervalMs);
-            plan.path = chosen[0].A();
+            plan.path = chosen[0].GetSymbol();
         }
         else
         {

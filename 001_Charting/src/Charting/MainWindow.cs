@@ -547,8 +547,8 @@ public sealed partial class MainWindow : Window
     private void RefreshSymbols()
     {
         TextMatchFilter filter = new TextMatchFilter();
-        List<string> list = (from e in Document.a(null)
-            select e.A()).Distinct().ToList();
+        List<string> list = (from e in Document.ListRecordings(null)
+            select e.GetSymbol()).Distinct().ToList();
         symbolCombo.ItemsSource = list;
         filter.Expected = instrumentSource?.ActiveInstrument?.A().Sym ?? StringTable.E();
         // Selects the live instrument's symbol when it is in the list, otherwise the first symbol,
@@ -578,8 +578,8 @@ public sealed partial class MainWindow : Window
         }
 
         // Sessions for the symbol are listed in order of b(), and all start checked.
-        foreach (var item in (from x in Document.a(null)
-                where x.A() == symbol
+        foreach (var item in (from x in Document.ListRecordings(null)
+                where x.GetSymbol() == symbol
                 select x).OrderBy(x => x.GetStartTime()))
         {
             sessionPanel.Children.Add(new CheckBox

@@ -340,20 +340,20 @@ public sealed partial class MainWindow3 : Window
   public void OnOrderClosed(
       object? _, EventArgs __)
   {
-   if (Order.A() is not null)
+   if (Order.GetEntry() is not null)
    {
     // The record and log entry are written only when an order exists. The log text uses the
     // order's side, symbol and formatted Pnl.
     this.Owner.appState.GetJournal()
-      .Append(Order.A()!);
+      .Append(Order.GetEntry()!);
 
     this.Owner.appState.GetState()
-      .A(StringTable.Ji(),
-        $"{StringTable.aCP()}{Order.A()!.Side}{StringTable.Ct()}{Order.A()!.Sym}{StringTable.Ct()}{CurrencyFormat.FormatPnl(Order.A()!.Pnl)}");
+      .AddLogLine(StringTable.Ji(),
+        $"{StringTable.aCP()}{Order.GetEntry()!.Side}{StringTable.Ct()}{Order.GetEntry()!.Sym}{StringTable.Ct()}{CurrencyFormat.FormatPnl(Order.GetEntry()!.Pnl)}");
    }
    // The counter drops even when no order is attached if D.a is set. It is floored at zero so it
    // never goes negative.
-   if (Order.A() is not null || JournalForm.a)
+   if (Order.GetEntry() is not null || JournalForm.WasSkipped)
     this.Owner.appState.crh = Math.Max(0, this.Owner.appState.crh - 1);
    this.Owner.activeChart = null;
    this.Owner.RefreshVisuals();

@@ -135,7 +135,7 @@ public sealed partial class MainWindow3 : Window
             // nothing.
             if (Owner.localeCombo.SelectedItem is asp account)
             {
-                Owner.appState.B(account.a());
+                Owner.appState.SelectAccount(account.a());
                 Owner.RefreshVisuals();
             }
         }
@@ -478,7 +478,7 @@ public sealed partial class MainWindow3 : Window
             // nothing reached the clipboard.
             if (clipboard != null)
                 await clipboard.SetTextAsync(ClipboardFormatter.Format(instrument.A().Sym, items));
-            Owner.appState.GetState().A(StringTable.Ji(), items.Count + StringTable.aOO());
+            Owner.appState.GetState().AddLogLine(StringTable.Ji(), items.Count + StringTable.aOO());
         }
 
         internal void OnShowAlertDialog(object sender, RoutedEventArgs e)

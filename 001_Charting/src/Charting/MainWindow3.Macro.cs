@@ -195,7 +195,7 @@ public sealed partial class MainWindow3 : Window
             }
             catch (Exception ex)
             {
-                appState.GetState().A(StringTable.Nq(), StringTable.acv() + l + StringTable.mL() + ex.Message);
+                appState.GetState().AddLogLine(StringTable.Nq(), StringTable.acv() + l + StringTable.mL() + ex.Message);
             }
 
             RefreshVisuals();

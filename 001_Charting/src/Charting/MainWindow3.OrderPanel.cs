@@ -55,7 +55,7 @@ public sealed partial class MainWindow3 : Window
         qtyPlusBtn.Click += (_, _) => AnsiColors(qtyPlusBtn);
         // Only positive whole numbers are applied; text that fails to parse, zero or a negative
         // value is ignored on focus loss, and the box keeps showing whatever was typed.
-        periodTextBox.LostFocus += (_, _) => { if (int.TryParse(periodTextBox.Text, out var v) && v > 0) appState.cHH(qty: v); };
+        periodTextBox.LostFocus += (_, _) => { if (int.TryParse(periodTextBox.Text, out var v) && v > 0) appState.ApplyOrderSettings(qty: v); };
 
         qtyBar.Children.Add(qtyMinusBtn);
         qtyBar.Children.Add(periodTextBox);
@@ -107,15 +107,15 @@ public sealed partial class MainWindow3 : Window
             // The setting is flipped on the shared settings object, then cHH is called with no
             // arguments to apply the change.
             appState.GetSettings().BracketEnabled = !appState.GetSettings().BracketEnabled;
-            appState.cHH();
+            appState.ApplyOrderSettings();
             TrackVisual(bracketBtn);
         };
         var bracketStopBox = new TextBox { Text = appState.GetSettings().BracketStopTicks.ToString(), Width = 50, HorizontalContentAlignment = HorizontalAlignment.Center };
         var bracketTargetBox = new TextBox { Text = appState.GetSettings().BracketTargetTicks.ToString(), Width = 50, HorizontalContentAlignment = HorizontalAlignment.Center };
         // Unlike the quantity box, any parsed integer is accepted here, including zero or negative
         // tick counts.
-        bracketStopBox.LostFocus += (_, _) => { if (int.TryParse(bracketStopBox.Text, out var v)) appState.cHH(stopTicks: v); };
-        bracketTargetBox.LostFocus += (_, _) => { if (int.TryParse(bracketTargetBox.Text, out var v)) appState.cHH(targetTicks: v); };
+        bracketStopBox.LostFocus += (_, _) => { if (int.TryParse(bracketStopBox.Text, out var v)) appState.ApplyOrderSettings(stopTicks: v); };
+        bracketTargetBox.LostFocus += (_, _) => { if (int.TryParse(bracketTargetBox.Text, out var v)) appState.ApplyOrderSettings(targetTicks: v); };
         bracketMultsRow.Children.Add(bracketBtn);
         bracketMultsRow.Children.Add(new TextBlock { Classes = { StringTable.R() }, Text = StringTable.Hd(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) });
         bracketMultsRow.Children.Add(bracketStopBox);
@@ -136,14 +136,14 @@ public sealed partial class MainWindow3 : Window
             // No TrackVisual call follows here, unlike the bracket toggle, so the button's class
             // is set only once when the panel is built.
             appState.GetSettings().RiskSizing = !appState.GetSettings().RiskSizing;
-            appState.cHH();
+            appState.ApplyOrderSettings();
         };
         // Parsed with InvariantCulture, the same culture the box is filled with, so a value such
         // as "1.5" reads the same on every locale.
-        riskUsdBox.LostFocus += (_, _) => { if (decimal.TryParse(riskUsdBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var v)) appState.cHH(riskUsd: v); };
+        riskUsdBox.LostFocus += (_, _) => { if (decimal.TryParse(riskUsdBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var v)) appState.ApplyOrderSettings(riskUsd: v); };
         // A second LostFocus handler on the stop box; both run, so a stop edit is applied with
         // stopTicks and then cHH runs again with no arguments.
-        bracketStopBox.LostFocus += (_, _) => appState.cHH();
+        bracketStopBox.LostFocus += (_, _) => appState.ApplyOrderSettings();
 
         riskRow.Children.Add(riskBtn);
         riskRow.Children.Add(new TextBlock { Classes = { StringTable.R() }, Text = StringTable.HG(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) });
@@ -171,8 +171,8 @@ public sealed partial class MainWindow3 : Window
         UpdateTooltip();
         // Each toggle flips its setting, applies it with cHH, then refreshes the tooltip so it
         // shows the new state.
-        beBtn.Click += (_, _) => { appState.GetSettings().BeEnabled = !appState.GetSettings().BeEnabled; appState.cHH(); UpdateTooltip(); };
-        trailBtn.Click += (_, _) => { appState.GetSettings().TrailEnabled = !appState.GetSettings().TrailEnabled; appState.cHH(); UpdateTooltip(); };
+        beBtn.Click += (_, _) => { appState.GetSettings().BeEnabled = !appState.GetSettings().BeEnabled; appState.ApplyOrderSettings(); UpdateTooltip(); };
+        trailBtn.Click += (_, _) => { appState.GetSettings().TrailEnabled = !appState.GetSettings().TrailEnabled; appState.ApplyOrderSettings(); UpdateTooltip(); };
         beTrailRow.Children.Add(beBtn);
         beTrailRow.Children.Add(trailBtn);
         header.Children.Add(beTrailRow);

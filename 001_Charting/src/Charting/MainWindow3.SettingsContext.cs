@@ -51,33 +51,33 @@ public sealed partial class MainWindow3 : Window
             // The selection is cleared after the account list changes, so a stale index is not
             // used.
             Owner.selectedIndex = -1;
-            Owner.appState.GetState().A(StringTable.Ji(), StringTable.aCX() + account.Name + StringTable.aCx());
+            Owner.appState.GetState().AddLogLine(StringTable.Ji(), StringTable.aCX() + account.Name + StringTable.aCx());
         }
 
         internal void ResetPaperAccount(object sender, RoutedEventArgs e)
         {
             // Reset and delete both check first and show a message instead of acting when the
             // check fails. The same key from k() is passed to the check and to the action.
-            if (!Owner.appState.GetTradeJournal().a(Owner.appState.GetAccountId()))
+            if (!Owner.appState.GetTradeJournal().IsPaperAccount(Owner.appState.GetAccountId()))
             {
-                Owner.appState.GetState().A(StringTable.Nq(), StringTable.aCY());
+                Owner.appState.GetState().AddLogLine(StringTable.Nq(), StringTable.aCY());
                 return;
             }
-            Owner.appState.GetTradeJournal().B(Owner.appState.GetAccountId());
-            Owner.appState.GetState().A(StringTable.Ji(), StringTable.aCy());
+            Owner.appState.GetTradeJournal().ResetAccount(Owner.appState.GetAccountId());
+            Owner.appState.GetState().AddLogLine(StringTable.Ji(), StringTable.aCy());
         }
 
         internal void DeletePaperAccount(object sender, RoutedEventArgs e)
         {
-            if (!Owner.appState.GetTradeJournal().a(Owner.appState.GetAccountId()))
+            if (!Owner.appState.GetTradeJournal().IsPaperAccount(Owner.appState.GetAccountId()))
             {
-                Owner.appState.GetState().A(StringTable.Nq(), StringTable.aCY());
+                Owner.appState.GetState().AddLogLine(StringTable.Nq(), StringTable.aCY());
                 return;
             }
             // The selection is cleared after deletion, as in StartPaperAccount.
-            Owner.appState.b(Owner.appState.GetAccountId());
+            Owner.appState.DeletePaperAccount(Owner.appState.GetAccountId());
             Owner.selectedIndex = -1;
-            Owner.appState.GetState().A(StringTable.Ji(), StringTable.aCZ());
+            Owner.appState.GetState().AddLogLine(StringTable.Ji(), StringTable.aCZ());
         }
     }
 

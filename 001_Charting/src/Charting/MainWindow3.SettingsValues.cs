@@ -117,7 +117,7 @@ public sealed partial class MainWindow3
                 // is absent, the plan's start balance is used instead.
                 lock (Owner.appState.GetState().SyncRoot)
                 {
-                    peakBal = Owner.appState.GetState().B().TryGetValue(Owner.appState.GetAccountId(), out var account) ? account.Balance : AccountPlan.StartBalance;
+                    peakBal = Owner.appState.GetState().GetAccountsById().TryGetValue(Owner.appState.GetAccountId(), out var account) ? account.Balance : AccountPlan.StartBalance;
                 }
                 PropAccountState state = Owner.appState.GetPropRules().StateFor(Owner.appState.GetAccountId(), AccountPlan, peakBal);
                 // Marking the state Confirmed records that the peak was set by hand. The call that
@@ -136,7 +136,7 @@ public sealed partial class MainWindow3
                 double balance;
                 lock (Owner.appState.GetState().SyncRoot)
                 {
-                    balance = Owner.appState.GetState().B().TryGetValue(Owner.appState.GetAccountId(), out var account) ? account.Balance : AccountPlan.StartBalance;
+                    balance = Owner.appState.GetState().GetAccountsById().TryGetValue(Owner.appState.GetAccountId(), out var account) ? account.Balance : AccountPlan.StartBalance;
                 }
                 PropAccountState state = Owner.appState.GetPropRules().StateFor(Owner.appState.GetAccountId(), AccountPlan, balance);
                 state.SessionStartBalance = parsed;
@@ -286,13 +286,13 @@ public sealed partial class MainWindow3
             // new values. A throw from Save escapes this async void handler and skips every step
             // below.
             Settings.Save();
-            Owner.appState.GetOrders().A(Settings.DepthLevels);
-            Owner.appState.GetOrders().a(Settings.HistoryMinutes);
-            Owner.appState.GetOrders().B(Settings.BarDays);
-            Owner.appState.GetOrders().b(Settings.DailyBars);
-            Owner.appState.GetOrders().C(Settings.LevelHours);
-            Owner.appState.GetOrders().a(Settings.DataConnection);
-            Owner.appState.GetOrders().c(Settings.FractalHistoryDays);
+            Owner.appState.GetOrders().SetDepthLevels(Settings.DepthLevels);
+            Owner.appState.GetOrders().SetHistoryMinutes(Settings.HistoryMinutes);
+            Owner.appState.GetOrders().SetBarDays(Settings.BarDays);
+            Owner.appState.GetOrders().SetDailyBars(Settings.DailyBars);
+            Owner.appState.GetOrders().SetLevelHours(Settings.LevelHours);
+            Owner.appState.GetOrders().SetConnection(Settings.DataConnection);
+            Owner.appState.GetOrders().SetHtfDays(Settings.FractalHistoryDays);
             Owner.appState.b().SetLicenseKey(Settings.GexLevelsLicenseKey);
             Owner.appState.GetPnl().A(Settings.OptionsRefreshSeconds);
             Owner.appState.GetPnl().ReloadNow();

@@ -272,7 +272,7 @@ public sealed partial class MainWindow3 : Window
     private void OnLocaleSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (isBusy || localeCombo.SelectedItem is not asp account) return;
-        appState.B(account.a());
+        appState.SelectAccount(account.a());
         SaveSettings();
         RefreshVisuals();
     }

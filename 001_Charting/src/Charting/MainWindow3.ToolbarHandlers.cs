@@ -537,7 +537,7 @@ public sealed partial class MainWindow3 : Window
 
 		internal void OnReloadClick(object sender, RoutedEventArgs e)
 		{
-			Owner.appState.Q();
+			Owner.appState.StartInBackground();
 		}
 	}
 
@@ -594,7 +594,7 @@ public sealed partial class MainWindow3 : Window
 			// With nothing in range, reports a message and skips the file picker entirely.
 			if (entries.Count == 0)
 			{
-				Owner.appState.GetState().A(StringTable.Nq(), StringTable.aOo());
+				Owner.appState.GetState().AddLogLine(StringTable.Nq(), StringTable.aOo());
 				return;
 			}
 			string account = Chart.Account;
@@ -603,9 +603,9 @@ public sealed partial class MainWindow3 : Window
 			// Locks the account dictionary while reading it, since it may be updated from
 			// elsewhere; the looked-up name and balance replace the defaults only for a specific
 			// account found there.
-			lock (Owner.appState.GetState().B())
+			lock (Owner.appState.GetState().GetAccountsById())
 			{
-				if (account != StringTable.E() && Owner.appState.GetState().B().TryGetValue(account, out AccountUpdate update))
+				if (account != StringTable.E() && Owner.appState.GetState().GetAccountsById().TryGetValue(account, out AccountUpdate update))
 				{
 					accountName = update.Name;
 					balance = update.Balance;
@@ -636,14 +636,14 @@ public sealed partial class MainWindow3 : Window
 			try
 			{
 				ReportWriter.RenderReport(path, entries, Owner.appState.GetSettings().TraderName, accountName, fromTime, toTime, balance);
-				Owner.appState.GetState().A(StringTable.Ji(), StringTable.aOS() + path);
+				Owner.appState.GetState().AddLogLine(StringTable.Ji(), StringTable.aOS() + path);
 				// Opens the written report with the shell's default handler; a failure here is
 				// reported through the same error message as a failed write.
 				Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
 			}
 			catch (Exception ex)
 			{
-				Owner.appState.GetState().A(StringTable.Nq(), StringTable.aOs() + ex.Message);
+				Owner.appState.GetState().AddLogLine(StringTable.Nq(), StringTable.aOs() + ex.Message);
 			}
 		}
 

@@ -34,14 +34,14 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
     public LinkStatus GetLinkStatus() => _status;
 
     /// <summary>Where the link goes, host:port.</summary>
-    public string a() => _endpoint;
+    public string GetEndpoint() => _endpoint;
 
     /// <summary>
     /// Opens the link to a bridge and keeps it open. A bridge accepts loopback peers only, so a host
     /// that is not an IP address (a name, or an unset setting) is taken as this machine. The task
     /// ends once the link is up or its first attempt has failed.
     /// </summary>
-    public Task A(string host, int port, string token)
+    public Task ConnectAsync(string host, int port, string token)
     {
         var address = IPAddress.TryParse(host, out var ip) ? ip : IPAddress.Loopback;
         _endpoint = $"{address}:{port}";
@@ -57,7 +57,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
     }
 
     /// <summary>Closes the link and waits for it to end.</summary>
-    public async Task f()
+    public async Task DisconnectAsync()
     {
         Task loop;
         lock (_gate)
@@ -83,7 +83,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
                 if (ct.IsCancellationRequested) break;
                 _status = LinkStatus.Disconnected;
                 ready.TrySetResult();
-                _state.A(StringTable.Nq(), $"{_endpoint}: {ex.Message}");
+                _state.AddLogLine(StringTable.Nq(), $"{_endpoint}: {ex.Message}");
                 await Delay(2000, ct);
                 continue;
             }
@@ -104,7 +104,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
                     ready.TrySetResult();
                 }
                 else if (m is CommandResult r && !r.Ok)
-                    _state.A(StringTable.Nq(), r.Message);
+                    _state.AddLogLine(StringTable.Nq(), r.Message);
                 _received?.Invoke(m);
             };
             conn.Closed += reason => closed.TrySetResult(reason);
@@ -120,7 +120,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
             // A link that ends before its Welcome was refused (token or protocol).
             _status = welcomed ? LinkStatus.Disconnected : LinkStatus.Crashed;
             ready.TrySetResult();
-            _state.A(StringTable.Nq(), $"{_endpoint}: {why}");
+            _state.AddLogLine(StringTable.Nq(), $"{_endpoint}: {why}");
             await Delay(welcomed ? 1000 : 3000, ct);
         }
         ready.TrySetResult();
@@ -150,7 +150,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
         new(sym, _depth, _historyMinutes, _barDays, _dailyBars, _levelHours, string.IsNullOrEmpty(_connection) ? null : _connection, _htfDays);
 
     /// <summary>Subscribes a symbol now and on every later link.</summary>
-    public void b(string sym)
+    public void SubscribeSymbol(string sym)
     {
         if (string.IsNullOrWhiteSpace(sym)) return;
         sym = sym.Trim();
@@ -164,46 +164,46 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
     }
 
     /// <summary>Drops every subscription (they were made for the other mode).</summary>
-    public void b()
+    public void UnsubscribeAll()
     {
         string[] old;
         lock (_gate) { old = _symbols.ToArray(); _symbols.Clear(); }
         foreach (var sym in old) Send(new Unsubscribe(sym));
     }
 
-    public void A(int depthLevels) => _depth = depthLevels;
-    public void a(int historyMinutes) => _historyMinutes = historyMinutes;
-    public void B(int barDays) => _barDays = barDays;
-    public void b(int dailyBars) => _dailyBars = dailyBars;
-    public void C(int levelHours) => _levelHours = levelHours;
-    public void a(string connection) => _connection = connection;
-    public void c(int htfDays) => _htfDays = htfDays;
+    public void SetDepthLevels(int depthLevels) => _depth = depthLevels;
+    public void SetHistoryMinutes(int historyMinutes) => _historyMinutes = historyMinutes;
+    public void SetBarDays(int barDays) => _barDays = barDays;
+    public void SetDailyBars(int dailyBars) => _dailyBars = dailyBars;
+    public void SetLevelHours(int levelHours) => _levelHours = levelHours;
+    public void SetConnection(string connection) => _connection = connection;
+    public void SetHtfDays(int htfDays) => _htfDays = htfDays;
 
     // ---- orders ----------------------------------------------------------
 
     /// <summary>Places an order; false when there is no account, symbol or link.</summary>
-    public bool A(string account, string sym, int side, OrdType type, double qty, double price, double triggerPrice, int stopTicks, int targetTicks)
+    public bool PlaceOrder(string account, string sym, int side, OrdType type, double qty, double price, double triggerPrice, int stopTicks, int targetTicks)
     {
         if (string.IsNullOrEmpty(account) || string.IsNullOrEmpty(sym)) return false;
         if (Send(new PlaceOrder(NextId(), account, sym, side, type, qty, price, triggerPrice, null, stopTicks, targetTicks))) return true;
-        _state.A(StringTable.Nq(), $"{_endpoint}: {_status}");
+        _state.AddLogLine(StringTable.Nq(), $"{_endpoint}: {_status}");
         return false;
     }
 
     /// <summary>Changes an order's quantity, limit or trigger; a null leaves it as it is.</summary>
-    public void A(string orderId, double? qty, double? price, double? triggerPrice) =>
+    public void Modify(string orderId, double? qty, double? price, double? triggerPrice) =>
         Send(new ModifyOrder(NextId(), orderId, qty, price, triggerPrice));
 
-    public void c(string orderId) => Send(new CancelOrder(NextId(), orderId));
-    public void Cancel(string orderId) => c(orderId);
+    public void CancelOrder(string orderId) => Send(new CancelOrder(NextId(), orderId));
+    public void Cancel(string orderId) => CancelOrder(orderId);
 
     /// <summary>Cancels every working order of the account, in one symbol or (null) in all.</summary>
-    public void A(string account, string sym) => Send(new CancelAll(NextId(), account, sym));
+    public void CancelAll(string account, string sym) => Send(new CancelAll(NextId(), account, sym));
 
     /// <summary>Closes the account's positions and cancels its orders, in one symbol or (null) in all.</summary>
-    public void a(string account, string sym) => Send(new Flatten(NextId(), account, sym));
+    public void Flatten(string account, string sym) => Send(new Flatten(NextId(), account, sym));
 
-    public async ValueTask DisposeAsync() => await f().ConfigureAwait(false);
+    public async ValueTask DisposeAsync() => await DisconnectAsync().ConfigureAwait(false);
 
     public void Dispose()
     {

@@ -37,14 +37,14 @@ public sealed class Document
     public static string GetFolder() => Path.Combine(BackupArchive.GetDataFolder(), nameof(Document));
 
     /// <summary>The recordings of a folder (null: the default one), oldest first.</summary>
-    public static List<Document> a(string folder)
+    public static List<Document> ListRecordings(string folder)
     {
         folder ??= GetFolder();
         if (!Directory.Exists(folder)) return new List<Document>();
         return Directory.GetFiles(folder, "*" + Extension).Select(f => new Document(f)).OrderBy(d => d.start).ToList();
     }
 
-    public string A() => symbol;
+    public string GetSymbol() => symbol;
     public string GetName() => Path.GetFileNameWithoutExtension(path);
     public DateTime GetStartTime() => start;
     public long GetSize() => size;
@@ -103,7 +103,7 @@ public sealed class ReplaySession : IDisposable
         timer = new Timer(_ => OnTimer(), null, 100, 100);
     }
 
-    public static List<Document> ListRecordings(string folder) => Document.a(folder);
+    public static List<Document> ListRecordings(string folder) => Document.ListRecordings(folder);
 
     public void Load(Document recording)
     {
@@ -113,12 +113,12 @@ public sealed class ReplaySession : IDisposable
             playing = false;
             lock (state.Sync) state.GetSymbols().Remove(symbol);
             ticks = loaded;
-            symbol = recording.A() + StringTable.PF();
+            symbol = recording.GetSymbol() + StringTable.PF();
             position = 0;
             clock = ticks.Length > 0 ? ticks[0].Ts : 0;
             lock (state.Sync) state.GetSymbols().Remove(symbol);
         }
-        state.Apply(ContractSpecs.Sanitize(new SymbolInfo(recording.A(), recording.A(), "", 0, 0, "")) with { Sym = symbol });
+        state.Apply(ContractSpecs.Sanitize(new SymbolInfo(recording.GetSymbol(), recording.GetSymbol(), "", 0, 0, "")) with { Sym = symbol });
     }
 
     public void Play() { lastWall = Environment.TickCount64; playing = ticks.Length > 0; }

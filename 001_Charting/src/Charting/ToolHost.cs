@@ -160,7 +160,7 @@ public static partial class ToolHost
     private static Instrument ResolveInstrument(TradeManager host, JsonObject b)
     {
         var raw = ReadString(b, StringTable.kz());
-        var cs = host.GetState().a();
+        var cs = host.GetState().GetInstrumentsBySymbol();
         // No symbol argument means the terminal's selection. If nothing is selected the call fails
         // instead of guessing.
         if (raw == null) return host.CurrentInstrument ?? throw new ToolException(StringTable.ld());
@@ -219,19 +219,19 @@ public static partial class ToolHost
         lock (host.GetState().SyncRoot)
         {
             JsonArray cons = new();
-            foreach (AccountUpdate a in host.GetState().B().Values)
+            foreach (AccountUpdate a in host.GetState().GetAccountsById().Values)
                 cons.Add(new JsonObject
                 {
                     [StringTable.li()] = a.Account,
                     [StringTable.HU()] = a.Name,
                     [StringTable.am()] = Round(a.Balance),
                     [StringTable.lJ()] = Round(a.OpenPnl),
-                    [StringTable.lj()] = Round(host.GetState().A(a.Account)),
+                    [StringTable.lj()] = Round(host.GetState().GetDayResult(a.Account)),
                     [StringTable.V()] = a.Account == host.GetAccountId(),
                 });
 
             JsonArray ins = new();
-            foreach (Instrument m in host.GetState().a().Values)
+            foreach (Instrument m in host.GetState().GetInstrumentsBySymbol().Values)
                 ins.Add(new JsonObject { [StringTable.kz()] = m.A().Sym, [StringTable.HU()] = m.A().Description, [StringTable.lK()] = PriceNode(m.b(), m.A().TickSize), [StringTable.lk()] = m.A().Connection, [StringTable.V()] = (object)m == host.CurrentInstrument });
 
             return new JsonObject
@@ -239,8 +239,8 @@ public static partial class ToolHost
                 [StringTable.lL()] = StringTable.Dy(),
                 [StringTable.ll()] = StringTable.lM(),
                 [StringTable.lm()] = host.HasSimulator() ? StringTable.lN() : host.GetOrders().GetLinkStatus().ToString().ToLowerInvariant(),
-                [StringTable.ln()] = host.GetOrders().a(),
-                [StringTable.lO()] = host.GetState().A()?.Bridge,
+                [StringTable.ln()] = host.GetOrders().GetEndpoint(),
+                [StringTable.lO()] = host.GetState().GetWelcome()?.Bridge,
                 [StringTable.lo()] = host.GetSelectedSymbol(),
                 [StringTable.lP()] = host.GetAccountId(),
                 [StringTable.lp()] = FormatTime(DateTime.UtcNow),
@@ -292,16 +292,16 @@ public static partial class ToolHost
         {
             IEnumerable<AccountUpdate> every;
             if (want?.Equals(StringTable.gm(), StringComparison.OrdinalIgnoreCase) == true)
-                every = host.GetState().B().Values.ToList();
+                every = host.GetState().GetAccountsById().Values.ToList();
             else
             {
                 string filter = want ?? host.GetAccountId();
-                AccountUpdate? found = host.GetState().B().Values.FirstOrDefault(a => a.Account == filter) ?? host.GetState().B().Values.FirstOrDefault(a => a.Name.Contains(filter, StringComparison.OrdinalIgnoreCase) || a.Account.Contains(filter, StringComparison.OrdinalIgnoreCase));
+                AccountUpdate? found = host.GetState().GetAccountsById().Values.FirstOrDefault(a => a.Account == filter) ?? host.GetState().GetAccountsById().Values.FirstOrDefault(a => a.Name.Contains(filter, StringComparison.OrdinalIgnoreCase) || a.Account.Contains(filter, StringComparison.OrdinalIgnoreCase));
                 // The error differs when the active account id is empty, meaning no account is
                 // selected, from when a filter matched nothing. In the second case it lists the
                 // known names.
                 if (found == null)
-                    throw new ToolException(filter == StringTable.E() ? StringTable.mw() : StringTable.mv() + filter + StringTable.mW() + string.Join(StringTable.le(), host.GetState().B().Values.Select(a => a.Name)));
+                    throw new ToolException(filter == StringTable.E() ? StringTable.mw() : StringTable.mv() + filter + StringTable.mW() + string.Join(StringTable.le(), host.GetState().GetAccountsById().Values.Select(a => a.Name)));
                 every = new[] { found };
             }
             JsonArray pc = new();
@@ -310,14 +310,14 @@ public static partial class ToolHost
                 // Flat positions (qty 0) are left out.
                 JsonNode[] positions = host.GetState().c().Values.Where(p => p.Account == acc.Account && p.Qty != 0)
                     .Select(p => (JsonNode)new JsonObject { [StringTable.kz()] = p.Sym, [StringTable.Ut()] = p.Qty, [StringTable.aDE()] = Round(p.AvgPx, 4), [StringTable.lJ()] = Round(p.OpenPnl, 2) }).ToArray();
-                JsonNode[] orders = host.GetState().C().Values.Where(o => o.Account == acc.Account && o.IsLive).OrderBy(o => o.Ts)
+                JsonNode[] orders = host.GetState().GetOrdersById().Values.Where(o => o.Account == acc.Account && o.IsLive).OrderBy(o => o.Ts)
                     .Select(o => (JsonNode)new JsonObject
                     {
                         [StringTable.li()] = o.OrderId, [StringTable.kz()] = o.Sym, [StringTable.Mm()] = o.Side > 0 ? StringTable.aE() : StringTable.ae(), [StringTable.kt()] = o.Type.ToString().ToLowerInvariant(), [StringTable.Ut()] = o.Qty, [StringTable.aK()] = o.Filled,
                         [StringTable.Fe()] = o.Price > 0 ? Round(o.Price, 4) : null, [StringTable.aDe()] = o.TriggerPrice > 0 ? Round(o.TriggerPrice, 4) : null, [StringTable.NA()] = o.Status.ToString().ToLowerInvariant(),
                     }).ToArray();
                 // Returns the last 15 fills for the account, newest first.
-                JsonNode[] fills = host.GetState().D().Where(f => f.Account == acc.Account).TakeLast(15).Reverse()
+                JsonNode[] fills = host.GetState().GetFillList().Where(f => f.Account == acc.Account).TakeLast(15).Reverse()
                     .Select(f => (JsonNode)new JsonObject { [StringTable.ly()] = FormatTime(f.Ts), [StringTable.kz()] = f.Sym, [StringTable.Mm()] = f.Side > 0 ? StringTable.aE() : StringTable.ae(), [StringTable.Ut()] = f.Qty, [StringTable.Fe()] = Round(f.Px, 4) }).ToArray();
                 JsonObject item = new()
                 {
@@ -327,7 +327,7 @@ public static partial class ToolHost
                     [StringTable.am()] = Round(acc.Balance),
                     [StringTable.lJ()] = Round(acc.OpenPnl),
                     [StringTable.mx()] = Round(acc.RealizedPnl),
-                    [StringTable.lj()] = Round(host.GetState().A(acc.Account)),
+                    [StringTable.lj()] = Round(host.GetState().GetDayResult(acc.Account)),
                     [StringTable.mY()] = new JsonArray(positions),
                     [StringTable.my()] = new JsonArray(orders),
                     [StringTable.mZ()] = new JsonArray(fills),

@@ -52,7 +52,7 @@ public sealed class TradeJournal
     // ---- paper accounts ------------------------------------------------------
 
     /// <summary>Opens a paper account and saves the list.</summary>
-    public PaperAccount A(string name, double balance, double fee, int period, bool enabled)
+    public PaperAccount CreateAccount(string name, double balance, double fee, int period, bool enabled)
     {
         PaperAccount account;
         lock (_accounts)
@@ -63,7 +63,7 @@ public sealed class TradeJournal
             _accounts.Add(account);
         }
         OpenAccount(account);
-        B();
+        Save();
         return account;
     }
 
@@ -82,10 +82,10 @@ public sealed class TradeJournal
     }
 
     /// <summary>True for a paper account's id.</summary>
-    public bool a(string id) { lock (_accounts) return _accounts.Any(x => x.Id == id); }
+    public bool IsPaperAccount(string id) { lock (_accounts) return _accounts.Any(x => x.Id == id); }
 
     /// <summary>Puts a paper account back to its starting balance, flat and without orders.</summary>
-    public void B(string id)
+    public void ResetAccount(string id)
     {
         var account = Accounts.FirstOrDefault(x => x.Id == id);
         if (account != null) _simulator()?.ResetAccount(id, account.Balance);
@@ -96,11 +96,11 @@ public sealed class TradeJournal
         lock (_accounts) _accounts.RemoveAll(x => x.Id == id);
         _fees.Remove(id);
         _simulator()?.RemoveAccount(id);
-        B();
+        Save();
     }
 
     /// <summary>Saves the paper accounts.</summary>
-    public void B()
+    public void Save()
     {
         var path = GetPath();
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -108,7 +108,7 @@ public sealed class TradeJournal
     }
 
     /// <summary>Loads the saved paper accounts; a missing or unreadable file leaves none.</summary>
-    public void b()
+    public void Load()
     {
         List<PaperAccount> loaded;
         try { loaded = File.Exists(GetPath()) ? JsonSerializer.Deserialize<List<PaperAccount>>(File.ReadAllText(GetPath()), Json) ?? new() : new(); }
@@ -122,9 +122,9 @@ public sealed class TradeJournal
     }
 
     /// <summary>Final save at shutdown.</summary>
-    public void c()
+    public void SaveAtShutdown()
     {
-        try { B(); } catch { }
+        try { Save(); } catch { }
     }
 
     // ---- round trips -----------------------------------------------------------

@@ -47,13 +47,13 @@ public sealed partial class TradeManager
         _accountId = _settings.LastAccount;
         _quantityLots = Math.Max(1, _settings.DefaultQty);
         // Subscriptions ask for what the settings say (the settings page sets these again on apply).
-        _orders.A(_settings.DepthLevels);
-        _orders.a(_settings.HistoryMinutes);
-        _orders.B(_settings.BarDays);
-        _orders.b(_settings.DailyBars);
-        _orders.C(_settings.LevelHours);
-        _orders.a(_settings.DataConnection);
-        _orders.c(_settings.FractalHistoryDays);
+        _orders.SetDepthLevels(_settings.DepthLevels);
+        _orders.SetHistoryMinutes(_settings.HistoryMinutes);
+        _orders.SetBarDays(_settings.BarDays);
+        _orders.SetDailyBars(_settings.DailyBars);
+        _orders.SetLevelHours(_settings.LevelHours);
+        _orders.SetConnection(_settings.DataConnection);
+        _orders.SetHtfDays(_settings.FractalHistoryDays);
         _state.Changed += OnStateChanged;
         _state.SetHook(RunChecks);
         _saveTimer = new Timer(OnSaveTimer, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
@@ -89,20 +89,20 @@ public sealed partial class TradeManager
     public void AddRefreshedHandler(Action handler) => Refreshed += handler;
 
     public Task LoadAsync() => StartAsync();
-    public void Q() => _ = StartAsync();
+    public void StartInBackground() => _ = StartAsync();
 
     /// <summary>Selects the account.</summary>
-    public void B(string accountId)
+    public void SelectAccount(string accountId)
     {
         SetAccountId(accountId ?? AccountState.Disconnected);
         GetSettings().LastAccount = GetAccountId();
     }
 
     /// <summary>Deletes a paper account.</summary>
-    public void b(string accountId)
+    public void DeletePaperAccount(string accountId)
     {
         GetTradeJournal().Remove(accountId);
-        lock (GetState().SyncRoot) GetState().B().Remove(accountId);
+        lock (GetState().SyncRoot) GetState().GetAccountsById().Remove(accountId);
         if (GetAccountId() == accountId) SetAccountId(AccountState.Disconnected);
         EnsureAccount();
     }
@@ -114,14 +114,14 @@ public sealed partial class TradeManager
         symbol = symbol.Trim();
         GetSettings().LastSymbol = symbol;
         SetSelectedSymbol(symbol);
-        GetOrders().b(symbol);
+        GetOrders().SubscribeSymbol(symbol);
     }
 
     /// <summary>
     /// Applies order settings: size, bracket ticks, risk amount. With risk sizing on, the size is
     /// the most lots whose loss at the bracket stop stays within the risk amount. Saves the settings.
     /// </summary>
-    public void cHH(int? qty = null, int? stopTicks = null, int? targetTicks = null, decimal? riskUsd = null)
+    public void ApplyOrderSettings(int? qty = null, int? stopTicks = null, int? targetTicks = null, decimal? riskUsd = null)
     {
         var settings = GetSettings();
         if (qty is int q && q > 0) SetQuantityLots(q);
@@ -138,13 +138,13 @@ public sealed partial class TradeManager
     /// Whether an order of this side and size may go: refused while the loss limit is breached,
     /// without an account or symbol, or for no lots.
     /// </summary>
-    public bool A(int side, int lots)
+    public bool CanPlaceOrder(int side, int lots)
     {
         if (GetAccountId() == AccountState.Disconnected || CurrentSymbol == null || lots <= 0 || (side != 1 && side != -1))
             return false;
         if (IsLossLimitBreached())
         {
-            GetState().A(StringTable.Nq(), StringTable.pD());
+            GetState().AddLogLine(StringTable.Nq(), StringTable.pD());
             return false;
         }
         return true;
@@ -155,7 +155,7 @@ public sealed partial class TradeManager
     /// Ratio is the contract's last price over the quoted one, moved toward its new value by
     /// RatioSmoothing percent per call; Lots is the order size (by risk when risk sizing is on).
     /// </summary>
-    public SizingResult a(string accountId, Instrument instrument, double price)
+    public SizingResult ComputeSizingUncached(string accountId, Instrument instrument, double price)
     {
         double last;
         lock (GetState().SyncRoot) last = instrument.b();

@@ -102,7 +102,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         string accountName;
         lock (GetState().SyncRoot)
         {
-            accountName = GetState().B().TryGetValue(accountId, out var account) ? account.Name : accountId;
+            accountName = GetState().GetAccountsById().TryGetValue(accountId, out var account) ? account.Name : accountId;
         }
         return GetSettings().PropPlans.FirstOrDefault(plan =>
             plan.AccountMatch.Length > 0
@@ -116,15 +116,15 @@ public sealed partial class TradeManager : IAsyncDisposable
         var plan = FindPlan(GetAccountId());
         lock (GetState().SyncRoot)
         {
-            if (plan != null && GetState().B().TryGetValue(GetAccountId(), out var md))
+            if (plan != null && GetState().GetAccountsById().TryGetValue(GetAccountId(), out var md))
             {
                 GetPropRules().Observe(GetAccountId(), plan, md.Balance, md.OpenPnl, Wire.NowMs());
             }
             // Feeds each fill to the prop rules once by moving a cursor over the fill list.
-            for (; _fillCursor < GetState().D().Count; _fillCursor++)
-                GetPropRules().OnFill(GetState().D()[_fillCursor].Account, GetState().D()[_fillCursor].Ts);
+            for (; _fillCursor < GetState().GetFillList().Count; _fillCursor++)
+                GetPropRules().OnFill(GetState().GetFillList()[_fillCursor].Account, GetState().GetFillList()[_fillCursor].Ts);
             // If the fill list has shrunk, the cursor is clamped so new fills are still picked up.
-            if (_fillCursor > GetState().D().Count) _fillCursor = GetState().D().Count;
+            if (_fillCursor > GetState().GetFillList().Count) _fillCursor = GetState().GetFillList().Count;
         }
         // The rule state is saved at most every 30 seconds from here; SaveState can be called
         // directly to save at once.
@@ -148,7 +148,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         if (plan == null) return null;
         lock (GetState().SyncRoot)
         {
-            return GetState().B().TryGetValue(GetAccountId(), out var md)
+            return GetState().GetAccountsById().TryGetValue(GetAccountId(), out var md)
                 ? GetPropRules().Evaluate(GetAccountId(), plan, md.Balance, md.OpenPnl)
                 : null;
         }
@@ -178,7 +178,7 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     internal PaperAccount OpenPaperAccount(string name, double balance, double threshold, int period, bool enabled)
     {
-        var account = GetTradeJournal().A(name, balance, threshold, period, enabled);
+        var account = GetTradeJournal().CreateAccount(name, balance, threshold, period, enabled);
         SetAccountId(account.Id);
         GetSettings().LastAccount = account.Id;
         return account;
@@ -188,7 +188,7 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     public async Task StartAsync()
     {
-        await GetOrders().f();
+        await GetOrders().DisconnectAsync();
         // Any previous bridge host and simulator are torn down first, so a restart does not leave
         // two backends running.
         if (_bridgeHost != null)
@@ -200,9 +200,9 @@ public sealed partial class TradeManager : IAsyncDisposable
         _simulator = null;
         ApplyMode(GetSettings().UseSimulator);
         foreach (var symbol in GetSettings().Watchlist)
-            GetOrders().b(symbol);
-        GetTradeJournal().B();
-        GetTradeJournal().b();
+            GetOrders().SubscribeSymbol(symbol);
+        GetTradeJournal().Save();
+        GetTradeJournal().Load();
         if (GetSettings().UseSimulator)
         {
             // Binds to port 0 to get a free loopback port for the in-process bridge, then frees it
@@ -218,11 +218,11 @@ public sealed partial class TradeManager : IAsyncDisposable
             _simulator.A(_bridgeHost);
             GetTradeJournal().Attach(_simulator);
             _bridgeHost.Start();
-            await GetOrders().A(StringTable.an(), port, StringTable.adB());
+            await GetOrders().ConnectAsync(StringTable.an(), port, StringTable.adB());
         }
         else
         {
-            await GetOrders().A(GetSettings().BridgeHost, GetSettings().BridgePort, GetSettings().Token);
+            await GetOrders().ConnectAsync(GetSettings().BridgeHost, GetSettings().BridgePort, GetSettings().Token);
             FractalCache.RefreshWatchlist(GetSettings());
         }
     }
@@ -246,7 +246,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         _lotCache.Clear();
         crf.Clear();
         GetPnl().B();
-        GetBridge().b();
+        GetBridge().UnsubscribeAll();
         GetActivePlan().C();
     }
 
@@ -293,10 +293,10 @@ public sealed partial class TradeManager : IAsyncDisposable
                 return current;
             // Prefers instruments whose normalized symbol lacks the given prefix, then falls back
             // to any match.
-            return GetState().a().Values.FirstOrDefault(i =>
+            return GetState().GetInstrumentsBySymbol().Values.FirstOrDefault(i =>
                        string.Equals(LookupOption(i.A().Sym), sym, StringComparison.OrdinalIgnoreCase)
                        && !NormalizeSymbol(i.A().Sym).StartsWith(StringTable.aBS()))
-                   ?? GetState().a().Values.FirstOrDefault(i => string.Equals(LookupOption(i.A().Sym), sym, StringComparison.OrdinalIgnoreCase));
+                   ?? GetState().GetInstrumentsBySymbol().Values.FirstOrDefault(i => string.Equals(LookupOption(i.A().Sym), sym, StringComparison.OrdinalIgnoreCase));
         }
     }
 
@@ -311,7 +311,7 @@ public sealed partial class TradeManager : IAsyncDisposable
             if (cached.Result.IsValid || price <= 0)
                 return cached.Result;
         }
-        var result = a(accountId, instrument, price);
+        var result = ComputeSizingUncached(accountId, instrument, price);
         _sizingCache[key] = (result, DateTime.UtcNow);
         return result;
     }
@@ -334,10 +334,10 @@ public sealed partial class TradeManager : IAsyncDisposable
         if (string.IsNullOrEmpty(sym)) return null;
         lock (GetState().SyncRoot)
         {
-            if (GetState().a().TryGetValue(sym, out var exact)) return exact;
+            if (GetState().GetInstrumentsBySymbol().TryGetValue(sym, out var exact)) return exact;
             // With no exact match, the first symbol that starts with the text and is at most three
             // characters longer is used, for example a root plus its expiry code.
-            return GetState().a().Values.FirstOrDefault(i => i.A().Sym.StartsWith(sym, StringComparison.OrdinalIgnoreCase) && i.A().Sym.Length <= sym.Length + 3);
+            return GetState().GetInstrumentsBySymbol().Values.FirstOrDefault(i => i.A().Sym.StartsWith(sym, StringComparison.OrdinalIgnoreCase) && i.A().Sym.Length <= sym.Length + 3);
         }
     }
 
@@ -349,8 +349,8 @@ public sealed partial class TradeManager : IAsyncDisposable
         lock (GetState().SyncRoot)
         {
             // Accounts seen only in balance updates are added so they can still be selected.
-            var accounts = (GetState().A()?.Accounts ?? Array.Empty<AccountRef>()).ToList();
-            foreach (var update in GetState().B().Values)
+            var accounts = (GetState().GetWelcome()?.Accounts ?? Array.Empty<AccountRef>()).ToList();
+            foreach (var update in GetState().GetAccountsById().Values)
             {
                 if (accounts.All(r => r.Id != update.Account))
                     accounts.Add(new AccountRef(update.Account, update.Name, StringTable.E()));
@@ -388,7 +388,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         if (GetSettings().DailyLossLimit <= 0) return false;
         lock (GetState().SyncRoot)
         {
-            return GetState().A(GetAccountId()) <= -GetSettings().DailyLossLimit;
+            return GetState().GetDayResult(GetAccountId()) <= -GetSettings().DailyLossLimit;
         }
     }
 
@@ -405,8 +405,8 @@ public sealed partial class TradeManager : IAsyncDisposable
         if (GetSettings().AutoFlattenOnLossLimit && !_lossLimitFlattened)
         {
             _lossLimitFlattened = true;
-            GetState().A(StringTable.Nq(), StringTable.pD());
-            GetOrders().a(GetAccountId(), null);
+            GetState().AddLogLine(StringTable.Nq(), StringTable.pD());
+            GetOrders().Flatten(GetAccountId(), null);
         }
     }
 
@@ -419,7 +419,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         double position;
         lock (GetState().SyncRoot)
         {
-            position = GetState().a(GetAccountId(), CurrentSymbol);
+            position = GetState().GetNetQuantity(GetAccountId(), CurrentSymbol);
         }
         // Brackets are attached only when flat or adding in the same direction; an order against
         // the position gets none, so closing orders carry no extra stop or target.
@@ -430,15 +430,15 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     public void SubmitMarketOrder(int side)
     {
-        if (!A(side, GetQuantityLots())) return;
+        if (!CanPlaceOrder(side, GetQuantityLots())) return;
         var (stopTicks, targetTicks) = GetBracketTicks(side);
-        GetOrders().A(GetAccountId(), CurrentSymbol, side, OrdType.Market, GetQuantityLots(), 0, 0, stopTicks, targetTicks);
+        GetOrders().PlaceOrder(GetAccountId(), CurrentSymbol, side, OrdType.Market, GetQuantityLots(), 0, 0, stopTicks, targetTicks);
     }
 
     /// A limit at the given price, or a stop when the price is already at or through the quote.
     public void SubmitMarketableOrder(int side, double price)
     {
-        if (!A(side, GetQuantityLots())) return;
+        if (!CanPlaceOrder(side, GetQuantityLots())) return;
         var instrument = CurrentInstrument;
         double bid, ask;
         lock (GetState().SyncRoot)
@@ -457,15 +457,15 @@ public sealed partial class TradeManager : IAsyncDisposable
         var (stopTicks, targetTicks) = GetBracketTicks(side);
         if (crossed)
         {
-            GetOrders().A(GetAccountId(), instrument.A().Sym, side, OrdType.Stop, GetQuantityLots(), 0, price, stopTicks, targetTicks);
+            GetOrders().PlaceOrder(GetAccountId(), instrument.A().Sym, side, OrdType.Stop, GetQuantityLots(), 0, price, stopTicks, targetTicks);
             return;
         }
-        GetOrders().A(GetAccountId(), instrument.A().Sym, side, OrdType.Limit, GetQuantityLots(), price, 0, stopTicks, targetTicks);
+        GetOrders().PlaceOrder(GetAccountId(), instrument.A().Sym, side, OrdType.Limit, GetQuantityLots(), price, 0, stopTicks, targetTicks);
     }
 
     public bool TrySubmitOrder(int side, double price, int stopTicks, int targetTicks, int lots)
     {
-        if (CurrentInstrument == null || !A(side, lots)) return false;
+        if (CurrentInstrument == null || !CanPlaceOrder(side, lots)) return false;
         var instrument = CurrentInstrument;
         double bid, ask;
         lock (GetState().SyncRoot)
@@ -480,27 +480,27 @@ public sealed partial class TradeManager : IAsyncDisposable
         // Same crossing rule as SubmitMarketableOrder, but the router's result is returned to the
         // caller.
         if (!(side > 0 ? (price >= ask && ask > 0) : (price <= bid && bid > 0)))
-            return GetOrders().A(GetAccountId(), instrument.A().Sym, side, OrdType.Limit, lots, price, 0, stopTicks, targetTicks);
-        return GetOrders().A(GetAccountId(), instrument.A().Sym, side, OrdType.Stop, lots, 0, price, stopTicks, targetTicks);
+            return GetOrders().PlaceOrder(GetAccountId(), instrument.A().Sym, side, OrdType.Limit, lots, price, 0, stopTicks, targetTicks);
+        return GetOrders().PlaceOrder(GetAccountId(), instrument.A().Sym, side, OrdType.Stop, lots, 0, price, stopTicks, targetTicks);
     }
 
     public void CancelEntries()
     {
         if (GetAccountId() != StringTable.E() && CurrentSymbol != null)
-            GetOrders().A(GetAccountId(), CurrentSymbol);
+            GetOrders().CancelAll(GetAccountId(), CurrentSymbol);
     }
 
     public void CancelSymbolOrders()
     {
         if (GetAccountId() != StringTable.E() && CurrentSymbol != null)
-            GetOrders().A(GetAccountId(), CurrentSymbol);
+            GetOrders().CancelAll(GetAccountId(), CurrentSymbol);
     }
 
     public void FlattenPosition()
     {
         if (GetAccountId() == StringTable.E()) return;
-        GetState().A(StringTable.Nq(), StringTable.pG());
-        GetOrders().a(GetAccountId(), null);
+        GetState().AddLogLine(StringTable.Nq(), StringTable.pG());
+        GetOrders().Flatten(GetAccountId(), null);
     }
 
     public McpServer? ReportSink { get; set; }
@@ -516,7 +516,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         await _saveTimer.DisposeAsync();
         // The journal call is skipped while stopping.
         if (!IsStopping())
-            GetTradeJournal().c();
+            GetTradeJournal().SaveAtShutdown();
         await GetOrders().DisposeAsync();
         GetPnl().Dispose();
         GetBridge().Dispose();
@@ -547,7 +547,7 @@ public sealed partial class TradeManager : IAsyncDisposable
             GetState().c().TryGetValue((GetAccountId(), symbol), out position);
             if (position == null || position.Qty == 0)
             {
-                GetState().A(StringTable.Nq(), StringTable.pg());
+                GetState().AddLogLine(StringTable.Nq(), StringTable.pg());
                 return;
             }
             // A protective order always closes: its side is opposite to the position.
@@ -556,12 +556,12 @@ public sealed partial class TradeManager : IAsyncDisposable
             // else, including the entry price itself, becomes a stop.
             isTarget = position.Qty > 0 ? price > position.AvgPx : price < position.AvgPx;
             orderType = isTarget ? OrdType.Limit : OrdType.Stop;
-            existing = GetState().B(GetAccountId(), symbol)
+            existing = GetState().GetLiveOrders(GetAccountId(), symbol)
                 .Where(o => o.Side == side && o.Type == orderType)
                 .OrderBy(o => o.Ts)
                 .FirstOrDefault();
             // Falls back to a 0.25 tick when the instrument is unknown or has no tick size.
-            tickSize = GetState().a().TryGetValue(symbol, out var instrument) && instrument.A().TickSize > 0 ? instrument.A().TickSize : 0.25;
+            tickSize = GetState().GetInstrumentsBySymbol().TryGetValue(symbol, out var instrument) && instrument.A().TickSize > 0 ? instrument.A().TickSize : 0.25;
         }
         price = PriceMath.A(price, tickSize);
         // An existing target or stop of the same side and type is modified in place, the oldest
@@ -570,10 +570,10 @@ public sealed partial class TradeManager : IAsyncDisposable
         {
             if (isTarget)
             {
-                GetOrders().A(existing.OrderId, null, price, null);
+                GetOrders().Modify(existing.OrderId, null, price, null);
                 return;
             }
-            GetOrders().A(existing.OrderId, null, null, price);
+            GetOrders().Modify(existing.OrderId, null, null, price);
             return;
         }
         double qty = Math.Abs(position.Qty);
@@ -585,10 +585,10 @@ public sealed partial class TradeManager : IAsyncDisposable
         }
         if (isTarget)
         {
-            GetOrders().A(GetAccountId(), symbol, side, OrdType.Limit, qty, price, 0, 0, 0);
+            GetOrders().PlaceOrder(GetAccountId(), symbol, side, OrdType.Limit, qty, price, 0, 0, 0);
             return;
         }
-        GetOrders().A(GetAccountId(), symbol, side, OrdType.Stop, qty, 0, price, 0, 0);
+        GetOrders().PlaceOrder(GetAccountId(), symbol, side, OrdType.Stop, qty, 0, price, 0, 0);
     }
 
     /// Tracks protective orders once they are live and cancels those whose position has gone flat.
@@ -602,7 +602,7 @@ public sealed partial class TradeManager : IAsyncDisposable
                 // A pending protect that has not shown up as a live order within 20 seconds is
                 // dropped, so a rejected order cannot later claim an unrelated order.
                 _pendingProtects.RemoveAll(p => DateTime.UtcNow - p.Created > TimeSpan.FromSeconds(20));
-                foreach (var order in GetState().C().Values)
+                foreach (var order in GetState().GetOrdersById().Values)
                 {
                     if (order.IsLive && !_protectOrders.Contains(order.OrderId))
                     {
@@ -622,11 +622,11 @@ public sealed partial class TradeManager : IAsyncDisposable
             }
             foreach (var orderId in _protectOrders.ToList())
             {
-                if (!GetState().C().TryGetValue(orderId, out var tracked) || !tracked.IsLive)
+                if (!GetState().GetOrdersById().TryGetValue(orderId, out var tracked) || !tracked.IsLive)
                 {
                     _protectOrders.Remove(orderId);
                 }
-                else if (GetState().a(tracked.Account, tracked.Sym) == 0)
+                else if (GetState().GetNetQuantity(tracked.Account, tracked.Sym) == 0)
                 {
                     orphaned.Add(orderId);
                     _protectOrders.Remove(orderId);
@@ -635,8 +635,8 @@ public sealed partial class TradeManager : IAsyncDisposable
         }
         foreach (var orderId in orphaned)
         {
-            GetOrders().c(orderId);
-            GetState().A(StringTable.Ji(), string.Concat(StringTable.pH(), orderId));
+            GetOrders().CancelOrder(orderId);
+            GetState().AddLogLine(StringTable.Ji(), string.Concat(StringTable.pH(), orderId));
         }
     }
 
@@ -655,7 +655,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         {
             foreach (var position in GetState().c().Values.Where(p => p.Account == GetAccountId() && p.Qty != 0).ToList())
             {
-                if (GetState().a().TryGetValue(position.Sym, out var instrument) && instrument.b() > 0 && instrument.A().TickSize > 0)
+                if (GetState().GetInstrumentsBySymbol().TryGetValue(position.Sym, out var instrument) && instrument.b() > 0 && instrument.A().TickSize > 0)
                 {
                     double tick = instrument.A().TickSize;
                     int direction = Math.Sign(position.Qty);
@@ -674,7 +674,7 @@ public sealed partial class TradeManager : IAsyncDisposable
                     double profitTicks = (state.Extreme - position.AvgPx) * direction / tick;
                     // Picks the stop nearest the market on the closing side: the highest trigger
                     // for a long, the lowest for a short.
-                    var stop = GetState().B(position.Account, position.Sym)
+                    var stop = GetState().GetLiveOrders(position.Account, position.Sym)
                         .Where(o => o.Type == OrdType.Stop && o.Side == -direction && o.TriggerPrice > 0)
                         .OrderBy(o => direction <= 0 ? o.TriggerPrice : -o.TriggerPrice)
                         .FirstOrDefault();
@@ -738,7 +738,7 @@ public sealed partial class TradeManager : IAsyncDisposable
             }
             // Drops trail state for positions that have gone flat, so a later position on the same
             // symbol starts fresh.
-            foreach (var flat in _trailState.Keys.Where(k => GetState().a(k.Item1, k.Item2) == 0).ToList())
+            foreach (var flat in _trailState.Keys.Where(k => GetState().GetNetQuantity(k.Item1, k.Item2) == 0).ToList())
                 _trailState.Remove(flat);
         }
         // Orders are modified outside the state lock so the router is never called while that lock
@@ -746,8 +746,8 @@ public sealed partial class TradeManager : IAsyncDisposable
         foreach (var (orderId, price, reason) in moves)
         {
             _lastStopMove[orderId] = DateTime.UtcNow;
-            GetOrders().A(orderId, null, null, price);
-            GetState().A(StringTable.Ji(), $"{reason}{StringTable.pi()}{orderId}{StringTable.cq()}{price.ToString(StringTable.jh())}");
+            GetOrders().Modify(orderId, null, null, price);
+            GetState().AddLogLine(StringTable.Ji(), $"{reason}{StringTable.pi()}{orderId}{StringTable.cq()}{price.ToString(StringTable.jh())}");
         }
     }
 
@@ -763,7 +763,7 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     private void OnStateChanged(object sender, EventArgs e)
     {
-        GetState().F()?.B();
+        GetState().GetHook()?.Run();
     }
 
     private void OnEventDetails(string symbol, EventDetails details)
@@ -774,7 +774,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     private Instrument? LookupInstrument(string symbol)
     {
         lock (GetState().SyncRoot)
-            return GetState().a().TryGetValue(symbol, out var instrument) ? instrument : null;
+            return GetState().GetInstrumentsBySymbol().TryGetValue(symbol, out var instrument) ? instrument : null;
     }
 
     private void OnSaveTimer(object state)
@@ -782,14 +782,14 @@ public sealed partial class TradeManager : IAsyncDisposable
         // Periodic journal save errors are swallowed so the timer keeps running.
         try
         {
-            GetTradeJournal().B();
+            GetTradeJournal().Save();
         }
         catch { }
     }
 
     private void LogBridge(string message)
     {
-        GetState().A(StringTable.pJ(), message);
+        GetState().AddLogLine(StringTable.pJ(), message);
     }
 
     private List<Bar> BuildBars(string symbol, string interval, double span)

@@ -98,10 +98,10 @@ public sealed class TradingJobsTests : IAsyncLifetime
     }
 
     static double Last(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.CurrentInstrument?.b() ?? 0; }
-    static double Pos(TradeManager tm) => tm.GetState().a(tm.GetAccountId(), Sym);
+    static double Pos(TradeManager tm) => tm.GetState().GetNetQuantity(tm.GetAccountId(), Sym);
     static PositionUpdate Position(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.GetState().c().GetValueOrDefault((tm.GetAccountId(), Sym)); }
-    static List<OrderUpdate> Live(TradeManager tm) => tm.GetState().B(tm.GetAccountId(), Sym).ToList();
-    static AccountUpdate Account(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.GetState().B().GetValueOrDefault(tm.GetAccountId()); }
+    static List<OrderUpdate> Live(TradeManager tm) => tm.GetState().GetLiveOrders(tm.GetAccountId(), Sym).ToList();
+    static AccountUpdate Account(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.GetState().GetAccountsById().GetValueOrDefault(tm.GetAccountId()); }
     static void Print(TradeManager tm, double px, int side = 1) => tm.GetSimulator().Print(Sym, px, 1, side);
 
     [Fact]
@@ -197,7 +197,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
         Print(tm, Position(tm).AvgPx - 10 * Tick, -1);  // -250 open
         await Until(() => Pos(tm) == 0, "flattened by the loss limit");
         Assert.True(tm.IsLossLimitBreached());
-        Assert.False(tm.A(1, 1));
+        Assert.False(tm.CanPlaceOrder(1, 1));
         tm.SubmitMarketOrder(1);
         await Task.Delay(300);
         Assert.Equal(0, Pos(tm));
@@ -259,9 +259,9 @@ public sealed class TradingJobsTests : IAsyncLifetime
         tm.SubmitMarketOrder(-1);
         await Until(() => Pos(tm) == 0, "flat");
         Fill sell;
-        lock (tm.GetState().SyncRoot) sell = tm.GetState().D().Last(f => f.Account == paper.Id);
+        lock (tm.GetState().SyncRoot) sell = tm.GetState().GetFillList().Last(f => f.Account == paper.Id);
         await Until(() => Account(tm).Balance == 25_000 + (sell.Px - buy) * 50 - 2 * 2.5, "balance after the round trip and fees");
-        Assert.True(tm.GetTradeJournal().a(paper.Id));
+        Assert.True(tm.GetTradeJournal().IsPaperAccount(paper.Id));
     }
 
     [Fact]

@@ -41,13 +41,13 @@ public sealed class TradingRulesTests : IDisposable
         await using var tm = Offline(s => { s.RiskSizing = true; s.RatioSmoothing = 50; });
         Assert.Equal(4, tm.ComputeMaxLots(500, 10));           // 500 / (10 × 12.50)
         Assert.Null(tm.ComputeMaxLots(500, 0));
-        tm.cHH(stopTicks: 10, riskUsd: 500);
+        tm.ApplyOrderSettings(stopTicks: 10, riskUsd: 500);
         Assert.Equal(4, tm.GetQuantityLots());
         var es = tm.CurrentInstrument;
-        Assert.False(tm.a("A1", es, 4000).IsValid);              // no last price yet
+        Assert.False(tm.ComputeSizingUncached("A1", es, 4000).IsValid);              // no last price yet
         tm.GetState().Apply(new TradeTick("ESZ6", 1, 4400, 1, 1));
-        Assert.Equal(1.1, tm.a("A1", es, 4000).Ratio, 9);
-        Assert.Equal(1.05, tm.a("A1", es, 4400).Ratio, 9);      // halfway from 1.1 toward 1.0
+        Assert.Equal(1.1, tm.ComputeSizingUncached("A1", es, 4000).Ratio, 9);
+        Assert.Equal(1.05, tm.ComputeSizingUncached("A1", es, 4400).Ratio, 9);      // halfway from 1.1 toward 1.0
         Assert.Equal(4400.25, tm.ComputeRoundedPrice(4190.7, new TradeManager.SizingResult(1.05, 1, true, ""), es));
     }
 
@@ -59,7 +59,7 @@ public sealed class TradingRulesTests : IDisposable
         Assert.False(tm.IsLossLimitBreached());
         Day(tm, 50_000, -300, -200);
         Assert.True(tm.IsLossLimitBreached());
-        Assert.False(tm.A(1, 1));
+        Assert.False(tm.CanPlaceOrder(1, 1));
         tm.GetSettings().DailyLossLimit = 0;
         Assert.False(tm.IsLossLimitBreached());
 
@@ -69,7 +69,7 @@ public sealed class TradingRulesTests : IDisposable
         Assert.False(tm.IsLossLimitBreached());
         tm.GetPropRules().StateFor("A1", plan, 50_000).Confirmed = true;
         Assert.True(tm.IsLossLimitBreached());
-        Assert.True(tm.A(1, 1) == false);
+        Assert.True(tm.CanPlaceOrder(1, 1) == false);
     }
 
     [Fact]

@@ -65,14 +65,14 @@ public class DialogTests
         var form = new JournalForm(trade, 0.5, 1.25, "", ["Breakout"], 50);
         form.Show();
         Click(form.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, StringTable.JournalSave())));
-        var entry = form.A();
+        var entry = form.GetEntry();
         Assert.Equal(("ES", 100d, 60d, "Breakout", 50d), (entry.Sym, entry.Pnl, entry.DurationSec, entry.Setup, entry.RiskUsd));
 
         form = new JournalForm(trade, 0, 0, "", [], 0);
         form.Show();
         Click(form.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, StringTable.JournalSkip())));
-        Assert.Null(form.A());
-        Assert.True(JournalForm.a);
+        Assert.Null(form.GetEntry());
+        Assert.True(JournalForm.WasSkipped);
     }
 
     [AvaloniaFact]

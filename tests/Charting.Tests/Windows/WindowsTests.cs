@@ -46,12 +46,12 @@ public partial class WindowsTests
     {
         foreach (var (ts, px) in new[] { (1_000L, 10.0), (9_000L, 10.5), (30_000L, 11.0) })
             Document.Record(new TradeTick("NQ", ts, px, 1, -1));
-        var recording = ReplaySession.ListRecordings(null).Single(r => r.A() == "NQ");
+        var recording = ReplaySession.ListRecordings(null).Single(r => r.GetSymbol() == "NQ");
         try
         {
             var window = new MainWindow4(new TradeManager(AppSettings.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json"))));
             var buttons = window.GetLogicalDescendants().OfType<Button>().ToList();
-            window.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = ReplaySession.ListRecordings(null).FindIndex(r => r.A() == "NQ");
+            window.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = ReplaySession.ListRecordings(null).FindIndex(r => r.GetSymbol() == "NQ");
             Click(buttons.Single(b => (string)b.Content == "Pf"));
             Click(buttons.Single(b => (string)b.Content == "PL"));
 

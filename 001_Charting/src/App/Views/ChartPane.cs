@@ -893,11 +893,11 @@ public sealed partial class ChartPane : SafeRenderControl
 				// price.
 				if (line.GetOrdType() == OrdType.Stop)
 				{
-					chartHost.GetOrders().A(line.GetOrderId(), null, null, price);
+					chartHost.GetOrders().Modify(line.GetOrderId(), null, null, price);
 				}
 				else
 				{
-					chartHost.GetOrders().A(line.GetOrderId(), null, price, null);
+					chartHost.GetOrders().Modify(line.GetOrderId(), null, price, null);
 				}
 			}
 			draggedVp = null;

@@ -207,7 +207,7 @@ public sealed class AccountPanel : SafeRenderControl
         // repaints.
         foreach (var (r, board) in _boardHits) if (r.Contains(point)) { _board = board; InvalidateVisual(); return; }
         // Cancelling does not repaint here; the order table updates once the order state changes.
-        foreach (var (r, id) in _cancelHits) if (r.Contains(point)) { _manager.GetOrders().c(id); return; }
+        foreach (var (r, id) in _cancelHits) if (r.Contains(point)) { _manager.GetOrders().CancelOrder(id); return; }
     }
 
     static readonly (string Key, string Label)[] Boards =
