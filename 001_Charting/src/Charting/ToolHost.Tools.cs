@@ -24,7 +24,7 @@ public static partial class ToolHost
     }
 
     /// <summary>Market data: last trade, quote, contract and the current session's range and change.</summary>
-    private static JsonNode a(TradeManager host, JsonObject args)
+    private static JsonNode GetQuote(TradeManager host, JsonObject args)
     {
         lock (host.GetState().SyncRoot)
         {
@@ -57,7 +57,7 @@ public static partial class ToolHost
     }
 
     /// <summary>Candles of an interval with buy/sell volume and delta from the tape (null where the tape does not reach).</summary>
-    private static JsonNode b(TradeManager host, JsonObject args)
+    private static JsonNode GetCandles(TradeManager host, JsonObject args)
     {
         long ms = ParseInterval(ReadString(args, StringTable.Le()), 60_000);
         int n = ReadInt(args, StringTable.Lf(), 50, 1, 500);
@@ -92,7 +92,7 @@ public static partial class ToolHost
     /// each side), the leg running from the last pivot, and that leg measured against the median
     /// of the past legs.
     /// </summary>
-    private static JsonNode C(TradeManager host, JsonObject args)
+    private static JsonNode GetFractalCycle(TradeManager host, JsonObject args)
     {
         long ms = ParseInterval(ReadString(args, StringTable.Le()), 900_000);
         int strength = ReadInt(args, StringTable.LJ(), 2, 1, 10), count = ReadInt(args, StringTable.LK(), 300, 20, 5000);
@@ -147,7 +147,7 @@ public static partial class ToolHost
     }
 
     /// <summary>Session levels: the current New-York day's open, high, low and VWAP, then the prior days' high, low and close.</summary>
-    private static JsonNode c(TradeManager host, JsonObject args)
+    private static JsonNode GetSessionLevels(TradeManager host, JsonObject args)
     {
         int prior = ReadInt(args, StringTable.LM(), 1, 1, 10);
         lock (host.GetState().SyncRoot)
@@ -176,7 +176,7 @@ public static partial class ToolHost
     /// control and the value area (AppSettings.ProfileValueArea percent, grown from the POC toward
     /// the heavier neighbour).
     /// </summary>
-    private static JsonNode D(TradeManager host, JsonObject args)
+    private static JsonNode GetVolumeProfile(TradeManager host, JsonObject args)
     {
         int days = ReadInt(args, StringTable.LO(), 1, 1, 20), rowTicks = ReadInt(args, StringTable.Lp(), 1, 1, 1000);
         double share = Math.Clamp(host.GetSettings().ProfileValueArea, 1, 100) / 100;
@@ -220,7 +220,7 @@ public static partial class ToolHost
     }
 
     /// <summary>Big trades: prints of at least the minimum size (AppSettings.BigTradeSize by default), newest first.</summary>
-    private static JsonNode d(TradeManager host, JsonObject args)
+    private static JsonNode GetBigTrades(TradeManager host, JsonObject args)
     {
         double min = ReadNumber(args, StringTable.Lr()) ?? host.GetSettings().BigTradeSize;
         int n = ReadInt(args, StringTable.Ls(), 20, 1, 200);
@@ -246,7 +246,7 @@ public static partial class ToolHost
     }
 
     /// <summary>Options levels: the strikes with the most gamma exposure carried into the contract's prices (OptionLevels, from the levels service).</summary>
-    private static JsonNode E(TradeManager host, JsonObject args)
+    private static JsonNode GetOptionsLevels(TradeManager host, JsonObject args)
     {
         Instrument m;
         lock (host.GetState().SyncRoot) m = ResolveInstrument(host, args);
@@ -266,6 +266,6 @@ public static partial class ToolHost
     }
 
     /// <summary>The news calendar is an outside service and the terminal holds no calendar data.</summary>
-    private static JsonNode f(TradeManager host, JsonObject args) =>
+    private static JsonNode GetCalendar(TradeManager host, JsonObject args) =>
         throw new ToolException(StringTable.lB() + ": no calendar source");
 }

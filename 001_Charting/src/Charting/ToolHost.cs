@@ -92,17 +92,17 @@ public static partial class ToolHost
     public static JsonNode DispatchTool(TradeManager host, string n, JsonObject a)
     {
         if (n == StringTable.kx()) return GetTerminalState(host);
-        if (n == StringTable.ky()) return ToolHost.a(host, a);
+        if (n == StringTable.ky()) return ToolHost.GetQuote(host, a);
         if (n == StringTable.LB()) return GetBook(host, a);
-        if (n == StringTable.Ld()) return b(host, a);
-        if (n == StringTable.Lg()) return C(host, a);
-        if (n == StringTable.LL()) return c(host, a);
-        if (n == StringTable.LN()) return D(host, a);
-        if (n == StringTable.Lq()) return d(host, a);
-        if (n == StringTable.Lt()) return E(host, a);
+        if (n == StringTable.Ld()) return GetCandles(host, a);
+        if (n == StringTable.Lg()) return GetFractalCycle(host, a);
+        if (n == StringTable.LL()) return GetSessionLevels(host, a);
+        if (n == StringTable.LN()) return GetVolumeProfile(host, a);
+        if (n == StringTable.Lq()) return GetBigTrades(host, a);
+        if (n == StringTable.Lt()) return GetOptionsLevels(host, a);
         if (n == StringTable.LV()) return GetAccounts(host, a);
         if (n == StringTable.LX()) return GetJournalStats(host, a);
-        if (n == StringTable.lB()) return f(host, a);
+        if (n == StringTable.lB()) return GetCalendar(host, a);
         throw new ToolException(StringTable.lc() + n);
     }
 
