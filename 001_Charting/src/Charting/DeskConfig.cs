@@ -32,7 +32,7 @@ namespace Charting
         /// the source unchanged.
         /// </summary>
         public DeskConfig Clone() => (DeskConfig)MemberwiseClone();
-        public void b(string view) => Content = view;
+        public void SetOptionsView(string view) => Content = view;
     }
 
     /// <summary>Named geometric icon paths.</summary>

@@ -7,8 +7,8 @@ namespace Charting;
 /// </summary>
 public static class DeskMembers
 {
-    public static string A(this DeskConfig desk) => desk.Header;
-    public static void A(this DeskConfig desk, string name) => desk.Header = name;
+    public static string Name(this DeskConfig desk) => desk.Header;
+    public static void Name(this DeskConfig desk, string name) => desk.Header = name;
     public static string View(this DeskConfig desk) => desk.Footer;
     public static void View(this DeskConfig desk, string value) => desk.Footer = value;
     public static string Symbol(this DeskConfig desk) => desk.Sidebar ?? string.Empty;
@@ -16,10 +16,10 @@ public static class DeskMembers
     public static string Underlying(this DeskConfig desk) => desk.Accent ?? string.Empty;
     public static void Underlying(this DeskConfig desk, string value) => desk.Accent = value;
     public static string OptionsView(this DeskConfig desk) => desk.Content;
-    public static void OptionsView(this DeskConfig desk, string value) => desk.b(value);
+    public static void OptionsView(this DeskConfig desk, string value) => desk.SetOptionsView(value);
     public static string Timeframe(this DeskConfig desk) => desk.Border;
     public static void Timeframe(this DeskConfig desk, string value) => desk.Border = value;
     public static string Tab(this DeskConfig desk) => desk.Text;
     public static void Tab(this DeskConfig desk, string value) => desk.Text = value;
-    public static DeskConfig d(this DeskConfig desk) => desk.Clone();
+    public static DeskConfig Duplicate(this DeskConfig desk) => desk.Clone();
 }

@@ -137,7 +137,7 @@ namespace Charting {
                 case DrawTool.Supply:
                 case DrawTool.Demand: {
                         // Zones run from their left point to the right edge of the plot.
-                        Color zone = drawing.Tool == DrawTool.Supply ? Theme.cwv : Theme.cwu;
+                        Color zone = drawing.Tool == DrawTool.Supply ? Theme.LossColor : Theme.ProfitColor;
                         Rect box = new Rect(new Point(Math.Min(p0.X, p1.X), Math.Min(p0.Y, p1.Y)), new Point(bounds.Right, Math.Max(p0.Y, p1.Y)));
                         context.FillRectangle(Theme.Alpha(zone, 0.16), box);
                         context.DrawRectangle(null, Theme.CreatePen(new SolidColorBrush(zone), 1.0, null), box);

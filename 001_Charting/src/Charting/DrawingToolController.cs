@@ -772,7 +772,7 @@ namespace Charting {
                 case DrawTool.Measure: {
                         Rect box = new Rect(start, end).Normalize();
                         double change = drawing.Pts[1].Px - drawing.Pts[0].Px;
-                        Color color = change >= 0.0 ? Theme.cwu : Theme.cwv;
+                        Color color = change >= 0.0 ? Theme.ProfitColor : Theme.LossColor;
                         context.FillRectangle(Theme.Alpha(color, 0.15), box);
                         context.DrawLine(Theme.CreatePen(new SolidColorBrush(color), 1.0, null), new Point(box.Center.X, start.Y), new Point(box.Center.X, end.Y));
                         context.DrawLine(Theme.CreatePen(new SolidColorBrush(color), 1.0, null), new Point(start.X, box.Center.Y), new Point(end.X, box.Center.Y));
@@ -841,8 +841,8 @@ namespace Charting {
                         double entryY = start.Y;
                         double stopY = transform.GetPriceToY().Invoke(drawing.Stop);
                         double targetY = transform.GetPriceToY().Invoke(drawing.Target);
-                        Color profitColor = Theme.cwu;
-                        Color lossColor = Theme.cwv;
+                        Color profitColor = Theme.ProfitColor;
+                        Color lossColor = Theme.LossColor;
                         context.FillRectangle(Theme.Alpha(profitColor, 0.18), new Rect(new Point(left, entryY), new Point(right, targetY)).Normalize());
                         context.FillRectangle(Theme.Alpha(lossColor, 0.18), new Rect(new Point(left, entryY), new Point(right, stopY)).Normalize());
                         context.DrawLine(Theme.CreatePen(Theme.Text, 1.0, null), new Point(left, entryY), new Point(right, entryY));

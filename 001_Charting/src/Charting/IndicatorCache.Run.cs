@@ -16,7 +16,7 @@ public sealed partial class IndicatorCache
     /// Metadata references of a script compile: the runtime's System assemblies and this program's
     /// own, which holds the Selvolor.Indicators API. Built once.
     /// </summary>
-    private static List<MetadataReference> D()
+    private static List<MetadataReference> GetCompileReferences()
     {
         if (_refs != null) return _refs;
         IEnumerable<string> runtime = ((AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES") as string) ?? "")

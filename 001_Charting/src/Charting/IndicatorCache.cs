@@ -193,7 +193,7 @@ public sealed partial class IndicatorCache : IDisposable
         CSharpCompilation compilation = CSharpCompilation.Create(
             StringTable.ww() + Guid.NewGuid().ToString(StringTable.wX()),
             trees,
-            D(),
+            GetCompileReferences(),
             new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, optimizationLevel: OptimizationLevel.Release));
 
         using MemoryStream stream = new();

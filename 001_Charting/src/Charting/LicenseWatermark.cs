@@ -40,7 +40,7 @@ internal sealed class AnimatedBackdrop : Control
                           rng.NextDouble() * Math.PI * 2)).ToArray();
     }
 
-    private static Color C(string hex) => Color.Parse(hex);
+    private static Color ParseColor(string hex) => Color.Parse(hex);
 
     public override void Render(DrawingContext ctx)
     {
@@ -70,15 +70,15 @@ internal sealed class AnimatedBackdrop : Control
             {
                 StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
                 EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative),
-                GradientStops = { new GradientStop(C(StringTable.px()), 0),
-                                  new GradientStop(C(StringTable.pY()), 0.55),
-                                  new GradientStop(C(StringTable.py()), 1) }
+                GradientStops = { new GradientStop(ParseColor(StringTable.px()), 0),
+                                  new GradientStop(ParseColor(StringTable.pY()), 0.55),
+                                  new GradientStop(ParseColor(StringTable.py()), 1) }
             }, null, inner);
             Glow(inner.Width * (0.22 + 0.06 * Math.Sin(t * 0.35)), inner.Height * (0.30 + 0.08 * Math.Cos(t * 0.27)),
-                  300, C(StringTable.bQ()), 0.30, ctx);
+                  300, ParseColor(StringTable.bQ()), 0.30, ctx);
             Glow(inner.Width * (0.82 + 0.05 * Math.Cos(t * 0.31)), inner.Height * (0.72 + 0.07 * Math.Sin(t * 0.22)),
-                  260, C(StringTable.pZ()), 0.26, ctx);
-            Glow(inner.Width * 0.5, inner.Height * 0.38, 150, C(StringTable.bI()), 0.10 + 0.05 * Math.Sin(t * 1.6), ctx);
+                  260, ParseColor(StringTable.pZ()), 0.26, ctx);
+            Glow(inner.Width * 0.5, inner.Height * 0.38, 150, ParseColor(StringTable.bI()), 0.10 + 0.05 * Math.Sin(t * 1.6), ctx);
 
         // subtle dot grid
         var gridPen = new SolidColorBrush(Color.FromArgb(22, 240, 240, 245));
@@ -121,15 +121,15 @@ internal sealed class AnimatedBackdrop : Control
             // alpha (0.15..1 of op2) grow towards the tip.
             double a = i / (double)TN, b = (i + 1) / (double)TN;
             double al = b;
-            var col = Charting.Theme.Lerp(C(StringTable.bQ()), C(StringTable.pz()), al * al);
+            var col = Charting.Theme.Lerp(ParseColor(StringTable.bQ()), ParseColor(StringTable.pz()), al * al);
             // The extra 0.6° overlaps neighbouring segments so no gaps show between them.
             Arc(ctx, center, R, NA - CW + CW * a, ySweep: CW * (b - a) + 0.6,
                 new Pen(new SolidColorBrush(Color.FromArgb((byte)(255 * op2 * (0.15 + 0.85 * al)), col.R, col.G, col.B)), 3 + 2 * energy, null, PenLineCap.Round));
         }
         // hot tip + faint halo chasing the head of the sweep
         double ha = NA * Math.PI / 180;
-        Glow(center.X + R * Math.Cos(ha), center.Y + R * Math.Sin(ha), 12, C(StringTable.pz()), 0.8 * op2, ctx);
-        Glow(center.X, center.Y, 60, C(StringTable.bQ()), 0.18 + 0.06 * Math.Sin(t * 2.2), ctx);
+        Glow(center.X + R * Math.Cos(ha), center.Y + R * Math.Sin(ha), 12, ParseColor(StringTable.pz()), 0.8 * op2, ctx);
+        Glow(center.X, center.Y, 60, ParseColor(StringTable.bQ()), 0.18 + 0.06 * Math.Sin(t * 2.2), ctx);
 
         // TRANSITION — an expanding shockwave + energy burst from the centre
         if (energy > 0)
@@ -141,7 +141,7 @@ internal sealed class AnimatedBackdrop : Control
                 2 + 10 * (1 - energy)), center, waveR, waveR);
             // The sine argument hits π once energy reaches 1/1.15 ≈ 0.87. The burst therefore
             // peaks at about 0.43 and has faded to zero before energy 1.
-            Glow(center.X, center.Y, 80 + energy * 520, C(StringTable.bi()), 0.55 * Math.Sin(Math.PI * Math.Min(1, energy * 1.15)), ctx);
+            Glow(center.X, center.Y, 80 + energy * 520, ParseColor(StringTable.bi()), 0.55 * Math.Sin(Math.PI * Math.Min(1, energy * 1.15)), ctx);
         }
 
         // ---- TEXT OVERLAYS ----
@@ -182,7 +182,7 @@ internal sealed class AnimatedBackdrop : Control
             }, null, new Rect(shimmerX, yStrip, 90, 5));
         }
         // The glow sits on the leading edge of the fill.
-        Glow(x + fill, yStrip + 2.5, 12, C(StringTable.pz()), 0.55, ctx);
+        Glow(x + fill, yStrip + 2.5, 12, ParseColor(StringTable.pz()), 0.55, ctx);
 
         // Version text is computed once per process from the assembly version.
         var f5 = Charting.Theme.CreateText(_brand, 10.5, new SolidColorBrush(Color.FromArgb(110, 0xF0, 0xF0, 0xF5)), false);

@@ -305,7 +305,7 @@ public sealed partial class MainWindow3 : Window
         searchContent.Children.Add(shortcut);
         searchButton.Content = searchContent;
         // The search button is also kept in a field, so it can be reached outside this method.
-        bus = searchButton;
+        headerSearchButton = searchButton;
         ToolTip.SetTip(searchButton, StringTable.Kq());
         searchButton.Click += OnSearchClick;
         Grid.SetColumn(searchButton, 2);

@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
             content.Children.Add(new TextBlock
             {
                 FontSize = 11.0,
-                Foreground = Charting.Theme.A(125, 140, 155),
+                Foreground = Charting.Theme.BrushFromRgb(125, 140, 155),
                 Text = e.H() ? string.Join(StringTable.ci(), e.GetTags()) : StringTable.th(e.GetDescription(), e.J(), e.E(), e.GetName())
             });
 

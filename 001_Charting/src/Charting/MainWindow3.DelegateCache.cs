@@ -79,7 +79,7 @@ public sealed partial class MainWindow3 : Window
 
   public static Func<OrderUpdate, long>? TimestampSelector;
 
-  public static Func<AccountRef, asp>? AccountInfoConverter;
+  public static Func<AccountRef, AccountChoice>? AccountInfoConverter;
 
   public static Func<string, string>? TrimmedTextSelectorAlt;
 
@@ -197,7 +197,7 @@ public sealed partial class MainWindow3 : Window
 
   internal string FormatOrderRecord(App.Controls.TradeRecord r)
   {
-   return r.a().ToString(StringTable.aCN()) + StringTable.Ct() + r.B() + StringTable.Ct() + r.b();
+   return r.GetLogTime().ToString(StringTable.aCN()) + StringTable.Ct() + r.GetLogLevel() + StringTable.Ct() + r.GetLogText();
   }
 
   internal string FormatOrderUpdate(OrderUpdate r)
@@ -237,9 +237,9 @@ public sealed partial class MainWindow3 : Window
    return o.Ts;
   }
 
-  internal asp ToAccountInfo(AccountRef account)
+  internal AccountChoice ToAccountInfo(AccountRef account)
   {
-   return new asp(account.Id, account.Name);
+   return new AccountChoice(account.Id, account.Name);
   }
 
   internal string TrimValue(string s)
@@ -397,7 +397,7 @@ public sealed partial class MainWindow3 : Window
  {
   public AccountUpdate Update;
 
-  public bool IsDifferentAccount(asp c)
+  public bool IsDifferentAccount(AccountChoice c)
   {
    return c.a() != this.Update.Account;
   }
@@ -416,10 +416,10 @@ public sealed partial class MainWindow3 : Window
    // The index is clamped so an out-of-range ActiveDesk still picks a valid source desk. If Desks
    // is empty, the upper bound is -1 and this call fails.
    var src = Settings.Desks[Math.Clamp(Settings.ActiveDesk, 0, Settings.Desks.Count - 1)]
-     .d();
+     .Duplicate();
    // The copy is renamed with a number one past the current count, i.e. its position after the Add
    // below.
-   src.A($"{StringTable.aCp()}{Settings.Desks.Count + 1}");
+   src.Name($"{StringTable.aCp()}{Settings.Desks.Count + 1}");
    Settings.Desks.Add(src);
    // The new desk is the last one, so Count - 1 selects it.
    Owner.SelectDesk(Settings.Desks.Count - 1, false);
@@ -447,11 +447,11 @@ public sealed partial class MainWindow3 : Window
   {
    var result =
        await AddHandler.Owner
-           .RequestInputAsync(StringTable.aOn(), Desk.A());
+           .RequestInputAsync(StringTable.aOn(), Desk.Name());
    // A cancelled dialog or blank input leaves the name unchanged. Only the trimmed text is stored.
    if (string.IsNullOrWhiteSpace(result))
     return;
-   Desk.A(result.Trim());
+   Desk.Name(result.Trim());
    AddHandler.Owner.SaveSettings();
    AddHandler.Owner.RebuildDeskButtons();
   }
@@ -461,8 +461,8 @@ public sealed partial class MainWindow3 : Window
    // The active desk is saved first, so a duplicate of the active desk copies its latest state.
    AddHandler.Owner.SaveActiveDesk();
    var dup = AddHandler.Settings.Desks[DeskIndex]
-       .d();
-   dup.A(dup.A() + StringTable.aCQ());
+       .Duplicate();
+   dup.Name(dup.Name() + StringTable.aCQ());
    // The duplicate is inserted right after its source, not at the end. Desk indexes after that
    // point shift up by one.
    AddHandler.Settings.Desks.Insert(DeskIndex + 1, dup);
@@ -841,7 +841,7 @@ public sealed partial class MainWindow3 : Window
 
   public Control? GetBusControl()
   {
-   return this.Owner.bus;
+   return this.Owner.headerSearchButton;
   }
 
   public Control? GetButControl()
@@ -1032,12 +1032,12 @@ public sealed partial class MainWindow3 : Window
 
   public void RefreshView()
   {
-   this.Owner.u();
+   this.Owner.ShowOnboarding();
   }
 
   public void ReloadData()
   {
-   this.Owner.V();
+   this.Owner.StartTour();
   }
 
   public void OpenHistory()
@@ -1053,8 +1053,8 @@ public sealed partial class MainWindow3 : Window
    this.Owner.SaveActiveDesk();
    var src = this.Owner.appState.GetSettings()
        .Desks[this.Owner.appState.GetSettings().ActiveDesk]
-       .d();
-   src.A($"{StringTable.aCp()}{this.Owner.appState.GetSettings().Desks.Count + 1}");
+       .Duplicate();
+   src.Name($"{StringTable.aCp()}{this.Owner.appState.GetSettings().Desks.Count + 1}");
    this.Owner.appState.GetSettings().Desks.Add(src);
    this.Owner.SelectDesk(
       this.Owner.appState.GetSettings().Desks.Count - 1, false);

@@ -136,7 +136,7 @@ public sealed partial class MainWindow3 : Window
         if (prefs.Desks.Count == 0)
         {
             var desk = new DeskConfig();
-            desk.A(StringTable.DefaultDeskName());
+            desk.Name(StringTable.DefaultDeskName());
             desk.View(StringTable.ViewChart());
             desk.Symbol(prefs.LastSymbol);
             prefs.Desks.Add(desk);
@@ -189,7 +189,7 @@ public sealed partial class MainWindow3 : Window
             item.Desk = item.AddHandler.Settings.Desks[i];
             var button = new Button
             {
-                Content = item.Desk.A(),
+                Content = item.Desk.Name(),
                 Classes = { StringTable.TagClass() },
                 FontSize = 10.5,
                 Padding = new Thickness(12, 1),

@@ -133,7 +133,7 @@ public sealed partial class MainWindow3 : Window
         {
             // Only an asp item switches the account. Clearing the selection or a foreign item does
             // nothing.
-            if (Owner.localeCombo.SelectedItem is asp account)
+            if (Owner.localeCombo.SelectedItem is AccountChoice account)
             {
                 Owner.appState.SelectAccount(account.a());
                 Owner.RefreshVisuals();

@@ -158,9 +158,9 @@ public sealed partial class MainWindow3 : Window
             // An empty name keeps the current one. Numbers are clamped to at least 5 seconds, 1
             // wave and 1 day, so "a|2|0|3" gives TfSec 5, Wave 1, Days 3.
             Preset.Name = parts[0].Length > 0 ? parts[0] : Preset.Name;
-            Preset.TfSec = Math.Max(5, (int)A(parts[1], Preset.TfSec));
-            Preset.Wave = Math.Max(1, (int)A(parts[2], Preset.Wave));
-            Preset.Days = Math.Max(1, (int)A(parts[3], Preset.Days));
+            Preset.TfSec = Math.Max(5, (int)ParseNumber(parts[1], Preset.TfSec));
+            Preset.Wave = Math.Max(1, (int)ParseNumber(parts[2], Preset.Wave));
+            Preset.Days = Math.Max(1, (int)ParseNumber(parts[3], Preset.Days));
         }
     }
 

@@ -325,7 +325,7 @@ public sealed partial class MainWindow3 : Window
         selectedKey = StringTable.E();
         itemView.ResetView();
         curvePanel.ResetView();
-        summaryView.c();
+        summaryView.Refresh();
         // Null-conditional, because layoutListener is set only once CreateSummaryPanel has run.
         layoutListener?.SyncUnderlyingSelection();
     }
@@ -337,7 +337,7 @@ public sealed partial class MainWindow3 : Window
     /// </summary>
     private void RefreshExpiries()
     {
-        var (selected, windows, error, loadedAt) = appState.GetPnl().a(itemView.A());
+        var (selected, windows, error, loadedAt) = appState.GetPnl().a(itemView.GetUnderlying());
         if (languageSelector.IsDropDownOpen) return;
         isCollapsed = true;
         languageSelector.ItemsSource = windows;

@@ -47,7 +47,7 @@ namespace Charting
 
             if (mode == StringTable.acw())
             {
-                this.V();
+                this.StartTour();
                 await Task.Delay(600);
                 // A Profile that does not parse as an integer selects index 0.
                 this.navigator.GoToStep(int.TryParse(Program.Profile, out var n) ? n : 0);

@@ -134,7 +134,7 @@ public sealed partial class MainWindow3 : Window
             binding.Input = new TextBox { Text = getter() };
             // When F(label) is true, the box masks its characters and gets an extra style class.
             // The stored value is still plain text.
-            if (MainWindow3.F(label))
+            if (MainWindow3.IsMaskedSetting(label))
             {
                 binding.Input.PasswordChar = '•';
                 binding.Input.Classes.Add(StringTable.OE());
@@ -184,12 +184,12 @@ public sealed partial class MainWindow3 : Window
 
         internal void StartSession(object sender, RoutedEventArgs e)
         {
-            Owner.u();
+            Owner.ShowOnboarding();
         }
 
         internal void StopSession(object sender, RoutedEventArgs e)
         {
-            Owner.V();
+            Owner.StartTour();
         }
 
         internal bool UseSimulator()
@@ -221,7 +221,7 @@ public sealed partial class MainWindow3 : Window
         {
             // Values read through A are truncated by the int cast, and no range is applied here.
             // Text that fails to parse keeps the current port.
-            Settings.BridgePort = (int)MainWindow3.A(value, Settings.BridgePort);
+            Settings.BridgePort = (int)MainWindow3.ParseNumber(value, Settings.BridgePort);
         }
 
         internal string DataConnection()
@@ -264,7 +264,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void DepthLevels(string value)
         {
-            Settings.DepthLevels = (int)MainWindow3.A(value, Settings.DepthLevels);
+            Settings.DepthLevels = (int)MainWindow3.ParseNumber(value, Settings.DepthLevels);
         }
 
         internal string HistoryMinutes()
@@ -274,7 +274,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void HistoryMinutes(string value)
         {
-            Settings.HistoryMinutes = (int)MainWindow3.A(value, Settings.HistoryMinutes);
+            Settings.HistoryMinutes = (int)MainWindow3.ParseNumber(value, Settings.HistoryMinutes);
         }
 
         internal string BarDays()
@@ -284,7 +284,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void BarDays(string value)
         {
-            Settings.BarDays = (int)MainWindow3.A(value, Settings.BarDays);
+            Settings.BarDays = (int)MainWindow3.ParseNumber(value, Settings.BarDays);
         }
 
         internal string DailyBars()
@@ -295,7 +295,7 @@ public sealed partial class MainWindow3 : Window
         internal void DailyBars(string value)
         {
             // Clamped to 0..5000 after truncation, so "9999" gives 5000 and "-3" gives 0.
-            Settings.DailyBars = Math.Clamp((int)MainWindow3.A(value, Settings.DailyBars), 0, 5000);
+            Settings.DailyBars = Math.Clamp((int)MainWindow3.ParseNumber(value, Settings.DailyBars), 0, 5000);
         }
 
         internal string LevelHours()
@@ -306,7 +306,7 @@ public sealed partial class MainWindow3 : Window
         internal void LevelHours(string value)
         {
             // Clamped to 0..168, which is at most a week of hours.
-            Settings.LevelHours = Math.Clamp((int)MainWindow3.A(value, Settings.LevelHours), 0, 168);
+            Settings.LevelHours = Math.Clamp((int)MainWindow3.ParseNumber(value, Settings.LevelHours), 0, 168);
         }
 
         internal string GexLevelsLicenseKey()
@@ -327,7 +327,7 @@ public sealed partial class MainWindow3 : Window
         internal void OptionsRefreshSeconds(string value)
         {
             // The floor of 20 applies even when parsing fails and the old value was lower.
-            Settings.OptionsRefreshSeconds = Math.Max(20, (int)MainWindow3.A(value, Settings.OptionsRefreshSeconds));
+            Settings.OptionsRefreshSeconds = Math.Max(20, (int)MainWindow3.ParseNumber(value, Settings.OptionsRefreshSeconds));
         }
 
         internal string OptionsUnderlyings()
@@ -361,7 +361,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void DailyLossLimit(string value)
         {
-            Settings.DailyLossLimit = MainWindow3.A(value, Settings.DailyLossLimit);
+            Settings.DailyLossLimit = MainWindow3.ParseNumber(value, Settings.DailyLossLimit);
         }
 
         internal bool AutoFlattenOnLossLimit()
@@ -392,7 +392,7 @@ public sealed partial class MainWindow3 : Window
         internal void DefaultQty(string value)
         {
             // Quantity is never below 1, so "0" or "-2" gives 1.
-            Settings.DefaultQty = Math.Max(1, (int)MainWindow3.A(value, Settings.DefaultQty));
+            Settings.DefaultQty = Math.Max(1, (int)MainWindow3.ParseNumber(value, Settings.DefaultQty));
         }
 
         internal string BigTradeMinVolume()
@@ -402,7 +402,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void BigTradeMinVolume(string value)
         {
-            Settings.BigTradeMinVolume = MainWindow3.A(value, Settings.BigTradeMinVolume);
+            Settings.BigTradeMinVolume = MainWindow3.ParseNumber(value, Settings.BigTradeMinVolume);
         }
 
         internal string BigTradeSinglePrint()
@@ -412,7 +412,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void BigTradeSinglePrint(string value)
         {
-            Settings.BigTradeSinglePrint = MainWindow3.A(value, Settings.BigTradeSinglePrint);
+            Settings.BigTradeSinglePrint = MainWindow3.ParseNumber(value, Settings.BigTradeSinglePrint);
         }
 
         internal string BigTradeWindowMs()
@@ -423,7 +423,7 @@ public sealed partial class MainWindow3 : Window
         internal void BigTradeWindowMs(string value)
         {
             // Negative windows become 0. The span setter below is floored at 1 instead.
-            Settings.BigTradeWindowMs = Math.Max(0, (int)MainWindow3.A(value, Settings.BigTradeWindowMs));
+            Settings.BigTradeWindowMs = Math.Max(0, (int)MainWindow3.ParseNumber(value, Settings.BigTradeWindowMs));
         }
 
         internal string BigTradeMaxSpanTicks()
@@ -433,7 +433,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void BigTradeMaxSpanTicks(string value)
         {
-            Settings.BigTradeMaxSpanTicks = Math.Max(1, (int)MainWindow3.A(value, Settings.BigTradeMaxSpanTicks));
+            Settings.BigTradeMaxSpanTicks = Math.Max(1, (int)MainWindow3.ParseNumber(value, Settings.BigTradeMaxSpanTicks));
         }
 
         internal string BubbleMinPx()
@@ -444,7 +444,7 @@ public sealed partial class MainWindow3 : Window
         internal void BubbleMinPx(string value)
         {
             // The min and max bubble sizes are stored independently. Nothing here orders them.
-            Settings.BubbleMinPx = MainWindow3.A(value, Settings.BubbleMinPx);
+            Settings.BubbleMinPx = MainWindow3.ParseNumber(value, Settings.BubbleMinPx);
         }
 
         internal string BubbleMaxPx()
@@ -454,7 +454,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void BubbleMaxPx(string value)
         {
-            Settings.BubbleMaxPx = MainWindow3.A(value, Settings.BubbleMaxPx);
+            Settings.BubbleMaxPx = MainWindow3.ParseNumber(value, Settings.BubbleMaxPx);
         }
 
         internal string ProfileValueArea()
@@ -465,7 +465,7 @@ public sealed partial class MainWindow3 : Window
         internal void ProfileValueArea(string value)
         {
             // Kept within 50..95, so "99" gives 95 and "10" gives 50.
-            Settings.ProfileValueArea = Math.Clamp(MainWindow3.A(value, Settings.ProfileValueArea), 50.0, 95.0);
+            Settings.ProfileValueArea = Math.Clamp(MainWindow3.ParseNumber(value, Settings.ProfileValueArea), 50.0, 95.0);
         }
 
         /// <summary>
@@ -480,7 +480,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void VpSmoothTicks(string value)
         {
-            Settings.VpSmoothTicks = Math.Clamp(MainWindow3.A(value, Settings.VpSmoothTicks), 0.0, 10.0);
+            Settings.VpSmoothTicks = Math.Clamp(MainWindow3.ParseNumber(value, Settings.VpSmoothTicks), 0.0, 10.0);
         }
 
         internal string VpLeftMode()
@@ -502,7 +502,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void OptFlowMinPremium(string value)
         {
-            Settings.OptFlowMinPremium = MainWindow3.A(value, Settings.OptFlowMinPremium);
+            Settings.OptFlowMinPremium = MainWindow3.ParseNumber(value, Settings.OptFlowMinPremium);
         }
 
         internal bool FpStackedZones()
@@ -523,7 +523,7 @@ public sealed partial class MainWindow3 : Window
         internal void FpStackMin(string value)
         {
             // At least 2, so a zone always needs two or more levels.
-            Settings.FpStackMin = Math.Max(2, (int)MainWindow3.A(value, Settings.FpStackMin));
+            Settings.FpStackMin = Math.Max(2, (int)MainWindow3.ParseNumber(value, Settings.FpStackMin));
         }
 
         internal bool FpNakedPoc()
@@ -586,7 +586,7 @@ public sealed partial class MainWindow3 : Window
         internal void TpoPeriodMinutes(string value)
         {
             // Clamped to 5..120 minutes.
-            Settings.TpoPeriodMinutes = Math.Clamp((int)MainWindow3.A(value, Settings.TpoPeriodMinutes), 5, 120);
+            Settings.TpoPeriodMinutes = Math.Clamp((int)MainWindow3.ParseNumber(value, Settings.TpoPeriodMinutes), 5, 120);
         }
 
         internal string HeatmapBucketMs()
@@ -597,7 +597,7 @@ public sealed partial class MainWindow3 : Window
         internal void HeatmapBucketMs(string value)
         {
             // Clamped to 100..10000 ms.
-            Settings.HeatmapBucketMs = Math.Clamp((int)MainWindow3.A(value, Settings.HeatmapBucketMs), 100, 10000);
+            Settings.HeatmapBucketMs = Math.Clamp((int)MainWindow3.ParseNumber(value, Settings.HeatmapBucketMs), 100, 10000);
         }
 
         internal string HeatmapHours()
@@ -608,7 +608,7 @@ public sealed partial class MainWindow3 : Window
         internal void HeatmapHours(string value)
         {
             // Clamped to 0.25..24 hours, so "0.1" gives 0.25.
-            Settings.HeatmapHours = Math.Clamp(MainWindow3.A(value, Settings.HeatmapHours), 0.25, 24.0);
+            Settings.HeatmapHours = Math.Clamp(MainWindow3.ParseNumber(value, Settings.HeatmapHours), 0.25, 24.0);
         }
 
         internal string HeatmapClipPct()
@@ -619,7 +619,7 @@ public sealed partial class MainWindow3 : Window
         internal void HeatmapClipPct(string value)
         {
             // Clamped to 50..100.
-            Settings.HeatmapClipPct = Math.Clamp(MainWindow3.A(value, Settings.HeatmapClipPct), 50.0, 100.0);
+            Settings.HeatmapClipPct = Math.Clamp(MainWindow3.ParseNumber(value, Settings.HeatmapClipPct), 50.0, 100.0);
         }
 
         internal string HeatmapOpacity()
@@ -630,7 +630,7 @@ public sealed partial class MainWindow3 : Window
         internal void HeatmapOpacity(string value)
         {
             // The lower bound of 0.05 keeps the layer from becoming fully transparent.
-            Settings.HeatmapOpacity = Math.Clamp(MainWindow3.A(value, Settings.HeatmapOpacity), 0.05, 1.0);
+            Settings.HeatmapOpacity = Math.Clamp(MainWindow3.ParseNumber(value, Settings.HeatmapOpacity), 0.05, 1.0);
         }
 
         internal bool HeatmapBidAsk()
@@ -677,7 +677,7 @@ public sealed partial class MainWindow3 : Window
         internal void AlertVolume(string value)
         {
             // Volume is truncated and limited to 0..100.
-            Settings.AlertVolume = Math.Clamp((int)MainWindow3.A(value, Settings.AlertVolume), 0, 100);
+            Settings.AlertVolume = Math.Clamp((int)MainWindow3.ParseNumber(value, Settings.AlertVolume), 0, 100);
         }
 
         internal string AlertSoundFile()
@@ -739,7 +739,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void BeTriggerTicks(string value)
         {
-            Settings.BeTriggerTicks = Math.Max(1, (int)MainWindow3.A(value, Settings.BeTriggerTicks));
+            Settings.BeTriggerTicks = Math.Max(1, (int)MainWindow3.ParseNumber(value, Settings.BeTriggerTicks));
         }
 
         internal string BeOffsetTicks()
@@ -750,7 +750,7 @@ public sealed partial class MainWindow3 : Window
         internal void BeOffsetTicks(string value)
         {
             // There is no bound here, so negative offsets are stored as entered after truncation.
-            Settings.BeOffsetTicks = (int)MainWindow3.A(value, Settings.BeOffsetTicks);
+            Settings.BeOffsetTicks = (int)MainWindow3.ParseNumber(value, Settings.BeOffsetTicks);
         }
 
         internal bool TrailEnabled()
@@ -771,7 +771,7 @@ public sealed partial class MainWindow3 : Window
         internal void TrailTriggerTicks(string value)
         {
             // The trigger, distance and step setters are all floored at 1 tick.
-            Settings.TrailTriggerTicks = Math.Max(1, (int)MainWindow3.A(value, Settings.TrailTriggerTicks));
+            Settings.TrailTriggerTicks = Math.Max(1, (int)MainWindow3.ParseNumber(value, Settings.TrailTriggerTicks));
         }
 
         internal string TrailDistanceTicks()
@@ -781,7 +781,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void TrailDistanceTicks(string value)
         {
-            Settings.TrailDistanceTicks = Math.Max(1, (int)MainWindow3.A(value, Settings.TrailDistanceTicks));
+            Settings.TrailDistanceTicks = Math.Max(1, (int)MainWindow3.ParseNumber(value, Settings.TrailDistanceTicks));
         }
 
         internal string TrailStepTicks()
@@ -791,7 +791,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void TrailStepTicks(string value)
         {
-            Settings.TrailStepTicks = Math.Max(1, (int)MainWindow3.A(value, Settings.TrailStepTicks));
+            Settings.TrailStepTicks = Math.Max(1, (int)MainWindow3.ParseNumber(value, Settings.TrailStepTicks));
         }
 
         internal string FredApiKey()
@@ -893,7 +893,7 @@ public sealed partial class MainWindow3 : Window
         internal void NewsBlockBeforeMin(string value)
         {
             // The before and after windows are floored at 0 separately.
-            Settings.NewsBlockBeforeMin = Math.Max(0, (int)MainWindow3.A(value, Settings.NewsBlockBeforeMin));
+            Settings.NewsBlockBeforeMin = Math.Max(0, (int)MainWindow3.ParseNumber(value, Settings.NewsBlockBeforeMin));
         }
 
         internal string NewsBlockAfterMin()
@@ -903,7 +903,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void NewsBlockAfterMin(string value)
         {
-            Settings.NewsBlockAfterMin = Math.Max(0, (int)MainWindow3.A(value, Settings.NewsBlockAfterMin));
+            Settings.NewsBlockAfterMin = Math.Max(0, (int)MainWindow3.ParseNumber(value, Settings.NewsBlockAfterMin));
         }
 
         internal bool McpEnabled()
@@ -924,7 +924,7 @@ public sealed partial class MainWindow3 : Window
         internal void McpPort(string value)
         {
             // The port is limited to 1024..65535, so "80" becomes 1024.
-            Settings.McpPort = Math.Clamp((int)MainWindow3.A(value, Settings.McpPort), 1024, 65535);
+            Settings.McpPort = Math.Clamp((int)MainWindow3.ParseNumber(value, Settings.McpPort), 1024, 65535);
         }
 
         internal bool TelegramEnabled()
@@ -1015,7 +1015,7 @@ public sealed partial class MainWindow3 : Window
         internal void FlowAbsorbShare(string value)
         {
             // The share is clamped to 0.05..1.0.
-            Settings.FlowAbsorbShare = Math.Clamp(MainWindow3.A(value, Settings.FlowAbsorbShare), 0.05, 1.0);
+            Settings.FlowAbsorbShare = Math.Clamp(MainWindow3.ParseNumber(value, Settings.FlowAbsorbShare), 0.05, 1.0);
         }
 
         internal string FlowAbsorbTicks()
@@ -1025,7 +1025,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void FlowAbsorbTicks(string value)
         {
-            Settings.FlowAbsorbTicks = Math.Max(1, (int)MainWindow3.A(value, Settings.FlowAbsorbTicks));
+            Settings.FlowAbsorbTicks = Math.Max(1, (int)MainWindow3.ParseNumber(value, Settings.FlowAbsorbTicks));
         }
 
         internal bool FlowAlertBigIntoLevel()
@@ -1046,7 +1046,7 @@ public sealed partial class MainWindow3 : Window
         internal void FlowLevelTicks(string value)
         {
             // 0 is allowed here, while the absorb ticks setter above requires at least 1.
-            Settings.FlowLevelTicks = Math.Max(0, (int)MainWindow3.A(value, Settings.FlowLevelTicks));
+            Settings.FlowLevelTicks = Math.Max(0, (int)MainWindow3.ParseNumber(value, Settings.FlowLevelTicks));
         }
 
         internal bool FlowAlertCvdDivergence()
@@ -1067,7 +1067,7 @@ public sealed partial class MainWindow3 : Window
         internal void FlowCvdLookback(string value)
         {
             // The lookback is never below 5.
-            Settings.FlowCvdLookback = Math.Max(5, (int)MainWindow3.A(value, Settings.FlowCvdLookback));
+            Settings.FlowCvdLookback = Math.Max(5, (int)MainWindow3.ParseNumber(value, Settings.FlowCvdLookback));
         }
 
         internal string FlowAlertCooldownSec()
@@ -1077,7 +1077,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void FlowAlertCooldownSec(string value)
         {
-            Settings.FlowAlertCooldownSec = Math.Max(0, (int)MainWindow3.A(value, Settings.FlowAlertCooldownSec));
+            Settings.FlowAlertCooldownSec = Math.Max(0, (int)MainWindow3.ParseNumber(value, Settings.FlowAlertCooldownSec));
         }
 
         internal string AlertTouchTicks()
@@ -1087,7 +1087,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void AlertTouchTicks(string value)
         {
-            Settings.AlertTouchTicks = Math.Max(0, (int)MainWindow3.A(value, Settings.AlertTouchTicks));
+            Settings.AlertTouchTicks = Math.Max(0, (int)MainWindow3.ParseNumber(value, Settings.AlertTouchTicks));
         }
 
         internal string AlertRearmTicks()
@@ -1098,7 +1098,7 @@ public sealed partial class MainWindow3 : Window
         internal void AlertRearmTicks(string value)
         {
             // Rearm is at least 1 tick, while touch ticks may be 0.
-            Settings.AlertRearmTicks = Math.Max(1, (int)MainWindow3.A(value, Settings.AlertRearmTicks));
+            Settings.AlertRearmTicks = Math.Max(1, (int)MainWindow3.ParseNumber(value, Settings.AlertRearmTicks));
         }
 
         internal string AlertCooldownSec()
@@ -1108,7 +1108,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void AlertCooldownSec(string value)
         {
-            Settings.AlertCooldownSec = Math.Max(0, (int)MainWindow3.A(value, Settings.AlertCooldownSec));
+            Settings.AlertCooldownSec = Math.Max(0, (int)MainWindow3.ParseNumber(value, Settings.AlertCooldownSec));
         }
 
         internal string PlanName()

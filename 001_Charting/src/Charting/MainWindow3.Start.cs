@@ -30,7 +30,7 @@ public sealed partial class MainWindow3 : Window
     private ChartPane drawingChart => chartPane;
     private readonly List<(Control, ChartPane)> extraPanes = new();
     private Control accountPanelHost;
-    private Button bus;
+    private Button headerSearchButton;
     private Control buy;
     /// <summary>Set while a tour or window capture wants a periodic check; none by default.</summary>
     private EventHandler PeriodicCheck;
@@ -116,7 +116,7 @@ public sealed partial class MainWindow3 : Window
         rootPanel.Opacity = 0;
         Dispatcher.UIThread.Post(() => rootPanel.Opacity = 1, DispatcherPriority.Background);
         if (!appState.GetSettings().OnboardingDone && !Program.HasInputs && !Program.Debug)
-            u();
+            ShowOnboarding();
     }
 
     /// <summary>
@@ -131,10 +131,10 @@ public sealed partial class MainWindow3 : Window
         statusLabel.Text = link.ToString();
         statusDot.Background = link == LinkStatus.Connected ? global::Charting.Theme.Accent
             : link == LinkStatus.Error ? global::Charting.Theme.Coral : global::Charting.Theme.Muted;
-        List<asp> accounts;
+        List<AccountChoice> accounts;
         lock (appState.GetState().SyncRoot)
-            accounts = appState.GetState().GetAccounts().Values.Select(account => new asp(account.Account, account.Name)).OrderBy(account => account.Id).ToList();
-        if (localeCombo.ItemsSource is not List<asp> shown || !shown.SequenceEqual(accounts))
+            accounts = appState.GetState().GetAccounts().Values.Select(account => new AccountChoice(account.Account, account.Name)).OrderBy(account => account.Id).ToList();
+        if (localeCombo.ItemsSource is not List<AccountChoice> shown || !shown.SequenceEqual(accounts))
         {
             isBusy = true;
             localeCombo.ItemsSource = accounts;
@@ -238,11 +238,11 @@ public sealed partial class MainWindow3 : Window
     private void AnsiColors(int lots) => SetPeriod(lots);
 
     /// <summary>Number typed in a settings box; text that does not parse keeps the fallback.</summary>
-    private static double A(string text, double fallback) =>
+    private static double ParseNumber(string text, double fallback) =>
         double.TryParse(text?.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : fallback;
 
     /// <summary>Settings whose label names a key, token or password are typed masked.</summary>
-    private static bool F(string label) =>
+    private static bool IsMaskedSetting(string label) =>
         new[] { "Token", "GexLevelsLicenseKey", "TelegramToken", "FredApiKey", "EiaApiKey", "LseApiKey" }.Any(name => label == StringTable.SettingLabel(name));
 
     // ---- orders --------------------------------------------------------------------------------
@@ -271,7 +271,7 @@ public sealed partial class MainWindow3 : Window
     /// <summary>The header's account selector picks the trading account.</summary>
     private void OnLocaleSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (isBusy || localeCombo.SelectedItem is not asp account) return;
+        if (isBusy || localeCombo.SelectedItem is not AccountChoice account) return;
         appState.SelectAccount(account.a());
         SaveSettings();
         RefreshVisuals();
@@ -360,7 +360,7 @@ public sealed partial class MainWindow3 : Window
     // ---- onboarding and tour -----------------------------------------------------------------------
 
     /// <summary>Opens the setup guide; finishing it marks onboarding done and saves.</summary>
-    private void u()
+    private void ShowOnboarding()
     {
         var onboarding = new OnboardingWindow(appState, () => { appState.GetSettings().OnboardingDone = true; SaveSettings(); });
         openWindows.Add(onboarding);
@@ -369,7 +369,7 @@ public sealed partial class MainWindow3 : Window
     }
 
     /// <summary>Starts the guided tour over the header, the trading page and each page.</summary>
-    private void V()
+    private void StartTour()
     {
         var locator = new ControlLocator { Owner = this, DefaultKey = currentPage };
         var steps = new List<TourStep>
@@ -411,7 +411,7 @@ public interface IAiChat
 }
 
 /// <summary>An account in the header's account selector: its id, shown by its name.</summary>
-public sealed record asp(string Id, string Name)
+public sealed record AccountChoice(string Id, string Name)
 {
     public string a() => Id;
     public override string ToString() => string.IsNullOrEmpty(Name) ? Id : Name;

@@ -333,7 +333,7 @@ public sealed partial class MainWindow3 : Window
 			{
 				return;
 			}
-			Owner.appState.GetPnl().A(Owner.itemView.A(), selected);
+			Owner.appState.GetPnl().A(Owner.itemView.GetUnderlying(), selected);
 		}
 
 		internal void OnRefreshAccountClick(object sender, RoutedEventArgs e)
@@ -345,7 +345,7 @@ public sealed partial class MainWindow3 : Window
 		{
 			Owner.itemView.ResetView();
 			Owner.curvePanel.B();
-			Owner.summaryView.c();
+			Owner.summaryView.Refresh();
 			Owner.detailView.Reset();
 		}
 	}
@@ -564,7 +564,7 @@ public sealed partial class MainWindow3 : Window
 			// The "all" entry always comes first, followed by each distinct, non-default account
 			// found in the journal.
 			List<string> items = new List<string> { StringTable.aCW() };
-			items.AddRange(Owner.appState.GetJournal().a()
+			items.AddRange(Owner.appState.GetJournal().AllEntries()
 				.Select(DelegateCache.Instance.GetJournalAccount)
 				.Where(DelegateCache.Instance.IsNotDefault)
 				.Distinct());
@@ -652,7 +652,7 @@ public sealed partial class MainWindow3 : Window
 			try
 			{
 				// Opens the journal folder through the shell; any failure is silently ignored.
-				Process.Start(new ProcessStartInfo(Owner.appState.GetJournal().A()) { UseShellExecute = true });
+				Process.Start(new ProcessStartInfo(Owner.appState.GetJournal().GetJournalFolder()) { UseShellExecute = true });
 			}
 			catch
 			{

@@ -105,11 +105,11 @@ public sealed class RiskMonitor
 
     public PropPlan Plan() => _plan;
     public PropPlan GetFirm() => _plan;
-    public PropPlan a() => _plan;
+    public PropPlan GetPlan() => _plan;
 
     public double Balance() => _balance;
     public double GetBalance() => _balance;
-    public double c() => _balance;
+    public double CurrentBalance() => _balance;
     public double ActiveAccountOpenPnl() => _open;
 
     public bool DrawdownFloorLocked() => _plan.TrailStopsAt > 0 && High - _plan.Drawdown >= _plan.TrailStopsAt;
@@ -141,7 +141,7 @@ public sealed class RiskMonitor
 
     /// <summary>Days with at least one fill.</summary>
     public int TradedDays() => _s.TradedDays.Count;
-    public int G() => _plan.MinTradingDays;
+    public int MinTradingDays() => _plan.MinTradingDays;
 
     /// <summary>The best day's share of the total profit, or null while there is no profit.</summary>
     public double? ConsistencyRatio()

@@ -13,7 +13,7 @@ namespace Charting;
 /// </summary>
 public static class ReportWriter
 {
-    private static readonly CultureInfo cus = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
     
     // Color palette (RGB 0-1)
     private static readonly (double R, double G, double B) DarkText = (0.1, 0.1, 0.12);      // Dark text
@@ -73,11 +73,11 @@ public static class ReportWriter
             (StringTable.QX(), FormatMoney(grossLoss), LossRed)
         };
         
-        boxes.Add((StringTable.Qx(), overall.Count.ToString(cus), DarkText));
-        boxes.Add((StringTable.QY(), entries.Sum(j => j.Qty).ToString(StringTable.cM(), cus), DarkText));
+        boxes.Add((StringTable.Qx(), overall.Count.ToString(Invariant), DarkText));
+        boxes.Add((StringTable.QY(), entries.Sum(j => j.Qty).ToString(StringTable.cM(), Invariant), DarkText));
         // Counts distinct calendar dates and ignores the time of day, so several trades on one day
         // add only one.
-        boxes.Add((StringTable.Qy(), entries.Select(j => j.Time.Date).Distinct().Count().ToString(cus), DarkText));
+        boxes.Add((StringTable.Qy(), entries.Select(j => j.Time.Date).Distinct().Count().ToString(Invariant), DarkText));
         
         if (startingBalance.HasValue)
         {
@@ -117,13 +117,13 @@ public static class ReportWriter
         {
             (StringTable.qB(), (overall.WinRate * 100).ToString(StringTable.qb()) + StringTable.qC() + overall.Wins + StringTable.qc() + (overall.Count - overall.Wins) + StringTable.qD()),
             (StringTable.qd(),
-                double.IsInfinity(stats.ProfitFactor()) ? StringTable.qE() : stats.ProfitFactor().ToString(StringTable.cl(), cus)),
+                double.IsInfinity(stats.ProfitFactor()) ? StringTable.qE() : stats.ProfitFactor().ToString(StringTable.cl(), Invariant)),
             (StringTable.qe(), FormatMoney(overall.AvgTrade)),
             (StringTable.qF(), FormatMoney(overall.AvgWin) + StringTable.Po() + FormatMoney(overall.AvgLoss)),
             (StringTable.qf(), FormatMoney(stats.LargestWin()) + StringTable.Po() + FormatMoney(stats.LargestLoss())),
             (StringTable.qG(), FormatMoney(-stats.MaxDrawdown())),
             (StringTable.qg(), sharpe.HasValue
-                ? sharpe.Value.ToString(StringTable.cr(), cus) + (stats.HasEdge() ? StringTable.qI() : StringTable.qh())
+                ? sharpe.Value.ToString(StringTable.cr(), Invariant) + (stats.HasEdge() ? StringTable.qI() : StringTable.qh())
                 : StringTable.qH()),
             (StringTable.qi(), $"{stats.MaxConsecutiveWins()}{StringTable.Po()}{stats.MaxConsecutiveLosses()}"),
             (StringTable.qJ(), stats.AverageTrade() >= 3600 ? (stats.AverageTrade() / 3600).ToString(StringTable.qb()) + StringTable.qk()
@@ -222,11 +222,11 @@ public static class ReportWriter
         
         var dailyCells = dailyRows.Select(d => new[]
         {
-            d.Item1.ToString(StringTable.aDx(), cus),
-            d.Item2.ToString(cus),
-            d.Item3.ToString(cus),
-            d.Item4.ToString(cus),
-            d.Item5.ToString(StringTable.cM(), cus),
+            d.Item1.ToString(StringTable.aDx(), Invariant),
+            d.Item2.ToString(Invariant),
+            d.Item3.ToString(Invariant),
+            d.Item4.ToString(Invariant),
+            d.Item5.ToString(StringTable.cM(), Invariant),
             FormatMoney(d.Item6),
             FormatMoney(d.Item7)
         }).ToList();
@@ -257,9 +257,9 @@ public static class ReportWriter
         
         var symbolCells = symbolRows.Select(i => new[]
         {
-            i.Item1, i.Item2.ToString(cus), i.Item3.ToString(StringTable.cM(), cus),
-            (i.Item2 > 0 ? i.Item4 * 100.0 / i.Item2 : 0).ToString(StringTable.cM(), cus),
-            i.Item6.ToString(StringTable.cr(), cus), FormatMoney(i.Item5)
+            i.Item1, i.Item2.ToString(Invariant), i.Item3.ToString(StringTable.cM(), Invariant),
+            (i.Item2 > 0 ? i.Item4 * 100.0 / i.Item2 : 0).ToString(StringTable.cM(), Invariant),
+            i.Item6.ToString(StringTable.cr(), Invariant), FormatMoney(i.Item5)
         }).ToList();
         
         DrawTable(new[] { (StringTable.qq(), 44.0, false), (StringTable.qN(), 220.0, true), (StringTable.qo(), 290.0, true), (StringTable.qR(), 350.0, true), (StringTable.qr(), 430.0, true), (StringTable.qP(), 551.28, true) }, 
@@ -277,10 +277,10 @@ public static class ReportWriter
         var trades = entries.OrderBy(j => j.Time).ToList();
         var tradeCells = trades.Select((j, i) => new[]
         {
-            (i + 1).ToString(cus), j.Time.ToString(StringTable.adI(), cus), j.Sym, j.Side,
-            j.Qty.ToString(StringTable.cM(), cus), j.Entry.ToString(StringTable.jh(), cus), j.Exit.ToString(StringTable.jh(), cus),
-            j.Points.ToString(StringTable.cr(), cus), FormatDuration(j.DurationSec),
-            FormatMoney(j.Pnl), stats.RMultiple(j)?.ToString(StringTable.cr(), cus) ?? StringTable.E()
+            (i + 1).ToString(Invariant), j.Time.ToString(StringTable.adI(), Invariant), j.Sym, j.Side,
+            j.Qty.ToString(StringTable.cM(), Invariant), j.Entry.ToString(StringTable.jh(), Invariant), j.Exit.ToString(StringTable.jh(), Invariant),
+            j.Points.ToString(StringTable.cr(), Invariant), FormatDuration(j.DurationSec),
+            FormatMoney(j.Pnl), stats.RMultiple(j)?.ToString(StringTable.cr(), Invariant) ?? StringTable.E()
         }).ToList();
         
         DrawTable(new[] { (StringTable.qs(), 44.0, false), (StringTable.qT(), 62.0, false), (StringTable.qt(), 150.0, false), (StringTable.qU(), 197.0, false), (StringTable.gz(), 250.0, true), (StringTable.qu(), 305.0, true), (StringTable.qV(), 360.0, true), (StringTable.qr(), 410.0, true), (StringTable.qv(), 445.0, true), (StringTable.qP(), 505.0, true), (StringTable.cH(), 551.28, true) },
@@ -309,8 +309,8 @@ public static class ReportWriter
             var groupCells = stats.BySetup().Select(s => new[]
             {
                 s.a(),
-                s.Count.ToString(cus),
-                (s.WinRate * 100).ToString(StringTable.cM(), cus),
+                s.Count.ToString(Invariant),
+                (s.WinRate * 100).ToString(StringTable.cM(), Invariant),
                 FormatMoney(s.AvgTrade),
                 FormatMoney(s.C())
             }).ToList();
@@ -479,7 +479,7 @@ public static class ReportWriter
         // symbol, absolute value.
         var neg = v < 0 ? StringTable.FV() : StringTable.E();
         var x = Math.Abs(v);
-        return neg + StringTable.HG() + x.ToString(StringTable.QV(), cus);
+        return neg + StringTable.HG() + x.ToString(StringTable.QV(), Invariant);
     }
 
     /// <summary>

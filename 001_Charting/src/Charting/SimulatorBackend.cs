@@ -73,7 +73,7 @@ public sealed class SimulatorBackend : IBridgeBackend, IDisposable
     }
 
     /// <summary>Attaches the host whose clients get every update.</summary>
-    public void A(BridgeHost host)
+    public void Attach(BridgeHost host)
     {
         _host = host;
         if (_run && _timer == null) _timer = new Timer(_ => Step(), null, 250, 250);

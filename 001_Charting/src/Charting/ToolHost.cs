@@ -340,8 +340,8 @@ public static partial class ToolHost
                     PropEvaluation pe = host.GetPropRules().Evaluate(acc.Account, plan, acc.Balance, acc.OpenPnl);
                     item[StringTable.mz()] = new JsonObject
                     {
-                        [StringTable.NA()] = pe.Status().ToString(), [StringTable.Na()] = pe.StatusText(), [StringTable.NB()] = Round(pe.c(), 2), [StringTable.Nb()] = Round(pe.DrawdownFloor(), 2), [StringTable.NC()] = Round(pe.PnlTowardTarget() * 100, 1),
-                        [StringTable.Nc()] = Round(pe.PnlCurrentDay(), 2), [StringTable.ND()] = Round(pe.GetDrawdownRoom(), 2), [StringTable.Nd()] = pe.TradedDays(), [StringTable.NE()] = Round(pe.RemainingDaily(), 2), [StringTable.Ne()] = pe.G(), [StringTable.NF()] = pe.ConsistencyRatio() is double ddd ? Round(ddd * 100, 1) : null,
+                        [StringTable.NA()] = pe.Status().ToString(), [StringTable.Na()] = pe.StatusText(), [StringTable.NB()] = Round(pe.CurrentBalance(), 2), [StringTable.Nb()] = Round(pe.DrawdownFloor(), 2), [StringTable.NC()] = Round(pe.PnlTowardTarget() * 100, 1),
+                        [StringTable.Nc()] = Round(pe.PnlCurrentDay(), 2), [StringTable.ND()] = Round(pe.GetDrawdownRoom(), 2), [StringTable.Nd()] = pe.TradedDays(), [StringTable.NE()] = Round(pe.RemainingDaily(), 2), [StringTable.Ne()] = pe.MinTradingDays(), [StringTable.NF()] = pe.ConsistencyRatio() is double ddd ? Round(ddd * 100, 1) : null,
                     };
                 }
                 pc.Add(item);

@@ -215,7 +215,7 @@ public sealed partial class TradeManager : IAsyncDisposable
             _bridgeHost = new BridgeHost(_simulator, port, StringTable.adB(), LogBridge);
             _bridgeHost.Risk.MaxOrderQty = 10;
             _bridgeHost.Risk.MaxPositionQty = 10;
-            _simulator.A(_bridgeHost);
+            _simulator.Attach(_bridgeHost);
             GetTradeJournal().Attach(_simulator);
             _bridgeHost.Start();
             await GetOrders().ConnectAsync(StringTable.an(), port, StringTable.adB());
@@ -382,7 +382,7 @@ public sealed partial class TradeManager : IAsyncDisposable
             // A negative lock buffer is treated as zero.
             double buffer = Math.Max(0, GetSettings().PropLockBuffer);
             if (risk.GetDrawdownRoom() <= buffer) return true;
-            if (risk.a().DailyLossLimit > 0 && risk.RemainingDaily() <= buffer) return true;
+            if (risk.GetPlan().DailyLossLimit > 0 && risk.RemainingDaily() <= buffer) return true;
         }
         // A daily loss limit of zero or less turns that check off.
         if (GetSettings().DailyLossLimit <= 0) return false;

@@ -275,7 +275,7 @@ public static class Theme {
     public static IBrush WithOpacity(IBrush brush, double opacity) => Alpha(ColorOf(brush), opacity);
     public static IBrush Brush(Avalonia.Media.Color color, double opacity = 1) => Alpha(color, opacity);
     public static IBrush CreateBrush(Avalonia.Media.Color color, double opacity = 1) => Alpha(color, opacity);
-    public static IBrush A(byte r, byte g, byte b) => Alpha(Avalonia.Media.Color.FromRgb(r, g, b), 1);
+    public static IBrush BrushFromRgb(byte r, byte g, byte b) => Alpha(Avalonia.Media.Color.FromRgb(r, g, b), 1);
     public static IBrush Solid(Avalonia.Media.Color color) => Alpha(color, 1);
     public static Avalonia.Media.Color Lerp(Avalonia.Media.Color a, Avalonia.Media.Color b, double t) => Blend(a, b, t);
     public static IBrush TextOn(Avalonia.Media.Color color) => ContrastBrush(color);
@@ -286,8 +286,8 @@ public static class Theme {
     public static Avalonia.Media.Color SecondaryColor => ColorOf(Dim);
     public static Avalonia.Media.Color NeutralColor => ColorOf(Dim);
     public static Avalonia.Media.Color DefaultColor => TextColor;
-    public static Avalonia.Media.Color cwu => ColorOf(Profit);
-    public static Avalonia.Media.Color cwv => ColorOf(Loss);
+    public static Avalonia.Media.Color ProfitColor => ColorOf(Profit);
+    public static Avalonia.Media.Color LossColor => ColorOf(Loss);
     public static Avalonia.Media.Color White => Avalonia.Media.Colors.White;
 
     public static IBrush Bg => Display;

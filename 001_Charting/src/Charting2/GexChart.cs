@@ -166,7 +166,7 @@ namespace Charting2
 
         private static Color PositiveColor => Charting.Theme.IsDefaultStyle ? Color.Parse(StringTable.aFY()) : Color.Parse(StringTable.bR());
 
-        private static Color NegativeColor => Charting.Theme.IsDefaultStyle ? Charting.Theme.cwv : Color.Parse(StringTable.wo());
+        private static Color NegativeColor => Charting.Theme.IsDefaultStyle ? Charting.Theme.LossColor : Color.Parse(StringTable.wo());
 
         /// <summary>
         /// Each brush is created on first access and then kept for the life of the process. The

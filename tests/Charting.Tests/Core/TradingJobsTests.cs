@@ -89,7 +89,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
         var backend = new SimulatorBackend(1, false);
         var host = new BridgeHost(backend, port, "secret", _ => { });
         _bridges.Add((host, backend));
-        backend.A(host);
+        backend.Attach(host);
         host.Start();
         var tm = new TradeManager(Settings(s => { s.UseSimulator = false; s.BridgeHost = "127.0.0.1"; s.BridgePort = port; s.Token = token; }));
         _open.Add(tm);

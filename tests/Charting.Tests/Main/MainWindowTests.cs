@@ -63,7 +63,7 @@ public class MainWindowTests
         var panel = (StackPanel)main.OwnedWindows[0].Content!;
         ((TextBox)panel.Children[0]).Text = " Renamed ";
         ((Button)((StackPanel)panel.Children[1]).Children[1]).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.True(WaitFor(() => manager.GetSettings().Desks[desks].A() == "Renamed", 3000));
+        Assert.True(WaitFor(() => manager.GetSettings().Desks[desks].Name() == "Renamed", 3000));
     }
 
     [AvaloniaFact]

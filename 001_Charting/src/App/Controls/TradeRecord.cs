@@ -47,9 +47,9 @@ namespace App.Controls
             _text = text;
         }
 
-        public DateTime a() => _time;
-        public string B() => _level;
-        public string b() => _text;
+        public DateTime GetLogTime() => _time;
+        public string GetLogLevel() => _level;
+        public string GetLogText() => _text;
         public DateTime GetTime() => _time;
         public string GetLevel() => _level;
         public string GetText() => _text;

@@ -12,7 +12,7 @@ public static class W
     /// rectangles in <paramref name="used"/>, searching downward first (upward first when
     /// <paramref name="up"/>); the label's rectangle is added to used.
     /// </summary>
-    public static double A(List<Rect> used, double x, double y, double w, double h, bool up)
+    public static double PlaceLabel(List<Rect> used, double x, double y, double w, double h, bool up)
     {
         for (var step = 0; step < 200; step++)
         {

@@ -144,7 +144,7 @@ public sealed class PriceChart2 : SafeRenderControl
     }
 
     /// <summary>The underlying shown (the options page's window list reads it).</summary>
-    public string A() => _caption;
+    public string GetUnderlying() => _caption;
 
     /// <summary>
     /// Recent bars of the underlying on a price scale of _scale pixels per strike step, centred on the

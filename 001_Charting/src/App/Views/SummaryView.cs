@@ -36,7 +36,7 @@ public sealed class SummaryView : SafeRenderControl
     public void SetWaveBackground(bool value) { background = value; InvalidateVisual(); }
     public void SetPanelStats(bool value) { stats = value; InvalidateVisual(); }
     /// <summary>Redraws from fresh bars.</summary>
-    public void c() => InvalidateVisual();
+    public void Refresh() => InvalidateVisual();
 
     /// <summary>
     /// The earlier stretches whose bar-to-bar moves correlate best with the last <see cref="Window"/>
