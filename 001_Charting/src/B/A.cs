@@ -30,6 +30,6 @@ namespace Charting
     /// <summary>The fee type's mode switch as TradeManager calls it (a member may not share its type's name).</summary>
     public static class FeeModes
     {
-        public static void A(this global::B.A fees, bool simulator) => fees.SetSimulator(simulator);
+        public static void SetSimulatorMode(this global::B.A fees, bool simulator) => fees.SetSimulator(simulator);
     }
 }

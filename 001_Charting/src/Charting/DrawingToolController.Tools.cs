@@ -11,17 +11,17 @@ namespace Charting {
     // The other part of DrawingToolController: screen-to-chart conversion and the multi-point tools.
     public sealed partial class DrawingToolController {
         /// <summary>Screen point to chart point; pinned snaps the price to the instrument's tick.</summary>
-        private static DPoint A(ChartTransform transform, Point point, bool pinned) {
+        private static DPoint ToChartPoint(ChartTransform transform, Point point, bool pinned) {
             double price = transform.GetYToPrice().Invoke(point.Y);
             if (pinned) {
-                double tick = transform.GetInstrument().A().TickSize > 0 ? transform.GetInstrument().A().TickSize : 0.25;
-                price = PriceMath.A(price, tick);
+                double tick = transform.GetInstrument().GetSymbolInfo().TickSize > 0 ? transform.GetInstrument().GetSymbolInfo().TickSize : 0.25;
+                price = PriceMath.RoundToTick(price, tick);
             }
             return new DPoint(transform.GetXToTime().Invoke(point.X), price);
         }
 
         /// <summary>Draws the channel, fan, pattern and range tools.</summary>
-        private static void A(DrawingContext context, ChartTransform transform, ChartDrawing drawing, IBrush brush, IPen pen, Func<double, string> formatPrice) {
+        private static void DrawMultiPointTool(DrawingContext context, ChartTransform transform, ChartDrawing drawing, IBrush brush, IPen pen, Func<double, string> formatPrice) {
             Rect bounds = transform.GetBounds();
             List<Point> pts = drawing.Pts.Select(p => ToScreen(transform, p)).ToList();
             Point p0 = pts[0];
@@ -172,7 +172,7 @@ namespace Charting {
                         if (drawing.Tool == DrawTool.PriceRange) {
                             context.DrawLine(pen, new Point(box.Center.X, p0.Y), new Point(box.Center.X, p1.Y));
                             double change = (drawing.Pts.Count > 1 ? drawing.Pts[1].Px : drawing.Pts[0].Px) - drawing.Pts[0].Px;
-                            double tick = transform.GetInstrument().A().TickSize > 0 ? transform.GetInstrument().A().TickSize : 0.25;
+                            double tick = transform.GetInstrument().GetSymbolInfo().TickSize > 0 ? transform.GetInstrument().GetSymbolInfo().TickSize : 0.25;
                             text = (change >= 0.0 ? StringTable.Ha() : StringTable.E()) + formatPrice(change) + StringTable.jw() + Math.Round(change / tick).ToString(StringTable.aaG()) + StringTable.aag();
                         }
                         else {

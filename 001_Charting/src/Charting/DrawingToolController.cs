@@ -208,8 +208,8 @@ namespace Charting {
                 // Each click overwrites the trailing preview point with the clicked position, then
                 // either appends a new preview point or, once the tool's point count is reached,
                 // finishes the drawing.
-                pts[pts.Count - 1] = A(transform, point, GetIsPinned());
-                if (ActiveDrawing.Pts.Count < RequiredPoints(ActiveDrawing.Tool)) { ActiveDrawing.Pts.Add(A(transform, point, GetIsPinned())); }
+                pts[pts.Count - 1] = ToChartPoint(transform, point, GetIsPinned());
+                if (ActiveDrawing.Pts.Count < RequiredPoints(ActiveDrawing.Tool)) { ActiveDrawing.Pts.Add(ToChartPoint(transform, point, GetIsPinned())); }
                 else { FinishDrawing(); }
 
                 return true;
@@ -218,14 +218,14 @@ namespace Charting {
             if (GetCurrentTool() != DrawTool.None) {
                 Rect bounds = transform.GetBounds();
                 if (bounds.Contains(point)) {
-                    DPoint start = A(transform, point, GetIsPinned());
+                    DPoint start = ToChartPoint(transform, point, GetIsPinned());
                     ChartDrawing drawing = new ChartDrawing { Root = root, Tool = GetCurrentTool(), Color = GetSelectedId(), Qty = Math.Max(1, quantity) };
                     drawing.Pts.Add(start);
                     DrawTool tool = GetCurrentTool();
                     if (tool == DrawTool.Long || tool == DrawTool.Short) {
                         // A non-positive instrument tick size falls back to 0.25, so tick
                         // arithmetic never divides by zero.
-                        double tickSize = transform.GetInstrument().A().TickSize > 0 ? transform.GetInstrument().A().TickSize : 0.25;
+                        double tickSize = transform.GetInstrument().GetSymbolInfo().TickSize > 0 ? transform.GetInstrument().GetSymbolInfo().TickSize : 0.25;
                         int direction = GetCurrentTool() == DrawTool.Long ? 1 : -1;
                         // Stop and target are placed on opposite sides of entry according to
                         // direction, each at least one tick away even when zero or negative tick
@@ -289,7 +289,7 @@ namespace Charting {
                 // Original points, stop and target are copied at press time. Every drag step is
                 // applied as an offset from these copies, so rounding does not accumulate across
                 // moves.
-                drag = (value.Drawing, value.Handle, A(transform, point, false), value.Drawing.Pts.Select(p => new DPoint(p.Ts, p.Px)).ToList(), value.Drawing.Stop, value.Drawing.Target);
+                drag = (value.Drawing, value.Handle, ToChartPoint(transform, point, false), value.Drawing.Pts.Select(p => new DPoint(p.Ts, p.Px)).ToList(), value.Drawing.Stop, value.Drawing.Target);
                 return true;
             }
 
@@ -302,7 +302,7 @@ namespace Charting {
         public bool HandlePointerDrag(ChartTransform transform, Point point) {
             // While a new drawing is in progress, dragging only moves its last point.
             if (ActiveDrawing != null) {
-                DPoint current = A(transform, point, GetIsPinned());
+                DPoint current = ToChartPoint(transform, point, GetIsPinned());
                 List<DPoint> pts = ActiveDrawing.Pts;
                 pts[pts.Count - 1] = current;
                 return true;
@@ -312,13 +312,13 @@ namespace Charting {
             var state = drag.Value;
             // Pinning applies only to handle drags; moving a whole body uses the raw pointer
             // position.
-            DPoint moved = A(transform, point, state.Handle >= 0 && GetIsPinned());
+            DPoint moved = ToChartPoint(transform, point, state.Handle >= 0 && GetIsPinned());
             ChartDrawing d = state.Drawing;
-            double tickSize = transform.GetInstrument().A().TickSize > 0 ? transform.GetInstrument().A().TickSize : 0.25;
+            double tickSize = transform.GetInstrument().GetSymbolInfo().TickSize > 0 ? transform.GetInstrument().GetSymbolInfo().TickSize : 0.25;
             long deltaTime = moved.Ts - state.Start.Ts;
             // The price offset goes through PriceMath.A with the tick size, so a moved drawing
             // shifts by the resulting amount on every point, stop and target alike.
-            double deltaPrice = PriceMath.A(moved.Px - state.Start.Px, tickSize);
+            double deltaPrice = PriceMath.RoundToTick(moved.Px - state.Start.Px, tickSize);
             bool isPosition = d.Tool == DrawTool.Long || d.Tool == DrawTool.Short;
             // A negative handle means the body was grabbed, and every point moves by the same time
             // and price offset.
@@ -368,9 +368,9 @@ namespace Charting {
                 // in which later presses place the points.
                 if (Math.Abs(point.X - pressPoint.X) + Math.Abs(point.Y - pressPoint.Y) > 6.0 && !awaitingClick) {
                     List<DPoint> pts = ActiveDrawing.Pts;
-                    pts[pts.Count - 1] = A(transform, point, GetIsPinned());
+                    pts[pts.Count - 1] = ToChartPoint(transform, point, GetIsPinned());
                     if (ActiveDrawing.Pts.Count < RequiredPoints(ActiveDrawing.Tool)) {
-                        ActiveDrawing.Pts.Add(A(transform, point, GetIsPinned()));
+                        ActiveDrawing.Pts.Add(ToChartPoint(transform, point, GetIsPinned()));
                         // After a drag places one point of a multi-point tool, placement continues
                         // by clicks.
                         awaitingClick = true;
@@ -691,10 +691,10 @@ namespace Charting {
             IPen pen = Theme.CreatePen(brush, drawing.Width, null);
             Point start = ToScreen(transform, drawing.Pts[0]);
             Point end = drawing.Pts.Count > 1 ? ToScreen(transform, drawing.Pts[1]) : start;
-            double tickSize = instrument.A().TickSize > 0 ? instrument.A().TickSize : 0.25;
+            double tickSize = instrument.GetSymbolInfo().TickSize > 0 ? instrument.GetSymbolInfo().TickSize : 0.25;
             // Point value is tick value per unit of price. For example, a tick size of 0.25 worth
             // 12.5 gives 50 per point.
-            double pointValue = instrument.A().TickSize > 0 ? instrument.A().TickValue / instrument.A().TickSize : 1.0;
+            double pointValue = instrument.GetSymbolInfo().TickSize > 0 ? instrument.GetSymbolInfo().TickValue / instrument.GetSymbolInfo().TickSize : 1.0;
 
             string FormatPrice(double price) {
                 return OverlayPainter.FormatPrice(instrument, price);
@@ -801,7 +801,7 @@ namespace Charting {
                             + ticks.ToString(StringTable.aaG()) + StringTable.aag()
                             + bars.ToString(StringTable.cM()) + StringTable.aaH()
                             + timeText + StringTable.hp()
-                            + CurrencyFormat.FormatPnl(ticks * instrument.A().TickValue) + StringTable.aah();
+                            + CurrencyFormat.FormatPnl(ticks * instrument.GetSymbolInfo().TickValue) + StringTable.aah();
                         FormattedText measured = Theme.FormatText(measureText, 10.0, Theme.Text, true);
                         // A rise puts the label above the box and a fall below it.
                         double labelTop = change >= 0.0 ? box.Top - measured.Height - 6.0 : box.Bottom + 6.0;
@@ -831,7 +831,7 @@ namespace Charting {
                 case DrawTool.ElliottAbc:
                 case DrawTool.PriceRange:
                 case DrawTool.DateRange:
-                    A(context, transform, drawing, brush, pen, FormatPrice);
+                    DrawMultiPointTool(context, transform, drawing, brush, pen, FormatPrice);
                     return;
                 case DrawTool.Long:
                 case DrawTool.Short: {
@@ -853,8 +853,8 @@ namespace Charting {
                         // side of entry shows negative ticks and money.
                         double targetTicks = Math.Round((drawing.Target - entry) * direction / tickSize);
                         double stopTicks = Math.Round((entry - drawing.Stop) * direction / tickSize);
-                        double reward = targetTicks * instrument.A().TickValue * drawing.Qty;
-                        double risk = stopTicks * instrument.A().TickValue * drawing.Qty;
+                        double reward = targetTicks * instrument.GetSymbolInfo().TickValue * drawing.Qty;
+                        double risk = stopTicks * instrument.GetSymbolInfo().TickValue * drawing.Qty;
                         // With no positive stop distance the ratio is shown as 0 instead of
                         // dividing by zero or going negative.
                         double ratio = stopTicks > 0.0 ? targetTicks / stopTicks : 0.0;
@@ -880,12 +880,12 @@ namespace Charting {
                         long now = Wire.NowMs();
                         // Live profit is drawn only while a positive last price exists and the
                         // current time falls between entry time and end time.
-                        if (instrument.b() > 0.0 && now >= drawing.Pts[0].Ts && now <= drawing.Pts[1].Ts) {
+                        if (instrument.GetLastPrice() > 0.0 && now >= drawing.Pts[0].Ts && now <= drawing.Pts[1].Ts) {
                             // For example, long 2 at 100 with the price at 101 and 50 per point
                             // gives (101 − 100) × 1 × 50 × 2 = 100.
-                            double profit = (instrument.b() - entry) * direction * pointValue * drawing.Qty;
+                            double profit = (instrument.GetLastPrice() - entry) * direction * pointValue * drawing.Qty;
                             FormattedText profitText = Theme.FormatText(StringTable.aaK() + CurrencyFormat.FormatPnl(profit), 9.5, profit >= 0.0 ? Theme.d : Theme.Sell, true);
-                            context.DrawText(profitText, new Point(right + 4.0, transform.GetPriceToY().Invoke(instrument.b()) - profitText.Height / 2.0));
+                            context.DrawText(profitText, new Point(right + 4.0, transform.GetPriceToY().Invoke(instrument.GetLastPrice()) - profitText.Height / 2.0));
                         }
 
                         return;

@@ -12,7 +12,7 @@ namespace Charting
         public static LogEntry A(EventDetails details, DateTime time) => new(details, time);
 
         /// <summary>The reading as a history sample (percentiles are set when it is logged).</summary>
-        public static VolHistory.Sample A(LogEntry e) =>
+        public static VolHistory.Sample ToSample(LogEntry e) =>
             new(e.Time, e.Details.CallIv, e.Details.PutIv, e.Details.PutIv - e.Details.CallIv, 0, 0);
     }
 
@@ -21,7 +21,7 @@ namespace Charting
     {
         private readonly Dictionary<string, List<VolHistory.Sample>> _bySymbol = new(StringComparer.OrdinalIgnoreCase);
 
-        public void A(string symbol, EventDetails details, VolHistory.Sample sample)
+        public void AddSample(string symbol, EventDetails details, VolHistory.Sample sample)
         {
             lock (_bySymbol)
             {

@@ -16,20 +16,20 @@ namespace Charting
 
         public string LastError { get; protected set; }
 
-        public void A(bool simulator) => Simulator = simulator;
+        public void SetSimulatorMode(bool simulator) => Simulator = simulator;
 
         /// <summary>Seconds between automatic reloads (through B()); 0 reloads only on request.</summary>
         public int RefreshSeconds { get; private set; }
 
-        public void A(int refreshSeconds)
+        public void SetRefreshSeconds(int refreshSeconds)
         {
             RefreshSeconds = Math.Max(0, refreshSeconds);
             _reload?.Dispose();
-            _reload = RefreshSeconds > 0 ? new Timer(_ => B(), null, RefreshSeconds * 1000, RefreshSeconds * 1000) : null;
+            _reload = RefreshSeconds > 0 ? new Timer(_ => Reload(), null, RefreshSeconds * 1000, RefreshSeconds * 1000) : null;
         }
 
         /// <summary>Drops what was loaded, so the next read loads again.</summary>
-        public virtual void B() => LastError = null;
+        public virtual void Reload() => LastError = null;
 
         public virtual void Dispose() => _reload?.Dispose();
     }
@@ -57,7 +57,7 @@ namespace Charting
         private Func<string, string, double, List<Bar>> _provider;
         private readonly Dictionary<(string, string, double), List<Bar>> _cache = new();
 
-        public void A(Func<string, string, double, List<Bar>> provider) { lock (_cache) _provider = provider; }
+        public void SetBarProvider(Func<string, string, double, List<Bar>> provider) { lock (_cache) _provider = provider; }
 
         /// <summary>Bars of a symbol, or an empty list when there is no source.</summary>
         public List<Bar> GetBars(string symbol, string interval, double span)
@@ -71,9 +71,9 @@ namespace Charting
         }
 
         /// <summary>Drops the cached bars.</summary>
-        public void C() { lock (_cache) _cache.Clear(); }
+        public void ClearCache() { lock (_cache) _cache.Clear(); }
 
-        public void Dispose() => C();
+        public void Dispose() => ClearCache();
     }
 
     /// <summary>
@@ -89,11 +89,11 @@ namespace Charting
         private readonly Dictionary<string, DateTime> _reported = new(StringComparer.OrdinalIgnoreCase);
 
         public PnlTracker() => MarketDataClient.Loaded += OnLoaded;
-        public void A(string symbol, string window) { SetSymbol(symbol); _window = window ?? StringTable.E(); }
+        public void SetSymbolAndWindow(string symbol, string window) { SetSymbol(symbol); _window = window ?? StringTable.E(); }
         public void SetSymbol(string symbol) => _symbol = symbol ?? StringTable.E();
 
         /// <summary>Receives the symbol and the at-the-money volatilities (percent) of each new chain.</summary>
-        public void A(Action<string, EventDetails> onDetails) => _onDetails = onDetails;
+        public void SetDetailsHandler(Action<string, EventDetails> onDetails) => _onDetails = onDetails;
 
         /// <summary>The selected expiry's chain (null while it loads), the expiry windows known for the symbol, the error and the chain's time.</summary>
         public (OptionQuote Selected, List<string> Windows, string Error, DateTime LoadedAt) a(string symbol)
@@ -125,7 +125,7 @@ namespace Charting
             return (selected, selected?.Expiry ?? _window, error, default);
         }
 
-        public override void B() { LastError = null; MarketDataClient.Clear(Path(_symbol)); }
+        public override void Reload() { LastError = null; MarketDataClient.Clear(Path(_symbol)); }
 
         public override void Dispose() { MarketDataClient.Loaded -= OnLoaded; base.Dispose(); }
 
@@ -152,8 +152,8 @@ namespace Charting
         public Func<string, string> OptionLookup { get; private set; }
         public string LicenseKey { get; private set; } = StringTable.E();
 
-        public void A(Func<string, double> referencePrice) => ReferencePrice = referencePrice;
-        public void A(Func<string, string> optionLookup) => OptionLookup = optionLookup;
+        public void SetReferencePrice(Func<string, double> referencePrice) => ReferencePrice = referencePrice;
+        public void SetOptionLookup(Func<string, string> optionLookup) => OptionLookup = optionLookup;
         public void SetLicenseKey(string key) => LicenseKey = key ?? StringTable.E();
         public void Dispose() { ReferencePrice = null; OptionLookup = null; }
     }

@@ -49,29 +49,29 @@ public sealed class Instrument
     }
 
     /// <summary>Contract data (the same record under each name the callers use).</summary>
-    public SymbolInfo A() => _info;
+    public SymbolInfo GetSymbolInfo() => _info;
     public SymbolInfo GetInfo() => _info;
     public SymbolInfo GetSpec() => _info;
     public SymbolInfo GetConfig() => _info;
     public SymbolInfo Spec => _info;
 
-    public BookSnapshot a() => _book;
-    public QuoteTick B() => _quote;
+    public BookSnapshot GetBook() => _book;
+    public QuoteTick GetQuote() => _quote;
     /// <summary>Last traded price, 0 before the first trade.</summary>
-    public double b() => _last;
+    public double GetLastPrice() => _last;
     public List<TradeTick> GetTicks() => _ticks;
     public List<TradeTick> GetRecentTicks() => _ticks;
     public MinuteLevels GetLevels() => _levels;
     /// <summary>The daily bars of the history, empty until they arrive.</summary>
-    public List<Bar> e() => _bars.TryGetValue(86_400_000, out var daily) ? daily : new List<Bar>();
+    public List<Bar> GetDailyBars() => _bars.TryGetValue(86_400_000, out var daily) ? daily : new List<Bar>();
     /// <summary>The back-filled and live trades.</summary>
-    public List<TradeTick> H() => _ticks;
+    public List<TradeTick> GetTradeHistory() => _ticks;
 
     /// <summary>Bar interval the charts use, in milliseconds.</summary>
-    public long D() => _owner?.GetBarIntervalMs() ?? 60_000;
+    public long GetBarIntervalMs() => _owner?.GetBarIntervalMs() ?? 60_000;
 
     /// <summary>Bars built from the history and the live tape.</summary>
-    public Series d() => _series;
+    public Series GetSeries() => _series;
 
     internal void Apply(Msg m)
     {
@@ -136,7 +136,7 @@ public sealed class Instrument
 
         internal Series(Instrument owner) => _owner = owner;
 
-        public List<Bar> A(long intervalMs)
+        public List<Bar> GetBars(long intervalMs)
         {
             if (intervalMs <= 0) intervalMs = 60_000;
             var result = new List<Bar>();
@@ -175,7 +175,7 @@ public sealed class Instrument
 public static class PriceMath
 {
     /// <summary>Nearest multiple of tick; a tick of zero or less leaves the price as it is.</summary>
-    public static double A(double price, double tick)
+    public static double RoundToTick(double price, double tick)
     {
         if (!(tick > 0) || double.IsNaN(price)) return price;
         return Math.Round(Math.Round(price / tick) * tick, 10);
@@ -189,18 +189,18 @@ public static class PriceMath
 public static class CandleBuilder
 {
     /// <summary>Starting price for a symbol: fixed per symbol, between 50 and 5000, on its tick.</summary>
-    public static double B(string symbol)
+    public static double GetStartingPrice(string symbol)
     {
         string root = ContractSpecs.Root(symbol ?? StringTable.E());
         uint h = 2166136261;
         foreach (char ch in root) h = (h ^ ch) * 16777619;
         double px = 50 + h % 495_000 / 100.0;
         ContractSpecs.TryGet(root, out var tick, out _);
-        return PriceMath.A(px, tick > 0 ? tick : 0.01);
+        return PriceMath.RoundToTick(px, tick > 0 ? tick : 0.01);
     }
 
     /// <summary>Price scale between a symbol and the prices it is quoted against; 1 for every symbol here.</summary>
-    public static double a(string symbol) => 1.0;
+    public static double GetPriceScale(string symbol) => 1.0;
 
     /// <summary>Interval text ("30s", "5m", "1h", "1d", or bare seconds) in milliseconds.</summary>
     public static long ParseInterval(string interval)
@@ -218,7 +218,7 @@ public static class CandleBuilder
     /// last close is refPrice. The walk is seeded by the symbol, so the same request gives the same
     /// bars.
     /// </summary>
-    public static List<Bar> A(string symbol, string interval, double refPrice, DateTime nowUtc, double span)
+    public static List<Bar> GenerateBars(string symbol, string interval, double refPrice, DateTime nowUtc, double span)
     {
         long ms = ParseInterval(interval);
         long end = Wire.ToMs(nowUtc);
@@ -226,7 +226,7 @@ public static class CandleBuilder
         int count = (int)Math.Clamp(span * 86_400_000 / ms, 1, 20_000);
         ContractSpecs.TryGet(symbol ?? StringTable.E(), out var tick, out _);
         if (!(tick > 0)) tick = 0.01;
-        double px = refPrice > 0 ? refPrice : B(symbol);
+        double px = refPrice > 0 ? refPrice : GetStartingPrice(symbol);
         var rng = new Random(StringComparer.Ordinal.GetHashCode(symbol ?? StringTable.E()) ^ (int)ms);
         // Moves scale with the square root of the interval: about 0.05% of the price per minute.
         double step = Math.Max(tick, px * 0.0005 * Math.Sqrt(ms / 60_000.0));
@@ -234,9 +234,9 @@ public static class CandleBuilder
         double close = px;
         for (int k = count - 1; k >= 0; k--)
         {
-            double open = PriceMath.A(Math.Max(tick, close + (rng.NextDouble() - 0.5) * 2 * step), tick);
-            double high = PriceMath.A(Math.Max(open, close) + rng.NextDouble() * step / 2, tick);
-            double low = PriceMath.A(Math.Max(tick, Math.Min(open, close) - rng.NextDouble() * step / 2), tick);
+            double open = PriceMath.RoundToTick(Math.Max(tick, close + (rng.NextDouble() - 0.5) * 2 * step), tick);
+            double high = PriceMath.RoundToTick(Math.Max(open, close) + rng.NextDouble() * step / 2, tick);
+            double low = PriceMath.RoundToTick(Math.Max(tick, Math.Min(open, close) - rng.NextDouble() * step / 2), tick);
             bars[k] = new Bar { Ts = end - (count - 1 - k) * ms, Open = open, High = high, Low = low, Close = close, Volume = 1 + rng.Next(500) };
             close = open;
         }

@@ -203,7 +203,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Symbol root for comparing journal and backtest symbols (ESZ6 and ES both give ES).</summary>
-    internal static string C(string symbol) => ContractSpecs.Root(symbol ?? "");
+    internal static string SymbolRoot(string symbol) => ContractSpecs.Root(symbol ?? "");
 
     private void ShowSymbolInfo(string symbol)
     {
@@ -380,9 +380,9 @@ public sealed partial class MainWindow
         {
             Instrument instrument = instrumentSource?.ActiveInstrument;
             if (instrument == null) { statusText.Text = StringTable.TO(); return null; }
-            lock (settingsStore.GetState().Sync) (bars, ticks) = (instrument.d().A(instrument.D()), instrument.GetTicks().ToList());
-            plan.path = instrument.A().Sym;
-            plan.intervalMs = instrument.D();
+            lock (settingsStore.GetState().Sync) (bars, ticks) = (instrument.GetSeries().GetBars(instrument.GetBarIntervalMs()), instrument.GetTicks().ToList());
+            plan.path = instrument.GetSymbolInfo().Sym;
+            plan.intervalMs = instrument.GetBarIntervalMs();
         }
         else if (modeSessionRadio.IsChecked == true)
         {
@@ -392,7 +392,7 @@ public sealed partial class MainWindow
             ticks = chosen.SelectMany(d => d.ReadTicks()).OrderBy(t => t.Ts).ToList();
             foreach (TradeTick t in ticks) replay.Apply(t);
             plan.intervalMs = CandleBuilder.ParseInterval(interval);
-            bars = replay.d().A(plan.intervalMs);
+            bars = replay.GetSeries().GetBars(plan.intervalMs);
             plan.path = chosen[0].GetSymbol();
         }
         else
@@ -401,7 +401,7 @@ public sealed partial class MainWindow
             if (symbol.Length == 0) { statusText.Text = StringTable.TO(); return null; }
             DateTime end = TryReadDate(manualEndBox, out DateTime e) ? e : DateTime.UtcNow;
             double days = TryReadDate(manualStartBox, out DateTime s) && s < end ? (end - s).TotalDays : settings.BarDays;
-            bars = CandleBuilder.A(symbol, interval, 0, end, days);
+            bars = CandleBuilder.GenerateBars(symbol, interval, 0, end, days);
             plan.path = symbol;
             plan.intervalMs = CandleBuilder.ParseInterval(interval);
         }

@@ -166,7 +166,7 @@ namespace Charting
             {
                 // The symbol comparison ignores case and uses ordinal rules, so it does not depend
                 // on the current culture.
-                return MainWindow.C(entry.Sym).Equals(Symbol, StringComparison.OrdinalIgnoreCase);
+                return MainWindow.SymbolRoot(entry.Sym).Equals(Symbol, StringComparison.OrdinalIgnoreCase);
             }
         }
 

@@ -85,7 +85,7 @@ namespace Charting
 
     public sealed class ChartControl : Avalonia.Controls.Control
     {
-        public static ChartControl A() => new ChartControl();
+        public static ChartControl Create() => new ChartControl();
 
         (long, double)[] points = Array.Empty<(long, double)>();
         double threshold;
@@ -202,10 +202,10 @@ namespace Charting
         internal AssemblyLoadContext? loadContext;
 
         /// <summary>Kind of the script: 28 for a strategy (or a script that failed but declares one), 0 for an indicator.</summary>
-        public int B => IsStrategy() || StrategyType == null && MainWindow.FileContainsMarker(GetName()) ? 28 : 0;
+        public int ScriptKind => IsStrategy() || StrategyType == null && MainWindow.FileContainsMarker(GetName()) ? 28 : 0;
         /// <summary>Errors of the last compile or load.</summary>
-        public bool H() => tags.Count > 0;
-        public int J() => parameters.Count;
-        public string E() => StrategyType?.Name ?? "";
+        public bool HasErrors() => tags.Count > 0;
+        public int GetParameterCount() => parameters.Count;
+        public string GetTypeName() => StrategyType?.Name ?? "";
     }
 }

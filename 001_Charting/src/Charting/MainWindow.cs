@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window
     private readonly StackPanel headerPanel;
     private readonly StackPanel notesPanel;
     private readonly StackPanel gridPanel;
-    private readonly ChartControl wizardState = ChartControl.A();
+    private readonly ChartControl wizardState = ChartControl.Create();
     private readonly StackPanel footerPanel;
     private readonly StackPanel actionsFooterPanel;
     private readonly StackPanel notesFooterPanel;
@@ -293,7 +293,7 @@ public sealed partial class MainWindow : Window
         // first one.
         matcher.ProfileKey = SelectedProfile?.GetName();
         // Only profiles whose B equals 28 are listed.
-        List<ComboBoxItem> list = GetSettings().GetIndicators().Where((StrategyInfo e) => e.B == 28).Select(delegate(StrategyInfo e)
+        List<ComboBoxItem> list = GetSettings().GetIndicators().Where((StrategyInfo e) => e.ScriptKind == 28).Select(delegate(StrategyInfo e)
         {
             StackPanel content = new StackPanel
             {
@@ -309,7 +309,7 @@ public sealed partial class MainWindow : Window
             {
                 FontSize = 11.0,
                 Foreground = Charting.Theme.BrushFromRgb(125, 140, 155),
-                Text = e.H() ? string.Join(StringTable.ci(), e.GetTags()) : StringTable.th(e.GetDescription(), e.J(), e.E(), e.GetName())
+                Text = e.HasErrors() ? string.Join(StringTable.ci(), e.GetTags()) : StringTable.th(e.GetDescription(), e.GetParameterCount(), e.GetTypeName(), e.GetName())
             });
 
             return new ComboBoxItem
@@ -525,17 +525,17 @@ public sealed partial class MainWindow : Window
                 // count is read consistently with other users of that lock.
                 lock (settingsStore.GetState().Sync)
                 {
-                    num = instrument.d().A(instrument.D()).Count;
+                    num = instrument.GetSeries().GetBars(instrument.GetBarIntervalMs()).Count;
                 }
 
-                symbolInfoText.Text = $"{instrument.A().Sym}" + StringTable.hp() + num.ToString(StringTable.PO()) + StringTable.To();
+                symbolInfoText.Text = $"{instrument.GetSymbolInfo().Sym}" + StringTable.hp() + num.ToString(StringTable.PO()) + StringTable.To();
             }
 
             if (instrument != null)
             {
                 // Tick fields are only filled in auto mode with a live instrument. In session mode
                 // they come from ShowSymbolInfo.
-                ShowTicks(instrument.A().TickSize, instrument.A().TickValue);
+                ShowTicks(instrument.GetSymbolInfo().TickSize, instrument.GetSymbolInfo().TickValue);
             }
         }
         else if (symbolCombo.SelectedItem is string symbol)
@@ -550,7 +550,7 @@ public sealed partial class MainWindow : Window
         List<string> list = (from e in Document.ListRecordings(null)
             select e.GetSymbol()).Distinct().ToList();
         symbolCombo.ItemsSource = list;
-        filter.Expected = instrumentSource?.ActiveInstrument?.A().Sym ?? StringTable.E();
+        filter.Expected = instrumentSource?.ActiveInstrument?.GetSymbolInfo().Sym ?? StringTable.E();
         // Selects the live instrument's symbol when it is in the list, otherwise the first symbol,
         // or nothing if the list is empty.
         symbolCombo.SelectedItem = (list.FirstOrDefault(filter.Matches) ?? list.FirstOrDefault());

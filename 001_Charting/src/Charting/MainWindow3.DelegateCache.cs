@@ -75,7 +75,7 @@ public sealed partial class MainWindow3 : Window
 
   public static Func<FractalPresetDef, string>? PresetLabelSelector;
 
-  public static Func<App.Controls.T, bool>? ActiveInstrumentFilter;
+  public static Func<App.Controls.WatchlistSymbol, bool>? ActiveInstrumentFilter;
 
   public static Func<OrderUpdate, long>? TimestampSelector;
 
@@ -226,7 +226,7 @@ public sealed partial class MainWindow3 : Window
    return x.Name;
   }
 
-  internal bool IsNotSettlementSymbol(App.Controls.T e)
+  internal bool IsNotSettlementSymbol(App.Controls.WatchlistSymbol e)
   {
    return !e.a()
      .EndsWith(StringTable.pj());
@@ -319,7 +319,7 @@ public sealed partial class MainWindow3 : Window
 
  private sealed class RemoveOverlayHandler
  {
-  public App.Controls.X Snapshot;
+  public App.Controls.AlertCardContent Snapshot;
 
   public MainWindow3 Owner;
 

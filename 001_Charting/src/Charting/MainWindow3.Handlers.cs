@@ -59,7 +59,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void Forward()
         {
-            Owner.Owner.chartStyle.A(Value);
+            Owner.Owner.chartStyle.SelectPeriod(Value);
         }
     }
 
@@ -70,7 +70,7 @@ public sealed partial class MainWindow3 : Window
 
         internal void Forward()
         {
-            Owner.Owner.candleSetting.A(Value);
+            Owner.Owner.candleSetting.OpenTab(Value);
         }
     }
 
@@ -472,12 +472,12 @@ public sealed partial class MainWindow3 : Window
             // Copying needs a current instrument. Without one, nothing is copied and no notice is
             // posted.
             if (Owner.chartPane.ActiveInstrument is not { } instrument) return;
-            var items = ClipboardFormatter.A(Owner.appState, instrument);
+            var items = ClipboardFormatter.GetPriceLines(Owner.appState, instrument);
             var clipboard = TopLevel.GetTopLevel(Owner)?.Clipboard;
             // The clipboard can be unavailable. The count notice below is still posted even when
             // nothing reached the clipboard.
             if (clipboard != null)
-                await clipboard.SetTextAsync(ClipboardFormatter.Format(instrument.A().Sym, items));
+                await clipboard.SetTextAsync(ClipboardFormatter.Format(instrument.GetSymbolInfo().Sym, items));
             Owner.appState.GetState().AddLogLine(StringTable.Ji(), items.Count + StringTable.aOO());
         }
 
@@ -647,7 +647,7 @@ public sealed partial class MainWindow3 : Window
         {
             Owner.Chart.TfSec = Seconds;
             // The view takes the bar length in milliseconds.
-            Owner.Pane.A(Seconds * 1000L);
+            Owner.Pane.SetBarInterval(Seconds * 1000L);
             foreach (var (button, timeframe) in Owner.Buttons)
                 button.Classes.Set(StringTable.V(), timeframe == Seconds);
             Owner.Pane.InvalidateVisual();
@@ -689,33 +689,33 @@ public sealed partial class MainWindow3 : Window
         internal void UpdateToolStates()
         {
             foreach (var (button, tool) in DrawToolButtons)
-                button.Classes.Set(StringTable.V(), Chart.f().GetCurrentTool() == tool);
+                button.Classes.Set(StringTable.V(), Chart.GetTools().GetCurrentTool() == tool);
             // The toolbar toggle lights up whenever the active tool is one of the listed draw
             // tools.
-            ToolsToggleButton.Classes.Set(StringTable.V(), DrawTools.Any(entry => entry.Item1 == Chart.f().GetCurrentTool()));
+            ToolsToggleButton.Classes.Set(StringTable.V(), DrawTools.Any(entry => entry.Item1 == Chart.GetTools().GetCurrentTool()));
         }
 
         internal bool MatchesActiveTool((Flow.Terminal.Controls.DrawTool, string) x)
         {
-            return x.Item1 == Chart.f().GetCurrentTool();
+            return x.Item1 == Chart.GetTools().GetCurrentTool();
         }
 
         internal void OnLevelsToggled(object sender, RoutedEventArgs e)
         {
-            Chart.f().B(!Chart.f().C());
-            LevelsButton.Classes.Set(StringTable.V(), Chart.f().C());
+            Chart.GetTools().SetSessionLevels(!Chart.GetTools().GetSessionLevels());
+            LevelsButton.Classes.Set(StringTable.V(), Chart.GetTools().GetSessionLevels());
         }
 
         internal void OnBandsToggled(object sender, RoutedEventArgs e)
         {
-            Chart.f().A(!Chart.f().B());
-            SessionButton.Classes.Set(StringTable.V(), Chart.f().B());
+            Chart.GetTools().SetVwapBands(!Chart.GetTools().GetVwapBands());
+            SessionButton.Classes.Set(StringTable.V(), Chart.GetTools().GetVwapBands());
         }
 
         internal void OnVwapToggled(object sender, RoutedEventArgs e)
         {
-            Chart.f().a(!Chart.f().b());
-            VwapButton.Classes.Set(StringTable.V(), Chart.f().b());
+            Chart.GetTools().SetVwap(!Chart.GetTools().GetVwap());
+            VwapButton.Classes.Set(StringTable.V(), Chart.GetTools().GetVwap());
             // Only the VWAP toggle forces a redraw here. The other two toggles leave redrawing to
             // the chart.
             Chart.InvalidateVisual();

@@ -246,7 +246,7 @@ public sealed partial class MainWindow3 : Window
 
         // The options feed reloads on the settings' period from the start; the settings page gives
         // it again on apply.
-        appState.GetPnl().A(appState.GetSettings().OptionsRefreshSeconds);
+        appState.GetPnl().SetRefreshSeconds(appState.GetSettings().OptionsRefreshSeconds);
         // These calls run after every panel is built and added, because each one sets visibility
         // or state on summaryView, curvePanel, itemView, detailView and clipboardHelper.
         ApplyUnderlying(appState.GetSettings().LastUnderlying);
@@ -263,7 +263,7 @@ public sealed partial class MainWindow3 : Window
         // and the normalised value is written back to settings.
         mode = mode == StringTable.BG() ? StringTable.BG() : StringTable.Be();
         appState.GetSettings().BalanceCurves = mode;
-        curvePanel.A(mode == StringTable.BG() ? CurveMode.Walk : CurveMode.Layer);
+        curvePanel.SetCurveMode(mode == StringTable.BG() ? CurveMode.Walk : CurveMode.Layer);
         foreach (var button in activeButtons)
             button.Classes.Set(StringTable.V(), button.Tag is string text && text == mode);
         RefreshVisuals();
@@ -303,7 +303,7 @@ public sealed partial class MainWindow3 : Window
     private void ApplyUnderlying(string underlying)
     {
         itemView.Caption = underlying;
-        curvePanel.A(underlying);
+        curvePanel.SetUnderlying(underlying);
         summaryView.SetUnderlying(underlying);
         // ApplyUnderlying is also handed to WorkspacePanel as a callback, and it can run when
         // detailView is null. The other panels are dereferenced without a check, so they must

@@ -167,9 +167,9 @@ public sealed partial class MainWindow3 : Window
                 else if (cmd == StringTable.kz())
                     appState.SetSymbol(args2.ToUpperInvariant());
                 else if (cmd == StringTable.ez())
-                    candleSetting.A(args2);
+                    candleSetting.OpenTab(args2);
                 else if (cmd == StringTable.acU())
-                    chartStyle.A(args2);
+                    chartStyle.SelectPeriod(args2);
                 else if (cmd == StringTable.acu())
                 {
                     // Switches to that page first so the layout applies to a page that is shown.
@@ -229,9 +229,9 @@ public sealed partial class MainWindow3 : Window
         // Reads the price under the lock that is taken on appState.a().A.
         lock (appState.GetState().SyncRoot)
         {
-            price = instrument.b();
+            price = instrument.GetLastPrice();
         }
-        double tick = instrument.A().TickSize;
+        double tick = instrument.GetSymbolInfo().TickSize;
         // Places one buy 12 ticks below the price, one sell 20 ticks below and one sell 16 ticks
         // above. With a 0.25 tick and a price of 100, these are 97, 95 and 104.
         appState.SubmitMarketableOrder(1, price - 12.0 * tick);

@@ -23,8 +23,8 @@ namespace Charting
             // number.
             if (Program.Profile is string profile && !(Program.Mode == StringTable.acw() || Program.Mode == StringTable.acX()))
             {
-                if (Program.Platform == StringTable.eL()) this.chartStyle.A(profile);
-                else if (Program.Platform == StringTable.el()) this.candleSetting.A(profile);
+                if (Program.Platform == StringTable.eL()) this.chartStyle.SelectPeriod(profile);
+                else if (Program.Platform == StringTable.el()) this.candleSetting.OpenTab(profile);
                 else if (Program.Platform == StringTable.EE()) this.ApplyOptionsView(profile);
                 else this.layoutListener.OpenWorkspaceForView(profile);
             }

@@ -294,10 +294,10 @@ public sealed partial class MainWindow3
             Owner.appState.GetOrders().SetConnection(Settings.DataConnection);
             Owner.appState.GetOrders().SetHtfDays(Settings.FractalHistoryDays);
             Owner.appState.b().SetLicenseKey(Settings.GexLevelsLicenseKey);
-            Owner.appState.GetPnl().A(Settings.OptionsRefreshSeconds);
+            Owner.appState.GetPnl().SetRefreshSeconds(Settings.OptionsRefreshSeconds);
             Owner.appState.GetPnl().ReloadNow();
-            Owner.appState.GetEventLog().A(Settings.OptionsRefreshSeconds);
-            Owner.appState.GetEventLog().B();
+            Owner.appState.GetEventLog().SetRefreshSeconds(Settings.OptionsRefreshSeconds);
+            Owner.appState.GetEventLog().Reload();
             // This is awaited before the refresh and the status text, so the timestamp shown only
             // appears once this step has finished.
             await Owner.appState.StartAsync();

@@ -26,7 +26,7 @@ public sealed partial class MainWindow3 : Window
 		internal void OnClick(object sender, RoutedEventArgs e)
 		{
 			// Clicking the active tool again switches to None; clicking any other tool selects it.
-			Host.Chart.BeginDrawing(Host.Chart.f().GetCurrentTool() == Tool ? DrawTool.None : Tool);
+			Host.Chart.BeginDrawing(Host.Chart.GetTools().GetCurrentTool() == Tool ? DrawTool.None : Tool);
 		}
 	}
 
@@ -59,7 +59,7 @@ public sealed partial class MainWindow3 : Window
 
 		internal void OnClick(object sender, RoutedEventArgs e)
 		{
-			Host.Chart.f().SetColor(PresetName);
+			Host.Chart.GetTools().SetColor(PresetName);
 			Host.Chart.InvalidateVisual();
 		}
 	}
@@ -333,7 +333,7 @@ public sealed partial class MainWindow3 : Window
 			{
 				return;
 			}
-			Owner.appState.GetPnl().A(Owner.itemView.GetUnderlying(), selected);
+			Owner.appState.GetPnl().SetSymbolAndWindow(Owner.itemView.GetUnderlying(), selected);
 		}
 
 		internal void OnRefreshAccountClick(object sender, RoutedEventArgs e)
@@ -344,7 +344,7 @@ public sealed partial class MainWindow3 : Window
 		internal void OnResetAllClick(object sender, RoutedEventArgs e)
 		{
 			Owner.itemView.ResetView();
-			Owner.curvePanel.B();
+			Owner.curvePanel.Redraw();
 			Owner.summaryView.Refresh();
 			Owner.detailView.Reset();
 		}

@@ -17,11 +17,11 @@ public static class OptionLevels
     public static List<LevelZones.Zone> GetOptionLevels(this TradeManager manager, Instrument instrument)
     {
         var zones = new List<LevelZones.Zone>();
-        var underlying = manager.LookupOption(instrument.A().Sym);
+        var underlying = manager.LookupOption(instrument.GetSymbolInfo().Sym);
         if (string.IsNullOrEmpty(underlying)) return zones;
         var levels = MarketDataClient.Get("gex/" + Uri.EscapeDataString(underlying), J.Levels.Parse);
         double last;
-        lock (manager.GetState().SyncRoot) last = instrument.b();
+        lock (manager.GetState().SyncRoot) last = instrument.GetLastPrice();
         if (levels == null || levels.History.Count == 0 || !(levels.Price > 0)) return zones;
         var point = levels.History[^1];
         var ratio = last > 0 ? last / levels.Price : 1;

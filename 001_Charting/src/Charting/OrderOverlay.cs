@@ -5,19 +5,19 @@ namespace Charting {
     public static class OrderOverlay {
         public sealed class OrderLine {
             private readonly string orderId;
-            private readonly double y;
+            private readonly double screenY;
             private readonly double price;
             private readonly OrdType type;
 
             public OrderLine(string orderId, double y, double price, OrdType type) {
                 this.orderId = orderId;
-                this.y = y;
+                this.screenY = y;
                 this.price = price;
                 this.type = type;
             }
 
             public string GetOrderId() => orderId;
-            public double GetY() => y;
+            public double GetY() => screenY;
             public double GetPrice() => price;
             public OrdType GetOrdType() => type;
         }

@@ -194,7 +194,7 @@ public sealed class SimulatorBackend : IBridgeBackend, IDisposable
         }
         if (days.Count < count && days.Count > 0)
         {
-            var older = CandleBuilder.A(m.Info.Sym, "1d", days[0].Open, DateTimeOffset.FromUnixTimeMilliseconds(days[0].Ts - Day).UtcDateTime, count - days.Count);
+            var older = CandleBuilder.GenerateBars(m.Info.Sym, "1d", days[0].Open, DateTimeOffset.FromUnixTimeMilliseconds(days[0].Ts - Day).UtcDateTime, count - days.Count);
             days.InsertRange(0, older.Where(b => b.Ts < days[0].Ts));
         }
         return days.TakeLast(count).ToList();
@@ -226,7 +226,7 @@ public sealed class SimulatorBackend : IBridgeBackend, IDisposable
             var o = new Order
             {
                 Id = "S" + ++_orderSeq, Account = p.Account, Sym = m.Info.Sym, Side = p.Side, Type = p.Type, Qty = p.Qty,
-                Price = PriceMath.A(p.Price, m.Info.TickSize), Trigger = PriceMath.A(p.TriggerPrice, m.Info.TickSize),
+                Price = PriceMath.RoundToTick(p.Price, m.Info.TickSize), Trigger = PriceMath.RoundToTick(p.TriggerPrice, m.Info.TickSize),
                 StopTicks = Math.Max(0, p.StopTicks), TargetTicks = Math.Max(0, p.TargetTicks), Status = OrdStatus.Working, Ts = Now(),
             };
             _orders[o.Id] = o;
@@ -243,8 +243,8 @@ public sealed class SimulatorBackend : IBridgeBackend, IDisposable
             if (!_orders.TryGetValue(mo.OrderId ?? StringTable.E(), out var o) || !o.Live) return new CommandResult(mo.ReqId, false, "no working order " + mo.OrderId);
             var m = _markets[o.Sym];
             if (mo.Qty is double q) { if (!(q > o.Filled)) return new CommandResult(mo.ReqId, false, "qty below filled"); o.Qty = q; }
-            if (mo.Price is double px) o.Price = PriceMath.A(px, m.Info.TickSize);
-            if (mo.TriggerPrice is double tp) o.Trigger = PriceMath.A(tp, m.Info.TickSize);
+            if (mo.Price is double px) o.Price = PriceMath.RoundToTick(px, m.Info.TickSize);
+            if (mo.TriggerPrice is double tp) o.Trigger = PriceMath.RoundToTick(tp, m.Info.TickSize);
             Send(o.ToUpdate());
             Match(m, o, placing: true);
             return new CommandResult(mo.ReqId, true, "ok", o.Id);
@@ -309,7 +309,7 @@ public sealed class SimulatorBackend : IBridgeBackend, IDisposable
         if (_markets.TryGetValue(sym, out var m)) return m;
         var info = ContractSpecs.Sanitize(new SymbolInfo(sym, ContractSpecs.Root(sym), "simulated", 0, 0, "sim"));
         m = new Market { Info = info };
-        MakePast(m, CandleBuilder.B(sym));
+        MakePast(m, CandleBuilder.GetStartingPrice(sym));
         _markets[sym] = m;
         return m;
     }
@@ -328,15 +328,15 @@ public sealed class SimulatorBackend : IBridgeBackend, IDisposable
         {
             int move = _rng.Next(3) - 1;
             trades.Add(new TradeTick(m.Info.Sym, ts, px, 1 + _rng.Next(5), move == 0 ? (_rng.Next(2) * 2 - 1) : -move));
-            px = Math.Max(tick, PriceMath.A(px - move * tick, tick));
+            px = Math.Max(tick, PriceMath.RoundToTick(px - move * tick, tick));
         }
         trades.Reverse();
-        var older = CandleBuilder.A(m.Info.Sym, "1m", trades[0].Px, DateTimeOffset.FromUnixTimeMilliseconds(trades[0].Ts - trades[0].Ts % Minute - Minute).UtcDateTime, (PastMinutes - 1440) / 1440.0);
+        var older = CandleBuilder.GenerateBars(m.Info.Sym, "1m", trades[0].Px, DateTimeOffset.FromUnixTimeMilliseconds(trades[0].Ts - trades[0].Ts % Minute - Minute).UtcDateTime, (PastMinutes - 1440) / 1440.0);
         m.Minutes.AddRange(older);
         foreach (var t in trades) { AddToBars(m, t); m.Trades.Add(t); }
         m.Last = start;
         m.Bid = start;
-        m.Ask = PriceMath.A(start + tick, tick);
+        m.Ask = PriceMath.RoundToTick(start + tick, tick);
     }
 
     private static void AddToBars(Market m, TradeTick t)
@@ -362,7 +362,7 @@ public sealed class SimulatorBackend : IBridgeBackend, IDisposable
             foreach (var m in _markets.Values.Where(x => x.Subscribed).ToList())
             {
                 int move = _rng.Next(3) - 1;
-                double px = Math.Max(m.Info.TickSize, PriceMath.A(m.Last + move * m.Info.TickSize, m.Info.TickSize));
+                double px = Math.Max(m.Info.TickSize, PriceMath.RoundToTick(m.Last + move * m.Info.TickSize, m.Info.TickSize));
                 PrintLocked(m, px, 1 + _rng.Next(5), move == 0 ? (_rng.Next(2) * 2 - 1) : move);
             }
         }
@@ -377,7 +377,7 @@ public sealed class SimulatorBackend : IBridgeBackend, IDisposable
         lock (_gate)
         {
             var m = GetMarket(sym.Trim().ToUpperInvariant());
-            PrintLocked(m, PriceMath.A(price, m.Info.TickSize), qty, side);
+            PrintLocked(m, PriceMath.RoundToTick(price, m.Info.TickSize), qty, side);
         }
     }
 
@@ -387,8 +387,8 @@ public sealed class SimulatorBackend : IBridgeBackend, IDisposable
         long now = Now();
         m.Last = px;
         // A buyer lifted the ask, so the ask is the trade price; a seller hit the bid.
-        if (side > 0) { m.Ask = px; m.Bid = PriceMath.A(px - tick, tick); }
-        else { m.Bid = px; m.Ask = PriceMath.A(px + tick, tick); }
+        if (side > 0) { m.Ask = px; m.Bid = PriceMath.RoundToTick(px - tick, tick); }
+        else { m.Bid = px; m.Ask = PriceMath.RoundToTick(px + tick, tick); }
         var t = new TradeTick(m.Info.Sym, now, px, qty, side);
         m.Trades.Add(t);
         if (m.Trades.Count > 100_000) m.Trades.RemoveRange(0, m.Trades.Count - 100_000);
@@ -412,8 +412,8 @@ public sealed class SimulatorBackend : IBridgeBackend, IDisposable
         var asks = new Level[m.Depth];
         for (int i = 0; i < m.Depth; i++)
         {
-            bids[i] = new Level(PriceMath.A(m.Bid - i * tick, tick), 5 + _rng.Next(40));
-            asks[i] = new Level(PriceMath.A(m.Ask + i * tick, tick), 5 + _rng.Next(40));
+            bids[i] = new Level(PriceMath.RoundToTick(m.Bid - i * tick, tick), 5 + _rng.Next(40));
+            asks[i] = new Level(PriceMath.RoundToTick(m.Ask + i * tick, tick), 5 + _rng.Next(40));
         }
         Send(new BookSnapshot(m.Info.Sym, now, bids, asks));
     }
@@ -483,8 +483,8 @@ public sealed class SimulatorBackend : IBridgeBackend, IDisposable
         {
             double tick = m.Info.TickSize;
             string oco = o.Id;
-            if (o.StopTicks > 0) Bracket(m, o, OrdType.Stop, 0, PriceMath.A(px - o.Side * o.StopTicks * tick, tick), qty, oco);
-            if (o.TargetTicks > 0) Bracket(m, o, OrdType.Limit, PriceMath.A(px + o.Side * o.TargetTicks * tick, tick), 0, qty, oco);
+            if (o.StopTicks > 0) Bracket(m, o, OrdType.Stop, 0, PriceMath.RoundToTick(px - o.Side * o.StopTicks * tick, tick), qty, oco);
+            if (o.TargetTicks > 0) Bracket(m, o, OrdType.Limit, PriceMath.RoundToTick(px + o.Side * o.TargetTicks * tick, tick), 0, qty, oco);
         }
     }
 

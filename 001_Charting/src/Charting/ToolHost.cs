@@ -167,8 +167,8 @@ public static partial class ToolHost
         if (cs.TryGetValue(raw, out var found)) return found;
         var root = TradeManager.NormalizeSymbol(raw);
         var current = host.CurrentInstrument;
-        if (current != null && TradeManager.NormalizeSymbol(current.A().Sym) == root) return current;
-        found = cs.Values.FirstOrDefault(m => TradeManager.NormalizeSymbol(m.A().Sym) == root);
+        if (current != null && TradeManager.NormalizeSymbol(current.GetSymbolInfo().Sym) == root) return current;
+        found = cs.Values.FirstOrDefault(m => TradeManager.NormalizeSymbol(m.GetSymbolInfo().Sym) == root);
         if (found != null) return found;
         // The error lists every known key so the agent can retry with a valid symbol without a
         // follow-up call.
@@ -232,7 +232,7 @@ public static partial class ToolHost
 
             JsonArray ins = new();
             foreach (Instrument m in host.GetState().GetInstrumentsBySymbol().Values)
-                ins.Add(new JsonObject { [StringTable.kz()] = m.A().Sym, [StringTable.HU()] = m.A().Description, [StringTable.lK()] = PriceNode(m.b(), m.A().TickSize), [StringTable.lk()] = m.A().Connection, [StringTable.V()] = (object)m == host.CurrentInstrument });
+                ins.Add(new JsonObject { [StringTable.kz()] = m.GetSymbolInfo().Sym, [StringTable.HU()] = m.GetSymbolInfo().Description, [StringTable.lK()] = PriceNode(m.GetLastPrice(), m.GetSymbolInfo().TickSize), [StringTable.lk()] = m.GetSymbolInfo().Connection, [StringTable.V()] = (object)m == host.CurrentInstrument });
 
             return new JsonObject
             {
@@ -262,14 +262,14 @@ public static partial class ToolHost
         {
             var m = ResolveInstrument(host, b);
             // Instruments without a depth feed throw instead of returning an empty book.
-            var term = m.a() ?? throw new ToolException(StringTable.lZ() + m.A().Sym + StringTable.lz());
-            double tick = m.A().TickSize;
+            var term = m.GetBook() ?? throw new ToolException(StringTable.lZ() + m.GetSymbolInfo().Sym + StringTable.lz());
+            double tick = m.GetSymbolInfo().TickSize;
             JsonArray lv(Level[] r) => new(r.Take(n).Select(e => (JsonNode)new JsonObject { [StringTable.Fe()] = PriceNode(e.Px, tick), [StringTable.aDN()] = e.Qty }).ToArray());
 
             double bv = term.Bids.Take(n).Sum(l => l.Qty), av = term.Asks.Take(n).Sum(l => l.Qty);
             return new JsonObject
             {
-                [StringTable.kz()] = m.A().Sym,
+                [StringTable.kz()] = m.GetSymbolInfo().Sym,
                 [StringTable.ly()] = FormatTime(term.Ts),
                 [StringTable.MA()] = lv(term.Asks),
                 [StringTable.Ma()] = lv(term.Bids),

@@ -34,12 +34,12 @@ public sealed partial class TradeManager
         _orders = new OrderRouter(_state, OnMessage);
         _bridge = _orders;
         _pnl = new PnlTracker();
-        _pnl.A(OnEventDetails);
+        _pnl.SetDetailsHandler(OnEventDetails);
         _eventLog = new EventLog();
         _quotes = new FixedBuffer();
         _trades = new TradeFeed();
         _activePlan = new RiskPlan();
-        FractalCache.AddRefreshed(_activePlan.C);
+        FractalCache.AddRefreshed(_activePlan.ClearCache);
         _journal = new JournalStore();
         _propRules = new PropRules();
         _propRules.Load(GetStatePath());
@@ -158,8 +158,8 @@ public sealed partial class TradeManager
     public SizingResult ComputeSizingUncached(string accountId, Instrument instrument, double price)
     {
         double last;
-        lock (GetState().SyncRoot) last = instrument.b();
-        var info = instrument.A();
+        lock (GetState().SyncRoot) last = instrument.GetLastPrice();
+        var info = instrument.GetSymbolInfo();
         var settings = GetSettings();
         int lots = GetQuantityLots();
         if (settings.RiskSizing && info.TickValue > 0 && settings.BracketStopTicks > 0)

@@ -233,21 +233,21 @@ public sealed partial class TradeManager : IAsyncDisposable
         // applies.
         if (_simulatorMode == simulator) return;
         _simulatorMode = simulator;
-        b().A(simulator ? new Func<string, double>(GetReferencePrice) : null);
-        b().A(simulator ? new Func<string, string?>(LookupOption) : null);
-        GetActivePlan().A(simulator ? new Func<string, string, double, List<Bar>>(BuildBars) : (sym, interval, span) => FractalCache.GetBars(GetSettings(), sym, interval, span));
-        GetQuotes().A(simulator);
-        GetTrades().A(simulator);
-        GetFees().A(simulator);
-        GetFractalSettings().A(simulator);
-        GetEventLog().A(simulator);
+        b().SetReferencePrice(simulator ? new Func<string, double>(GetReferencePrice) : null);
+        b().SetOptionLookup(simulator ? new Func<string, string?>(LookupOption) : null);
+        GetActivePlan().SetBarProvider(simulator ? new Func<string, string, double, List<Bar>>(BuildBars) : (sym, interval, span) => FractalCache.GetBars(GetSettings(), sym, interval, span));
+        GetQuotes().SetSimulatorMode(simulator);
+        GetTrades().SetSimulatorMode(simulator);
+        GetFees().SetSimulatorMode(simulator);
+        GetFractalSettings().SetSimulatorMode(simulator);
+        GetEventLog().SetSimulatorMode(simulator);
         // Cached sizing and lot data is cleared because it was computed under the other mode.
         _sizingCache.Clear();
         _lotCache.Clear();
         crf.Clear();
-        GetPnl().B();
+        GetPnl().Reload();
         GetBridge().UnsubscribeAll();
-        GetActivePlan().C();
+        GetActivePlan().ClearCache();
     }
 
     private double GetReferencePrice(string symbol)
@@ -257,12 +257,12 @@ public sealed partial class TradeManager : IAsyncDisposable
         if (instrument != null)
         {
             lock (GetState().SyncRoot)
-                last = instrument.b();
+                last = instrument.GetLastPrice();
         }
         // Uses a generated price when no positive last price is known; otherwise the last price is
         // divided by the symbol's scale.
-        if (!(last > 0)) return CandleBuilder.B(symbol);
-        return last / CandleBuilder.a(symbol);
+        if (!(last > 0)) return CandleBuilder.GetStartingPrice(symbol);
+        return last / CandleBuilder.GetPriceScale(symbol);
     }
 
     // ---- market data ---------------------------------------------------
@@ -289,21 +289,21 @@ public sealed partial class TradeManager : IAsyncDisposable
         {
             var current = CurrentInstrument;
             // The selected instrument wins when it maps to the same options chain.
-            if (current != null && string.Equals(LookupOption(current.A().Sym), sym, StringComparison.OrdinalIgnoreCase))
+            if (current != null && string.Equals(LookupOption(current.GetSymbolInfo().Sym), sym, StringComparison.OrdinalIgnoreCase))
                 return current;
             // Prefers instruments whose normalized symbol lacks the given prefix, then falls back
             // to any match.
             return GetState().GetInstrumentsBySymbol().Values.FirstOrDefault(i =>
-                       string.Equals(LookupOption(i.A().Sym), sym, StringComparison.OrdinalIgnoreCase)
-                       && !NormalizeSymbol(i.A().Sym).StartsWith(StringTable.aBS()))
-                   ?? GetState().GetInstrumentsBySymbol().Values.FirstOrDefault(i => string.Equals(LookupOption(i.A().Sym), sym, StringComparison.OrdinalIgnoreCase));
+                       string.Equals(LookupOption(i.GetSymbolInfo().Sym), sym, StringComparison.OrdinalIgnoreCase)
+                       && !NormalizeSymbol(i.GetSymbolInfo().Sym).StartsWith(StringTable.aBS()))
+                   ?? GetState().GetInstrumentsBySymbol().Values.FirstOrDefault(i => string.Equals(LookupOption(i.GetSymbolInfo().Sym), sym, StringComparison.OrdinalIgnoreCase));
         }
     }
 
     /// Sizing for an account and contract, reused for one second.
     public SizingResult ComputeSizing(string accountId, Instrument instrument, double price = 0)
     {
-        string key = string.Concat(accountId, StringTable.ji(), instrument.A().Sym);
+        string key = string.Concat(accountId, StringTable.ji(), instrument.GetSymbolInfo().Sym);
         // A cached result is reused within one second unless it was invalid and a price is now
         // given; in that case it is recomputed.
         if (_sizingCache.TryGetValue(key, out var cached) && DateTime.UtcNow - cached.At < TimeSpan.FromSeconds(1))
@@ -318,7 +318,7 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     public double ComputeRoundedPrice(double price, SizingResult sizing, Instrument instrument)
     {
-        return PriceMath.A(price * sizing.Ratio, GetSettings().RatioTickRound ? instrument.A().TickSize : 0);
+        return PriceMath.RoundToTick(price * sizing.Ratio, GetSettings().RatioTickRound ? instrument.GetSymbolInfo().TickSize : 0);
     }
 
     public void RaiseRefreshed(string symbol)
@@ -337,11 +337,11 @@ public sealed partial class TradeManager : IAsyncDisposable
             if (GetState().GetInstrumentsBySymbol().TryGetValue(sym, out var exact)) return exact;
             // With no exact match, the first symbol that starts with the text and is at most three
             // characters longer is used, for example a root plus its expiry code.
-            return GetState().GetInstrumentsBySymbol().Values.FirstOrDefault(i => i.A().Sym.StartsWith(sym, StringComparison.OrdinalIgnoreCase) && i.A().Sym.Length <= sym.Length + 3);
+            return GetState().GetInstrumentsBySymbol().Values.FirstOrDefault(i => i.GetSymbolInfo().Sym.StartsWith(sym, StringComparison.OrdinalIgnoreCase) && i.GetSymbolInfo().Sym.Length <= sym.Length + 3);
         }
     }
 
-    public string? CurrentSymbol => CurrentInstrument?.A().Sym;
+    public string? CurrentSymbol => CurrentInstrument?.GetSymbolInfo().Sym;
 
     /// Keeps the selected account valid, falling back to the last used one, then the first known one.
     public void EnsureAccount()
@@ -444,12 +444,12 @@ public sealed partial class TradeManager : IAsyncDisposable
         lock (GetState().SyncRoot)
         {
             // Best bid comes from the book first, then the quote, then the last price.
-            bid = instrument.a()?.Bids.FirstOrDefault().Px
-                  ?? instrument.B()?.Bid
-                  ?? instrument.b();
-            ask = instrument.a()?.Asks.FirstOrDefault().Px
-                  ?? instrument.B()?.Ask
-                  ?? instrument.b();
+            bid = instrument.GetBook()?.Bids.FirstOrDefault().Px
+                  ?? instrument.GetQuote()?.Bid
+                  ?? instrument.GetLastPrice();
+            ask = instrument.GetBook()?.Asks.FirstOrDefault().Px
+                  ?? instrument.GetQuote()?.Ask
+                  ?? instrument.GetLastPrice();
         }
         // A buy at or above the ask, or a sell at or below the bid, is sent as a stop at that
         // price instead of a limit. A zero quote never counts as crossed.
@@ -457,10 +457,10 @@ public sealed partial class TradeManager : IAsyncDisposable
         var (stopTicks, targetTicks) = GetBracketTicks(side);
         if (crossed)
         {
-            GetOrders().PlaceOrder(GetAccountId(), instrument.A().Sym, side, OrdType.Stop, GetQuantityLots(), 0, price, stopTicks, targetTicks);
+            GetOrders().PlaceOrder(GetAccountId(), instrument.GetSymbolInfo().Sym, side, OrdType.Stop, GetQuantityLots(), 0, price, stopTicks, targetTicks);
             return;
         }
-        GetOrders().PlaceOrder(GetAccountId(), instrument.A().Sym, side, OrdType.Limit, GetQuantityLots(), price, 0, stopTicks, targetTicks);
+        GetOrders().PlaceOrder(GetAccountId(), instrument.GetSymbolInfo().Sym, side, OrdType.Limit, GetQuantityLots(), price, 0, stopTicks, targetTicks);
     }
 
     public bool TrySubmitOrder(int side, double price, int stopTicks, int targetTicks, int lots)
@@ -470,18 +470,18 @@ public sealed partial class TradeManager : IAsyncDisposable
         double bid, ask;
         lock (GetState().SyncRoot)
         {
-            bid = instrument.a()?.Bids.FirstOrDefault().Px
-                  ?? instrument.B()?.Bid
-                  ?? instrument.b();
-            ask = instrument.a()?.Asks.FirstOrDefault().Px
-                  ?? instrument.B()?.Ask
-                  ?? instrument.b();
+            bid = instrument.GetBook()?.Bids.FirstOrDefault().Px
+                  ?? instrument.GetQuote()?.Bid
+                  ?? instrument.GetLastPrice();
+            ask = instrument.GetBook()?.Asks.FirstOrDefault().Px
+                  ?? instrument.GetQuote()?.Ask
+                  ?? instrument.GetLastPrice();
         }
         // Same crossing rule as SubmitMarketableOrder, but the router's result is returned to the
         // caller.
         if (!(side > 0 ? (price >= ask && ask > 0) : (price <= bid && bid > 0)))
-            return GetOrders().PlaceOrder(GetAccountId(), instrument.A().Sym, side, OrdType.Limit, lots, price, 0, stopTicks, targetTicks);
-        return GetOrders().PlaceOrder(GetAccountId(), instrument.A().Sym, side, OrdType.Stop, lots, 0, price, stopTicks, targetTicks);
+            return GetOrders().PlaceOrder(GetAccountId(), instrument.GetSymbolInfo().Sym, side, OrdType.Limit, lots, price, 0, stopTicks, targetTicks);
+        return GetOrders().PlaceOrder(GetAccountId(), instrument.GetSymbolInfo().Sym, side, OrdType.Stop, lots, 0, price, stopTicks, targetTicks);
     }
 
     public void CancelEntries()
@@ -523,7 +523,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         b().Dispose();
         GetFractalSettings().Dispose();
         GetTelegram().Dispose();
-        FractalCache.RemoveRefreshed(GetActivePlan().C);
+        FractalCache.RemoveRefreshed(GetActivePlan().ClearCache);
         GetActivePlan().Dispose();
         if (_bridgeHost != null)
             await _bridgeHost.DisposeAsync();
@@ -561,9 +561,9 @@ public sealed partial class TradeManager : IAsyncDisposable
                 .OrderBy(o => o.Ts)
                 .FirstOrDefault();
             // Falls back to a 0.25 tick when the instrument is unknown or has no tick size.
-            tickSize = GetState().GetInstrumentsBySymbol().TryGetValue(symbol, out var instrument) && instrument.A().TickSize > 0 ? instrument.A().TickSize : 0.25;
+            tickSize = GetState().GetInstrumentsBySymbol().TryGetValue(symbol, out var instrument) && instrument.GetSymbolInfo().TickSize > 0 ? instrument.GetSymbolInfo().TickSize : 0.25;
         }
-        price = PriceMath.A(price, tickSize);
+        price = PriceMath.RoundToTick(price, tickSize);
         // An existing target or stop of the same side and type is modified in place, the oldest
         // first, instead of stacking another order.
         if (existing != null)
@@ -655,9 +655,9 @@ public sealed partial class TradeManager : IAsyncDisposable
         {
             foreach (var position in GetState().c().Values.Where(p => p.Account == GetAccountId() && p.Qty != 0).ToList())
             {
-                if (GetState().GetInstrumentsBySymbol().TryGetValue(position.Sym, out var instrument) && instrument.b() > 0 && instrument.A().TickSize > 0)
+                if (GetState().GetInstrumentsBySymbol().TryGetValue(position.Sym, out var instrument) && instrument.GetLastPrice() > 0 && instrument.GetSymbolInfo().TickSize > 0)
                 {
-                    double tick = instrument.A().TickSize;
+                    double tick = instrument.GetSymbolInfo().TickSize;
                     int direction = Math.Sign(position.Qty);
                     var key = (position.Account, position.Sym);
                     // Trail state restarts whenever the position size or direction changes, so
@@ -665,10 +665,10 @@ public sealed partial class TradeManager : IAsyncDisposable
                     // position. A scale-in clears BreakEvenDone and resets the extreme to the last
                     // price.
                     if (!_trailState.TryGetValue(key, out var state) || state.Qty != position.Qty || Math.Sign(state.Qty) != direction)
-                        state = (position.Qty, instrument.b(), false);
+                        state = (position.Qty, instrument.GetLastPrice(), false);
                     // Extreme only ever moves in the position's favour: the highest last price for
                     // a long, the lowest for a short.
-                    state.Extreme = direction > 0 ? Math.Max(state.Extreme, instrument.b()) : Math.Min(state.Extreme, instrument.b());
+                    state.Extreme = direction > 0 ? Math.Max(state.Extreme, instrument.GetLastPrice()) : Math.Min(state.Extreme, instrument.GetLastPrice());
                     // Example: long at 100.00 with tick 0.25 and extreme 101.00 gives (101.00 -
                     // 100.00) * 1 / 0.25 = 4 ticks of profit.
                     double profitTicks = (state.Extreme - position.AvgPx) * direction / tick;
@@ -721,12 +721,12 @@ public sealed partial class TradeManager : IAsyncDisposable
                             }
                             // Keeps the new stop at least one tick behind the last price so it
                             // does not trigger the moment it is placed.
-                            double limit = instrument.b() - direction * tick;
+                            double limit = instrument.GetLastPrice() - direction * tick;
                             if (direction > 0)
                                 target = Math.Min(target, limit);
                             else
                                 target = Math.Max(target, limit);
-                            target = PriceMath.A(target, tick);
+                            target = PriceMath.RoundToTick(target, tick);
                             // Skips moves under half a tick after rounding, which also skips any
                             // move that would loosen the stop.
                             if ((target - current) * direction > tick / 2)
@@ -755,10 +755,10 @@ public sealed partial class TradeManager : IAsyncDisposable
     public int? ComputeMaxLots(double riskAmount, int stopTicks)
     {
         var instrument = CurrentInstrument;
-        if (instrument == null || !(instrument.A().TickValue > 0) || stopTicks <= 0 || !(riskAmount > 0))
+        if (instrument == null || !(instrument.GetSymbolInfo().TickValue > 0) || stopTicks <= 0 || !(riskAmount > 0))
             return null;
         // Example: 500 risk, 10-tick stop and tick value 12.50 gives floor(500 / 125) = 4 lots.
-        return Math.Max(0, (int)Math.Floor(riskAmount / (stopTicks * instrument.A().TickValue)));
+        return Math.Max(0, (int)Math.Floor(riskAmount / (stopTicks * instrument.GetSymbolInfo().TickValue)));
     }
 
     private void OnStateChanged(object sender, EventArgs e)
@@ -768,7 +768,7 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     private void OnEventDetails(string symbol, EventDetails details)
     {
-        GetEventLog().A(symbol, details, LogEntry.A(LogEntry.A(details, DateTime.UtcNow)));
+        GetEventLog().AddSample(symbol, details, LogEntry.ToSample(LogEntry.A(details, DateTime.UtcNow)));
     }
 
     private Instrument? LookupInstrument(string symbol)
@@ -794,7 +794,7 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     private List<Bar> BuildBars(string symbol, string interval, double span)
     {
-        return CandleBuilder.A(symbol, interval, GetReferencePrice(symbol), DateTime.UtcNow, span);
+        return CandleBuilder.GenerateBars(symbol, interval, GetReferencePrice(symbol), DateTime.UtcNow, span);
     }
 
     public sealed record SizingResult(double Ratio, int Lots, bool IsValid, string Reason);

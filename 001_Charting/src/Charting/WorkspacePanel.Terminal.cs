@@ -46,7 +46,7 @@ public sealed partial class WorkspacePanel
         reload.VerticalAlignment = VerticalAlignment.Center;
         reload.PointerPressed += (_, e) =>
         {
-            terminal.l();
+            terminal.Reload();
             e.Handled = true;
         };
         bar.Children.Add(reload);

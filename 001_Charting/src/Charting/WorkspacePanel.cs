@@ -598,7 +598,7 @@ public sealed partial class WorkspacePanel : DockPanel
         {
             Child = body,
             Tag = node,
-            Background = TerminalView.B(),
+            Background = TerminalView.GetPanelBackground(),
             BorderBrush = PanelBorderBrush,
             BorderThickness = new Thickness(!global::Charting.Theme.IsDefaultStyle ? 1 : 0),
             CornerRadius = new(global::Charting.Theme.ChromeRadius()),
@@ -626,17 +626,17 @@ public sealed partial class WorkspacePanel : DockPanel
     // Hands every setting of the tab to the terminal view and repaints it.
     private static void ApplyTab(TerminalView chart, WsTab tab)
     {
-        chart.A(tab.View);
-        chart.d(tab.Symbol);
-        chart.a(tab.Window);
-        chart.A(tab.Vertical);
-        chart.B(tab.FieldZ);
-        chart.b(tab.FieldY);
-        chart.C(tab.Moneyness);
-        chart.c(tab.Legs);
-        chart.D(tab.HeatMetric);
-        chart.E(tab.Symbols);
-        chart.l();
+        chart.ApplyTabView(tab.View);
+        chart.ApplyTabSymbol(tab.Symbol);
+        chart.ApplyTabWindow(tab.Window);
+        chart.ApplyTabVertical(tab.Vertical);
+        chart.ApplyTabFieldZ(tab.FieldZ);
+        chart.ApplyTabFieldY(tab.FieldY);
+        chart.ApplyTabMoneyness(tab.Moneyness);
+        chart.ApplyTabLegs(tab.Legs);
+        chart.ApplyTabHeatMetric(tab.HeatMetric);
+        chart.ApplyTabSymbols(tab.Symbols);
+        chart.Reload();
     }
 
     // The panel symbol bar: the symbol picker, the window picker and the
@@ -723,7 +723,7 @@ public sealed partial class WorkspacePanel : DockPanel
         {
             if (isUpdatingTabsList) return;
             if (combo1.SelectedItem is not string window) return;
-            manager.GetPnl().A(symbol, window);
+            manager.GetPnl().SetSymbolAndWindow(symbol, window);
             chart.InvalidateVisual();
         };
         g.Children.Add(combo1);

@@ -199,13 +199,13 @@ public sealed class ChartView : SafeRenderControl
     protected override void OnPointerExited(PointerEventArgs e) { crosshair = null; InvalidateVisual(); }
 
     /// <summary>Sets the curve mode and redraws.</summary>
-    public void A(Flow.Core.CurveMode mode) { curve = mode; InvalidateVisual(); }
+    public void SetCurveMode(Flow.Core.CurveMode mode) { curve = mode; InvalidateVisual(); }
 
     /// <summary>Sets the underlying shown and redraws.</summary>
-    public void A(string underlying) { caption = underlying; InvalidateVisual(); }
+    public void SetUnderlying(string underlying) { caption = underlying; InvalidateVisual(); }
 
     /// <summary>Redraws after the options window changed.</summary>
-    public void B() => InvalidateVisual();
+    public void Redraw() => InvalidateVisual();
 
     /// <summary>At-the-money volatility of a chain: the mean of call and put volatility at the strike nearest the price.</summary>
     private static double AtmIv(OptionQuote chain)

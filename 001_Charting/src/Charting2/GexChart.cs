@@ -540,14 +540,14 @@ namespace Charting2
         /// Call IV at or above spot, put IV below it, each falling back to the
         /// other side; returns <paramref name="fallback"/> when neither is set.
         /// </summary>
-        private static double PickIv(App.Controls.L quote, double spot, double fallback)
+        private static double PickIv(App.Controls.StrikeVolatility quote, double spot, double fallback)
         {
             // Stored IV values are percentages. For example, 25 becomes 0.25.
-            double callIv = quote.E / 100;
-            double putIv = quote.e / 100;
+            double callIv = quote.CallIv / 100;
+            double putIv = quote.PutIv / 100;
             // For example, with E = 0, e = 30 and A at or above spot, the call side is empty and
             // the put IV of 0.30 is used.
-            double iv = quote.A >= spot ? (callIv > 0 ? callIv : putIv) : (putIv > 0 ? putIv : callIv);
+            double iv = quote.Strike >= spot ? (callIv > 0 ? callIv : putIv) : (putIv > 0 ? putIv : callIv);
             return iv > 0 ? iv : fallback;
         }
 
@@ -627,25 +627,25 @@ namespace Charting2
         }
 
         // The workspace hands a tab's settings to the view through these (WorkspacePanel.ApplyTab).
-        public void A(string view) => Symbol = view;
-        public void d(string symbol) => Caption = symbol;
-        public void a(string window) => Interval = window;
-        public void A(bool vertical) => ShowGrid = vertical;
-        public void B(string fieldZ) => Title = fieldZ;
-        public void b(string fieldY) => Subtitle = fieldY;
-        public void C(string moneyness) => XAxisLabel = moneyness;
-        public void c(string legs) => YAxisLabel = legs;
-        public void D(string heatMetric) => Footer = heatMetric;
-        public void E(string symbols) => LegendText = symbols;
+        public void ApplyTabView(string view) => Symbol = view;
+        public void ApplyTabSymbol(string symbol) => Caption = symbol;
+        public void ApplyTabWindow(string window) => Interval = window;
+        public void ApplyTabVertical(bool vertical) => ShowGrid = vertical;
+        public void ApplyTabFieldZ(string fieldZ) => Title = fieldZ;
+        public void ApplyTabFieldY(string fieldY) => Subtitle = fieldY;
+        public void ApplyTabMoneyness(string moneyness) => XAxisLabel = moneyness;
+        public void ApplyTabLegs(string legs) => YAxisLabel = legs;
+        public void ApplyTabHeatMetric(string heatMetric) => Footer = heatMetric;
+        public void ApplyTabSymbols(string symbols) => LegendText = symbols;
         /// <summary>Reloads: drops what the levels service gave, then repaints.</summary>
-        public void l()
+        public void Reload()
         {
             MarketDataClient.Clear("gex/" + Uri.EscapeDataString(DisplaySymbol));
             Refresh();
         }
 
         /// <summary>Background of the panel the view sits in.</summary>
-        public static IBrush B() => Charting.Theme.IsDefaultStyle ? Charting.Theme.Bg : new ImmutableSolidColorBrush(selvolorPanelBg);
+        public static IBrush GetPanelBackground() => Charting.Theme.IsDefaultStyle ? Charting.Theme.Bg : new ImmutableSolidColorBrush(selvolorPanelBg);
 
         public void Refresh()
         {
@@ -699,7 +699,7 @@ namespace Charting2
                 for (int k = 0; k < last.Strikes.Length; k++, y += 18)
                 {
                     if (y < body.Y - 18 || y > body.Bottom) continue;
-                    var quote = levels.Quotes.FirstOrDefault(q => q.A == last.Strikes[k]);
+                    var quote = levels.Quotes.FirstOrDefault(q => q.Strike == last.Strikes[k]);
                     double iv = quote == null ? double.NaN : PickIv(quote, levels.Price, double.NaN);
                     var line = FormatStrike(last.Strikes[k]) + StringTable.Ct() + FormatCompact(last.Gex[k]) + StringTable.Ct() + FormatCompact(last.Charm[k])
                         + (double.IsNaN(iv) ? StringTable.E() : StringTable.Ct() + (iv * 100).ToString(StringTable.cL(), CultureInfo.InvariantCulture));

@@ -117,7 +117,7 @@ private void ClearCacheKey()
         int from = Math.Max(0, to - (int)visibleBars + 1);
         double barW = plot.Width / (visibleBars + 6);
         double hi = double.MinValue, lo = double.MaxValue;
-        for (int i = from; i <= to; i++) { hi = Math.Max(hi, candle.H[i]); lo = Math.Min(lo, candle.L[i]); }
+        for (int i = from; i <= to; i++) { hi = Math.Max(hi, candle.Highs[i]); lo = Math.Min(lo, candle.Lows[i]); }
         if (hi - lo < 1e-12) { hi += 1; lo -= 1; }
         double XAt(int i) => plot.X + (i - from + 0.5) * barW;
         double YAt(double v) => plot.Bottom - (v - lo) / (hi - lo) * plot.Height;
@@ -130,7 +130,7 @@ private void ClearCacheKey()
         using (dc.PushClip(plot))
         {
             for (int i = from + 1; i <= to && s.ClusterSessions; i++)
-                if (DateTimeOffset.FromUnixTimeMilliseconds(candle.T[i]).Date != DateTimeOffset.FromUnixTimeMilliseconds(candle.T[i - 1]).Date)
+                if (DateTimeOffset.FromUnixTimeMilliseconds(candle.Times[i]).Date != DateTimeOffset.FromUnixTimeMilliseconds(candle.Times[i - 1]).Date)
                     dc.DrawLine(Charting.Theme.CreatePen(Charting.Theme.c, 1, new DashStyle(new double[] { 2, 4 }, 0)), new Point(XAt(i) - barW / 2, plot.Y), new Point(XAt(i) - barW / 2, plot.Bottom));
             if (s.ClusterZones)
                 for (int k = 1; k < candle.Swings.Count; k++)
@@ -142,10 +142,10 @@ private void ClearCacheKey()
                 }
             for (int i = from; i <= to; i++)
             {
-                var brush = candle.C[i] >= candle.O[i] ? Charting.Theme.Up : Charting.Theme.Down;
-                dc.DrawLine(Charting.Theme.CreatePen(brush, 1, null), new Point(XAt(i), YAt(candle.H[i])), new Point(XAt(i), YAt(candle.L[i])));
-                double top = YAt(Math.Max(candle.O[i], candle.C[i]));
-                dc.FillRectangle(brush, new Rect(XAt(i) - barW * 0.35, top, Math.Max(1, barW * 0.7), Math.Max(1, YAt(Math.Min(candle.O[i], candle.C[i])) - top)));
+                var brush = candle.Closes[i] >= candle.Opens[i] ? Charting.Theme.Up : Charting.Theme.Down;
+                dc.DrawLine(Charting.Theme.CreatePen(brush, 1, null), new Point(XAt(i), YAt(candle.Highs[i])), new Point(XAt(i), YAt(candle.Lows[i])));
+                double top = YAt(Math.Max(candle.Opens[i], candle.Closes[i]));
+                dc.FillRectangle(brush, new Rect(XAt(i) - barW * 0.35, top, Math.Max(1, barW * 0.7), Math.Max(1, YAt(Math.Min(candle.Opens[i], candle.Closes[i])) - top)));
             }
             StepLine(dc, from, to, XAt, YAt, candle.Upper, Charting.Theme.CreatePen(Charting.Theme.Up, 1.2, null));
             StepLine(dc, from, to, XAt, YAt, candle.Lower, Charting.Theme.CreatePen(Charting.Theme.Down, 1.2, null));
@@ -167,9 +167,9 @@ private void ClearCacheKey()
         if (hoverPoint is { } hp && plot.Contains(hp))
         {
             int i = Math.Clamp(from + (int)((hp.X - plot.X) / barW), from, to);
-            hoverText = DateTimeOffset.FromUnixTimeMilliseconds(candle.T[i]).ToLocalTime().ToString("yyyy-MM-dd HH:mm", Invariant)
-                + "  " + candle.O[i].ToString("0.##", Invariant) + " / " + candle.H[i].ToString("0.##", Invariant) + " / " + candle.L[i].ToString("0.##", Invariant)
-                + " / " + candle.C[i].ToString("0.##", Invariant) + "  " + CompactInt((long)candle.V[i]);
+            hoverText = DateTimeOffset.FromUnixTimeMilliseconds(candle.Times[i]).ToLocalTime().ToString("yyyy-MM-dd HH:mm", Invariant)
+                + "  " + candle.Opens[i].ToString("0.##", Invariant) + " / " + candle.Highs[i].ToString("0.##", Invariant) + " / " + candle.Lows[i].ToString("0.##", Invariant)
+                + " / " + candle.Closes[i].ToString("0.##", Invariant) + "  " + CompactInt((long)candle.Volumes[i]);
             dc.DrawLine(Charting.Theme.CrosshairPen, new Point(XAt(i), plot.Y), new Point(XAt(i), plot.Bottom));
             dc.DrawText(Charting.Theme.FormatText(hoverText, 10, Charting.Theme.Text, false), new Point(plot.X, plot.Bottom + 8));
         }
@@ -177,7 +177,7 @@ private void ClearCacheKey()
         {
             var panel = new Rect(bounds.Width - PanelWidth, 10, PanelWidth - 10, plot.Height);
             var moves = candle.Swings.Zip(candle.Swings.Skip(1), (a, b) => Math.Abs(b.Price - a.Price)).ToList();
-            double last = candle.C[^1], up = candle.Upper[^1], down = candle.Lower[^1];
+            double last = candle.Closes[^1], up = candle.Upper[^1], down = candle.Lower[^1];
             var lines = new List<string>
             {
                 sym,
@@ -185,7 +185,7 @@ private void ClearCacheKey()
                 DorteTra.Rules.RulesLoc.ClusterLabels + " " + candle.Swings.Count,
                 DorteTra.Rules.RulesLoc.ClusterZones + " " + (moves.Count > 0 ? moves.Average() : 0).ToString("0.##", Invariant),
                 DorteTra.Rules.RulesLoc.ClusterWave + " " + (up > down ? (last - down) / (up - down) * 100 : double.NaN).ToString("0", Invariant) + "%",
-                DorteTra.Rules.RulesLoc.ClusterVolume + " " + CompactInt((long)candle.V.Skip(from).Take(to - from + 1).Sum())
+                DorteTra.Rules.RulesLoc.ClusterVolume + " " + CompactInt((long)candle.Volumes.Skip(from).Take(to - from + 1).Sum())
             };
             for (int k = 0; k < lines.Count; k++)
                 dc.DrawText(Charting.Theme.FormatText(lines[k], k == 0 ? 12 : 10.5, k == 0 ? Charting.Theme.Text : Charting.Theme.c, k == 0), new Point(panel.X, panel.Y + k * 18));

@@ -111,7 +111,7 @@ public class AnalyticsViewsTests
     public void ChartViewDrawsTheExpectedMoveOfTheChain()
     {
         var view = new ChartView(Manager());
-        view.A(Sym);
+        view.SetUnderlying(Sym);
         var text = Drawn(view, DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd"));
         Assert.Contains("5050", text); // call wall
     }
@@ -154,7 +154,7 @@ public class AnalyticsViewsTests
     public void LineChartDrawsTheClusterBars()
     {
         var manager = Manager();
-        manager.GetActivePlan().A((s, i, span) => Enumerable.Range(0, 60).Select(k => new Bar { Ts = 1765700000000L + k * 1_800_000L, Open = 100 + k % 7, High = 103 + k % 7, Low = 98 + k % 7, Close = 101 + k % 7, Volume = 1000 }).ToList());
+        manager.GetActivePlan().SetBarProvider((s, i, span) => Enumerable.Range(0, 60).Select(k => new Bar { Ts = 1765700000000L + k * 1_800_000L, Open = 100 + k % 7, High = 103 + k % 7, Low = 98 + k % 7, Close = 101 + k % 7, Volume = 1000 }).ToList());
         var text = Drawn(new LineChart(manager), Sym);
         Assert.Contains("60,000", text); // volume of the bars shown
     }
@@ -163,7 +163,7 @@ public class AnalyticsViewsTests
     public void SummaryViewFansOutWhatFollowedTheMatches()
     {
         var manager = Manager();
-        manager.GetActivePlan().A((s, i, span) => Enumerable.Range(0, 200).Select(k => new Bar { Ts = k * 86_400_000L, Close = 100 + 5 * Math.Sin(k / 4.0) + k * 0.01 }).ToList());
+        manager.GetActivePlan().SetBarProvider((s, i, span) => Enumerable.Range(0, 200).Select(k => new Bar { Ts = k * 86_400_000L, Close = 100 + 5 * Math.Sin(k / 4.0) + k * 0.01 }).ToList());
         var view = new SummaryView(manager);
         view.SetUnderlying(Sym);
         Assert.Contains("R² 1.00", Drawn(view, "R²"));

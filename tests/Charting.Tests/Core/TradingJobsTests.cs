@@ -97,7 +97,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
         return (tm, backend, host);
     }
 
-    static double Last(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.CurrentInstrument?.b() ?? 0; }
+    static double Last(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.CurrentInstrument?.GetLastPrice() ?? 0; }
     static double Pos(TradeManager tm) => tm.GetState().GetNetQuantity(tm.GetAccountId(), Sym);
     static PositionUpdate Position(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.GetState().c().GetValueOrDefault((tm.GetAccountId(), Sym)); }
     static List<OrderUpdate> Live(TradeManager tm) => tm.GetState().GetLiveOrders(tm.GetAccountId(), Sym).ToList();
@@ -110,10 +110,10 @@ public sealed class TradingJobsTests : IAsyncLifetime
         var tm = await Start();
         Assert.True(tm.HasSimulator());
         var ins = tm.CurrentInstrument;
-        await Until(() => { lock (tm.GetState().SyncRoot) return ins.B() != null && ins.a()?.Bids.Length > 0 && ins.GetTicks().Count > 0 && ins.d().A(60_000).Count > 30; }, "quote, book, tape, bars");
-        Assert.Equal(Tick, ins.A().TickSize);
-        Assert.Equal(12.5, ins.A().TickValue);
-        lock (tm.GetState().SyncRoot) Assert.True(ins.B().Ask > ins.B().Bid);
+        await Until(() => { lock (tm.GetState().SyncRoot) return ins.GetQuote() != null && ins.GetBook()?.Bids.Length > 0 && ins.GetTicks().Count > 0 && ins.GetSeries().GetBars(60_000).Count > 30; }, "quote, book, tape, bars");
+        Assert.Equal(Tick, ins.GetSymbolInfo().TickSize);
+        Assert.Equal(12.5, ins.GetSymbolInfo().TickValue);
+        lock (tm.GetState().SyncRoot) Assert.True(ins.GetQuote().Ask > ins.GetQuote().Bid);
     }
 
     [Fact]
@@ -304,7 +304,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
         var (tm, backend, _) = await StartRemote("secret");
         tm.SetSymbol(Sym);
         long minute = Wire.NowMs() / 60_000 * 60_000;
-        Bar Forming() { lock (tm.GetState().SyncRoot) return tm.CurrentInstrument?.d().A(60_000).LastOrDefault(); }
+        Bar Forming() { lock (tm.GetState().SyncRoot) return tm.CurrentInstrument?.GetSeries().GetBars(60_000).LastOrDefault(); }
         await Until(() => Forming()?.Ts == minute, "the back-filled forming bar");
         var before = Forming();
         double volume = before.Volume, px = before.Close + 4 * Tick;

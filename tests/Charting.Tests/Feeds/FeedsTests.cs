@@ -70,7 +70,7 @@ public sealed class FeedsTests : IDisposable
         Assert.Null(error);
         Assert.NotEqual(default, time);
 
-        pnl.A("FDA", Day(40));
+        pnl.SetSymbolAndWindow("FDA", Day(40));
         Assert.Equal(Day(40), pnl.a("FDA").Selected.Expiry);
         Assert.Equal(Day(40), pnl.GetChain("FDA").Expiry);
         Assert.Equal(Day(40), pnl.GetBasket("FDA").Window);
@@ -96,7 +96,7 @@ public sealed class FeedsTests : IDisposable
         PutChain("FDD");
         var tm = Manager("FDD");
         tm.GetPnl().SetSymbol("FDD");
-        tm.GetPnl().A(1);
+        tm.GetPnl().SetRefreshSeconds(1);
         Until(() => tm.GetPnl().a("FDD").Selected != null && tm.GetEventLog().ForSymbol("FDD").Count > 0, "chain");
         Put("options/FDD.json", $$"""
             { "symbol": "FDD", "price": 6001, "expiries": [ { "expiry": "{{Day(10)}}", "strikes": [

@@ -48,7 +48,7 @@ public class ViewsTests
         var manager = new TradeManager(new AppSettings { Watchlist = new() { Sym }, LastSymbol = Sym, UseSimulator = true });
         Task.Run(manager.StartAsync).Wait();
         manager.SetSymbol(Sym);
-        Until(() => manager.CurrentInstrument is { } i && i.GetTicks().Count > 0 && i.a() != null && manager.GetAccountId() != AccountState.Disconnected);
+        Until(() => manager.CurrentInstrument is { } i && i.GetTicks().Count > 0 && i.GetBook() != null && manager.GetAccountId() != AccountState.Disconnected);
         return manager;
     }
 

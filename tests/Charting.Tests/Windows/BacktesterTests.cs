@@ -52,7 +52,7 @@ public partial class WindowsTests
         PumpUntil(() => Field<MainWindow.FilterState>(window, "cachedPlan") != null);
 
         var plan = Field<MainWindow.FilterState>(window, "cachedPlan");
-        var bars = CandleBuilder.A("ES", "1m", 0, new DateTime(2026, 1, 5, 16, 0, 0, DateTimeKind.Utc), 2.0 / 24);
+        var bars = CandleBuilder.GenerateBars("ES", "1m", 0, new DateTime(2026, 1, 5, 16, 0, 0, DateTimeKind.Utc), 2.0 / 24);
         Assert.Null(plan.error);
         Assert.Equal(bars.Select(b => b.Close), plan.bars.Close);
         // ES: 50 USD a point; each side pays 2 USD commission and one 0.25 tick of slippage.

@@ -33,12 +33,12 @@ public partial class WindowsTests
         Assert.Equal((3, 0), (session.GetTotalCount(), session.GetPosition()));
         session.Skip(1.0);
         Assert.Equal(2, session.GetPosition());
-        Assert.Equal(10.5, state.GetSymbols()[session.GetSymbol()].b());
+        Assert.Equal(10.5, state.GetSymbols()[session.GetSymbol()].GetLastPrice());
         session.Play();
         session.Skip(3.0);
         Assert.Equal(3, session.GetPosition());
         Assert.False(session.IsPlaying());
-        Assert.Equal(11.0, state.GetSymbols()[session.GetSymbol()].b());
+        Assert.Equal(11.0, state.GetSymbols()[session.GetSymbol()].GetLastPrice());
     }
 
     [AvaloniaFact]

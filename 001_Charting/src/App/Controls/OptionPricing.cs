@@ -192,7 +192,7 @@ public sealed class OptionQuote
 }
 
 /// <summary>Implied volatilities of one strike as the levels service gives them, in percent.</summary>
-public sealed record L(double A, double E, double e);
+public sealed record StrikeVolatility(double Strike, double CallIv, double PutIv);
 
 /// <summary>Gamma and charm exposure by strike over time, as the levels service gives it.</summary>
 public static class J
@@ -200,7 +200,7 @@ public static class J
     public sealed record HistoryPoint(long Ts, double[] Strikes, double[] Gex, double[] Charm);
 
     /// <summary>The levels service's answer for one underlying: its price, the exposure history (oldest first) and the volatilities by strike.</summary>
-    public sealed record Levels(double Price, List<HistoryPoint> History, List<L> Quotes)
+    public sealed record Levels(double Price, List<HistoryPoint> History, List<StrikeVolatility> Quotes)
     {
         /// <summary>
         /// { "price", "history": [ { "ts": unix ms, "strikes": [..], "gex": [..], "charm": [..] } ],
@@ -213,8 +213,8 @@ public static class J
                 .Select(h => new HistoryPoint(h.GetProperty("ts").GetInt64(), Nums(h, "strikes"), Nums(h, "gex"), Nums(h, "charm")))
                 .Where(h => h.Gex.Length == h.Strikes.Length && h.Charm.Length == h.Strikes.Length).OrderBy(h => h.Ts).ToList();
             var quotes = e.TryGetProperty("iv", out var iv)
-                ? iv.EnumerateArray().Select(q => new L(q.GetProperty("strike").GetDouble(), q.GetProperty("callIv").GetDouble(), q.GetProperty("putIv").GetDouble())).OrderBy(q => q.A).ToList()
-                : new List<L>();
+                ? iv.EnumerateArray().Select(q => new StrikeVolatility(q.GetProperty("strike").GetDouble(), q.GetProperty("callIv").GetDouble(), q.GetProperty("putIv").GetDouble())).OrderBy(q => q.Strike).ToList()
+                : new List<StrikeVolatility>();
             return new Levels(e.GetProperty("price").GetDouble(), history, quotes);
         }
     }

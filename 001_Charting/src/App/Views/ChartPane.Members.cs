@@ -7,7 +7,7 @@ namespace App.Views;
 /// <summary>The pane's members under the names the main window calls them by.</summary>
 public sealed partial class ChartPane
 {
-	public PaneTools f() => tools ??= new PaneTools(this);
+	public PaneTools GetTools() => tools ??= new PaneTools(this);
 	private PaneTools? tools;
 	public void SetDrawTool(DrawTool tool) => BeginDrawing(tool);
 	public bool DeleteSelectedDrawing() => CommitDrawing();
@@ -17,7 +17,7 @@ public sealed partial class ChartPane
 	/// <summary>The symbol the pane shows instead of the session's current one.</summary>
 	public string? a { get => DrawingKey; set { DrawingKey = value; InvalidateVisual(); } }
 	/// <summary>The bar interval in milliseconds.</summary>
-	public void A(long barMs) => SetPendingTime(barMs);
+	public void SetBarInterval(long barMs) => SetPendingTime(barMs);
 
 	/// <summary>The drawing tool state and the chart's overlay toggles (session levels, VWAP bands, VWAP).</summary>
 	public sealed class PaneTools
@@ -28,11 +28,11 @@ public sealed partial class ChartPane
 
 		public DrawTool GetCurrentTool() => pane.GetDrawings().GetCurrentTool();
 		public void SetColor(string color) => pane.GetDrawings().SetColor(color);
-		public bool C() => Style.SessionLevels;
-		public void B(bool value) { Style.SessionLevels = value; pane.InvalidateVisual(); }
-		public bool B() => Style.VwapBands;
-		public void A(bool value) { Style.VwapBands = value; pane.InvalidateVisual(); }
-		public bool b() => Style.Vwap;
-		public void a(bool value) => Style.Vwap = value;
+		public bool GetSessionLevels() => Style.SessionLevels;
+		public void SetSessionLevels(bool value) { Style.SessionLevels = value; pane.InvalidateVisual(); }
+		public bool GetVwapBands() => Style.VwapBands;
+		public void SetVwapBands(bool value) { Style.VwapBands = value; pane.InvalidateVisual(); }
+		public bool GetVwap() => Style.Vwap;
+		public void SetVwap(bool value) => Style.Vwap = value;
 	}
 }

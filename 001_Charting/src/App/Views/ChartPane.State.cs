@@ -165,11 +165,11 @@ public sealed partial class ChartPane
 		List<TradeTick> ticks;
 		lock (chartHost.GetState().SyncRoot)
 		{
-			barDurationMs = pendingTime is > 0 ? pendingTime.Value : instrument.D();
-			bars = instrument.d().A(barDurationMs);
+			barDurationMs = pendingTime is > 0 ? pendingTime.Value : instrument.GetBarIntervalMs();
+			bars = instrument.GetSeries().GetBars(barDurationMs);
 			ticks = instrument.GetTicks().ToList();
 		}
-		LastPrice = instrument.b();
+		LastPrice = instrument.GetLastPrice();
 		GetDrawings().SetLastPrice(LastPrice);
 		timeStamps = bars.Select(b => b.Ts).ToArray();
 		timeIndexBase = bars.Count - 1;
@@ -259,7 +259,7 @@ public sealed partial class ChartPane
 		using (context.PushClip(new Rect(0.0, 0.0, plotBounds.Right, timeTop)))
 		{
 			indicatorSelector.DrawSessionProfiles(context, settings, instrument, ticks, TimeToX, PriceToY, plotBounds, vpList);
-			if (settings.ShowHeatmap && instrument.a() is { } book)
+			if (settings.ShowHeatmap && instrument.GetBook() is { } book)
 			{
 				indicatorLabeler.Record(book, settings.HeatmapBucketMs, settings.HeatmapHours);
 				indicatorLabeler.Draw(context, TimeToX, PriceToY, plotBounds, tickStep, settings.HeatmapBucketMs, settings.HeatmapClipPct, settings.HeatmapOpacity);

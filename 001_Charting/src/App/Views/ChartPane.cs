@@ -262,7 +262,7 @@ public sealed partial class ChartPane : SafeRenderControl
 
 	private double RoundToTick(double price)
 	{
-		return PriceMath.A(price, tickStep);
+		return PriceMath.RoundToTick(price, tickStep);
 	}
 
 	private OrderOverlay.OrderLine? FindOrderLine(Point l)

@@ -296,7 +296,7 @@ public sealed class ZoomableChartView : SafeRenderControl
                     context.DrawLine(Charting.Theme.GridPen, new Point(0, top + height * i / 4), new Point(bounds.Width, top + height * i / 4));
             foreach (var level in _layout.Levels)
             {
-                double yTop = _layout.Y(level.High), yBottom = _layout.Y(level.Low), h = Math.Max(1, yBottom - yTop - 1);
+                double yTop = _layout.PriceToY(level.High), yBottom = _layout.PriceToY(level.Low), h = Math.Max(1, yBottom - yTop - 1);
                 double bid = _layout.Width(level.BidVolume), ask = _layout.Width(level.AskVolume);
                 context.FillRectangle(Charting.Theme.Down, new Rect(x0, yTop, bid, h));
                 context.FillRectangle(Charting.Theme.Up, new Rect(x0 + bid, yTop, ask, h));
@@ -308,16 +308,16 @@ public sealed class ZoomableChartView : SafeRenderControl
                 var cumulative = new List<(double Share, double Price)>();
                 double sum = 0;
                 foreach (var l in levels) { sum += l.Volume; cumulative.Add((sum / _profile.TotalVolume, l.High)); }
-                DrawCurve(context, x0, x0 + width, t => _layout.Y(cumulative.First(c => c.Share >= t - 1e-9).Price), Charting.Theme.SecondaryBrush);
+                DrawCurve(context, x0, x0 + width, t => _layout.PriceToY(cumulative.First(c => c.Share >= t - 1e-9).Price), Charting.Theme.SecondaryBrush);
             }
             if (_profile.PointOfControl is { } poc)
             {
-                DrawTag(context, x0 + width + 8, _layout.Y(poc.Price), poc.Price.ToString(StringTable.cl()), Charting.Theme.AccentBrush);
-                DrawConnector(context, new Point(x0 + _layout.Width(poc.Volume), _layout.Y(poc.Price)), new Point(x0 + width + 8, _layout.Y(reference)), Charting.Theme.SecondaryBrush, 6);
+                DrawTag(context, x0 + width + 8, _layout.PriceToY(poc.Price), poc.Price.ToString(StringTable.cl()), Charting.Theme.AccentBrush);
+                DrawConnector(context, new Point(x0 + _layout.Width(poc.Volume), _layout.PriceToY(poc.Price)), new Point(x0 + width + 8, _layout.PriceToY(reference)), Charting.Theme.SecondaryBrush, 6);
             }
             if (_profile.ValueArea() is { } va)
-                DrawArrow(context, x0 + width + 90, _layout.Y(va.Low), _layout.Y(va.High), Charting.Theme.AccentBrush, (va.High - va.Low).ToString(StringTable.cl()));
-            context.DrawLine(Charting.Theme.CreatePen(Charting.Theme.PrimaryBrush, 1, new DashStyle(new double[] { 4, 3 }, 0)), new Point(0, _layout.Y(reference)), new Point(bounds.Width, _layout.Y(reference)));
+                DrawArrow(context, x0 + width + 90, _layout.PriceToY(va.Low), _layout.PriceToY(va.High), Charting.Theme.AccentBrush, (va.High - va.Low).ToString(StringTable.cl()));
+            context.DrawLine(Charting.Theme.CreatePen(Charting.Theme.PrimaryBrush, 1, new DashStyle(new double[] { 4, 3 }, 0)), new Point(0, _layout.PriceToY(reference)), new Point(bounds.Width, _layout.PriceToY(reference)));
             if (ShowPriceAxis)
                 for (var i = 0; i <= 4; i++)
                     DrawAxisText(context, (center + half - 2 * half * i / 4).ToString(StringTable.cl()), bounds.Width - 60, top + height * i / 4);

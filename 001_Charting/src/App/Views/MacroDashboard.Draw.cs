@@ -43,7 +43,7 @@ public sealed partial class MacroDashboard
     }
 
     /// <summary>Opens a tab by its name (the command line and the palette); unknown names are ignored.</summary>
-    public void A(string tab)
+    public void OpenTab(string tab)
     {
         if (Tabs.Contains(tab)) ActiveTab = tab;
     }

@@ -39,7 +39,7 @@ namespace App.Views
         /// </summary>
         private static Point P(double x, double y, ref PlotArea f) => new(f.Bounds.X + (x / f.scale + 1d) / 2d * f.Bounds.Width, f.Bounds.Bottom - (y / f.scale + 1d) / 2d * f.Bounds.Height);
         /// <summary>Selects a period by name (the command line and the palette).</summary>
-        public void A(string period) => Select = period;
+        public void SelectPeriod(string period) => Select = period;
         public string Timeframe() => Select;
         public void Timeframe(string period) => Select = period;
         /// <summary>

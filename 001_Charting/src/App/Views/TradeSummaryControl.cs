@@ -340,7 +340,7 @@ namespace App.Views
             lock (manager.GetState().SyncRoot)
             {
                 ticks = instrument.GetTicks().ToList();
-                book = instrument.a();
+                book = instrument.GetBook();
             }
             ChartRenderer.DrawTextAndMeasure(context, instrument.GetInfo().Sym + "  " + FormatDuration(columnMs), 10, 5, 12, Charting.Theme.TextBrush, true);
 

@@ -54,9 +54,9 @@ public sealed class WatchlistPanel : SafeRenderControl
             {
                 lock (_mw.GetState().SyncRoot)
                 {
-                    bid = instrument.B()?.Bid;
-                    ask = instrument.B()?.Ask;
-                    last = instrument.b();
+                    bid = instrument.GetQuote()?.Bid;
+                    ask = instrument.GetQuote()?.Ask;
+                    last = instrument.GetLastPrice();
                 }
             }
             // A changed quote restamps the row and adds the gap since the previous one (ms), keeping

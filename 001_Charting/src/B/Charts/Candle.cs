@@ -13,13 +13,13 @@ namespace B.Charts;
 /// </summary>
 public sealed class Candle
 {
-    public long[] T = Array.Empty<long>();
-    public double[] O = Array.Empty<double>(), H = Array.Empty<double>(), L = Array.Empty<double>(), C = Array.Empty<double>(), V = Array.Empty<double>();
+    public long[] Times = Array.Empty<long>();
+    public double[] Opens = Array.Empty<double>(), Highs = Array.Empty<double>(), Lows = Array.Empty<double>(), Closes = Array.Empty<double>(), Volumes = Array.Empty<double>();
     public double[] Upper = Array.Empty<double>(), Lower = Array.Empty<double>(), Mid = Array.Empty<double>();
     public List<(int Index, double Price, bool High)> Swings = new();
     public List<(double Price, double Volume)> Levels = new();
 
-    public int Count => T.Length;
+    public int Count => Times.Length;
 
     public static Candle Build(IReadOnlyList<Bar> bars, int wave)
     {
@@ -27,8 +27,8 @@ public sealed class Candle
         int n = bars.Count;
         var c = new Candle
         {
-            T = bars.Select(b => b.Ts).ToArray(), O = bars.Select(b => b.Open).ToArray(), H = bars.Select(b => b.High).ToArray(),
-            L = bars.Select(b => b.Low).ToArray(), C = bars.Select(b => b.Close).ToArray(), V = bars.Select(b => b.Volume).ToArray(),
+            Times = bars.Select(b => b.Ts).ToArray(), Opens = bars.Select(b => b.Open).ToArray(), Highs = bars.Select(b => b.High).ToArray(),
+            Lows = bars.Select(b => b.Low).ToArray(), Closes = bars.Select(b => b.Close).ToArray(), Volumes = bars.Select(b => b.Volume).ToArray(),
             Upper = new double[n], Lower = new double[n], Mid = new double[n]
         };
         for (int i = 0; i < n; i++)
@@ -36,7 +36,7 @@ public sealed class Candle
             // The channel needs a full wave of bars behind it.
             if (i + 1 < wave) { c.Upper[i] = c.Lower[i] = c.Mid[i] = double.NaN; continue; }
             double hi = double.MinValue, lo = double.MaxValue;
-            for (int k = i + 1 - wave; k <= i; k++) { hi = Math.Max(hi, c.H[k]); lo = Math.Min(lo, c.L[k]); }
+            for (int k = i + 1 - wave; k <= i; k++) { hi = Math.Max(hi, c.Highs[k]); lo = Math.Min(lo, c.Lows[k]); }
             c.Upper[i] = hi; c.Lower[i] = lo; c.Mid[i] = (hi + lo) / 2;
         }
         for (int i = wave; i + wave < n; i++)
@@ -45,17 +45,17 @@ public sealed class Candle
             for (int k = i - wave; k <= i + wave; k++)
             {
                 if (k == i) continue;
-                high &= c.H[k] < c.H[i];
-                low &= c.L[k] > c.L[i];
+                high &= c.Highs[k] < c.Highs[i];
+                low &= c.Lows[k] > c.Lows[i];
             }
-            if (high) c.Swings.Add((i, c.H[i], true));
-            if (low) c.Swings.Add((i, c.L[i], false));
+            if (high) c.Swings.Add((i, c.Highs[i], true));
+            if (low) c.Swings.Add((i, c.Lows[i], false));
         }
         if (n > 0)
         {
-            double min = c.L.Min(), max = c.H.Max(), bin = Math.Max(1e-9, (max - min) / 50);
-            c.Levels = Enumerable.Range(0, n).GroupBy(i => Math.Floor((c.C[i] - min) / bin))
-                .Select(g => (min + (g.Key + 0.5) * bin, g.Sum(i => c.V[i]))).OrderByDescending(x => x.Item2).Take(5).ToList();
+            double min = c.Lows.Min(), max = c.Highs.Max(), bin = Math.Max(1e-9, (max - min) / 50);
+            c.Levels = Enumerable.Range(0, n).GroupBy(i => Math.Floor((c.Closes[i] - min) / bin))
+                .Select(g => (min + (g.Key + 0.5) * bin, g.Sum(i => c.Volumes[i]))).OrderByDescending(x => x.Item2).Take(5).ToList();
         }
         return c;
     }

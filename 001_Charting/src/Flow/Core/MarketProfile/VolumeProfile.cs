@@ -125,7 +125,7 @@ public sealed class ProfileLayout
     public double MaxVolume { get; }
     public IReadOnlyList<ProfileLevel> Levels { get; }
 
-    public double Y(double price) => Top + (High - price) / (High - Low) * Height;
+    public double PriceToY(double price) => Top + (High - price) / (High - Low) * Height;
 
     public double Width(double volume) => MaxVolume > 0 ? volume / MaxVolume * MaxWidth : 0;
 }
