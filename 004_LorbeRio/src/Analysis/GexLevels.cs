@@ -20,13 +20,13 @@ internal sealed class GexLevels
     }
 
     /// <summary>The service's time stamp of the set.</summary>
-    public string B() => _asOf;
+    public string GetAsOf() => _asOf;
     /// <summary>The underlying's price the levels were computed at.</summary>
-    public double b() => _spot;
-    public double C() => _callWall;
-    public double c() => _putWall;
-    public double D() => _gammaFlip;
-    public double d() => _volTrigger;
-    public double E() => _maxPain;
-    public DateTime e() => _fetchedUtc;
+    public double GetSpot() => _spot;
+    public double GetCallWall() => _callWall;
+    public double GetPutWall() => _putWall;
+    public double GetGammaFlip() => _gammaFlip;
+    public double GetVolTrigger() => _volTrigger;
+    public double GetMaxPain() => _maxPain;
+    public DateTime GetFetchedUtc() => _fetchedUtc;
 }

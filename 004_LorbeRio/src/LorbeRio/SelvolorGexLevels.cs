@@ -193,11 +193,11 @@ public sealed class SelvolorGexLevels : Indicator
             cash2x = mult;
             status = StringTable.GetText124() + ServerRoot(root) + StringTable.GetText125() + und;
         }
-        else if (_last > 0 && lv.b() > 0)
+        else if (_last > 0 && lv.GetSpot() > 0)
         {
             // Fallback ratio from the last futures close over the level set's reference price.
             // Example: close 21000 over 500 gives 42, so a cash level of 510 draws at 21420.
-            cash2x = _last / lv.b();
+            cash2x = _last / lv.GetSpot();
             status = StringTable.GetText126();
         }
         else
@@ -219,11 +219,11 @@ public sealed class SelvolorGexLevels : Indicator
         }
 
         var rows = new List<(string Name, double Px, Color C, bool Solid, int Style)>();
-        if (_cw && lv.C() > 0) rows.Add((StringTable.GetText128(), lv.C(), fill, true, 0));
-        if (_pw && lv.c() > 0) rows.Add((StringTable.GetText129(), lv.c(), fill, true, 0));
-        if (_gf && lv.D() > 0) rows.Add((StringTable.GetText130(), lv.D(), Warn, false, 1));
-        if (_vt && lv.d() > 0) rows.Add((StringTable.GetText131(), lv.d(), Accent, false, 2));
-        if (_mp && lv.E() > 0) rows.Add((StringTable.GetText132(), lv.E(), faint, false, 3));
+        if (_cw && lv.GetCallWall() > 0) rows.Add((StringTable.GetText128(), lv.GetCallWall(), fill, true, 0));
+        if (_pw && lv.GetPutWall() > 0) rows.Add((StringTable.GetText129(), lv.GetPutWall(), fill, true, 0));
+        if (_gf && lv.GetGammaFlip() > 0) rows.Add((StringTable.GetText130(), lv.GetGammaFlip(), Warn, false, 1));
+        if (_vt && lv.GetVolTrigger() > 0) rows.Add((StringTable.GetText131(), lv.GetVolTrigger(), Accent, false, 2));
+        if (_mp && lv.GetMaxPain() > 0) rows.Add((StringTable.GetText132(), lv.GetMaxPain(), faint, false, 3));
 
         var placed = new List<Rectangle>();
         foreach (var (name, px, c, solid, style) in rows)
@@ -258,8 +258,8 @@ public sealed class SelvolorGexLevels : Indicator
         }
 
         // Levels 90 seconds old or older get an age note in whole minutes.
-        var stale = (DateTime.UtcNow - lv.e()).TotalSeconds >= 90 ? StringTable.GetText031() + (int)(DateTime.UtcNow - lv.e()).TotalMinutes + StringTable.GetText135() : StringTable.GetText038();
-        Status(dc, plot, faint, StringTable.GetText121() + und + StringTable.GetText057() + lv.B() + StringTable.GetText031() + status + StringTable.GetText057()
+        var stale = (DateTime.UtcNow - lv.GetFetchedUtc()).TotalSeconds >= 90 ? StringTable.GetText031() + (int)(DateTime.UtcNow - lv.GetFetchedUtc()).TotalMinutes + StringTable.GetText135() : StringTable.GetText038();
+        Status(dc, plot, faint, StringTable.GetText121() + und + StringTable.GetText057() + lv.GetAsOf() + StringTable.GetText031() + status + StringTable.GetText057()
             + cash2x.ToString(StringTable.GetText136(), CultureInfo.InvariantCulture) + stale + (err.Length > 0 ? StringTable.GetText031() + err : StringTable.GetText038()));
     }
 

@@ -272,11 +272,11 @@ public sealed class SelvolorWaveClusters : Indicator
 
     // ---------------------------------------------------------------- drawing
 
-    private Color C(Color c, double a)
+    private Color WithAlpha(Color color, double alpha)
     {
         // Opacity scales every alpha and may exceed 100%, so the result is clamped to 0..255.
-        // Example: a = 0.3 at 300% gives 229.5, cast to 229.
-        return Color.FromArgb((int)Math.Clamp(a * 255 * _opacity / 100.0, 0, 255), c);
+        // Example: alpha = 0.3 at 300% gives 229.5, cast to 229.
+        return Color.FromArgb((int)Math.Clamp(alpha * 255 * _opacity / 100.0, 0, 255), color);
     }
 
     private void Theme()
@@ -365,7 +365,7 @@ public sealed class SelvolorWaveClusters : Indicator
             }
             // Shading alpha runs from 0.025 for empty rows to 0.155 at o = 1, before opacity
             // scaling.
-            dc.FillRectangle(C(_text, 0.025 + 0.13 * o), new Rectangle(plot.Left, y - rowH / 2, plot.Width, rowH));
+            dc.FillRectangle(WithAlpha(_text, 0.025 + 0.13 * o), new Rectangle(plot.Left, y - rowH / 2, plot.Width, rowH));
         }
     }
 
@@ -401,7 +401,7 @@ public sealed class SelvolorWaveClusters : Indicator
                 // Alpha steps with the band's value: 0.30 at 0.5 and above, 0.22 at 0.2 and above,
                 // otherwise 0.15.
                 var a = band.Share >= 0.5 ? 0.30 : band.Share >= 0.2 ? 0.22 : 0.15;
-                dc.FillRectangle(C(col, a), new Rectangle(plot.Left, y - 2, plot.Width, 4));
+                dc.FillRectangle(WithAlpha(col, a), new Rectangle(plot.Left, y - 2, plot.Width, 4));
                 var label = $"{(band.Share * 100).ToString(StringTable.GetText034())}{StringTable.GetText140()}{Fmt(band.Price)}";
                 var sz = dc.MeasureString(label, _f95b);
                 var w = sz.Width + 8;
@@ -499,8 +499,8 @@ public sealed class SelvolorWaveClusters : Indicator
 
             var col = cl.Dir > 0 ? Up : Dn;
             // Fill alpha saturates once Density reaches 0.25: 0.05 + 0.25 × min(1, 4d).
-            dc.FillRectangle(C(col, 0.05 + 0.25 * Math.Min(1, cl.Density * 4)), new Rectangle(plot.Left, y1, plot.Width, y2 - y1));
-            var pen = new RenderPen(C(col, 0.7));
+            dc.FillRectangle(WithAlpha(col, 0.05 + 0.25 * Math.Min(1, cl.Density * 4)), new Rectangle(plot.Left, y1, plot.Width, y2 - y1));
+            var pen = new RenderPen(WithAlpha(col, 0.7));
             Line(dc, pen, plot.Left, plot.Right, y1, cl.Vital ? 4 : 0, 3);
             Line(dc, pen, plot.Left, plot.Right, y2, cl.Vital ? 4 : 0, 3);
 
@@ -601,7 +601,7 @@ public sealed class SelvolorWaveClusters : Indicator
                 if (y2 - y1 >= 2)
                 {
                     var box = new Rectangle(x, y1, rightX - x, y2 - y1);
-                    dc.FillRectangle(C(_text, 0.06), box);
+                    dc.FillRectangle(WithAlpha(_text, 0.06), box);
                     var pen = new RenderPen(_faint);
                     Line(dc, pen, box.Left, box.Right, box.Top, 3, 3);
                     Line(dc, pen, box.Left, box.Right, box.Bottom, 3, 3);
