@@ -103,7 +103,7 @@ internal static class Program
 
         // An entry with an empty Name is a directory entry, so only real files are counted and
         // extracted.
-        var appEntries = zip.Entries.Where(e => N(e).StartsWith("app/") && e.Name.Length > 0).ToList();
+        var appEntries = zip.Entries.Where(e => NormalizedEntryPath(e).StartsWith("app/") && e.Name.Length > 0).ToList();
         if (appEntries.Count == 0) throw new InvalidOperationException("installer payload has no program files");
         // When the folder already holds a previous install, its top-level files and subfolders are
         // cleared, so a reinstall leaves no stale files from the previous version.
@@ -125,7 +125,7 @@ internal static class Program
         {
             // Entries were already filtered to "app/" and a non-empty name, so this slice is
             // always a relative path under dir.
-            var target = Path.GetFullPath(Path.Combine(dir, N(e).Substring("app/".Length)));
+            var target = Path.GetFullPath(Path.Combine(dir, NormalizedEntryPath(e).Substring("app/".Length)));
             // An entry whose path climbs out of dir with ".." resolves outside it and is skipped
             // rather than written.
             if (!target.StartsWith(Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
@@ -140,8 +140,8 @@ internal static class Program
         // INVARIANT: the bridge goes only to the selected ATAS X Indicators folder.
         if (bridgeDir is not null)
         {
-            // Names pass through N so that payloads zipped with backslash separators still match.
-            var entry = zip.Entries.FirstOrDefault(e => N(e) == "bridge/" + BridgeDll);
+            // Names pass through NormalizedEntryPath so that payloads zipped with backslash separators still match.
+            var entry = zip.Entries.FirstOrDefault(e => NormalizedEntryPath(e) == "bridge/" + BridgeDll);
             if (entry is not null)
             {
                 progress(87, $"Installing the {Platform} bridge…");
@@ -244,5 +244,5 @@ internal static class Program
         if (!quiet) MessageBox.Show($"{AppName} was removed.", AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
-    internal static string N(ZipArchiveEntry e) => e.FullName.Replace('\\', '/');
+    internal static string NormalizedEntryPath(ZipArchiveEntry e) => e.FullName.Replace('\\', '/');
 }
