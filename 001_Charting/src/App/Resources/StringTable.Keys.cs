@@ -15,7 +15,7 @@ namespace App.Resources
 
 		private static string gar(int slot, int offset, int length) => "S" + slot;
 
-		// Slot 4545 is read as a number format (K.Panel_B.cs): the neutral format placeholder.
+		// Slot 4545 is read as a number format (AccountPanel.cs): the neutral format placeholder.
 		static StringTable() => StringCache[4545] = "G";
 
 		public static string AccentClass() => nameof(AccentClass);
