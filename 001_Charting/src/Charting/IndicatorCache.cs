@@ -349,7 +349,7 @@ public sealed partial class IndicatorCache : IDisposable
                     Type memberType = (info as FieldInfo)?.FieldType ?? (info as PropertyInfo)?.PropertyType;
                     if (memberType == null) continue;
 
-                    object converted = memberType == typeof(bool) ? (object)(value != 0) :
+                    object converted = memberType == typeof(bool) ? value != 0 :
                         Convert.ChangeType(memberType == typeof(int) ? Math.Round(value) : value,
                             memberType, CultureInfo.InvariantCulture);
 

@@ -610,12 +610,12 @@ public sealed partial class MainWindow : Window
         // never overwrites one that is already shown.
         if (tickSize > 0.0)
         {
-            tickSizeText.Text = FormatValue((object)tickSize);
+            tickSizeText.Text = FormatValue(tickSize);
         }
 
         if (tickValue > 0.0)
         {
-            tickValueText.Text = FormatValue((object)tickValue);
+            tickValueText.Text = FormatValue(tickValue);
         }
     }
 

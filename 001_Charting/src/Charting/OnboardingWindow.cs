@@ -258,7 +258,7 @@ namespace Charting
             // DockPanel children have to be docked after they are created. Docking the badge to
             // the Left leaves the text to fill the rest of the row.
             foreach (var dp in list.Children.OfType<DockPanel>())
-                DockPanel.SetDock(((DockPanel)dp).Children[0], Dock.Left);
+                DockPanel.SetDock(dp.Children[0], Dock.Left);
             return list;
         }
 

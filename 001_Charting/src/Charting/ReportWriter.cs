@@ -264,7 +264,7 @@ public static class ReportWriter
         
         DrawTable(new[] { (StringTable.qq(), 44.0, false), (StringTable.qN(), 220.0, true), (StringTable.qo(), 290.0, true), (StringTable.qR(), 350.0, true), (StringTable.qr(), 430.0, true), (StringTable.qP(), 551.28, true) }, 
             symbolCells,
-            (row, col) => col == 5 ? FormatPnL(symbolRows[row].Item5) : ((double, double, double)?)null, 7.6);
+            (row, col) => col == 5 ? FormatPnL(symbolRows[row].Item5) : null, 7.6);
         
         // ─────────────────────────────────────────────────────────────────
         // ALL TRADES
@@ -316,7 +316,7 @@ public static class ReportWriter
             }).ToList();
             
             DrawTable(new[] { (StringTable.dl(), 44.0, false), (StringTable.qN(), 300.0, true), (StringTable.qR(), 360.0, true), (StringTable.qw(), 450.0, true), (StringTable.qP(), 551.28, true) }, groupCells, 
-                (row, col) => col < 3 ? ((double, double, double)?)null : FormatPnL(stats.BySetup()[row].C()), 7.6);
+                (row, col) => col < 3 ? null : FormatPnL(stats.BySetup()[row].C()), 7.6);
         }
         
         // ─────────────────────────────────────────────────────────────────

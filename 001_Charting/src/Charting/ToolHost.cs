@@ -232,7 +232,7 @@ public static partial class ToolHost
 
             JsonArray ins = new();
             foreach (Instrument m in host.GetState().GetInstrumentsBySymbol().Values)
-                ins.Add(new JsonObject { [StringTable.kz()] = m.GetSymbolInfo().Sym, [StringTable.HU()] = m.GetSymbolInfo().Description, [StringTable.lK()] = PriceNode(m.GetLastPrice(), m.GetSymbolInfo().TickSize), [StringTable.lk()] = m.GetSymbolInfo().Connection, [StringTable.V()] = (object)m == host.CurrentInstrument });
+                ins.Add(new JsonObject { [StringTable.kz()] = m.GetSymbolInfo().Sym, [StringTable.HU()] = m.GetSymbolInfo().Description, [StringTable.lK()] = PriceNode(m.GetLastPrice(), m.GetSymbolInfo().TickSize), [StringTable.lk()] = m.GetSymbolInfo().Connection, [StringTable.V()] = m == host.CurrentInstrument });
 
             return new JsonObject
             {

@@ -192,20 +192,20 @@ public sealed partial class ChartPane : SafeRenderControl
 		// half a bar inside the right margin, then removes timeIndexShift. Rounding snaps to the
 		// nearest bar centre: with barWidth 8, a point 12px left of that centre gives 1.5, which
 		// rounds to 2 bars back.
-		int barsFromRight = (int)Math.Round((plotBounds.Right - GetRightMargin() - barWidth / 2.0 - x) / barWidth - (double)timeIndexShift);
+		int barsFromRight = (int)Math.Round((plotBounds.Right - GetRightMargin() - barWidth / 2.0 - x) / barWidth - timeIndexShift);
 		int index = timeIndexBase - barsFromRight;
 		if (index < 0)
 		{
 			// Left of the first bar, time is extrapolated with barDurationMs, so index -3 on
 			// 1-minute bars gives three minutes before the first stamp. Time therefore keeps
 			// moving while dragging past loaded data.
-			return timeStamps[0] + (long)((double)index * (double)barDurationMs);
+			return timeStamps[0] + (long)((double)index * barDurationMs);
 		}
 		if (index >= timeStamps.Length)
 		{
 			// Right of the last bar, time is extended the same way, so index Length gives one bar
 			// after the last stamp.
-			return timeStamps[^1] + (long)((double)(index - timeStamps.Length + 1) * (double)barDurationMs);
+			return timeStamps[^1] + (long)((double)(index - timeStamps.Length + 1) * barDurationMs);
 		}
 		return timeStamps[index];
 	}
