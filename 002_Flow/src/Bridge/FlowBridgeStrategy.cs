@@ -12,7 +12,7 @@ namespace Flow.Bridge;
 public sealed class FlowBridgeStrategy : Strategy
 {
     [InputParameter("Port", 10, 1024, 65535, 1, 0)]
-    public int Port { get; set; } = 47011;
+    public int Port { get; set; } = Flow.Protocol.ProtocolInfo.DefaultPort;
 
     [InputParameter("Token (same as terminal settings)", 20)]
     public string Token { get; set; } = "change-me";

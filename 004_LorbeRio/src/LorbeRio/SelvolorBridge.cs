@@ -20,7 +20,7 @@ public sealed class SelvolorBridge : Indicator
     private readonly ConcurrentDictionary<CumulativeTradesRequest, TaskCompletionSource<List<BridgeBackend.Trade>>> _pending = new();
 
     [Display(Name = "Port", GroupName = "1. Terminal link", Order = 0)]
-    public int Port { get; set; } = 47011;
+    public int Port { get; set; } = Flow.Protocol.ProtocolInfo.DefaultPort;
 
     [Display(Name = "Token (same as terminal settings)", GroupName = "1. Terminal link", Order = 1)]
     public string Token { get; set; } = StringTable.GetText046();

@@ -15,7 +15,7 @@ public sealed class AppSettings
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
     public string BridgeHost { get; set; } = StringTable.an();
-    public int BridgePort { get; set; } = 47011;
+    public int BridgePort { get; set; } = Flow.Protocol.ProtocolInfo.DefaultPort;
     public string Token { get; set; } = StringTable.aN();
     public bool UseSimulator { get; set; } = true;
     public string DataConnection { get; set; } = StringTable.E();
