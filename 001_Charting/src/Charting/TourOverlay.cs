@@ -250,7 +250,6 @@ namespace Charting
             var cardHeight = card.DesiredSize.Height;
             var areaWidth = Math.Max(Bounds.Width, cardWidth + 20);
             var areaHeight = Math.Max(Bounds.Height, cardHeight + 20);
-            const double gap = CardGap;
             // The card is placed against the final target rather than the animated rect, so it
             // moves once per step and does not slide along with the cut-out.
             var rect = toRect;
@@ -259,21 +258,21 @@ namespace Charting
             // margin; when none fits, it sits over the target's lower part. Example: target right
             // edge 900, window 1280 wide: 900+18+360 = 1278 is not below 1270, so the card does
             // not go on the right.
-            var left =
-                rect.Right + gap + cardWidth < areaWidth - 10
-                    ? new Point(rect.Right + gap, Math.Clamp(rect.Y, 10, areaHeight - cardHeight - 10))
-                    : rect.X - gap - cardWidth > 10
-                        ? new Point(rect.X - gap - cardWidth, Math.Clamp(rect.Y, 10, areaHeight - cardHeight - 10))
-                        : rect.Bottom + gap + cardHeight < areaHeight - 10
-                            ? new Point(Math.Clamp(rect.X, 10, areaWidth - cardWidth - 10), rect.Bottom + gap)
-                            : rect.Y - gap - cardHeight > 10
-                                ? new Point(Math.Clamp(rect.X, 10, areaWidth - cardWidth - 10), rect.Y - gap - cardHeight)
+            var position =
+                rect.Right + CardGap + cardWidth < areaWidth - 10
+                    ? new Point(rect.Right + CardGap, Math.Clamp(rect.Y, 10, areaHeight - cardHeight - 10))
+                    : rect.X - CardGap - cardWidth > 10
+                        ? new Point(rect.X - CardGap - cardWidth, Math.Clamp(rect.Y, 10, areaHeight - cardHeight - 10))
+                        : rect.Bottom + CardGap + cardHeight < areaHeight - 10
+                            ? new Point(Math.Clamp(rect.X, 10, areaWidth - cardWidth - 10), rect.Bottom + CardGap)
+                            : rect.Y - CardGap - cardHeight > 10
+                                ? new Point(Math.Clamp(rect.X, 10, areaWidth - cardWidth - 10), rect.Y - CardGap - cardHeight)
                                 : new Point(
                                     Math.Clamp(rect.Center.X - cardWidth / 2, 10, areaWidth - cardWidth - 10),
                                     Math.Clamp(rect.Bottom - cardHeight - 24, 10, areaHeight - cardHeight - 10)
                                 );
-            Canvas.SetLeft(card, left.X);
-            Canvas.SetTop(card, left.Y);
+            Canvas.SetLeft(card, position.X);
+            Canvas.SetTop(card, position.Y);
         }
 
         internal void DrawOverlay(DrawingContext drawingContext)
