@@ -399,7 +399,7 @@ public sealed partial class MainWindow3 : Window
 
   public bool IsDifferentAccount(AccountChoice c)
   {
-   return c.a() != this.Update.Account;
+   return c.Id != this.Update.Account;
   }
  }
 

@@ -80,10 +80,10 @@ public sealed partial class MainWindow3 : Window
 
         internal void TryInvoke()
         {
-            // Any exception from C() is swallowed, so a failure there never reaches the caller.
+            // Any exception from Initialize() is swallowed, so a failure there never reaches the caller.
             try
             {
-                Target.C();
+                Target.Initialize();
             }
             catch
             {
@@ -131,11 +131,11 @@ public sealed partial class MainWindow3 : Window
 
         internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Only an asp item switches the account. Clearing the selection or a foreign item does
+            // Only an AccountChoice item switches the account. Clearing the selection or a foreign item does
             // nothing.
             if (Owner.localeCombo.SelectedItem is AccountChoice account)
             {
-                Owner.appState.SelectAccount(account.a());
+                Owner.appState.SelectAccount(account.Id);
                 Owner.RefreshVisuals();
             }
         }

@@ -272,7 +272,7 @@ public sealed partial class MainWindow3 : Window
     private void OnLocaleSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (isBusy || localeCombo.SelectedItem is not AccountChoice account) return;
-        appState.SelectAccount(account.a());
+        appState.SelectAccount(account.Id);
         SaveSettings();
         RefreshVisuals();
     }
@@ -407,13 +407,12 @@ public sealed partial class MainWindow3 : Window
 /// <summary>What the indicator scripts are started through (see SafeInvoker).</summary>
 public interface IAiChat
 {
-    void C();
+    void Initialize();
 }
 
 /// <summary>An account in the header's account selector: its id, shown by its name.</summary>
 public sealed record AccountChoice(string Id, string Name)
 {
-    public string a() => Id;
     public override string ToString() => string.IsNullOrEmpty(Name) ? Id : Name;
 }
 
@@ -425,8 +424,7 @@ internal static class ZoneToolCatalog
             .Select(tool => (tool.ToString(), tool.ToString(), tool.ToString())).ToArray();
 }
 
-/// <summary>The indicator scripts start through the window's SafeInvoker (C) and report when loaded (a).</summary>
+/// <summary>The indicator scripts start through the window's SafeInvoker.</summary>
 public sealed partial class IndicatorCache : IAiChat
 {
-    public void C() => Initialize();
 }
