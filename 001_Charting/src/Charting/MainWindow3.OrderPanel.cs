@@ -104,7 +104,7 @@ public sealed partial class MainWindow3 : Window
         bracketBtn.Classes.Set(StringTable.V(), appState.GetSettings().BracketEnabled);
         bracketBtn.Click += (_, _) =>
         {
-            // The setting is flipped on the shared settings object, then cHH is called with no
+            // The setting is flipped on the shared settings object, then ApplyOrderSettings is called with no
             // arguments to apply the change.
             appState.GetSettings().BracketEnabled = !appState.GetSettings().BracketEnabled;
             appState.ApplyOrderSettings();
@@ -142,7 +142,7 @@ public sealed partial class MainWindow3 : Window
         // as "1.5" reads the same on every locale.
         riskUsdBox.LostFocus += (_, _) => { if (decimal.TryParse(riskUsdBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var v)) appState.ApplyOrderSettings(riskUsd: v); };
         // A second LostFocus handler on the stop box; both run, so a stop edit is applied with
-        // stopTicks and then cHH runs again with no arguments.
+        // stopTicks and then ApplyOrderSettings runs again with no arguments.
         bracketStopBox.LostFocus += (_, _) => appState.ApplyOrderSettings();
 
         riskRow.Children.Add(riskBtn);
@@ -169,7 +169,7 @@ public sealed partial class MainWindow3 : Window
         // Run once at build time so the tooltip matches the initial break-even and trailing
         // settings before any click.
         UpdateTooltip();
-        // Each toggle flips its setting, applies it with cHH, then refreshes the tooltip so it
+        // Each toggle flips its setting, applies it with ApplyOrderSettings, then refreshes the tooltip so it
         // shows the new state.
         beBtn.Click += (_, _) => { appState.GetSettings().BeEnabled = !appState.GetSettings().BeEnabled; appState.ApplyOrderSettings(); UpdateTooltip(); };
         trailBtn.Click += (_, _) => { appState.GetSettings().TrailEnabled = !appState.GetSettings().TrailEnabled; appState.ApplyOrderSettings(); UpdateTooltip(); };

@@ -89,8 +89,8 @@ namespace Charting
                         try { chartBitmap.Render(this.activeChart); chartBitmap.Save(Path.ChangeExtension(outputPath, StringTable.aDA())); }
                         finally { chartBitmap.Dispose(); }
                     }
-                    // Both collections are read while holding this lock. Entries from d() come
-                    // first, then the values of C(), one jV() line each.
+                    // Both collections are read while holding this lock. Entries from GetPositionList() come
+                    // first, then the values of GetOrdersById(), one ToWireLine() line each.
                     lock (this.appState.GetState().SyncRoot)
                         File.WriteAllLines(Path.ChangeExtension(outputPath, StringTable.aDa()),
                             this.appState.GetState().GetPositionList().Select(static x => x.ToWireLine()).Concat(this.appState.GetState().GetOrdersById().Values.Select(static update => update.ToWireLine())));

@@ -488,7 +488,7 @@ namespace Charting2
             if (Charting.Theme.IsDefaultStyle)
             {
                 // Labels are queued here so they are painted after all marker lines and sit on top
-                // of them. The accent falls back to Charting.Theme.cww for non-solid brushes.
+                // of them. The accent falls back to Charting.Theme.TextColor for non-solid brushes.
                 oiDeferredLabels.Add((label, origin, brush is ISolidColorBrush solid ? solid.Color : Charting.Theme.TextColor));
                 return;
             }
