@@ -18,7 +18,7 @@ namespace Charting
 
         public void SetSimulatorMode(bool simulator) => Simulator = simulator;
 
-        /// <summary>Seconds between automatic reloads (through B()); 0 reloads only on request.</summary>
+        /// <summary>Seconds between automatic reloads (through Reload()); 0 reloads only on request.</summary>
         public int RefreshSeconds { get; private set; }
 
         public void SetRefreshSeconds(int refreshSeconds)
@@ -50,7 +50,7 @@ namespace Charting
 
     /// <summary>
     /// Bars for the analysis views. In simulator mode they come from the provider TradeManager gives
-    /// (bars made around the simulated price); results are cached per symbol and interval until C().
+    /// (bars made around the simulated price); results are cached per symbol and interval until ClearCache().
     /// </summary>
     public sealed class RiskPlan : IDisposable
     {

@@ -14,7 +14,7 @@ namespace Charting;
 
 /// <summary>
 /// The post-trade journal dialog: shown for each closed trade the window queues. Save gives the
-/// journal entry (A()); Skip answers the dialog without one (a); closing it otherwise leaves the
+/// journal entry (GetEntry()); Skip answers the dialog without one (WasSkipped); closing it otherwise leaves the
 /// trade unanswered.
 /// </summary>
 public sealed class JournalForm : Window

@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window
     private static TextBlock CreateSectionTitle(string s)
     {
         var title = new TextBlock { Text = s };
-        // Theme.a() switches both the style class and the top margin, 12 instead of 8.
+        // Theme.IsDefaultStyle switches both the style class and the top margin, 12 instead of 8.
         title.Classes.Add(Charting.Theme.IsDefaultStyle ? StringTable.r() : StringTable.R());
         title.FontWeight = FontWeight.Bold;
         title.Margin = new Thickness(0, Charting.Theme.IsDefaultStyle ? 12 : 8, 0, 0);

@@ -577,7 +577,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // Sessions for the symbol are listed in order of b(), and all start checked.
+        // Sessions for the symbol are listed in order of GetStartTime(), and all start checked.
         foreach (var item in (from x in Document.ListRecordings(null)
                 where x.GetSymbol() == symbol
                 select x).OrderBy(x => x.GetStartTime()))

@@ -368,7 +368,7 @@ public sealed partial class MainWindow3 : Window
   {
    // A stop order counts as this position's trigger when it is on the same account and symbol, on
    // the opposite side, and has a positive trigger price. Its timestamp must fall between 2000
-   // before d() and 5000 after E(), in the same units as Ts.
+   // before EntryTs and 5000 after ExitTs, in the same units as Ts.
    return o.Account == this.Position.Account &&
           o.Sym == this.Position.B() &&
           o.Type == OrdType.Stop &&

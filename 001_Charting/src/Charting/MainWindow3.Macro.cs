@@ -226,7 +226,7 @@ public sealed partial class MainWindow3 : Window
         var instrument = appState.ResolveInstrument(appState.GetSelectedSymbol());
         if (instrument == null) return;
         double price;
-        // Reads the price under the lock that is taken on appState.a().A.
+        // Reads the price under the lock that is taken on appState.GetState().SyncRoot.
         lock (appState.GetState().SyncRoot)
         {
             price = instrument.GetLastPrice();

@@ -212,7 +212,7 @@ public sealed partial class MainWindow3 : Window
             ColumnDefinitions = new ColumnDefinitions(StringTable.Hj()),
             RowDefinitions = new RowDefinitions(StringTable.HK()),
         };
-        // The summary sits in row 0 and spans both columns; its margin is Theme.b() on the left,
+        // The summary sits in row 0 and spans both columns; its margin is Theme.ShellPadding on the left,
         // top and right, and zero at the bottom so it sits flush with the tapes below.
         var bal = TrackVisual(new TradeSummaryControl(appState));
         bal.Margin = new Thickness(global::Charting.Theme.ShellPadding, global::Charting.Theme.ShellPadding, global::Charting.Theme.ShellPadding, 0);

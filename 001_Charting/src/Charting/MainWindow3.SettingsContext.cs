@@ -26,7 +26,7 @@ public sealed partial class MainWindow3 : Window
             {
                 text = char.ToUpperInvariant(aLabel[0]) + aLabel.Substring(1);
             }
-            // The left margin is 16 or 10 depending on the same Theme.a() check used for casing.
+            // The left margin is 16 or 10 depending on the same Theme.IsDefaultStyle check used for casing.
             Panel.Children.Add(new TextBlock { Classes = { StringTable.R() }, Text = text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(global::Charting.Theme.IsDefaultStyle ? 16 : 10, 0.0, 6.0, 0.0) });
             TextBox item = new TextBox { Text = aValue, Width = aWidth };
             Panel.Children.Add(item);
@@ -57,7 +57,7 @@ public sealed partial class MainWindow3 : Window
         internal void ResetPaperAccount(object sender, RoutedEventArgs e)
         {
             // Reset and delete both check first and show a message instead of acting when the
-            // check fails. The same key from k() is passed to the check and to the action.
+            // check fails. The same key from GetAccountId() is passed to the check and to the action.
             if (!Owner.appState.GetTradeJournal().IsPaperAccount(Owner.appState.GetAccountId()))
             {
                 Owner.appState.GetState().AddLogLine(StringTable.Nq(), StringTable.aCY());

@@ -182,7 +182,7 @@ public sealed class SettingsWindow : Window
         // runs before Close, so the chart is redrawn with the defaults before the save on close.
         reset.Click += (_, _) => { settings.Chart = new Flow.Terminal.ChartStyle(); onApplied(); Close(); };
         stack.Children.Add(reset);
-        // Theme.a() picks between a bare scroll viewer and one wrapped by Theme.A inside a padded
+        // Theme.IsDefaultStyle picks between a bare scroll viewer and one wrapped by Theme.WrapChrome inside a padded
         // border.
         Content = !global::Charting.Theme.IsDefaultStyle
             ? new ScrollViewer { Content = stack }

@@ -170,7 +170,7 @@ namespace Charting2
 
         /// <summary>
         /// Each brush is created on first access and then kept for the life of the process. The
-        /// Charting.Theme.a() check in the colour is evaluated only once.
+        /// Charting.Theme.IsDefaultStyle check in the colour is evaluated only once.
         /// </summary>
         private static IBrush PositiveBrush => positiveBrush ??= new ImmutableSolidColorBrush(PositiveColor);
 
@@ -288,7 +288,7 @@ namespace Charting2
 
         internal static string CapitalizeFirst(string text)
         {
-            // This only changes text when Charting.Theme.a() holds and the first character is a lowercase
+            // This only changes text when Charting.Theme.IsDefaultStyle holds and the first character is a lowercase
             // letter. Empty text is returned unchanged.
             if (Charting.Theme.IsDefaultStyle && text.Length != 0 && !char.IsUpper(text[0]) && char.IsLetter(text[0]))
                 return char.ToUpperInvariant(text[0]) + text.Substring(1);

@@ -74,13 +74,13 @@ namespace Charting {
         }
         public static (double MaePts,double MfePts) ComputeExcursion(App.Controls.Z trade,System.Collections.Generic.IReadOnlyList<TradeTick> ticks) {
             double high=double.MinValue,low=double.MaxValue;
-            // Only ticks between d() and E(), both ends included, count.
+            // Only ticks between EntryTs and ExitTs, both ends included, count.
             foreach(TradeTick tick in ticks) if(tick.Ts>=trade.EntryTs&&tick.Ts<=trade.ExitTs) { high=Math.Max(high,tick.Px);low=Math.Min(low,tick.Px); }
             // No tick in the window gives (0,0).
             if(high==double.MinValue) return (0,0);
-            // Both results are distances from c(). When b() is positive the first is c() minus the
-            // low. Otherwise the roles swap. Example: c()=100, low 98, high 103 gives (2,3) when
-            // b() is positive and (3,2) otherwise.
+            // Both results are distances from Entry. When Side is positive the first is Entry minus the
+            // low. Otherwise the roles swap. Example: Entry=100, low 98, high 103 gives (2,3) when
+            // Side is positive and (3,2) otherwise.
             return trade.Side>0?(trade.Entry-low,high-trade.Entry):(high-trade.Entry,trade.Entry-low);
         }
         /// <summary>
