@@ -24,12 +24,3 @@ namespace B
         }
     }
 }
-
-namespace Charting
-{
-    /// <summary>The fee type's mode switch as TradeManager calls it (a member may not share its type's name).</summary>
-    public static class FeeModes
-    {
-        public static void SetSimulatorMode(this global::B.A fees, bool simulator) => fees.SetSimulator(simulator);
-    }
-}

@@ -370,7 +370,7 @@ public sealed partial class MainWindow3 : Window
    // the opposite side, and has a positive trigger price. Its timestamp must fall between 2000
    // before EntryTs and 5000 after ExitTs, in the same units as Ts.
    return o.Account == this.Position.Account &&
-          o.Sym == this.Position.B() &&
+          o.Sym == this.Position.Sym &&
           o.Type == OrdType.Stop &&
           o.Side == -this.Position.Side &&
           o.Ts >= this.Position.EntryTs - 2000 &&

@@ -238,7 +238,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         GetActivePlan().SetBarProvider(simulator ? new Func<string, string, double, List<Bar>>(BuildBars) : (sym, interval, span) => FractalCache.GetBars(GetSettings(), sym, interval, span));
         GetQuotes().SetSimulatorMode(simulator);
         GetTrades().SetSimulatorMode(simulator);
-        GetFees().SetSimulatorMode(simulator);
+        GetFees().SetSimulator(simulator);
         GetFractalSettings().SetSimulatorMode(simulator);
         GetEventLog().SetSimulatorMode(simulator);
         // Cached sizing and lot data is cleared because it was computed under the other mode.

@@ -277,7 +277,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
         lock (tm.GetState().SyncRoot) trade = tm.GetState().GetNotifications().Dequeue();
         Assert.Equal(Sym, trade.GetSymbol());
         Assert.Equal((trade.Exit - trade.Entry) * 50, trade.Pnl);
-        var entry = new JournalEntry { Account = trade.Account, Sym = trade.B(), Side = "Long", Qty = trade.GetQuantity(), Entry = trade.Entry, Exit = trade.Exit, Pnl = trade.Pnl };
+        var entry = new JournalEntry { Account = trade.Account, Sym = trade.Sym, Side = "Long", Qty = trade.GetQuantity(), Entry = trade.Entry, Exit = trade.Exit, Pnl = trade.Pnl };
         tm.GetJournal().Append(entry);
         Assert.Same(entry, tm.GetJournal().GetEntries().Single());
         Assert.StartsWith(Path.Combine(_home, ""), tm.GetJournal().GetFilePath());

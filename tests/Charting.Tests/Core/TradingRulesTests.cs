@@ -120,7 +120,7 @@ public sealed class TradingRulesTests : IDisposable
         state.Apply(new SymbolInfo("ESZ6", "ES", "", 0.25, 12.5, "sim"));
         var fees = new global::B.A();
         fees.Set("P", 2.1);
-        fees.SetSimulatorMode(true);
+        fees.SetSimulator(true);
         var journal = new TradeJournal(state, fees, () => null);
         journal.OnFill(new Fill("P", "ESZ6", "1", 1, 1, 100, 1000));
         journal.OnFill(new Fill("P", "ESZ6", "2", 1, 1, 102, 2000));
@@ -132,7 +132,7 @@ public sealed class TradingRulesTests : IDisposable
         Assert.Equal(2 * 50 * 2 - 4 * 2.1, trades[0].Pnl, 9);          // 200 less four sides of fees
         Assert.Equal(-1 * 50 - 2 * 2.1, trades[1].Pnl, 9);
         Assert.Equal(3000, trades[1].EntryTs);
-        fees.SetSimulatorMode(false);
+        fees.SetSimulator(false);
         Assert.Equal(0, fees.For("P", 3));                               // a live bridge's balances are net already
         Assert.Equal(100.25, PriceMath.RoundToTick(100.13, 0.25));
         Assert.Equal(100.13, PriceMath.RoundToTick(100.13, 0));

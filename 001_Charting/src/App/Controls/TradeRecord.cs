@@ -21,7 +21,6 @@ namespace App.Controls
         /// <summary>Money result after fees.</summary>
         public double Pnl { get; init; }
         public double Fees { get; init; }
-        public string B() => Sym;
         public string GetAccountId() => Account;
         public string GetSymbol() => Sym;
         public double GetEntryPrice() => Entry;
