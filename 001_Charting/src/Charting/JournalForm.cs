@@ -86,7 +86,7 @@ public sealed class JournalForm : Window
     /// Saves an image of the window into the journal folder, named by the trade's exit time, and
     /// gives its path; an empty string when the window cannot be drawn.
     /// </summary>
-    public static string BuildSummary(Window owner, string folder, Z trade)
+    public static string BuildSummary(Window owner, string folder, RoundTrip trade)
     {
         try
         {

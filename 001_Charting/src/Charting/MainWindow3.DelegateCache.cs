@@ -362,7 +362,7 @@ public sealed partial class MainWindow3 : Window
 
  private sealed class TriggerOrderMatcher
  {
-  public App.Controls.Z Position;
+  public App.Controls.RoundTrip Position;
 
   public bool IsTriggerOrderFor(OrderUpdate o)
   {

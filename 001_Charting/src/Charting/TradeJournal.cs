@@ -26,7 +26,7 @@ public sealed class TradeJournal
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
     private readonly AccountState _state;
-    private readonly global::B.A _fees;
+    private readonly global::B.AccountFees _fees;
     private readonly Func<SimulatorBackend> _simulator;
     private readonly List<PaperAccount> _accounts = new();
     private readonly Dictionary<(string, string), Open> _open = new();
@@ -38,7 +38,7 @@ public sealed class TradeJournal
         public long EntryTs;
     }
 
-    public TradeJournal(AccountState state, global::B.A fees, Func<SimulatorBackend> simulator)
+    public TradeJournal(AccountState state, global::B.AccountFees fees, Func<SimulatorBackend> simulator)
     {
         _state = state;
         _fees = fees;

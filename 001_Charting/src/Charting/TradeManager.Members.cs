@@ -29,7 +29,7 @@ public sealed partial class TradeManager
     {
         _settings = settings ?? AppSettings.Load();
         _state = new AccountState();
-        _fees = new global::B.A();
+        _fees = new global::B.AccountFees();
         _tradeJournal = new TradeJournal(_state, _fees, () => _simulator);
         _orders = new OrderRouter(_state, OnMessage);
         _bridge = _orders;

@@ -25,7 +25,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     private readonly EventLog _eventLog;
     private readonly FixedBuffer _quotes;
     private readonly TradeFeed _trades;
-    private readonly global::B.A _fees;
+    private readonly global::B.AccountFees _fees;
     private readonly BridgeClient _bridge;
     private readonly JournalStore _journal;
     private RiskPlan _activePlan;
@@ -76,7 +76,7 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     public TradeFeed GetTrades() => _trades;
 
-    public global::B.A GetFees() => _fees;
+    public global::B.AccountFees GetFees() => _fees;
 
     public BridgeClient GetBridge() => _bridge;
 

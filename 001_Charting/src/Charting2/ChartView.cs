@@ -72,7 +72,7 @@ public sealed class ChartView : SafeRenderControl
         double w = f.Width + 10, h = f.Height + 4;
         // The label's centre y is picked against the rectangles already in used, so labels at
         // nearby prices don't overlap.
-        double y = W.PlaceLabel(used, r.Right + 3, py, w, h, false);
+        double y = AxisLabelPlacement.PlaceLabel(used, r.Right + 3, py, w, h, false);
         Rect lb = new Rect(Math.Round(r.Right + 3) + 0.5, Math.Round(y - h / 2) + 0.5,
                            Math.Round(w), Math.Round(h));
         ctx.DrawRectangle(Charting.Theme.Panel, Charting.Theme.CreatePen(c, 1, null), lb);

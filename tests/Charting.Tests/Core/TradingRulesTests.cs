@@ -118,7 +118,7 @@ public sealed class TradingRulesTests : IDisposable
     {
         var state = new AccountState();
         state.Apply(new SymbolInfo("ESZ6", "ES", "", 0.25, 12.5, "sim"));
-        var fees = new global::B.A();
+        var fees = new global::B.AccountFees();
         fees.Set("P", 2.1);
         fees.SetSimulator(true);
         var journal = new TradeJournal(state, fees, () => null);

@@ -4,7 +4,7 @@ namespace App.Controls
     /// A closed round trip: from the fill that opened a position to the fill that made it flat.
     /// Timestamps are Unix milliseconds, as on the wire.
     /// </summary>
-    public class Z
+    public class RoundTrip
     {
         public string Account { get; init; }
         public string Sym { get; init; }
@@ -28,7 +28,7 @@ namespace App.Controls
     }
 
     /// <summary>A closed trade waiting for its journal entry; the terminal queues these.</summary>
-    public sealed class Notification : Z
+    public sealed class Notification : RoundTrip
     {
     }
 

@@ -72,7 +72,7 @@ namespace Charting {
             // Only free-text fields are escaped.
             System.IO.File.AppendAllText(csvPath,string.Join(StringTable.cK(),entry.Time.ToString(StringTable.ck(),inv),EscapeField(entry.Account),entry.Sym,entry.Side,entry.Qty.ToString(inv),entry.Entry.ToString(inv),entry.Exit.ToString(inv),entry.Points.ToString(StringTable.cL(),inv),entry.Pnl.ToString(StringTable.cl(),inv),entry.DurationSec.ToString(StringTable.cM(),inv),entry.MaePts.ToString(StringTable.cL(),inv),entry.MfePts.ToString(StringTable.cL(),inv),EscapeField(entry.Setup),entry.FollowedPlan,entry.Grade,EscapeField(entry.Emotion),EscapeField(entry.Notes),EscapeField(entry.Screenshot))+StringTable.ci());
         }
-        public static (double MaePts,double MfePts) ComputeExcursion(App.Controls.Z trade,System.Collections.Generic.IReadOnlyList<TradeTick> ticks) {
+        public static (double MaePts,double MfePts) ComputeExcursion(App.Controls.RoundTrip trade,System.Collections.Generic.IReadOnlyList<TradeTick> ticks) {
             double high=double.MinValue,low=double.MaxValue;
             // Only ticks between EntryTs and ExitTs, both ends included, count.
             foreach(TradeTick tick in ticks) if(tick.Ts>=trade.EntryTs&&tick.Ts<=trade.ExitTs) { high=Math.Max(high,tick.Px);low=Math.Min(low,tick.Px); }

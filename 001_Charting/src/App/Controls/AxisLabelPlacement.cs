@@ -5,7 +5,7 @@ using Avalonia;
 namespace App.Controls;
 
 /// <summary>Places labels on the price axis so that they do not overlap.</summary>
-public static class W
+public static class AxisLabelPlacement
 {
     /// <summary>
     /// The centre y nearest <paramref name="y"/> at which a w by h label at x overlaps none of the

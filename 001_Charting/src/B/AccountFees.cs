@@ -5,7 +5,7 @@ namespace B
     /// here; a live bridge reports balances already net of its broker's fees, so outside simulator
     /// mode every account charges nothing.
     /// </summary>
-    public sealed class A
+    public sealed class AccountFees
     {
         private readonly Dictionary<string, double> _perSide = new();
         private bool _simulator;
