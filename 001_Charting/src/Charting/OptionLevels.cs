@@ -19,7 +19,7 @@ public static class OptionLevels
         var zones = new List<LevelZones.Zone>();
         var underlying = manager.LookupOption(instrument.GetSymbolInfo().Sym);
         if (string.IsNullOrEmpty(underlying)) return zones;
-        var levels = MarketDataClient.Get("gex/" + Uri.EscapeDataString(underlying), J.Levels.Parse);
+        var levels = MarketDataClient.Get("gex/" + Uri.EscapeDataString(underlying), GammaExposure.Levels.Parse);
         double last;
         lock (manager.GetState().SyncRoot) last = instrument.GetLastPrice();
         if (levels == null || levels.History.Count == 0 || !(levels.Price > 0)) return zones;

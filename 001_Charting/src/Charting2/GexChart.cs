@@ -227,7 +227,7 @@ namespace Charting2
         /// Outlines the runs of consecutive history points in which a strike
         /// is one of the two largest by absolute GEX (or charm).
         /// </summary>
-        private void DrawTopStrikeRuns(DrawingContext ctx, List<App.Controls.J.HistoryPoint> history, double[] strikes, Func<double, double> toX, Func<double, double> toY, double rowHeight, bool useCharm)
+        private void DrawTopStrikeRuns(DrawingContext ctx, List<App.Controls.GammaExposure.HistoryPoint> history, double[] strikes, Func<double, double> toX, Func<double, double> toY, double rowHeight, bool useCharm)
         {
             var visible = new HashSet<double>(strikes);
             var topPerPoint = new List<HashSet<double>>(history.Count);
@@ -683,7 +683,7 @@ namespace Charting2
             headerH = 30;
             ctx.DrawText(FormattedTextFor(underlying + StringTable.Ct() + UnderlyingDisplayName(Symbol) + StringTable.Ct() + TrendFilterLabel, 12, Charting.Theme.Text, true), new Point(8, 6));
             string path = "gex/" + Uri.EscapeDataString(underlying);
-            var levels = MarketDataClient.Get(path, App.Controls.J.Levels.Parse);
+            var levels = MarketDataClient.Get(path, App.Controls.GammaExposure.Levels.Parse);
             renderState = levels;
             var body = new Rect(0, headerH, bounds.Width, Math.Max(10, bounds.Height - headerH));
             if (levels == null || levels.History.Count == 0)
@@ -733,10 +733,10 @@ namespace Charting2
         }
 
         /// <summary>Strike across, time in depth, the value up: one line per history point, turned by the view state.</summary>
-        private void DrawSurface(DrawingContext ctx, Rect area, List<App.Controls.J.HistoryPoint> history, bool charm, bool absolute)
+        private void DrawSurface(DrawingContext ctx, Rect area, List<App.Controls.GammaExposure.HistoryPoint> history, bool charm, bool absolute)
         {
             double lo = history.Min(h => h.Strikes.DefaultIfEmpty(0).Min()), hi = history.Max(h => h.Strikes.DefaultIfEmpty(0).Max());
-            double Value(App.Controls.J.HistoryPoint h, int k) => absolute ? Math.Abs(h.Gex[k]) : charm ? h.Charm[k] : h.Gex[k];
+            double Value(App.Controls.GammaExposure.HistoryPoint h, int k) => absolute ? Math.Abs(h.Gex[k]) : charm ? h.Charm[k] : h.Gex[k];
             double max = Math.Max(1e-9, history.Max(h => Enumerable.Range(0, h.Strikes.Length).Select(k => Math.Abs(Value(h, k))).DefaultIfEmpty(0).Max()));
             for (int i = 0; i < history.Count; i++)
             {

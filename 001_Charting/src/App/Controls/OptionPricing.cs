@@ -195,7 +195,7 @@ public sealed class OptionQuote
 public sealed record StrikeVolatility(double Strike, double CallIv, double PutIv);
 
 /// <summary>Gamma and charm exposure by strike over time, as the levels service gives it.</summary>
-public static class J
+public static class GammaExposure
 {
     public sealed record HistoryPoint(long Ts, double[] Strikes, double[] Gex, double[] Charm);
 
