@@ -55,8 +55,8 @@ namespace Charting
         public static Avalonia.Controls.Shapes.Path CreateIcon(string data, double size = 20, IBrush stroke = null, double thickness = 1.5)
         {
             // Stretch.Uniform scales the path's own bounds to fit size while keeping its aspect
-            // ratio. A null stroke falls back to Theme.c.
-            var p = new Avalonia.Controls.Shapes.Path { Data = Geometry.Parse(data), Width = size, Height = size, Stretch = Stretch.Uniform, Stroke = stroke ?? Theme.c, StrokeThickness = thickness, StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round };
+            // ratio. A null stroke falls back to Theme.Dim.
+            var p = new Avalonia.Controls.Shapes.Path { Data = Geometry.Parse(data), Width = size, Height = size, Stretch = Stretch.Uniform, Stroke = stroke ?? Theme.Dim, StrokeThickness = thickness, StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round };
             // Pointer input passes through the icon to the control beneath it.
             p.IsHitTestVisible = false;
             return p;

@@ -658,7 +658,7 @@ namespace Charting {
             // The label is anchored right of whichever point is further right on screen.
             double x = Math.Max(transform.GetTimeToX().Invoke(drawing.Pts[0].Ts), transform.GetTimeToX().Invoke(drawing.Pts[1].Ts));
             Rect box = new Rect(x + 8.0, transform.GetPriceToY().Invoke(entry) - label.Height / 2.0 - 4.0, label.Width + 14.0, label.Height + 8.0);
-            context.FillRectangle(direction > 0 ? Theme.d : Theme.Sell, box);
+            context.FillRectangle(direction > 0 ? Theme.Buy : Theme.Sell, box);
             context.DrawText(label, new Point(box.X + 7.0, box.Y + 4.0));
             // Only the last selected position drawn keeps a clickable label.
             labelHit = (box, drawing.Id);
@@ -884,7 +884,7 @@ namespace Charting {
                             // For example, long 2 at 100 with the price at 101 and 50 per point
                             // gives (101 − 100) × 1 × 50 × 2 = 100.
                             double profit = (instrument.GetLastPrice() - entry) * direction * pointValue * drawing.Qty;
-                            FormattedText profitText = Theme.FormatText(StringTable.aaK() + CurrencyFormat.FormatPnl(profit), 9.5, profit >= 0.0 ? Theme.d : Theme.Sell, true);
+                            FormattedText profitText = Theme.FormatText(StringTable.aaK() + CurrencyFormat.FormatPnl(profit), 9.5, profit >= 0.0 ? Theme.Buy : Theme.Sell, true);
                             context.DrawText(profitText, new Point(right + 4.0, transform.GetPriceToY().Invoke(instrument.GetLastPrice()) - profitText.Height / 2.0));
                         }
 

@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
                 var s = rows[r][c];
                 // Row 0 is always treated as the header. Only the cursor column of data rows is
                 // coloured by the text's prefix.
-                var fg = r == 0 ? Charting.Theme.c : c == cursor ? (s.StartsWith(StringTable.FV()) ? Charting.Theme.Loss : Charting.Theme.Profit) : col;
+                var fg = r == 0 ? Charting.Theme.Dim : c == cursor ? (s.StartsWith(StringTable.FV()) ? Charting.Theme.Loss : Charting.Theme.Profit) : col;
                 line.Children.Add(new TextBlock
                 {
                     Text = s,
@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
     // Header row (matches the column widths).
     private static Control BuildHeaderRow() => BuildRow(
         [StringTable.Mm(), StringTable.Ut(), StringTable.UU(), StringTable.Fe(), StringTable.Uu(), StringTable.Fe(), StringTable.UV(), StringTable.UN(), StringTable.Uv(), StringTable.UW(), StringTable.Uw()],
-        Charting.Theme.c, true);
+        Charting.Theme.Dim, true);
 
     private static Control BuildRow(string[] cells, IBrush brush, bool header)
     {
@@ -137,9 +137,9 @@ public sealed partial class MainWindow : Window
         {
             // In data rows, column 7 takes the caller's brush and column 0 is coloured by
             // comparing its text. Every other column uses the default colour.
-            var fg = header ? Charting.Theme.c
+            var fg = header ? Charting.Theme.Dim
                 : c == 7 ? brush
-                : c == 0 ? (cells[0] == StringTable.cp() ? Charting.Theme.d : Charting.Theme.Sell)
+                : c == 0 ? (cells[0] == StringTable.cp() ? Charting.Theme.Buy : Charting.Theme.Sell)
                 : Charting.Theme.Text;
             line.Children.Add(new TextBlock
             {

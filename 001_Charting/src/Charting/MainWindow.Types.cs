@@ -107,7 +107,7 @@ namespace Charting
             // centred placeholder label is drawn instead.
             if (points.Length < 2)
             {
-                var label = Charting.Theme.FormatText(StringTable.wn(), 11, Charting.Theme.c);
+                var label = Charting.Theme.FormatText(StringTable.wn(), 11, Charting.Theme.Dim);
                 context.DrawText(label, new Point(bounds.Width / 2 - label.Width / 2, bounds.Height / 2 - label.Height / 2));
                 return;
             }
@@ -130,7 +130,7 @@ namespace Charting
                 new Point(plotArea.X, ToY(threshold)), new Point(plotArea.Right, ToY(threshold)));
             foreach (double value in new[] { maxValue, threshold, minValue })
             {
-                var label = Charting.Theme.FormatText(StringTable.HG() + value.ToString(StringTable.wO(), CultureInfo.InvariantCulture), 10, Charting.Theme.c);
+                var label = Charting.Theme.FormatText(StringTable.HG() + value.ToString(StringTable.wO(), CultureInfo.InvariantCulture), 10, Charting.Theme.Dim);
                 // Labels are clamped to the control's height so the max and min labels are not cut
                 // off at the edges.
                 context.DrawText(label, new Point(plotArea.Right + 6, Math.Clamp(ToY(value) - label.Height / 2, 0, bounds.Height - label.Height)));

@@ -692,7 +692,7 @@ public sealed partial class MainWindow3 : Window
       object? _, PointerEventArgs __)
   {
    if (Owner.currentPage != PathName)
-    ShapePath.Stroke = global::Charting.Theme.c;
+    ShapePath.Stroke = global::Charting.Theme.Dim;
   }
  }
 

@@ -373,7 +373,7 @@ public sealed partial class MainWindow3
             catch
             {
             }
-            Context.Owner.ShowAlert(StringTable.hO(), StringTable.aog(), global::Charting.Theme.c);
+            Context.Owner.ShowAlert(StringTable.hO(), StringTable.aog(), global::Charting.Theme.Dim);
         }
     }
 }

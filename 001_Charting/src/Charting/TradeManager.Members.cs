@@ -19,7 +19,7 @@ public sealed partial class TradeManager
     private long _lastChecks;
 
     /// <summary>Smoothed price ratios per account and contract (see a(string, Instrument, double)).</summary>
-    public readonly Dictionary<string, double> crf = new();
+    public readonly Dictionary<string, double> ratioCache = new();
 
     /// <summary>Journal dialogs waiting to be answered.</summary>
     public int crh { get; set; }
@@ -169,11 +169,11 @@ public sealed partial class TradeManager
         string key = string.Concat(accountId, StringTable.ji(), info.Sym);
         double target = last / price;
         double ratio;
-        lock (crf)
+        lock (ratioCache)
         {
             double share = Math.Clamp(settings.RatioSmoothing, 0, 100) / 100.0;
-            ratio = crf.TryGetValue(key, out var previous) && share < 1 ? previous + (target - previous) * share : target;
-            crf[key] = ratio;
+            ratio = ratioCache.TryGetValue(key, out var previous) && share < 1 ? previous + (target - previous) * share : target;
+            ratioCache[key] = ratio;
         }
         return new SizingResult(ratio, lots, true, StringTable.E());
     }

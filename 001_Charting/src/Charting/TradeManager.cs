@@ -244,7 +244,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         // Cached sizing and lot data is cleared because it was computed under the other mode.
         _sizingCache.Clear();
         _lotCache.Clear();
-        crf.Clear();
+        ratioCache.Clear();
         GetPnl().Reload();
         GetBridge().UnsubscribeAll();
         GetActivePlan().ClearCache();

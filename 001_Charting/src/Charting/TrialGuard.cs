@@ -64,7 +64,7 @@ namespace Charting {
             Window window=new Window {Title=StringTable.Cr(), Width=460, SizeToContent=SizeToContent.Height, CanResize=false, WindowStartupLocation=WindowStartupLocation.CenterScreen, Background=Theme.Panel };
             StackPanel panel=new StackPanel {Margin=new Thickness(28,26), Spacing=14 };
             panel.Children.Add(new TextBlock { Text =StringTable.CS(), FontSize=20, FontWeight=FontWeight.Bold });
-            panel.Children.Add(new TextBlock { Text =message, TextWrapping=TextWrapping.Wrap, Foreground=Theme.c, FontSize=13, LineHeight=20 });
+            panel.Children.Add(new TextBlock { Text =message, TextWrapping=TextWrapping.Wrap, Foreground=Theme.Dim, FontSize=13, LineHeight=20 });
             panel.Children.Add(okButton);
             window.Content=panel;
             okButton.Click+=(_,__)=>window.Close();

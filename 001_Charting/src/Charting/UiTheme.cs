@@ -338,7 +338,6 @@ public static class Theme {
     public static IBrush NeutralBrush => Dim;
     public static IBrush Secondary => Dim;
     public static IBrush SecondaryBrush => Dim;
-    public static IBrush c => Dim;
     public static IBrush Highlight => Accent;
     public static IBrush AccentBrush => Accent;
     public static IBrush Brand => Accent;
@@ -350,7 +349,6 @@ public static class Theme {
     public static IBrush BuyBrush => Buy;
     public static IBrush Teal => Buy;
     public static IBrush CallTint => Buy;
-    public static IBrush d => Buy;
     public static IBrush SellBrush => Sell;
     public static IBrush Rose => Sell;
     public static IBrush PutTint => Sell;

@@ -108,7 +108,7 @@ public sealed partial class WorkspacePanel : DockPanel
             VerticalAlignment = VerticalAlignment.Center,
             Children =
             {
-                new TextBlock { Text = StringTable.rx(), FontSize = 10.5, Foreground = global::Charting.Theme.c, VerticalAlignment = VerticalAlignment.Center },
+                new TextBlock { Text = StringTable.rx(), FontSize = 10.5, Foreground = global::Charting.Theme.Dim, VerticalAlignment = VerticalAlignment.Center },
                 underlyingBox,
                 resetButton
             }
@@ -975,7 +975,7 @@ public sealed partial class WorkspacePanel : DockPanel
             FontSize = global::Charting.Theme.IsDefaultStyle ? 11 : 10,
             FontFamily = ChromeFont,
             VerticalAlignment = VerticalAlignment.Center,
-            Foreground = isActive ? global::Charting.Theme.Text : global::Charting.Theme.c,
+            Foreground = isActive ? global::Charting.Theme.Text : global::Charting.Theme.Dim,
             FontWeight = isActive ? FontWeight.SemiBold : FontWeight.Normal
         };
         StackPanel content = new()
@@ -990,7 +990,7 @@ public sealed partial class WorkspacePanel : DockPanel
             {
                 Text = StringTable.sA(),
                 FontSize = 11,
-                Foreground = global::Charting.Theme.c,
+                Foreground = global::Charting.Theme.Dim,
                 VerticalAlignment = VerticalAlignment.Center,
                 Cursor = new Cursor(StandardCursorType.Hand)
             };

@@ -103,9 +103,9 @@ public sealed class ChartView : SafeRenderControl
 
     private double DrawLegendChip(DrawingContext ctx, double left, double y, IBrush swatch, string name, string text, string? copy = null)
     {
-        FormattedText fName  = Charting.Theme.FormatText(name, 9.5, Charting.Theme.c, false);
+        FormattedText fName  = Charting.Theme.FormatText(name, 9.5, Charting.Theme.Dim, false);
         FormattedText fText  = Charting.Theme.FormatText(text, 10.5, Charting.Theme.Text, true);
-        FormattedText fValue = Charting.Theme.FormatText(StringTable.aHF(), 10, Charting.Theme.c, false);
+        FormattedText fValue = Charting.Theme.FormatText(StringTable.aHF(), 10, Charting.Theme.Dim, false);
         // The width adds the swatch and padding to the name, the value and, when present, the text
         // plus a 10 px gap; the text is drawn 29 px in, after the name.
         double        w      = 22 + fName.Width + (text.Length > 0 ? fText.Width + 10 : 0) + fValue.Width + 16;
@@ -138,7 +138,7 @@ public sealed class ChartView : SafeRenderControl
         foreach (var (r, t) in new[] { (zoomOutRect, StringTable.FV()), (zoomInRect, StringTable.Ha()), (resetRect, StringTable.fK()) })
         {
             ctx.DrawRectangle(Charting.Theme.Panel, Charting.Theme.LinePen, r);
-            FormattedText f = Charting.Theme.FormatText(t, 11, Charting.Theme.c, false);
+            FormattedText f = Charting.Theme.FormatText(t, 11, Charting.Theme.Dim, false);
             ctx.DrawText(f, new Point(r.X + (r.Width - f.Width) / 2, r.Y + (r.Height - f.Height) / 2));
         }
     }
@@ -235,7 +235,7 @@ public sealed class ChartView : SafeRenderControl
         var chains = tradeManager.GetPnl().GetChains(caption)?.Where(q => q.Price > 0 && AtmIv(q) > 0).ToList();
         if (chains == null || chains.Count == 0)
         {
-            ctx.DrawText(Charting.Theme.FormatText(caption + StringTable.Ct() + (tradeManager.GetPnl().a(caption).Error ?? StringTable.FV()), 11, Charting.Theme.c, false), new Point(plot.X, plot.Y));
+            ctx.DrawText(Charting.Theme.FormatText(caption + StringTable.Ct() + (tradeManager.GetPnl().a(caption).Error ?? StringTable.FV()), 11, Charting.Theme.Dim, false), new Point(plot.X, plot.Y));
             return;
         }
         var spot = chains[0].Price;
@@ -256,7 +256,7 @@ public sealed class ChartView : SafeRenderControl
         for (var v = Math.Ceiling(bottom / step) * step; v <= top; v += step)
         {
             ctx.DrawLine(Charting.Theme.GridPen, new Point(plot.X, Y(v)), new Point(plot.Right, Y(v)));
-            var f = Charting.Theme.FormatText(v.ToString(StringTable.cl()), 9.5, Charting.Theme.c, false);
+            var f = Charting.Theme.FormatText(v.ToString(StringTable.cl()), 9.5, Charting.Theme.Dim, false);
             ctx.DrawText(f, new Point(plot.X - f.Width - 6, Y(v) - f.Height / 2));
         }
         using (ctx.PushClip(plot))
@@ -275,7 +275,7 @@ public sealed class ChartView : SafeRenderControl
                 }
                 ctx.DrawGeometry(null, Charting.Theme.CreatePen(Charting.Theme.Text, 1.4, null), g);
             }
-            IBrush[] brushes = { Charting.Theme.Accent, Charting.Theme.Up, Charting.Theme.Down, Charting.Theme.c };
+            IBrush[] brushes = { Charting.Theme.Accent, Charting.Theme.Up, Charting.Theme.Down, Charting.Theme.Dim };
             for (var k = 0; k < shown.Count; k++)
                 for (var s = 1; s <= sigmas; s++)
                     foreach (var sign in new[] { 1, -1 })

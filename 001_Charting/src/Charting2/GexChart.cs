@@ -335,7 +335,7 @@ namespace Charting2
 
         private static void DrawCenteredMessage(DrawingContext ctx, Rect area, string text)
         {
-            FormattedText ft = FormattedTextFor(text, 11, Charting.Theme.c);
+            FormattedText ft = FormattedTextFor(text, 11, Charting.Theme.Dim);
             ctx.DrawText(ft, new Point(area.Center.X - ft.Width / 2, area.Center.Y - ft.Height / 2));
         }
 
@@ -395,7 +395,7 @@ namespace Charting2
                 // blurred across two rows.
                 double y = Math.Round(ToY(v)) + 0.5;
                 ctx.DrawLine(gridPen, new Point(plot.X, y), new Point(plot.Right, y));
-                FormattedText label = FormattedTextFor(formatY(v), 9.5, Charting.Theme.c);
+                FormattedText label = FormattedTextFor(formatY(v), 9.5, Charting.Theme.Dim);
                 ctx.DrawText(label, new Point(plot.Right + 8, y - label.Height / 2));
             }
 
@@ -403,7 +403,7 @@ namespace Charting2
             for (double v = Math.Ceiling(xMin / xStep) * xStep; v <= xMax + 1e-9; v += xStep)
             {
                 double x = Math.Round(ToX(v)) + 0.5;
-                FormattedText label = FormattedTextFor(formatX(v), 9.5, Charting.Theme.c);
+                FormattedText label = FormattedTextFor(formatX(v), 9.5, Charting.Theme.Dim);
                 ctx.DrawText(label, new Point(x - label.Width / 2, plot.Bottom + 5));
             }
 

@@ -107,7 +107,7 @@ private void ClearCacheKey()
         statusText = candle.Count == 0 ? sym + " · " + s.ClusterTfSec + "s" : null;
         if (statusText != null)
         {
-            dc.DrawText(Charting.Theme.FormatText(statusText, 11, Charting.Theme.c, false), new Point(plot.X, plot.Y));
+            dc.DrawText(Charting.Theme.FormatText(statusText, 11, Charting.Theme.Dim, false), new Point(plot.X, plot.Y));
             return;
         }
         if (double.IsNaN(visibleBars)) visibleBars = Math.Min(candle.Count, 150);
@@ -125,13 +125,13 @@ private void ClearCacheKey()
         for (var v = Math.Ceiling(lo / step) * step; v <= hi; v += step)
         {
             dc.DrawLine(Charting.Theme.GridPen, new Point(plot.X, YAt(v)), new Point(plot.Right, YAt(v)));
-            dc.DrawText(Charting.Theme.FormatText(v.ToString("0.##", Invariant), 9.5, Charting.Theme.c, false), new Point(plot.Right + 6, YAt(v) - 7));
+            dc.DrawText(Charting.Theme.FormatText(v.ToString("0.##", Invariant), 9.5, Charting.Theme.Dim, false), new Point(plot.Right + 6, YAt(v) - 7));
         }
         using (dc.PushClip(plot))
         {
             for (int i = from + 1; i <= to && s.ClusterSessions; i++)
                 if (DateTimeOffset.FromUnixTimeMilliseconds(candle.Times[i]).Date != DateTimeOffset.FromUnixTimeMilliseconds(candle.Times[i - 1]).Date)
-                    dc.DrawLine(Charting.Theme.CreatePen(Charting.Theme.c, 1, new DashStyle(new double[] { 2, 4 }, 0)), new Point(XAt(i) - barW / 2, plot.Y), new Point(XAt(i) - barW / 2, plot.Bottom));
+                    dc.DrawLine(Charting.Theme.CreatePen(Charting.Theme.Dim, 1, new DashStyle(new double[] { 2, 4 }, 0)), new Point(XAt(i) - barW / 2, plot.Y), new Point(XAt(i) - barW / 2, plot.Bottom));
             if (s.ClusterZones)
                 for (int k = 1; k < candle.Swings.Count; k++)
                 {
@@ -149,7 +149,7 @@ private void ClearCacheKey()
             }
             StepLine(dc, from, to, XAt, YAt, candle.Upper, Charting.Theme.CreatePen(Charting.Theme.Up, 1.2, null));
             StepLine(dc, from, to, XAt, YAt, candle.Lower, Charting.Theme.CreatePen(Charting.Theme.Down, 1.2, null));
-            Line(dc, from, to, XAt, YAt, candle.Mid, Charting.Theme.CreatePen(Charting.Theme.c, 1, new DashStyle(new double[] { 4, 3 }, 0)));
+            Line(dc, from, to, XAt, YAt, candle.Mid, Charting.Theme.CreatePen(Charting.Theme.Dim, 1, new DashStyle(new double[] { 4, 3 }, 0)));
             if (s.ClusterLevels)
                 foreach (var (price, volume) in candle.Levels)
                 {
@@ -188,7 +188,7 @@ private void ClearCacheKey()
                 DorteTra.Rules.RulesLoc.ClusterVolume + " " + CompactInt((long)candle.Volumes.Skip(from).Take(to - from + 1).Sum())
             };
             for (int k = 0; k < lines.Count; k++)
-                dc.DrawText(Charting.Theme.FormatText(lines[k], k == 0 ? 12 : 10.5, k == 0 ? Charting.Theme.Text : Charting.Theme.c, k == 0), new Point(panel.X, panel.Y + k * 18));
+                dc.DrawText(Charting.Theme.FormatText(lines[k], k == 0 ? 12 : 10.5, k == 0 ? Charting.Theme.Text : Charting.Theme.Dim, k == 0), new Point(panel.X, panel.Y + k * 18));
         }
     }
 }

@@ -26,7 +26,7 @@ namespace App.Views
         private static readonly Dictionary<string, string> InflationEndpoint = new() { ["EUR"] = "https://api.eurostat.ec.europa.eu/statistics/1.0/data/prc_hicp_midx?coicop=CP00&unit=I15&geo=EA",
             ["JPY"] = "https://stats-data.oecd.org/restsdmx/sdmx.ashx/GetData/DP_LIVE/JPN.CPI.CPSRC.IDX2015.Q/all?startPeriod=2024-Q1",
             ["GBP"] = "https://api.ons.gov.uk/timeseries/L55O/dataset/MM23/data", ["CNY"] = "https://api.worldbank.org/v2/country/CN/indicator/FP.CPI.TOTL?format=json" };
-        private static IBrush BrushFor(string name) => name == StringTable.ala() ? ChartRenderer.AccentBrush() : name == StringTable.alB() ? ChartRenderer.MutedBrush() : Charting.Theme.c;
+        private static IBrush BrushFor(string name) => name == StringTable.ala() ? ChartRenderer.AccentBrush() : name == StringTable.alB() ? ChartRenderer.MutedBrush() : Charting.Theme.Dim;
         /// <summary>
         /// Returns an empty string as it is. Otherwise the first character is upper-cased and the
         /// rest lower-cased, so "mARKET" becomes "Market".

@@ -92,7 +92,7 @@ public sealed class SummaryView : SafeRenderControl
         {
             double v = lo + (hi - lo) * k / 4;
             ctx.DrawLine(Charting.Theme.GridPen, new Point(plot.X, Y(v)), new Point(plot.Right, Y(v)));
-            ctx.DrawText(Charting.Theme.FormatText(v.ToString("0.##", CultureInfo.InvariantCulture), 9.5, Charting.Theme.c, false), new Point(plot.Right + 6, Y(v) - 7));
+            ctx.DrawText(Charting.Theme.FormatText(v.ToString("0.##", CultureInfo.InvariantCulture), 9.5, Charting.Theme.Dim, false), new Point(plot.Right + 6, Y(v) - 7));
         }
         Polyline(ctx, history.Select((p, i) => new Point(X(i), Y(p))), Charting.Theme.CreatePen(Charting.Theme.Text, 1.6, null));
         foreach (var path in paths)
@@ -107,7 +107,7 @@ public sealed class SummaryView : SafeRenderControl
         var line = "R² " + (matches[0].R * matches[0].R).ToString("0.00", CultureInfo.InvariantCulture)
             + "   Δ " + ((mean - last) / Horizon).ToString("0.##", CultureInfo.InvariantCulture)
             + "   σ " + (moves.Count(m => Math.Abs(m - moves.Average()) > sd) * 100.0 / moves.Count).ToString("0", CultureInfo.InvariantCulture) + "%";
-        ctx.DrawText(Charting.Theme.FormatText(line, 10.5, Charting.Theme.c, false), new Point(plot.X, plot.Bottom + 10));
+        ctx.DrawText(Charting.Theme.FormatText(line, 10.5, Charting.Theme.Dim, false), new Point(plot.X, plot.Bottom + 10));
     }
 
     private static void Polyline(DrawingContext ctx, IEnumerable<Point> points, IPen pen)
