@@ -41,13 +41,15 @@ public static class SoundPlayer
                 // An unreadable or missing custom file falls back to the beep and is not cached,
                 // so it is tried again next time.
                 if (bytes == null) { Beep(); return; }
-                Cache[key!] = bytes;
+                // Cached in a pinned copy, so the garbage collector never moves it while memory
+                // playback reads it.
+                var pinned = GC.AllocateUninitializedArray<byte>(bytes.Length, pinned: true);
+                bytes.CopyTo(pinned, 0);
+                Cache[key!] = bytes = pinned;
             }
             if (!OperatingSystem.IsWindows()) { PlayFile(bytes); return; }
-            var buffer = GC.AllocateUninitializedArray<byte>(bytes.Length, pinned: true);
-            bytes.CopyTo(buffer, 0);
-            PlaySound(buffer, IntPtr.Zero, SndAsync | SndNoDefault | SndMemory); // async + no default sound + memory
-            playing = buffer;
+            playing = bytes;
+            PlaySound(playing, IntPtr.Zero, SndAsync | SndNoDefault | SndMemory); // async + no default sound + memory
         }
         catch { }
     }
