@@ -38,26 +38,21 @@ public sealed class AccountState
 
     // ---- handshake -------------------------------------------------------
 
-    public Welcome GetWelcome() => _welcome;
     public Welcome GetStatus() => _welcome;
 
     // ---- accounts --------------------------------------------------------
 
-    public Dictionary<string, AccountUpdate> GetAccountsById() => _accounts;
     public Dictionary<string, AccountUpdate> GetAccounts() => _accounts;
 
     /// <summary>Day result of an account: realized today plus open P&amp;L; 0 when unknown.</summary>
-    public double GetDayResult(string account)
+    public double GetDayPnl(string account)
     {
         lock (_sync)
             return _accounts.TryGetValue(account ?? StringTable.E(), out var a) ? a.RealizedPnl + a.OpenPnl : 0;
     }
 
-    public double GetDayPnl(string account) => GetDayResult(account);
-
     // ---- positions, orders, fills -----------------------------------------
 
-    public Dictionary<(string, string), PositionUpdate> c() => _positions;
     public Dictionary<(string, string), PositionUpdate> GetPositions() => _positions;
     public Dictionary<(string, string), PositionUpdate> GetPositionsSnapshot() => _positions;
 
@@ -71,7 +66,6 @@ public sealed class AccountState
             return sym != null && _positions.TryGetValue((account, sym), out var p) ? p.Qty : 0;
     }
 
-    public Dictionary<string, OrderUpdate> GetOrdersById() => _orders;
     public Dictionary<string, OrderUpdate> GetOrders() => _orders;
     public Dictionary<string, OrderUpdate> GetOrderUpdates() => _orders;
 
@@ -82,14 +76,10 @@ public sealed class AccountState
             return _orders.Values.Where(o => o.IsLive && o.Account == account && o.Sym == sym).ToList();
     }
 
-    public IEnumerable<OrderUpdate> GetMyOrdersProjection(string account, string sym) => GetLiveOrders(account, sym);
-
-    public List<Fill> GetFillList() => _fills;
     public List<Fill> GetFills() => _fills;
 
     // ---- instruments -----------------------------------------------------
 
-    public Dictionary<string, Instrument> GetInstrumentsBySymbol() => _instruments;
     public Dictionary<string, Instrument> GetInstruments() => _instruments;
     public Dictionary<string, Instrument> GetSymbols() => _instruments;
 
@@ -114,7 +104,7 @@ public sealed class AccountState
     public List<TradeRecord> GetRecords() => _records;
 
     /// <summary>Adds a line to the session log.</summary>
-    public void AddLogLine(string level, string text)
+    public void Log(string level, string text)
     {
         lock (_sync)
         {
@@ -123,10 +113,8 @@ public sealed class AccountState
         }
         Changed?.Invoke(this, EventArgs.Empty);
     }
-
-    public void Log(string level, string text) => AddLogLine(level, text);
-    public void Notify(string title, string text) => AddLogLine(title, text);
-    public void PostStatus(string key, string text) => AddLogLine(key, text);
+    public void Notify(string title, string text) => Log(title, text);
+    public void PostStatus(string key, string text) => Log(key, text);
 
     // ---- closed trades ----------------------------------------------------
 

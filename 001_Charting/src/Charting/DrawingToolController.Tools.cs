@@ -14,7 +14,7 @@ namespace Charting {
         private static DPoint ToChartPoint(ChartTransform transform, Point point, bool pinned) {
             double price = transform.GetYToPrice().Invoke(point.Y);
             if (pinned) {
-                double tick = transform.GetInstrument().GetSymbolInfo().TickSize > 0 ? transform.GetInstrument().GetSymbolInfo().TickSize : 0.25;
+                double tick = transform.GetInstrument().GetInfo().TickSize > 0 ? transform.GetInstrument().GetInfo().TickSize : 0.25;
                 price = PriceMath.RoundToTick(price, tick);
             }
             return new DPoint(transform.GetXToTime().Invoke(point.X), price);
@@ -172,7 +172,7 @@ namespace Charting {
                         if (drawing.Tool == DrawTool.PriceRange) {
                             context.DrawLine(pen, new Point(box.Center.X, p0.Y), new Point(box.Center.X, p1.Y));
                             double change = (drawing.Pts.Count > 1 ? drawing.Pts[1].Px : drawing.Pts[0].Px) - drawing.Pts[0].Px;
-                            double tick = transform.GetInstrument().GetSymbolInfo().TickSize > 0 ? transform.GetInstrument().GetSymbolInfo().TickSize : 0.25;
+                            double tick = transform.GetInstrument().GetInfo().TickSize > 0 ? transform.GetInstrument().GetInfo().TickSize : 0.25;
                             text = (change >= 0.0 ? StringTable.Ha() : StringTable.E()) + formatPrice(change) + StringTable.jw() + Math.Round(change / tick).ToString(StringTable.aaG()) + StringTable.aag();
                         }
                         else {

@@ -225,7 +225,7 @@ namespace Charting {
                     if (tool == DrawTool.Long || tool == DrawTool.Short) {
                         // A non-positive instrument tick size falls back to 0.25, so tick
                         // arithmetic never divides by zero.
-                        double tickSize = transform.GetInstrument().GetSymbolInfo().TickSize > 0 ? transform.GetInstrument().GetSymbolInfo().TickSize : 0.25;
+                        double tickSize = transform.GetInstrument().GetInfo().TickSize > 0 ? transform.GetInstrument().GetInfo().TickSize : 0.25;
                         int direction = GetCurrentTool() == DrawTool.Long ? 1 : -1;
                         // Stop and target are placed on opposite sides of entry according to
                         // direction, each at least one tick away even when zero or negative tick
@@ -314,7 +314,7 @@ namespace Charting {
             // position.
             DPoint moved = ToChartPoint(transform, point, state.Handle >= 0 && GetIsPinned());
             ChartDrawing d = state.Drawing;
-            double tickSize = transform.GetInstrument().GetSymbolInfo().TickSize > 0 ? transform.GetInstrument().GetSymbolInfo().TickSize : 0.25;
+            double tickSize = transform.GetInstrument().GetInfo().TickSize > 0 ? transform.GetInstrument().GetInfo().TickSize : 0.25;
             long deltaTime = moved.Ts - state.Start.Ts;
             // The price offset goes through PriceMath.A with the tick size, so a moved drawing
             // shifts by the resulting amount on every point, stop and target alike.
@@ -691,10 +691,10 @@ namespace Charting {
             IPen pen = Theme.CreatePen(brush, drawing.Width, null);
             Point start = ToScreen(transform, drawing.Pts[0]);
             Point end = drawing.Pts.Count > 1 ? ToScreen(transform, drawing.Pts[1]) : start;
-            double tickSize = instrument.GetSymbolInfo().TickSize > 0 ? instrument.GetSymbolInfo().TickSize : 0.25;
+            double tickSize = instrument.GetInfo().TickSize > 0 ? instrument.GetInfo().TickSize : 0.25;
             // Point value is tick value per unit of price. For example, a tick size of 0.25 worth
             // 12.5 gives 50 per point.
-            double pointValue = instrument.GetSymbolInfo().TickSize > 0 ? instrument.GetSymbolInfo().TickValue / instrument.GetSymbolInfo().TickSize : 1.0;
+            double pointValue = instrument.GetInfo().TickSize > 0 ? instrument.GetInfo().TickValue / instrument.GetInfo().TickSize : 1.0;
 
             string FormatPrice(double price) {
                 return OverlayPainter.FormatPrice(instrument, price);
@@ -801,7 +801,7 @@ namespace Charting {
                             + ticks.ToString(StringTable.aaG()) + StringTable.aag()
                             + bars.ToString(StringTable.cM()) + StringTable.aaH()
                             + timeText + StringTable.hp()
-                            + CurrencyFormat.FormatPnl(ticks * instrument.GetSymbolInfo().TickValue) + StringTable.aah();
+                            + CurrencyFormat.FormatPnl(ticks * instrument.GetInfo().TickValue) + StringTable.aah();
                         FormattedText measured = Theme.FormatText(measureText, 10.0, Theme.Text, true);
                         // A rise puts the label above the box and a fall below it.
                         double labelTop = change >= 0.0 ? box.Top - measured.Height - 6.0 : box.Bottom + 6.0;
@@ -853,8 +853,8 @@ namespace Charting {
                         // side of entry shows negative ticks and money.
                         double targetTicks = Math.Round((drawing.Target - entry) * direction / tickSize);
                         double stopTicks = Math.Round((entry - drawing.Stop) * direction / tickSize);
-                        double reward = targetTicks * instrument.GetSymbolInfo().TickValue * drawing.Qty;
-                        double risk = stopTicks * instrument.GetSymbolInfo().TickValue * drawing.Qty;
+                        double reward = targetTicks * instrument.GetInfo().TickValue * drawing.Qty;
+                        double risk = stopTicks * instrument.GetInfo().TickValue * drawing.Qty;
                         // With no positive stop distance the ratio is shown as 0 instead of
                         // dividing by zero or going negative.
                         double ratio = stopTicks > 0.0 ? targetTicks / stopTicks : 0.0;

@@ -49,7 +49,6 @@ public sealed class Instrument
     }
 
     /// <summary>Contract data (the same record under each name the callers use).</summary>
-    public SymbolInfo GetSymbolInfo() => _info;
     public SymbolInfo GetInfo() => _info;
     public SymbolInfo GetSpec() => _info;
     public SymbolInfo GetConfig() => _info;
@@ -59,13 +58,12 @@ public sealed class Instrument
     public QuoteTick GetQuote() => _quote;
     /// <summary>Last traded price, 0 before the first trade.</summary>
     public double GetLastPrice() => _last;
+    /// <summary>The back-filled and live trades.</summary>
     public List<TradeTick> GetTicks() => _ticks;
     public List<TradeTick> GetRecentTicks() => _ticks;
     public MinuteLevels GetLevels() => _levels;
     /// <summary>The daily bars of the history, empty until they arrive.</summary>
     public List<Bar> GetDailyBars() => _bars.TryGetValue(86_400_000, out var daily) ? daily : new List<Bar>();
-    /// <summary>The back-filled and live trades.</summary>
-    public List<TradeTick> GetTradeHistory() => _ticks;
 
     /// <summary>Bar interval the charts use, in milliseconds.</summary>
     public long GetBarIntervalMs() => _owner?.GetBarIntervalMs() ?? 60_000;

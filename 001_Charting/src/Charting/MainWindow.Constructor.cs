@@ -381,7 +381,7 @@ public sealed partial class MainWindow
             Instrument instrument = instrumentSource?.ActiveInstrument;
             if (instrument == null) { statusText.Text = StringTable.TO(); return null; }
             lock (settingsStore.GetState().Sync) (bars, ticks) = (instrument.GetSeries().GetBars(instrument.GetBarIntervalMs()), instrument.GetTicks().ToList());
-            plan.path = instrument.GetSymbolInfo().Sym;
+            plan.path = instrument.GetInfo().Sym;
             plan.intervalMs = instrument.GetBarIntervalMs();
         }
         else if (modeSessionRadio.IsChecked == true)

@@ -528,14 +528,14 @@ public sealed partial class MainWindow : Window
                     num = instrument.GetSeries().GetBars(instrument.GetBarIntervalMs()).Count;
                 }
 
-                symbolInfoText.Text = $"{instrument.GetSymbolInfo().Sym}" + StringTable.hp() + num.ToString(StringTable.PO()) + StringTable.To();
+                symbolInfoText.Text = $"{instrument.GetInfo().Sym}" + StringTable.hp() + num.ToString(StringTable.PO()) + StringTable.To();
             }
 
             if (instrument != null)
             {
                 // Tick fields are only filled in auto mode with a live instrument. In session mode
                 // they come from ShowSymbolInfo.
-                ShowTicks(instrument.GetSymbolInfo().TickSize, instrument.GetSymbolInfo().TickValue);
+                ShowTicks(instrument.GetInfo().TickSize, instrument.GetInfo().TickValue);
             }
         }
         else if (symbolCombo.SelectedItem is string symbol)
@@ -550,7 +550,7 @@ public sealed partial class MainWindow : Window
         List<string> list = (from e in Document.ListRecordings(null)
             select e.GetSymbol()).Distinct().ToList();
         symbolCombo.ItemsSource = list;
-        filter.Expected = instrumentSource?.ActiveInstrument?.GetSymbolInfo().Sym ?? StringTable.E();
+        filter.Expected = instrumentSource?.ActiveInstrument?.GetInfo().Sym ?? StringTable.E();
         // Selects the live instrument's symbol when it is in the list, otherwise the first symbol,
         // or nothing if the list is empty.
         symbolCombo.SelectedItem = (list.FirstOrDefault(filter.Matches) ?? list.FirstOrDefault());

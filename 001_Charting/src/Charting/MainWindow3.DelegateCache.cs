@@ -197,7 +197,7 @@ public sealed partial class MainWindow3 : Window
 
   internal string FormatOrderRecord(App.Controls.TradeRecord r)
   {
-   return r.GetLogTime().ToString(StringTable.aCN()) + StringTable.Ct() + r.GetLogLevel() + StringTable.Ct() + r.GetLogText();
+   return r.GetTime().ToString(StringTable.aCN()) + StringTable.Ct() + r.GetLevel() + StringTable.Ct() + r.GetText();
   }
 
   internal string FormatOrderUpdate(OrderUpdate r)
@@ -348,7 +348,7 @@ public sealed partial class MainWindow3 : Window
       .Append(Order.GetEntry()!);
 
     this.Owner.appState.GetState()
-      .AddLogLine(StringTable.Ji(),
+      .Log(StringTable.Ji(),
         $"{StringTable.aCP()}{Order.GetEntry()!.Side}{StringTable.Ct()}{Order.GetEntry()!.Sym}{StringTable.Ct()}{CurrencyFormat.FormatPnl(Order.GetEntry()!.Pnl)}");
    }
    // The counter drops even when no order is attached if D.a is set. It is floored at zero so it

@@ -477,8 +477,8 @@ public sealed partial class MainWindow3 : Window
             // The clipboard can be unavailable. The count notice below is still posted even when
             // nothing reached the clipboard.
             if (clipboard != null)
-                await clipboard.SetTextAsync(ClipboardFormatter.Format(instrument.GetSymbolInfo().Sym, items));
-            Owner.appState.GetState().AddLogLine(StringTable.Ji(), items.Count + StringTable.aOO());
+                await clipboard.SetTextAsync(ClipboardFormatter.Format(instrument.GetInfo().Sym, items));
+            Owner.appState.GetState().Log(StringTable.Ji(), items.Count + StringTable.aOO());
         }
 
         internal void OnShowAlertDialog(object sender, RoutedEventArgs e)

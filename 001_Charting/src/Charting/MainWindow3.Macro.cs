@@ -195,7 +195,7 @@ public sealed partial class MainWindow3 : Window
             }
             catch (Exception ex)
             {
-                appState.GetState().AddLogLine(StringTable.Nq(), StringTable.acv() + l + StringTable.mL() + ex.Message);
+                appState.GetState().Log(StringTable.Nq(), StringTable.acv() + l + StringTable.mL() + ex.Message);
             }
 
             RefreshVisuals();
@@ -231,7 +231,7 @@ public sealed partial class MainWindow3 : Window
         {
             price = instrument.GetLastPrice();
         }
-        double tick = instrument.GetSymbolInfo().TickSize;
+        double tick = instrument.GetInfo().TickSize;
         // Places one buy 12 ticks below the price, one sell 20 ticks below and one sell 16 ticks
         // above. With a 0.25 tick and a price of 100, these are 97, 95 and 104.
         appState.SubmitMarketableOrder(1, price - 12.0 * tick);

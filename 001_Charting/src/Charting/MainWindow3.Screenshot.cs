@@ -93,7 +93,7 @@ namespace Charting
                     // first, then the values of GetOrdersById(), one ToWireLine() line each.
                     lock (this.appState.GetState().SyncRoot)
                         File.WriteAllLines(Path.ChangeExtension(outputPath, StringTable.aDa()),
-                            this.appState.GetState().GetPositionList().Select(static x => x.ToWireLine()).Concat(this.appState.GetState().GetOrdersById().Values.Select(static update => update.ToWireLine())));
+                            this.appState.GetState().GetPositionList().Select(static x => x.ToWireLine()).Concat(this.appState.GetState().GetOrders().Values.Select(static update => update.ToWireLine())));
                     this.Close();
                 }
                 finally { bitmap.Dispose(); }

@@ -51,7 +51,7 @@ public sealed partial class MainWindow3 : Window
             // The selection is cleared after the account list changes, so a stale index is not
             // used.
             Owner.selectedIndex = -1;
-            Owner.appState.GetState().AddLogLine(StringTable.Ji(), StringTable.aCX() + account.Name + StringTable.aCx());
+            Owner.appState.GetState().Log(StringTable.Ji(), StringTable.aCX() + account.Name + StringTable.aCx());
         }
 
         internal void ResetPaperAccount(object sender, RoutedEventArgs e)
@@ -60,24 +60,24 @@ public sealed partial class MainWindow3 : Window
             // check fails. The same key from GetAccountId() is passed to the check and to the action.
             if (!Owner.appState.GetTradeJournal().IsPaperAccount(Owner.appState.GetAccountId()))
             {
-                Owner.appState.GetState().AddLogLine(StringTable.Nq(), StringTable.aCY());
+                Owner.appState.GetState().Log(StringTable.Nq(), StringTable.aCY());
                 return;
             }
             Owner.appState.GetTradeJournal().ResetAccount(Owner.appState.GetAccountId());
-            Owner.appState.GetState().AddLogLine(StringTable.Ji(), StringTable.aCy());
+            Owner.appState.GetState().Log(StringTable.Ji(), StringTable.aCy());
         }
 
         internal void DeletePaperAccount(object sender, RoutedEventArgs e)
         {
             if (!Owner.appState.GetTradeJournal().IsPaperAccount(Owner.appState.GetAccountId()))
             {
-                Owner.appState.GetState().AddLogLine(StringTable.Nq(), StringTable.aCY());
+                Owner.appState.GetState().Log(StringTable.Nq(), StringTable.aCY());
                 return;
             }
             // The selection is cleared after deletion, as in StartPaperAccount.
             Owner.appState.DeletePaperAccount(Owner.appState.GetAccountId());
             Owner.selectedIndex = -1;
-            Owner.appState.GetState().AddLogLine(StringTable.Ji(), StringTable.aCZ());
+            Owner.appState.GetState().Log(StringTable.Ji(), StringTable.aCZ());
         }
     }
 

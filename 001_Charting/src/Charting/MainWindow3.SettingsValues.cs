@@ -117,7 +117,7 @@ public sealed partial class MainWindow3
                 // is absent, the plan's start balance is used instead.
                 lock (Owner.appState.GetState().SyncRoot)
                 {
-                    peakBal = Owner.appState.GetState().GetAccountsById().TryGetValue(Owner.appState.GetAccountId(), out var account) ? account.Balance : AccountPlan.StartBalance;
+                    peakBal = Owner.appState.GetState().GetAccounts().TryGetValue(Owner.appState.GetAccountId(), out var account) ? account.Balance : AccountPlan.StartBalance;
                 }
                 PropAccountState state = Owner.appState.GetPropRules().StateFor(Owner.appState.GetAccountId(), AccountPlan, peakBal);
                 // Marking the state Confirmed records that the peak was set by hand. The call that
@@ -136,7 +136,7 @@ public sealed partial class MainWindow3
                 double balance;
                 lock (Owner.appState.GetState().SyncRoot)
                 {
-                    balance = Owner.appState.GetState().GetAccountsById().TryGetValue(Owner.appState.GetAccountId(), out var account) ? account.Balance : AccountPlan.StartBalance;
+                    balance = Owner.appState.GetState().GetAccounts().TryGetValue(Owner.appState.GetAccountId(), out var account) ? account.Balance : AccountPlan.StartBalance;
                 }
                 PropAccountState state = Owner.appState.GetPropRules().StateFor(Owner.appState.GetAccountId(), AccountPlan, balance);
                 state.SessionStartBalance = parsed;

@@ -564,7 +564,7 @@ public sealed partial class MainWindow3 : Window
 			// The "all" entry always comes first, followed by each distinct, non-default account
 			// found in the journal.
 			List<string> items = new List<string> { StringTable.aCW() };
-			items.AddRange(Owner.appState.GetJournal().AllEntries()
+			items.AddRange(Owner.appState.GetJournal().Entries()
 				.Select(DelegateCache.Instance.GetJournalAccount)
 				.Where(DelegateCache.Instance.IsNotDefault)
 				.Distinct());
@@ -594,7 +594,7 @@ public sealed partial class MainWindow3 : Window
 			// With nothing in range, reports a message and skips the file picker entirely.
 			if (entries.Count == 0)
 			{
-				Owner.appState.GetState().AddLogLine(StringTable.Nq(), StringTable.aOo());
+				Owner.appState.GetState().Log(StringTable.Nq(), StringTable.aOo());
 				return;
 			}
 			string account = Chart.Account;
@@ -603,9 +603,9 @@ public sealed partial class MainWindow3 : Window
 			// Locks the account dictionary while reading it, since it may be updated from
 			// elsewhere; the looked-up name and balance replace the defaults only for a specific
 			// account found there.
-			lock (Owner.appState.GetState().GetAccountsById())
+			lock (Owner.appState.GetState().GetAccounts())
 			{
-				if (account != StringTable.E() && Owner.appState.GetState().GetAccountsById().TryGetValue(account, out AccountUpdate update))
+				if (account != StringTable.E() && Owner.appState.GetState().GetAccounts().TryGetValue(account, out AccountUpdate update))
 				{
 					accountName = update.Name;
 					balance = update.Balance;
@@ -636,14 +636,14 @@ public sealed partial class MainWindow3 : Window
 			try
 			{
 				ReportWriter.RenderReport(path, entries, Owner.appState.GetSettings().TraderName, accountName, fromTime, toTime, balance);
-				Owner.appState.GetState().AddLogLine(StringTable.Ji(), StringTable.aOS() + path);
+				Owner.appState.GetState().Log(StringTable.Ji(), StringTable.aOS() + path);
 				// Opens the written report with the shell's default handler; a failure here is
 				// reported through the same error message as a failed write.
 				Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
 			}
 			catch (Exception ex)
 			{
-				Owner.appState.GetState().AddLogLine(StringTable.Nq(), StringTable.aOs() + ex.Message);
+				Owner.appState.GetState().Log(StringTable.Nq(), StringTable.aOs() + ex.Message);
 			}
 		}
 

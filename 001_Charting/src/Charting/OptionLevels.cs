@@ -17,7 +17,7 @@ public static class OptionLevels
     public static List<LevelZones.Zone> GetOptionLevels(this TradeManager manager, Instrument instrument)
     {
         var zones = new List<LevelZones.Zone>();
-        var underlying = manager.LookupOption(instrument.GetSymbolInfo().Sym);
+        var underlying = manager.LookupOption(instrument.GetInfo().Sym);
         if (string.IsNullOrEmpty(underlying)) return zones;
         var levels = MarketDataClient.Get("gex/" + Uri.EscapeDataString(underlying), GammaExposure.Levels.Parse);
         double last;

@@ -83,7 +83,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
                 if (ct.IsCancellationRequested) break;
                 _status = LinkStatus.Disconnected;
                 ready.TrySetResult();
-                _state.AddLogLine(StringTable.Nq(), $"{_endpoint}: {ex.Message}");
+                _state.Log(StringTable.Nq(), $"{_endpoint}: {ex.Message}");
                 await Delay(2000, ct);
                 continue;
             }
@@ -104,7 +104,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
                     ready.TrySetResult();
                 }
                 else if (m is CommandResult r && !r.Ok)
-                    _state.AddLogLine(StringTable.Nq(), r.Message);
+                    _state.Log(StringTable.Nq(), r.Message);
                 _received?.Invoke(m);
             };
             conn.Closed += reason => closed.TrySetResult(reason);
@@ -120,7 +120,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
             // A link that ends before its Welcome was refused (token or protocol).
             _status = welcomed ? LinkStatus.Disconnected : LinkStatus.Crashed;
             ready.TrySetResult();
-            _state.AddLogLine(StringTable.Nq(), $"{_endpoint}: {why}");
+            _state.Log(StringTable.Nq(), $"{_endpoint}: {why}");
             await Delay(welcomed ? 1000 : 3000, ct);
         }
         ready.TrySetResult();
@@ -186,7 +186,7 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
     {
         if (string.IsNullOrEmpty(account) || string.IsNullOrEmpty(sym)) return false;
         if (Send(new PlaceOrder(NextId(), account, sym, side, type, qty, price, triggerPrice, null, stopTicks, targetTicks))) return true;
-        _state.AddLogLine(StringTable.Nq(), $"{_endpoint}: {_status}");
+        _state.Log(StringTable.Nq(), $"{_endpoint}: {_status}");
         return false;
     }
 
@@ -195,7 +195,6 @@ public sealed class OrderRouter : IAsyncDisposable, IDisposable
         Send(new ModifyOrder(NextId(), orderId, qty, price, triggerPrice));
 
     public void CancelOrder(string orderId) => Send(new CancelOrder(NextId(), orderId));
-    public void Cancel(string orderId) => CancelOrder(orderId);
 
     /// <summary>Cancels every working order of the account, in one symbol or (null) in all.</summary>
     public void CancelAll(string account, string sym) => Send(new CancelAll(NextId(), account, sym));

@@ -57,7 +57,7 @@ public static class OverlayPainter
             }
         }
 
-        foreach (var o in s.GetMyOrdersProjection(acct, inst.Spec.Sym))
+        foreach (var o in s.GetLiveOrders(acct, inst.Spec.Sym))
         {
             // Stop orders are drawn at their trigger price. All other orders use their limit
             // price.

@@ -105,11 +105,9 @@ public sealed class RiskMonitor
 
     public PropPlan Plan() => _plan;
     public PropPlan GetFirm() => _plan;
-    public PropPlan GetPlan() => _plan;
 
     public double Balance() => _balance;
     public double GetBalance() => _balance;
-    public double CurrentBalance() => _balance;
     public double ActiveAccountOpenPnl() => _open;
 
     public bool DrawdownFloorLocked() => _plan.TrailStopsAt > 0 && High - _plan.Drawdown >= _plan.TrailStopsAt;

@@ -41,7 +41,7 @@ public sealed class StartupWindow : Window
                 Instrument? instrument = runtime.ResolveInstrument(symbol);
                 if (instrument == null) return Elapsed > 25;
                 bool bars = settings.DailyBars <= 0 || instrument.GetDailyBars().Count > 0;
-                bool history = settings.FractalHistoryDays <= 0 || runtime.HasSimulator() || instrument.GetTradeHistory().Count > 0;
+                bool history = settings.FractalHistoryDays <= 0 || runtime.HasSimulator() || instrument.GetTicks().Count > 0;
                 // Each symbol waits for bars and history as configured, but for no more than 30 s,
                 // or 25 s if it never resolves.
                 return bars & history || Elapsed > 30;

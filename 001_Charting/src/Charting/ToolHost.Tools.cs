@@ -29,7 +29,7 @@ public static partial class ToolHost
         lock (host.GetState().SyncRoot)
         {
             Instrument m = ResolveInstrument(host, args);
-            SymbolInfo info = m.GetSymbolInfo();
+            SymbolInfo info = m.GetInfo();
             QuoteTick q = m.GetQuote();
             List<TradeTick> ticks = m.GetTicks();
             List<Bar> day = Sessions(m.GetSeries().GetBars(60_000)).LastOrDefault() ?? new();
@@ -64,7 +64,7 @@ public static partial class ToolHost
         lock (host.GetState().SyncRoot)
         {
             Instrument m = ResolveInstrument(host, args);
-            double tick = m.GetSymbolInfo().TickSize;
+            double tick = m.GetInfo().TickSize;
             Dictionary<long, (double Buy, double Sell)> flow = new();
             foreach (TradeTick t in m.GetTicks())
             {
@@ -83,7 +83,7 @@ public static partial class ToolHost
                     ["buy_volume"] = has ? f.Buy : null, ["sell_volume"] = has ? f.Sell : null, ["delta"] = has ? f.Buy - f.Sell : null,
                 };
             }).ToArray());
-            return new JsonObject { [StringTable.kz()] = m.GetSymbolInfo().Sym, [StringTable.Le()] = IntervalLabel(ms), ["candles"] = candles };
+            return new JsonObject { [StringTable.kz()] = m.GetInfo().Sym, [StringTable.Le()] = IntervalLabel(ms), ["candles"] = candles };
         }
     }
 
@@ -99,7 +99,7 @@ public static partial class ToolHost
         lock (host.GetState().SyncRoot)
         {
             Instrument m = ResolveInstrument(host, args);
-            double tick = m.GetSymbolInfo().TickSize;
+            double tick = m.GetInfo().TickSize;
             List<Bar> bars = m.GetSeries().GetBars(ms).TakeLast(count).ToList();
             List<(int Bar, double Price, bool High)> swings = new();
             for (int i = strength; i < bars.Count - strength; i++)
@@ -118,7 +118,7 @@ public static partial class ToolHost
                 }
                 swings.Add((i, price, high));
             }
-            if (swings.Count < 2) throw new ToolException(m.GetSymbolInfo().Sym + StringTable.Ct() + IntervalLabel(ms) + ": " + swings.Count + " swings");
+            if (swings.Count < 2) throw new ToolException(m.GetInfo().Sym + StringTable.Ct() + IntervalLabel(ms) + ": " + swings.Count + " swings");
 
             var from = swings[^1];
             List<Bar> after = bars.Skip(from.Bar + 1).ToList();
@@ -129,7 +129,7 @@ public static partial class ToolHost
             JsonObject Pivot((int Bar, double Price, bool High) s) => new() { [StringTable.ly()] = FormatTime(bars[s.Bar].Ts), [StringTable.Fe()] = PriceNode(s.Price, tick) };
             return new JsonObject
             {
-                [StringTable.kz()] = m.GetSymbolInfo().Sym,
+                [StringTable.kz()] = m.GetInfo().Sym,
                 [StringTable.Le()] = IntervalLabel(ms),
                 ["direction"] = from.High ? "down" : "up",
                 ["leg_start"] = Pivot(from),
@@ -153,9 +153,9 @@ public static partial class ToolHost
         lock (host.GetState().SyncRoot)
         {
             Instrument m = ResolveInstrument(host, args);
-            double tick = m.GetSymbolInfo().TickSize;
+            double tick = m.GetInfo().TickSize;
             List<List<Bar>> days = Sessions(m.GetSeries().GetBars(60_000));
-            if (days.Count == 0) throw new ToolException(m.GetSymbolInfo().Sym + StringTable.Ct() + "0 bars");
+            if (days.Count == 0) throw new ToolException(m.GetInfo().Sym + StringTable.Ct() + "0 bars");
             JsonObject Day(List<Bar> d) => new()
             {
                 ["date"] = NyDate(d[0].Ts).ToString(StringTable.Cn()),
@@ -164,7 +164,7 @@ public static partial class ToolHost
             };
             return new JsonObject
             {
-                [StringTable.kz()] = m.GetSymbolInfo().Sym,
+                [StringTable.kz()] = m.GetInfo().Sym,
                 ["current"] = Day(days[^1]),
                 ["prior"] = new JsonArray(days.SkipLast(1).TakeLast(prior).Reverse().Select(d => (JsonNode)Day(d)).ToArray()),
             };
@@ -183,9 +183,9 @@ public static partial class ToolHost
         lock (host.GetState().SyncRoot)
         {
             Instrument m = ResolveInstrument(host, args);
-            double tick = m.GetSymbolInfo().TickSize > 0 ? m.GetSymbolInfo().TickSize : 0.01, row = tick * rowTicks;
+            double tick = m.GetInfo().TickSize > 0 ? m.GetInfo().TickSize : 0.01, row = tick * rowTicks;
             List<TradeTick> ticks = m.GetTicks();
-            if (ticks.Count == 0) throw new ToolException(m.GetSymbolInfo().Sym + StringTable.Ct() + "0 trades");
+            if (ticks.Count == 0) throw new ToolException(m.GetInfo().Sym + StringTable.Ct() + "0 trades");
             HashSet<DateTime> dates = ticks.Select(t => NyDate(t.Ts)).Distinct().OrderBy(x => x).TakeLast(days).ToHashSet();
             List<TradeTick> used = ticks.Where(t => dates.Contains(NyDate(t.Ts))).ToList();
             SortedDictionary<long, double> volume = new();
@@ -205,7 +205,7 @@ public static partial class ToolHost
             }
             return new JsonObject
             {
-                [StringTable.kz()] = m.GetSymbolInfo().Sym,
+                [StringTable.kz()] = m.GetInfo().Sym,
                 ["from"] = FormatTime(used[0].Ts),
                 ["to"] = FormatTime(used[^1].Ts),
                 ["row_size"] = Round(row, 6),
@@ -227,11 +227,11 @@ public static partial class ToolHost
         lock (host.GetState().SyncRoot)
         {
             Instrument m = ResolveInstrument(host, args);
-            double tick = m.GetSymbolInfo().TickSize;
+            double tick = m.GetInfo().TickSize;
             List<TradeTick> big = m.GetTicks().Where(t => t.Qty >= min).ToList();
             return new JsonObject
             {
-                [StringTable.kz()] = m.GetSymbolInfo().Sym,
+                [StringTable.kz()] = m.GetInfo().Sym,
                 ["min_size"] = min,
                 [StringTable.mI()] = big.Count,
                 ["buy_volume"] = big.Where(t => t.Side > 0).Sum(t => t.Qty),
@@ -250,10 +250,10 @@ public static partial class ToolHost
     {
         Instrument m;
         lock (host.GetState().SyncRoot) m = ResolveInstrument(host, args);
-        string sym = m.GetSymbolInfo().Sym, underlying = host.LookupOption(sym);
+        string sym = m.GetInfo().Sym, underlying = host.LookupOption(sym);
         List<App.Controls.LevelZones.Zone> zones = host.GetOptionLevels(m);
         if (zones.Count == 0) throw new ToolException(sym + StringTable.Ct() + (underlying == null ? "no options underlying" : MarketDataClient.Error("gex/" + Uri.EscapeDataString(underlying)) ?? underlying + ": levels loading"));
-        double tick = m.GetSymbolInfo().TickSize;
+        double tick = m.GetInfo().TickSize;
         return new JsonObject
         {
             [StringTable.kz()] = sym,

@@ -160,15 +160,15 @@ public static partial class ToolHost
     private static Instrument ResolveInstrument(TradeManager host, JsonObject b)
     {
         var raw = ReadString(b, StringTable.kz());
-        var cs = host.GetState().GetInstrumentsBySymbol();
+        var cs = host.GetState().GetInstruments();
         // No symbol argument means the terminal's selection. If nothing is selected the call fails
         // instead of guessing.
         if (raw == null) return host.CurrentInstrument ?? throw new ToolException(StringTable.ld());
         if (cs.TryGetValue(raw, out var found)) return found;
         var root = TradeManager.NormalizeSymbol(raw);
         var current = host.CurrentInstrument;
-        if (current != null && TradeManager.NormalizeSymbol(current.GetSymbolInfo().Sym) == root) return current;
-        found = cs.Values.FirstOrDefault(m => TradeManager.NormalizeSymbol(m.GetSymbolInfo().Sym) == root);
+        if (current != null && TradeManager.NormalizeSymbol(current.GetInfo().Sym) == root) return current;
+        found = cs.Values.FirstOrDefault(m => TradeManager.NormalizeSymbol(m.GetInfo().Sym) == root);
         if (found != null) return found;
         // The error lists every known key so the agent can retry with a valid symbol without a
         // follow-up call.
@@ -219,20 +219,20 @@ public static partial class ToolHost
         lock (host.GetState().SyncRoot)
         {
             JsonArray cons = new();
-            foreach (AccountUpdate a in host.GetState().GetAccountsById().Values)
+            foreach (AccountUpdate a in host.GetState().GetAccounts().Values)
                 cons.Add(new JsonObject
                 {
                     [StringTable.li()] = a.Account,
                     [StringTable.HU()] = a.Name,
                     [StringTable.am()] = Round(a.Balance),
                     [StringTable.lJ()] = Round(a.OpenPnl),
-                    [StringTable.lj()] = Round(host.GetState().GetDayResult(a.Account)),
+                    [StringTable.lj()] = Round(host.GetState().GetDayPnl(a.Account)),
                     [StringTable.V()] = a.Account == host.GetAccountId(),
                 });
 
             JsonArray ins = new();
-            foreach (Instrument m in host.GetState().GetInstrumentsBySymbol().Values)
-                ins.Add(new JsonObject { [StringTable.kz()] = m.GetSymbolInfo().Sym, [StringTable.HU()] = m.GetSymbolInfo().Description, [StringTable.lK()] = PriceNode(m.GetLastPrice(), m.GetSymbolInfo().TickSize), [StringTable.lk()] = m.GetSymbolInfo().Connection, [StringTable.V()] = m == host.CurrentInstrument });
+            foreach (Instrument m in host.GetState().GetInstruments().Values)
+                ins.Add(new JsonObject { [StringTable.kz()] = m.GetInfo().Sym, [StringTable.HU()] = m.GetInfo().Description, [StringTable.lK()] = PriceNode(m.GetLastPrice(), m.GetInfo().TickSize), [StringTable.lk()] = m.GetInfo().Connection, [StringTable.V()] = m == host.CurrentInstrument });
 
             return new JsonObject
             {
@@ -240,7 +240,7 @@ public static partial class ToolHost
                 [StringTable.ll()] = StringTable.lM(),
                 [StringTable.lm()] = host.HasSimulator() ? StringTable.lN() : host.GetOrders().GetLinkStatus().ToString().ToLowerInvariant(),
                 [StringTable.ln()] = host.GetOrders().GetEndpoint(),
-                [StringTable.lO()] = host.GetState().GetWelcome()?.Bridge,
+                [StringTable.lO()] = host.GetState().GetStatus()?.Bridge,
                 [StringTable.lo()] = host.GetSelectedSymbol(),
                 [StringTable.lP()] = host.GetAccountId(),
                 [StringTable.lp()] = FormatTime(DateTime.UtcNow),
@@ -262,14 +262,14 @@ public static partial class ToolHost
         {
             var m = ResolveInstrument(host, b);
             // Instruments without a depth feed throw instead of returning an empty book.
-            var term = m.GetBook() ?? throw new ToolException(StringTable.lZ() + m.GetSymbolInfo().Sym + StringTable.lz());
-            double tick = m.GetSymbolInfo().TickSize;
+            var term = m.GetBook() ?? throw new ToolException(StringTable.lZ() + m.GetInfo().Sym + StringTable.lz());
+            double tick = m.GetInfo().TickSize;
             JsonArray lv(Level[] r) => new(r.Take(n).Select(e => (JsonNode)new JsonObject { [StringTable.Fe()] = PriceNode(e.Px, tick), [StringTable.aDN()] = e.Qty }).ToArray());
 
             double bv = term.Bids.Take(n).Sum(l => l.Qty), av = term.Asks.Take(n).Sum(l => l.Qty);
             return new JsonObject
             {
-                [StringTable.kz()] = m.GetSymbolInfo().Sym,
+                [StringTable.kz()] = m.GetInfo().Sym,
                 [StringTable.ly()] = FormatTime(term.Ts),
                 [StringTable.MA()] = lv(term.Asks),
                 [StringTable.Ma()] = lv(term.Bids),
@@ -292,32 +292,32 @@ public static partial class ToolHost
         {
             IEnumerable<AccountUpdate> every;
             if (want?.Equals(StringTable.gm(), StringComparison.OrdinalIgnoreCase) == true)
-                every = host.GetState().GetAccountsById().Values.ToList();
+                every = host.GetState().GetAccounts().Values.ToList();
             else
             {
                 string filter = want ?? host.GetAccountId();
-                AccountUpdate? found = host.GetState().GetAccountsById().Values.FirstOrDefault(a => a.Account == filter) ?? host.GetState().GetAccountsById().Values.FirstOrDefault(a => a.Name.Contains(filter, StringComparison.OrdinalIgnoreCase) || a.Account.Contains(filter, StringComparison.OrdinalIgnoreCase));
+                AccountUpdate? found = host.GetState().GetAccounts().Values.FirstOrDefault(a => a.Account == filter) ?? host.GetState().GetAccounts().Values.FirstOrDefault(a => a.Name.Contains(filter, StringComparison.OrdinalIgnoreCase) || a.Account.Contains(filter, StringComparison.OrdinalIgnoreCase));
                 // The error differs when the active account id is empty, meaning no account is
                 // selected, from when a filter matched nothing. In the second case it lists the
                 // known names.
                 if (found == null)
-                    throw new ToolException(filter == StringTable.E() ? StringTable.mw() : StringTable.mv() + filter + StringTable.mW() + string.Join(StringTable.le(), host.GetState().GetAccountsById().Values.Select(a => a.Name)));
+                    throw new ToolException(filter == StringTable.E() ? StringTable.mw() : StringTable.mv() + filter + StringTable.mW() + string.Join(StringTable.le(), host.GetState().GetAccounts().Values.Select(a => a.Name)));
                 every = new[] { found };
             }
             JsonArray pc = new();
             foreach (var acc in every)
             {
                 // Flat positions (qty 0) are left out.
-                JsonNode[] positions = host.GetState().c().Values.Where(p => p.Account == acc.Account && p.Qty != 0)
+                JsonNode[] positions = host.GetState().GetPositions().Values.Where(p => p.Account == acc.Account && p.Qty != 0)
                     .Select(p => (JsonNode)new JsonObject { [StringTable.kz()] = p.Sym, [StringTable.Ut()] = p.Qty, [StringTable.aDE()] = Round(p.AvgPx, 4), [StringTable.lJ()] = Round(p.OpenPnl, 2) }).ToArray();
-                JsonNode[] orders = host.GetState().GetOrdersById().Values.Where(o => o.Account == acc.Account && o.IsLive).OrderBy(o => o.Ts)
+                JsonNode[] orders = host.GetState().GetOrders().Values.Where(o => o.Account == acc.Account && o.IsLive).OrderBy(o => o.Ts)
                     .Select(o => (JsonNode)new JsonObject
                     {
                         [StringTable.li()] = o.OrderId, [StringTable.kz()] = o.Sym, [StringTable.Mm()] = o.Side > 0 ? StringTable.aE() : StringTable.ae(), [StringTable.kt()] = o.Type.ToString().ToLowerInvariant(), [StringTable.Ut()] = o.Qty, [StringTable.aK()] = o.Filled,
                         [StringTable.Fe()] = o.Price > 0 ? Round(o.Price, 4) : null, [StringTable.aDe()] = o.TriggerPrice > 0 ? Round(o.TriggerPrice, 4) : null, [StringTable.NA()] = o.Status.ToString().ToLowerInvariant(),
                     }).ToArray();
                 // Returns the last 15 fills for the account, newest first.
-                JsonNode[] fills = host.GetState().GetFillList().Where(f => f.Account == acc.Account).TakeLast(15).Reverse()
+                JsonNode[] fills = host.GetState().GetFills().Where(f => f.Account == acc.Account).TakeLast(15).Reverse()
                     .Select(f => (JsonNode)new JsonObject { [StringTable.ly()] = FormatTime(f.Ts), [StringTable.kz()] = f.Sym, [StringTable.Mm()] = f.Side > 0 ? StringTable.aE() : StringTable.ae(), [StringTable.Ut()] = f.Qty, [StringTable.Fe()] = Round(f.Px, 4) }).ToArray();
                 JsonObject item = new()
                 {
@@ -327,7 +327,7 @@ public static partial class ToolHost
                     [StringTable.am()] = Round(acc.Balance),
                     [StringTable.lJ()] = Round(acc.OpenPnl),
                     [StringTable.mx()] = Round(acc.RealizedPnl),
-                    [StringTable.lj()] = Round(host.GetState().GetDayResult(acc.Account)),
+                    [StringTable.lj()] = Round(host.GetState().GetDayPnl(acc.Account)),
                     [StringTable.mY()] = new JsonArray(positions),
                     [StringTable.my()] = new JsonArray(orders),
                     [StringTable.mZ()] = new JsonArray(fills),
@@ -340,7 +340,7 @@ public static partial class ToolHost
                     PropEvaluation pe = host.GetPropRules().Evaluate(acc.Account, plan, acc.Balance, acc.OpenPnl);
                     item[StringTable.mz()] = new JsonObject
                     {
-                        [StringTable.NA()] = pe.Status().ToString(), [StringTable.Na()] = pe.StatusText(), [StringTable.NB()] = Round(pe.CurrentBalance(), 2), [StringTable.Nb()] = Round(pe.DrawdownFloor(), 2), [StringTable.NC()] = Round(pe.PnlTowardTarget() * 100, 1),
+                        [StringTable.NA()] = pe.Status().ToString(), [StringTable.Na()] = pe.StatusText(), [StringTable.NB()] = Round(pe.Balance(), 2), [StringTable.Nb()] = Round(pe.DrawdownFloor(), 2), [StringTable.NC()] = Round(pe.PnlTowardTarget() * 100, 1),
                         [StringTable.Nc()] = Round(pe.PnlCurrentDay(), 2), [StringTable.ND()] = Round(pe.GetDrawdownRoom(), 2), [StringTable.Nd()] = pe.TradedDays(), [StringTable.NE()] = Round(pe.RemainingDaily(), 2), [StringTable.Ne()] = pe.MinTradingDays(), [StringTable.NF()] = pe.ConsistencyRatio() is double ddd ? Round(ddd * 100, 1) : null,
                     };
                 }

@@ -139,7 +139,7 @@ public sealed class TradeJournal
         double pointValue;
         lock (_state.SyncRoot)
         {
-            var info = _state.GetOrAdd(f.Sym).GetSymbolInfo();
+            var info = _state.GetOrAdd(f.Sym).GetInfo();
             pointValue = info.TickSize > 0 ? info.TickValue / info.TickSize : 1;
         }
         Notification closed = null;

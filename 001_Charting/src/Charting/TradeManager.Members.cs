@@ -102,7 +102,7 @@ public sealed partial class TradeManager
     public void DeletePaperAccount(string accountId)
     {
         GetTradeJournal().Remove(accountId);
-        lock (GetState().SyncRoot) GetState().GetAccountsById().Remove(accountId);
+        lock (GetState().SyncRoot) GetState().GetAccounts().Remove(accountId);
         if (GetAccountId() == accountId) SetAccountId(AccountState.Disconnected);
         EnsureAccount();
     }
@@ -144,7 +144,7 @@ public sealed partial class TradeManager
             return false;
         if (IsLossLimitBreached())
         {
-            GetState().AddLogLine(StringTable.Nq(), StringTable.pD());
+            GetState().Log(StringTable.Nq(), StringTable.pD());
             return false;
         }
         return true;
@@ -159,7 +159,7 @@ public sealed partial class TradeManager
     {
         double last;
         lock (GetState().SyncRoot) last = instrument.GetLastPrice();
-        var info = instrument.GetSymbolInfo();
+        var info = instrument.GetInfo();
         var settings = GetSettings();
         int lots = GetQuantityLots();
         if (settings.RiskSizing && info.TickValue > 0 && settings.BracketStopTicks > 0)

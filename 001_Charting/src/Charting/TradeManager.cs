@@ -102,7 +102,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         string accountName;
         lock (GetState().SyncRoot)
         {
-            accountName = GetState().GetAccountsById().TryGetValue(accountId, out var account) ? account.Name : accountId;
+            accountName = GetState().GetAccounts().TryGetValue(accountId, out var account) ? account.Name : accountId;
         }
         return GetSettings().PropPlans.FirstOrDefault(plan =>
             plan.AccountMatch.Length > 0
@@ -116,15 +116,15 @@ public sealed partial class TradeManager : IAsyncDisposable
         var plan = FindPlan(GetAccountId());
         lock (GetState().SyncRoot)
         {
-            if (plan != null && GetState().GetAccountsById().TryGetValue(GetAccountId(), out var md))
+            if (plan != null && GetState().GetAccounts().TryGetValue(GetAccountId(), out var md))
             {
                 GetPropRules().Observe(GetAccountId(), plan, md.Balance, md.OpenPnl, Wire.NowMs());
             }
             // Feeds each fill to the prop rules once by moving a cursor over the fill list.
-            for (; _fillCursor < GetState().GetFillList().Count; _fillCursor++)
-                GetPropRules().OnFill(GetState().GetFillList()[_fillCursor].Account, GetState().GetFillList()[_fillCursor].Ts);
+            for (; _fillCursor < GetState().GetFills().Count; _fillCursor++)
+                GetPropRules().OnFill(GetState().GetFills()[_fillCursor].Account, GetState().GetFills()[_fillCursor].Ts);
             // If the fill list has shrunk, the cursor is clamped so new fills are still picked up.
-            if (_fillCursor > GetState().GetFillList().Count) _fillCursor = GetState().GetFillList().Count;
+            if (_fillCursor > GetState().GetFills().Count) _fillCursor = GetState().GetFills().Count;
         }
         // The rule state is saved at most every 30 seconds from here; SaveState can be called
         // directly to save at once.
@@ -148,7 +148,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         if (plan == null) return null;
         lock (GetState().SyncRoot)
         {
-            return GetState().GetAccountsById().TryGetValue(GetAccountId(), out var md)
+            return GetState().GetAccounts().TryGetValue(GetAccountId(), out var md)
                 ? GetPropRules().Evaluate(GetAccountId(), plan, md.Balance, md.OpenPnl)
                 : null;
         }
@@ -289,21 +289,21 @@ public sealed partial class TradeManager : IAsyncDisposable
         {
             var current = CurrentInstrument;
             // The selected instrument wins when it maps to the same options chain.
-            if (current != null && string.Equals(LookupOption(current.GetSymbolInfo().Sym), sym, StringComparison.OrdinalIgnoreCase))
+            if (current != null && string.Equals(LookupOption(current.GetInfo().Sym), sym, StringComparison.OrdinalIgnoreCase))
                 return current;
             // Prefers instruments whose normalized symbol lacks the given prefix, then falls back
             // to any match.
-            return GetState().GetInstrumentsBySymbol().Values.FirstOrDefault(i =>
-                       string.Equals(LookupOption(i.GetSymbolInfo().Sym), sym, StringComparison.OrdinalIgnoreCase)
-                       && !NormalizeSymbol(i.GetSymbolInfo().Sym).StartsWith(StringTable.aBS()))
-                   ?? GetState().GetInstrumentsBySymbol().Values.FirstOrDefault(i => string.Equals(LookupOption(i.GetSymbolInfo().Sym), sym, StringComparison.OrdinalIgnoreCase));
+            return GetState().GetInstruments().Values.FirstOrDefault(i =>
+                       string.Equals(LookupOption(i.GetInfo().Sym), sym, StringComparison.OrdinalIgnoreCase)
+                       && !NormalizeSymbol(i.GetInfo().Sym).StartsWith(StringTable.aBS()))
+                   ?? GetState().GetInstruments().Values.FirstOrDefault(i => string.Equals(LookupOption(i.GetInfo().Sym), sym, StringComparison.OrdinalIgnoreCase));
         }
     }
 
     /// Sizing for an account and contract, reused for one second.
     public SizingResult ComputeSizing(string accountId, Instrument instrument, double price = 0)
     {
-        string key = string.Concat(accountId, StringTable.ji(), instrument.GetSymbolInfo().Sym);
+        string key = string.Concat(accountId, StringTable.ji(), instrument.GetInfo().Sym);
         // A cached result is reused within one second unless it was invalid and a price is now
         // given; in that case it is recomputed.
         if (_sizingCache.TryGetValue(key, out var cached) && DateTime.UtcNow - cached.At < TimeSpan.FromSeconds(1))
@@ -318,7 +318,7 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     public double ComputeRoundedPrice(double price, SizingResult sizing, Instrument instrument)
     {
-        return PriceMath.RoundToTick(price * sizing.Ratio, GetSettings().RatioTickRound ? instrument.GetSymbolInfo().TickSize : 0);
+        return PriceMath.RoundToTick(price * sizing.Ratio, GetSettings().RatioTickRound ? instrument.GetInfo().TickSize : 0);
     }
 
     public void RaiseRefreshed(string symbol)
@@ -334,14 +334,14 @@ public sealed partial class TradeManager : IAsyncDisposable
         if (string.IsNullOrEmpty(sym)) return null;
         lock (GetState().SyncRoot)
         {
-            if (GetState().GetInstrumentsBySymbol().TryGetValue(sym, out var exact)) return exact;
+            if (GetState().GetInstruments().TryGetValue(sym, out var exact)) return exact;
             // With no exact match, the first symbol that starts with the text and is at most three
             // characters longer is used, for example a root plus its expiry code.
-            return GetState().GetInstrumentsBySymbol().Values.FirstOrDefault(i => i.GetSymbolInfo().Sym.StartsWith(sym, StringComparison.OrdinalIgnoreCase) && i.GetSymbolInfo().Sym.Length <= sym.Length + 3);
+            return GetState().GetInstruments().Values.FirstOrDefault(i => i.GetInfo().Sym.StartsWith(sym, StringComparison.OrdinalIgnoreCase) && i.GetInfo().Sym.Length <= sym.Length + 3);
         }
     }
 
-    public string? CurrentSymbol => CurrentInstrument?.GetSymbolInfo().Sym;
+    public string? CurrentSymbol => CurrentInstrument?.GetInfo().Sym;
 
     /// Keeps the selected account valid, falling back to the last used one, then the first known one.
     public void EnsureAccount()
@@ -349,8 +349,8 @@ public sealed partial class TradeManager : IAsyncDisposable
         lock (GetState().SyncRoot)
         {
             // Accounts seen only in balance updates are added so they can still be selected.
-            var accounts = (GetState().GetWelcome()?.Accounts ?? Array.Empty<AccountRef>()).ToList();
-            foreach (var update in GetState().GetAccountsById().Values)
+            var accounts = (GetState().GetStatus()?.Accounts ?? Array.Empty<AccountRef>()).ToList();
+            foreach (var update in GetState().GetAccounts().Values)
             {
                 if (accounts.All(r => r.Id != update.Account))
                     accounts.Add(new AccountRef(update.Account, update.Name, StringTable.E()));
@@ -382,13 +382,13 @@ public sealed partial class TradeManager : IAsyncDisposable
             // A negative lock buffer is treated as zero.
             double buffer = Math.Max(0, GetSettings().PropLockBuffer);
             if (risk.GetDrawdownRoom() <= buffer) return true;
-            if (risk.GetPlan().DailyLossLimit > 0 && risk.RemainingDaily() <= buffer) return true;
+            if (risk.Plan().DailyLossLimit > 0 && risk.RemainingDaily() <= buffer) return true;
         }
         // A daily loss limit of zero or less turns that check off.
         if (GetSettings().DailyLossLimit <= 0) return false;
         lock (GetState().SyncRoot)
         {
-            return GetState().GetDayResult(GetAccountId()) <= -GetSettings().DailyLossLimit;
+            return GetState().GetDayPnl(GetAccountId()) <= -GetSettings().DailyLossLimit;
         }
     }
 
@@ -405,7 +405,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         if (GetSettings().AutoFlattenOnLossLimit && !_lossLimitFlattened)
         {
             _lossLimitFlattened = true;
-            GetState().AddLogLine(StringTable.Nq(), StringTable.pD());
+            GetState().Log(StringTable.Nq(), StringTable.pD());
             GetOrders().Flatten(GetAccountId(), null);
         }
     }
@@ -457,10 +457,10 @@ public sealed partial class TradeManager : IAsyncDisposable
         var (stopTicks, targetTicks) = GetBracketTicks(side);
         if (crossed)
         {
-            GetOrders().PlaceOrder(GetAccountId(), instrument.GetSymbolInfo().Sym, side, OrdType.Stop, GetQuantityLots(), 0, price, stopTicks, targetTicks);
+            GetOrders().PlaceOrder(GetAccountId(), instrument.GetInfo().Sym, side, OrdType.Stop, GetQuantityLots(), 0, price, stopTicks, targetTicks);
             return;
         }
-        GetOrders().PlaceOrder(GetAccountId(), instrument.GetSymbolInfo().Sym, side, OrdType.Limit, GetQuantityLots(), price, 0, stopTicks, targetTicks);
+        GetOrders().PlaceOrder(GetAccountId(), instrument.GetInfo().Sym, side, OrdType.Limit, GetQuantityLots(), price, 0, stopTicks, targetTicks);
     }
 
     public bool TrySubmitOrder(int side, double price, int stopTicks, int targetTicks, int lots)
@@ -480,8 +480,8 @@ public sealed partial class TradeManager : IAsyncDisposable
         // Same crossing rule as SubmitMarketableOrder, but the router's result is returned to the
         // caller.
         if (!(side > 0 ? (price >= ask && ask > 0) : (price <= bid && bid > 0)))
-            return GetOrders().PlaceOrder(GetAccountId(), instrument.GetSymbolInfo().Sym, side, OrdType.Limit, lots, price, 0, stopTicks, targetTicks);
-        return GetOrders().PlaceOrder(GetAccountId(), instrument.GetSymbolInfo().Sym, side, OrdType.Stop, lots, 0, price, stopTicks, targetTicks);
+            return GetOrders().PlaceOrder(GetAccountId(), instrument.GetInfo().Sym, side, OrdType.Limit, lots, price, 0, stopTicks, targetTicks);
+        return GetOrders().PlaceOrder(GetAccountId(), instrument.GetInfo().Sym, side, OrdType.Stop, lots, 0, price, stopTicks, targetTicks);
     }
 
     public void CancelEntries()
@@ -499,7 +499,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     public void FlattenPosition()
     {
         if (GetAccountId() == StringTable.E()) return;
-        GetState().AddLogLine(StringTable.Nq(), StringTable.pG());
+        GetState().Log(StringTable.Nq(), StringTable.pG());
         GetOrders().Flatten(GetAccountId(), null);
     }
 
@@ -544,10 +544,10 @@ public sealed partial class TradeManager : IAsyncDisposable
         OrdType orderType;
         lock (GetState().SyncRoot)
         {
-            GetState().c().TryGetValue((GetAccountId(), symbol), out position);
+            GetState().GetPositions().TryGetValue((GetAccountId(), symbol), out position);
             if (position == null || position.Qty == 0)
             {
-                GetState().AddLogLine(StringTable.Nq(), StringTable.pg());
+                GetState().Log(StringTable.Nq(), StringTable.pg());
                 return;
             }
             // A protective order always closes: its side is opposite to the position.
@@ -561,7 +561,7 @@ public sealed partial class TradeManager : IAsyncDisposable
                 .OrderBy(o => o.Ts)
                 .FirstOrDefault();
             // Falls back to a 0.25 tick when the instrument is unknown or has no tick size.
-            tickSize = GetState().GetInstrumentsBySymbol().TryGetValue(symbol, out var instrument) && instrument.GetSymbolInfo().TickSize > 0 ? instrument.GetSymbolInfo().TickSize : 0.25;
+            tickSize = GetState().GetInstruments().TryGetValue(symbol, out var instrument) && instrument.GetInfo().TickSize > 0 ? instrument.GetInfo().TickSize : 0.25;
         }
         price = PriceMath.RoundToTick(price, tickSize);
         // An existing target or stop of the same side and type is modified in place, the oldest
@@ -602,7 +602,7 @@ public sealed partial class TradeManager : IAsyncDisposable
                 // A pending protect that has not shown up as a live order within 20 seconds is
                 // dropped, so a rejected order cannot later claim an unrelated order.
                 _pendingProtects.RemoveAll(p => DateTime.UtcNow - p.Created > TimeSpan.FromSeconds(20));
-                foreach (var order in GetState().GetOrdersById().Values)
+                foreach (var order in GetState().GetOrders().Values)
                 {
                     if (order.IsLive && !_protectOrders.Contains(order.OrderId))
                     {
@@ -622,7 +622,7 @@ public sealed partial class TradeManager : IAsyncDisposable
             }
             foreach (var orderId in _protectOrders.ToList())
             {
-                if (!GetState().GetOrdersById().TryGetValue(orderId, out var tracked) || !tracked.IsLive)
+                if (!GetState().GetOrders().TryGetValue(orderId, out var tracked) || !tracked.IsLive)
                 {
                     _protectOrders.Remove(orderId);
                 }
@@ -636,7 +636,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         foreach (var orderId in orphaned)
         {
             GetOrders().CancelOrder(orderId);
-            GetState().AddLogLine(StringTable.Ji(), string.Concat(StringTable.pH(), orderId));
+            GetState().Log(StringTable.Ji(), string.Concat(StringTable.pH(), orderId));
         }
     }
 
@@ -653,11 +653,11 @@ public sealed partial class TradeManager : IAsyncDisposable
         var moves = new List<(string OrderId, double Price, string Reason)>();
         lock (GetState().SyncRoot)
         {
-            foreach (var position in GetState().c().Values.Where(p => p.Account == GetAccountId() && p.Qty != 0).ToList())
+            foreach (var position in GetState().GetPositions().Values.Where(p => p.Account == GetAccountId() && p.Qty != 0).ToList())
             {
-                if (GetState().GetInstrumentsBySymbol().TryGetValue(position.Sym, out var instrument) && instrument.GetLastPrice() > 0 && instrument.GetSymbolInfo().TickSize > 0)
+                if (GetState().GetInstruments().TryGetValue(position.Sym, out var instrument) && instrument.GetLastPrice() > 0 && instrument.GetInfo().TickSize > 0)
                 {
-                    double tick = instrument.GetSymbolInfo().TickSize;
+                    double tick = instrument.GetInfo().TickSize;
                     int direction = Math.Sign(position.Qty);
                     var key = (position.Account, position.Sym);
                     // Trail state restarts whenever the position size or direction changes, so
@@ -747,7 +747,7 @@ public sealed partial class TradeManager : IAsyncDisposable
         {
             _lastStopMove[orderId] = DateTime.UtcNow;
             GetOrders().Modify(orderId, null, null, price);
-            GetState().AddLogLine(StringTable.Ji(), $"{reason}{StringTable.pi()}{orderId}{StringTable.cq()}{price.ToString(StringTable.jh())}");
+            GetState().Log(StringTable.Ji(), $"{reason}{StringTable.pi()}{orderId}{StringTable.cq()}{price.ToString(StringTable.jh())}");
         }
     }
 
@@ -755,10 +755,10 @@ public sealed partial class TradeManager : IAsyncDisposable
     public int? ComputeMaxLots(double riskAmount, int stopTicks)
     {
         var instrument = CurrentInstrument;
-        if (instrument == null || !(instrument.GetSymbolInfo().TickValue > 0) || stopTicks <= 0 || !(riskAmount > 0))
+        if (instrument == null || !(instrument.GetInfo().TickValue > 0) || stopTicks <= 0 || !(riskAmount > 0))
             return null;
         // Example: 500 risk, 10-tick stop and tick value 12.50 gives floor(500 / 125) = 4 lots.
-        return Math.Max(0, (int)Math.Floor(riskAmount / (stopTicks * instrument.GetSymbolInfo().TickValue)));
+        return Math.Max(0, (int)Math.Floor(riskAmount / (stopTicks * instrument.GetInfo().TickValue)));
     }
 
     private void OnStateChanged(object sender, EventArgs e)
@@ -774,7 +774,7 @@ public sealed partial class TradeManager : IAsyncDisposable
     private Instrument? LookupInstrument(string symbol)
     {
         lock (GetState().SyncRoot)
-            return GetState().GetInstrumentsBySymbol().TryGetValue(symbol, out var instrument) ? instrument : null;
+            return GetState().GetInstruments().TryGetValue(symbol, out var instrument) ? instrument : null;
     }
 
     private void OnSaveTimer(object state)
@@ -789,7 +789,7 @@ public sealed partial class TradeManager : IAsyncDisposable
 
     private void LogBridge(string message)
     {
-        GetState().AddLogLine(StringTable.pJ(), message);
+        GetState().Log(StringTable.pJ(), message);
     }
 
     private List<Bar> BuildBars(string symbol, string interval, double span)

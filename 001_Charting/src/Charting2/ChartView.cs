@@ -183,7 +183,7 @@ public sealed class ChartView : SafeRenderControl
                 // but the notice below is still posted.
                 if (Avalonia.Controls.TopLevel.GetTopLevel(this)?.Clipboard is { } cb && !string.IsNullOrEmpty(txt))
                     await cb.SetTextAsync(txt);
-                tradeManager.GetState().AddLogLine(StringTable.Ji(), StringTable.StringAt4526() + txt);
+                tradeManager.GetState().Log(StringTable.Ji(), StringTable.StringAt4526() + txt);
                 return;
             }
 

@@ -99,9 +99,9 @@ public sealed class TradingJobsTests : IAsyncLifetime
 
     static double Last(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.CurrentInstrument?.GetLastPrice() ?? 0; }
     static double Pos(TradeManager tm) => tm.GetState().GetNetQuantity(tm.GetAccountId(), Sym);
-    static PositionUpdate Position(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.GetState().c().GetValueOrDefault((tm.GetAccountId(), Sym)); }
+    static PositionUpdate Position(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.GetState().GetPositions().GetValueOrDefault((tm.GetAccountId(), Sym)); }
     static List<OrderUpdate> Live(TradeManager tm) => tm.GetState().GetLiveOrders(tm.GetAccountId(), Sym).ToList();
-    static AccountUpdate Account(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.GetState().GetAccountsById().GetValueOrDefault(tm.GetAccountId()); }
+    static AccountUpdate Account(TradeManager tm) { lock (tm.GetState().SyncRoot) return tm.GetState().GetAccounts().GetValueOrDefault(tm.GetAccountId()); }
     static void Print(TradeManager tm, double px, int side = 1) => tm.GetSimulator().Print(Sym, px, 1, side);
 
     [Fact]
@@ -111,8 +111,8 @@ public sealed class TradingJobsTests : IAsyncLifetime
         Assert.True(tm.HasSimulator());
         var ins = tm.CurrentInstrument;
         await Until(() => { lock (tm.GetState().SyncRoot) return ins.GetQuote() != null && ins.GetBook()?.Bids.Length > 0 && ins.GetTicks().Count > 0 && ins.GetSeries().GetBars(60_000).Count > 30; }, "quote, book, tape, bars");
-        Assert.Equal(Tick, ins.GetSymbolInfo().TickSize);
-        Assert.Equal(12.5, ins.GetSymbolInfo().TickValue);
+        Assert.Equal(Tick, ins.GetInfo().TickSize);
+        Assert.Equal(12.5, ins.GetInfo().TickValue);
         lock (tm.GetState().SyncRoot) Assert.True(ins.GetQuote().Ask > ins.GetQuote().Bid);
     }
 
@@ -259,7 +259,7 @@ public sealed class TradingJobsTests : IAsyncLifetime
         tm.SubmitMarketOrder(-1);
         await Until(() => Pos(tm) == 0, "flat");
         Fill sell;
-        lock (tm.GetState().SyncRoot) sell = tm.GetState().GetFillList().Last(f => f.Account == paper.Id);
+        lock (tm.GetState().SyncRoot) sell = tm.GetState().GetFills().Last(f => f.Account == paper.Id);
         await Until(() => Account(tm).Balance == 25_000 + (sell.Px - buy) * 50 - 2 * 2.5, "balance after the round trip and fees");
         Assert.True(tm.GetTradeJournal().IsPaperAccount(paper.Id));
     }

@@ -194,7 +194,7 @@ public class MainWindowTests
         {
             _ = main.RefreshAsync();
             // A market buy, three working orders, then the flatten's market sell.
-            Assert.True(WaitFor(() => manager.GetState().GetFills().Count == 2 && manager.GetState().GetOrdersById().Count == 5));
+            Assert.True(WaitFor(() => manager.GetState().GetFills().Count == 2 && manager.GetState().GetOrders().Count == 5));
         }
         finally { Program.Verbose = false; }
     }

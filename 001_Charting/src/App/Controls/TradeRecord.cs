@@ -46,9 +46,6 @@ namespace App.Controls
             _text = text;
         }
 
-        public DateTime GetLogTime() => _time;
-        public string GetLogLevel() => _level;
-        public string GetLogText() => _text;
         public DateTime GetTime() => _time;
         public string GetLevel() => _level;
         public string GetText() => _text;

@@ -566,7 +566,7 @@ public sealed partial class ChartPane : SafeRenderControl
 			OrderOverlay.OrderLine? line = FindOrderLine(point);
 			if (line != null)
 			{
-				chartHost.GetOrders().Cancel(line.GetOrderId());
+				chartHost.GetOrders().CancelOrder(line.GetOrderId());
 				e.Handled = true;
 				return;
 			}

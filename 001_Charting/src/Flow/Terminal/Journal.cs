@@ -40,7 +40,6 @@ namespace Charting {
         readonly System.Collections.Generic.List<Flow.Terminal.JournalEntry> entries=new System.Collections.Generic.List<Flow.Terminal.JournalEntry>();
         public System.Collections.Generic.List<Flow.Terminal.JournalEntry> Entries() => entries;
         public System.Collections.Generic.List<Flow.Terminal.JournalEntry> GetEntries() => entries;
-        public System.Collections.Generic.List<Flow.Terminal.JournalEntry> AllEntries() => entries;
         public string GetFolderPath() => folderPath;
         public string GetFilePath() => System.IO.Path.Combine(folderPath,StringTable.cI());
         /// <summary>The journal folder (opened in the file browser).</summary>
