@@ -90,7 +90,7 @@ namespace Charting
                         finally { chartBitmap.Dispose(); }
                     }
                     // Both collections are read while holding this lock. Entries from GetPositionList() come
-                    // first, then the values of GetOrdersById(), one ToWireLine() line each.
+                    // first, then the values of GetOrders(), one ToWireLine() line each.
                     lock (this.appState.GetState().SyncRoot)
                         File.WriteAllLines(Path.ChangeExtension(outputPath, StringTable.aDa()),
                             this.appState.GetState().GetPositionList().Select(static x => x.ToWireLine()).Concat(this.appState.GetState().GetOrders().Values.Select(static update => update.ToWireLine())));
