@@ -34,6 +34,10 @@ public class DialogTests
         window.GetLogicalDescendants().OfType<CheckBox>().First(c => Equals(c.Content, StringTable.bw())).IsChecked = logScale;
         window.Close();
         Assert.Equal(logScale, AppSettings.Load(settings.FilePath).Chart.LogScale);
+        // A file with a value that doesn't parse is left as the user had it.
+        File.WriteAllText(settings.FilePath, "{\"McpPort\": \"x\"}");
+        AppSettings.Load(settings.FilePath).Save();
+        Assert.Equal("{\"McpPort\": \"x\"}", File.ReadAllText(settings.FilePath));
     }
 
     [AvaloniaFact]

@@ -304,6 +304,7 @@ public sealed class AppSettings
     /// This is not serialized. Load sets it after deserializing, and Save writes to it.
     /// </summary>
     [JsonIgnore] public string FilePath { get; private set; } = DefaultPath;
+    private bool _unread;
     /// <summary>
     /// Debug builds use a different folder name, so they keep a separate settings file from normal
     /// runs.
@@ -318,8 +319,8 @@ public sealed class AppSettings
         // location always comes from this argument and never from the file's contents.
         path ??= DefaultPath;
         AppSettings s;
-        // Any read or parse failure is swallowed and yields a fresh default instance. The file
-        // still exists, so the first upgrade step below saves those defaults over it.
+        // Any read or parse failure is swallowed and yields a fresh default instance. That
+        // instance never saves, so the unread file is not overwritten with defaults.
         try
         {
             // A file whose whole content is the JSON literal null deserializes to null; the ??
@@ -328,7 +329,7 @@ public sealed class AppSettings
                 ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path), Json) ?? new()
                 : new AppSettings();
         }
-        catch { s = new AppSettings(); }
+        catch { s = new AppSettings { _unread = true }; }
         // This must be set before any Save call below, because Save writes to FilePath. Without
         // it, a custom path would have its upgrades written to DefaultPath.
         s.FilePath = path;
@@ -491,9 +492,11 @@ public sealed class AppSettings
     /// <summary>
     /// This creates the folder if needed and overwrites the whole file with the current state,
     /// indented. It throws on I/O errors; the callers in Load decide whether to ignore them.
+    /// Settings whose file could not be read do nothing here.
     /// </summary>
     public void Save()
     {
+        if (_unread) return;
         // The ! assumes FilePath always has a directory part. That holds for DefaultPath, which is
         // built with Path.Combine.
         Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
